@@ -45,7 +45,7 @@ namespace HerobrineNotRemoved
             ArchieSpells.Art();
             aiming = true; released = struck = false;
             aimAt = Time.time;
-            ArchieSpells.Play(ArchieSpells.SndRaise, false, 0.5f, 0.9f);
+            ArchieSpells.Play(ArchieSpells.SndRaise, false, 0.5f, 0.9f, 0.9f);
         }
 
         internal static void Cancel()
@@ -133,7 +133,7 @@ namespace HerobrineNotRemoved
         static void DoStrike()
         {
             struck = true;
-            ArchieSpells.Play(ArchieSpells.SndCast, false, 0.55f, 0.9f);
+            ArchieSpells.Play(ArchieSpells.SndCast, false, 0.55f, 0.9f, 0.9f);
             ArchieSpells.Bone();
             CL_CameraControl.Shake(0.022f);
             Camera cam = Camera.main;

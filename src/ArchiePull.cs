@@ -119,7 +119,7 @@ namespace HerobrineNotRemoved
                 return;
             }
             Camera cam = Camera.main;
-            if (ArchieSpells.Current != Spell.None || cam == null) {
+            if (ArchieSpells.Current != ArchieSpell.Pull || cam == null) {
                 Target = null;
                 targetCol = null;
                 return;
@@ -261,7 +261,7 @@ namespace HerobrineNotRemoved
         {
             // Busy states are ignored silently; only a missing or stale target or too little mana
             // plays the denial.
-            if (casting || ArchieSpells.Current != Spell.None || ArchieHex.Busy) return;
+            if (casting || ArchieSpells.Current != ArchieSpell.Pull || ArchieHex.Busy) return;
             // The target must have been confirmed within the last two frames.
             if (Target == null || Time.frameCount - targetFrame > 2 || ArchieMana.Value < Cost) {
                 Abilities.DenySecond();

@@ -177,6 +177,29 @@ namespace HerobrineNotRemoved
             Enchants.Play(Enchants.Put, transform.position, 0.6f, 1f);
         }
 
+        // A pull tears the book out of the air: whatever it was doing stops, a vessel under it is
+        // let go unwritten, and the book lies spent. True when it was up (rising, open or binding).
+        internal bool Break()
+        {
+            if (stage == Stage.Lying) return false;
+            StopAllCoroutines();
+            if (vessel != null)
+            {
+                var eb = vessel.GetComponent<EnchantedBody>();
+                if (eb != null) { eb.Preview = -1f; eb.PreviewCyan = -1f; }
+                var glow = vessel.transform.Find("ArchieRiteLight");
+                if (glow != null) Destroy(glow.gameObject);
+                Free();
+                vessel = null;
+            }
+            var own = GetComponent<EnchantedBody>();
+            if (own != null) own.Preview = 0f;
+            if (io != null) io.canPickup = true;
+            Close();
+            Plugin.Log.LogInfo("[archie] his book is pulled out of the air");
+            return true;
+        }
+
         private static Vector3 Bob()
         {
             // The bob is 0.04 high and repeats about every 2.6 seconds (2π / 2.4). BindTime is
@@ -236,7 +259,7 @@ namespace HerobrineNotRemoved
                 // Stop scanning once a bind starts, so the same frame neither pushes nor starts a
                 // second bind. Bind sets the stage to Binding, and then Update no longer calls
                 // Look.
-                if (v == Enchants.Verdict.Yes) { StartCoroutine(Bind(o, ench)); return; }
+                if (v == Enchants.Fit.Ok) { StartCoroutine(Bind(o, ench)); return; }
                 Push(o);
             }
         }

@@ -223,6 +223,19 @@ namespace HerobrineNotRemoved
             CuprumOxide.Sync (pl);
         }
 
+        // A totem's save: at least half the hearts back, as whole hearts. More than half is
+        // kept as it is, part-heart and all.
+        internal static void HealHalf (ENT_Player pl)
+        {
+            // A part-heart is counted in `HeartsOf`, so it is taken off to count whole hearts.
+            if (!Is (pl) || pl.dead || HeartsOf (pl) - (Thirds > 0 ? 1 : 0) >= Hearts / 2)
+                return;
+
+            Thirds = 0;
+            SetHearts (pl, Hearts / 2);
+            CuprumOxide.Sync (pl);
+        }
+
         // Oxidizing: every `WearEvery` seconds a third comes off.
         internal static void Tick (ENT_Player pl, float dt)
         {

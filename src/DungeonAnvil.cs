@@ -129,8 +129,8 @@ namespace HerobrineNotRemoved
                 var durability = MinerItems.Durability(left);
                 // Refused when the gear is already full, to within 0.0001, or when the left slot
                 // holds more than one item.
-                if (durability is null || durability.Value.left >= durability.Value.total - 0.0001f || MinerInv.Count(left) != 1) return null;
-                float total = durability.Value.total, left2 = durability.Value.left;
+                if (durability is null || durability.Value.left >= durability.Value.max - 0.0001f || MinerInv.Count(left) != 1) return null;
+                float total = durability.Value.max, left2 = durability.Value.left;
                 // One item restores a quarter.
                 float one = total / 4f;
                 int n = MinerInv.Count(right);

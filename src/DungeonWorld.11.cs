@@ -140,8 +140,8 @@ public partial class DungeonWorld : MonoBehaviour
         // Each clip adds onto the bind.
         foreach (var nm in b.parts.Keys)
         {
-            Vector3 e = b.parts[nm].e + (rot.TryGetValue(nm, out Vector3 rv) ? rv : Vector3.zero);
-            Vector3 o = b.parts[nm].o + (off.TryGetValue(nm, out Vector3 ov) ? ov : Vector3.zero);
+            Vector3 e = b.parts[nm].rot + (rot.TryGetValue(nm, out Vector3 rv) ? rv : Vector3.zero);
+            Vector3 o = b.parts[nm].pivot + (off.TryGetValue(nm, out Vector3 ov) ? ov : Vector3.zero);
             // Scale keys are stored as offsets from one, so stacked clips sum them: two clips each
             // at 1.2 give 1.4, not 1.44.
             Vector3 g = Vector3.one + (grow.TryGetValue(nm, out Vector3 gv) ? gv : Vector3.zero);

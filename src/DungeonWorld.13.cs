@@ -495,7 +495,7 @@ public partial class DungeonWorld : MonoBehaviour
         {
             // Radius shrinks at 12 per second, so 4.2 closes in 0.35 s.
             winPortalR = Mathf.MoveTowards(winPortalR, 0f, dt * 4.2f / 0.35f);
-            PortalSquares(open: false);
+            PortalSquares(false);
         }
         if (num >= WinCut)
         {

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using I2.Loc;
-using MCData;
-using MiC;
-using Mount;
+using static HerobrineNotRemoved.MCData;
+// using MiC;   (no such namespace: nothing here uses it)
+// using Mount; (no such namespace: nothing here uses it)
 using Rewired;
 using Rewired.Components;
 using UnityEngine;
@@ -894,7 +894,7 @@ namespace HerobrineNotRemoved
 				fireDirty = true;
 			}
 			fluidDirty = true;
-			if (!cells.ContainsKey(c) && Blocks.ContainsKey(id))
+			if (!cells.ContainsKey(c) && MCData.Blocks.ContainsKey(id))
 			{
 				Raise(c, id, "");
 			}

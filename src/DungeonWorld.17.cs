@@ -448,7 +448,7 @@ public partial class DungeonWorld : MonoBehaviour
     {
         if (mine == null) return false;
         // A theme index out of range is clamped to the first or last theme.
-        return Themes[Mathf.Clamp(mine.theme, 0, Themes.Length - 1)].dig == Dig.Forest;
+        return Themes[Mathf.Clamp(mine.theme, 0, Themes.Length - 1)].dig == global::HerobrineNotRemoved.Dig.Forest;
     }
 
     // A biome the forest knows, or one taken at random by the seed.
@@ -560,6 +560,7 @@ public partial class DungeonWorld : MonoBehaviour
         {
             if (made >= want) break;
             var at = new Vector2(l.x + 0.5f, l.y + 0.5f);
+            bool Near(Vector2 s) => (s - at).magnitude < apart;
             if (stems.Exists(Near)) continue;
             var top = tops[l];
             var tree = ForestTree(biome, rng);

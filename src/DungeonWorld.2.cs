@@ -116,7 +116,7 @@ namespace HerobrineNotRemoved
 
         // A sound on a source of its own, reusing one whose last sound has finished, so sounds with their
         // own pitch do not bend each other.
-        void PlayLoose(AudioClip c, float vol, float pitch)
+        void PlayLoose(AudioClip c, float vol = 1f, float pitch = 1f)
         {
             if (c == null) return;
             float now = Time.unscaledTime;
@@ -241,7 +241,7 @@ namespace HerobrineNotRemoved
         }
 
         // The two passes' meshes: the mark exactly over the mesh, and the outline grown around it.
-        void Hull(Transform of, Mesh mesh, float thick, bool lift)
+        void Hull(Transform of, Mesh mesh, float thick, bool lift = false)
         {
             if (mesh == null || !OutlineMats()) return;
             outlines.RemoveAll(r => r == null);

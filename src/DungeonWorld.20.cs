@@ -703,7 +703,7 @@ namespace HerobrineNotRemoved
             }
         }
 
-        private bool Hurt(ENT_Player pl, float amount, string type, List<AudioClip> clips)
+        private bool Hurt(ENT_Player pl, float amount, string type, List<AudioClip> clips = null)
         {
             if (dying || Winning || pl == null || pl.dead)
             {

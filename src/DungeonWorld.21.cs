@@ -374,7 +374,7 @@ namespace HerobrineNotRemoved
                             if (d > rp) return 0;
                             float n = d / rp;
                             return 3 + Mathf.RoundToInt(3f * d) - Mathf.RoundToInt(4f + 5f * Mathf.Pow(1f - n, DiscMax)
-                                + (Noise(seed + 43, a * 0.085f, 0f, b * 0.085f) - 0.5f) * 3f) + wob(Mathf.Atan2(b - pc.y, a - pc.x));
+                                + (Noise(seed + 43, a * 0.085f, 0f, b * 0.085f) - 0.5f) * 3f) + Mathf.RoundToInt(wob(Mathf.Atan2(b - pc.y, a - pc.x)));
                         };
                     }
                 case 1:
@@ -623,7 +623,7 @@ namespace HerobrineNotRemoved
         /// The low 24 bits over 2^24 give a value in [0, 1). A float holds 24 bits exactly, so the
         /// result never rounds up to 1. For example, 0x800000 gives 0.5.
         /// </summary>
-        static float Rand01(int seed, int x, int y, int z)
+        static float Rand01(int seed, int x, int y, int z = 0)
             => (Hash(seed, x, y, z) & 0xFFFFFF) / (float)0x1000000;
     }
 }

@@ -432,7 +432,7 @@ public partial class DungeonWorld : MonoBehaviour
     static float Voice() => (UnityEngine.Random.value - UnityEngine.Random.value) * DiscPull + 1f;  // a random pitch about one
 
     // Plays one of the named clips, picked at random, at the mob's eye. A mob that brings no names for an event makes no sound for it.
-    void MobSound(Mob m, string[] names, float vol, float pitch = -1)  // a negative pitch picks a random voice pitch
+    void MobSound(Mob m, string[] names, float vol = 1f, float pitch = -1)  // a negative pitch picks a random voice pitch
     {
         if (names == null || names.Length == 0) return;
         string name = names[UnityEngine.Random.Range(0, names.Length)];
@@ -442,17 +442,17 @@ public partial class DungeonWorld : MonoBehaviour
     }
 
     // a named clip at the mob's eye, or at the player's position without a mob
-    void MobSoundClip(Mob m, string name, float vol, float pitch) => SoundAt(name, m != null ? m.Eye : pos, vol, pitch);
+    void MobSoundClip(Mob m, string name, float vol = 1f, float pitch = 1f) => SoundAt(name, m != null ? m.Eye : pos, vol, pitch);
 
     // a named clip at a point in the world
-    void SoundAt(string name, Vector3 at, float vol, float pitch)
+    void SoundAt(string name, Vector3 at, float vol, float pitch = 1f)
     {
         if (mobClips.TryGetValue(name, out var clip)) PlayAt(clip, at, vol, pitch);
     }
     /// <summary>
     /// Clip suffixes run from 1 to n, since Range's upper bound is exclusive.
     /// </summary>
-    void SoundOf(string prefix, int n, Vector3 at, float vol, float pitch) => SoundAt(prefix + (1 + UnityEngine.Random.Range(0, n)), at, vol, pitch);
+    void SoundOf(string prefix, int n, Vector3 at, float vol, float pitch = 1f) => SoundAt(prefix + (1 + UnityEngine.Random.Range(0, n)), at, vol, pitch);
 
     // A block's sound at a point: its type's own sound if it has one, else a step sound chosen by material.
     void BlockSoundAt(string id, Vector3 at, float vol)

@@ -506,7 +506,7 @@ namespace HerobrineNotRemoved
 
         // ----- ARROWS -----
         // A mob's arrow, fired from just below its eye toward its target.
-        private void ShootArrow(Mob m, float power, float speed, bool skeleton)
+        private void ShootArrow(Mob m, float power, float speed, bool skeleton = false)
         {
             Vector3 from = new Vector3(m.p.x,
                 m.Eye.y - 0.1f, // just below the mob's eye

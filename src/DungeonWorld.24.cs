@@ -274,7 +274,7 @@ namespace HerobrineNotRemoved
 
         // One particle: blast smoke at rest, or a grey or tinted fleck with its own
         // drift. Drawn unlit on a quad that faces the camera.
-        private void Puff(Vector3 at, Vector3 v, bool smoke,
+        private void Puff(Vector3 at, Vector3 v, bool smoke = false,
                           Color? tint = null)
         {
             PuffFx q = new PuffFx { smoke = smoke };

@@ -109,7 +109,7 @@ namespace HerobrineNotRemoved
 		void TakeUp(Mob m,Loose l)
 		{
 			Item ingot=l.item;
-			string id=IdOf(ingot);int n=Count(ingot);
+			string id=IdOf(ingot);int n=MCItems.Count(ingot);
 			// A stack gives up one item; the pickup stays on the ground with the rest. A single
 			// item takes the pickup away whole.
 			Item one=n<=1?ingot:MinerInv.Split(ingot,1);

@@ -47,9 +47,9 @@ namespace HerobrineNotRemoved
         readonly List<Renderer> outlines = new List<Renderer>();
         readonly List<Mesh> bodyMeshes = new List<Mesh>();
         float hipY = 12;
-        readonly Dictionary<Transform, (Vector3 at, Vector3 dir, int cage)> pupils = new Dictionary<Transform, (Vector3, Vector3, int)>();
+        readonly Dictionary<Transform, (Vector3 side, Vector3 up, int cage)> pupils = new Dictionary<Transform, (Vector3, Vector3, int)>();
 
-        readonly List<(string mat, float rep, List<(Transform t, Vector3 pos, Vector3 xz, Vector3 at)> plates)> tentacles
+        readonly List<(string mat, float rep, List<(Transform t, Vector3 rest, Vector3 xz, Vector3 at)> plates)> tentacles
             = new List<(string, float, List<(Transform, Vector3, Vector3, Vector3)>)>();
         float bodySize = 1;
 
@@ -219,7 +219,7 @@ namespace HerobrineNotRemoved
         /// As with parts, setting ready or a base value needs the whole tuple reassigned at its
         /// index. Editing the copy changes nothing in the list.
         /// </summary>
-        readonly List<(Light l, float baseI, float baseR, bool ready)> glowing
+        readonly List<(Light light, float mean, float phase, bool carried)> glowing
             = new List<(Light, float, float, bool)>();
 
         readonly Dictionary<Vector3Int, DungeonFurnace> furnaces

@@ -618,6 +618,12 @@ namespace HerobrineNotRemoved
 				min = a;
 				max = b;
 			}
+			/// <summary>The box from corner (x0, y0, z0) to corner (x1, y1, z1).</summary>
+			internal Aabb(float x0, float y0, float z0, float x1, float y1, float z1)
+			{
+				min = new Vector3(x0, y0, z0);
+				max = new Vector3(x1, y1, z1);
+			}
 		}
 		private sealed class Tome
 		{

@@ -67,6 +67,9 @@ namespace HerobrineNotRemoved
             EndPillar,
             Endermite,
             Creaking,
+            // Kinds the Hex spares unless provoked (DungeonWorlds.HexFoe); no dungeon type is one yet.
+            Cow,
+            Enderman,
         }
 
         private struct OneSound

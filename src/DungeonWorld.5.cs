@@ -220,7 +220,7 @@ namespace HerobrineNotRemoved
                     c.v.y -= c.fall;
                     var nx = c.p + c.v;
                     float floor = FloorBelow(nx.x, nx.z, c.p.y + 0.01f);
-                    if (SolidAt(nx) || nx.y < floor)
+                    if (SolidAt(nx, new Vector3Int(int.MinValue, 0, 0)) || nx.y < floor)
                     {
                         // It only settles on the floor when falling and when a floor above
                         // float.MinValue was found. Otherwise it stays where it was this tick.

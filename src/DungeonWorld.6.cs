@@ -396,11 +396,11 @@ namespace HerobrineNotRemoved
             bool stand = spd < 0.3f || limbAmount < 0.05f;
             if (stand)
             {
-                if (gesture == StaffGesture.Set && buttDown && !arcOn)
+                if (gesture == StaffGesture.None && buttDown && !arcOn)
                 {
                     if ((buttAt - at).magnitude > 1.4f * pxS) { StepButt(at, DiscCatchTime, Tall, 0.25f); arcRest = true; }
                 }
-                else if (gesture == StaffGesture.Set && arcOn && !arcRest && arcTap < 1f)
+                else if (gesture == StaffGesture.None && arcOn && !arcRest && arcTap < 1f)
                 {
                     // While a soft step is still in flight, its landing follows the moving hold
                     // point.

@@ -47,7 +47,7 @@ namespace HerobrineNotRemoved
         private void ArchieOut()
         {
             // Any cast is ended before its pose and state are reset below.
-            if (casting != DungeonWorld.Cast.None)
+            if (casting != StaffCast.None)
             {
                 CastEnd(false);
             }

@@ -146,8 +146,8 @@ public partial class DungeonWorld
         int Store(Vector3Int c, float gc, int prev, float walk)
         {
             int slot = nodes.Count;
-            nodes.Add(c); index[c] = slot; g[slot] = gc; from[slot] = prev;
-            walked[slot] = walk;
+            nodes.Add(c); index[c] = slot; g.Add(gc); from.Add(prev);
+            walked.Add(walk);
             return slot;
         }
         // Takes only cells already stored, since it looks them up through index.

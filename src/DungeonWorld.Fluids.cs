@@ -385,7 +385,7 @@ namespace HerobrineNotRemoved
 
 
         // A sound at a point, fading out with the distance from the eye
-        void PlayAt(AudioClip c, Vector3 at, float vol, float pitch)
+        void PlayAt(AudioClip c, Vector3 at, float vol = 1f, float pitch = 1f)
         {
             if (c == null || settling || !inside) return;
             float dist = (at - (pos + Vector3.up * EyeHeight)).magnitude;
@@ -678,7 +678,7 @@ namespace HerobrineNotRemoved
                 MCItems.SetCount(it, n - 1);
                 // A positive result from Insert sends the new bucket to the ground at the cell
                 // above the feet.
-                if (MinerInv.Insert(f) > 0) Pop(f, Vector3Int.FloorToInt(pos + Vector3.up));
+                if (MinerInv.Insert(f, -1, true) > 0) Pop(f, Vector3Int.FloorToInt(pos + Vector3.up));
             }
             else
             {

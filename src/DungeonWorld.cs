@@ -79,7 +79,7 @@ namespace HerobrineNotRemoved
 		/// This is resolved once by reflection on a private field name. If HudHandler has no field
 		/// called "paused", the lookup yields null.
 		/// </summary>
-		private static readonly FieldInfo PausedField = AccessTools.Field(typeof(HudHandler), "paused");
+		private static readonly FieldInfo PausedField = AccessTools.Field(typeof(ENT_Player), "paused");
 
 		/// <summary>
 		/// Static caches like this one are shared by every instance. They keep their keys and
@@ -172,7 +172,7 @@ namespace HerobrineNotRemoved
 		private const float ToolScale = 13.6f, ItemScale = 8.8f, BlockScale = 6f;
 
 		private static readonly Dictionary<Texture2D, Mesh> itemMeshes = new Dictionary<Texture2D, Mesh>();
-		private static readonly Dictionary<string, (Mesh, Texture2D)> blockMeshes = new Dictionary<string, (Mesh, Texture2D)>();
+		private static readonly Dictionary<string, (Mesh mesh, Texture2D tex)> blockMeshes = new Dictionary<string, (Mesh, Texture2D)>();
 
 		private const int EatTicks = 32;
 
@@ -272,7 +272,7 @@ namespace HerobrineNotRemoved
 		private const float HexLife = 30f, HexHp = 14f, HexDamage = 4f;
 		private const float HexW = 0.4f, HexH = 0.8f;
 		private float hexClock;
-		private static List<(string, int, Vector3, Vector3, Mesh)> hexBones;
+		private static List<(string name, int parent, Vector3 lp, Vector3 rot, Mesh mesh)> hexBones;
 		private static Vector3 hexCentre;
 		private static bool hexTried;
 
@@ -345,8 +345,8 @@ namespace HerobrineNotRemoved
 		private const float DeathTicks = 20f, DeathScreenAt = 25f;
 
 		private AudioClip toolBreak;
-		private static readonly MCItemDef BedrockDef = new MCItemDef("bedrock", "bedrock", "HnR.DungeonExit", -1);
-		private static readonly MCItemDef EmeraldDef = new MCItemDef(EmeraldBlock, EmeraldBlock, "HnR.DungeonEmeraldPickup", -1);
+		private static readonly MCItemDef BedrockDef; // set in the static constructor (31.cs); an older form: new MCItemDef("bedrock", "bedrock", "HnR.DungeonExit", -1);
+		private static readonly MCItemDef EmeraldDef; // set in the static constructor (31.cs); an older form: new MCItemDef(EmeraldBlock, EmeraldBlock, "HnR.DungeonEmeraldPickup", -1);
 
 		private const float SafeRadius = 3.1f, SafeWorn = 1.1f, SafeLeast = 2.1f;
 		
@@ -396,13 +396,13 @@ namespace HerobrineNotRemoved
 
 		internal static string AskedTheme = "";
 
-		private static readonly Theme[] Themes =
-		{
+		private static readonly Theme[] Themes; // set in the static constructor (31.cs); an older table, never read:
+		/*{
 			new Theme("limestone_flows", "cave/limestone",                  "limestone",      null,                 1.5f,  -143, -34),
 			new Theme("basalt_deltas",   "cave/cave_deltas_blackstone",     "cobbled_basalt", "amethyst_cluster",  -0.6f, -104, -20),
 			new Theme("lush_caves",      "cave/lush_caves_dirt",            "cave_dirt",      "rooted_dirt",        1.2f,  -20,   92),
 			new Theme("dripstone_caves", "cave/dripstone_birchleaves_oak",  "stone",          "dripstone_block",    1.4f,  -124, -53),
-		};
+		};*/
 
 		private List<(Vector2 pos, float sinkAt, int seed)> oldPits;
 
@@ -472,8 +472,8 @@ namespace HerobrineNotRemoved
 		/// opposite phase.
 		/// </summary>
 		private static readonly float[] SpiderPhase = { 0, Mathf.PI, Mathf.PI, 0, 0, Mathf.PI, Mathf.PI, 0 };
-		private static readonly MobType[] MobTypes =
-		{
+		private static readonly MobType[] MobTypes; // set in the static constructor (31.cs); an older table, never read:
+		/*{
 			new MobType("zombie",     20, 35,    2,   "hurt", new[] { "hostile" }, 1.15f),
 			new MobType("skeleton",   20, 80,    2.5f, "hurt", new[] { "hostile" }, 1.15f),
 			new MobType("creeper",    20, float.MaxValue, 0, "breathe", new[] { "hostile", "creeper" }, 1.4f),
@@ -482,11 +482,11 @@ namespace HerobrineNotRemoved
 			new MobType("pig",         8,  1024,  2,   "idle", new[] { "passive" }, 0.8f),
 			new MobType("cow",         8,  1024,  2,   "idle", new[] { "passive" }, 0.8f),
 			new MobType("iron_golem",  4,  1024,  2,   "idle", new[] { "passive", "irongolem" }, 0.75f),
-		};
+		};*/
 		private float mobClock;
 
 		private const bool PiglinBarter = false;
-		private static readonly (string, int, int, int)[] BarterTable =
+		private static readonly (string id, int weight, int min, int max)[] BarterTable =
 		{
 			("ender_pearl",    20, 2, 4), ("fire_charge",    5, 1, 1),  ("string",      20, 3, 9),
 			("water_bucket",    3, 1, 1), ("glowstone_dust",20, 2, 4), ("fire_charge", 1, 1, 1),

@@ -67,6 +67,8 @@ namespace HerobrineNotRemoved
         static readonly Color Red = MCAssets.Argb(0xFFFF5555);
         internal static Item_Object Book;
         static Texture2D bookTex;
+        // The book's picture, which its body is built from; null until Register loads it.
+        internal static Texture2D BookTex => bookTex;
 
         internal static Texture2D BookIcon;
 

@@ -133,6 +133,13 @@ namespace HerobrineNotRemoved
                 System.Array.ConvertAll(Slots, l => l.Count > 0 ? l[0].prefabName + " x" + MCItems.Count(l[0]) : "-")));
         }
 
+        // The save was wiped: the slots are emptied, and read again from the new save when next needed.
+        internal static void Forget()
+        {
+            for (int i = 0; i < Size; i++) { Slots[i].Clear(); kept[i] = null; }
+            loaded = false;
+        }
+
         // A slot can hold what it came out holding (see EnsureLoaded), which must not be written back
         // over.
         internal static bool Locked(int i) { return kept[i] != null; }

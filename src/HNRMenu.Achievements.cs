@@ -480,7 +480,7 @@ namespace HerobrineNotRemoved {
             var nameCol = mShown == 1 ? HardRed : Color.white;
             // The name fades with the lean and shifts down by up to 3 px mid-turn.
             Centered(RunModeName[mShown], nameY + (1f - lean) * 3, new Color(nameCol.r, nameCol.g, nameCol.b, a * lean));
-            var dimCol = new Color(0.63f, 0.63f, 0.63f, a), hiCol = new Color(1f, 1f, 0.33f, a);
+            Color dimCol = new Color(0.63f, 0.63f, 0.63f, a), hiCol = new Color(1f, 1f, 0.33f, a);
             float lx = arrL.x + 4f - mArrowL * 3f - (overL ? 1f : 0f);
             float rx = arrR.x + 4f + mArrowR * 3f + (overR ? 1f : 0f);
             MCFont.Draw("<", lx, nameY, overL || mArrowL > 0f ? hiCol : dimCol, true);

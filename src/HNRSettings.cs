@@ -10,6 +10,8 @@ internal static class HNRSettings
     private const string LeftPref = "hnr.lefthanded";
     private const string CutPref = "hnr.dungeoncut";
     private const string AbilityPref = "hnr.abilitykey";
+    private const string InventoryPref = "hnr.inventorykey";
+    private const string SpellPref = "hnr.spellkey";
     internal const string VoicePref = "hnr.voicevolume";
 
     private static bool loaded;
@@ -29,6 +31,8 @@ internal static class HNRSettings
         {
             swapKey = (KeyCode)PlayerPrefs.GetInt(SwapPref, (int)KeyCode.F);
             abilityKey = (KeyCode)PlayerPrefs.GetInt(AbilityPref, (int)KeyCode.X);
+            inventoryKey = (KeyCode)PlayerPrefs.GetInt(InventoryPref, (int)KeyCode.E);
+            spellKey = (KeyCode)PlayerPrefs.GetInt(SpellPref, (int)KeyCode.C);
             leftHanded = PlayerPrefs.GetInt(LeftPref, 0) == 1;
             dungeonCut = PlayerPrefs.GetInt(CutPref, 1) == 1;
             voiceVolume = Mathf.Clamp01(PlayerPrefs.GetFloat(VoicePref, 1f));
@@ -39,6 +43,10 @@ internal static class HNRSettings
     internal static KeyCode SwapKey { get { Load(); return swapKey; } }
     internal static KeyCode AbilityKey { get { Load(); return abilityKey; } }
     internal static void SetAbilityKey(KeyCode k) { Load(); abilityKey = k; PlayerPrefs.SetInt(AbilityPref, (int)k); PlayerPrefs.Save(); }
+    /// <summary>Opens and closes the inventory screen.</summary>
+    internal static KeyCode InventoryKey { get { Load(); return inventoryKey; } }
+    /// <summary>Works the second ability (the spell wheel), beside the ability key.</summary>
+    internal static KeyCode SpellKey { get { Load(); return spellKey; } }
     internal static float VoiceVolume { get { Load(); return voiceVolume; } }
     /// <summary>
     /// With save false the value is held by PlayerPrefs but not flushed, so a slider can be dragged
@@ -58,6 +66,8 @@ internal static class HNRSettings
 
     private static KeyCode swapKey = KeyCode.F;
     private static KeyCode abilityKey = KeyCode.X;
+    private static KeyCode inventoryKey = KeyCode.E;
+    private static KeyCode spellKey = KeyCode.C;
     private static bool dungeonCut = true;
 
     private static readonly System.Collections.Generic.Dictionary<int, string> keyNames =

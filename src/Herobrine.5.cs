@@ -346,7 +346,7 @@ namespace HerobrineNotRemoved
                 if (portalOpen != null) HerobrineFX.Play(new[] { portalOpen }, at, 1f);
             }
         }
-        enum HeldItem { Pickaxe, Bow }   // which held pose the servant's swings are given
+        enum HeldItem { Pickaxe, Bow, None }   // which held pose the servant's swings are given
         internal enum Look { Herobrine, Steve, Half }
         enum Mode { Chase, Stare, Circle, Lunge }
         enum Seized { None, Pulled, Loose }

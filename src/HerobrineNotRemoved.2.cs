@@ -16,7 +16,7 @@ namespace HerobrineNotRemoved
     [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BaseUnityPlugin
     {
-        public const string Guid = "beldaren.wk.herobrinenotremoved", Name = "Herobrine Not Removed", Version = "3.0.1";
+        public const string Guid = "beldaren.wk.herobrinenotremoved", Name = "Herobrine Not Removed", Version = "4.0.2";
         internal static ManualLogSource Log;
         internal static string AssetDir;
         internal static Plugin Instance;      // the running mod, for coroutines
@@ -117,6 +117,9 @@ namespace HerobrineNotRemoved
         // when it hits.
         const float SingEvery = 30f, SingChance = 0.25f;
         static float nextSing;
+        // his own clock for the song: it runs by the step the inventory's Update passes, so it
+        // stands still while a dungeon run is paused
+        static float songClock;
         static bool preloaded;
 
         internal static void Sing(ENT_Player pl)
@@ -159,10 +162,11 @@ namespace HerobrineNotRemoved
 
         static ENV_RoachTrader trader;
 
-        internal static void Tick()
+        internal static void Tick(float step)
         {
             ENT_Player pl = ENT_Player.playerObject;
             if (pl == null || pl.dead) return;
+            songClock += step;
             if (HNRCharacters.IdOf(pl) == Id)
             {
                 BobHearts.Tick(pl);
@@ -173,10 +177,10 @@ namespace HerobrineNotRemoved
                         Plugin.Instance.StartCoroutine(VoiceLines.Preload(song));
                 }
                 // his own song: a one-in-four roll every thirty seconds
-                if (nextSing <= 0f) nextSing = Time.time + SingEvery;
-                else if (Time.time >= nextSing)
+                if (nextSing <= 0f) nextSing = songClock + SingEvery;
+                else if (songClock >= nextSing)
                 {
-                    nextSing = Time.time + SingEvery;
+                    nextSing = songClock + SingEvery;
                     bool sing = UnityEngine.Random.value < SingChance;
                     Plugin.Log.LogInfo("[popbob] the thirty seconds' chance: "
                         + (sing ? "he sings" : "not this time"));
@@ -773,5 +777,9 @@ namespace HerobrineNotRemoved
         internal string[] about;
         internal Func<Texture2D> icon;
         internal Func<Item> make;
+        // the prefab name of the item it makes, by which a carried item is known as this relic
+        internal string prefab;
+        // for a relic that is an effect, not an item: applied at the run's start instead of make
+        internal Action grant;
     }
 }

@@ -56,6 +56,7 @@ internal static class ItemBuilder
         var parent = holder.transform;
         // Each step is isolated, so one failing registration is logged and the rest still run.
         Step("pickaxe", () => MinerPickaxe.Register(databases, db, parent));
+        Step("discs", () => MinerDisc.Register(databases, db, parent));
         Step("minecraft items", () => MCItems.Register(databases, db, parent));
         Step("command block", () => CommandBlock.Register(databases, db, parent));
         Step("lorlador op", () => LorladorOp.Register(databases, db, parent));

@@ -327,7 +327,7 @@ namespace HerobrineNotRemoved
             // The body it flies with.
             var body = Trident.IsAny(item)
                 ? Trident.Body(2.16f, go.transform)
-                : MinerSpear.BodyFor(MinerPickaxe.TierOf(item)?.key, 2.16f, go.transform);
+                : MinerSpear.BodyFor(MinerPickaxe.TierOf(item)?.key, 2.16f, go.transform, go.layer);
             if (body != null) body.transform.localPosition = Vector3.zero;
 
             // An enchanted one keeps its glint on the way back.

@@ -42,7 +42,7 @@ namespace HerobrineNotRemoved
         /// Caches the first handhold prefab that carries a CL_Handhold; returns null until
         /// HandholdManager has one, and retries on each call while it is still null.
         /// </summary>
-        static GameObject Proto()
+        internal static GameObject Proto()
         {
             if (proto != null) return proto;
             HandholdManager hm = HandholdManager.instance;
@@ -56,7 +56,7 @@ namespace HerobrineNotRemoved
         /// Copies public, writable, serialized fields from src to dst; a field whose copy throws is
         /// skipped so the other fields still transfer.
         /// </summary>
-        static void CopyFields(Component src, Component dst)
+        internal static void CopyFields(Component src, Component dst)
         {
             Type ty = src.GetType();
             if (!copied.TryGetValue(ty, out FieldInfo[] fs))

@@ -33,6 +33,10 @@ namespace HerobrineNotRemoved
         internal string[] about;
         internal bool harmful, hidden;
         /// <summary>
+        /// Neither good nor bad: its lines flicker between the harmful and the helpful colour.
+        /// </summary>
+        internal bool chaotic;
+        /// <summary>
         /// Texture for the effect; may be null until something assigns it.
         /// </summary>
         internal Texture2D icon;

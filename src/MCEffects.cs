@@ -227,6 +227,14 @@ namespace HerobrineNotRemoved
 		/// This runs through Of on every call, including the cache check.
 		/// </summary>
 		internal static bool Has(ENT_Player pl, MCEffect e) => Of(pl).Contains(e);
+
+		// The colour of an effect's lines under its name, as the game's potion tooltips: red for a
+		// harmful one, blue for the rest; a chaotic one swaps between them every 0.35 s.
+		internal static UnityEngine.Color AboutColour(MCEffect e)
+		{
+			bool red = e.chaotic ? (int)(Time.unscaledTime / 0.35f) % 2 == 0 : e.harmful;
+			return MCAssets.Argb(red ? 0xFFFF5555 : 0xFF5555FF);
+		}
 		static Texture2D hudBackground;
 
 		internal static Texture2D Icon(MCEffect e)

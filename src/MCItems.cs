@@ -322,7 +322,7 @@ internal static class MCItems {
 
   internal static Material BlockMat(MCBlockDef b) { return MCData.NeedsCutout(b) ? CutoutMat : WorldMat; }
 
-  internal static Material TexturedMat(Texture2D tex, bool cutout) { return new Material(cutout ? CutoutMat : WorldMat) { mainTexture = tex, name = LooseName }; }
+  internal static Material TexturedMat(Texture2D tex, bool cutout = false) { return new Material(cutout ? CutoutMat : WorldMat) { mainTexture = tex, name = LooseName }; }
 
   // Only materials made by TexturedMat are destroyed here.
   internal static void DropLoose(Material m) {

@@ -282,6 +282,105 @@ namespace HerobrineNotRemoved {
             return (int)((uint)(m ^ (int)((uint)m >> 13)) % (uint)n);
         }
 
+        /// <summary>
+        /// The hearts, armour and food over the hotbar, laid out as the game's own HUD but HudLift
+        /// lower, where its experience bar would be: hearts from the bar's left end, food from its
+        /// right end, armour over the hearts. Bodies that never hunger show no food and centre
+        /// their rows on the bar; some of them draw their own hearts.
+        /// </summary>
+        internal static void DrawHud(float w, float h) {
+            ENT_Player pl = ENT_Player.playerObject;
+            if (pl == null || !MinerInv.Active) return;
+            float cx = Mathf.Floor(w / 2f);
+            float top = h - 39f + HudLift;
+            bool hungerless = CuprumBody.Is(pl) || WBonesKit.Is(pl) || EndPillarBody.Is(pl) || Witheromeo.Is(pl);
+            // Ten 9-pixel icons 8 apart span 81 pixels.
+            float left = hungerless ? cx - 41f : cx - 91f;
+            float armorY;
+            if (WitheromeoBar.On(pl)) { WitheromeoBar.DrawHud(pl, cx, h); armorY = top - 10f - WitheromeoBar.RowLift; }
+            else if (CuprumBody.Is(pl)) { CuprumBody.DrawHud(pl, cx, top); armorY = top - 10f; }
+            else if (EndPillarBody.Is(pl)) { EndPillarBody.DrawHud(pl, cx, top); armorY = top - 10f; }
+            // The trollfaces are all the hearts he has; his health is never shown.
+            else if (TrolordHearts.Is(pl)) { TrolordHearts.Draw(left, top); armorY = top - TrolordHearts.Rows * 10f; }
+            else armorY = DrawHearts(pl, left, top);
+            DrawArmor(left, armorY);
+            if (!hungerless) DrawFood(cx + 91f, top);
+        }
+
+        /// <summary>
+        /// The heart rows, right to left so each heart overlaps the next, ten to a row, the rows
+        /// closer together the more there are. A change blinks for 20 ticks after a loss and 10
+        /// after a gain, with the old amount shown blinking under the new for a second; the row
+        /// shakes at 4 points or less, and a regeneration wave lifts one heart at a time. Returns
+        /// where the armour row goes.
+        /// </summary>
+        private static float DrawHearts(ENT_Player pl, float left, float top) {
+            int health = pl.dead ? 0 : Mathf.CeilToInt(HealthPoints(pl) - 0.001f);
+            float now = Time.unscaledTime;
+            if (lastHealth < 0) { displayHealth = lastHealth = health; lastHealthTime = now; }
+            if (health < lastHealth) { lastHealthTime = now; healthBlinkTime = tickCount + 20; }
+            else if (health > lastHealth) { lastHealthTime = now; healthBlinkTime = tickCount + 10; }
+            if (now - lastHealthTime > 1f) { displayHealth = health; lastHealthTime = now; }
+            lastHealth = health;
+            bool blink = healthBlinkTime > tickCount && (healthBlinkTime - tickCount) / 3 % 2 == 1;
+
+            float max = Mathf.Max(MaxPoints(pl), Mathf.Max(displayHealth, health));
+            int hearts = Mathf.CeilToInt(max / 2f);
+            // Pop Bob's troll hearts follow his own; the Cheater's Blessing adds one to anyone else.
+            bool bob = BobHearts.Is(pl);
+            int troll = bob ? BobHearts.Count : CheatersBlessing.Mine(pl) ? 1 : 0;
+            int slots = hearts + troll;
+            int rows = Mathf.Max(1, Mathf.CeilToInt(slots / 10f));
+            float rowH = Mathf.Max(10 - (rows - 2), 3);
+            float regen = pl.curBuffs != null ? pl.curBuffs.GetBuff("addHealthRegen") : 0f;
+            int wave = regen > 0f && !pl.dead ? tickCount % Mathf.CeilToInt(max + 5f) : -1;
+            string[] names = HeartNames("hud_heart_" + (MCEffects.TicksLeft(MCEffects.Wither) > 0 ? "withered_" : "")
+                + (RunMode.Hard ? "hardcore_" : ""));
+            Texture2D container = T(blink ? "hud_heart_container_blinking" : "hud_heart_container");
+            for (int i = slots - 1; i >= 0; i--) {
+                float x = left + (i % 10) * 8f;
+                float y = top - (i / 10) * rowH + WitherCurse.Jolt(x);
+                if (health <= 4) y += Shake(tickCount, i, 2);
+                if (i == wave) y -= 2f;
+                if (i >= hearts) {
+                    if (bob) BobHearts.Draw(i - hearts, x, y); else CheatersBlessing.Draw(x, y);
+                    continue;
+                }
+                MCAssets.Blit(container, x, y, 9f, 9f);
+                // Heart i holds points 2i+1 and 2i+2; names are half/full, blinking first.
+                int at = i * 2;
+                if (blink && at < displayHealth) MCAssets.Blit(T(names[at + 1 == displayHealth ? 0 : 1]), x, y, 9f, 9f);
+                if (at < health) MCAssets.Blit(T(names[at + 1 == health ? 2 : 3]), x, y, 9f, 9f);
+                WitherCurse.Outline(T("hud_heart_container"), x, y);
+            }
+            return top - (rows - 1) * rowH - 10f;
+        }
+
+        // The armour row, only while something is worn: a full icon for each 2 defense, a half for
+        // an odd 1.
+        private static void DrawArmor(float left, float y) {
+            int defense = Armor().Item1;
+            if (defense <= 0) return;
+            for (int i = 0; i < 10; i++) {
+                int at = i * 2 + 1;
+                MCAssets.Blit(T(at < defense ? "hud_armor_full" : at == defense ? "hud_armor_half" : "hud_armor_empty"),
+                    left + i * 8f, y, 9f, 9f);
+            }
+        }
+
+        // The food row from the right end leftward. With no saturation left it trembles, more
+        // often the emptier it is.
+        private static void DrawFood(float right, float top) {
+            for (int i = 0; i < 10; i++) {
+                float x = right - i * 8f - 9f, y = top;
+                if (Saturation <= 0f && tickCount % (Food * 3 + 1) == 0) y += Shake(tickCount, 10 + i, 3) - 1;
+                int at = i * 2 + 1;
+                MCAssets.Blit(T("hud_food_empty"), x, y, 9f, 9f);
+                if (at < Food) MCAssets.Blit(T("hud_food_full"), x, y, 9f, 9f);
+                else if (at == Food) MCAssets.Blit(T("hud_food_half"), x, y, 9f, 9f);
+            }
+        }
+
         private static void PlayAt(AudioClip c, float vol, float pitch) {
             ENT_Player pl = ENT_Player.playerObject;
             if (c == null || pl == null) return;

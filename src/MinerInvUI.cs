@@ -218,10 +218,13 @@ namespace HerobrineNotRemoved
                     : Mathf.Min(Time.unscaledDeltaTime, 0.05f);
             MCSurvival.Tick(clockStep);
             IdleClock.Pass(clockStep);
+            TrollClock.Pass(clockStep);
             MinerSpawns.Update();
             MinerSpear.Update();
             KnightKit.Tick();
             PopbobKit.Tick(clockStep);
+            if (TrolordHearts.Is(ENT_Player.playerObject)) TrolordKit.Tick(ENT_Player.playerObject);
+            CheatersBlessing.Tick(ENT_Player.playerObject);
             EleanorWeather.Tick(clockStep);
             ArchieVoice.Tick();
             CuprumVoice.Tick();
@@ -455,6 +458,25 @@ namespace HerobrineNotRemoved
             instance.OpenScreen(ScreenKind.Smithing);
             if (!Open) tableThere = null;
             instance.AfterClick(); // settles a base if the grid loaded with one in it
+        }
+
+        internal static void OpenSmithing(Item template)
+        {
+            if (instance == null || Open || template == null) return;
+            instance.OpenScreen(ScreenKind.Smithing);
+            // Plant the given template so the recipe can accept it
+            for (int i = 0; i < 41; i++)
+                if (MinerInv.Slots[i].Contains(template))
+                {
+                    // Only one template goes into the slot; the rest of the stack stays where it
+                    // was.
+                    Item it = MinerInv.Count(template) > 1 ? MinerInv.Split(template, 1) : template;
+                    if (it == template) MinerInv.Slots[i].Remove(template);
+                    MinerInv.Slots[SmithTemplate].Add(it);
+                    MinerInv.SetTag(it, SmithTemplate);
+                    break;
+                }
+            instance.AfterClick();
         }
 
         internal static void Hide() { if (Open && instance != null) instance.CloseScreen(); }

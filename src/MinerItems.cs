@@ -94,9 +94,9 @@ namespace HerobrineNotRemoved
             };
         }
 
-        // The (used, max) pair for an item's durability bar, or null when
+        // The (left, max) pair for an item's durability bar, or null when
         // the item has none to show.
-        internal static (float used, float max)? Durability(Item item)
+        internal static (float left, float max)? Durability(Item item)
         {
             if (Endermite.Is(item)) return EndermiteLife.Of(item);
             // Bound kit items show no bar, checked before the tier so a bound pickaxe also has

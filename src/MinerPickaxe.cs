@@ -37,6 +37,9 @@ namespace HerobrineNotRemoved
         private static Material gloveHandMat;
         private static Rigidbody cubeBody;
         private static Component cubeWiggle;
+        // The craft cube's body and wiggle, which floating things copy; null when it wasn't found.
+        internal static Rigidbody FloatBody => cubeBody;
+        internal static Component FloatWiggle => cubeWiggle;
 
         internal const int Slots = 4;
         internal static bool KitStart;
@@ -606,7 +609,8 @@ namespace HerobrineNotRemoved
             }
             foreach (var tier in Tiers)
             {
-                if (tier.kind == Kind.Spear) continue;
+                // Spears and discs are thrown, and registered by MinerSpear and MinerDisc.
+                if (tier.kind == Kind.Spear || tier.kind == Kind.Disc) continue;
                 if (tier.tex == null || tier.held == null || tier.mesh == null)
                 {
                     Plugin.Log.LogWarning("[pickaxe] " + tier.key + ": art missing, skipped");
@@ -1551,6 +1555,12 @@ namespace HerobrineNotRemoved
             new Tier(Kind.Spear, "netherite", "Netherite Spear", "Item_MinerSpear_Netherite", 38.75f, 7f),
             new Tier(Kind.Spear, "trident", "Trident", "Item_MinerSpear_Trident", 999f, 9f, "trident") { unbreakable = true },
             new Tier(Kind.Spear, "trident_plain", "Trident", "Item_MinerSpear_TridentPlain", 999f, 9f, "trident_plain") { unbreakable = true },
+            // The thrown discs (MinerDisc): four ingots each, the metal's own wear, a spear's blow.
+            new Tier(Kind.Disc, "copper", "Copper Disc", "Item_MinerDisc_Copper", 14.5f, 4f),
+            new Tier(Kind.Disc, "iron", "Iron Disc", "Item_MinerDisc_Iron", 19f, 5f),
+            new Tier(Kind.Disc, "golden", "Golden Disc", "Item_MinerDisc_Golden", 2.5f, 3f),
+            new Tier(Kind.Disc, "diamond", "Diamond Disc", "Item_MinerDisc_Diamond", 119f, 6f),
+            new Tier(Kind.Disc, "netherite", "Netherite Disc", "Item_MinerDisc_Netherite", 155f, 7f),
             new Tier(Kind.Spear, "umbrella", "Umbrella", "Item_MinerSpear_Umbrella", 999f, 5f, "umbrella")
             {
                 stats = "iron",
@@ -1808,6 +1818,7 @@ namespace HerobrineNotRemoved
             Shovel = 3,
             Hoe = 4,
             Spear = 5,
+            Disc = 6,
         }
     }
 }

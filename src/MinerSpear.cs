@@ -75,6 +75,10 @@ internal static class MinerSpear
 
     }
 
+    // A thrown item left behind in the hand (a spear, or a disc), discarded by Update once
+    // ThrownGone has passed.
+    internal static void MarkThrown(Item item) => thrown.Add((item, Time.time));
+
     internal static void Update()
     {
         Trident.Tick();
@@ -377,7 +381,7 @@ internal static class MinerSpear
                 if (Trident.IsKey(flight.tierKey))
                     Trident.Play(Trident.Throw, __result.transform.position, 1f, 1f);
                 // The item left in the hand is queued so Update can discard it after ThrownGone.
-                thrown.Add((__instance.item, Time.time));
+                MarkThrown(__instance.item);
             }
             catch (Exception ex) { Plugin.Log.LogWarning("[spear] throw: " + ex.Message); }
         }

@@ -55,7 +55,7 @@ namespace HerobrineNotRemoved
       else Plugin.Log.LogWarning($"[mother] no {path}");
     }
 
-    private static IEnumerator Prepare(DEN_Mother mother, Transform level)
+    private static IEnumerator PrepareScene(DEN_Mother mother, Transform level)
     {
       // One frame wait, so her own Start work has finished before the runner is added and the
       // suppressor switched off.
@@ -121,7 +121,7 @@ namespace HerobrineNotRemoved
           if (!Ours(ENT_Player.playerObject) || Plugin.Instance == null) return;
           Transform level = LevelOf(__instance);
           if (level == null) return;
-          Plugin.Instance.StartCoroutine(Prepare(__instance, level));
+          Plugin.Instance.StartCoroutine(PrepareScene(__instance, level));
         }
         catch (Exception e) { Plugin.Log.LogWarning($"[mother] start: {e}"); }
       }

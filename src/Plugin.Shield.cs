@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using CL_AssetManager;
+using static CL_AssetManager;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Events;

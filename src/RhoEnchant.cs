@@ -109,7 +109,7 @@ namespace HerobrineNotRemoved
                     // A second book is never a vessel: it is reported as NoMagic, so it gets the
                     // "cannot sustain" line and both books come back.
                     Enchants.Fit fit = isBook ? Enchants.Fit.NoMagic : Enchants.CanTakeBook(item, book.itemData);
-                    if (fit == Enchants.Fit.Fits)
+                    if (fit == Enchants.Fit.Ok)
                     {
                         StartCoroutine(Enchant(o, ench));
                     }

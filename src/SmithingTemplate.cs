@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
-using CL_AssetManager;
+using static CL_AssetManager;
 using Object = UnityEngine.Object;
 
 namespace HerobrineNotRemoved
@@ -162,7 +162,7 @@ namespace HerobrineNotRemoved
             {
                 // With a new cap of 2000, an old cap of 1500 and 1200 left, 300 uses are spent and
                 // 1700 remain. This floors at 0 if more was spent than the new cap allows.
-                var remaining = Mathf.Max(0f, newMax.Value.max - (old.Value.max - old.Value.current));  // the uses already spent, taken off the new tool's cap
+                var remaining = Mathf.Max(0f, newMax.Value.max - (old.Value.max - old.Value.left));  // the uses already spent, taken off the new tool's cap
                 var upgradeTier = MinerPickaxe.TierOf(to);
                 // Pickaxe tiers store uses through SetUses. Other tools keep it as an "mcdur"
                 // string written with a dot decimal in every locale.

@@ -404,7 +404,7 @@ namespace HerobrineNotRemoved
             }
             // Render queue 2999 is the last slot before the transparent range starts.
             mat = new Material(Shader.Find("Sprites/Default")) { name = "hnr_fracture_rim", mainTexture = tex, renderQueue = 2999 };
-            var lo = At(0, 0, w, h), hi = At(w, h, w, h);
+            Vector2 lo = At(0, 0, w, h), hi = At(w, h, w, h);
             rimMesh = new Mesh { name = "hnr_fracture_rim" };
             int dcols = dep != null ? dep.GetLength(0) : 2, drows = dep != null ? dep.GetLength(1) : 2;
             // The mesh vertices reuse the depth grid spacing. The last row and column clamp to the

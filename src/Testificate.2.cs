@@ -144,7 +144,7 @@ namespace HerobrineNotRemoved {
         private void Build() {
             // One material for all his parts, so a single colour change lights or darkens the
             // whole figure.
-            mat = MCItems.TexturedMat(TestificateArt.Skin, opaque: false);
+            mat = MCItems.TexturedMat(TestificateArt.Skin, cutout: true);
             mat.name = "hnr_testificate";
 
             // A part is a child placed at its pivot, given in skin pixels,
@@ -460,7 +460,7 @@ namespace HerobrineNotRemoved {
             GUI.matrix = Matrix4x4.TRS(new Vector3(s.x, Screen.height - s.y, 0f), Quaternion.identity, new Vector3(q, q, 1f));
             float w = MCFont.Width("TESTIFICATE");
             MCAssets.Fill(-w / 2f - 1f, -1f, w + 2f, 10f, new Color(0f, 0f, 0f, 0.25f));
-            MCFont.Draw("TESTIFICATE", -w / 2f, 0f);
+            MCFont.Draw("TESTIFICATE", -w / 2f, 0f, Color.white, false);
 
             // The price while a trade stands, green if the player can pay it.
             int owed = shop != null && !dying ? shop.Owed() : 0;

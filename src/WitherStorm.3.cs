@@ -157,9 +157,9 @@ namespace HerobrineNotRemoved
                 // Checked again after the wait, because another call may have raised a storm in
                 // the meantime.
                 if (Current != null) yield break;
-                Play("unableToAffect", EyeWorld(), 1f, NipReach);
-                FlintSteel.Cloud(Pivot * U);
-                FlintSteel.Flame(Pivot * U);
+                PlayLoose("unableToAffect", Pivot * U, 1f, NipReach);
+                Puff(FlintSteel.Smoke, Pivot * U, Ash);
+                Puff(FlintSteel.Flame, Pivot * U, Color.white);
 #pragma warning disable CS0618
                 var puff = FindObjectsOfType<DimensionSkybox>(true);
 #pragma warning restore CS0618

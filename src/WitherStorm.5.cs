@@ -492,7 +492,7 @@ namespace HerobrineNotRemoved
         private float lastBeam = -99f, circleDir = 1f, calm = 1f;
         private bool bodySolid = true;
         private readonly float[] profAt = new float[5];
-        private readonly List<(Transform t, float age, float life, float drop, float baseS)> motes = new List<(Transform, float, float, float, float)>();
+        private readonly List<(Transform tf, float r, float ph, float rad, float spd)> motes = new List<(Transform, float, float, float, float)>();
         private readonly List<WitherStorm.Debris> debris = new List<WitherStorm.Debris>();
         private float shown = -1f;
         internal bool awake = true;

@@ -82,7 +82,7 @@ namespace HerobrineNotRemoved
                 {
                     if (!Gone(__instance)) return true;
                     // A pending interaction is dropped only while nothing is being grabbed.
-                    if (__instance.interactState == Grab_Check.Not) __instance.currentInteract = null;
+                    if (__instance.interactState == ENT_Player.InteractType.NONE) __instance.currentInteract = null;
                     __instance.holdMemory = null;
                     __instance.memoryTime = 0f;
                     return false;

@@ -172,7 +172,7 @@ namespace HerobrineNotRemoved {
                 down = false;
             }
             WitheromeoFood.Meal bite = null;
-            bool biting = WitheromeoStances.Current == WStance.Bite && !blocked && !eating && !beaming;
+            bool biting = WitheromeoStances.Current == WStance.Jaws && !blocked && !eating && !beaming;
             if (biting && !WitheromeoBite.Animating) {
                 bite = InReach(cam, 0.12f, BiteReach);
                 if (bite != null && down) {

@@ -48,15 +48,23 @@ namespace HerobrineNotRemoved
                 // Only an item meal can sit on an altar; carcasses and creatures leave here.
                 if (m == null || m.kind != Kind.Item || m.go == null) return;
                 var obj = m.go.GetComponent<Item_Object>();
-                var dev = obj != null ? obj.GetComponentInParent<ENV_ArtifactDevice>() : null;
-                if (dev == null || AltarPickup == null) return;
-                // Unparented first so the altar's pickup sees the object as free, keeping its
-                // world position.
-                obj.transform.SetParent(null, true);
-                AltarPickup.Invoke(dev, new object[] { obj });
-                Plugin.Log.LogInfo("[witheromeo] " + obj.name + " eaten off its altar: the others gone");
+                if (TakeOffAltar(obj))
+                    Plugin.Log.LogInfo("[witheromeo] " + obj.name + " eaten off its altar: the others gone");
             }
             catch (Exception e) { Plugin.Log.LogWarning("[witheromeo] altar: " + e.Message); }
+        }
+
+        // Takes an item off the artifact altar it sits on, as if by hand (an Archie pull uses it
+        // too); false when it sits on none. A failure throws to the caller.
+        internal static bool TakeOffAltar(Item_Object obj)
+        {
+            var dev = obj != null ? obj.GetComponentInParent<ENV_ArtifactDevice>() : null;
+            if (dev == null || AltarPickup == null) return false;
+            // Unparented first so the altar's pickup sees the object as free, keeping its
+            // world position.
+            obj.transform.SetParent(null, true);
+            AltarPickup.Invoke(dev, new object[] { obj });
+            return true;
         }
 
         // the food, lesser food and never-food tags, read from the first grappling hook among the item prefabs

@@ -59,32 +59,57 @@ internal static class FloppyMaze
         // Any failure leaves the item unregistered and Obj null, so LookOver never lays a disk.
         try
         {
+            // Obj is set only after the prefab is in the database, so a throw leaves it null.
+            Obj = CloneFloppy(holders, target, container, Prefab, Title, DiskName, Dir, "floppymaze");
+            if (Obj == null) return;
+            // the jumpscare
+            if (Plugin.Instance != null)
+                Plugin.Instance.StartCoroutine(LoadScareSound());
+            Plugin.Log.LogInfo("[floppymaze] registered");
+        }
+        catch (Exception e)
+        {
+            Plugin.Log.LogError("[floppymaze] register: " + e);
+        }
+    }
+
+    /// <summary>
+    /// A copy of the game's own floppy as a disk of the mod's (this one, and the Trolly disk): its
+    /// prefab and item names, the disk name its folder shows in a computer, and its sheet.png and
+    /// hand.png from dir; added to the item database. Null, with a warning under tag, when the
+    /// floppy or a picture is missing.
+    /// </summary>
+    internal static Item_Object CloneFloppy(List<CL_AssetManager.WKDatabaseHolder> holders,
+        CL_AssetManager.WKDatabaseHolder target, Transform container,
+        string prefab, string title, string diskName, string dir, string tag)
+    {
+        {
             GameObject src = MinerPickaxe.FindItem(holders, "Item_Floppy_T1");
-            Texture2D front = MinerPickaxe.Load(Path.Combine(Dir, "sheet.png"));
-            Texture2D hand = MinerPickaxe.Load(Path.Combine(Dir, "hand.png"));
+            Texture2D front = MinerPickaxe.Load(Path.Combine(dir, "sheet.png"));
+            Texture2D hand = MinerPickaxe.Load(Path.Combine(dir, "hand.png"));
             // The textures are checked before anything is copied, so a missing file registers
             // nothing rather than a half-made item.
             if (src == null || front == null || hand == null)
             {
-                Plugin.Log.LogWarning("[floppymaze] no floppy to make it from, or its textures missing");
-                return;
+                Plugin.Log.LogWarning("[" + tag + "] no floppy to make it from, or its textures missing");
+                return null;
             }
             // a copy of the game's own floppy
             GameObject go = UnityEngine.Object.Instantiate(src, container);
-            go.name = Prefab;
+            go.name = prefab;
             var obj = go.GetComponent<Item_Object>();
             // itemData belongs to the copy, so renaming it here leaves the game's own floppy
             // untouched.
             Item it = obj.itemData;
-            it.prefabName = Prefab;
+            it.prefabName = prefab;
             it.itemAsset = obj;
-            it.itemName = Title;
+            it.itemName = title;
             // the floppy has to be a disk: loaded in a computer, it gives up
             // its files to Initialize -> CreateDiskContents
             it.itemTags = new List<string> { "disk" };
             // The disk shows under this name in the computer, and ContentsPatch names its folder
             // the same.
-            it.data = new List<string> { $"name:{DiskName}", "capacity:1" };
+            it.data = new List<string> { $"name:{diskName}", "capacity:1" };
 
             // the floppy's sheet texture swapped for its own
             foreach (MeshRenderer mr in go.GetComponentsInChildren<MeshRenderer>(true))
@@ -97,7 +122,7 @@ internal static class FloppyMaze
                         mats[i].mainTexture != null && mats[i].mainTexture.name == "Item_Floppy_Sheet")
                         mats[i] = new Material(mats[i])
                         {
-                            name = "MAT_HNR_FloppyMaze",
+                            name = "MAT_" + prefab.Replace("Item_", ""),
                             mainTexture = front,
                         };
                 mr.sharedMaterials = mats;
@@ -108,7 +133,7 @@ internal static class FloppyMaze
             if (hi != null)
             {
                 GameObject hgo = UnityEngine.Object.Instantiate(hi.gameObject, container);
-                hgo.name = "Item_Hands_HNR_FloppyMaze";
+                hgo.name = "Item_Hands_" + prefab.Replace("Item_", "");
                 foreach (SpriteRenderer sr in hgo.GetComponentsInChildren<SpriteRenderer>(true))
                     if (sr.name == "Item_Floppy" && sr.sprite != null)
                     {
@@ -118,7 +143,7 @@ internal static class FloppyMaze
                         // differs.
                         Sprite ns = Sprite.Create(hand, new Rect(0.0f, 0.0f, hand.width, hand.height),
                             new Vector2(s.pivot.x / s.rect.width, s.pivot.y / s.rect.height), s.pixelsPerUnit);
-                        ns.name = "Item_Hands_HNR_FloppyMaze";
+                        ns.name = hgo.name;
                         sr.sprite = ns;
                     }
                 // Without this the held disk would still use the game's floppy hand asset.
@@ -127,17 +152,7 @@ internal static class FloppyMaze
 
             target.database.itemPrefabs.Add(go);
             target.RefreshDictionary();
-            // Obj is set only after the prefab is in the database, so a throw above leaves it
-            // null.
-            Obj = obj;
-            // the jumpscare
-            if (Plugin.Instance != null)
-                Plugin.Instance.StartCoroutine(LoadScareSound());
-            Plugin.Log.LogInfo("[floppymaze] registered");
-        }
-        catch (Exception e)
-        {
-            Plugin.Log.LogError("[floppymaze] register: " + e);
+            return obj;
         }
     }
 

@@ -188,6 +188,7 @@ namespace HerobrineNotRemoved
             crafting.Add(AdaptedHook.Recipe);
             crafting.Add(GoldenBeans.Recipe);
             crafting.AddRange(Emeralds.Recipes());
+            crafting.AddRange(MinerDisc.Recipes());
             crafting.Add(new MCRecipe { id = "hnr_bone_meal", shaped = false,
                 cells = new[] { "bone" }, result = "wk:Item_HNR_BoneMeal", count = 3 });
             Crafting = crafting.ToArray();

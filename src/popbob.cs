@@ -29,7 +29,7 @@ namespace HerobrineNotRemoved
 
         internal static bool Is(ENT_Player pl) { return pl != null && pl == ENT_Player.playerObject && HNRCharacters.IdOf(pl) == "popbob"; }
 
-        static int Count { get { return CheatersBlessing.On ? 6 : 5; } }
+        internal static int Count { get { return CheatersBlessing.On ? 6 : 5; } }
 
         internal const float Points = 10f;
 

@@ -168,7 +168,7 @@ internal static class Totem
         // inside a dungeon its world shows the glitter
         if (Dungeon.Active && Dungeon.World != null) Dungeon.World.TotemGlitter();
         else Glitter(pl);
-        CommandBlock.Play2D(use);
+        CommandBlock.Play2D(use, 1f);
         Plugin.Log.LogInfo("[totem] kept from a death (" + type + ")");
     }
 

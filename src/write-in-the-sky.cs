@@ -35,7 +35,7 @@ namespace HerobrineNotRemoved
         internal static bool Begin(Vector3 point, string enchant)
         {
             Texture2D picture = Enchants.BookTex;
-            var item = Enchants.SpawnBook(enchant, point);
+            var item = Enchants.SpawnBook(enchant, point, null);
             if (item == null) return false;
             var cam = Camera.main;
             if (cam != null)

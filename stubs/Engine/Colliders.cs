@@ -1,0 +1,336 @@
+// Stand-in for UnityEngine's Collider and its kinds (BoxCollider, SphereCollider, CapsuleCollider, MeshCollider,
+// CharacterController), Rigidbody with its enums (ForceMode, RigidbodyInterpolation, CollisionDetectionMode,
+// RigidbodyConstraints, CollisionFlags) and Collision. Shapes are placed from the Transform in world space for
+// the physics queries (a mesh collider as its mesh's box); a Rigidbody keeps its values plainly (no simulation),
+// a CharacterController moves by sweeping its capsule against the other colliders.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Collider : Component
+    {
+        private static readonly List<Collider> s_All = new List<Collider>();
+        private static int s_Dead;
+
+        internal bool m_Enabled = true;
+
+        public Collider() { s_All.Add(this); }
+
+        internal override void ResetForClone(GameObject owner)
+        {
+            base.ResetForClone(owner);
+            s_All.Add(this);
+        }
+
+        internal override void OnDestroyedInternal()
+        {
+            if (++s_Dead > 256)
+            {
+                s_All.RemoveAll(c => c.m_Destroyed);
+                s_Dead = 0;
+            }
+        }
+
+        internal static IEnumerable<Collider> Live()
+        {
+            for (int i = 0; i < s_All.Count; i++)
+            {
+                Collider c = s_All[i];
+                if (!c.m_Destroyed) yield return c;
+            }
+        }
+
+        public bool enabled
+        {
+            get => m_Enabled;
+            set => m_Enabled = value;
+        }
+
+        public bool isTrigger { get; set; }
+
+        public Rigidbody attachedRigidbody => m_GameObject != null ? m_GameObject.GetComponentInParent<Rigidbody>(true) : null;
+
+        public Bounds bounds => m_GameObject == null || !enabled || !m_GameObject.activeInHierarchy ? new Bounds() : WorldShape().WorldBounds;
+
+        internal Shape WorldShape()
+        {
+            Transform t = transform;
+            return ShapeAt(t.position, t.rotation, t.lossyScale);
+        }
+
+        internal Shape ShapeAt(Vector3 position, Quaternion rotation) => ShapeAt(position, rotation, transform.lossyScale);
+
+        internal virtual bool HasShape => true;
+
+        /// <summary>The collider's shape with its transform at this pose.</summary>
+        internal virtual Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
+            => Shape.Capsule(position, position, 0f);
+
+        internal static Vector3 Abs(Vector3 v) => new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
+
+        public Vector3 ClosestPoint(Vector3 position) => WorldShape().Closest(position);
+
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!Physics.RayShape(WorldShape(), ray.origin, ray.direction, 0f, out float t, out Vector3 n) || t > maxDistance) return false;
+            hitInfo = new RaycastHit { m_Collider = this, m_Distance = t, m_Point = ray.GetPoint(t), m_Normal = n };
+            return true;
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+
+        internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
+            => Shape.Box(position + rotation * Vector3.Scale(center, scale), rotation, Abs(Vector3.Scale(size, scale)) * 0.5f);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+
+        internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
+        {
+            Vector3 c = position + rotation * Vector3.Scale(center, scale);
+            Vector3 s = Abs(scale);
+            return Shape.Capsule(c, c, radius * Math.Max(s.x, Math.Max(s.y, s.z)));
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        /// <summary>Axis of the capsule: 0 x, 1 y, 2 z.</summary>
+        public int direction { get; set; } = 1;
+
+        internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
+            => CapsuleShape(position, rotation, scale, center, radius, height, direction);
+
+        internal static Shape CapsuleShape(Vector3 position, Quaternion rotation, Vector3 scale, Vector3 center, float radius, float height, int direction)
+        {
+            Vector3 s = Abs(scale);
+            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
+            float along = s[direction];
+            float across = direction == 0 ? Math.Max(s.y, s.z) : direction == 1 ? Math.Max(s.x, s.z) : Math.Max(s.x, s.y);
+            float r = radius * across;
+            float half = Math.Max(0f, height * along * 0.5f - r);
+            Vector3 c = position + rotation * Vector3.Scale(center, scale);
+            Vector3 w = rotation * axis * half;
+            return Shape.Capsule(c - w, c + w, r);
+        }
+    }
+
+    /// <summary>A mesh collider takes the mesh of the MeshFilter beside it and is queried as the box of that
+    /// mesh's bounds; without a mesh it is hit by nothing.</summary>
+    public class MeshCollider : Collider
+    {
+        public bool convex { get; set; }
+
+        private Mesh Mesh => m_GameObject != null ? m_GameObject.GetComponent<MeshFilter>()?.sharedMesh : null;
+
+        internal override bool HasShape => Mesh != null;
+
+        internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
+        {
+            Mesh mesh = Mesh;
+            Bounds b = mesh != null ? mesh.bounds : new Bounds();
+            return Shape.Box(position + rotation * Vector3.Scale(b.center, scale), rotation, Abs(Vector3.Scale(b.extents, scale)));
+        }
+    }
+
+    [Flags]
+    public enum CollisionFlags
+    {
+        None = 0,
+        Sides = 1,
+        Above = 2,
+        Below = 4
+    }
+
+    public class CharacterController : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public float skinWidth { get; set; } = 0.08f;
+        public float minMoveDistance { get; set; } = 0.001f;
+        public bool isGrounded { get; private set; }
+        public Vector3 velocity { get; private set; }
+        public CollisionFlags collisionFlags { get; private set; }
+
+        internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
+            => CapsuleCollider.CapsuleShape(position, Quaternion.identity, scale, center, radius, height, 1);
+
+        /// <summary>Moves by motion, stopping short of the first collider the capsule would run into.</summary>
+        public CollisionFlags Move(Vector3 motion)
+        {
+            Transform t = transform;
+            Vector3 start = t.position;
+            CollisionFlags flags = CollisionFlags.None;
+            float dist = motion.magnitude;
+            if (dist >= minMoveDistance && enabled)
+            {
+                Shape me = WorldShape();
+                Vector3 dir = motion / dist;
+                float allowed = dist;
+                foreach (RaycastHit h in Physics.Sweep(me.A, me.B, me.Radius, dir, dist + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
+                {
+                    if (!Blocks(h)) continue;
+                    float d = Math.Max(0f, h.distance - skinWidth);
+                    if (d < allowed)
+                    {
+                        allowed = d;
+                        flags = h.normal.y > 0.7f ? CollisionFlags.Below : h.normal.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;
+                    }
+                }
+                t.position = start + dir * allowed;
+            }
+            if (flags == CollisionFlags.None && motion.y <= 0f)
+            {
+                // standing on something just below counts as grounded
+                Shape me = WorldShape();
+                foreach (RaycastHit g in Physics.Sweep(me.A, me.B, me.Radius * 0.95f, Vector3.down, skinWidth * 2f + 0.01f, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
+                    if (Blocks(g)) { flags |= CollisionFlags.Below; break; }
+            }
+            collisionFlags = flags;
+            isGrounded = (flags & CollisionFlags.Below) != 0;
+            float dt = Time.deltaTime;
+            velocity = dt > 0f ? (t.position - start) / dt : Vector3.zero;
+            return flags;
+        }
+
+        /// <summary>A hit on another collider that this one's layer collides with.</summary>
+        private bool Blocks(RaycastHit h)
+            => h.collider != this && !h.collider.transform.IsChildOf(transform) && h.distance > 0f
+               && !Physics.GetIgnoreLayerCollision(m_GameObject.layer, h.collider.gameObject.layer);
+    }
+
+    public enum ForceMode
+    {
+        Force = 0,
+        Impulse = 1,
+        VelocityChange = 2,
+        Acceleration = 5
+    }
+
+    public enum RigidbodyInterpolation
+    {
+        None = 0,
+        Interpolate = 1,
+        Extrapolate = 2
+    }
+
+    public enum CollisionDetectionMode
+    {
+        Discrete = 0,
+        Continuous = 1,
+        ContinuousDynamic = 2,
+        ContinuousSpeculative = 3
+    }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0,
+        FreezePositionX = 2,
+        FreezePositionY = 4,
+        FreezePositionZ = 8,
+        FreezeRotationX = 16,
+        FreezeRotationY = 32,
+        FreezeRotationZ = 64,
+        FreezePosition = 14,
+        FreezeRotation = 112,
+        FreezeAll = 126
+    }
+
+    /// <summary>Plain values; forces change the velocity at once, nothing integrates them.</summary>
+    public class Rigidbody : Component
+    {
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
+
+        /// <summary>Older names of linearVelocity, linearDamping and angularDamping.</summary>
+        public float drag
+        {
+            get => linearDamping;
+            set => linearDamping = value;
+        }
+
+        public float angularDrag
+        {
+            get => angularDamping;
+            set => angularDamping = value;
+        }
+
+        public Vector3 velocity
+        {
+            get => linearVelocity;
+            set => linearVelocity = value;
+        }
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public bool detectCollisions { get; set; } = true;
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
+            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
+        }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public void MovePosition(Vector3 position) => transform.position = position;
+
+        private Vector3 Change(Vector3 force, ForceMode mode)
+        {
+            switch (mode)
+            {
+                case ForceMode.Impulse: return force / Math.Max(mass, 1e-6f);
+                case ForceMode.VelocityChange: return force;
+                case ForceMode.Acceleration: return force * Time.fixedDeltaTime;
+                default: return force * Time.fixedDeltaTime / Math.Max(mass, 1e-6f);
+            }
+        }
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (!isKinematic) linearVelocity += Change(force, mode);
+        }
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
+
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            Vector3 d = worldCenterOfMass - explosionPosition;
+            float dist = d.magnitude;
+            if (explosionRadius > 0f && dist > explosionRadius) return;
+            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
+            Vector3 dir = (dist > 1e-5f ? d / dist : Vector3.up) + Vector3.up * upwardsModifier;
+            AddForce(dir.normalized * explosionForce * falloff, mode);
+        }
+    }
+
+    public class Collision
+    {
+        public Collider collider { get; internal set; }
+        public GameObject gameObject => collider != null ? collider.gameObject : null;
+    }
+}

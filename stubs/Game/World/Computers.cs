@@ -1,0 +1,330 @@
+// Stand-in for the host game's in-world computers: OS_Computer_Interface (the computer in the world: its id, lever
+// and system data), OS_Manager (its operating system: filesystem, windows, messages, sounds, the disk drive's
+// DiskController), OS_Filesystem (file kinds, icons, the desktop folder), OS_File, OS_Window, Message_Manager and the
+// App_* pages (save/anchor, perks, documents). Plain: windows and files are objects with their data; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class OS_Filesystem : MonoBehaviour
+{
+    /// <summary>A file or folder: its kind, name, data, where it sits on screen, and what a folder holds.</summary>
+    [Serializable]
+    public class FileInfo
+    {
+        public enum fileType { FOLDER, NOTEPAD_TXT, TEXT_FILE, TXT, BIN, EXE, IMAGE }
+
+        public fileType type;
+        public string name = "";
+        public string data = "";
+        public Vector2 position;
+        public Sprite icon;
+        public Sprite openIcon;
+        public List<FileInfo> children;
+
+        public FileInfo GetCopy()
+        {
+            var c = (FileInfo)MemberwiseClone();
+            if (children != null)
+            {
+                c.children = new List<FileInfo>();
+                foreach (FileInfo f in children) c.children.Add(f?.GetCopy());
+            }
+            return c;
+        }
+    }
+
+    /// <summary>The default for a kind of file: its name ("Text File") and a template.</summary>
+    [Serializable]
+    public class FileInfoDefault
+    {
+        public string name;
+        public FileInfo info;
+    }
+
+    [Serializable]
+    public class IconEntry
+    {
+        public string name;
+        public Sprite icon;
+    }
+
+    public List<FileInfoDefault> defaultFiletypes = new List<FileInfoDefault>();
+    public List<IconEntry> icons = new List<IconEntry>();
+    public OS_File desktop;
+
+    public Sprite GetIcon(string name) => icons.Find(i => i != null && i.name == name)?.icon;
+}
+
+/// <summary>A file's icon in a window or on the desktop; a folder holds its children's icons.</summary>
+public class OS_File : MonoBehaviour
+{
+    public OS_Filesystem.FileInfo fileInfo;
+    public bool open;
+    public OS_Manager os;
+    public List<OS_File> childFiles = new List<OS_File>();
+    Image sprite;
+
+    void Awake()
+    {
+        sprite = GetComponent<Image>();
+    }
+
+    /// <summary>Makes a folder icon inside this folder.</summary>
+    public OS_File NewFolder(Vector2 position, string name, Sprite icon, bool openOnCreate = false)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(transform, false);
+        go.AddComponent<Image>();
+        OS_File f = go.AddComponent<OS_File>();
+        f.os = os;
+        f.fileInfo = new OS_Filesystem.FileInfo
+        {
+            type = OS_Filesystem.FileInfo.fileType.FOLDER, name = name, position = position, icon = icon,
+            openIcon = icon, children = new List<OS_Filesystem.FileInfo>(),
+        };
+        if (fileInfo != null)
+        {
+            fileInfo.children ??= new List<OS_Filesystem.FileInfo>();
+            fileInfo.children.Add(f.fileInfo);
+        }
+        childFiles.Add(f);
+        if (openOnCreate) f.OpenFile();
+        return f;
+    }
+
+    /// <summary>Opens the file: a window for it on its computer.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void OpenFile()
+    {
+        open = true;
+        if (sprite != null && fileInfo != null) sprite.sprite = fileInfo.openIcon != null ? fileInfo.openIcon : fileInfo.icon;
+        OS_Manager m = os != null ? os : OS_Manager.GetCurrentOS();
+        if (m != null) m.OpenFileWindow(this);
+    }
+}
+
+/// <summary>A window on a computer's screen.</summary>
+public class OS_Window : MonoBehaviour
+{
+    public OS_File file;
+    OS_Manager os;
+    string id;
+
+    public void Initialize(OS_Manager manager, string windowId, OS_File forFile)
+    {
+        os = manager;
+        id = windowId;
+        file = forFile;
+    }
+
+    public string GetID() => id;
+
+    public void QuitApp() => Close();
+
+    public void Close()
+    {
+        if (file != null) file.open = false;
+        Destroy(gameObject);
+    }
+}
+
+public class Message_Manager : MonoBehaviour
+{
+    /// <summary>A message box: its kind, text, buttons and what they do.</summary>
+    public class Message_Packet
+    {
+        public string type = "default";
+        public string message = "";
+        public string closeText = "OK";
+        public string aText = "";
+        public Action closeFunction;
+        public Action optionAFunction;
+        public Vector2 screenPos;
+        public List<string> data = new List<string>();
+    }
+
+    public readonly List<Message_Packet> messages = new List<Message_Packet>();
+    public Transform messageParent;
+
+    void Awake()
+    {
+        if (messageParent == null) messageParent = transform;
+    }
+
+    public void CreateMessage(Message_Packet packet)
+    {
+        if (packet != null) messages.Add(packet);
+    }
+}
+
+/// <summary>A computer's operating system.</summary>
+public class OS_Manager : MonoBehaviour
+{
+    /// <summary>The disk drive: the floppies put in, and a folder on the desktop for each.</summary>
+    public class DiskController
+    {
+        public List<Item> disks = new List<Item>();
+        OS_Manager os;
+        List<Item> loadedDisks = new List<Item>();
+        List<OS_File> diskFolders = new List<OS_File>();
+
+        public DiskController(OS_Manager manager)
+        {
+            os = manager;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void CreateDiskContents()
+        {
+            OS_Filesystem fs = os != null ? os.GetFilesystem() : null;
+            if (fs == null || fs.desktop == null) return;
+            for (int i = 0; i < disks.Count; i++)
+            {
+                Item d = disks[i];
+                if (d == null || loadedDisks.Contains(d)) continue;
+                loadedDisks.Add(d);
+                diskFolders.Add(fs.desktop.NewFolder(new Vector2(-60f, -50f * (i + 2)), d.itemName, fs.GetIcon("disk"), false));
+            }
+        }
+    }
+
+    public static OS_Manager activeComputer;
+    public static bool inUse;
+    public static UT_AudioClipHandler soundPlayer;
+
+    public OS_Computer_Interface worldInterface;
+    public Canvas canvas;
+    public RenderTexture renderTexture;
+    public Image desktopBackground;
+    public Selectable exitButton;
+    public Message_Manager messageManager;
+    public UT_AudioClipHandler audioClipHandler;
+    public OS_Filesystem filesystem;
+    public DiskController diskController;
+    public bool canControl = true;
+    public List<OS_Window> windows = new List<OS_Window>();
+    public GameObject documentWindow;
+
+    void Awake()
+    {
+        if (messageManager == null) messageManager = GetComponentInChildren<Message_Manager>(true);
+        if (filesystem == null) filesystem = GetComponentInChildren<OS_Filesystem>(true);
+        if (audioClipHandler == null) audioClipHandler = GetComponentInChildren<UT_AudioClipHandler>(true);
+        diskController = new DiskController(this);
+    }
+
+    public static OS_Manager GetCurrentOS() => activeComputer;
+
+    public OS_Filesystem GetFilesystem() => filesystem;
+
+    /// <summary>Opens an app window made from a prefab, under an id; one window per id.</summary>
+    public OS_Window CreateAppWindow(GameObject windowPrefab, string id)
+    {
+        windows.RemoveAll(w => w == null);
+        OS_Window existing = windows.Find(w => w.GetID() == id);
+        if (existing != null) return existing;
+        GameObject go = windowPrefab != null ? Instantiate(windowPrefab, transform) : new GameObject(id, typeof(RectTransform));
+        go.transform.SetParent(transform, false);
+        go.SetActive(true);
+        OS_Window win = go.GetComponent<OS_Window>() ?? go.AddComponent<OS_Window>();
+        win.Initialize(this, id, null);
+        windows.Add(win);
+        return win;
+    }
+
+    public OS_Window OpenFileWindow(OS_File file)
+    {
+        OS_Window win = CreateAppWindow(documentWindow, "file-" + file.fileInfo?.name);
+        win.file = file;
+        return win;
+    }
+}
+
+/// <summary>The computer in the world: using it makes its OS the active one.</summary>
+public class OS_Computer_Interface : MonoBehaviour
+{
+    [Serializable]
+    public class SystemData
+    {
+        public bool leverPulled;
+        public bool powered = true;
+    }
+
+    public string computerID = "";
+    public CL_ToggleButton lever;
+    public SystemData systemData = new SystemData();
+    public OS_Manager computer;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void Start()
+    {
+        if (computer == null) computer = GetComponentInChildren<OS_Manager>(true);
+        if (computer != null) computer.worldInterface = this;
+    }
+
+    public OS_Manager GetComputer() => computer;
+
+    public void DeactivateComputer()
+    {
+        if (OS_Manager.activeComputer == computer) OS_Manager.activeComputer = null;
+        OS_Manager.inUse = false;
+        CL_GameManager.showCursor = false;
+    }
+
+    public void SetLeverState(bool pulled)
+    {
+        systemData.leverPulled = pulled;
+        if (lever != null) lever.state = pulled;
+    }
+}
+
+/// <summary>The save terminal's page (anchoring a body, reading floppies).</summary>
+public class App_SavePage : MonoBehaviour
+{
+    public TMP_Text floppyText;
+    public GameObject fulfillmentWindow;
+    public GameObject scanWindow;
+    public GameObject scanFinishWindow;
+}
+
+/// <summary>The perk machine's page: an icon for each of the player's perks.</summary>
+public class App_PerkPage : MonoBehaviour
+{
+    public Transform iconParent;
+
+    void OnEnable()
+    {
+        GenerateIcons();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void GenerateIcons()
+    {
+        if (iconParent == null) return;
+        ENT_Player p = CL_GameManager.gMan != null ? CL_GameManager.gMan.localPlayer : null;
+        if (p == null || p.perks == null) return;
+        foreach (Perk perk in p.perks)
+        {
+            var go = new GameObject("Perk_Icon", typeof(RectTransform));
+            go.transform.SetParent(iconParent, false);
+            go.AddComponent<UI_Perk_Icon>().Initialize(perk);
+        }
+    }
+}
+
+/// <summary>A document window: shows its file's text.</summary>
+public class App_DocumentReader : MonoBehaviour
+{
+    public TMP_Text text;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void Start()
+    {
+        OS_Window w = GetComponent<OS_Window>();
+        if (text != null && w?.file?.fileInfo != null) text.text = w.file.fileInfo.data;
+    }
+}
