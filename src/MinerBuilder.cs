@@ -848,6 +848,8 @@ namespace HerobrineNotRemoved
                 // Relics are granted for every non-maze character, after that character's own
                 // items.
                 Relics.Grant();
+                // The curses chosen for the run are switched on with it.
+                Curses.Begin();
             }
             catch (Exception e) { Plugin.Log.LogError("[pickaxe] grant: " + e); }
         }

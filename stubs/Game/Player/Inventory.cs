@@ -53,7 +53,7 @@ public class Inventory : MonoBehaviour
     public ItemHand[] itemHands = new ItemHand[0];
     public List<Pocket> pockets = new List<Pocket>();
     public float maxWeight = 20f;
-    float encumberance;
+    float encumberance = 1f;
     static bool showingInventory;
 
     public virtual void Awake()
@@ -260,10 +260,10 @@ public class Inventory : MonoBehaviour
 
     public void CalculateEncumberance(bool updateUI)
     {
-        encumberance = maxWeight > 0f ? Mathf.Clamp01(GetInventoryWeight() / maxWeight) : 0f;
+        encumberance = maxWeight > 0f ? 1f - 0.5f * Mathf.Clamp01(GetInventoryWeight() / maxWeight) : 1f;
     }
 
-    /// <summary>How much the bag slows the player, 0 to 1.</summary>
+    /// <summary>The bag's factor on the player's speed: 1 unloaded, down to 0.5 at full weight.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetEncumberance()
     {

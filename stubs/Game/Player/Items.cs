@@ -315,7 +315,8 @@ public class Item_Object : GameEntity, Clickable
         BaseEntitySaveData d = base.GetEntitySaveData();
         if (itemData != null)
         {
-            d.entityID = string.IsNullOrEmpty(entityPrefabID) ? itemData.prefabName : entityPrefabID;
+            // A set prefab id was already chosen by the base (and seen by its patches); only a missing one is filled.
+            if (string.IsNullOrEmpty(entityPrefabID)) d.entityID = itemData.prefabName;
             d.entityData = JsonUtility.ToJson(itemData.GetSaveInfo());
         }
         return d;

@@ -282,6 +282,8 @@ public class ENT_Player : GameEntity
             if (player == null) return;
             player.maxHealth = maxHealth > 0f ? maxHealth : player.maxHealth;
             player.health = health > 0f ? health : player.maxHealth;
+            // The saved perks come back by id from the asset databases.
+            foreach (string id in perks) player.AddPerk(CL_AssetManager.GetPerkAsset(id));
             if (wipeInventory) ProcessWipeInventory(player, true);
             if (Inventory.instance == null) return;
             List<Item> items = new List<Item>();
@@ -484,8 +486,8 @@ public class ENT_Player : GameEntity
         lastVel = vel;
         Vector2 move = IsMoveLocked() || moveInputLocked ? Vector2.zero : InputManager.GetVector("Move").vector;
         sprinting = move.y > 0.1f && InputManager.GetButton("Sprint").Pressed;
-        float load = Inventory.instance != null ? Inventory.instance.GetEncumberance() : 0f;
-        float speed = moveSpeed * (sprinting ? sprintMult : 1f) * (crouching ? 0.5f : 1f) * (1f - 0.5f * Mathf.Clamp01(load));
+        float load = Inventory.instance != null ? Inventory.instance.GetEncumberance() : 1f;
+        float speed = moveSpeed * (sprinting ? sprintMult : 1f) * (crouching ? 0.5f : 1f) * Mathf.Max(0f, load);
         Vector3 wish = (transform.forward * move.y + transform.right * move.x) * speed;
         if (IsHanging())
         {
@@ -655,6 +657,8 @@ public class ENT_Player : GameEntity
         healTimer = healDelay;
         health -= info.amount;
         PlaySet("player", "hurt");
+        // A blow tagged "dontkill" leaves the last of the health.
+        if (health <= 0f && info.HasTag("dontkill")) health = Mathf.Min(1f, health + info.amount);
         if (health <= 0f)
         {
             health = 0f;

@@ -244,6 +244,7 @@ public class WorldLoader : MonoBehaviour
             level.name = id;
             level.levelID = id;
             level.Initialize(seed + currentBranch.levels.Count);
+            HandholdManager.LoadHandholds(level.gameObject);
             currentBranch.levels.Add(new LoadedLevel { level = level, id = id });
             y += 50f;
         }

@@ -1,0 +1,412 @@
+// Part 4 of the plug-in (ImpaledDrowned.cs .. Plugin.2.cs in `ls src` order): the maze mode, its soul ritual and
+// Thing, the King, John's life, chat, the memory report, achievements held back in a run, and the rules they rest on.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HerobrineNotRemoved;
+using UnityEngine;
+using Xunit;
+
+public class Part4Tests
+{
+    static HNRCharacters.Character Who(string id) => HNRCharacters.All.Find(c => c.id == id);
+
+    /// <summary>Starts a new world of the campaign as a character, the way the menu starts it, and lets it settle.</summary>
+    static string StartAs(string id)
+    {
+        Game.Type("scene Main-Menu");
+        HNRStart.Start(CL_AssetManager.GetGamemodeAsset("Campaign", ""), Who(id));
+        return Game.Run(30);
+    }
+
+    static object Call(object o, string method, params object[] args) =>
+        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
+
+    /// <summary>Opens the maze from the menu's world list: the floppy's maze.bas read (maze_read), the list read again,
+    /// and the maze row clicked as the list does (no save, so straight to Load).</summary>
+    static string IntoMaze()
+    {
+        // maze.bas read on the floppy in a campaign run grants maze_read quietly, as the floppy's OpenFile prefix does.
+        StartAs("steve");
+        Achievements.Grant(Achievements.MazeRead, true);
+        Assert.True(FloppyMaze.MazeOpen);
+        Game.Type("scene Main-Menu");
+        var menu = UnityEngine.Object.FindObjectOfType<HNRMenu>();
+        var rows = (System.Collections.IList)Call(menu, "CollectModes");
+        Assert.Single(rows.Cast<object>(), r => (M_Gamemode)r.GetType().GetField("mode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(r) == Maze.Mode);
+        Assert.False(HNRStart.HasSave(Maze.Mode));
+        typeof(HNRMenu).GetField("confirmMode", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(menu, Maze.Mode);
+        Call(menu, "Load");
+        string log = "";
+        for (int i = 0; i < 120 && !Maze.Inside; i++) log += Game.Run(5);
+        return log + Game.Run(5);
+    }
+
+    [Fact]
+    public void MazeStartedFromTheWorldListIsEnteredWithItsRitualAndThing()
+    {
+        string log = IntoMaze();
+        Assert.True(Maze.Inside, log);
+        Assert.True(Maze.IsMode(CL_GameManager.gamemode));
+        Assert.NotNull(Maze.Root.GetComponent<MazeFX>());
+        Assert.Contains("[soul] the ritual: lantern at", log);
+        Assert.NotNull(RitualLantern.Live);
+        Assert.NotNull(MazeThing.Instance);
+        Assert.NotNull(MazeThing.Instance.GetComponent<MazeLit>());
+        Assert.Contains("the thing waiting", log);
+        Assert.Equal("steve", HNRCharacters.IdOf(ENT_Player.playerObject));
+    }
+
+    [Fact]
+    public void MemoryReportLogsEachKindAndTheGrowthSinceTheLast()
+    {
+        Game.Type("play");
+        string first = Game.Type("hnr-mem");
+        Assert.Contains("[mem] mono heap", first);
+        Assert.Contains("Memory report written to the log", first);
+        string second = Game.Type("hnr-mem");
+        Assert.Contains("[mem] Texture2D:", second);
+        Assert.Contains("[mem] grew since the last:", second);
+    }
+
+    [Fact]
+    public void AchievementsOfTheGameAreHeldBackOnlyInAModRun()
+    {
+        Game.Type("scene Main-Menu");
+        CL_AchievementManager.SetAchievementValue("T4_OUTSIDE");
+        Assert.True(CL_AchievementManager.GetAchievementValue("T4_OUTSIDE"));
+        StartAs("steve");
+        Assert.True(HnrMachines.Run);
+        CL_AchievementManager.SetAchievementValue("T4_INSIDE");
+        Assert.False(CL_AchievementManager.GetAchievementValue("T4_INSIDE"));
+        Assert.Contains("[toggle] achievement held back in a Herobrine Not Removed run: T4_INSIDE", Game.Log);
+    }
+
+    [Fact]
+    public void EnteringAnAbyssRegionGrantsTheCharactersAbyssAchievement()
+    {
+        StartAs("alex");
+        var region = ScriptableObject.CreateInstance<M_Region>();
+        region.name = "Abyss_01";
+        var level = new GameObject("T4_Level").AddComponent<M_Level>();
+        level.region = region;
+        CL_EventManager.instance.EnterLevel(level);
+        Assert.True(Achievements.Has("abyss_alex"));
+    }
+
+    [Fact]
+    public void ItemCooldownWipesDownWithTimeAndIsClearedByASceneChange()
+    {
+        Game.Type("scene Main-Menu");
+        var item = new Item { prefabName = "Item_T4_Cooling" };
+        ItemCooldowns.Set(item.prefabName, 10f);
+        Assert.InRange(ItemCooldowns.Fraction(item), 0.98f, 1f);
+        Game.Run(300);
+        Assert.InRange(ItemCooldowns.Fraction(item), 0.45f, 0.55f);
+        Game.Type("scene Main-Menu");
+        Assert.Equal(0f, ItemCooldowns.Fraction(item));
+        Assert.False(ItemCooldowns.Cooling(item));
+    }
+
+    [Fact]
+    public void JohnsLifeIsKeptInTheRunFileAndTheLowerOneWins()
+    {
+        StartAs("steve");
+        JohnLife.NewRun();
+        string run = CL_GameManager.GetGameFlag("hnr-john-run").data;
+        string file = Path.Combine(Application.persistentDataPath, "hnr_john.txt");
+        Assert.Equal(run + " 1650 0", File.ReadAllText(file));
+        File.WriteAllText(file, run + " 1000 0");
+        JohnLife.Sync();
+        Assert.Equal(1000f, JohnLife.Hp);
+        File.WriteAllText(file, "another-run 10 1");
+        JohnLife.Sync();
+        Assert.Equal(1000f, JohnLife.Hp);
+        JohnLife.Lose(100f);
+        Game.Run(70);
+        JohnLife.Tick();
+        Assert.Equal(run + " 900 0", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void KingsAudienceTakesJesseToTheCourtAndSeeingHimEndsTheRun()
+    {
+        StartAs("jesse");
+        float z = ENT_Player.playerObject.transform.position.z;
+        string log = Game.Type("hnr-audience") + Game.Run(20);
+        Assert.Contains("[king] Jesse is in the court", log);
+        Assert.True(KingAudience.Running);
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "The King's Court");
+        Assert.InRange(ENT_Player.playerObject.transform.position.z - z, 11990f, 12010f);
+        Plugin.Instance.StartCoroutine(KingAudience.Seen());
+        log = Game.Run(200);
+        Assert.Contains("[king] the audience is over", log);
+        Assert.True(Achievements.Has("audience"));
+        Assert.Equal("Main-Menu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void TheThingTakesThePlayerIntoItsJumpscare()
+    {
+        IntoMaze();
+        Assert.NotNull(MazeThing.Instance);
+        string log = Game.Type("hnr-jumpscare") + Game.Run(10);
+        Assert.NotNull(MazeScare.Live);
+        Assert.Contains("[thing] it has them", log);
+        for (int i = 0; i < 120 && MazeScare.Live != null; i++) Game.Run(60);
+        Assert.Null(MazeScare.Live);
+        Assert.Equal("Main-Menu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal(1f, Time.timeScale);
+    }
+
+    [Fact]
+    public void ArchieIsFrailHurtAndHealingAreDoubled()
+    {
+        StartAs("archie");
+        ENT_Player pl = ENT_Player.playerObject;
+        Assert.Contains(MCEffects.Frail, MCEffects.Of(pl));
+        pl.Heal(1000f);
+        float full = pl.health;
+        pl.Damage(new Damageable.DamageInfo { amount = 4f, type = "test" });
+        Assert.Equal(full - 8f, pl.health, 3);
+        pl.Heal(1f);
+        Assert.Equal(full - 6f, pl.health, 3);
+    }
+
+    [Fact]
+    public void MinedBlocksAreWrittenToTheRunsWorldFlagAndABadFlagStartsEmpty()
+    {
+        StartAs("steve");
+        CL_GameManager.SetGameFlag(MCSave.Flag, true, "{not json", false, false);
+        Assert.False(MCSave.IsRemoved("lvl", new Vector3Int(1, 2, 3)));
+        Assert.Contains("[mc] save unreadable", Game.Log);
+        MCSave.MarkRemoved("lvl", MCWorld.CellOf(new Vector3(1.3f, 2.6f, -0.1f)));
+        Game.Run(70);
+        Assert.Equal("{\"blocks\":[],\"removed\":[\"lvl|1|2|-1\"]}", CL_GameManager.GetGameFlag(MCSave.Flag).data);
+    }
+
+    [Fact]
+    public void ChatWrapsLongLinesCarriesTheirColourAndKeepsTenRows()
+    {
+        Game.Boot();
+        string text = "\u00a7c" + string.Join(" ", Enumerable.Repeat("abcdefghij", 120));
+        MCChat.Add(text, Color.white);
+        MCChat.Add(text, Color.white);
+        var lines = (System.Collections.Generic.List<(string, Color, float, bool, bool)>)typeof(MCChat)
+            .GetField("lines", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        var rows = lines.Select(l => l.Item1).Reverse().ToList();
+        Assert.Equal(10, rows.Count);
+        Assert.All(rows, r => Assert.StartsWith("\u00a7c", r));
+        Assert.All(rows, r => Assert.InRange(MCFont.Width(r.Substring(2)), 1, 320));
+    }
+
+    [Fact]
+    public void TrinketsAndCharactersAreRegisteredOnceIntoTheGamesDatabase()
+    {
+        Game.Boot();
+        Assert.Contains("Trinkets registered in database", Game.Log);
+        WKAssetDatabase db = CL_AssetManager.GetDatabases().First(h => h?.database?.itemPrefabs != null).database;
+        Assert.Empty(HNRCharacters.All.Where(c => c.twistedOf == null).Select(c => c.trinket).Where(t => !db.trinketAssets.Any(x => x != null && x.name == t)));
+        Assert.NotNull(CL_AssetManager.GetPerkAsset("Perk_Character_Jesse"));
+        int items = db.itemPrefabs.Count, trinkets = db.trinketAssets.Count;
+        CL_CosmeticManager.ScanForCosmetics();
+        Assert.Equal(items, db.itemPrefabs.Count);
+        Assert.Equal(trinkets, db.trinketAssets.Count);
+    }
+
+    [Fact]
+    public void EatingAHostFoodFeedsTheMinecraftHunger()
+    {
+        StartAs("steve");
+        MCSurvival.Food = 10;
+        MCSurvival.Saturation = 0f;
+        var meat = new GameObject("Item_Meat").AddComponent<HandItem_Food>();
+        meat.Eat();
+        Assert.Equal(18, MCSurvival.Food);
+        Assert.Equal(12.8f, MCSurvival.Saturation, 3);
+        Assert.Contains("[mcfood] item_meat: +8 food", Game.Log);
+        var stone = new GameObject("Item_Stone").AddComponent<HandItem_Food>();
+        stone.Eat();
+        Assert.Equal(18, MCSurvival.Food);
+        Assert.Contains("[mcfood] item_stone: not food", Game.Log);
+    }
+
+    [Fact]
+    public void ACharacterTrinketGrantsItsStartingKit()
+    {
+        string log = StartAs("cuprum");
+        Assert.Contains("[hnr] character trinket on: Trinket_Cuprum", log);
+        Assert.Contains(MinerInv.Slots.SelectMany(x => x), it => MCItems.IdOf(it) == "copper_nugget" && MCItems.Count(it) == 4);
+    }
+
+    [Fact]
+    public void MinecraftItemsAreRegisteredAndMadeWithTheirCount()
+    {
+        Game.Boot();
+        Assert.Matches(@"\[mc\] registered [1-9]\d* Minecraft items", Game.Log);
+        Item ingots = MCItems.Create("iron_ingot", 5);
+        Assert.Equal(5, MCItems.Count(ingots));
+        Assert.Equal("iron_ingot", MCItems.IdOf(ingots));
+        Assert.Equal(1, ItemValue.Stack(MCItems.Create("iron_nugget", 9)));
+    }
+
+    [Fact]
+    public void TheMinersBagWeighsNothingAndTagsWhatItHolds()
+    {
+        StartAs("steve");
+        Assert.True(MinerInv.Active);
+        Item ingot = MCItems.Create("iron_ingot", 1);
+        Assert.Equal(0, MinerInv.Insert(ingot, -1));
+        Assert.Contains(MinerInv.Slots, slot => slot.Contains(ingot));
+        Assert.Contains(ingot.data, d => d.StartsWith("mcslot"));
+        Assert.Equal(0f, Inventory.instance.GetInventoryWeight());
+    }
+
+    [Fact]
+    public void TheKnightsHeavyArmourSlowsHisWalk()
+    {
+        StartAs("steve");
+        Inventory.instance.CalculateEncumberance(true);
+        Assert.Equal(1f, Inventory.instance.GetEncumberance(), 3);
+        StartAs("knight");
+        Assert.Contains(MCEffects.HeavyArmor, MCEffects.Of(ENT_Player.playerObject));
+        Inventory.instance.CalculateEncumberance(true);
+        Assert.Equal(0.825f, Inventory.instance.GetEncumberance(), 3);
+    }
+
+    [Fact]
+    public void EachLevelIsDressedOnceForTheMinerWithSeededRolls()
+    {
+        string log = StartAs("steve") + Game.Run(120);
+        Assert.Matches(@"\[mcspawn\] .*: \d+ handhold\(s\) gone, \d+ item\(s\) changed, \d+ disk\(s\) taken away", log);
+        Assert.Equal(MinerSpawns.Roll("hold", new Vector3(1f, 2f, 3f)), MinerSpawns.Roll("hold", new Vector3(1.01f, 2f, 3f)));
+        Assert.NotEqual(MinerSpawns.Roll("hold", new Vector3(1f, 2f, 3f)), MinerSpawns.Roll("item", new Vector3(1f, 2f, 3f)));
+    }
+
+    [Fact]
+    public void TheMothersPactEndsWhenAModCharacterWalksIn()
+    {
+        StartAs("steve");
+        var level = new GameObject("Campaign_Interlude_Abyss_To_Nest_01_Prison");
+        var mother = new GameObject("Denizen_Mother");
+        mother.transform.SetParent(level.transform, false);
+        mother.AddComponent<DEN_Mother>();
+        var zone = new GameObject("Trigger-Mother-IntroRoom");
+        zone.transform.SetParent(level.transform, false);
+        UT_TriggerZone trigger = zone.AddComponent<UT_TriggerZone>();
+        Assert.Contains("[mother] armed", Game.Run(3));
+        Assert.False(MotherScene.PactOver);
+        var walker = new GameObject("Walker");
+        walker.AddComponent<ObjectTagger>().tags.Add("Player");
+        trigger.OnTriggerEnter(walker.AddComponent<BoxCollider>());
+        Assert.True(MotherScene.PactOver);
+        UnityEngine.Object.Destroy(level);
+    }
+
+    [Fact]
+    public void TheMassTurnsToSculkInAModRun()
+    {
+        StartAs("steve");
+        var floor = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
+        string log = Game.Run(20);
+        Assert.Contains("[sculk] the Mass: here", log);
+        Assert.Contains("[sculk] loaded:", Game.Log);
+        Assert.Contains("[sculk] the Mass is sculk", log);
+        UnityEngine.Object.Destroy(floor.gameObject);
+    }
+
+    [Fact]
+    public void TheKingsAttentionBuildsOnD3rLord3OverMinutes()
+    {
+        StartAs("derek");
+        Assert.Contains(MCEffects.EverythingAndNothing, MCEffects.Of(ENT_Player.playerObject));
+        string log = Game.Run(105 * 60);
+        Assert.True(KingWatch.Attention > 0.49f, $"{KingWatch.Attention} ts {Time.timeScale} dt {Time.deltaTime} paused {CL_GameManager.gMan.isPaused} king {YellowKing.Current} death {KingDeath.Active} arena {EndDimension.ArenaUp}");
+        Assert.InRange(KingWatch.Attention, 0.49f, 0.71f);
+        Assert.Matches(@"\[king\] his attention: 25 ?%", log);
+        Assert.Matches(@"\[king\] his attention: 50 ?%", log);
+        StartAs("steve");
+        Game.Run(600);
+        Assert.Equal(0f, KingWatch.Attention);
+    }
+
+    [Fact]
+    public void UsingArmourFromTheHandWearsIt()
+    {
+        StartAs("steve");
+        Item helmet = MCItems.Create("iron_helmet", 1);
+        Game.Type("key Alpha3");
+        Assert.Equal(2, MinerInv.Selected);
+        Assert.Equal(0, MinerInv.Insert(helmet, 2));
+        Game.Run(2);
+        Assert.True(MinerInv.HandHolding(helmet) >= 0);
+        helmet.Use();
+        Assert.Contains(helmet, MinerInv.Slots[MCData.Def("iron_helmet").armorSlot]);
+        Assert.DoesNotContain(helmet, MinerInv.Slots[MinerInv.Selected]);
+    }
+
+    [Fact]
+    public void ABlockPlacedTakesHitsToBreakAndDropsNothingWithoutItsTool()
+    {
+        StartAs("steve");
+        var cell = new Vector3Int(40, 3, -7);
+        MCBlock block = MCWorld.Place("stone", "", cell, null, "lvl", false);
+        Assert.NotNull(block);
+        Assert.Null(MCWorld.Place("stone", "", cell, null, "lvl", false));
+        Assert.Null(MCWorld.Place("no_such_block", "", cell + Vector3Int.up, null, "lvl", false));
+        int hits = 1;
+        while (!MCWorld.Mine(block, null, true) && hits < 100) hits++;
+        Assert.InRange(hits, 2, 99);
+        Game.Run(2);
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name.Contains("MC_stone"));
+        Assert.NotNull(MCWorld.Place("stone", "", cell, null, "lvl", false));
+    }
+
+    [Fact]
+    public void ParticlesLiveTheirTicksAndASceneChangeClearsThem()
+    {
+        Game.Type("scene Main-Menu");
+        var live = (System.Collections.IList)typeof(MCParticles).GetField("live", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        var frames = new[] { Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 2) };
+        int before = live.Count;
+        MCParticles.Sprite(frames, Vector3.zero, Vector3.up, 0f, 1f, 10, 0.1f, Color.white);
+        Assert.Equal(before + 1, live.Count);
+        Game.Run(40);
+        Assert.Equal(before, live.Count);
+        MCParticles.Sprite(frames, Vector3.zero, Vector3.up, 0f, 1f, 1000, 0.1f, Color.white);
+        Game.Type("scene Main-Menu");
+        Assert.Equal(0, live.Count);
+    }
+
+    [Fact]
+    public void CraftingMatchesShapesAnywhereInTheGridMirroredOrNot()
+    {
+        Game.Boot();
+        string I = "iron_ingot", S = "stick", _ = null;
+        Assert.Equal("iron_pickaxe", MCRecipes.Match(new[] { I, I, I, _, S, _, _, S, _ }, 3, 3)?.id);
+        Assert.Equal("iron_sword", MCRecipes.Match(new[] { _, _, I, _, _, I, _, _, S }, 3, 3)?.id);
+        Assert.Equal("iron_axe", MCRecipes.Match(new[] { I, I, _, I, S, _, _, S, _ }, 3, 3)?.id);
+        Assert.Equal("iron_axe", MCRecipes.Match(new[] { _, I, I, _, S, I, _, S, _ }, 3, 3)?.id);
+        Assert.Equal("stick", MCRecipes.Match(new[] { "birch_planks", _, "oak_planks", _ }, 2, 2)?.id);
+        Assert.Null(MCRecipes.Match(new[] { I, _, _, S }, 2, 2));
+        Assert.Null(MCRecipes.Match(new string[9], 3, 3));
+        MCRecipe rebar = MCRecipes.Match(new[] { "wk:Item_Rebar", _, _, _ }, 2, 2);
+        Assert.Equal("iron_nugget", rebar?.result);
+    }
+
+    [Fact]
+    public void JohnIsCalledIntoARunAndHisDeathIsKeptInTheRun()
+    {
+        StartAs("steve");
+        string said = Game.Type("hnr-john") + Game.Run(5);
+        Assert.Contains("John: life 1650 of 1650", said);
+        Assert.NotNull(John.Instance);
+        Game.Type("hnr-john-hp dead");
+        Assert.True(JohnLife.Dead);
+        Assert.Equal("dead", CL_GameManager.GetGameFlag("hnr-john-hp").data);
+        Game.Type("hnr-john gone");
+        Game.Run(2);
+        Assert.Null(John.Instance);
+    }
+}
