@@ -446,7 +446,10 @@ public class HandItem_BlinkEye : HandItem
         ENT_Player p = Player();
         if (p != null) p.Teleport(target, p.transform.rotation, false);
         if (useBuff && teleportBuff != null && p != null) p.AddNewBuff(teleportBuff.CopyBuffContainer());
+        // the charges left ride in the item's data ("uses:N"), from one use to the next
+        if (item != null && int.TryParse(item.GetFirstDataStringByType("uses"), out int left)) uses = left;
         uses--;
+        if (item != null) item.SetFirstDataStringsofType("uses", uses.ToString());
         if (uses <= 0 && crushOnLastUse) Crush();
     }
 

@@ -156,7 +156,7 @@ public class ENT_Player : GameEntity
         public void GrabHold(Transform target, Vector3 worldspacePos, CL_Handhold hold)
         {
             if (target == null) return;
-            if (hold == null) hold = target.GetComponentInParent<CL_Handhold>();
+            // No hold given is a grab anywhere (GrabedPoor) on the target, even a fake handhold's.
             if (handhold != null && handhold != hold) DropHand(false);
             holdTarget = target;
             holdPosition = target.InverseTransformPoint(worldspacePos);
@@ -180,8 +180,9 @@ public class ENT_Player : GameEntity
 
         public void DamageGripStrength(float amount)
         {
-            gripStrength += amount;
-            if (player != null && gripStrength >= player.gripStrengthTimer && interactState != InteractType.None) DropHand(true);
+            // gripStrength is the grip left: holding spends it, and an empty grip lets go.
+            gripStrength -= amount;
+            if (gripStrength <= 0f && interactState != InteractType.None) DropHand(true);
         }
 
         public void ShakeHand(float amount)
@@ -232,12 +233,12 @@ public class ENT_Player : GameEntity
 
         Color GetStaminaDrainColor()
         {
-            return Color.Lerp(Color.white, Color.red, player != null && player.gripStrengthTimer > 0f ? gripStrength / player.gripStrengthTimer : 0f);
+            return Color.Lerp(Color.white, Color.red, player != null && player.gripStrengthTimer > 0f ? 1f - gripStrength / player.gripStrengthTimer : 0f);
         }
 
         Color GetStaminaDrainOutlineColor()
         {
-            return Color.Lerp(Color.black, new Color(0.5f, 0f, 0f, 1f), player != null && player.gripStrengthTimer > 0f ? gripStrength / player.gripStrengthTimer : 0f);
+            return Color.Lerp(Color.black, new Color(0.5f, 0f, 0f, 1f), player != null && player.gripStrengthTimer > 0f ? 1f - gripStrength / player.gripStrengthTimer : 0f);
         }
 
         Color GetHandOutlineMaskColor()
@@ -400,6 +401,17 @@ public class ENT_Player : GameEntity
         if (hands == null || hands.Length == 0)
             hands = new[] { MakeHand(0, "Hand-Left", "Throw-L"), MakeHand(1, "Hand-Right", "Throw-R") };
         foreach (Hand h in hands) h.player = this;
+        // The grab-anywhere holds, one per hand, kept off until a hand grabs a wall.
+        if (grabAnywhereFakeHandholds.Length == 0)
+        {
+            grabAnywhereFakeHandholds = new CL_Handhold[2];
+            for (int i = 0; i < 2; i++)
+            {
+                GameObject fake = new GameObject("Fake Handhold " + i);
+                fake.SetActive(false);
+                grabAnywhereFakeHandholds[i] = fake.AddComponent<CL_Handhold>();
+            }
+        }
         if (footsteps.Count == 0) footsteps.Add(new Footsteps());
         curFootstep = footsteps[0];
         curBreathAmount = breathMax;
@@ -414,13 +426,17 @@ public class ENT_Player : GameEntity
         model.transform.localPosition = new Vector3(id == 0 ? -0.35f : 0.35f, -0.3f, 0.6f);
         GameObject fg = new GameObject("Foreground");
         fg.transform.SetParent(model.transform, false);
+        // The hand sprites are drawn with the sprite material, as every sprite renderer is.
+        var sprite = model.AddComponent<SpriteRenderer>();
+        sprite.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
         return new Hand
         {
             id = id,
             fireButton = fire,
             throwButton = throwButton,
+            gripStrength = gripStrengthTimer,
             handModel = model.transform,
-            handSprite = model.AddComponent<SpriteRenderer>(),
+            handSprite = sprite,
             handForegroundSprite = fg.AddComponent<SpriteRenderer>()
         };
     }
@@ -591,7 +607,7 @@ public class ENT_Player : GameEntity
         if (curhand.interactState == InteractType.HOLD || curhand.interactState == InteractType.GrabedPoor)
             curhand.DamageGripStrength(dt * (curhand.interactState == InteractType.GrabedPoor ? 2f : 1f));
         else
-            curhand.gripStrength = Mathf.Max(0f, curhand.gripStrength - dt * 2f);
+            curhand.gripStrength = Mathf.Min(gripStrengthTimer, curhand.gripStrength + dt * 2f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -705,7 +721,7 @@ public class ENT_Player : GameEntity
     public void AddGripStrength(float amount, bool overMax, bool playSound)
     {
         foreach (Hand h in hands)
-            h.gripStrength = overMax ? h.gripStrength - amount : Mathf.Max(0f, h.gripStrength - amount);
+            h.gripStrength = overMax ? h.gripStrength + amount : Mathf.Min(gripStrengthTimer, h.gripStrength + amount);
     }
 
     public void SplatterScreenBlood(int amount, List<string> tags)

@@ -22,7 +22,12 @@ public static class GameAssets
         CL_AssetManager.AddDatabase(holder);
 
         // ---- tools and things to hold ----
-        Item("Item_Hammer", "Hammer", 0, new[] { "hammer", "tool", "melee" }, Hand<HandItem_Melee>("Item_Hands_Hammer"));
+        HandItem_Melee hammer = Hand<HandItem_Melee>("Item_Hands_Hammer");
+        // the hand drawn holding it: palm and fingers under the hammer's sprite
+        GameObject palm = Child(hammer.transform.Find("Sprite").gameObject, "Hand");
+        palm.AddComponent<SpriteRenderer>();
+        Child(palm, "Fingers").AddComponent<SpriteRenderer>();
+        Item("Item_Hammer", "Hammer", 0, new[] { "hammer", "tool", "melee" }, hammer);
         GameObject rebarHold = Prefab("Item_Rebar_Handhold");
         rebarHold.AddComponent<CL_Handhold>();
         Item("Item_Rebar", "Rebar", 5, new[] { "rebar", "tool", "projectile" },
@@ -42,7 +47,9 @@ public static class GameAssets
         HandItem flashlight = Hand<HandItem>("Item_Hands_Flashlight");
         Child(flashlight.gameObject, "FX_Flare").AddComponent<Light>();
         Item("Item_Flashlight", "Flashlight", 5, new[] { "flashlight", "tool", "light" }, flashlight);
-        Item("Item_Note_01", "Note", 0, new[] { "note", "paper" }, Hand<HandItem_Note>("Item_Hands_Note"));
+        HandItem_Note note = Hand<HandItem_Note>("Item_Hands_Note");
+        note.noteObject = Child(note.gameObject, "Note").AddComponent<SpriteRenderer>();
+        Item("Item_Note_01", "Note", 0, new[] { "note", "paper" }, note);
         Item("Item_Floppy_T1", "Floppy Disk", 5, new[] { "floppy", "disk" }, Hand<HandItem>("Item_Hands_Floppy"));
         Item("Item_Rubble", "Rubble", 0, new[] { "rubble", "junk" }, null);
 
