@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's Component, Behaviour, MonoBehaviour and ScriptableObject: components reach their
 // GameObject and its other components; Behaviour.enabled sends OnEnable/OnDisable; MonoBehaviour runs
-// coroutines (StartCoroutine/StopCoroutine) and delayed calls (Invoke/InvokeRepeating) through the EngineHost.
+// coroutines (StartCoroutine/StopCoroutine) and delayed calls (Invoke) through the EngineHost.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -76,26 +76,6 @@ namespace UnityEngine
             return Coroutines.Start(this, routine, null);
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var mi = Messages.FindAny(GetType(), methodName);
-            if (mi == null || !typeof(IEnumerator).IsAssignableFrom(mi.ReturnType))
-            {
-                Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-                return null;
-            }
-            object[] args = mi.GetParameters().Length == 0 ? null : new[] { value };
-            var routine = (IEnumerator)mi.Invoke(this, args);
-            if (m_Destroyed || !m_GameObject.activeInHierarchy)
-            {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
-                return null;
-            }
-            return Coroutines.Start(this, routine, methodName);
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null && routine.m_Owner == this) routine.Stop();
@@ -106,24 +86,12 @@ namespace UnityEngine
             if (routine != null) Coroutines.StopMatching(this, c => c.m_Root == routine);
         }
 
-        public void StopCoroutine(string methodName) => Coroutines.StopMatching(this, c => c.m_MethodName == methodName);
-
         public void StopAllCoroutines() => Coroutines.StopMatching(this, c => true);
 
         // ---- delayed calls ----
 
         public void Invoke(string methodName, float time) => Invokes.Add(this, methodName, time, -1f);
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            if (repeatRate <= 0.00001f && repeatRate != 0f) throw new UnityException("Invoke repeat rate has to be larger than 0.00001F");
-            Invokes.Add(this, methodName, time, repeatRate);
-        }
-
-        public void CancelInvoke() => Invokes.Cancel(this, null);
-        public void CancelInvoke(string methodName) => Invokes.Cancel(this, methodName);
-        public bool IsInvoking() => Invokes.Any(this, null);
-        public bool IsInvoking(string methodName) => Invokes.Any(this, methodName);
     }
 
     /// <summary>A data object outside any scene; CreateInstance runs its Awake and OnEnable.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's coroutine types: Coroutine, YieldInstruction and the yields (WaitForSeconds,
-// WaitForSecondsRealtime, WaitUntil, WaitWhile, WaitForEndOfFrame, WaitForFixedUpdate, CustomYieldInstruction),
+// WaitForSecondsRealtime, WaitForEndOfFrame, WaitForFixedUpdate, CustomYieldInstruction),
 // AsyncOperation, and the scheduler that advances coroutines each frame, honouring what they yield.
 using System;
 using System.Collections;
@@ -54,20 +54,6 @@ namespace UnityEngine
         }
 
         public override void Reset() { m_WaitUntil = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     /// <summary>A running operation; a coroutine that yields it waits until isDone.</summary>

@@ -456,7 +456,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>MonoBehaviour.Invoke / InvokeRepeating calls waiting for their time.</summary>
+    /// <summary>MonoBehaviour.Invoke calls waiting for their time.</summary>
     internal static class Invokes
     {
         private sealed class Entry
@@ -480,13 +480,6 @@ namespace UnityEngine
             foreach (Entry e in s_Entries)
                 if (ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method)) e.Gone = true;
             s_Entries.RemoveAll(e => e.Gone);
-        }
-
-        internal static bool Any(MonoBehaviour owner, string method)
-        {
-            foreach (Entry e in s_Entries)
-                if (!e.Gone && ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method)) return true;
-            return false;
         }
 
         internal static void Advance()

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.GameObject: a named node holding a Transform and components, with active state,
 // tag, layer and scene; AddComponent runs Awake/OnEnable at once (for a live object), GetComponent* search the
-// object, its children or its parents, SendMessage calls a method by name, Find looks objects up by name/tag.
+// object, its children or its parents, Find looks objects up by name/tag.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -16,12 +16,6 @@ namespace UnityEngine
         Cube = 3,
         Plane = 4,
         Quad = 5
-    }
-
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
     }
 
     public sealed class GameObject : Object
@@ -287,45 +281,6 @@ namespace UnityEngine
             var l = new List<Component>();
             CollectParents(typeof(T), includeInactive, l, false);
             return Cast<T>(l);
-        }
-
-        // ---- messages ----
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            if (!Deliver(methodName, value) && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            bool any = Broadcast(methodName, parameter);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-        }
-
-        private bool Broadcast(string methodName, object parameter)
-        {
-            if (!activeInHierarchy) return false;
-            bool any = Deliver(methodName, parameter);
-            foreach (Transform ch in m_Transform.m_Children.ToArray()) any |= ch.m_GameObject.Broadcast(methodName, parameter);
-            return any;
-        }
-
-        /// <summary>Calls methodName (with value if it takes one argument) on every MonoBehaviour of this object.</summary>
-        internal bool Deliver(string methodName, object value)
-        {
-            if (m_Destroyed || !activeInHierarchy) return false;
-            bool any = false;
-            foreach (Component c in m_Components.ToArray())
-            {
-                if (!(c is MonoBehaviour mb) || mb.m_Destroyed) continue;
-                MethodInfo mi = Messages.FindAny(mb.GetType(), methodName);
-                if (mi == null) continue;
-                any = true;
-                object[] args = mi.GetParameters().Length == 0 ? null : new[] { value };
-                Messages.Invoke(mi, mb, args);
-            }
-            return any;
         }
 
         // ---- finding ----

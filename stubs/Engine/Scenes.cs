@@ -70,13 +70,6 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName) => EngineHost.RequestScene(sceneName, null);
 
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            var op = new AsyncOperation();
-            EngineHost.RequestScene(sceneName, op);
-            return op;
-        }
-
         /// <summary>The old scenes (but DontDestroyOnLoad) are unloaded and a new scene of that name becomes active.</summary>
         internal static Scene Open(string name)
         {

@@ -251,7 +251,8 @@ public class HandItem_Shoot : HandItem
     }
 
     public GameObject projectile;
-    public float shootSpeed = 30f;
+    /// <summary>Scales the projectile's own speed.</summary>
+    public float shootSpeed = 1f;
     public LayerMask aimMask = ~0;
     public bool useSelfItemAsProjectileHitEffect;
     public string damageBuff = "";
@@ -365,7 +366,7 @@ public class HandItem_Shoot : HandItem
         Transform aim = Aim();
         GameObject go = UnityEngine.Object.Instantiate(projectile, aim.position + aim.forward * 0.5f, Quaternion.LookRotation(aim.forward));
         Projectile p = go.GetComponent<Projectile>();
-        if (p != null) p.Initialize(aim.forward * shootSpeed, Player(), useSelfItemAsProjectileHitEffect ? item : null);
+        if (p != null) p.Initialize(aim.forward * p.speed * shootSpeed, Player(), useSelfItemAsProjectileHitEffect ? item : null);
         return p;
     }
 

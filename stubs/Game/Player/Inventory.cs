@@ -100,6 +100,14 @@ public class Inventory : MonoBehaviour
     public void AddItemToInventoryScreen(Vector3 position, Item item, bool playSound = true, bool fromWorld = false, bool calculate = true)
     {
         if (item == null) return;
+        // An item still standing in the world goes into the bag from there, as a pickup does.
+        Item_Object placed = item.GetDropObject(true);
+        if (placed != null)
+        {
+            item.OnPickup();
+            placed.gameObject.SetActive(false);
+            UnityEngine.Object.Destroy(placed.gameObject);
+        }
         item.bagPosition = position;
         item.inventory = this;
         if (!bagItems.Contains(item)) bagItems.Add(item);

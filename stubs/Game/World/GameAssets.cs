@@ -73,13 +73,19 @@ public static class GameAssets
         GameObject eva = Item("Item_Artifact_EVAGlove", "E.V.A. Glove", 50, new[] { "artifact" }, glove);
         eva.AddComponent<MeshRenderer>();
         GameObject cube = Item("Item_Artifact_CraftCube", "Craft Cube", 50, new[] { "artifact" }, null);
-        cube.AddComponent<Rigidbody>();
 
         // ---- trinkets (each an item and a trinket asset) ----
         var trinkets = ScriptableObject.CreateInstance<TrinketList>();
         foreach (string t in new[] { "Headlamp", "Helmet", "Chalk", "ClimbingShoes", "Carabiner", "CalmingBuddy", "MoonRock", "PhotoOfHome", "Nugget", "EmployeeID", "MassDamper" })
         {
-            Item("Item_Trinket_" + t, t, 25, new[] { "trinket" }, null);
+            // the Calming Buddy is held in the hand, its plush drawn on the hand's trinket sprite
+            HandItem held = null;
+            if (t == "CalmingBuddy")
+            {
+                held = Hand<HandItem>("Item_Hands_CalmingBuddy");
+                Child(held.gameObject, "Trinket_Sprite").AddComponent<SpriteRenderer>();
+            }
+            Item("Item_Trinket_" + t, t, 25, new[] { "trinket" }, held);
             var trinket = ScriptableObject.CreateInstance<Trinket>();
             trinket.name = "Trinket_" + t;
             trinket.title = t;
@@ -151,6 +157,8 @@ public static class GameAssets
     {
         GameObject go = Prefab(name);
         go.AddComponent<BoxCollider>();
+        // a loose item is a body that can be thrown and fall
+        go.AddComponent<Rigidbody>();
         Item_Object obj = go.AddComponent<Item_Object>();
         obj.entityPrefabID = name;
         obj.itemData = new Item
@@ -253,7 +261,7 @@ public static class GameAssets
         OS_Filesystem fs = Child(screen, "Filesystem").AddComponent<OS_Filesystem>();
         foreach ((OS_Filesystem.FileInfo.fileType type, string name) in new[]
         {
-            (OS_Filesystem.FileInfo.fileType.FOLDER, "Folder"), (OS_Filesystem.FileInfo.fileType.NOTEPAD_TXT, "Text File"),
+            (OS_Filesystem.FileInfo.fileType.FOLDER, "Folder"), (OS_Filesystem.FileInfo.fileType.NOTEPAD_TXT, "Text File"), (OS_Filesystem.FileInfo.fileType.TEXT_FILE, "Document"),
             (OS_Filesystem.FileInfo.fileType.EXE, "Program"), (OS_Filesystem.FileInfo.fileType.IMAGE, "Image"),
         })
             fs.defaultFiletypes.Add(new OS_Filesystem.FileInfoDefault { name = name, info = new OS_Filesystem.FileInfo { type = type, name = name } });
