@@ -327,6 +327,8 @@ namespace HerobrineNotRemoved
             {
                 if (it == null || !seen.Add(it)) return;
                 if (it.hasBeenDestroyed) { aside.Remove(it); return; }
+                // The staff is no bag item: the held clone stays in the hand, any other is discarded.
+                if (ArchieStaff.Is(it)) { ArchieStaff.Found(it); return; }
                 // While it is in use, forget the state: otherwise every frame between
                 // starting to use it and finishing would queue a put-away.
                 if (it.HasTag("inuse") && HandHolding(it) < 0) return;
@@ -524,6 +526,7 @@ namespace HerobrineNotRemoved
                 int s = SlotOfHand(h);
                 want[h] = s >= 0 && Slots[s].Count > 0 ? Slots[s][0] : null;
             }
+            if (ArchieStaff.Want(pl) is Item staff) want[MainId] = staff;   // the staff out takes the main hand
             if (Witheromeo.OneArmed) want[1] = null;    // never even pass holding the carried thing through hand two
             for (int h = 0; h < n; h++)
             {

@@ -58,8 +58,9 @@ public class Part2DungeonTests
     [Fact]
     public void AMineIsSeededByItsFractureAndKeptWithItsChangesWhenLeft()
     {
+        int entered = Game.Log.Length;
         DungeonWorld w = Inside("rift");
-        Match m = Regex.Match(Game.Log, @"\[dungeon\] mine (console [0-9a-f]{32}): rift, seed (\d+), 0 changes");
+        Match m = Regex.Match(Game.Log.Substring(entered), @"\[dungeon\] mine (console [0-9a-f]{32}): rift, seed (\d+), 0 changes");
         Assert.True(m.Success);
         var cells = (IDictionary)Traverse.Create(w).Field("cells").GetValue();
         Vector3Int dug = Vector3Int.zero;

@@ -169,6 +169,7 @@ public static class GameHost
 
         var player = new GameObject("Player");
         player.tag = "Player";
+        player.layer = LayerMask.NameToLayer("Player");   // the game's player sits on its own layer
         player.AddComponent<ObjectTagger>().tags.Add("Player");
         player.AddComponent<Inventory>();
         player.transform.position = new Vector3(0f, 1f, 0f);
