@@ -9,22 +9,6 @@ using Xunit;
 
 public class ItemsTests
 {
-    /// <summary>Starts a run of the campaign as one of the plug-in's characters, as its menu does.</summary>
-    static ENT_Player OwnRun(string who)
-    {
-        Game.Boot();
-        if (Dungeon.Active) Dungeon.World.Out(false);
-        var c = HNRCharacters.All.Find(x => x.id == who);
-        bool had = HNRCharacters.Unlocked(c);
-        HNRCharacters.Unlock(who);
-        HNRCharacters.Selected = c;
-        HNRStart.Start(CL_AssetManager.GetGamemodeAsset("Campaign", ""), HNRCharacters.Selected);
-        if (!had) HNRCharacters.UnlockedIds.Remove(who);
-        Game.Run(5);
-        Assert.True(HnrMachines.Run, "not the plug-in's own run");
-        return ENT_Player.playerObject;
-    }
-
     /// <summary>Puts the item in the main hand's slot and lets the inventory hand it over.</summary>
     static Item Hold(Item it)
     {
@@ -55,7 +39,7 @@ public class ItemsTests
     {
         Game.Boot();
         Assert.Contains("[cuprum] Oxide's paper registered", Game.Log);
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Assert.Contains("Oxide's paper given", Game.Type("hnr-paper"));
         Assert.Contains(Inventory.instance.GetItems(), CuprumUnlock.Is);
     }
@@ -63,7 +47,7 @@ public class ItemsTests
     [Fact]
     public void RedPearlCountsItsUsesDownAndIsNeverCrushed()
     {
-        ENT_Player pl = OwnRun("steve");
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         Item pearl = Hold(Make(EnderPearl.Obj));
         var hand = (HandItem_BlinkEye)pearl.GetHandItem();
         Vector3 from = pl.transform.position;
@@ -79,7 +63,7 @@ public class ItemsTests
     [Fact]
     public void EyeOfEnderLeapsKeepsItsUsesThenRestsAMinute()
     {
-        ENT_Player pl = OwnRun("steve");
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         Item eye = Hold(EnderEye.Make());
         var hand = (HandItem_BlinkEye)eye.GetHandItem();
         Vector3 from = pl.transform.position;
@@ -97,7 +81,7 @@ public class ItemsTests
     [Fact]
     public void FireworkRocketBoostsForAboutASecondAndSpendsOneOfTheStack()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Assert.Contains("firework rockets given", Game.Type("hnr-firework"));
         Item rockets = Hold(Make(Firework.Obj));
         MCItems.SetCount(rockets, 6);
@@ -109,7 +93,7 @@ public class ItemsTests
     [Fact]
     public void ArchiesAbilityKeyTakesOutAndPutsAwayHisStaff()
     {
-        OwnRun("archie");
+        Part1DungeonTests.OwnRun("archie");
         Assert.False(ArchieStaff.Out);
         Game.Type("key " + HNRSettings.AbilityKey);
         Assert.True(ArchieStaff.Out);
@@ -123,7 +107,7 @@ public class ItemsTests
     [Fact]
     public void LehBagOpensItsScreenAndEitherDoublesOrBlowsUp()
     {
-        ENT_Player pl = OwnRun("steve");
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         Item bag = Hold(Make(LehBag.Obj));
         bag.Use();
         Assert.True(MinerInvUI.Open);
@@ -149,7 +133,7 @@ public class ItemsTests
     [Fact]
     public void NetheriteUpgradeOpensTheSmithingScreenAndKeepsWearAndEnchants()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Item template = Hold(Make(SmithingTemplate.Obj));
         template.Use();
         Assert.True(MinerInvUI.Open);
@@ -171,7 +155,7 @@ public class ItemsTests
     [Fact]
     public void ARaisedShieldBlocksAHitFromTheFrontOnly()
     {
-        ENT_Player pl = OwnRun("steve");
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         Item shield = Hold(MCItems.Create("shield"));
         Transform cam = pl.cam.transform;
         var foe = new GameObject("items-foe").AddComponent<GameEntity>();
@@ -195,7 +179,7 @@ public class ItemsTests
     [Fact]
     public void AnAdaptedHookGoesIntoTheWallAheadOneFromTheStack()
     {
-        ENT_Player pl = OwnRun("steve");
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         Item hooks = Hold(Make(AdaptedHook.Obj));
         MCItems.SetCount(hooks, 2);
         Transform cam = pl.cam.transform;
@@ -219,7 +203,7 @@ public class ItemsTests
     [Fact]
     public void EnchantedFlintLetsAFireballGoThenOnlyFizzlesWhileItCools()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Item kit = Hold(Make(FlintSteel.Obj));
         Assert.IsType<FlintSteelHand>(kit.GetHandItem());
         EngineHost.PressKey(KeyCode.Mouse1);
@@ -237,7 +221,7 @@ public class ItemsTests
     [Fact]
     public void TheGuideBookOpensFromTheHandAndClosesWhenPutAway()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Item book = Hold(Make(GuideBook.Obj));
         book.Use();
         Game.Run(1);
@@ -250,7 +234,7 @@ public class ItemsTests
     [Fact]
     public void ChaosWithEveryTrollfaceLostAlwaysMissesAndRests()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Game.Type("hnr-trolord lost 99");
         try
         {
@@ -284,7 +268,7 @@ public class ItemsTests
     [Fact]
     public void TheMazeFloppyInAComputerHoldsHelpAndAMazeBasThatErrsThenShowsHisFace()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         OS_File bas = InsertDisk(Make(FloppyMaze.Obj), "maze.bas", out OS_Manager os, out string said);
         Assert.Contains("[floppymaze] in a computer: help.txt (Document), maze.bas", said);
         int before = os.messageManager.messages.Count;
@@ -299,7 +283,7 @@ public class ItemsTests
     [Fact]
     public void TheCommandDiskTakesTheComputerDownForTheRun()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         OS_File trl = InsertDisk(Make(TrollyDisk.Obj), TrollyDisk.FileName, out OS_Manager os, out string said);
         Assert.Contains("[trolly] in a computer: EzyCheatClient.trl (Text File)", said);
         try
@@ -315,7 +299,7 @@ public class ItemsTests
     [Fact]
     public void TheSwordPinningWBonesComesOutAsAStoneSwordAfterThreeSecondsHeld()
     {
-        ENT_Player pl = OwnRun("steve");
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         int slot = MinerInv.SlotOfHand(MinerInv.MainId);
         MinerInv.Rebuild();
         foreach (Item was in MinerInv.Slots[slot].ToList()) MinerInv.Discard(was);
@@ -344,7 +328,7 @@ public class ItemsTests
     {
         foreach (string who in new[] { "steve", "archie" })
         {
-            ENT_Player pl = OwnRun(who);
+            ENT_Player pl = Part1DungeonTests.OwnRun(who);
             Item book = Enchants.CreateBook("sharpness");
             Vector3 at = pl.transform.position + pl.transform.forward * 2f;
             book.PlaceInWorld(at, true);

@@ -20,7 +20,7 @@ public class Part1DungeonTests
 
     /// <summary>A run of the plug-in's own, started the way its menu does: the character picked (unlocked for the
     /// pick), then HNRStart.Start with the campaign mode, and a few frames for the scene to load.</summary>
-    internal static void OwnRun(string who)
+    internal static ENT_Player OwnRun(string who)
     {
         Game.Boot();
         if (Dungeon.Active) Dungeon.World.Out(false);
@@ -33,6 +33,7 @@ public class Part1DungeonTests
         if (!had) HNRCharacters.UnlockedIds.Remove(who);
         Game.Run(5);
         Assert.True(HnrMachines.Run, "not the plug-in's own run");
+        return ENT_Player.playerObject;
     }
 
     [Fact]

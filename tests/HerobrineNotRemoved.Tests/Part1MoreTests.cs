@@ -7,22 +7,6 @@ using Xunit;
 
 public class Part1MoreTests
 {
-    /// <summary>A run of the plug-in's own as one of its characters, started the way its menu does.</summary>
-    static ENT_Player OwnRun(string who)
-    {
-        Game.Boot();
-        if (Dungeon.Active) Dungeon.World.Out(false);
-        var c = HNRCharacters.All.Find(x => x.id == who);
-        bool had = HNRCharacters.Unlocked(c);
-        HNRCharacters.Unlock(who);
-        HNRCharacters.Selected = c;
-        HNRStart.Start(CL_AssetManager.GetGamemodeAsset("Campaign", ""), HNRCharacters.Selected);
-        if (!had) HNRCharacters.UnlockedIds.Remove(who);
-        Game.Run(5);
-        Assert.True(HnrMachines.Run, "not the plug-in's own run");
-        return ENT_Player.playerObject;
-    }
-
     /// <summary>A target that writes down each blow it takes.</summary>
     class Dummy : MonoBehaviour, Damageable
     {
@@ -43,7 +27,7 @@ public class Part1MoreTests
     public void ASwingRightAfterAnotherIsWeakerAndTheToolKeepsItsDamage()
     {
         // Alex's iron sword: a tool (MCToolMelee) whose swing asks CombatFatigue how rested the arm is.
-        ENT_Player pl = OwnRun("alex");
+        ENT_Player pl = Part1DungeonTests.OwnRun("alex");
         string sword = MinerPickaxe.TierByMcId("iron_sword").obj.itemData.prefabName;
         int slot = Enumerable.Range(0, 9).First(i => MinerInv.Slots[i].Count > 0 && MinerInv.Slots[i][0].prefabName == sword);
         Game.Type("key Alpha" + (slot + 1));     // picked on the hotbar
@@ -106,7 +90,7 @@ public class Part1MoreTests
     /// <summary>Archie with his staff out, the spell chosen and the mana given, by console.</summary>
     static void StaffOut(ArchieSpell spell, int mana)
     {
-        OwnRun("archie");
+        Part1DungeonTests.OwnRun("archie");
         for (int i = 0; i < 60 && Abilities.Of(ENT_Player.playerObject)?.Cooling > 0f; i++) Game.Run(10);   // the ability key cools
         if (!ArchieStaff.Out) Game.Type("key " + HNRSettings.AbilityKey);
         Assert.True(ArchieStaff.Out);
@@ -173,7 +157,7 @@ public class Part1MoreTests
     [Fact]
     public void DereksSightShowsANearItemOnlyThroughAWall()
     {
-        OwnRun("derek");
+        Part1DungeonTests.OwnRun("derek");
         Transform cam = Camera.main.transform;
         var io = Object.Instantiate(CL_AssetManager.GetAssetGameObject("Item_Hammer", "")).GetComponent<Item_Object>();
         var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -195,7 +179,7 @@ public class Part1MoreTests
     [Fact]
     public void CuprumTurnsGreenStepByStepAfterABlow()
     {
-        OwnRun("cuprum");
+        Part1DungeonTests.OwnRun("cuprum");
         ENT_Player pl = ENT_Player.playerObject;
         pl.maxHealth = 100f; pl.health = 100f;
         Game.Run(300);                            // any turn still going ends
@@ -211,7 +195,7 @@ public class Part1MoreTests
     [Fact]
     public void AnAidingRunesTridentLetsDownARopeWhereItSticksAndDrawsItInWhenCalledHome()
     {
-        ENT_Player pl = OwnRun("drowned");
+        ENT_Player pl = Part1DungeonTests.OwnRun("drowned");
         Item trident = Inventory.instance.GetAllItems().First(i => i.prefabName == "Item_MinerSpear_Trident");
         Enchants.Add(trident, "aiding_runes");
         Game.Run(2);

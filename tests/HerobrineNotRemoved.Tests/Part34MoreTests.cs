@@ -7,21 +7,6 @@ using Xunit;
 
 public class Part34MoreTests
 {
-    /// <summary>A run of the plug-in's own as one of its characters (as Part1DungeonTests.OwnRun).</summary>
-    static void OwnRun(string who)
-    {
-        Game.Boot();
-        if (Dungeon.Active) Dungeon.World.Out(false);
-        var c = HNRCharacters.All.Find(x => x.id == who);
-        bool had = HNRCharacters.Unlocked(c);
-        HNRCharacters.Unlock(who);
-        HNRCharacters.Selected = c;
-        HNRStart.Start(CL_AssetManager.GetGamemodeAsset("Campaign", ""), HNRCharacters.Selected);
-        if (!had) HNRCharacters.UnlockedIds.Remove(who);
-        Game.Run(5);
-        Assert.True(HnrMachines.Run, "not the plug-in's own run");
-    }
-
     static HandItem_Food Food(string prefab) =>
         (HandItem_Food)CL_AssetManager.GetAssetGameObject(prefab, "").GetComponent<Item_Object>().itemData.handItemAsset;
 
@@ -37,7 +22,7 @@ public class Part34MoreTests
     [Fact]
     public void TheRhoAltarTakesAPileAtItsWorthInAModRun()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         var altar = new GameObject("RhoAltar").AddComponent<ENV_RhoAltar>();
         altar.sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
         Item_Object pile = MCItems.Spawn("iron_ingot", 9, Vector3.zero);
@@ -61,7 +46,7 @@ public class Part34MoreTests
     [Fact]
     public void AScarFadesAfterItsLifeWhileAHoleStaysUntilClosed()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
         floor.transform.position = new Vector3(0, -0.5f, 500);
         floor.transform.localScale = new Vector3(20, 1, 20);
@@ -81,7 +66,7 @@ public class Part34MoreTests
     [Fact]
     public void TheGripFliesBackIntoTheHandAndShowsItAgain()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         ENT_Player.Hand hand = ENT_Player.playerObject.hands[0];
         PickaxeGripHand grip = PickaxeGripHand.Create(hand, new GameObject("hold").transform);
         Assert.NotNull(grip);
@@ -113,7 +98,7 @@ public class Part34MoreTests
     [Fact]
     public void TheGiftLampFadesOutAndLeavesTheEndsLamps()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         var lamp = new GameObject("gift").AddComponent<CL_Lamp>();
         lamp.intensity = 4f;
         EndDimension.Lamps.Add(lamp);
@@ -131,7 +116,7 @@ public class Part34MoreTests
     [Fact]
     public void WoodenPropsKilledInAModRunDropOakPlanksAboutHalfTheTime()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         var pile = new GameObject("woodpile");
         for (int i = 0; i < 24; i++)
         {
@@ -153,7 +138,7 @@ public class Part34MoreTests
     [Fact]
     public void AZombieSpawnsAndDiesOfItsHurt()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         MCMob zombie = MCMob.Spawn(MCMob.Kind.Zombie, new Vector3(0, 0, 30), 1);
         Assert.NotNull(zombie);
         Assert.Matches(@"\[mobs\] a Zombie at .* \(\d+ alive\)", Game.Log);
@@ -166,7 +151,7 @@ public class Part34MoreTests
     [Fact]
     public void WalkingAwayFromTheRoachTraderWithAnUnpaidThingIsTheft()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         var saved = typeof(HNRCharacters).GetProperty("Data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
         ((System.Collections.Generic.List<string>)saved.GetType().GetField("achievements").GetValue(saved)).Remove("bazaar_thief");
         ENT_Player pl = ENT_Player.playerObject;
@@ -191,7 +176,7 @@ public class Part34MoreTests
         Game.Boot();
         bool twisted = HNRCharacters.Twisted;
         HNRCharacters.Twisted = true;
-        try { OwnRun("thing"); }
+        try { Part1DungeonTests.OwnRun("thing"); }
         finally { HNRCharacters.Twisted = twisted; }
         Game.Run(5);
         Assert.True(ThingArms.Built);
@@ -205,7 +190,7 @@ public class Part34MoreTests
     [Fact]
     public void TheKingsMusicWithoutItsFilesSaysItIsMissing()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         var body = new GameObject("King");
         body.SetActive(false);
         var king = body.AddComponent<YellowKing>();
@@ -218,7 +203,7 @@ public class Part34MoreTests
     [Fact]
     public void AShotFromTheBrianKillerEndsHerobrineOutright()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         CL_GameManager.SetGameFlag("hnr-herobrine-gone", false, "", false, false);
         Game.Type("spawnentity Denizen_Herobrine");
         Herobrine h = HerobrineManager.All.Single();
@@ -241,7 +226,7 @@ public class Part34MoreTests
     [Fact]
     public void BobRollsForHisSongEveryThirtySeconds()
     {
-        OwnRun("popbob");
+        Part1DungeonTests.OwnRun("popbob");
         Assert.Equal("popbob", HNRCharacters.IdOf(ENT_Player.playerObject));
         string said = Game.Run(60 * 62);
         Assert.Matches(@"\[popbob\] the thirty seconds' chance: (he sings|not this time)", said);

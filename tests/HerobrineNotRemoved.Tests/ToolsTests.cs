@@ -7,21 +7,6 @@ using Xunit;
 
 public class ToolsTests
 {
-    /// <summary>A run of the plug-in's own as one of its characters (as Part1DungeonTests.OwnRun does).</summary>
-    static void OwnRun(string who)
-    {
-        Game.Boot();
-        if (Dungeon.Active) Dungeon.World.Out(false);
-        var c = HNRCharacters.All.Find(x => x.id == who);
-        bool had = HNRCharacters.Unlocked(c);
-        HNRCharacters.Unlock(who);
-        HNRCharacters.Selected = c;
-        HNRStart.Start(CL_AssetManager.GetGamemodeAsset("Campaign", ""), HNRCharacters.Selected);
-        if (!had) HNRCharacters.UnlockedIds.Remove(who);
-        Game.Run(5);
-        Assert.True(HnrMachines.Run, "not the plug-in's own run");
-    }
-
     static string[] Carried() => Inventory.instance.GetAllItems().Select(i => i.prefabName).ToArray();
 
     /// <summary>The first carried item of a prefab, picked on the hotbar with its number key, so it is in the
@@ -63,7 +48,7 @@ public class ToolsTests
     [Fact]
     public void APickaxeWearsOnAWallAndBitesIntoItOnAChargedSwing()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Item pick = Hold("Item_MinerPickaxe");
         GameObject wall = WallAhead();
         try
@@ -101,7 +86,7 @@ public class ToolsTests
     static string Run(string who)
     {
         int from = Game.Log.Length;
-        OwnRun(who);
+        Part1DungeonTests.OwnRun(who);
         return Game.Log.Substring(from);
     }
 
@@ -123,7 +108,7 @@ public class ToolsTests
     [Fact]
     public void TheDrownedsTridentSticksInAWallAndFliesHomeWhenLeftFarBehind()
     {
-        OwnRun("drowned");
+        Part1DungeonTests.OwnRun("drowned");
         Item trident = Hold("Item_MinerSpear_Trident");
         GameObject wall = WallAhead();
         ENT_Player pl = ENT_Player.GetPlayer();
@@ -149,7 +134,7 @@ public class ToolsTests
     [Fact]
     public void TheDrownedIsGivenANewTridentWhenHisIsNowhere()
     {
-        OwnRun("drowned");
+        Part1DungeonTests.OwnRun("drowned");
         Item trident = Inventory.instance.GetAllItems().First(i => i.prefabName == "Item_MinerSpear_Trident");
         trident.Destroy(true);
         Assert.DoesNotContain("Item_MinerSpear_Trident", Carried());
@@ -160,7 +145,7 @@ public class ToolsTests
     [Fact]
     public void ADiscComesBackToTheHandFromTheOpenAndOffAWallWornByHalfAUse()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Inventory.instance.AddItemToInventoryCenter(MCItems.Create("iron_disc"));
         Hold("Item_MinerDisc_Iron");
         // Out of the hand and in flight...
@@ -200,7 +185,7 @@ public class ToolsTests
     [Fact]
     public void AThrownSpearSticksAsAHandholdAndComesLooseIntoTheHandWhenHeldThreeSeconds()
     {
-        OwnRun("steve");
+        Part1DungeonTests.OwnRun("steve");
         Inventory.instance.AddItemToInventoryCenter(MCItems.Create("iron_spear"));
         Hold("Item_MinerSpear_Iron");
         GameObject wall = WallAhead();
