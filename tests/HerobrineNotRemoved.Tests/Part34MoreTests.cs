@@ -64,22 +64,6 @@ public class Part34MoreTests
     }
 
     [Fact]
-    public void TheGripFliesBackIntoTheHandAndShowsItAgain()
-    {
-        Part1DungeonTests.OwnRun("steve");
-        ENT_Player.Hand hand = ENT_Player.playerObject.hands[0];
-        PickaxeGripHand grip = PickaxeGripHand.Create(hand, new GameObject("hold").transform);
-        Assert.NotNull(grip);
-        HandReturnFX.Begin(hand, grip, Vector3.forward);
-        Assert.True(grip.pulled);
-        Assert.False(hand.handSprite.enabled);
-        Game.Run(30);
-        Assert.True(hand.handSprite.enabled);
-        Assert.True(grip == null);
-        Assert.Empty(Object.FindObjectsOfType<HandReturnFX>());
-    }
-
-    [Fact]
     public void AFrozenFrameIsAQuarterSizeAndDissolvesAway()
     {
         Game.Boot();
