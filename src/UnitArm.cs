@@ -698,9 +698,10 @@ internal static class UnitArm
             if (b == null || (!b.Pressed && !b.Up)) h.lockHand = false;
         }
         // The bite lasts only while the hand grips this arm's hold in GrabedPoor and the wall's
-        // transform still exists; anything else ends it as a yank.
+        // transform still exists; anything else ends it as a yank. A grab anywhere names no
+        // handhold: the hand's grip is on the hold's transform.
         if (h.interactState == ENT_Player.InteractType.GrabedPoor
-            && h.handhold == bite.hold && bite.surface != null)
+            && h.holdTarget == bite.hold.transform && bite.surface != null)
             return;
         EndBite(pl, h, yank: true);
     }
@@ -742,7 +743,7 @@ internal static class UnitArm
 
         // A hand still gripping this hold keeps it: switching it off under a live grip would drop
         // the player.
-        if (h != null && h.interactState == ENT_Player.InteractType.GrabedPoor && h.handhold == hold)
+        if (h != null && h.interactState == ENT_Player.InteractType.GrabedPoor && h.holdTarget == hold.transform)
             return;
 
         if (h != null)

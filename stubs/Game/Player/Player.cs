@@ -633,7 +633,8 @@ public class ENT_Player : GameEntity
         InputManager.ButtonInput button = InputManager.GetButton(h.fireButton);
         if (h.interactState != InteractType.None)
         {
-            if (!button.Pressed && h.interactState != InteractType.OPENABLE) h.DropHand(false);
+            // A grip is let go when its button comes up (a locked hand lets that moment pass).
+            if (button.Up && h.interactState != InteractType.OPENABLE) h.DropHand(false);
             return;
         }
         if (!CastPastPlayer(cam.transform.position, 0f, cam.transform.forward, GetInteractDistance(hand), interactMask, out RaycastHit hit)) return;

@@ -1,0 +1,34 @@
+// The characters' and places' jobs played as a player would: keys and mouse held and let go in a run of the
+// plug-in's own.
+using HerobrineNotRemoved;
+using UnityEngine;
+using Xunit;
+
+public class PlayCharactersTests
+{
+    [Fact]
+    public void UnitsBladeBitesIntoAWallAndHangsThereAfterTheButtonIsLetGo()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("unit");
+        Transform cam = pl.cam.transform;
+        var wall = new GameObject("PlayCharactersTests_Wall");
+        wall.transform.SetPositionAndRotation(cam.position + cam.forward * 1.5f, cam.rotation);
+        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 0.2f);
+        try
+        {
+            EngineHost.PressKey(KeyCode.Mouse0);
+            Game.Run(60);
+            EngineHost.ReleaseKey(KeyCode.Mouse0);
+            Assert.Contains("[unit] the blade bit into PlayCharactersTests_Wall", Game.Run(10));
+            Assert.Equal(ENT_Player.InteractType.GrabedPoor, pl.hands[0].interactState);
+            Assert.NotNull(Object.FindObjectOfType<UnitArmWall>());
+            // A new press pulls the blade out.
+            EngineHost.PressKey(KeyCode.Mouse0);
+            Game.Run(3);
+            EngineHost.ReleaseKey(KeyCode.Mouse0);
+            Game.Run(2);
+            Assert.Equal(ENT_Player.InteractType.None, pl.hands[0].interactState);
+        }
+        finally { Object.Destroy(wall); }
+    }
+}
