@@ -31,4 +31,18 @@ public class PlayCharactersTests
         }
         finally { Object.Destroy(wall); }
     }
+
+    [Fact]
+    public void ABloodbugArchieKillsSendsFiveSoulsFlyingIntoHisVial()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("archie");
+        Game.Type("hnr-mana 10");
+        Game.Type("spawnentity Denizen_Bloodbug");
+        DEN_Bloodbug bug = Object.FindObjectOfType<DEN_Bloodbug>();
+        bug.Kill("melee", new Damageable.DamageInfo { amount = 100f, sourceEntity = pl });
+        Assert.NotNull(Object.FindObjectOfType<SoulFlight>());
+        Game.Run(180);
+        Assert.Equal(15f, ArchieMana.Value);
+        Assert.Null(Object.FindObjectOfType<SoulFlight>());
+    }
 }

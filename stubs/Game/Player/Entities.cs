@@ -208,6 +208,20 @@ public class Denizen : AIGameEntity
     {
         if (dead) return;
         base.Kill(type, damageInfo);
+        Remains();
+    }
+
+    /// <summary>Dead without GameEntity.Kill, as the roach and the bloodbug die in the game.</summary>
+    protected void DieOwnWay()
+    {
+        if (dead) return;
+        dead = true;
+        health = 0f;
+        Remains();
+    }
+
+    void Remains()
+    {
         if (killSplatter != null) UnityEngine.Object.Instantiate(killSplatter, transform.position, Quaternion.identity);
         if (destroyObject != null) UnityEngine.Object.Destroy(destroyObject);
     }
@@ -227,7 +241,7 @@ public class DEN_Roach : Denizen
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Kill(string type, Damageable.DamageInfo info)
     {
-        base.Kill(type, info);
+        DieOwnWay();
     }
 }
 
@@ -241,7 +255,7 @@ public class DEN_Bloodbug : Denizen
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Kill(string type, Damageable.DamageInfo damageInfo)
     {
-        base.Kill(type, damageInfo);
+        DieOwnWay();
     }
 }
 
