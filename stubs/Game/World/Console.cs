@@ -1,9 +1,11 @@
 // Stand-in for the host game's debug console: CommandConsole. Commands are added by name (the game's own from
 // CL_GameManager.InitializeCommands, the plug-in's from its patches); Submit runs one typed line, either such a
-// command or one of the few a player needs to move through the game here (scene, play, key, wait, quit, help).
+// command or one of the few a player needs to move through the game here (scene, play, key, click, mouse, hold,
+// release, wait, quit, help).
 // Log prints to standard output.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -72,6 +74,7 @@ public class CommandConsole : MonoBehaviour
     /// <summary>
     /// Runs one typed line. Returns false once "quit" has been typed (the host's loop then ends).
     /// The game's own: scene &lt;name&gt;, play [gamemode], continue [gamemode] (its session save), key &lt;KeyCode&gt;,
+    /// click &lt;x&gt; &lt;y&gt; and mouse &lt;x&gt; &lt;y&gt; (GUI pixels from the top left), hold/release &lt;KeyCode&gt;,
     /// wait &lt;frames&gt;, quit, help.
     /// </summary>
     public static bool Submit(string line)
@@ -118,6 +121,25 @@ public class CommandConsole : MonoBehaviour
                 EngineHost.ReleaseKey(key);
                 EngineHost.Step();
                 return true;
+            case "click":
+            case "mouse":
+                if (args.Length < 2 || !float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                    || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+                { Log(name + " <x> <y>   GUI pixels from the top left of the " + Screen.width + "x" + Screen.height + " screen"); return true; }
+                // The engine's mouse position counts from the bottom left.
+                EngineHost.MoveMouse(new Vector2(x, Screen.height - y));
+                if (name == "mouse") return true;
+                // The left button goes down for one frame and comes up in the next.
+                EngineHost.Click(0);
+                EngineHost.Step();
+                EngineHost.Step();
+                return true;
+            case "hold":
+            case "release":
+                if (args.Length == 0 || !Enum.TryParse(args[0], true, out KeyCode k)) { Log(name + " <KeyCode>   e.g. W, Space, Mouse0, Mouse1"); return true; }
+                if (name == "hold") EngineHost.PressKey(k);
+                else EngineHost.ReleaseKey(k);
+                return true;
             case "wait":
                 int frames = args.Length > 0 && int.TryParse(args[0], out int n) ? n : 1;
                 EngineHost.Run(Math.Max(0, frames));
@@ -127,7 +149,8 @@ public class CommandConsole : MonoBehaviour
                 GameHost.Quit();
                 return true;
             case "help":
-                Log("game: scene <name>, play [gamemode], continue [gamemode], key <KeyCode>, wait <frames>, quit");
+                Log("game: scene <name>, play [gamemode], continue [gamemode], key <KeyCode>, click <x> <y>, mouse <x> <y>, "
+                    + "hold <KeyCode>, release <KeyCode>, wait <frames>, quit");
                 Log("commands: " + string.Join(", ", GetCommandNames()));
                 return true;
         }

@@ -87,6 +87,7 @@ public class CL_GameManager : MonoBehaviour
         foreach (GameEntity e in gameEntityPrefabs)
             if (e != null) entityPrefabDictionary[e.name.ToLower()] = e;
         CommandConsole.AddCommand("spawnentity", SpawnEntity, true);
+        CommandConsole.AddCommand("spawnitem", SpawnItem, true);
         CommandConsole.AddCommand("setflag", args =>
         {
             if (args.Length == 0) { CommandConsole.Log("setflag <name> [data]"); return; }
@@ -291,6 +292,49 @@ public class CL_GameManager : MonoBehaviour
                 Instantiate(prefab.gameObject, pos, Quaternion.identity);
             }
             CommandConsole.Log("Spawned " + count + " " + name);
+        }
+    }
+
+    /// <summary>spawnitem &lt;prefab&gt; [count]: the item from the asset databases, dropped at the player's feet and,
+    /// once it lies there, picked up into a free hand; what no hand takes stays at the feet.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void SpawnItem(string[] args)
+    {
+        if (args == null || args.Length == 0) { CommandConsole.Log("spawnitem <prefab> [count]"); return; }
+        GameObject prefab = CL_AssetManager.GetAssetGameObject(args[0]);
+        Item_Object asset = prefab != null ? prefab.GetComponent<Item_Object>() : null;
+        if (asset == null) { CommandConsole.Log("No item named " + args[0]); return; }
+        int count = args.Length > 1 && int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : 1;
+        Vector3 feet = localPlayer != null ? localPlayer.transform.position : Vector3.zero;
+        var spawned = new List<Item_Object>();
+        for (int i = 0; i < count; i++)
+        {
+            Item_Object io = Instantiate(asset, feet, Quaternion.identity);
+            io.gameObject.name = prefab.name;
+            spawned.Add(io);
+        }
+        CommandConsole.Log("Spawned " + count + " " + prefab.name);
+        StartCoroutine(PickUp(spawned));
+    }
+
+    /// <summary>From the next frame (each item's Start has run), one item a frame into a free hand.</summary>
+    IEnumerator PickUp(List<Item_Object> items)
+    {
+        foreach (Item_Object io in items)
+        {
+            yield return null;
+            if (io == null || localPlayer == null || localPlayer.hands == null || !io.CanPickup()) continue;
+            foreach (ENT_Player.Hand h in localPlayer.hands)
+            {
+                if (h.inventoryHand == null || h.inventoryHand.currentItem != null) continue;
+                Item it = io.itemData;
+                io.Interact(new Clickable.InteractionInfo { player = localPlayer, hand = h });
+                // The inventory may move it on: where it is is told a frame later.
+                yield return null;
+                ENT_Player.Hand holding = Array.Find(localPlayer.hands, g => g.inventoryHand != null && g.inventoryHand.currentItem == it);
+                CommandConsole.Log(it.itemName + (holding == null ? " picked up" : holding.id == 0 ? " in the left hand" : " in the right hand"));
+                break;
+            }
         }
     }
 
