@@ -230,10 +230,17 @@ public class CL_GameManager : MonoBehaviour
 
     public static bool IsIronKnuckle() => gamemode != null && gamemode.ironKnuckle;
 
-    /// <summary>Runs a state change the pause screen asks for: "restart" starts the gamemode over.</summary>
+    /// <summary>Runs a state change the pause screen asks for: "restart" starts the gamemode over, unpaused, from a
+    /// fresh session in a new load of its scene.</summary>
     public static void ChangeState(string state)
     {
-        if (state == "restart" && gamemode != null) gamemode.StartFreshGamemode();
+        if (state == "restart" && gamemode != null)
+        {
+            CL_SaveManager.loadSessionSaveOnLoad = false;
+            if (gMan == null) { gamemode.StartFreshGamemode(); return; }
+            gMan.UnPause();
+            gMan.LoadScene(gamemode.gamemodeScene, false);
+        }
         else if (state == "menu") SceneManager.LoadScene("Main-Menu");
     }
 
