@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
@@ -15,5 +16,35 @@ public class StartTests
         GameObject root = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Single(g => g.name == "HerobrineNotRemoved");
         Assert.Equal(9, root.GetComponents<MonoBehaviour>().Length);
         Assert.DoesNotContain("PATCH FALHOU", Game.Log);
+    }
+
+    [Fact]
+    public void ARunIsBegunFromTheMainMenuByClicksAloneAndThePauseScreensRestartStartsItOver()
+    {
+        Game.Boot();
+        // Steve picked and no Campaign save (which would ask first whether to keep it).
+        HNRCharacters.Selected = HNRCharacters.All.Find(c => c.id == "steve");
+        string save = Path.Combine(Application.persistentDataPath, "Sessions", "campaign-save.session");
+        if (File.Exists(save)) File.Delete(save);
+        Game.Type("scene Main-Menu");
+        Game.Run(30);
+        string said = "";
+        // The grass cube, New World, the Campaign row, Next, Start.
+        foreach (string at in new[] { "1776 134", "960 584", "960 220", "640 912", "640 1000" })
+            said += Game.Type("click " + at) + Game.Run(30);
+        Assert.Contains("[hnr] new world: Campaign as Steve", said);
+        Assert.True(HnrMachines.Run, said);
+        Assert.Equal("Game-Main", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+        // The game's spawnitem finds the plug-in's item, and the plug-in's inventory takes it into the free hand.
+        Game.Type("spawnitem Item_MinerDisc_Copper");
+        Assert.Contains("Copper Disc (14.5) in the left hand", Game.Run(2));
+
+        // Escape, Restart, Yes: the same run over, unpaused.
+        Game.Type("key Escape");
+        said = Game.Run(30) + Game.Type("click 748 692") + Game.Run(30) + Game.Type("click 640 604") + Game.Run(30);
+        Assert.Contains("[hnr] Campaign again, as Steve", said);
+        Assert.False(CL_GameManager.gMan.isPaused);
+        Assert.True(HnrMachines.Run);
     }
 }
