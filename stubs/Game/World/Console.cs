@@ -140,6 +140,11 @@ public class CommandConsole : MonoBehaviour
                 if (name == "hold") EngineHost.PressKey(k);
                 else EngineHost.ReleaseKey(k);
                 return true;
+            case "scroll":
+                // The mouse wheel turned for the next frame: up positive, down negative.
+                if (args.Length == 0 || !float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float turn)) { Log("scroll <steps>   up positive, down negative"); return true; }
+                EngineHost.Scroll(new Vector2(0f, turn));
+                return true;
             case "wait":
                 int frames = args.Length > 0 && int.TryParse(args[0], out int n) ? n : 1;
                 EngineHost.Run(Math.Max(0, frames));
@@ -149,7 +154,7 @@ public class CommandConsole : MonoBehaviour
                 GameHost.Quit();
                 return true;
             case "help":
-                Log("game: scene <name>, play [gamemode], continue [gamemode], key <KeyCode>, click <x> <y>, mouse <x> <y>, "
+                Log("game: scene <name>, play [gamemode], continue [gamemode], key <KeyCode>, click <x> <y>, mouse <x> <y>, scroll <steps>, "
                     + "hold <KeyCode>, release <KeyCode>, wait <frames>, quit");
                 Log("commands: " + string.Join(", ", GetCommandNames()));
                 return true;
