@@ -81,6 +81,8 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static Vector3 mousePosition => s_MousePosition;
+        /// <summary>How far the mouse moved since the last frame, in screen pixels (for the GUI's drag events).</summary>
+        internal static Vector2 mouseDelta => s_MouseDelta;
         public static Vector2 mouseScrollDelta => s_Scroll;
 
         public static string inputString

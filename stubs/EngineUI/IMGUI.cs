@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine's immediate-mode GUI: GUI (color, depth, matrix, DrawTexture, clips and groups),
 // GUIUtility, ScaleMode, Event and EventType, Font. State set is kept and read back; nothing is drawn.
 // Event.current is a Repaint event; Event.TakeFrameEvents gives the host the frame's OnGUI passes: this frame's
-// input (keys and mouse buttons down/up, scroll, from Input, and any queued with Event.Enqueue), then a Repaint.
+// input (keys and mouse buttons down/up, a drag while a button is held and the mouse moves, scroll, from Input, and
+// any queued with Event.Enqueue), then a Repaint.
 using System;
 using System.Collections.Generic;
 
@@ -71,12 +72,21 @@ namespace UnityEngine
             bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
             bool cmd = Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand);
             var r = new List<Event>();
+            Vector2 d = Input.mouseDelta;
+            var moved = new Vector2(d.x, -d.y);
+            bool dragged = false;
             foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
             {
                 if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6)
                 {
                     int b = k - KeyCode.Mouse0;
                     if (Input.GetKeyDown(k)) r.Add(new Event { type = EventType.MouseDown, button = b, mousePosition = mouse, control = ctrl, command = cmd });
+                    // One drag a frame, for the first button held down from an earlier frame.
+                    else if (!dragged && Input.GetKey(k) && moved != Vector2.zero)
+                    {
+                        dragged = true;
+                        r.Add(new Event { type = EventType.MouseDrag, button = b, mousePosition = mouse, delta = moved, control = ctrl, command = cmd });
+                    }
                     if (Input.GetKeyUp(k)) r.Add(new Event { type = EventType.MouseUp, button = b, mousePosition = mouse, control = ctrl, command = cmd });
                     continue;
                 }

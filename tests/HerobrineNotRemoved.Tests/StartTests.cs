@@ -47,4 +47,18 @@ public class StartTests
         Assert.False(CL_GameManager.gMan.isPaused);
         Assert.True(HnrMachines.Run);
     }
+
+    [Fact]
+    public void ThePauseScreensVoicesSliderFollowsTheMouseDraggedWithTheButtonHeld()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        // Escape, Options, Music & Sounds, then the button held down on the slider's left end and dragged right.
+        foreach (string line in new[] { "key Escape", "wait 20", "click 748 436", "wait 20", "click 640 296", "wait 20", "mouse 400 196", "hold Mouse0" })
+            Game.Type(line);
+        float was = HNRSettings.VoiceVolume;
+        Game.Type("mouse 700 196");
+        Game.Type("release Mouse0");
+        Assert.True(was < 0.2f && HNRSettings.VoiceVolume > 0.5f, was + " -> " + HNRSettings.VoiceVolume);
+        Game.Type("key Escape");
+    }
 }
