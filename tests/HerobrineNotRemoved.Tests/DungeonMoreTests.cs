@@ -1,5 +1,5 @@
 // More of the dungeon's inner jobs (maps 1 and 2): mining and placing with the mouse, furnaces (live and caught up
-// on the island), falling gravel, fire, the block sounds' fallback, creakings and the End ring's boss, driven through
+// on the island), falling gravel, fire, a block's generic sound, creakings and the End ring's boss, driven through
 // `hnr-dungeon` in a run of the plug-in's own, frames and EngineHost input; reflection only to set up or observe.
 using System.Collections;
 using System.Linq;
@@ -233,14 +233,12 @@ public class DungeonMoreTests
     }
 
     [Fact]
-    public void WithoutTheBlockSoundTableTheGenericSoundsStandIn()
+    public void ABlockTheSoundTableDoesNotNameHasTheGenericSound()
     {
         DungeonWorld w = Inside();
         try
         {
-            string path = System.IO.Path.Combine(MCData.Dir, "block_sounds.json");
-            Assert.False(System.IO.File.Exists(path), "the assets carry no block sound table");
-            Assert.Contains("[dungeon] block sounds: no " + path, Game.Log);
+            Assert.Matches(@"\[dungeon\] block sounds: [1-9]\d* blocks, ", Game.Log);
             OutOfTheCore(w);
             Vector3Int c = StoneBeside(w, 1, "tuff");
             MinerInv.Selected = System.Array.FindIndex(MinerInv.Slots, s => s.Count == 0);
@@ -248,7 +246,7 @@ public class DungeonMoreTests
             EngineHost.PressKey(KeyCode.Mouse0);
             Game.Run(30);
             EngineHost.ReleaseKey(KeyCode.Mouse0);
-            Assert.Contains("[dungeon] no Minecraft sound for tuff (0 blocks known): the generic one", Game.Log);
+            Assert.Matches(@"\[dungeon\] no Minecraft sound for tuff \([1-9]\d* blocks known\): the generic one", Game.Log);
         }
         finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
     }

@@ -235,19 +235,21 @@ public class Part5Tests
     }
 
     [Fact]
-    public void KingWithoutHisArtSaysSo()
+    public void KingIsBuiltFromHisArtAndGoesOnTheNextCall()
     {
         StartAs("steve");
-        Assert.Contains("His art is missing.", Game.Type("hnr-king"));
-        Assert.Contains("[king] art:", Game.Log);
+        Assert.Contains("He is waiting", Game.Type("hnr-king"));
+        Game.Run(2);
+        Assert.Contains("[king] built: ", Game.Log);
+        Assert.Contains("He is gone. For now.", Game.Type("hnr-king"));
         Assert.Contains("His attention is on you.", Game.Type("hnr-king now"));
     }
 
     [Fact]
-    public void WBonesWithoutASpotHasNoPlace()
+    public void WBonesIsPinnedAtHisSpot()
     {
         StartAs("steve");
-        Assert.Contains("no place set for him (spot.json)", Game.Type("hnr-wbones"));
+        Assert.Contains("W. Bones pinned at his place", Game.Type("hnr-wbones"));
     }
 
     [Fact]
