@@ -1,0 +1,49 @@
+// The jobs that stopped for want of a data file in assets/: each run from the console in a run, with the file it
+// reads shipped in its plainest form.
+using System.Linq;
+using HerobrineNotRemoved;
+using UnityEngine;
+using Xunit;
+
+public class AssetsTests
+{
+    [Fact]
+    public void ARunsStartSpeaksItsVoiceLine()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("[voicelines] miner: run_start", Game.Run(200));
+    }
+
+    [Fact]
+    public void AHexIsMadeFromHisModel()
+    {
+        Part1DungeonTests.PlainRun();
+        Assert.Contains("Hex.", Game.Type("hnr-hex"));
+        Assert.Contains("[hex] model: 4 bones", Game.Log);
+    }
+
+    [Fact]
+    public void UnitSitsInHisRoom()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("[unitroom] he sits on the far island", Game.Type("hnr-unitroom") + Game.Run(30));
+    }
+
+    [Fact]
+    public void TheEndPillarHasABodyAndTheCreakingWalks()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Game.Type("hnr-dungeon");
+        try
+        {
+            Assert.Contains("Summoned new End Pillar", Game.Type("hnr-summon end_pillar"));
+            Assert.Contains("Summoned new Creaking", Game.Type("hnr-summon creaking"));
+            Game.Run(60);
+            Transform[] all = Object.FindObjectsOfType<Transform>(true);
+            Assert.Contains(all, t => t.name == "torso" && t.parent?.parent?.name == "Mob_end_pillar");
+            Transform leg = all.First(t => t.name == "right_leg" && t.parent?.parent?.name == "Mob_creaking");
+            Assert.NotEqual(Quaternion.identity, leg.localRotation);
+        }
+        finally { Dungeon.World?.Out(false); }
+    }
+}
