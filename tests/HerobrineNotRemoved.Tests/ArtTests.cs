@@ -1,0 +1,44 @@
+// Jobs that stop without a file of assets/: each run through the plug-in's own code, past the line where it stopped.
+using System.Linq;
+using HerobrineNotRemoved;
+using Xunit;
+
+public class ArtTests
+{
+    static string Since(int from) => Game.Log.Substring(from);
+
+    /// <summary>Puts the item in the main hand's slot and lets the inventory hand it over.</summary>
+    static void Hold(Item it)
+    {
+        int slot = MinerInv.SlotOfHand(MinerInv.MainId);
+        MinerInv.Rebuild();
+        foreach (Item was in MinerInv.Slots[slot].ToList()) MinerInv.Discard(was);
+        MinerInv.Slots[slot].Add(it);
+        MinerInv.RetagAll();
+        MinerInv.Sync();
+        Game.Run(5);
+        Assert.True(MinerInv.HandHolding(it) >= 0, "not in a hand: " + Game.Log.Substring(Game.Log.Length - 3000));
+    }
+
+    [Fact]
+    public void AHeldBlockAndTheWithersCommandBlockAreStagedFromTheirArt()
+    {
+        Part1DungeonTests.OwnRun("admin");
+        int from = Game.Log.Length;
+        Hold(MCItems.Create("crafting_table", 1));
+        Assert.DoesNotContain("Exception", Since(from));
+        Assert.Contains("the Wither's command block given", Game.Type("hnr-lorlador-cmd"));
+        from = Game.Log.Length;
+        Hold(LorladorOp.Obj.itemData.GetClone(null));
+        Assert.DoesNotContain("Exception", Since(from));
+    }
+
+    [Fact]
+    public void AWitherSkullIsLaidAtItsSpotWhenTheLevelIsFirstSeen()
+    {
+        int from = Game.Log.Length;
+        Part1DungeonTests.OwnRun("steve");
+        Game.Run(120);
+        Assert.Contains("[witherskull] safe area: laid at", Since(from));
+    }
+}
