@@ -17,7 +17,7 @@ public class ArtTests
         MinerInv.RetagAll();
         MinerInv.Sync();
         Game.Run(5);
-        Assert.True(MinerInv.HandHolding(it) >= 0, "not in a hand: " + Game.Log.Substring(Game.Log.Length - 3000));
+        Assert.True(MinerInv.HandHolding(it) >= 0, "not in a hand");
     }
 
     [Fact]
