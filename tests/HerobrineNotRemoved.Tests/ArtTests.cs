@@ -41,4 +41,15 @@ public class ArtTests
         Game.Run(120);
         Assert.Contains("[witherskull] safe area: laid at", Since(from));
     }
+
+    [Fact]
+    public void TheRedPearlAndTheEyeBuildTheirOverlayInTheHand()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        foreach (Item it in new[] { EnderPearl.Obj.itemData.GetClone(null, false), EnderEye.Make() })
+        {
+            Hold(it);
+            Assert.Contains(it.GetHandItem().GetComponentsInChildren<UnityEngine.Transform>(true), t => t.name == "RedPearl");
+        }
+    }
 }

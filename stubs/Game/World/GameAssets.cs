@@ -47,7 +47,9 @@ public static class GameAssets
         HandItem_Piton piton = Hand<HandItem_Piton>("Item_Hands_Piton");
         piton.pitonWorldObject = pitonHold;
         Item("Item_Piton", "Piton", 3, new[] { "piton", "tool" }, piton);
-        Item("Item_BlinkEye", "Blink Eye", 20, new[] { "artifact", "blinkeye" }, Hand<HandItem_BlinkEye>("Item_Hands_BlinkEye"));
+        HandItem_BlinkEye blink = Hand<HandItem_BlinkEye>("Item_Hands_BlinkEye");
+        blink.eyeSprite = Child(blink.gameObject, "Eye").AddComponent<SpriteRenderer>();
+        Item("Item_BlinkEye", "Blink Eye", 20, new[] { "artifact", "blinkeye" }, blink);
         HandItem flashlight = Hand<HandItem>("Item_Hands_Flashlight");
         Child(flashlight.gameObject, "FX_Flare").AddComponent<Light>();
         Item("Item_Flashlight", "Flashlight", 5, new[] { "flashlight", "tool", "light" }, flashlight);
