@@ -52,4 +52,16 @@ public class ArtTests
             Assert.Contains(it.GetHandItem().GetComponentsInChildren<UnityEngine.Transform>(true), t => t.name == "RedPearl");
         }
     }
+
+    [Fact]
+    public void OxidesPaperGivenAtTheBazaarForgesCuprumsGolemFromItsFile()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("Into a bazaar's void.", Game.Type("hnr-bazaar"));
+        Item_Object paper = UnityEngine.Object.Instantiate(CuprumUnlock.Obj);
+        UnityEngine.Object.FindObjectOfType<TestificateShop>().forge.Given(paper);
+        Game.Run(900);
+        CuprumGolem golem = UnityEngine.Object.FindObjectOfType<CuprumGolem>();
+        Assert.NotNull(golem.transform.Find("head")?.GetComponent<UnityEngine.MeshFilter>());
+    }
 }
