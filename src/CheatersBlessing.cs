@@ -76,7 +76,6 @@ namespace HerobrineNotRemoved
 
         internal static void Tick(ENT_Player pl) {
             if (!Mine(pl)) return;
-            MCEffects.Grant(EffectOf(HNRCharacters.IdOf(pl)));   // shown with his effects; a new game clears it
             float now = TrollClock.Now;
             // A deadline more than JumpMax ahead is also redrawn, so the next jump is never
             // further away than JumpMax.

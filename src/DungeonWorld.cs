@@ -76,7 +76,7 @@ namespace HerobrineNotRemoved
 		private int wasPixelLights;
 		private GameObject hud;
 		/// <summary>
-		/// This is resolved once by reflection on a private field name. If HudHandler has no field
+		/// This is resolved once by reflection on a private field name. If ENT_Player has no field
 		/// called "paused", the lookup yields null.
 		/// </summary>
 		private static readonly FieldInfo PausedField = AccessTools.Field(typeof(ENT_Player), "paused");

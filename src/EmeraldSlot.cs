@@ -12,7 +12,7 @@ using UnityEngine.UI;
 namespace HerobrineNotRemoved
 {
     /// <summary>The counter's emerald slot: a vending machine slot carrying the tag of the emerald's
-    /// menu action, that plays an insert sound and logs what it was fed.</summary>
+    /// deposit module, that plays an insert sound and logs what it was fed.</summary>
     public class EmeraldSlot : MonoBehaviour
     {
         /// <summary>
@@ -79,7 +79,7 @@ namespace HerobrineNotRemoved
             var box = go.AddComponent<BoxCollider>();
             box.center = new Vector3(0.25f, 0.5f, -0.02f) * C;
             box.size = new Vector3(0.5f, 1f, 0.04f) * C;
-            // The slot accepts only items whose menu action carries this tag, which ties it to
+            // The slot accepts only items whose deposit module carries this tag, which ties it to
             // emeralds.
             go.AddComponent<ObjectTagger>().tags = new List<string> { tag };
             var vm = go.AddComponent<ENV_VendingMachine_Slot>();
@@ -92,14 +92,14 @@ namespace HerobrineNotRemoved
             return slot;
         }
 
-        // The interaction tag of the emerald's menu-action module.
+        // The interaction tag of the deposit module the emerald carries (copied from the roach deposit).
         private static string DepositTag()
         {
             // Any missing link in the chain yields null, which Make treats as no slot.
             var mods = Emeralds.Emerald?.itemData?.handItemAsset?.interactionModules;
             if (mods != null)
                 foreach (var m in mods)
-                    if (m != null && m.interactionType == Item_InteractionModule.InteractionType.OnMenuAction)
+                    if (m != null && m.interactionType == Item_InteractionModule.InteractionType.Deposit)
                         return m.interactionTag;
             return null;
         }

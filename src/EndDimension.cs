@@ -516,7 +516,7 @@ namespace HerobrineNotRemoved
             return lamp;
         }
 
-        // The trident at the very bottom of the island, pointing up into it, and its violet light.
+        // The trident at the very bottom of the island, pointing up into it, its violet light, and a drowned on it.
         static void Gift()
         {
             try
@@ -547,6 +547,7 @@ namespace HerobrineNotRemoved
                 Lamps.Add(lamp);
                 GiftLamp = lamp;
                 spear.AddComponent<SeaGift>().lamp = lamp;
+                ImpaledDrowned.Hang(spear, climbPart, Vector3.up, Vector3.forward);
                 Plugin.Log.LogInfo($"[end] a trident under the island at {under}");
             }
             catch (Exception e) { Plugin.Log.LogWarning("[end] the trident: " + e.Message); }

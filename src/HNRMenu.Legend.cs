@@ -91,9 +91,10 @@ namespace HerobrineNotRemoved {
             if (legend == null) legend = LegendLines();
             // The title's height-to-width ratio, or 0.31 if it did not load.
             float titleH = title != null ? (float)title.height / title.width : 0.31f;
-            // The total scroll distance: the start below the screen, the title, a gap, and 12 px
-            // per line.
-            float length = H + 50f + 256f * titleH + 40f + legend.Count * 12f;
+            // The total scroll distance: the start below the screen, the title, a gap, 12 px per
+            // line, and 21 px more, so the last line gets past the 20 px above the top where the
+            // page returns.
+            float length = H + 50f + 256f * titleH + 40f + legend.Count * 12f + 21f;
             if (e.type == EventType.ScrollWheel) {
                 legendTarget = Mathf.Clamp(legendTarget + e.delta.y * 12f, 0f, length);
                 e.Use();

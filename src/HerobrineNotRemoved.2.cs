@@ -117,9 +117,6 @@ namespace HerobrineNotRemoved
         // when it hits.
         const float SingEvery = 30f, SingChance = 0.25f;
         static float nextSing;
-        // his own clock for the song: it runs by the step the inventory's Update passes, so it
-        // stands still while a dungeon run is paused
-        static float songClock;
         static bool preloaded;
 
         internal static void Sing(ENT_Player pl)
@@ -166,7 +163,6 @@ namespace HerobrineNotRemoved
         {
             ENT_Player pl = ENT_Player.playerObject;
             if (pl == null || pl.dead) return;
-            songClock += step;
             if (HNRCharacters.IdOf(pl) == Id)
             {
                 BobHearts.Tick(pl);
@@ -177,10 +173,10 @@ namespace HerobrineNotRemoved
                         Plugin.Instance.StartCoroutine(VoiceLines.Preload(song));
                 }
                 // his own song: a one-in-four roll every thirty seconds
-                if (nextSing <= 0f) nextSing = songClock + SingEvery;
-                else if (songClock >= nextSing)
+                if (nextSing <= 0f) nextSing = Time.time + SingEvery;
+                else if (Time.time >= nextSing)
                 {
-                    nextSing = songClock + SingEvery;
+                    nextSing = Time.time + SingEvery;
                     bool sing = UnityEngine.Random.value < SingChance;
                     Plugin.Log.LogInfo("[popbob] the thirty seconds' chance: "
                         + (sing ? "he sings" : "not this time"));

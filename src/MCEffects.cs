@@ -200,10 +200,11 @@ namespace HerobrineNotRemoved
 			if (id == "admin" && LorladorOp.On)
 				list = LorladorOp.Effects;
 
-			// granted effects join the character's own, rebuilt only when either changes
+			// granted effects join the character's own, rebuilt only when either changes; the run's
+			// own (Hardcore, the wither sickness, the golden sign, the cheater's blessing) join last
 
 			if (granted.Count == 0)
-				return list;
+				return RunMode.Worn(list, WitherCurse.Spares(pl), CheatersBlessing.Mine(pl) ? CheatersBlessing.EffectOf(id) : null);
 
 			// The merged list is rebuilt only when the base list reference or the number of grants
 			// changes. Callers share the returned list and must not modify it.
@@ -220,7 +221,7 @@ namespace HerobrineNotRemoved
 				combinedCount = granted.Count;
 			}
 
-			return combined;
+			return RunMode.Worn(combined, WitherCurse.Spares(pl), CheatersBlessing.Mine(pl) ? CheatersBlessing.EffectOf(id) : null);
 		}
 
 		/// <summary>
