@@ -93,11 +93,27 @@ public class Part3Tests
         Assert.Contains("hnr-endarena: be in the End", Game.Type("hnr-endarena"));
         Game.Type("hnr-end");
         Game.Run(40);
-        Assert.Contains("hnr-endlight: intensity 8, range 40", Game.Type("hnr-endlight 8 40"));
-        Assert.Contains("now 8 40", Game.Type("hnr-endlight"));
-        string range = EndDimension.FillRange.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        Assert.Contains("hnr-endfill: intensity 6.5, range " + range, Game.Type("hnr-endfill 6,5 x"));
+        Game.Type("hnr-endlight 8 40");
+        Assert.Equal((8f, 40f), (EndDimension.LightIntensity, EndDimension.LightRange));
+        float range = EndDimension.FillRange;
+        Game.Type("hnr-endfill 6,5 x");
+        Assert.Equal((6.5f, range), (EndDimension.FillIntensity, EndDimension.FillRange));
         Assert.Contains("hnr-endtop: on the top", Game.Type("hnr-endtop"));
+        Game.Type("hnr-endlight 1.1 34");
+        Game.Type("hnr-endfill 0.45 11");
+    }
+
+    [Fact(Skip = "waits on the game stand-in's roach deposit (issue 18): the emerald has no Deposit module to copy")]
+    public void TheBazaarCounterHasAnEmeraldSlotTakingWhatTheEmeraldDeposits()
+    {
+        RunAs("steve");
+        string face = System.IO.Path.Combine(HnrBazaar.Dir, "counter_face.png");
+        if (!System.IO.File.Exists(face)) Part5Tests.WritePng(face, 16, 16, (x, y) => new Color32(90, 90, 90, 255));
+        string log = Game.Type("hnr-bazaar") + Game.Run(60);
+        EmeraldSlot slot = Object.FindObjectOfType<EmeraldSlot>();
+        Assert.True(slot != null, log);
+        var deposit = Emeralds.Emerald.itemData.handItemAsset.interactionModules.Single(m => m.interactionType == Item_InteractionModule.InteractionType.Deposit);
+        Assert.Equal(new[] { deposit.interactionTag }, slot.GetComponent<ObjectTagger>().tags);
     }
 
     [Fact]
@@ -270,6 +286,25 @@ public class Part3Tests
         Assert.Contains("[hnr] continuing: Campaign as Alex", Game.Log.Substring(from));
         Assert.Equal("alex", HNRCharacters.IdOf(ENT_Player.playerObject));
         Assert.Equal(1, HNRStart.ForgetSavedRuns());
+    }
+
+    [Fact]
+    public void TheLegendReturnsToTheTitleOnceItsTextHasGoneBy()
+    {
+        Game.Boot();
+        Game.Type("scene Main-Menu");
+        HNRStart.ForgetSavedRuns();
+        HNRMenu.OpenOnTitle = true;
+        Game.Run(120);
+        Click(240f, 258f);                                   // Legend
+        Assert.False(HNRMenu.TitleUp);
+        EngineHost.PressKey(KeyCode.Space);
+        EngineHost.PressKey(KeyCode.LeftControl);
+        try { for (int i = 0; i < 60 && !HNRMenu.TitleUp; i++) Game.Run(60); }
+        finally { EngineHost.ReleaseKey(KeyCode.Space); EngineHost.ReleaseKey(KeyCode.LeftControl); }
+        Assert.True(HNRMenu.TitleUp);
+        Game.Type("key Escape");
+        Game.Run(60);
     }
 
     [Fact]

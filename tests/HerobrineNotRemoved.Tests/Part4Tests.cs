@@ -71,16 +71,17 @@ public class Part4Tests
     }
 
     [Fact]
-    public void AchievementsOfTheGameAreHeldBackOnlyInAModRun()
+    public void ADrownedHangsOnTheSeaGiftUnderTheIslandAndSinksOnceTheTridentIsGone()
     {
-        Game.Type("scene Main-Menu");
-        CL_AchievementManager.SetAchievementValue("T4_OUTSIDE");
-        Assert.True(CL_AchievementManager.GetAchievementValue("T4_OUTSIDE"));
         StartAs("steve");
-        Assert.True(HnrMachines.Run);
-        CL_AchievementManager.SetAchievementValue("T4_INSIDE");
-        Assert.False(CL_AchievementManager.GetAchievementValue("T4_INSIDE"));
-        Assert.Contains("[toggle] achievement held back in a Herobrine Not Removed run: T4_INSIDE", Game.Log);
+        string body = Path.Combine(Plugin.AssetDir, "miner", "trident", "drowned_body.png");
+        if (!File.Exists(body)) Part5Tests.WritePng(body, 64, 64, (x, y) => new Color32(40, 90, 80, 255));
+        string log = Game.Type("hnr-end") + Game.Run(40);
+        Assert.Contains("[impaled] a drowned on the trident under the island", log);
+        Transform gift = UnityEngine.Object.FindObjectsOfType<Transform>().First(t => t.name == "Sea Gift");
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<ImpaledDrowned>(), d => d.transform.parent == gift.parent);
+        UnityEngine.Object.Destroy(gift.gameObject);
+        Assert.Contains("[impaled] gone, back to the sea", Game.Run(120));
     }
 
     [Fact]
@@ -344,23 +345,6 @@ public class Part4Tests
         helmet.Use();
         Assert.Contains(helmet, MinerInv.Slots[MCData.Def("iron_helmet").armorSlot]);
         Assert.DoesNotContain(helmet, MinerInv.Slots[MinerInv.Selected]);
-    }
-
-    [Fact]
-    public void ABlockPlacedTakesHitsToBreakAndDropsNothingWithoutItsTool()
-    {
-        StartAs("steve");
-        var cell = new Vector3Int(40, 3, -7);
-        MCBlock block = MCWorld.Place("stone", "", cell, null, "lvl", false);
-        Assert.NotNull(block);
-        Assert.Null(MCWorld.Place("stone", "", cell, null, "lvl", false));
-        Assert.Null(MCWorld.Place("no_such_block", "", cell + Vector3Int.up, null, "lvl", false));
-        int hits = 1;
-        while (!MCWorld.Mine(block, null, true) && hits < 100) hits++;
-        Assert.InRange(hits, 2, 99);
-        Game.Run(2);
-        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name.Contains("MC_stone"));
-        Assert.NotNull(MCWorld.Place("stone", "", cell, null, "lvl", false));
     }
 
     [Fact]

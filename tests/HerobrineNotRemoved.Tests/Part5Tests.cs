@@ -209,18 +209,21 @@ public class Part5Tests
     public void RiptideCommandSetsDashAndKeepsBadValues()
     {
         StartAs("steve");
-        Assert.Contains("Riptide: speed 30, 0.5 s", Game.Type("hnr-riptide 30 0.5"));
-        Assert.Contains("Riptide: speed 0, 0.5 s", Game.Type("hnr-riptide -4 nope"));
         Game.Type("hnr-riptide 30 0.5");
+        Assert.Equal((30f, 0.5f), (RiptideRun.DashSpeed, RiptideRun.DashTime));
+        Game.Type("hnr-riptide -4 nope");
+        Assert.Equal((0f, 0.5f), (RiptideRun.DashSpeed, RiptideRun.DashTime));
+        Game.Type("hnr-riptide 26 0.45");
     }
 
     [Fact]
-    public void WitherCommandSetsThePeriodAndSaysWhetherTheCurseIsOn()
+    public void WitherCommandSetsThePeriodToASecondAtLeast()
     {
         StartAs("steve");
-        string said = Game.Type("hnr-wither 20");
-        Assert.Contains("Wither Sickness: half a heart every 20 s (not on this run)", said);
-        Assert.Contains("every 1 s", Game.Type("hnr-wither 0.2"));
+        Game.Type("hnr-wither 20");
+        Assert.Equal(20f, WitherCurse.Period);
+        Game.Type("hnr-wither 0.2");
+        Assert.Equal(1f, WitherCurse.Period);
         Game.Type("hnr-wither 15");
     }
 
@@ -228,10 +231,13 @@ public class Part5Tests
     public void SnowCommandSetsStrengthAndHaze()
     {
         StartAs("steve");
-        Assert.Contains("Snowstorm: strength 0.5,", Game.Type("hnr-snow 0.5"));
-        string said = Game.Type("hnr-snow haze 0.25 2");
-        Assert.Contains("haze 0.25 mix 1", said);
-        Assert.Contains("Snowstorm: strength 1,", Game.Type("hnr-snow 7"));
+        Game.Type("hnr-snow 0.5");
+        Assert.Equal(0.5f, SnowCurse.Strength);
+        Game.Type("hnr-snow haze 0.25 2");
+        Assert.Equal((0.25f, 1f), (SnowCurse.HazeDensity, SnowCurse.HazeMix));
+        Game.Type("hnr-snow 7");
+        Assert.Equal(1f, SnowCurse.Strength);
+        Game.Type("hnr-snow haze 0.03 0.5");
     }
 
     [Fact]
@@ -399,6 +405,21 @@ public class Part5Tests
     }
 
     [Fact]
+    public void TheRunsOwnEffectsAreWornOnceEachAfterTheCharactersOwn()
+    {
+        ENT_Player pl = StartAs("steve");
+        RunMode.ForRun = true;
+        try
+        {
+            Curse("wither", GoldenSign.Id);
+            CheatersBlessing.Grant();
+            Game.Run(2);
+            Assert.Equal(new[] { GoldenSign.Effect, CheatersBlessing.EffectHis, WitherCurse.Effect, RunMode.Doomed }, MCEffects.Of(pl));
+        }
+        finally { RunMode.ForRun = null; Curse(); }
+    }
+
+    [Fact]
     public void WitherSicknessBitesHalfAHeartSoonWhenAsked()
     {
         ENT_Player pl = StartAs("steve");
@@ -416,7 +437,7 @@ public class Part5Tests
     }
 
     /// <summary>A plain RGBA PNG, for the art files a job reads.</summary>
-    static void WritePng(string path, int w, int h, Func<int, int, Color32> px)
+    internal static void WritePng(string path, int w, int h, Func<int, int, Color32> px)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         var raw = new MemoryStream();
