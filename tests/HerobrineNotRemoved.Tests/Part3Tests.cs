@@ -193,7 +193,7 @@ public class Part3Tests
         HNRMenu.OpenOnTitle = true;
         Game.Run(120);
         Assert.True(HNRMenu.TitleUp);
-        Click(240f, 186f);                                   // New World
+        Click(240f, 145f);                                   // New World
         M_Gamemode campaign = CL_AssetManager.GetGamemodeAsset("Campaign", "");
         bool saved = HNRStart.HasSave(campaign);
         Click(240f, 55f);                                    // the first world of the Campaign tab
@@ -296,7 +296,7 @@ public class Part3Tests
         HNRStart.ForgetSavedRuns();
         HNRMenu.OpenOnTitle = true;
         Game.Run(120);
-        Click(240f, 258f);                                   // Legend
+        Click(240f, 217f);                                   // Legend
         Assert.False(HNRMenu.TitleUp);
         EngineHost.PressKey(KeyCode.Space);
         EngineHost.PressKey(KeyCode.LeftControl);
@@ -379,7 +379,7 @@ public class Part3Tests
         HNRCharacters.Selected = Who("steve");
         HNRMenu.OpenOnTitle = true;
         Game.Run(120);
-        Click(240f, 210f);                                   // Characters
+        Click(240f, 169f);                                   // Characters
         // The page logs its layout once: "cards N tall, R row(s), beside: B", with the overview's width.
         var m = System.Text.RegularExpressions.Regex.Match(Game.Log,
             @"\[hnr\] characters: GUI (\d+)x\d+, overview ([\d.]+)x[\d.]+, room [\d.]+, cards ([\d.]+) tall, (\d+) row\(s\), beside: (\w+)");
