@@ -111,12 +111,25 @@ public class CL_CosmeticManager : MonoBehaviour
     /// <summary>The hand cosmetic chosen for each hand (0 left, 1 right).</summary>
     static readonly Dictionary<int, string> chosen = new Dictionary<int, string>();
 
+    /// <summary>The game's own hand cosmetic, worn on both hands until another is chosen.</summary>
+    public const string DefaultHands = "hands_default";
+
     /// <summary>Makes the lists of known cosmetics ready; the game's own are added here.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ScanForCosmetics()
     {
         if (cosmeticHandDict == null) cosmeticHandDict = new Dictionary<string, Cosmetic_HandItem>();
         if (cosmeticVoiceDict == null) cosmeticVoiceDict = new Dictionary<string, Cosmetic_Voice>();
+        if (!cosmeticHandDict.ContainsKey(DefaultHands))
+        {
+            Cosmetic_HandItem c = ScriptableObject.CreateInstance<Cosmetic_HandItem>();
+            c.name = DefaultHands;
+            c.cosmeticInfo.id = DefaultHands;
+            c.cosmeticInfo.title = "Default";
+            cosmeticHandDict[DefaultHands] = c;
+        }
+        for (int hand = 0; hand < 2; hand++)
+            if (!chosen.ContainsKey(hand)) chosen[hand] = DefaultHands;
     }
 
     /// <summary>Builds hand cosmetics from a folder: the settings give the id, each picture a sprite of that name.</summary>

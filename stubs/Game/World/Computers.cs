@@ -149,6 +149,7 @@ public class Message_Manager : MonoBehaviour
 
     public readonly List<Message_Packet> messages = new List<Message_Packet>();
     public Transform messageParent;
+    readonly Dictionary<Message_Packet, float> opened = new Dictionary<Message_Packet, float>();
 
     void Awake()
     {
@@ -157,7 +158,27 @@ public class Message_Manager : MonoBehaviour
 
     public void CreateMessage(Message_Packet packet)
     {
-        if (packet != null) messages.Add(packet);
+        if (packet == null) return;
+        messages.Add(packet);
+        opened[packet] = Time.unscaledTime;
+    }
+
+    /// <summary>Closes a message as its close button does: it goes, and its close function runs.</summary>
+    public void CloseMessage(Message_Packet packet)
+    {
+        if (packet == null || !messages.Remove(packet)) return;
+        opened.Remove(packet);
+        packet.closeFunction?.Invoke();
+    }
+
+    /// <summary>A loading message closes by itself once its time (its first data string, in seconds) has passed.</summary>
+    void Update()
+    {
+        foreach (Message_Packet m in messages.ToArray())
+            if (m.type == "loading" && m.data != null && m.data.Count > 0
+                && float.TryParse(m.data[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float t)
+                && Time.unscaledTime - opened[m] >= t)
+                CloseMessage(m);
     }
 }
 

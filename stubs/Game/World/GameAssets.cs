@@ -5,6 +5,9 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.UI;
 
 public static class GameAssets
 {
@@ -20,6 +23,8 @@ public static class GameAssets
         Base.name = "WK_Base_Database";
         holder = new CL_AssetManager.WKDatabaseHolder { id = "base", database = Base };
         CL_AssetManager.AddDatabase(holder);
+        // the game's lit shader: a main texture and a tint
+        Shader.Define("Standard", ("_MainTex", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color));
 
         // ---- tools and things to hold ----
         HandItem_Melee hammer = Hand<HandItem_Melee>("Item_Hands_Hammer");
@@ -56,6 +61,19 @@ public static class GameAssets
         Item("Item_Note_01", "Note", 0, new[] { "note", "paper" }, note);
         Item("Item_Floppy_T1", "Floppy Disk", 5, new[] { "floppy", "disk" }, Hand<HandItem>("Item_Hands_Floppy"));
         Item("Item_Rubble", "Rubble", 0, new[] { "rubble", "junk" }, null);
+        // a roach held in the hand is paid into what its deposit module's tag names
+        HandItem roachHand = Hand<HandItem>("Item_Hands_Roach");
+        roachHand.interactionModules.Add(new Item_InteractionModule
+        {
+            interactorName = "Deposit", interactionTag = RoachDepositTag, interactData = "1",
+            interactionType = Item_InteractionModule.InteractionType.Deposit,
+        });
+        Item("Item_Roach", "Roach", 1, new[] { "roach", "currency" }, roachHand);
+        HandItem_GrapplingHook hook = Hand<HandItem_GrapplingHook>("Item_Hands_GrapplingHook");
+        hook.foodTags = new[] { "Flesh" };
+        hook.lesserFoodTags = new[] { "Scrap" };
+        hook.foodBlacklistTags = new[] { "Player" };
+        Item("Item_GrapplingHook", "Barnacle Hook", 20, new[] { "tool", "hook" }, hook);
 
         // ---- food and buffs ----
         Item("Item_Food_Bar", "Food Bar", 5, new[] { "food" }, Buff<HandItem_Buff>("Item_Hands_Food_Bar", ("energized", 1f), ("roided", 0.5f)));
@@ -124,16 +142,27 @@ public static class GameAssets
         Base.itemPrefabs.Add(roach);
         Entity<DEN_Roach>("Denizen_Roach");
         Entity<DEN_Bloodbug>("Denizen_Bloodbug");
-        Entity<DEN_Barnacle>("Denizen_Barnacle_Small");
+        Barnacle();
+        DEN_Face face = Entity<DEN_Face>("Denizen_Face");
+        face.movementModule = face.gameObject.AddComponent<DenizenMovement_SteeringVehicle>();
         Entity<DEN_Gasbag>("Denizen_Gasbag");
         Entity<DEN_SlugGrub>("Denizen_SlugGrub");
 
         // ---- levels ----
-        Level("M1_Silos_SafeArea_01", true);
+        // Each level's first standing place is (0, 1, 0), facing +z, the eyes 1.6 above it.
+        GameObject safe = Level("M1_Silos_SafeArea_01", true);
+        Box(safe, "Wall", new Vector3(0f, 2.5f, 1.7f), new Vector3(6f, 5f, 0.4f));
+        Radio(safe, new Vector3(1.5f, 2.6f, 0f));
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01");
+        Vending(storage, new Vector3(-1.5f, 2f, 0f));
+        Deposit(storage, new Vector3(0f, 2f, -1.5f));
+        Bazaar(storage, new Vector3(1.5f, 0f, 0f));
+        Trader(storage, new Vector3(0f, 1f, 2.5f));
+        Blow(storage, new Vector3(0f, 2f, 4f), 10f, "nonlethal");
         GameObject transit = Level("M4_Abyss_Transit_03", false);
         Child(transit, "ENV_RhoAltar").AddComponent<ENV_RhoAltar>().sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
+        Prison(Level("Campaign_Interlude_Abyss_To_Nest_01_Prison", false));
 
         // ---- gamemodes ----
         Gamemode("GM_Campaign", "Campaign", trinkets, "M1_Silos_SafeArea_01", "M1_Silos_Storage_01", "M4_Abyss_Transit_03");
@@ -232,11 +261,152 @@ public static class GameAssets
         return c;
     }
 
-    static void Entity<T>(string name) where T : GameEntity
+    static T Entity<T>(string name) where T : GameEntity
     {
         GameObject go = Prefab(name);
-        go.AddComponent<T>().entityPrefabID = name;
+        T e = go.AddComponent<T>();
+        e.entityPrefabID = name;
         Base.entityPrefabs.Add(go);
+        return e;
+    }
+
+    /// <summary>The small barnacle: its sounds, and the tongue interface with one tongue (a root and its mesh).</summary>
+    static void Barnacle()
+    {
+        DEN_Barnacle b = Entity<DEN_Barnacle>("Denizen_Barnacle_Small");
+        b.clipHandler = b.gameObject.AddComponent<UT_AudioClipHandler>();
+        Barnacle_Tongue_Interface_Module_Basic tongues = Child(b.gameObject, "Tongue_Interface").AddComponent<Barnacle_Tongue_Interface_Module_Basic>();
+        GameObject tongue = Child(tongues.gameObject, "Tongue");
+        Child(tongue, "Tongue_Mesh").AddComponent<MeshRenderer>().sharedMaterial = Mat("Tongue");
+        tongues.tongues.Add(new Barnacle_Tongue_Interface_Module_Basic.Tongue { tongue = tongue.transform });
+        b.tongueInterface = tongues;
+    }
+
+    /// <summary>The tag of what takes roaches (vending machine slots, the roach deposit).</summary>
+    public const string RoachDepositTag = "RoachDeposit";
+
+    /// <summary>A solid box in a level.</summary>
+    static GameObject Box(GameObject level, string name, Vector3 center, Vector3 size)
+    {
+        GameObject go = Child(level, name);
+        go.transform.localPosition = center;
+        go.AddComponent<BoxCollider>().size = size;
+        return go;
+    }
+
+    /// <summary>A material with a main texture of that name (the texture a prop is painted with).</summary>
+    static Material Mat(string texture)
+    {
+        var m = new Material(Shader.Find("Standard"));
+        m.name = texture;
+        m.mainTexture = new Texture2D(1, 1) { name = texture };
+        return m;
+    }
+
+    /// <summary>A radio prop: its button switches it on and off; it has one (silent) song.</summary>
+    static void Radio(GameObject level, Vector3 at)
+    {
+        GameObject go = Box(level, "Prop_Radio", at, new Vector3(0.4f, 0.3f, 0.2f));
+        go.AddComponent<CL_Prop>().entityPrefabID = "Prop_Radio";
+        go.AddComponent<AudioSource>();
+        ENV_Radio radio = go.AddComponent<ENV_Radio>();
+        radio.songs = new[] { AudioClip.Create("Radio_Song", 44100 * 3, 1, 44100, false) };
+        go.AddComponent<CL_Button>().activeEvent.AddListener(radio.Toggle);
+    }
+
+    /// <summary>A roach slot, tagged as the roach deposit module's tag.</summary>
+    static ENV_VendingMachine_Slot Slot(GameObject parent, Vector3 at)
+    {
+        GameObject go = Box(parent, "Slot", at, new Vector3(0.3f, 0.3f, 0.3f));
+        go.AddComponent<ObjectTagger>().tags.Add(RoachDepositTag);
+        return go.AddComponent<ENV_VendingMachine_Slot>();
+    }
+
+    /// <summary>A vending machine: a food bar for 5 roaches, paid in at its slot.</summary>
+    static void Vending(GameObject level, Vector3 at)
+    {
+        GameObject go = Child(level, "Prop_VendingMachine");
+        go.transform.localPosition = at;
+        go.AddComponent<MeshRenderer>().sharedMaterial = Mat("Prop_VendingMachine");
+        ENV_VendingMachine vm = go.AddComponent<ENV_VendingMachine>();
+        vm.slots.Add(new ENV_VendingMachine.Slot { item = Base.itemPrefabs.Find(p => p.name == "Item_Food_Bar"), price = 5 });
+        Slot(go, new Vector3(0.5f, 0f, 0f)).vendingMachine = vm;
+    }
+
+    /// <summary>The roach deposit: what is paid in goes to the bank.</summary>
+    static void Deposit(GameObject level, Vector3 at)
+    {
+        GameObject go = Child(level, "Prop_RoachDeposit_01");
+        go.transform.localPosition = at;
+        go.AddComponent<MeshRenderer>().sharedMaterial = Mat("Prop_RoachDeposit_01");
+        Slot(go, Vector3.zero).activeEventWithAmount.AddListener(a => CL_GameManager.AddRoaches((int)a, true));
+    }
+
+    /// <summary>The bazaar's entrance: a manhole hatch whose access button opens the way down into a chamber.</summary>
+    static void Bazaar(GameObject level, Vector3 at)
+    {
+        GameObject entrance = Child(level, "ENV_Bazaar_Entrance");
+        entrance.transform.localPosition = at;
+        GameObject hatch = Child(entrance, "Prop_ManholeHatch_01");
+        var mesh = new Mesh { name = "Hatch" };
+        mesh.bounds = new Bounds(Vector3.zero, new Vector3(1.2f, 0.1f, 1.2f));
+        hatch.AddComponent<MeshFilter>().sharedMesh = mesh;
+        hatch.AddComponent<MeshRenderer>().sharedMaterial = Mat("Prop_ManholeHatch_01");
+        UT_ChamberLoader lid = Child(hatch, "Lid").AddComponent<UT_ChamberLoader>();
+        lid.hideWorldOnLoad = true;
+        GameObject button = Box(hatch, "Access_Button", new Vector3(0f, 2.6f, 0f), new Vector3(0.2f, 0.2f, 0.2f));
+        button.AddComponent<ObjectTagger>().tags.Add("Button");
+        button.AddComponent<CL_Button>().activeEvent.AddListener(lid.EnterChamber);
+
+        GameObject room = Prefab("Chamber_Bazaar");
+        M_Chamber chamber = room.AddComponent<M_Chamber>();
+        chamber.playerSpawn = Child(room, "Player Spawn").transform;
+        chamber.playerSpawn.localPosition = Vector3.up;
+        lid.chambers.Add(chamber);
+    }
+
+    /// <summary>The roach trader, and one of its wares on show, unpaid until bought.</summary>
+    static void Trader(GameObject level, Vector3 at)
+    {
+        Child(level, "ENV_RoachTrader").AddComponent<ENV_RoachTrader>().transform.localPosition = at;
+        GameObject ware = UnityEngine.Object.Instantiate(Base.itemPrefabs.Find(p => p.name == "Item_Beans"), level.transform);
+        ware.name = "Item_Beans";
+        ware.transform.localPosition = new Vector3(0f, 2.6f, 1.2f);
+        ware.GetComponent<Item_Object>().itemData.itemTags.Add("unpurchased");
+    }
+
+    /// <summary>A scripted blow: walking into the zone deals it.</summary>
+    static void Blow(GameObject level, Vector3 at, float amount, string type)
+    {
+        GameObject go = Box(level, "Trigger_Blow", at, new Vector3(2f, 4f, 1f));
+        go.GetComponent<BoxCollider>().isTrigger = true;
+        UT_DamagePlayer blow = go.AddComponent<UT_DamagePlayer>();
+        blow.type = type;
+        go.AddComponent<UT_TriggerZone>().triggerEvent.AddListener(() => blow.DamagePlayer(amount));
+    }
+
+    /// <summary>The Mother's prison: her, at the end of the room, with her trade spot, her voice, the sequence's
+    /// suppressor and greetings, the field disabler's counter, the goo's trigger group and the room's trigger.</summary>
+    static void Prison(GameObject level)
+    {
+        GameObject seq = Child(level, "I4_Sequence_Root");
+        seq.AddComponent<Animator>();
+        GameObject root = Child(seq, "Mother_Root");
+        Child(root, "Psychic Supressor");
+        Child(seq, "Sequence_Greetings");
+        GameObject her = Child(root, "Denizen_Mother");
+        her.transform.localPosition = new Vector3(0f, 0f, 12f);
+        DEN_Mother mother = her.AddComponent<DEN_Mother>();
+        mother.tradeSpot = Child(her, "TradeSpot").transform;
+        mother.tradeSpot.localPosition = new Vector3(0f, 1f, -3f);
+        mother.psychicCommunicator = Child(her, "Psychic-Final").AddComponent<UT_PsychicCommunicator>();
+        Box(level, "Floor", new Vector3(0f, 0.5f, 6f), new Vector3(6f, 1f, 16f));
+        GameObject scripting = Child(level, "Scripting");
+        Child(Child(scripting, "Field Scripting"), "Utility_Field_Disabler").AddComponent<UT_Counter>().target = 3;
+        Child(scripting, "Trigger Group - Goo Lower - Main Chamber - Mother Lines");
+        GameObject intro = Box(level, "Trigger-Mother-IntroRoom", new Vector3(0f, 2f, 6f), new Vector3(6f, 4f, 1f));
+        intro.GetComponent<BoxCollider>().isTrigger = true;
+        intro.AddComponent<UT_TriggerZone>();
     }
 
     static GameObject Level(string id, bool safe)
@@ -247,6 +417,7 @@ public static class GameAssets
         level.safeArea = safe;
         level.region = ScriptableObject.CreateInstance<M_Region>();
         level.region.regionName = id.StartsWith("M4") ? "Abyss" : "Silos";
+        level.region.name = "Region_" + level.region.regionName;
         Base.levelAssets.Add(new M_Level.LevelAssetHolder { id = id, level = level });
         return go;
     }
@@ -279,6 +450,41 @@ public static class GameAssets
         os.worldInterface = ci;
         fs.desktop.os = os;
         ci.computer = os;
+        os.windows.Add(SavePage(screen, os));
+        GameObject perks = Child(screen, "Perks");
+        perks.AddComponent<OS_Window>().Initialize(os, "perks", null);
+        perks.AddComponent<App_PerkPage>().iconParent = Child(perks, "Icons").transform;
+        os.windows.Add(perks.GetComponent<OS_Window>());
+    }
+
+    /// <summary>The save terminal's page, open on the computer: the brain picture, the floppy label, the backup
+    /// option, and the windows its backup opens (a caution to read, the scan, the scan's end).</summary>
+    static OS_Window SavePage(GameObject screen, OS_Manager os)
+    {
+        GameObject page = Child(screen, "Save");
+        OS_Window window = page.AddComponent<OS_Window>();
+        window.Initialize(os, "save", null);
+        App_SavePage save = page.AddComponent<App_SavePage>();
+        GameObject contents = Child(page, "Contents");
+        Child(Child(contents, "Background"), "Brain").AddComponent<Image>();
+        GameObject backup = Child(Child(Child(contents, "Main Screen"), "Options"), "Prepare Backup");
+        backup.AddComponent<Button>();
+        Child(backup, "Text").AddComponent<TMPro.TextMeshProUGUI>();
+        save.floppyText = Child(contents, "Floppy").AddComponent<TMPro.TextMeshProUGUI>();
+        save.fulfillmentWindow = SaveWindow("Save_Caution");
+        save.scanWindow = SaveWindow("Save_Scan");
+        save.scanFinishWindow = SaveWindow("Save_ScanFinish");
+        return window;
+    }
+
+    static GameObject SaveWindow(string name)
+    {
+        GameObject w = Prefab(name);
+        w.AddComponent<OS_Window>();
+        GameObject contents = Child(w, "Contents");
+        Child(contents, "Title").AddComponent<TMPro.TextMeshProUGUI>();
+        Child(contents, "Description").AddComponent<TMPro.TextMeshProUGUI>();
+        return w;
     }
 
     static M_Gamemode Gamemode(string assetName, string name, TrinketList trinkets, params string[] levels)

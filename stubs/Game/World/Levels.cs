@@ -248,9 +248,29 @@ public class WorldLoader : MonoBehaviour
             currentBranch.levels.Add(new LoadedLevel { level = level, id = id });
             y += 50f;
         }
+        if (currentBranch.levels.Count > 0) Mass();
         initialized = true;
         isLoaded = true;
         if (currentBranch.levels.Count > 0) EnterLevel(currentBranch.levels[0]);
+    }
+
+    /// <summary>The rising Mass under the run's levels: its look, its roar and its drone.</summary>
+    void Mass()
+    {
+        var go = new GameObject("DEN_DeathFloor");
+        go.transform.SetParent(transform, false);
+        go.transform.localPosition = Vector3.down * 20f;
+        go.SetActive(false);
+        DEN_DeathFloor mass = go.AddComponent<DEN_DeathFloor>();
+        mass.visualRoot = new GameObject("Visual");
+        mass.visualRoot.transform.SetParent(go.transform, false);
+        mass.corruptionTexture = new Texture2D(1, 1) { name = "Mass_Corruption" };
+        mass.clipHandler = go.AddComponent<UT_AudioClipHandler>();
+        var roar = new UT_AudioClipHandler.AudioGroup { name = "goo" };
+        roar.audioSets.Add(new UT_AudioClipHandler.AudioSet { name = "roar" });
+        mass.clipHandler.groups.Add(roar);
+        mass.audiosets.Add(new DEN_DeathFloor.AudioLoop { audioSource = go.AddComponent<AudioSource>() });
+        go.SetActive(true);
     }
 
     void EnterLevel(LoadedLevel l)

@@ -249,6 +249,8 @@ public class CL_GameManager : MonoBehaviour
     public void LoadLevels(string[] levels)
     {
         WorldLoader.levelsToLoad = new List<string>(levels ?? new string[0]);
+        // the levels are played in the level tester
+        gamemode = CL_AssetManager.GetGamemodeAsset("GM_Level_Tester", "") ?? gamemode;
         SceneManager.LoadScene(gamemode != null && !string.IsNullOrEmpty(gamemode.gamemodeScene) ? gamemode.gamemodeScene : GameHost.GameScene);
     }
 
