@@ -240,7 +240,11 @@ public class WorldLoader : MonoBehaviour
         {
             M_Level prefab = CL_AssetManager.GetLevelAsset(id);
             if (prefab == null) { Debug.LogWarning("WorldLoader: no level " + id); continue; }
+            // a level streams in: made now, there from the next frame on
+            bool was = prefab.gameObject.activeSelf;
+            prefab.gameObject.SetActive(false);
             M_Level level = Instantiate(prefab.gameObject, new Vector3(0f, y, 0f), Quaternion.identity, transform).GetComponent<M_Level>();
+            prefab.gameObject.SetActive(was);
             level.name = id;
             level.levelID = id;
             level.Initialize(seed + currentBranch.levels.Count);
@@ -252,6 +256,14 @@ public class WorldLoader : MonoBehaviour
         initialized = true;
         isLoaded = true;
         if (currentBranch.levels.Count > 0) EnterLevel(currentBranch.levels[0]);
+        StartCoroutine(StreamIn());
+    }
+
+    System.Collections.IEnumerator StreamIn()
+    {
+        yield return null;
+        foreach (LoadedLevel l in currentBranch.levels)
+            if (l.level != null) l.level.gameObject.SetActive(true);
     }
 
     /// <summary>The rising Mass under the run's levels: its look, its roar and its drone.</summary>
