@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent (no or one argument) with runtime
-// listeners added, removed and invoked in order.
+// listeners added, removed and invoked in order, and persistent ones (a target object's method, as a prefab keeps
+// them) that Instantiate copies with their target.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -35,11 +37,39 @@ namespace UnityEngine.Events
             if (i >= 0) m_Listeners.RemoveAt(i);
         }
 
-        // listeners set up in the editor (persistent ones): none exist here
-        public int GetPersistentEventCount() => 0;
-        public Object GetPersistentTarget(int index) => throw new ArgumentOutOfRangeException(nameof(index));
-        public string GetPersistentMethodName(int index) => throw new ArgumentOutOfRangeException(nameof(index));
-        public void SetPersistentListenerState(int index, UnityEventCallState state) => throw new ArgumentOutOfRangeException(nameof(index));
+        /// <summary>A listener set up with the prefab: a method of a target object, with fixed arguments or none.</summary>
+        [Serializable]
+        private class PersistentCall
+        {
+            public Object target;
+            public string method;
+            public object[] arguments;
+            public UnityEventCallState state = UnityEventCallState.RuntimeOnly;
+        }
+
+        private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        /// <summary>Host API (the editor's UnityEventTools.AddPersistentListener): the target's public method, called
+        /// with the fixed arguments, or with the event's own argument when none are given.</summary>
+        public void AddPersistentListener(Object target, string method, params object[] arguments)
+            => m_PersistentCalls.Add(new PersistentCall { target = target, method = method, arguments = arguments });
+
+        public int GetPersistentEventCount() => m_PersistentCalls.Count;
+        public Object GetPersistentTarget(int index) => m_PersistentCalls[index].target;
+        public string GetPersistentMethodName(int index) => m_PersistentCalls[index].method;
+        public void SetPersistentListenerState(int index, UnityEventCallState state) => m_PersistentCalls[index].state = state;
+
+        protected void InvokePersistent(object[] eventArguments)
+        {
+            foreach (PersistentCall c in m_PersistentCalls.ToArray())
+            {
+                if (c.state == UnityEventCallState.Off || c.target == null) continue;
+                object[] args = c.arguments != null && c.arguments.Length > 0 ? c.arguments : eventArguments;
+                MethodInfo m = c.target.GetType().GetMethod(c.method, BindingFlags.Public | BindingFlags.Instance, null, Array.ConvertAll(args, a => a.GetType()), null);
+                try { m?.Invoke(c.target, args); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+        }
     }
 
     [Serializable]
@@ -50,6 +80,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
+            InvokePersistent(new object[0]);
             foreach (Delegate d in m_Listeners.ToArray())
             {
                 try { ((UnityAction)d)(); }
@@ -65,6 +96,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
+            InvokePersistent(new object[] { arg0 });
             foreach (Delegate d in m_Listeners.ToArray())
             {
                 try { ((UnityAction<T0>)d)(arg0); }

@@ -149,17 +149,18 @@ public static class GameAssets
         Entity<DEN_SlugGrub>("Denizen_SlugGrub");
 
         // ---- levels ----
-        // Each level's first standing place is (0, 1, 0), facing +z, the eyes 1.6 above it.
+        // Each level's first standing place is (0, 1, 0), facing +z, the eyes 1.6 above it; the run's levels follow
+        // one another along +x, so the way on is clear along x with z = 0.
         GameObject safe = Level("M1_Silos_SafeArea_01", true);
         Box(safe, "Wall", new Vector3(0f, 2.5f, 1.7f), new Vector3(6f, 5f, 0.4f));
-        Radio(safe, new Vector3(1.5f, 2.6f, 0f));
+        Radio(safe, new Vector3(-1.5f, 2.6f, 0f));
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01");
-        Vending(storage, new Vector3(-1.5f, 2f, 0f));
-        Deposit(storage, new Vector3(0f, 2f, -1.5f));
-        Bazaar(storage, new Vector3(1.5f, 0f, 0f));
         Trader(storage, new Vector3(0f, 1f, 2.5f));
-        Blow(storage, new Vector3(0f, 2f, 4f), 10f, "nonlethal");
+        Vending(storage, new Vector3(-2f, 2f, -1.5f));
+        Deposit(storage, new Vector3(0f, 2f, -1.5f));
+        Bazaar(storage, new Vector3(-1.5f, 0f, 1.5f));
+        Blow(storage, new Vector3(4f, 2f, 0f), 10f, "nonlethal");
         GameObject transit = Level("M4_Abyss_Transit_03", false);
         Child(transit, "ENV_RhoAltar").AddComponent<ENV_RhoAltar>().sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
         Prison(Level("Campaign_Interlude_Abyss_To_Nest_01_Prison", false));
@@ -311,7 +312,7 @@ public static class GameAssets
         go.AddComponent<AudioSource>();
         ENV_Radio radio = go.AddComponent<ENV_Radio>();
         radio.songs = new[] { AudioClip.Create("Radio_Song", 44100 * 3, 1, 44100, false) };
-        go.AddComponent<CL_Button>().activeEvent.AddListener(radio.Toggle);
+        go.AddComponent<CL_Button>().activeEvent.AddPersistentListener(radio, nameof(ENV_Radio.Toggle));
     }
 
     /// <summary>A roach slot, tagged as the roach deposit module's tag.</summary>
@@ -333,13 +334,13 @@ public static class GameAssets
         Slot(go, new Vector3(0.5f, 0f, 0f)).vendingMachine = vm;
     }
 
-    /// <summary>The roach deposit: what is paid in goes to the bank.</summary>
+    /// <summary>The roach deposit: its slot takes roaches.</summary>
     static void Deposit(GameObject level, Vector3 at)
     {
         GameObject go = Child(level, "Prop_RoachDeposit_01");
         go.transform.localPosition = at;
         go.AddComponent<MeshRenderer>().sharedMaterial = Mat("Prop_RoachDeposit_01");
-        Slot(go, Vector3.zero).activeEventWithAmount.AddListener(a => CL_GameManager.AddRoaches((int)a, true));
+        Slot(go, Vector3.zero);
     }
 
     /// <summary>The bazaar's entrance: a manhole hatch whose access button opens the way down into a chamber.</summary>
@@ -356,7 +357,7 @@ public static class GameAssets
         lid.hideWorldOnLoad = true;
         GameObject button = Box(hatch, "Access_Button", new Vector3(0f, 2.6f, 0f), new Vector3(0.2f, 0.2f, 0.2f));
         button.AddComponent<ObjectTagger>().tags.Add("Button");
-        button.AddComponent<CL_Button>().activeEvent.AddListener(lid.EnterChamber);
+        button.AddComponent<CL_Button>().activeEvent.AddPersistentListener(lid, nameof(UT_ChamberLoader.EnterChamber));
 
         GameObject room = Prefab("Chamber_Bazaar");
         M_Chamber chamber = room.AddComponent<M_Chamber>();
@@ -382,7 +383,7 @@ public static class GameAssets
         go.GetComponent<BoxCollider>().isTrigger = true;
         UT_DamagePlayer blow = go.AddComponent<UT_DamagePlayer>();
         blow.type = type;
-        go.AddComponent<UT_TriggerZone>().triggerEvent.AddListener(() => blow.DamagePlayer(amount));
+        go.AddComponent<UT_TriggerZone>().triggerEvent.AddPersistentListener(blow, nameof(UT_DamagePlayer.DamagePlayer), amount);
     }
 
     /// <summary>The Mother's prison: her, at the end of the room, with her trade spot, her voice, the sequence's

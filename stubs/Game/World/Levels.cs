@@ -222,7 +222,8 @@ public class WorldLoader : MonoBehaviour
         Load();
     }
 
-    /// <summary>Makes the run's levels (once): each level prefab placed above the last and initialized with the seed.</summary>
+    /// <summary>Makes the run's levels (once): each level prefab placed after the last (50 along +x) and initialized
+    /// with the seed.</summary>
     public void Load()
     {
         if (initialized) return;
@@ -235,7 +236,7 @@ public class WorldLoader : MonoBehaviour
         if (seed == 0) seed = UnityEngine.Random.Range(1, int.MaxValue);
         List<string> ids = levelsToLoad ?? (CL_GameManager.gamemode != null ? CL_GameManager.gamemode.levels : null);
         levelsToLoad = null;
-        float y = 0f;
+        float x = 0f;
         foreach (string id in ids ?? new List<string>())
         {
             M_Level prefab = CL_AssetManager.GetLevelAsset(id);
@@ -243,14 +244,14 @@ public class WorldLoader : MonoBehaviour
             // a level streams in: made now, there from the next frame on
             bool was = prefab.gameObject.activeSelf;
             prefab.gameObject.SetActive(false);
-            M_Level level = Instantiate(prefab.gameObject, new Vector3(0f, y, 0f), Quaternion.identity, transform).GetComponent<M_Level>();
+            M_Level level = Instantiate(prefab.gameObject, new Vector3(x, 0f, 0f), Quaternion.identity, transform).GetComponent<M_Level>();
             prefab.gameObject.SetActive(was);
             level.name = id;
             level.levelID = id;
             level.Initialize(seed + currentBranch.levels.Count);
             HandholdManager.LoadHandholds(level.gameObject);
             currentBranch.levels.Add(new LoadedLevel { level = level, id = id });
-            y += 50f;
+            x += 50f;
         }
         if (currentBranch.levels.Count > 0) Mass();
         initialized = true;
