@@ -111,7 +111,8 @@ public class CL_CosmeticManager : MonoBehaviour
     /// <summary>The hand cosmetic chosen for each hand (0 left, 1 right).</summary>
     static readonly Dictionary<int, string> chosen = new Dictionary<int, string>();
 
-    /// <summary>The game's own hand cosmetic, worn on both hands until another is chosen.</summary>
+    /// <summary>The game's own hand cosmetic (its palm over the held tools' palm), worn on both hands until another
+    /// is chosen.</summary>
     public const string DefaultHands = "hands_default";
 
     /// <summary>Makes the lists of known cosmetics ready; the game's own are added here.</summary>
@@ -126,6 +127,7 @@ public class CL_CosmeticManager : MonoBehaviour
             c.name = DefaultHands;
             c.cosmeticInfo.id = DefaultHands;
             c.cosmeticInfo.title = "Default";
+            c.cosmeticData.swapSprites.Add(new Cosmetic_HandItem.SwapSprite { spriteName = "Hand", replacementSprites = new List<Sprite> { GameAssets.PlainSprite("Hand_Default") } });
             cosmeticHandDict[DefaultHands] = c;
         }
         for (int hand = 0; hand < 2; hand++)

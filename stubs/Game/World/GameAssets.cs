@@ -30,7 +30,7 @@ public static class GameAssets
         HandItem_Melee hammer = Hand<HandItem_Melee>("Item_Hands_Hammer");
         // the hand drawn holding it: palm and fingers under the hammer's sprite
         GameObject palm = Child(hammer.transform.Find("Sprite").gameObject, "Hand");
-        palm.AddComponent<SpriteRenderer>();
+        palm.AddComponent<SpriteRenderer>().sprite = PlainSprite("Hand");
         Child(palm, "Fingers").AddComponent<SpriteRenderer>();
         Item("Item_Hammer", "Hammer", 0, new[] { "hammer", "tool", "melee" }, hammer);
         GameObject rebarHold = Prefab("Item_Rebar_Handhold");
@@ -178,6 +178,14 @@ public static class GameAssets
         var go = new GameObject(name);
         EngineHost.MakePrefab(go);
         return go;
+    }
+
+    /// <summary>A blank sprite of that name.</summary>
+    public static Sprite PlainSprite(string name)
+    {
+        Sprite sp = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f);
+        sp.name = name;
+        return sp;
     }
 
     static GameObject Child(GameObject parent, string name)
