@@ -222,7 +222,8 @@ public class WorldLoader : MonoBehaviour
         Load();
     }
 
-    /// <summary>Makes the run's levels (once): each level prefab placed above the last and initialized with the seed.</summary>
+    /// <summary>Makes the run's levels (once): each level prefab placed after the last (50 along +x) and initialized
+    /// with the seed.</summary>
     public void Load()
     {
         if (initialized) return;
@@ -235,22 +236,54 @@ public class WorldLoader : MonoBehaviour
         if (seed == 0) seed = UnityEngine.Random.Range(1, int.MaxValue);
         List<string> ids = levelsToLoad ?? (CL_GameManager.gamemode != null ? CL_GameManager.gamemode.levels : null);
         levelsToLoad = null;
-        float y = 0f;
+        float x = 0f;
         foreach (string id in ids ?? new List<string>())
         {
             M_Level prefab = CL_AssetManager.GetLevelAsset(id);
             if (prefab == null) { Debug.LogWarning("WorldLoader: no level " + id); continue; }
-            M_Level level = Instantiate(prefab.gameObject, new Vector3(0f, y, 0f), Quaternion.identity, transform).GetComponent<M_Level>();
+            // a level streams in: made now, there from the next frame on
+            bool was = prefab.gameObject.activeSelf;
+            prefab.gameObject.SetActive(false);
+            M_Level level = Instantiate(prefab.gameObject, new Vector3(x, 0f, 0f), Quaternion.identity, transform).GetComponent<M_Level>();
+            prefab.gameObject.SetActive(was);
             level.name = id;
             level.levelID = id;
             level.Initialize(seed + currentBranch.levels.Count);
             HandholdManager.LoadHandholds(level.gameObject);
             currentBranch.levels.Add(new LoadedLevel { level = level, id = id });
-            y += 50f;
+            x += 50f;
         }
+        if (currentBranch.levels.Count > 0) Mass();
         initialized = true;
         isLoaded = true;
         if (currentBranch.levels.Count > 0) EnterLevel(currentBranch.levels[0]);
+        StartCoroutine(StreamIn());
+    }
+
+    System.Collections.IEnumerator StreamIn()
+    {
+        yield return null;
+        foreach (LoadedLevel l in currentBranch.levels)
+            if (l.level != null) l.level.gameObject.SetActive(true);
+    }
+
+    /// <summary>The rising Mass under the run's levels: its look, its roar and its drone.</summary>
+    void Mass()
+    {
+        var go = new GameObject("DEN_DeathFloor");
+        go.transform.SetParent(transform, false);
+        go.transform.localPosition = Vector3.down * 20f;
+        go.SetActive(false);
+        DEN_DeathFloor mass = go.AddComponent<DEN_DeathFloor>();
+        mass.visualRoot = new GameObject("Visual");
+        mass.visualRoot.transform.SetParent(go.transform, false);
+        mass.corruptionTexture = new Texture2D(1, 1) { name = "Mass_Corruption" };
+        mass.clipHandler = go.AddComponent<UT_AudioClipHandler>();
+        var roar = new UT_AudioClipHandler.AudioGroup { name = "goo" };
+        roar.audioSets.Add(new UT_AudioClipHandler.AudioSet { name = "roar" });
+        mass.clipHandler.groups.Add(roar);
+        mass.audiosets.Add(new DEN_DeathFloor.AudioLoop { audioSource = go.AddComponent<AudioSource>() });
+        go.SetActive(true);
     }
 
     void EnterLevel(LoadedLevel l)
