@@ -277,6 +277,10 @@ public static class GameAssets
         GameObject go = Prefab(name);
         T e = go.AddComponent<T>();
         e.entityPrefabID = name;
+        // A body to be hit, bitten or pulled by: a box the size of a small creature, standing on its feet.
+        BoxCollider body = go.AddComponent<BoxCollider>();
+        body.size = Vector3.one * 0.8f;
+        body.center = Vector3.up * 0.4f;
         Base.entityPrefabs.Add(go);
         return e;
     }
