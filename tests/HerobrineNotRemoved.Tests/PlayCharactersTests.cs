@@ -45,4 +45,24 @@ public class PlayCharactersTests
         Assert.Equal(15f, ArchieMana.Value);
         Assert.Null(Object.FindObjectOfType<SoulFlight>());
     }
+
+    [Fact]
+    public void StepsInTheKingsCourtEchoFromBehind()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Game.Type("hnr-audience");
+        try
+        {
+            // Turned away from him, so he does not see the climber yet.
+            EngineHost.MoveMouse(new Vector2(Input.mousePosition.x + 1800f, Input.mousePosition.y));
+            Game.Run(300);
+            EngineHost.PressKey(KeyCode.W);
+            Game.Run(90);
+            EngineHost.ReleaseKey(KeyCode.W);
+            AudioSource echo = System.Array.Find(Object.FindObjectsOfType<AudioSource>(), a => a.name == "CourtEchoStep");
+            Assert.NotNull(echo);
+            Assert.True(Vector3.Dot(echo.transform.position - pl.transform.position, pl.transform.forward) < 0f, "not behind");
+        }
+        finally { KingAudience.Reset(); }
+    }
 }

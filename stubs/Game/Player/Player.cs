@@ -348,6 +348,7 @@ public class ENT_Player : GameEntity
     float camY;
     float curBreathAmount;
     float footstepTime;
+    float stepTravel;
     int lastFootstep;
     Footsteps curFootstep;
     float healTimer;
@@ -412,7 +413,8 @@ public class ENT_Player : GameEntity
                 grabAnywhereFakeHandholds[i] = fake.AddComponent<CL_Handhold>();
             }
         }
-        if (footsteps.Count == 0) footsteps.Add(new Footsteps());
+        // the plain footsteps: one short silent step
+        if (footsteps.Count == 0) footsteps.Add(new Footsteps { audio = { AudioClip.Create("Footstep_Default", 4410, 1, 44100, false) } });
         curFootstep = footsteps[0];
         curBreathAmount = breathMax;
         health = maxHealth;
@@ -614,9 +616,11 @@ public class ENT_Player : GameEntity
     public virtual void FootstepAudio()
     {
         if (!isGrounded || new Vector2(vel.x, vel.z).magnitude < 0.5f) return;
-        footstepTime += Time.deltaTime * new Vector2(vel.x, vel.z).magnitude;
-        if (footstepTime < 2f) return;
-        footstepTime = 0f;
+        stepTravel += Time.deltaTime * new Vector2(vel.x, vel.z).magnitude;
+        if (stepTravel < 2f) return;
+        stepTravel = 0f;
+        // footstepTime advances once per step: the time of the last one
+        footstepTime = Time.time;
         if (curFootstep == null || curFootstep.audio.Count == 0) return;
         lastFootstep = (lastFootstep + 1) % curFootstep.audio.Count;
         AudioClip clip = curFootstep.audio[lastFootstep];
