@@ -161,6 +161,7 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public float skinWidth { get; set; } = 0.08f;
         public float minMoveDistance { get; set; } = 0.001f;
+        public float stepOffset { get; set; } = 0.3f;
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
@@ -191,6 +192,15 @@ namespace UnityEngine
                     }
                 }
                 t.position = start + dir * allowed;
+                // a ledge no higher than stepOffset is stepped onto, as the engine's controller does
+                if (flags == CollisionFlags.Sides && stepOffset > 0f && Math.Abs(dir.y) < 0.5f)
+                {
+                    Vector3 lift = Vector3.up * stepOffset;
+                    float free = dist;
+                    foreach (RaycastHit h in Physics.Sweep(me.A + lift, me.B + lift, me.Radius, dir, dist + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
+                        if (Blocks(h)) free = Math.Min(free, Math.Max(0f, h.distance - skinWidth));
+                    if (free > allowed) { t.position = start + lift + dir * free; flags = CollisionFlags.None; }
+                }
             }
             if (flags == CollisionFlags.None && motion.y <= 0f)
             {

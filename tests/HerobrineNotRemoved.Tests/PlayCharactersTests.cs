@@ -57,12 +57,36 @@ public class PlayCharactersTests
             EngineHost.MoveMouse(new Vector2(Input.mousePosition.x + 1800f, Input.mousePosition.y));
             Game.Run(300);
             EngineHost.PressKey(KeyCode.W);
-            Game.Run(90);
+            AudioSource echo = null;
+            for (int i = 0; i < 90 && echo == null; i++)
+            {
+                Game.Run(1);
+                echo = System.Array.Find(Object.FindObjectsOfType<AudioSource>(), a => a.name == "CourtEchoStep");
+            }
             EngineHost.ReleaseKey(KeyCode.W);
-            AudioSource echo = System.Array.Find(Object.FindObjectsOfType<AudioSource>(), a => a.name == "CourtEchoStep");
             Assert.NotNull(echo);
             Assert.True(Vector3.Dot(echo.transform.position - pl.transform.position, pl.transform.forward) < 0f, "not behind");
         }
         finally { KingAudience.Reset(); }
+    }
+
+    [Fact]
+    public void JohnComesOutOfTheFloorNearTheClimberOutsideTheSafeRoomAndLeavesAHole()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Game.Type("hnr-john");
+        try
+        {
+            // Turned along the way on (+x), and walked out of the safe room into the next level.
+            EngineHost.MoveMouse(new Vector2(Input.mousePosition.x + 900f, Input.mousePosition.y));
+            EngineHost.PressKey(KeyCode.W);
+            string said = "";
+            for (int i = 0; i < 100 && !said.Contains("[john] out of a floor"); i++) said += Game.Run(10);
+            EngineHost.ReleaseKey(KeyCode.W);
+            Assert.Contains("[john] out of a floor", said);
+            Assert.True(pl.transform.position.x > 25f);
+            Assert.NotNull(Object.FindObjectOfType<Hole>());
+        }
+        finally { Game.Type("hnr-john gone"); Curses.ForRun = null; Curses.Begin(); }
     }
 }

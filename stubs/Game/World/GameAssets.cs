@@ -433,6 +433,8 @@ public static class GameAssets
         level.region = ScriptableObject.CreateInstance<M_Region>();
         level.region.regionName = id.StartsWith("M4") ? "Abyss" : "Silos";
         level.region.name = "Region_" + level.region.regionName;
+        // the ground, its top at the standing places' height, as wide as the levels' spacing
+        Box(go, "Floor", new Vector3(0f, 0.5f, 0f), new Vector3(50f, 1f, 50f));
         Base.levelAssets.Add(new M_Level.LevelAssetHolder { id = id, level = level });
         return go;
     }
