@@ -31,8 +31,20 @@ namespace UnityEngine
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1, 1, 0, 0);
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        /// <summary>Nothing is drawn, so no camera ever sees a renderer.</summary>
-        public bool isVisible { get { return false; } }
+        /// <summary>Seen by a camera: on, in an active object, with its bounds' centre inside an enabled camera's view.</summary>
+        public bool isVisible
+        {
+            get
+            {
+                if (!enabled || !gameObject.activeInHierarchy) return false;
+                foreach (Camera c in Camera.allCameras)
+                {
+                    Vector3 v = c.WorldToViewportPoint(bounds.center);
+                    if (v.z > 0f && v.x >= 0f && v.x <= 1f && v.y >= 0f && v.y <= 1f) return true;
+                }
+                return false;
+            }
+        }
 
         public Material sharedMaterial
         {

@@ -172,7 +172,7 @@ public class Part34MoreTests
     }
 
     [Fact]
-    public void TheKingsMusicWithoutItsFilesSaysItIsMissing()
+    public void TheKingsMusicFadesInItsCalmLayerWhileHeIsHereUnseen()
     {
         Part1DungeonTests.OwnRun("steve");
         var body = new GameObject("King");
@@ -180,7 +180,15 @@ public class Part34MoreTests
         var king = body.AddComponent<YellowKing>();
         YellowKing.Current = king;
         YellowKing.Court = false;
-        try { Game.Run(10); Assert.Contains("[king] his music is missing", Game.Log); }
+        try
+        {
+            Game.Run(60);
+            AudioSource[] layers = Object.FindObjectsOfType<KingMusic>().SelectMany(m => m.GetComponents<AudioSource>()).Where(a => a.clip != null).ToArray();
+            Assert.Equal(2, layers.Length);
+            Assert.All(layers, a => Assert.True(a.isPlaying));
+            Assert.True(layers.Single(a => a.clip.name == "kinglayer1").volume > 0.3f);
+            Assert.Equal(0f, layers.Single(a => a.clip.name == "kinglayer2").volume, 3);
+        }
         finally { YellowKing.Current = null; Object.Destroy(king.gameObject); }
     }
 

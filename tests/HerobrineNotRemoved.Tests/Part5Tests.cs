@@ -538,7 +538,11 @@ public class Part5Tests
     {
         ENT_Player pl = StartAs("archie");
         ArchieMana.Set(10f);
-        SoulFlight.Spawn(5, pl.transform.position);
+        ArchieWrite.Art();
+        Sprite[] art = ArchieWrite.Souls;
+        ArchieWrite.Souls = new Sprite[0];
+        try { SoulFlight.Spawn(5, pl.transform.position); }
+        finally { ArchieWrite.Souls = art; }
         Assert.Equal(15f, ArchieMana.Value, 3);
     }
 

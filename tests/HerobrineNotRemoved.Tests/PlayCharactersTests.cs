@@ -89,4 +89,26 @@ public class PlayCharactersTests
         }
         finally { Game.Type("hnr-john gone"); Curses.ForRun = null; Curses.Begin(); }
     }
+
+    [Fact]
+    public void APortalPlaneStepsThroughItsFramesOnlyWhileItIsInView()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Assert.True(HnrBazaar.PortalFrames.Count > 1);
+        Transform cam = pl.cam.transform;
+        GameObject plane = GameObject.CreatePrimitive(PrimitiveType.Quad);
+        plane.AddComponent<PortalFX>();
+        Material mat = plane.GetComponent<MeshRenderer>().sharedMaterial;
+        try
+        {
+            plane.transform.position = cam.position - cam.forward * 3f;
+            Texture was = mat.mainTexture;
+            Game.Run(6);
+            Assert.Same(was, mat.mainTexture);
+            plane.transform.position = cam.position + cam.forward * 3f;
+            Game.Run(4);                          // one step: a frame every 0.05 s
+            Assert.NotSame(was, mat.mainTexture);
+        }
+        finally { Object.Destroy(plane); }
+    }
 }
