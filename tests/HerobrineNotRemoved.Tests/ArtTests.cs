@@ -64,4 +64,23 @@ public class ArtTests
         CuprumGolem golem = UnityEngine.Object.FindObjectOfType<CuprumGolem>();
         Assert.NotNull(golem.transform.Find("head")?.GetComponent<UnityEngine.MeshFilter>());
     }
+
+    [Fact]
+    public void TheTitlesLegendButtonTellsLegendTxtWithTheCharactersName()
+    {
+        Game.Boot();
+        Game.Type("scene Main-Menu");
+        HNRCharacters.Selected = HNRCharacters.All.Find(c => c.id == "steve");
+        HNRMenu.OpenOnTitle = true;
+        Game.Run(120);
+        Game.Type("click 960 869");                          // Legend, on the screen with the title of the layout's size
+        Game.Run(60);
+        var legend = (System.Collections.Generic.List<(string, UnityEngine.Color)>)HarmonyLib.Traverse.Create<HNRMenu>()
+            .Field("instance").Field("legend").GetValue();
+        Assert.Contains(legend, l => l.Item1 == "Long ago Steve came down into the dark.");
+        Game.Type("key Escape");
+        Game.Run(60);
+        Game.Type("key Escape");
+        Game.Run(60);
+    }
 }
