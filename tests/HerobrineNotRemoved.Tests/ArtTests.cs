@@ -83,4 +83,15 @@ public class ArtTests
         Game.Type("key Escape");
         Game.Run(60);
     }
+
+    [Fact]
+    public void HerobrinesBossBarIsDrawnWhileHeHunts()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        var face = new UnityEngine.GameObject("Denizen_Face").AddComponent<DEN_Face>();
+        face.transform.position = ENT_Player.playerObject.transform.position + UnityEngine.Vector3.forward * 20f;
+        Assert.Contains("[herobrine] herobrine spawned at", Game.Run(10));
+        // shown stays -1 until OnGUI gets past its art to the bar
+        Assert.True(HarmonyLib.Traverse.Create<HerobrineTheme>().Field("instance").Field("shown").GetValue<float>() >= 0f);
+    }
 }
