@@ -94,4 +94,24 @@ public class ArtTests
         // shown stays -1 until OnGUI gets past its art to the bar
         Assert.True(HarmonyLib.Traverse.Create<HerobrineTheme>().Field("instance").Field("shown").GetValue<float>() >= 0f);
     }
+
+    [Fact]
+    public void TheCommandDisksTrolledAnimationIsMadeForTheComputersScreen()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        OS_Manager os = UnityEngine.Object.FindObjectOfType<OS_Manager>();
+        OS_Manager.activeComputer = os;
+        os.diskController.disks.Add(TrollyDisk.Obj.itemData.GetClone(null, false));
+        os.diskController.CreateDiskContents();
+        OS_File trl = new UnityEngine.GameObject(TrollyDisk.FileName).AddComponent<OS_File>();
+        trl.fileInfo = os.GetFilesystem().desktop.childFiles.SelectMany(f => f.fileInfo?.children
+            ?? new System.Collections.Generic.List<OS_Filesystem.FileInfo>()).Last(i => i.name == TrollyDisk.FileName);
+        trl.os = os;
+        try
+        {
+            trl.OpenFile();
+            Assert.Contains("[trolly] its gif made for a screen", Game.Run(60));
+        }
+        finally { Game.Type("hnr-trolly clear"); }
+    }
 }
