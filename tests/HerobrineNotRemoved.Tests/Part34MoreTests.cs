@@ -136,6 +136,7 @@ public class Part34MoreTests
     public void WalkingAwayFromTheRoachTraderWithAnUnpaidThingIsTheft()
     {
         Part1DungeonTests.OwnRun("steve");
+        Game.Run(120);                                      // the levels' first look (a skull's place rebuilds the carried list)
         var saved = typeof(HNRCharacters).GetProperty("Data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
         ((System.Collections.Generic.List<string>)saved.GetType().GetField("achievements").GetValue(saved)).Remove("bazaar_thief");
         ENT_Player pl = ENT_Player.playerObject;
