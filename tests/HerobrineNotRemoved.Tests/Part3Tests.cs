@@ -103,12 +103,10 @@ public class Part3Tests
         Game.Type("hnr-endfill 0.45 11");
     }
 
-    [Fact(Skip = "waits on the game stand-in's roach deposit (issue 18): the emerald has no Deposit module to copy")]
+    [Fact]
     public void TheBazaarCounterHasAnEmeraldSlotTakingWhatTheEmeraldDeposits()
     {
         RunAs("steve");
-        string face = System.IO.Path.Combine(HnrBazaar.Dir, "counter_face.png");
-        if (!System.IO.File.Exists(face)) Part5Tests.WritePng(face, 16, 16, (x, y) => new Color32(90, 90, 90, 255));
         string log = Game.Type("hnr-bazaar") + Game.Run(60);
         EmeraldSlot slot = Object.FindObjectOfType<EmeraldSlot>();
         Assert.True(slot != null, log);

@@ -74,8 +74,6 @@ public class Part4Tests
     public void ADrownedHangsOnTheSeaGiftUnderTheIslandAndSinksOnceTheTridentIsGone()
     {
         StartAs("steve");
-        string body = Path.Combine(Plugin.AssetDir, "miner", "trident", "drowned_body.png");
-        if (!File.Exists(body)) Part5Tests.WritePng(body, 64, 64, (x, y) => new Color32(40, 90, 80, 255));
         string log = Game.Type("hnr-end") + Game.Run(40);
         Assert.Contains("[impaled] a drowned on the trident under the island", log);
         Transform gift = UnityEngine.Object.FindObjectsOfType<Transform>().First(t => t.name == "Sea Gift");

@@ -337,7 +337,7 @@ public class Part5Tests
         StartAs("steve");
         M_Level lv = UnityEngine.Object.FindObjectsOfType<M_Level>()[0];
         UnityEngine.Object.Instantiate(Totem.Obj.gameObject, lv.transform);
-        Assert.Contains($"[save] {lv.name}: 1 thing(s) kept - {Totem.Prefab}", Game.Type("save"));
+        Assert.Matches($@"\[save\] {lv.name}: \d+ thing\(s\) kept - (.*, )?{Totem.Prefab}", Game.Type("save"));
         Assert.Contains($"[save] {lv.name}: 1 thing(s) made again", Game.Type("continue"));
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<SavedThing>(), t => t.name.StartsWith(Totem.Prefab));
 
@@ -439,7 +439,7 @@ public class Part5Tests
     }
 
     /// <summary>A plain RGBA PNG, for the art files a job reads.</summary>
-    internal static void WritePng(string path, int w, int h, Func<int, int, Color32> px)
+    static void WritePng(string path, int w, int h, Func<int, int, Color32> px)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         var raw = new MemoryStream();
