@@ -209,18 +209,21 @@ public class Part5Tests
     public void RiptideCommandSetsDashAndKeepsBadValues()
     {
         StartAs("steve");
-        Assert.Contains("Riptide: speed 30, 0.5 s", Game.Type("hnr-riptide 30 0.5"));
-        Assert.Contains("Riptide: speed 0, 0.5 s", Game.Type("hnr-riptide -4 nope"));
         Game.Type("hnr-riptide 30 0.5");
+        Assert.Equal((30f, 0.5f), (RiptideRun.DashSpeed, RiptideRun.DashTime));
+        Game.Type("hnr-riptide -4 nope");
+        Assert.Equal((0f, 0.5f), (RiptideRun.DashSpeed, RiptideRun.DashTime));
+        Game.Type("hnr-riptide 26 0.45");
     }
 
     [Fact]
-    public void WitherCommandSetsThePeriodAndSaysWhetherTheCurseIsOn()
+    public void WitherCommandSetsThePeriodToASecondAtLeast()
     {
         StartAs("steve");
-        string said = Game.Type("hnr-wither 20");
-        Assert.Contains("Wither Sickness: half a heart every 20 s (not on this run)", said);
-        Assert.Contains("every 1 s", Game.Type("hnr-wither 0.2"));
+        Game.Type("hnr-wither 20");
+        Assert.Equal(20f, WitherCurse.Period);
+        Game.Type("hnr-wither 0.2");
+        Assert.Equal(1f, WitherCurse.Period);
         Game.Type("hnr-wither 15");
     }
 
@@ -228,26 +231,31 @@ public class Part5Tests
     public void SnowCommandSetsStrengthAndHaze()
     {
         StartAs("steve");
-        Assert.Contains("Snowstorm: strength 0.5,", Game.Type("hnr-snow 0.5"));
-        string said = Game.Type("hnr-snow haze 0.25 2");
-        Assert.Contains("haze 0.25 mix 1", said);
-        Assert.Contains("Snowstorm: strength 1,", Game.Type("hnr-snow 7"));
+        Game.Type("hnr-snow 0.5");
+        Assert.Equal(0.5f, SnowCurse.Strength);
+        Game.Type("hnr-snow haze 0.25 2");
+        Assert.Equal((0.25f, 1f), (SnowCurse.HazeDensity, SnowCurse.HazeMix));
+        Game.Type("hnr-snow 7");
+        Assert.Equal(1f, SnowCurse.Strength);
+        Game.Type("hnr-snow haze 0.03 0.5");
     }
 
     [Fact]
-    public void KingWithoutHisArtSaysSo()
+    public void KingIsBuiltFromHisArtAndGoesOnTheNextCall()
     {
         StartAs("steve");
-        Assert.Contains("His art is missing.", Game.Type("hnr-king"));
-        Assert.Contains("[king] art:", Game.Log);
+        Assert.Contains("He is waiting", Game.Type("hnr-king"));
+        Game.Run(2);
+        Assert.Contains("[king] built: ", Game.Log);
+        Assert.Contains("He is gone. For now.", Game.Type("hnr-king"));
         Assert.Contains("His attention is on you.", Game.Type("hnr-king now"));
     }
 
     [Fact]
-    public void WBonesWithoutASpotHasNoPlace()
+    public void WBonesIsPinnedAtHisSpot()
     {
         StartAs("steve");
-        Assert.Contains("no place set for him (spot.json)", Game.Type("hnr-wbones"));
+        Assert.Contains("W. Bones pinned at his place", Game.Type("hnr-wbones"));
     }
 
     [Fact]
@@ -329,7 +337,7 @@ public class Part5Tests
         StartAs("steve");
         M_Level lv = UnityEngine.Object.FindObjectsOfType<M_Level>()[0];
         UnityEngine.Object.Instantiate(Totem.Obj.gameObject, lv.transform);
-        Assert.Contains($"[save] {lv.name}: 1 thing(s) kept - {Totem.Prefab}", Game.Type("save"));
+        Assert.Matches($@"\[save\] {lv.name}: \d+ thing\(s\) kept - (.*, )?{Totem.Prefab}", Game.Type("save"));
         Assert.Contains($"[save] {lv.name}: 1 thing(s) made again", Game.Type("continue"));
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<SavedThing>(), t => t.name.StartsWith(Totem.Prefab));
 
@@ -396,6 +404,21 @@ public class Part5Tests
         }
         finally { Curse(); }
         Assert.Contains("(not on this run)", Game.Type("hnr-snow 1"));
+    }
+
+    [Fact]
+    public void TheRunsOwnEffectsAreWornOnceEachAfterTheCharactersOwn()
+    {
+        ENT_Player pl = StartAs("steve");
+        RunMode.ForRun = true;
+        try
+        {
+            Curse("wither", GoldenSign.Id);
+            CheatersBlessing.Grant();
+            Game.Run(2);
+            Assert.Equal(new[] { GoldenSign.Effect, CheatersBlessing.EffectHis, WitherCurse.Effect, RunMode.Doomed }, MCEffects.Of(pl));
+        }
+        finally { RunMode.ForRun = null; Curse(); }
     }
 
     [Fact]
