@@ -56,7 +56,8 @@ public class Cosmetic_HandItem : ScriptableObject
     Dictionary<Sprite, string> spriteNames = new Dictionary<Sprite, string>();
     readonly List<ReturnSprite> returns = new List<ReturnSprite>();
 
-    /// <summary>Swaps the sprites under root whose names this skin has a picture for.</summary>
+    /// <summary>Swaps the sprites under root whose names this skin has a picture for, each drawn with a copy of its
+    /// material.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void SpriteSwap(GameObject root, ENT_Player.Hand hand)
     {
@@ -78,6 +79,10 @@ public class Cosmetic_HandItem : ScriptableObject
             Sprite now = swap.replacementSprites[0];
             spriteNames[now] = n;
             sr.sprite = now;
+            // the hand draws the skin's picture with its own copy of the material
+            Material skin = sr.sharedMaterial != null ? new Material(sr.sharedMaterial) : new Material(Shader.Find("Sprites/Default"));
+            skin.mainTexture = now.texture;
+            sr.sharedMaterial = skin;
         }
     }
 

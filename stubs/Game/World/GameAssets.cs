@@ -5,8 +5,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.Rendering;
 using UnityEngine.UI;
 
 public static class GameAssets
@@ -23,8 +21,6 @@ public static class GameAssets
         Base.name = "WK_Base_Database";
         holder = new CL_AssetManager.WKDatabaseHolder { id = "base", database = Base };
         CL_AssetManager.AddDatabase(holder);
-        // the game's lit shader: a main texture and a tint
-        Shader.Define("Standard", ("_MainTex", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color));
 
         // ---- tools and things to hold ----
         HandItem_Melee hammer = Hand<HandItem_Melee>("Item_Hands_Hammer");

@@ -1,0 +1,105 @@
+// The jobs whose game objects the game's stand-in brings where a player meets them: in the run's levels (the first
+// level's wall, the storage level's computer, bazaar entrance and roach props), among the game's prefabs (the
+// barnacle, the grappling hook, the roach item) and on the hands (the default hand cosmetic).
+using System.Linq;
+using HerobrineNotRemoved;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class GameStandInTests
+{
+    static string Hold(KeyCode key, int frames)
+    {
+        EngineHost.PressKey(key);
+        string said = Game.Run(frames);
+        EngineHost.ReleaseKey(key);
+        return said + Game.Run(2);
+    }
+
+    static void Face(float yaw)
+    {
+        ENT_Player.playerObject.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+        Game.Run(1);
+    }
+
+    [Fact]
+    public void UnitsBladeBitesTheWallBesideTheFirstStandingPlace()
+    {
+        Part1DungeonTests.OwnRun("unit");
+        Face(-90f);
+        // his blade is the left arm
+        string said = Hold(KeyCode.Mouse0, 90) + Game.Run(30);
+        Assert.Contains("[unit] the blade bit into Wall", said);
+    }
+
+    [Fact]
+    public void TheStorageLevelsBazaarEntranceGetsTheDoor()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("[bazaar] a door (ENV_Bazaar_Entrance, level seed ", Game.Type("hnr-loadlevels M1_Silos_Storage_01") + Game.Run(5));
+    }
+
+    [Fact]
+    public void AnAnchorSetAtTheStorageComputerLetsTheRunBeLeftFromThePauseScreen()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        // along the way into the storage level, which is not a safe area
+        Hold(KeyCode.D, 700);
+        Assert.False(CL_GameManager.IsSafe());
+        App_SavePage page = Object.FindObjectOfType<App_SavePage>();
+        Assert.NotNull(page.GetComponent<AnchorWindow>());
+        page.transform.Find("Contents/Main Screen/Options/Prepare Backup").GetComponent<Button>().onClick.Invoke();
+        Message_Manager messages = page.GetComponentInParent<OS_Manager>().messageManager;
+        messages.CloseMessage(messages.messages.Single());
+        Assert.Contains("[anchor] body anchored at STORAGE-01", Game.Run(30));
+        try
+        {
+            Game.Type("key Escape");
+            foreach ((float x, float y) in new[] { (960f, 596f), (640f, 604f) })
+            {
+                EngineHost.MoveMouse(new Vector2(x, 1080f - y));
+                EngineHost.Click(0);
+                Game.Run(2);
+            }
+            Assert.Contains("[pause] left the run (the anchor kept for it)", Game.Log);
+        }
+        finally { HNRStart.ForgetSavedRuns(); }
+    }
+
+    [Fact]
+    public void TheStorageComputersPerkPageHidesTheCharactersBinding()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Assert.Contains(pl.perks, p => p.id == "Perk_Binding_Miner");
+        App_PerkPage page = Object.FindObjectOfType<App_PerkPage>();
+        page.gameObject.SetActive(false);
+        page.gameObject.SetActive(true);
+        Game.Run(1);
+        Assert.Equal(pl.perks.Count(p => !HiddenBindings.Hidden(p)), page.iconParent.childCount);
+    }
+
+    [Fact]
+    public void WhatThePlugInReadsOffTheGamesPrefabsIsFound()
+    {
+        Game.Boot();
+        Assert.Contains("[witheromeo] the hook eats: [Flesh], less [Scrap], never [Player]", Game.Log);
+        Assert.Contains("[emerald] emeralds registered", Game.Log);
+        Assert.DoesNotContain("no roach deposit found to copy", Game.Log);
+        Part1DungeonTests.PlainRun();
+        Assert.Contains("[king] a barnacle's tongue borrowed", Game.Log);
+    }
+
+    [Fact]
+    public void TheHandCosmeticsSwapIsPutBackThroughTheGuard()
+    {
+        Part1DungeonTests.PlainRun();
+        ENT_Player pl = ENT_Player.playerObject;
+        Item hammer = CL_AssetManager.GetAssetGameObject("Item_Hammer", "").GetComponent<Item_Object>().itemData.GetClone();
+        Inventory.instance.AddItemToHand(hammer, pl.hands[1]);
+        SpriteRenderer palm = hammer.GetHandItem().GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.name == "Hand");
+        Assert.Equal("Hand_Default", palm.sprite.name);
+        hammer.RemoveHandItem();
+        Assert.Equal("Hand", palm.sprite.name);
+    }
+}
