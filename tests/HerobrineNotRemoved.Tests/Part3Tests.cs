@@ -103,7 +103,7 @@ public class Part3Tests
         Game.Type("hnr-endfill 0.45 11");
     }
 
-    [Fact(Skip = "waits on the game stand-in's roach deposit (issue 18): the emerald has no Deposit module to copy")]
+    [Fact]
     public void TheBazaarCounterHasAnEmeraldSlotTakingWhatTheEmeraldDeposits()
     {
         RunAs("steve");

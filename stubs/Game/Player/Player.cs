@@ -481,8 +481,23 @@ public class ENT_Player : GameEntity
         HandItem held = it != null ? it.GetHandItem() : null;
         if (held == null || IsLocked() || (IsHanging() && !held.canUseWhileHanging && h.interactState != InteractType.None)) return;
         InputManager.ButtonInput b = InputManager.GetButton(h.fireButton);
+        if (b.Down && Deposit(h, it, held)) return;
         if (b.Down) it.Use();
         else if (b.Up) held.StopUse();
+    }
+
+    /// <summary>A held item with a deposit module, aimed at what bears the module's tag, is paid into it (with the
+    /// module's data) and used up.</summary>
+    bool Deposit(Hand h, Item it, HandItem held)
+    {
+        Item_InteractionModule m = held.interactionModules.Find(x => x != null && x.interactionType == Item_InteractionModule.InteractionType.Deposit);
+        if (m == null || cam == null || !CastPastPlayer(cam.transform.position, 0f, cam.transform.forward, GetInteractDistance(h.id), interactMask, out RaycastHit hit)) return false;
+        Clickable target = hit.collider.GetComponentInParent<Clickable>();
+        ObjectTagger tags = target != null ? target.GetTagger() : null;
+        if (tags == null || !tags.HasTag(m.interactionTag) || !target.CanInteract(new Interaction { curhand = h, item = it, target = target })) return false;
+        target.Interact(new Clickable.InteractionInfo { player = this, hand = h, interactionString = m.interactData });
+        it.Destroy(true);
+        return true;
     }
 
     void Look()

@@ -155,8 +155,8 @@ public static class GameAssets
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01");
         Trader(storage, new Vector3(0f, 1f, 2.5f));
-        Vending(storage, new Vector3(-2f, 2f, -1.5f));
-        Deposit(storage, new Vector3(0f, 2f, -1.5f));
+        Vending(storage, new Vector3(-2f, 2.6f, -1.5f));
+        Deposit(storage, new Vector3(0f, 2.6f, -1.5f));
         Bazaar(storage, new Vector3(-1.5f, 0f, 1.5f));
         Blow(storage, new Vector3(4f, 2f, 0f), 10f, "nonlethal");
         GameObject transit = Level("M4_Abyss_Transit_03", false);
