@@ -107,8 +107,6 @@ public class Part3Tests
     public void TheBazaarCounterHasAnEmeraldSlotTakingWhatTheEmeraldDeposits()
     {
         RunAs("steve");
-        string face = System.IO.Path.Combine(HnrBazaar.Dir, "counter_face.png");
-        if (!System.IO.File.Exists(face)) Part5Tests.WritePng(face, 16, 16, (x, y) => new Color32(90, 90, 90, 255));
         string log = Game.Type("hnr-bazaar") + Game.Run(60);
         EmeraldSlot slot = Object.FindObjectOfType<EmeraldSlot>();
         Assert.True(slot != null, log);
