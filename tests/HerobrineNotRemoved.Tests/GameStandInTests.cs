@@ -93,6 +93,7 @@ public class GameStandInTests
     [Fact]
     public void TheHandCosmeticsSwapIsPutBackThroughTheGuard()
     {
+        CL_CosmeticManager.SetCosmeticInHand(1, CL_CosmeticManager.DefaultHands);
         Part1DungeonTests.PlainRun();
         ENT_Player pl = ENT_Player.playerObject;
         Item hammer = CL_AssetManager.GetAssetGameObject("Item_Hammer", "").GetComponent<Item_Object>().itemData.GetClone();

@@ -158,6 +158,8 @@ public class Part1MoreTests
     public void DereksSightShowsANearItemOnlyThroughAWall()
     {
         Part1DungeonTests.OwnRun("derek");
+        Game.Run(60);
+        int others = DerekSight.Shown;                                    // the levels' own far off (the bazaar's door)
         Transform cam = Camera.main.transform;
         var io = Object.Instantiate(CL_AssetManager.GetAssetGameObject("Item_Hammer", "")).GetComponent<Item_Object>();
         var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -166,12 +168,12 @@ public class Part1MoreTests
             io.transform.position = cam.position + cam.forward * 8f;
             wall.transform.position = cam.position + cam.forward * 50f;   // out of the way first
             Game.Run(60);
-            Assert.Equal(0, DerekSight.Shown);                            // in plain view: no icon
+            Assert.Equal(others, DerekSight.Shown);                       // in plain view: no icon
             wall.transform.position = cam.position + cam.forward * 4f;
             wall.transform.rotation = cam.rotation;
             wall.transform.localScale = new Vector3(6f, 6f, 0.2f);
             Game.Run(60);
-            Assert.Equal(1, DerekSight.Shown);                            // behind the wall: shown
+            Assert.Equal(others + 1, DerekSight.Shown);                   // behind the wall: shown
         }
         finally { Object.Destroy(io.gameObject); Object.Destroy(wall); }
     }

@@ -139,9 +139,8 @@ public class Part34MoreTests
         var saved = typeof(HNRCharacters).GetProperty("Data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
         ((System.Collections.Generic.List<string>)saved.GetType().GetField("achievements").GetValue(saved)).Remove("bazaar_thief");
         ENT_Player pl = ENT_Player.playerObject;
-        var trader = new GameObject("Roach Trader").AddComponent<ENV_RoachTrader>();
+        var trader = Object.FindObjectOfType<ENV_RoachTrader>();           // the storage level's
         trader.transform.position = pl.transform.position + Vector3.forward * 10f;
-        trader.Start();
         Item loot = MCItems.Create("iron_ingot");
         loot.itemTags.Add("unpurchased");
         MinerInv.Carried.Add(loot);
@@ -150,7 +149,6 @@ public class Part34MoreTests
         Assert.Contains("[popbob] left the Bazaar with ", Game.Run(40));
         Assert.True(Achievements.Has("bazaar_thief"));
         MinerInv.Carried.Remove(loot);
-        Object.Destroy(trader.gameObject);
     }
 
     [Fact]

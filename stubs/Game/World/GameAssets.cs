@@ -150,7 +150,7 @@ public static class GameAssets
         // Each level's first standing place is (0, 1, 0), facing +z, the eyes 1.6 above it; the run's levels follow
         // one another along +x, so the way on is clear along x with z = 0. The first has a wall on the left, in reach.
         GameObject safe = Level("M1_Silos_SafeArea_01", true);
-        Box(safe, "Wall", new Vector3(-1.9f, 2.5f, 0f), new Vector3(0.4f, 5f, 6f));
+        Box(safe, "Wall", new Vector3(-2.1f, 2.5f, 0f), new Vector3(0.4f, 5f, 6f));
         Radio(safe, new Vector3(0f, 2.6f, -1.5f));
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01");
