@@ -64,4 +64,54 @@ public class ArtTests
         CuprumGolem golem = UnityEngine.Object.FindObjectOfType<CuprumGolem>();
         Assert.NotNull(golem.transform.Find("head")?.GetComponent<UnityEngine.MeshFilter>());
     }
+
+    [Fact]
+    public void TheTitlesLegendButtonTellsLegendTxtWithTheCharactersName()
+    {
+        Game.Boot();
+        Game.Type("scene Main-Menu");
+        HNRCharacters.Selected = HNRCharacters.All.Find(c => c.id == "steve");
+        HNRMenu.OpenOnTitle = true;
+        Game.Run(120);
+        Game.Type("click 960 869");                          // Legend, on the screen with the title of the layout's size
+        Game.Run(60);
+        var legend = (System.Collections.Generic.List<(string, UnityEngine.Color)>)HarmonyLib.Traverse.Create<HNRMenu>()
+            .Field("instance").Field("legend").GetValue();
+        Assert.Contains(legend, l => l.Item1 == "Long ago Steve came down into the dark.");
+        Game.Type("key Escape");
+        Game.Run(60);
+        Game.Type("key Escape");
+        Game.Run(60);
+    }
+
+    [Fact]
+    public void HerobrinesBossBarIsDrawnWhileHeHunts()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        var face = new UnityEngine.GameObject("Denizen_Face").AddComponent<DEN_Face>();
+        face.transform.position = ENT_Player.playerObject.transform.position + UnityEngine.Vector3.forward * 20f;
+        Assert.Contains("[herobrine] herobrine spawned at", Game.Run(10));
+        // shown stays -1 until OnGUI gets past its art to the bar
+        Assert.True(HarmonyLib.Traverse.Create<HerobrineTheme>().Field("instance").Field("shown").GetValue<float>() >= 0f);
+    }
+
+    [Fact]
+    public void TheCommandDisksTrolledAnimationIsMadeForTheComputersScreen()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        OS_Manager os = UnityEngine.Object.FindObjectOfType<OS_Manager>();
+        OS_Manager.activeComputer = os;
+        os.diskController.disks.Add(TrollyDisk.Obj.itemData.GetClone(null, false));
+        os.diskController.CreateDiskContents();
+        OS_File trl = new UnityEngine.GameObject(TrollyDisk.FileName).AddComponent<OS_File>();
+        trl.fileInfo = os.GetFilesystem().desktop.childFiles.SelectMany(f => f.fileInfo?.children
+            ?? new System.Collections.Generic.List<OS_Filesystem.FileInfo>()).Last(i => i.name == TrollyDisk.FileName);
+        trl.os = os;
+        try
+        {
+            trl.OpenFile();
+            Assert.Contains("[trolly] its gif made for a screen", Game.Run(60));
+        }
+        finally { Game.Type("hnr-trolly clear"); }
+    }
 }
