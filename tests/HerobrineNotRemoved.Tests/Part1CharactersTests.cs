@@ -209,6 +209,8 @@ public class Part1CharactersTests
     public void TheCommandBlocksFillLaysNineBlocksUnderTheFeetOnlyOnce()
     {
         Part1DungeonTests.OwnRun("admin");
+        // Over a drop: the level's ground is well below the feet.
+        ENT_Player.playerObject.transform.position += Vector3.up * 3f;
         Item block = CL_AssetManager.GetAssetGameObject("Item_CommandBlock", "").GetComponent<Item_Object>().itemData.GetClone();
         var fill = AdminCommands.All.Find(c => c.name == "fill");
         int from = Game.Log.Length;
