@@ -181,6 +181,7 @@ namespace UnityEngine
                 Shape me = WorldShape();
                 Vector3 dir = motion / dist;
                 float allowed = dist;
+                Vector3 stopN = Vector3.zero;
                 foreach (RaycastHit h in Physics.Sweep(me.A, me.B, me.Radius, dir, dist + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
                 {
                     if (!Blocks(h)) continue;
@@ -188,6 +189,7 @@ namespace UnityEngine
                     if (d < allowed)
                     {
                         allowed = d;
+                        stopN = h.normal;
                         flags = h.normal.y > 0.7f ? CollisionFlags.Below : h.normal.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;
                     }
                 }
@@ -200,6 +202,21 @@ namespace UnityEngine
                     foreach (RaycastHit h in Physics.Sweep(me.A + lift, me.B + lift, me.Radius, dir, dist + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
                         if (Blocks(h)) free = Math.Min(free, Math.Max(0f, h.distance - skinWidth));
                     if (free > allowed) { t.position = start + lift + dir * free; flags = CollisionFlags.None; }
+                }
+                // the rest of the motion slides along what stopped it, as the engine's controller does
+                if (flags != CollisionFlags.None && allowed < dist)
+                {
+                    Vector3 rest = Vector3.ProjectOnPlane(dir * (dist - allowed), stopN);
+                    float len = rest.magnitude;
+                    if (len >= minMoveDistance)
+                    {
+                        Shape at = WorldShape();
+                        Vector3 along = rest / len;
+                        float go = len;
+                        foreach (RaycastHit h in Physics.Sweep(at.A, at.B, at.Radius, along, len + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
+                            if (Blocks(h) && Vector3.Dot(h.normal, along) < 0f) go = Math.Min(go, Math.Max(0f, h.distance - skinWidth));
+                        t.position += along * go;
+                    }
                 }
             }
             if (flags == CollisionFlags.None && motion.y <= 0f)

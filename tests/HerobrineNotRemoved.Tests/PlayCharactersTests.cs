@@ -111,4 +111,29 @@ public class PlayCharactersTests
         }
         finally { Object.Destroy(plane); }
     }
+
+    [Fact]
+    public void WalkingAndJumpingIntoTheRedPortalTakesTheClimberHomeThroughTheInterlude()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Game.Type("hnr-farewell");
+        RedPortal portal = null;
+        for (int i = 0; i < 100 && portal == null; i++) { Game.Run(10); portal = Object.FindObjectOfType<RedPortal>(); }
+        Assert.NotNull(portal);
+        Vector3 to = portal.transform.position - pl.transform.position;
+        to.y = 0f;
+        pl.transform.rotation = Quaternion.LookRotation(to.normalized);
+        // Up to its sill, then a jump onto it, into the opening.
+        EngineHost.PressKey(KeyCode.W);
+        Game.Run(90);
+        EngineHost.PressKey(KeyCode.Space);
+        string said = Game.Run(30);
+        EngineHost.ReleaseKey(KeyCode.Space);
+        EngineHost.ReleaseKey(KeyCode.W);
+        Assert.Contains("[rho] through the red portal: home", said);
+        said = "";
+        for (int i = 0; i < 100 && RhoFarewell.Running; i++) said += Game.Run(10);
+        Assert.Contains("[hnr] interlude: MORE COMING SOON!!!", said);
+        Assert.Equal("Main-Menu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+    }
 }
