@@ -466,7 +466,8 @@ public class ENT_Player : GameEntity
         }
         Look();
         Movement(dt);
-        if (isGrounded && InputManager.GetButton("Jump").Down && !IsMoveLocked()) Jump();
+        // a jump from the ground, or off the holds the hands hang from
+        if ((isGrounded || IsHanging()) && InputManager.GetButton("Jump").Down && !IsMoveLocked()) Jump();
         FootstepAudio();
         Healing(dt);
         if (ignoreFallDamageTime > 0f) ignoreFallDamageTime -= dt;

@@ -1,0 +1,48 @@
+// The in-run jobs of the weapons, tools and items, played as a player of the start plays them: the keys and mouse
+// buttons held and let go through the game's console, and the result read back.
+using System.Linq;
+using HerobrineNotRemoved;
+using UnityEngine;
+using Xunit;
+
+public class PlayItemsTests
+{
+    /// <summary>Types each line into the game's console; returns all that came back.</summary>
+    static string Play(params string[] lines) => string.Concat(lines.Select(Game.Type));
+
+    /// <summary>The carried item of a prefab picked on the hotbar with its number key, into the main hand.</summary>
+    static void Select(string prefab)
+    {
+        Game.Run(2);
+        int slot = System.Array.FindIndex(MinerInv.Slots, l => l.Any(i => i.prefabName == prefab));
+        Assert.InRange(slot, 0, 8);
+        Play("key Alpha" + (slot + 1), "wait 2");
+        Assert.Equal(prefab, ENT_Player.GetPlayer().hands[1].inventoryHand.currentItem?.prefabName);
+    }
+
+    [Fact]
+    public void APickaxeBittenIntoAWallIsPulledOutByTheJumpKeyAndTheGripComesBackToTheHand()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Select("Item_MinerPickaxe");
+        Transform cam = pl.cam.transform;
+        var wall = new GameObject("PlayItems_Wall");
+        wall.transform.position = cam.position + cam.forward * 1f;
+        wall.transform.rotation = cam.rotation;
+        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 0.2f);
+        try
+        {
+            EngineHost.PressKey(KeyCode.Mouse1);
+            Game.Run(60);
+            EngineHost.ReleaseKey(KeyCode.Mouse1);
+            Assert.Contains("[pickaxe] stone bit into PlayItems_Wall", Game.Run(2));
+            Assert.True(MinerPickaxe.IsLodged(pl.hands[1]));
+            Play("key Space", "wait 30");
+            Assert.False(MinerPickaxe.IsLodged(pl.hands[1]));
+            Assert.Empty(Object.FindObjectsOfType<PickaxeGripHand>());
+            Assert.True(pl.hands[1].handSprite.enabled);
+            Assert.Equal("Item_MinerPickaxe", pl.hands[1].inventoryHand.currentItem?.prefabName);
+        }
+        finally { Object.Destroy(wall); }
+    }
+}
