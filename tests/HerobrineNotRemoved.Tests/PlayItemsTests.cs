@@ -45,4 +45,16 @@ public class PlayItemsTests
         }
         finally { Object.Destroy(wall); }
     }
+
+    [Fact]
+    public void AnEndermiteHeldShowsItsAimMarksAndLetGoIsCrushedToTakeThePlayerThere()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Play("spawnitem Item_HNR_Endermite", "wait 3", "hold Mouse0", "wait 40");
+        Assert.Contains(Object.FindObjectsOfType<SpriteRenderer>(), r => r.name == "AimMark" && r.enabled);
+        Vector3 from = pl.transform.position;
+        Assert.Contains("[endermite] crushed: ", Play("release Mouse0", "wait 150"));
+        Assert.True((pl.transform.position - from).magnitude > 5f);
+        Assert.DoesNotContain(Inventory.instance.GetAllItems(), Endermite.Is);
+    }
 }

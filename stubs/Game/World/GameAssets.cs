@@ -69,7 +69,12 @@ public static class GameAssets
         Item("Item_Beans", "Beans", 5, new[] { "food", "beans" }, beans);
         Item("Item_Injector", "Injector", 10, new[] { "medical" }, Buff<HandItem_Buff>("Item_Hands_Injector", ("healing", 1f)));
         Item("Item_Pillbottle", "Pills", 10, new[] { "medical" }, Buff<HandItem_Buff>("Item_Hands_Pillbottle", ("pilled", 1f)));
-        Item("Item_SlugGrub", "Slug Grub", 5, new[] { "food", "grub" }, Buff<HandItem_Buff_Grub>("Item_Hands_SlugGrub", ("grubbed", 1f)));
+        // the grub drawn in the fist: its body's sprites under its root, the fingers closed over it, animated
+        HandItem_Buff_Grub grub = Buff<HandItem_Buff_Grub>("Item_Hands_SlugGrub", ("grubbed", 1f));
+        Child(Child(grub.gameObject, "Slub_Root"), "Slub_Body").AddComponent<SpriteRenderer>();
+        Child(grub.gameObject, "Slub_Fingers").AddComponent<SpriteRenderer>();
+        grub.gameObject.AddComponent<Animator>();
+        Item("Item_SlugGrub", "Slug Grub", 5, new[] { "food", "grub" }, grub);
 
         // ---- artifacts ----
         HandItem glove = Hand<HandItem>("Item_Hands_EVAGlove");
