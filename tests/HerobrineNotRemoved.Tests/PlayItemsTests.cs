@@ -57,4 +57,20 @@ public class PlayItemsTests
         Assert.True((pl.transform.position - from).magnitude > 5f);
         Assert.DoesNotContain(Inventory.instance.GetAllItems(), Endermite.Is);
     }
+
+    [Fact]
+    public void ARhoStoneUsedFromTheHandHoldsTheLiveHerobrineFiveSeconds()
+    {
+        Game.Type("scene Main-Menu");
+        Part1DungeonTests.OwnRun("steve");
+        Play("hnr-quick-fight", "wait 200");
+        Herobrine h = HerobrineManager.All.Single(x => x != null && x.rage);
+        Assert.Contains("[rho] a stone: Herobrine held", Play("spawnitem Item_RhoStone", "wait 3", "key Mouse0"));
+        Vector3 was = h.transform.position;
+        Play("wait 30");
+        Assert.True(h.InStasis);
+        Assert.Equal(was, h.transform.position);
+        Assert.Contains("[rho] a stone: Herobrine let go", Play("wait 300"));
+        Assert.False(h.InStasis);
+    }
 }

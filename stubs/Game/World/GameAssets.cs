@@ -82,6 +82,8 @@ public static class GameAssets
         GameObject eva = Item("Item_Artifact_EVAGlove", "E.V.A. Glove", 50, new[] { "artifact" }, glove);
         eva.AddComponent<MeshRenderer>();
         GameObject cube = Item("Item_Artifact_CraftCube", "Craft Cube", 50, new[] { "artifact" }, null);
+        // Rho's stone, used from the hand as a buff item is
+        Item("Item_RhoStone", "Rho Stone", 50, new[] { "artifact" }, Buff<HandItem_Buff>("Item_Hands_RhoStone"));
 
         // ---- trinkets (each an item and a trinket asset) ----
         var trinkets = ScriptableObject.CreateInstance<TrinketList>();
