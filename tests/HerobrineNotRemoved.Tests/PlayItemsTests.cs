@@ -73,4 +73,17 @@ public class PlayItemsTests
         Assert.Contains("[rho] a stone: Herobrine let go", Play("wait 300"));
         Assert.False(h.InStasis);
     }
+
+    [Fact]
+    public void RhosAltarTakesADroppedBookThenEnchantsTheItemDroppedAfterIt()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Play("hnr-loadlevels M4_Abyss_Transit_03", "wait 60", "hnr-book sharpness", "wait 3");
+        Item pick = Inventory.instance.GetAllItems().First(i => i.prefabName == "Item_MinerPickaxe");
+        // walked up to the altar, the book dropped into it, then the pickaxe
+        Play("hold W", "wait 80", "release W", "key Alpha2", "key Q", "wait 300");
+        Assert.DoesNotContain(Inventory.instance.GetAllItems(), i => Enchants.BookOf(i) != null);
+        Assert.Contains("[rhoench] Item_MinerPickaxe given Sharpness", Play("key Alpha1", "key Q", "wait 400"));
+        Assert.Equal(1, Enchants.Level(pick, Enchants.Sharpness));
+    }
 }

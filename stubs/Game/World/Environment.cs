@@ -45,10 +45,31 @@ public class ENV_RhoAltar : MonoBehaviour
     public AudioClip denySound;
     public AudioClip recieveSound;
     public int total;
+    /// <summary>Its mouth: an item that comes into this trigger box is laid on the altar, once each time it comes in.</summary>
+    public BoxCollider zone;
+    HashSet<Item_Object> inside = new HashSet<Item_Object>();
+    readonly Collider[] hits = new Collider[64];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Start()
     {
+    }
+
+    void Update()
+    {
+        if (zone == null) return;
+        Transform t = zone.transform;
+        int n = Physics.OverlapBoxNonAlloc(t.TransformPoint(zone.center), Vector3.Scale(zone.size, t.lossyScale) / 2f, hits, t.rotation);
+        var now = new HashSet<Item_Object>();
+        for (int i = 0; i < n; i++)
+        {
+            Item_Object io = hits[i].GetComponentInParent<Item_Object>();
+            if (io != null) now.Add(io);
+        }
+        HashSet<Item_Object> was = inside;
+        inside = now;
+        foreach (Item_Object io in now)
+            if (!was.Contains(io) && io != null) CheckItemObject(io);
     }
 
     /// <summary>An item laid on the altar: taken when one of its tags is wanted, else refused.</summary>

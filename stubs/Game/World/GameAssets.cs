@@ -140,7 +140,15 @@ public static class GameAssets
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01");
         GameObject transit = Level("M4_Abyss_Transit_03", false);
-        Child(transit, "ENV_RhoAltar").AddComponent<ENV_RhoAltar>().sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
+        // Rho's altar a few steps ahead of where the level is entered, its mouth a box the player can drop into
+        GameObject altarAt = Child(transit, "ENV_RhoAltar");
+        altarAt.transform.localPosition = new Vector3(0f, 0f, 6f);
+        ENV_RhoAltar altar = altarAt.AddComponent<ENV_RhoAltar>();
+        altar.sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
+        altar.zone = altarAt.AddComponent<BoxCollider>();
+        altar.zone.isTrigger = true;
+        altar.zone.center = new Vector3(0f, 2f, 0f);
+        altar.zone.size = new Vector3(2f, 2f, 2f);
 
         // ---- gamemodes ----
         Gamemode("GM_Campaign", "Campaign", trinkets, "M1_Silos_SafeArea_01", "M1_Silos_Storage_01", "M4_Abyss_Transit_03");

@@ -253,10 +253,12 @@ public class CL_GameManager : MonoBehaviour
         SceneManager.LoadScene(scene);
     }
 
-    /// <summary>Starts a tester run through the named levels.</summary>
+    /// <summary>Starts a tester run through the named levels: a fresh run of the Level Tester gamemode.</summary>
     public void LoadLevels(string[] levels)
     {
         WorldLoader.levelsToLoad = new List<string>(levels ?? new string[0]);
+        gamemode = CL_AssetManager.GetGamemodeAsset("GM_Level_Tester", "") ?? gamemode;
+        CL_SaveManager.loadSessionSaveOnLoad = false;
         SceneManager.LoadScene(gamemode != null && !string.IsNullOrEmpty(gamemode.gamemodeScene) ? gamemode.gamemodeScene : GameHost.GameScene);
     }
 
