@@ -86,4 +86,23 @@ public class PlayItemsTests
         Assert.Contains("[rhoench] Item_MinerPickaxe given Sharpness", Play("key Alpha1", "key Q", "wait 400"));
         Assert.Equal(1, Enchants.Level(pick, Enchants.Sharpness));
     }
+
+    [Fact]
+    public void ASpearThrownIntoTheTestificateSticksInHisHeadAndComesLooseWhenHeGoes()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("Iron Spear (4.75) in the left hand", Play("hnr-bazaar", "wait 120", "spawnitem Item_MinerSpear_Iron", "wait 3"));
+        // faced to his middle
+        ENT_Player pl = ENT_Player.playerObject;
+        Vector3 to = Object.FindObjectOfType<Testificate>().GetComponent<Collider>().bounds.center - pl.cam.transform.position;
+        pl.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
+        pl.camRoot.transform.localRotation = Quaternion.Euler(-8f, 0f, 0f);
+        string said = Play("hold Mouse0", "wait 25", "release Mouse0", "wait 10");
+        Assert.True(said.Contains("[testificate] shot (projectile)"), said);
+        Assert.Matches(@"\[testificate\] MinerSpear_Stuck_iron\(Clone\) stuck in its (Head|Body)", said);
+        Play("wait 250");
+        Assert.Null(Object.FindObjectOfType<Testificate>());
+        Item loose = Object.FindObjectsOfType<Item_Object>().Select(o => o.itemData).Single(i => i?.prefabName == "Item_MinerSpear_Iron");
+        Assert.Equal(3.75f, MinerPickaxe.Uses(loose));
+    }
 }

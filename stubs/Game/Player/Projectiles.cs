@@ -19,7 +19,8 @@ public class Projectile : MonoBehaviour
 
     public float damage = 10f;
     public string damageType = "projectile";
-    public List<string> damageTags = new List<string>();
+    /// <summary>What its hurt is tagged with: a projectile's.</summary>
+    public List<string> damageTags = new List<string> { "projectile" };
     public float speed = 30f;
     public float gravity = 9.8f;
     public float airResistance;

@@ -30,10 +30,9 @@ public static class GameAssets
         Item("Item_Hammer", "Hammer", 0, new[] { "hammer", "tool", "melee" }, hammer);
         GameObject rebarHold = Prefab("Item_Rebar_Handhold");
         rebarHold.AddComponent<CL_Handhold>();
-        // the rod's box, standing out of the wall back along the throw (-z)
+        // the rod's box, through the point it struck: half in, half standing out back along the throw (-z)
         BoxCollider rod = rebarHold.AddComponent<BoxCollider>();
-        rod.center = new Vector3(0f, 0f, -0.4f);
-        rod.size = new Vector3(0.15f, 0.15f, 0.8f);
+        rod.size = new Vector3(0.15f, 0.15f, 1.6f);
         Item("Item_Rebar", "Rebar", 5, new[] { "rebar", "tool", "projectile" },
             Shooter("Item_Hands_Rebar", Projectile<Projectile_ReturnRebar>("Projectile_Rebar", rebarHold)));
         Item("Item_RebarRope", "Rope Rebar", 10, new[] { "rebar", "rope", "tool", "projectile" },
