@@ -105,4 +105,19 @@ public class PlayItemsTests
         Item loose = Object.FindObjectsOfType<Item_Object>().Select(o => o.itemData).Single(i => i?.prefabName == "Item_MinerSpear_Iron");
         Assert.Equal(3.75f, MinerPickaxe.Uses(loose));
     }
+
+    [Fact]
+    public void ADiscThrownIntoACreatureSticksThereAndComesLooseIntoTheHandThatHoldsIt()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("Iron Disc (19) in the left hand", Play("spawnitem Item_MinerDisc_Iron", "wait 3", "spawnentity Denizen_Roach", "wait 1"));
+        // looked down at it
+        Vector3 to = Object.FindObjectsOfType<DEN_Roach>().Last().transform.position - pl.cam.transform.position;
+        pl.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
+        pl.camRoot.transform.localRotation = Quaternion.Euler(Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+        Play("hold Mouse0", "wait 20", "release Mouse0", "wait 30");
+        Assert.NotNull(Object.FindObjectOfType<DiscStuck>());
+        Assert.Contains("[disc] came loose into the Hand-Left", Play("hold Mouse0", "wait 200", "release Mouse0", "wait 30"));
+        Assert.Equal("Item_MinerDisc_Iron", pl.hands[0].inventoryHand.currentItem?.prefabName);
+    }
 }

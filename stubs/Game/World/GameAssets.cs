@@ -250,6 +250,8 @@ public static class GameAssets
     {
         GameObject go = Prefab(name);
         go.AddComponent<T>().entityPrefabID = name;
+        // its body, what strikes it hits
+        go.AddComponent<BoxCollider>();
         Base.entityPrefabs.Add(go);
     }
 
