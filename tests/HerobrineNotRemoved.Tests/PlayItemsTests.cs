@@ -50,6 +50,8 @@ public class PlayItemsTests
     public void AnEndermiteHeldShowsItsAimMarksAndLetGoIsCrushedToTakeThePlayerThere()
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        // turned from the first level's wall, to the open
+        pl.transform.rotation = Quaternion.LookRotation(Vector3.back);
         Play("spawnitem Item_HNR_Endermite", "wait 3", "hold Mouse0", "wait 40");
         Assert.Contains(Object.FindObjectsOfType<SpriteRenderer>(), r => r.name == "AimMark" && r.enabled);
         Vector3 from = pl.transform.position;

@@ -25,6 +25,9 @@ public class ToolsTests
         return it;
     }
 
+    /// <summary>The player turned from the first level's wall, to face the open.</summary>
+    static void FaceTheOpen() => ENT_Player.GetPlayer().transform.rotation = Quaternion.LookRotation(Vector3.back);
+
     /// <summary>A plain wall one unit ahead of the player's view.</summary>
     static GameObject WallAhead()
     {
@@ -110,6 +113,7 @@ public class ToolsTests
     {
         Part1DungeonTests.OwnRun("drowned");
         Item trident = Hold("Item_MinerSpear_Trident");
+        FaceTheOpen();
         GameObject wall = WallAhead();
         ENT_Player pl = ENT_Player.GetPlayer();
         wall.transform.position += pl.cam.transform.forward * 4f;
@@ -148,6 +152,7 @@ public class ToolsTests
         Part1DungeonTests.OwnRun("steve");
         Inventory.instance.AddItemToInventoryCenter(MCItems.Create("iron_disc"));
         Hold("Item_MinerDisc_Iron");
+        FaceTheOpen();
         // Out of the hand and in flight...
         Assert.NotEmpty(Throw(20));
         Assert.DoesNotContain("Item_MinerDisc_Iron", Carried());
@@ -188,6 +193,7 @@ public class ToolsTests
         Part1DungeonTests.OwnRun("steve");
         Inventory.instance.AddItemToInventoryCenter(MCItems.Create("iron_spear"));
         Hold("Item_MinerSpear_Iron");
+        FaceTheOpen();
         GameObject wall = WallAhead();
         ENT_Player pl = ENT_Player.GetPlayer();
         wall.transform.position += pl.cam.transform.forward * 1.4f;

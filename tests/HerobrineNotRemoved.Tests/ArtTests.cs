@@ -1,0 +1,117 @@
+// Jobs that stop without a file of assets/: each run through the plug-in's own code, past the line where it stopped.
+using System.Linq;
+using HerobrineNotRemoved;
+using Xunit;
+
+public class ArtTests
+{
+    static string Since(int from) => Game.Log.Substring(from);
+
+    /// <summary>Puts the item in the main hand's slot and lets the inventory hand it over.</summary>
+    static void Hold(Item it)
+    {
+        int slot = MinerInv.SlotOfHand(MinerInv.MainId);
+        MinerInv.Rebuild();
+        foreach (Item was in MinerInv.Slots[slot].ToList()) MinerInv.Discard(was);
+        MinerInv.Slots[slot].Add(it);
+        MinerInv.RetagAll();
+        MinerInv.Sync();
+        Game.Run(5);
+        Assert.True(MinerInv.HandHolding(it) >= 0, "not in a hand");
+    }
+
+    [Fact]
+    public void AHeldBlockAndTheWithersCommandBlockAreStagedFromTheirArt()
+    {
+        Part1DungeonTests.OwnRun("admin");
+        int from = Game.Log.Length;
+        Hold(MCItems.Create("crafting_table", 1));
+        Assert.DoesNotContain("Exception", Since(from));
+        Assert.Contains("the Wither's command block given", Game.Type("hnr-lorlador-cmd"));
+        from = Game.Log.Length;
+        Hold(LorladorOp.Obj.itemData.GetClone(null));
+        Assert.DoesNotContain("Exception", Since(from));
+    }
+
+    [Fact]
+    public void AWitherSkullIsLaidAtItsSpotWhenTheLevelIsFirstSeen()
+    {
+        int from = Game.Log.Length;
+        Part1DungeonTests.OwnRun("steve");
+        Game.Run(120);
+        Assert.Contains("[witherskull] safe area: laid at", Since(from));
+    }
+
+    [Fact]
+    public void TheRedPearlAndTheEyeBuildTheirOverlayInTheHand()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        foreach (Item it in new[] { EnderPearl.Obj.itemData.GetClone(null, false), EnderEye.Make() })
+        {
+            Hold(it);
+            Assert.Contains(it.GetHandItem().GetComponentsInChildren<UnityEngine.Transform>(true), t => t.name == "RedPearl");
+        }
+    }
+
+    [Fact]
+    public void OxidesPaperGivenAtTheBazaarForgesCuprumsGolemFromItsFile()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("Into a bazaar's void.", Game.Type("hnr-bazaar"));
+        Item_Object paper = UnityEngine.Object.Instantiate(CuprumUnlock.Obj);
+        UnityEngine.Object.FindObjectOfType<TestificateShop>().forge.Given(paper);
+        Game.Run(900);
+        CuprumGolem golem = UnityEngine.Object.FindObjectOfType<CuprumGolem>();
+        Assert.NotNull(golem.transform.Find("head")?.GetComponent<UnityEngine.MeshFilter>());
+    }
+
+    [Fact]
+    public void TheTitlesLegendButtonTellsLegendTxtWithTheCharactersName()
+    {
+        Game.Boot();
+        Game.Type("scene Main-Menu");
+        HNRCharacters.Selected = HNRCharacters.All.Find(c => c.id == "steve");
+        HNRMenu.OpenOnTitle = true;
+        Game.Run(120);
+        Game.Type("click 960 869");                          // Legend, on the screen with the title of the layout's size
+        Game.Run(60);
+        var legend = (System.Collections.Generic.List<(string, UnityEngine.Color)>)HarmonyLib.Traverse.Create<HNRMenu>()
+            .Field("instance").Field("legend").GetValue();
+        Assert.Contains(legend, l => l.Item1 == "Long ago Steve came down into the dark.");
+        Game.Type("key Escape");
+        Game.Run(60);
+        Game.Type("key Escape");
+        Game.Run(60);
+    }
+
+    [Fact]
+    public void HerobrinesBossBarIsDrawnWhileHeHunts()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        var face = new UnityEngine.GameObject("Denizen_Face").AddComponent<DEN_Face>();
+        face.transform.position = ENT_Player.playerObject.transform.position + UnityEngine.Vector3.forward * 20f;
+        Assert.Contains("[herobrine] herobrine spawned at", Game.Run(10));
+        // shown stays -1 until OnGUI gets past its art to the bar
+        Assert.True(HarmonyLib.Traverse.Create<HerobrineTheme>().Field("instance").Field("shown").GetValue<float>() >= 0f);
+    }
+
+    [Fact]
+    public void TheCommandDisksTrolledAnimationIsMadeForTheComputersScreen()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        OS_Manager os = UnityEngine.Object.FindObjectOfType<OS_Manager>();
+        OS_Manager.activeComputer = os;
+        os.diskController.disks.Add(TrollyDisk.Obj.itemData.GetClone(null, false));
+        os.diskController.CreateDiskContents();
+        OS_File trl = new UnityEngine.GameObject(TrollyDisk.FileName).AddComponent<OS_File>();
+        trl.fileInfo = os.GetFilesystem().desktop.childFiles.SelectMany(f => f.fileInfo?.children
+            ?? new System.Collections.Generic.List<OS_Filesystem.FileInfo>()).Last(i => i.name == TrollyDisk.FileName);
+        trl.os = os;
+        try
+        {
+            trl.OpenFile();
+            Assert.Contains("[trolly] its gif made for a screen", Game.Run(60));
+        }
+        finally { Game.Type("hnr-trolly clear"); }
+    }
+}
