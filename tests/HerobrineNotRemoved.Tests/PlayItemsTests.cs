@@ -122,4 +122,20 @@ public class PlayItemsTests
         Assert.Contains("[disc] came loose into the Hand-Left", Play("hold Mouse0", "wait 200", "release Mouse0", "wait 30"));
         Assert.Equal("Item_MinerDisc_Iron", pl.hands[0].inventoryHand.currentItem?.prefabName);
     }
+
+    [Fact]
+    public void ATridentThrownIntoTheWallIsCalledHomeByAFreeHandCrouchedAndLookingAtIt()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        pl.transform.rotation = Quaternion.identity;
+        pl.camRoot.transform.localRotation = Quaternion.identity;
+        // thrown at the first level's wall ahead
+        Play("spawnitem Item_MinerSpear_Trident", "wait 3", "hold Mouse0", "wait 40", "release Mouse0", "wait 30");
+        Assert.NotNull(Object.FindObjectOfType<SpearStuck>());
+        Assert.Null(pl.hands[0].inventoryHand.currentItem);
+        string said = Play("hold LeftControl", "wait 2", "key Mouse0", "wait 60", "release LeftControl");
+        Assert.Contains("[trident] called home (stuck)", said);
+        Assert.Contains("[trident] home in the hand", said);
+        Assert.Equal("Item_MinerSpear_Trident", pl.hands[0].inventoryHand.currentItem?.prefabName);
+    }
 }

@@ -465,6 +465,10 @@ public class ENT_Player : GameEntity
             HandStamina(hands[i]);
         }
         Look();
+        // crouched while the crouch button is held
+        InputManager.ButtonInput crouch = InputManager.GetButton("Crouch");
+        if (crouch.Down) SetCrouched(true);
+        else if (crouch.Up) SetCrouched(false);
         Movement(dt);
         // a jump from the ground, or off the holds the hands hang from
         if ((isGrounded || IsHanging()) && InputManager.GetButton("Jump").Down && !IsMoveLocked()) Jump();
