@@ -138,4 +138,18 @@ public class PlayItemsTests
         Assert.Contains("[trident] home in the hand", said);
         Assert.Equal("Item_MinerSpear_Trident", pl.hands[0].inventoryHand.currentItem?.prefabName);
     }
+
+    [Fact]
+    public void AWoodenCrateBrokenWithThePickaxeIsTakenForWoodAndGoes()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Select("Item_MinerPickaxe");
+        // turned to the crates stacked on the right of the first level's standing place
+        pl.transform.rotation = Quaternion.LookRotation(Vector3.right);
+        pl.camRoot.transform.localRotation = Quaternion.identity;
+        int crates = Object.FindObjectsOfType<CL_Prop>().Count(p => p.name == "Prop_Crate_Small");
+        for (int i = 0; i < 6; i++) Play("hold Mouse1", "wait 3", "release Mouse1", "wait 30");
+        Assert.Contains("[mcwood] Prop_Crate_Small: wooden (name)", Game.Log);
+        Assert.Equal(crates - 1, Object.FindObjectsOfType<CL_Prop>().Count(p => p.name == "Prop_Crate_Small"));
+    }
 }

@@ -22,6 +22,8 @@ public class CL_Prop : GameEntity
     {
         if (breakEffect != null) Instantiate(breakEffect, transform.position, transform.rotation);
         base.Kill(type, damageInfo);
+        // broken, it is gone
+        Destroy(gameObject);
     }
 }
 

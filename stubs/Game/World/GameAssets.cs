@@ -162,6 +162,13 @@ public static class GameAssets
         GameObject safe = Level("M1_Silos_SafeArea_01", true);
         Box(safe, "Wall", new Vector3(0f, 2.5f, 1.7f), new Vector3(6f, 5f, 0.4f));
         Radio(safe, new Vector3(-1.5f, 2.6f, 0f));
+        // two small wooden crates stacked on the right, that a few blows break
+        foreach (float y in new[] { 1.6f, 2.4f })
+        {
+            CL_Prop crate = Box(safe, "Prop_Crate_Small", new Vector3(1.5f, y, 0f), new Vector3(0.8f, 0.8f, 0.8f)).AddComponent<CL_Prop>();
+            crate.entityPrefabID = "Prop_Crate_Small";
+            crate.health = crate.maxHealth = 2f;
+        }
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01");
         Trader(storage, new Vector3(0f, 1f, 2.5f));
