@@ -76,13 +76,11 @@ namespace HerobrineNotRemoved
                         // Command blocks never reach vanilla, even when not held or cooling.
                         return false;
                     }
-                    if (LehBag.Is(__instance))
+                    // The Leh Bag and the Trolord's Chaos open the one screen, each with its own
+                    // cooldown.
+                    if (LehBag.Is(__instance) || TrolordChaos.Is(__instance))
                     {
-                        if (MinerInv.HandHolding(__instance) >= 0)
-                        {
-                            if (LehBag.Cooling) CommandBlock.Fail();
-                            else MinerInvUI.OpenLehBag();
-                        }
+                        if (MinerInv.HandHolding(__instance) >= 0) LehBag.Use(__instance);
                         return false;
                     }
                     if (RelicBundle.Is(__instance))

@@ -152,4 +152,17 @@ public class PlayItemsTests
         Assert.Contains("[mcwood] Prop_Crate_Small: wooden (name)", Game.Log);
         Assert.Equal(crates - 1, Object.FindObjectsOfType<CL_Prop>().Count(p => p.name == "Prop_Crate_Small"));
     }
+
+    [Fact]
+    public void TheChaosUsedFromTheHandOpensItsScreenWhoseButtonRollsOnTheItemPutIn()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        // the Chaos in the left hand, a diamond in the right one (the hotbar's second slot)
+        Play("spawnitem Item_HNR_Chaos", "wait 3", "key Alpha2", "spawnitem Item_MC_diamond", "wait 3", "key Mouse0", "wait 3");
+        Assert.True(MinerInvUI.Open);
+        Assert.Equal("Chaos", LehBag.ScreenTitle);
+        // shift-clicked into the bag's slot, then its button
+        Assert.Contains("[trolord] Chaos missed (0", Play("hold LeftShift", "click 798 741", "release LeftShift", "wait 2", "click 960 465", "wait 2"));
+        Assert.DoesNotContain(Inventory.instance.GetAllItems(), i => i.prefabName == "Item_MC_diamond");
+    }
 }
