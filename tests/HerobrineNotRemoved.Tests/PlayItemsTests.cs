@@ -165,4 +165,26 @@ public class PlayItemsTests
         Assert.Contains("[trolord] Chaos missed (0", Play("hold LeftShift", "click 798 741", "release LeftShift", "wait 2", "click 960 465", "wait 2"));
         Assert.DoesNotContain(Inventory.instance.GetAllItems(), i => i.prefabName == "Item_MC_diamond");
     }
+
+    [Fact]
+    public void ABundlePickedUpOnTheInventoryScreenTakesInAStackAndLetsItOutWhenUsed()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Play("spawnitem Item_HNR_Bundle", "wait 3", "key Alpha2", "spawnitem Item_MC_diamond", "wait 3");
+        // the inventory: the bundle off the offhand slot, clicked on the diamond's slot, put back
+        Play("key E", "wait 3", "click 951 501", "wait 2", "click 798 741", "wait 2", "click 951 501", "wait 2", "key Escape", "wait 3");
+        Assert.Empty(MinerInv.Slots[1]);
+        Assert.Contains("[bundle] let out: Diamond x1", Play("key Mouse0", "wait 3"));
+    }
+
+    [Fact]
+    public void APitonInTheInventorysCraftingGridIsSalvagedIntoAnIronNugget()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Play("spawnitem Item_Piton", "wait 3");
+        // the piton off the offhand slot into the grid, the result taken and put in the offhand slot
+        Play("key E", "wait 3", "click 951 501", "wait 2", "click 1014 369", "wait 2", "click 1182 399", "wait 2", "click 951 501", "wait 2", "key Escape", "wait 3");
+        Assert.Equal("iron_nugget", MCItems.IdOf(MinerInv.Slots[40].Single()));
+        Assert.DoesNotContain(Inventory.instance.GetAllItems(), i => i.prefabName == "Item_Piton");
+    }
 }
