@@ -50,8 +50,8 @@ public class PlayItemsTests
     public void AnEndermiteHeldShowsItsAimMarksAndLetGoIsCrushedToTakeThePlayerThere()
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("steve");
-        // turned from the first level's wall, to the open
-        pl.transform.rotation = Quaternion.LookRotation(Vector3.back);
+        // facing the open ahead
+        pl.transform.rotation = Quaternion.identity;
         Play("spawnitem Item_HNR_Endermite", "wait 3", "hold Mouse0", "wait 40");
         Assert.Contains(Object.FindObjectsOfType<SpriteRenderer>(), r => r.name == "AimMark" && r.enabled);
         Vector3 from = pl.transform.position;
@@ -127,9 +127,11 @@ public class PlayItemsTests
     public void ATridentThrownIntoTheWallIsCalledHomeByAFreeHandCrouchedAndLookingAtIt()
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        // three steps to the right, then turned to the first level's wall, on the left
         pl.transform.rotation = Quaternion.identity;
+        Play("hold D", "wait 43", "release D");
+        pl.transform.rotation = Quaternion.LookRotation(Vector3.left);
         pl.camRoot.transform.localRotation = Quaternion.identity;
-        // thrown at the first level's wall ahead
         Play("spawnitem Item_MinerSpear_Trident", "wait 3", "hold Mouse0", "wait 40", "release Mouse0", "wait 30");
         Assert.NotNull(Object.FindObjectOfType<SpearStuck>());
         Assert.Null(pl.hands[0].inventoryHand.currentItem);
@@ -144,8 +146,8 @@ public class PlayItemsTests
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         Select("Item_MinerPickaxe");
-        // turned to the crates stacked on the right of the first level's standing place
-        pl.transform.rotation = Quaternion.LookRotation(Vector3.right);
+        // turned to the crates stacked ahead on the right of the first level's standing place
+        pl.transform.rotation = Quaternion.LookRotation(new Vector3(1f, 0f, 1.5f));
         pl.camRoot.transform.localRotation = Quaternion.identity;
         int crates = Object.FindObjectsOfType<CL_Prop>().Count(p => p.name == "Prop_Crate_Small");
         for (int i = 0; i < 6; i++) Play("hold Mouse1", "wait 3", "release Mouse1", "wait 30");

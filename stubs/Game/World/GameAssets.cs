@@ -5,8 +5,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.Rendering;
 using UnityEngine.UI;
 
 public static class GameAssets
@@ -23,8 +21,6 @@ public static class GameAssets
         Base.name = "WK_Base_Database";
         holder = new CL_AssetManager.WKDatabaseHolder { id = "base", database = Base };
         CL_AssetManager.AddDatabase(holder);
-        // the game's lit shader: a main texture and a tint
-        Shader.Define("Standard", ("_MainTex", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color));
 
         // ---- tools and things to hold ----
         HandItem_Melee hammer = Hand<HandItem_Melee>("Item_Hands_Hammer");
@@ -158,22 +154,22 @@ public static class GameAssets
 
         // ---- levels ----
         // Each level's first standing place is (0, 1, 0), facing +z, the eyes 1.6 above it; the run's levels follow
-        // one another along +x, so the way on is clear along x with z = 0.
+        // one another along +x, so the way on is clear along x with z = 0. The first has a wall on the left, in reach.
         GameObject safe = Level("M1_Silos_SafeArea_01", true);
-        Box(safe, "Wall", new Vector3(0f, 2.5f, 1.7f), new Vector3(6f, 5f, 0.4f));
-        Radio(safe, new Vector3(-1.5f, 2.6f, 0f));
-        // two small wooden crates stacked on the right, that a few blows break
+        Box(safe, "Wall", new Vector3(-2.1f, 2.5f, 0f), new Vector3(0.4f, 5f, 6f));
+        Radio(safe, new Vector3(0f, 2.6f, -1.5f));
+        // two small wooden crates stacked ahead on the right, that a few blows break
         foreach (float y in new[] { 1.6f, 2.4f })
         {
-            CL_Prop crate = Box(safe, "Prop_Crate_Small", new Vector3(1.5f, y, 0f), new Vector3(0.8f, 0.8f, 0.8f)).AddComponent<CL_Prop>();
+            CL_Prop crate = Box(safe, "Prop_Crate_Small", new Vector3(1f, y, 1.5f), new Vector3(0.8f, 0.8f, 0.8f)).AddComponent<CL_Prop>();
             crate.entityPrefabID = "Prop_Crate_Small";
             crate.health = crate.maxHealth = 2f;
         }
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01");
         Trader(storage, new Vector3(0f, 1f, 2.5f));
-        Vending(storage, new Vector3(-2f, 2f, -1.5f));
-        Deposit(storage, new Vector3(0f, 2f, -1.5f));
+        Vending(storage, new Vector3(-2f, 2.6f, -1.5f));
+        Deposit(storage, new Vector3(0f, 2.6f, -1.5f));
         Bazaar(storage, new Vector3(-1.5f, 0f, 1.5f));
         Blow(storage, new Vector3(4f, 2f, 0f), 10f, "nonlethal");
         GameObject transit = Level("M4_Abyss_Transit_03", false);
