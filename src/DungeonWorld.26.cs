@@ -95,6 +95,16 @@ namespace HerobrineNotRemoved
 				if(--m.admireTicks<=0)FinishAdmiring(m);
 				return;
 			}
+			// Loved gold lying loose within 8 blocks in sight draws a piglin that is not angry or just
+			// struck away from all else; it takes it up on reaching it.
+			if(m.wantsItem!=null&&(!loose.Contains(m.wantsItem)||m.wantsItem.fly>=0||m.wantsItem.held))m.wantsItem=null;
+			if(m.wantsItem==null&&m.anger<=0&&m.admireOff<=0)foreach(var l in loose)
+				if(l.fly<0&&!l.held&&Loved(IdOf(l.item))&&(l.p-m.p).sqrMagnitude<64f&&Sees(m,l.p+Vector3.up*0.25f)){m.wantsItem=l;Drop(m);break;}
+			if(m.wantsItem!=null)
+			{
+				if((m.wantsItem.p-m.p).sqrMagnitude<1.5f)TakeUp(m,m.wantsItem);else MoveTo(m,m.wantsItem.p,1f);
+				return;
+			}
 			if(m.anger<=0&&m.huntsPlayer&&WearsGold())Drop(m);
 			if(!HasTarget(m)&&MR(MostGlows)==0)
 			{

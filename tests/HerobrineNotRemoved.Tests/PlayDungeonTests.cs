@@ -1,0 +1,190 @@
+// The dungeon in play, as a player meets it: in a run of the plug-in's own, into the dungeon by `hnr-dungeon`, the
+// item in the hand, the mouse aimed and its buttons and keys held and let go; reflection only to set up or observe.
+using System;
+using System.Collections;
+using System.Linq;
+using HarmonyLib;
+using HerobrineNotRemoved;
+using UnityEngine;
+using Xunit;
+
+public class PlayDungeonTests
+{
+    static object F(object o, string name) => Traverse.Create(o).Field(name).GetValue();
+    static object Call(DungeonWorld w, string name, params object[] a) => AccessTools.Method(typeof(DungeonWorld), name).Invoke(w, a);
+
+    /// <summary>Into the dungeon as <paramref name="who"/>, with no monsters, standing in the middle of a cleared
+    /// stone floor up to 21 blocks wide in the mine (off the island and the safe core).</summary>
+    static DungeonWorld OnAFloor(string who, string theme)
+    {
+        Part1DungeonTests.OwnRun(who);
+        Game.Type("hnr-dungeon " + theme);
+        DungeonWorld w = Dungeon.World;
+        ((IList)F(w, "mobs")).Clear();
+        var cells = (IDictionary)F(w, "cells");
+        bool free(Vector3Int c) => !(bool)Call(w, "Reserved", c) && !(bool)Call(w, "OnIsland", c);
+        foreach (Vector3Int k in new System.Collections.Generic.List<Vector3Int>((System.Collections.Generic.IEnumerable<Vector3Int>)cells.Keys))
+        {
+            bool ok = true;
+            for (int x = -3; x <= 3 && ok; x++)
+                for (int z = -3; z <= 3 && ok; z++)
+                    for (int y = 0; y <= 8 && ok; y++) ok = free(k + new Vector3Int(x, y, z));
+            if (!ok) continue;
+            for (int x = -10; x <= 10; x++)
+                for (int z = -10; z <= 10; z++)
+                    for (int y = 0; y <= 8; y++)
+                    {
+                        var c = k + new Vector3Int(x, y, z);
+                        if (y == 0 && free(c)) Call(w, "Raise", c, "stone", "");
+                        else if (y > 0 && cells.Contains(c) && free(c)) Call(w, "Unraise", c);
+                    }
+            Traverse.Create(w).Field("pos").SetValue(k + new Vector3(0.5f, 1f, 0.5f));
+            Traverse.Create(w).Field("vel").SetValue(Vector3.zero);
+            Game.Run(60);
+            return w;
+        }
+        throw new InvalidOperationException("no open ground");
+    }
+
+    static Vector3 Pos(DungeonWorld w) => (Vector3)F(w, "pos");
+
+    /// <summary>The flat step from the climber toward the camera.</summary>
+    static Vector3 Step(DungeonWorld w)
+    {
+        Vector3 to = w.transform.InverseTransformPoint(((Camera)F(w, "cam")).transform.position) - Pos(w);
+        return Mathf.Abs(to.x) > Mathf.Abs(to.z) ? new Vector3(Mathf.Sign(to.x), 0, 0) : new Vector3(0, 0, Mathf.Sign(to.z));
+    }
+
+    static void AimAt(DungeonWorld w, Vector3 local)
+    {
+        Vector3 s = ((Camera)F(w, "cam")).WorldToScreenPoint(w.transform.TransformPoint(local));
+        EngineHost.MoveMouse(new Vector2(s.x, s.y));
+    }
+
+    /// <summary>A monster summoned where the mouse points on the floor, <paramref name="steps"/> blocks toward the
+    /// camera (away from it when negative).</summary>
+    static object Summon(DungeonWorld w, string kind, float steps)
+    {
+        AimAt(w, Pos(w) + Step(w) * steps + Vector3.down * 0.5f);
+        Assert.Contains("Summoned new", Game.Type("hnr-summon " + kind));
+        var mobs = (IList)F(w, "mobs");
+        return mobs[mobs.Count - 1];
+    }
+
+    static Item InHand(Item it)
+    {
+        MinerInv.Insert(it, -1, false);
+        MinerInv.Selected = Array.FindIndex(MinerInv.Slots, s => s.Contains(it));
+        return it;
+    }
+
+    [Fact]
+    public void APiglinTakesUpGoldDroppedNearItAdmiresItAndThrowsBackABarter()
+    {
+        DungeonWorld w = OnAFloor("steve", "nether");
+        try
+        {
+            // Gold worn keeps it calm.
+            MinerInv.Insert(MCItems.Create("golden_boots", 1), 36, false);
+            object piglin = Summon(w, "piglin", 3);
+            int had = MinerInv.Slots.Sum(s => s.Count);
+            InHand(MCItems.Create("gold_ingot", 1));
+            AimAt(w, (Vector3)F(piglin, "p"));
+            Game.Type("key Q");
+            for (int i = 0; i < 10 && F(piglin, "admiring") == null; i++) Game.Run(30);
+            Assert.NotNull(F(piglin, "admiring"));
+            Assert.Empty((IList)F(w, "loose"));
+            // 119 ticks of admiring, then the barter is thrown to the climber, who picks it up.
+            Game.Run(420);
+            Assert.Null(F(piglin, "admiring"));
+            Assert.Equal(had + 1, MinerInv.Slots.Sum(s => s.Count));
+        }
+        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+    }
+
+    [Fact]
+    public void ArchiesBookDroppedInTheDungeonRisesAndEnchantsAnItemDroppedInItsRing()
+    {
+        DungeonWorld w = OnAFloor("archie", "quarry");
+        try
+        {
+            Game.Type("hnr-book haste");
+            MinerInv.Selected = Array.FindIndex(MinerInv.Slots, s => s.Any(i => Enchants.BookOf(i) == "haste"));
+            string said = Game.Type("key Q");
+            for (int i = 0; i < 10 && !said.Contains("[archie] a book rises"); i++) said += Game.Run(30);
+            Assert.Contains("[archie] a book rises as his altar, in the dungeon", said);
+            Item pick = InHand(MCItems.Create("iron_pickaxe", 1));
+            Game.Type("key Q");
+            said = Game.Run(300);
+            Assert.Contains("[archie] rite over the book, in the dungeon: " + pick.prefabName, said);
+            Assert.Contains("[archie] " + pick.prefabName + " enchanted by his own hand, in the dungeon", said);
+            Assert.True(Enchants.Has(pick, "haste"));
+        }
+        finally { w.Out(false); }
+    }
+
+    [Fact]
+    public void ASaplingPlacedWithTheRightButtonGrowsIntoATreeUnderBoneMeal()
+    {
+        DungeonWorld w = OnAFloor("steve", "forest");
+        try
+        {
+            var cells = (IDictionary)F(w, "cells");
+            Vector3Int grass = Vector3Int.FloorToInt(Pos(w) - Step(w) * 2) + Vector3Int.down, s = grass + Vector3Int.up;
+            Call(w, "Raise", grass, "grass_block", "");
+            InHand(MCItems.Create("oak_sapling", 1));
+            AimAt(w, grass + new Vector3(0.5f, 0.99f, 0.5f));
+            EngineHost.Click(1);
+            Game.Run(3);
+            Assert.Equal("oak_sapling", (string)F(cells[s], "id"));
+            Item meal = CL_AssetManager.GetAssetGameObject(UnitHead.BonePrefab, "").GetComponent<Item_Object>().itemData.GetClone();
+            MCItems.SetCount(meal, 64);
+            InHand(meal);
+            AimAt(w, s + new Vector3(0.5f, 0.5f, 0.5f));
+            for (int i = 0; i < 60 && (string)F(cells[s], "id") != "oak_log"; i++) { EngineHost.Click(1); Game.Run(3); }
+            Assert.Equal("oak_log", (string)F(cells[s], "id"));
+            Assert.True(MCItems.Count(meal) < 64);
+        }
+        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+    }
+
+    [Fact]
+    public void AShieldHeldUpWithTheRightButtonTakesAZombiesBlowsAndWears()
+    {
+        DungeonWorld w = OnAFloor("steve", "quarry");
+        try
+        {
+            object zombie = Summon(w, "zombie", 3);
+            Item shield = InHand(MCItems.Create("shield", 1));
+            float whole = MCItems.DurabilityLeft(shield), health = ENT_Player.playerObject.health;
+            EngineHost.PressKey(KeyCode.Mouse1);
+            for (int i = 0; i < 10; i++) { AimAt(w, (Vector3)F(zombie, "p") + Vector3.up); Game.Run(30); }
+            EngineHost.ReleaseKey(KeyCode.Mouse1);
+            Assert.True(MCItems.DurabilityLeft(shield) < whole);
+            Assert.Equal(health, ENT_Player.playerObject.health);
+        }
+        finally { EngineHost.ReleaseKey(KeyCode.Mouse1); EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+    }
+
+    [Fact]
+    public void ASpearLoweredWhileSprintingAtAZombieHurtsIt()
+    {
+        DungeonWorld w = OnAFloor("steve", "quarry");
+        try
+        {
+            object zombie = Summon(w, "zombie", -9);
+            InHand(MCItems.Create("iron_spear", 1));
+            EngineHost.PressKey(KeyCode.LeftControl);
+            EngineHost.PressKey(KeyCode.W);
+            EngineHost.PressKey(KeyCode.Mouse1);
+            for (int i = 0; i < 12 && (float)F(zombie, "hp") >= 20f; i++) { AimAt(w, (Vector3)F(zombie, "p") + Vector3.up); Game.Run(5); }
+            Assert.True((float)F(zombie, "hp") < 20f);
+        }
+        finally
+        {
+            foreach (var k in new[] { KeyCode.Mouse1, KeyCode.W, KeyCode.LeftControl }) EngineHost.ReleaseKey(k);
+            EngineHost.MoveMouse(Vector2.zero);
+            w.Out(false);
+        }
+    }
+}
