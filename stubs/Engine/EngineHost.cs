@@ -83,6 +83,7 @@ namespace UnityEngine
                     try
                     {
                         Broadcast(m => m.FixedUpdate);
+                        Physics.SendTriggers();
                         Coroutines.Advance(Coroutines.FixedUpdate);
                     }
                     finally { Time.s_InFixed = false; }

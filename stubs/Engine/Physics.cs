@@ -2,7 +2,7 @@
 // Check*, ComputePenetration, layer collision table), RaycastHit, QueryTriggerInteraction. Every query is
 // answered from the colliders that exist now (box, sphere, capsule and character controller shapes in world
 // space, mesh colliders as their bounding box), honouring layer masks, triggers and disabled/inactive objects.
-// There is no simulation.
+// There is no simulation; the physics step only sends the trigger messages (OnTriggerEnter/OnTriggerExit).
 using System;
 using System.Collections.Generic;
 
@@ -450,6 +450,36 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, q))
                 if (Overlaps(query, c.WorldShape())) l.Add(c);
             return l;
+        }
+
+        // ---- trigger messages ----
+
+        private static HashSet<(Collider, Collider)> s_Inside = new HashSet<(Collider, Collider)>();
+
+        /// <summary>The physics step's trigger messages: OnTriggerEnter when a trigger and another collider, one of
+        /// the two on a Rigidbody, come to overlap, OnTriggerExit when they part; each to the scripts on both.</summary>
+        internal static void SendTriggers()
+        {
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (Collider t in Candidates(AllLayers, QueryTriggerInteraction.Collide))
+                if (t.isTrigger)
+                    foreach (Collider c in Overlap(t.WorldShape(), AllLayers, QueryTriggerInteraction.Collide))
+                        if (c != t && !now.Contains((c, t)) && (t.attachedRigidbody != null || c.attachedRigidbody != null)) now.Add((t, c));
+            var was = s_Inside;
+            s_Inside = now;
+            foreach (var p in now) if (!was.Contains(p) && !was.Contains((p.Item2, p.Item1))) Tell(p, "OnTriggerEnter");
+            foreach (var p in was) if (!now.Contains(p) && !now.Contains((p.Item2, p.Item1))) Tell(p, "OnTriggerExit");
+        }
+
+        private static void Tell((Collider, Collider) p, string message)
+        {
+            foreach (var (to, other) in new[] { p, (p.Item2, p.Item1) })
+                if (!Object.IsDead(to) && to.m_GameObject != null)
+                    foreach (MonoBehaviour m in to.m_GameObject.GetComponents<MonoBehaviour>())
+                    {
+                        System.Reflection.MethodInfo mi = m.enabled ? Messages.FindAny(m.GetType(), message) : null;
+                        if (mi != null) Messages.Invoke(mi, m, mi.GetParameters().Length == 1 ? new object[] { other } : null);
+                    }
         }
 
         private static int Fill(List<Collider> found, Collider[] results)

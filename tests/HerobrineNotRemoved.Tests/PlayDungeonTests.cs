@@ -187,4 +187,68 @@ public class PlayDungeonTests
             w.Out(false);
         }
     }
+
+    /// <summary>Into a bazaar's void and across to its shop island (the stand-in's player can't leap the gap that
+    /// the game's climbing crosses), standing <paramref name="away"/> in front of <paramref name="what"/>, facing it.</summary>
+    static ENT_Player AtTheShop(Func<Vector3> what, float away)
+    {
+        Game.Run(60);
+        Assert.Contains("Into a bazaar's void.", Game.Type("hnr-bazaar"));
+        Game.Run(30);
+        ENT_Player pl = ENT_Player.playerObject;
+        Vector3 at = what();
+        pl.Teleport(new Vector3(at.x, pl.transform.position.y, at.z - away), Quaternion.identity);
+        // A level look, whatever the mouse did before.
+        (pl.camRoot != pl.gameObject ? pl.camRoot.transform : pl.cam.transform).localEulerAngles = Vector3.zero;
+        Game.Run(2);
+        return pl;
+    }
+
+    /// <summary>The one in the bazaar now open (those of bazaars left stay, switched off).</summary>
+    static T Live<T>() where T : Component => UnityEngine.Object.FindObjectsOfType<T>().Single(x => x.gameObject.activeInHierarchy);
+
+    /// <summary>The pickaxe (hotbar slot 1, the right hand) swung at a point: the right button held and let go.</summary>
+    static void Swing(ENT_Player pl, Vector3 at)
+    {
+        Vector3 from = pl.transform.position;
+        pl.Teleport(from, Quaternion.LookRotation(new Vector3(at.x - from.x, 0, at.z - from.z)));
+        Game.Type("key Alpha1");
+        EngineHost.PressKey(KeyCode.Mouse1);
+        Game.Run(40);
+        EngineHost.ReleaseKey(KeyCode.Mouse1);
+        Game.Run(2);
+    }
+
+    [Fact]
+    public void OxidesPaperDroppedOnTheCounterBecomesAGolemThatASwingWakes()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        bool had = HNRCharacters.UnlockedIds.Remove("cuprum");
+        try
+        {
+            Game.Type("hnr-paper");
+            ENT_Player pl = AtTheShop(() => Live<CounterZone>().GetComponent<Collider>().bounds.center, 1.2f);
+            MinerInv.Selected = Array.FindIndex(MinerInv.Slots, s => s.Any(CuprumUnlock.Is));
+            string said = Game.Type("key Q") + Game.Run(1800);
+            Assert.Contains("[cuprum] the paper given to TESTIFICATE", said);
+            Assert.Contains("[cuprum] forged: the golem waits on the counter", said);
+            int from = Game.Log.Length;
+            Swing(pl, Live<CuprumGolem>().transform.position);
+            Game.Run(600);
+            Assert.Contains("[cuprum] the golem wakes", Game.Log.Substring(from));
+            Assert.True(Achievements.Has("oxide_friend"));
+        }
+        finally { if (had) HNRCharacters.Unlock("cuprum"); }
+    }
+
+    [Fact]
+    public void ASwingAtTestificateStrikesHimDown()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = AtTheShop(() => Live<Testificate>().transform.position, 1.5f);
+        int from = Game.Log.Length;
+        Swing(pl, Live<Testificate>().transform.position + Vector3.up);
+        Assert.Contains("[testificate] struck", Game.Log.Substring(from));
+        Assert.Contains("[testificate] gone, and its shop with it", Game.Run(300));
+    }
 }
