@@ -251,4 +251,28 @@ public class PlayDungeonTests
         Assert.Contains("[testificate] struck", Game.Log.Substring(from));
         Assert.Contains("[testificate] gone, and its shop with it", Game.Run(300));
     }
+
+    [Fact]
+    public void AGlitchedLogCraftedInTheInventoryGivesGlitchedPlanksDrawnTorn()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Game.Run(30);
+        // As the Chaos bag's copy comes out: glitched. Hotbar slot 2, then the inventory screen (E).
+        MinerInv.Insert(Glitched.Mark(MCItems.Create("oak_log", 1)), 1, false);
+        Game.Type("key E");
+        // The inventory's slot pixels at 1920x1080: the screen draws at scale 3 from (232, 97).
+        foreach (var (x, y) in new[] { (26, 142), (98, 18), (154, 28), (44, 142) })
+        {
+            EngineHost.MoveMouse(new Vector2((232 + x + 8) * 3, 1080 - (97 + y + 8) * 3));
+            Game.Run(1);
+            EngineHost.Click(0);
+            Game.Run(2);
+        }
+        Game.Type("key Escape");
+        Item planks = MinerInv.Slots[2].Single();
+        Assert.Equal(("oak_planks", 4), (MCItems.IdOf(planks), MCItems.Count(planks)));
+        Assert.True(Glitched.Is(planks));
+        var torn = (IDictionary)Traverse.Create(typeof(Glitched)).Field("torn").GetValue();
+        Assert.NotNull(torn[MinerItems.Icon(planks)]);
+    }
 }
