@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.UI (and UnityEngine's Canvas, CanvasGroup, RenderMode, RectOffset): the components
-// keep what is set on them; a Button's onClick is a real event to invoke, the canvas scaler works out the
+// Stand-in for UnityEngine.UI (and UnityEngine's Canvas, CanvasGroup, RenderMode, RectOffset, and the EventSystem):
+// the components keep what is set on them; a Button's onClick is a real event to invoke, which the event system
+// invokes on a left click over the button (through its canvas' graphic raycaster), the canvas scaler works out the
 // canvas' scale factor from the screen, and AspectRatioFitter fits its rect. Nothing is drawn.
 using System;
 using UnityEngine.Events;
@@ -67,6 +68,27 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
     }
+
+    /// <summary>The scene's event system: a left click goes to the topmost graphic under the mouse on the enabled canvases
+    /// that have a graphic raycaster (the highest sorting order first), and presses the Button it belongs to.</summary>
+    public class EventSystem : UIBehaviour
+    {
+        void Update()
+        {
+            if (!Input.GetMouseButtonDown(0)) return;
+            UI.Graphic hit = null;
+            int order = int.MinValue;
+            foreach (UI.GraphicRaycaster r in FindObjectsOfType<UI.GraphicRaycaster>())
+            {
+                Canvas c = r.GetComponent<Canvas>();
+                if (!r.isActiveAndEnabled || c == null || !c.isActiveAndEnabled || c.sortingOrder < order) continue;
+                UI.Graphic top = r.Raycast(Input.mousePosition);
+                if (top != null) { hit = top; order = c.sortingOrder; }
+            }
+            UI.Button b = hit != null ? hit.GetComponentInParent<UI.Selectable>() as UI.Button : null;
+            if (b != null && b.isActiveAndEnabled && b.IsInteractable()) b.onClick.Invoke();
+        }
+    }
 }
 
 namespace UnityEngine.UI
@@ -96,6 +118,23 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : UIBehaviour
     {
+        /// <summary>The last drawn of the canvas' active raycast-target graphics whose rect holds the screen point.</summary>
+        internal Graphic Raycast(Vector2 screenPoint)
+        {
+            Canvas c = GetComponent<Canvas>();
+            Camera cam = c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera;
+            Graphic top = null;
+            Visit(transform, screenPoint, cam, ref top);
+            return top;
+        }
+
+        static void Visit(Transform t, Vector2 point, Camera cam, ref Graphic top)
+        {
+            if (!t.gameObject.activeSelf) return;
+            var g = t.GetComponent<Graphic>();
+            if (g != null && g.enabled && g.raycastTarget && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, point, cam)) top = g;
+            for (int i = 0; i < t.childCount; i++) Visit(t.GetChild(i), point, cam, ref top);
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -149,6 +188,7 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
+        [Serializable]
         public class ButtonClickedEvent : UnityEvent
         {
         }

@@ -4,7 +4,6 @@
 using System.Linq;
 using HerobrineNotRemoved;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class GameStandInTests
@@ -44,25 +43,16 @@ public class GameStandInTests
     public void AnAnchorSetAtTheStorageComputerLetsTheRunBeLeftFromThePauseScreen()
     {
         Part1DungeonTests.OwnRun("steve");
-        // along the way into the storage level, which is not a safe area
+        // along the way into the storage level, which is not a safe area, to stand before its computer
         Hold(KeyCode.D, 700);
         Assert.False(CL_GameManager.IsSafe());
-        App_SavePage page = Object.FindObjectOfType<App_SavePage>();
-        Assert.NotNull(page.GetComponent<AnchorWindow>());
-        page.transform.Find("Contents/Main Screen/Options/Prepare Backup").GetComponent<Button>().onClick.Invoke();
-        Message_Manager messages = page.GetComponentInParent<OS_Manager>().messageManager;
-        messages.CloseMessage(messages.messages.Single());
-        Assert.Contains("[anchor] body anchored at STORAGE-01", Game.Run(30));
         try
         {
-            Game.Type("key Escape");
-            foreach ((float x, float y) in new[] { (960f, 596f), (640f, 604f) })
-            {
-                EngineHost.MoveMouse(new Vector2(x, 1080f - y));
-                EngineHost.Click(0);
-                Game.Run(2);
-            }
-            Assert.Contains("[pause] left the run (the anchor kept for it)", Game.Log);
+            // used with a click; SET ANCHOR, Proceed; left with Escape; the pause screen's Leave Run and its Yes
+            string said = string.Concat(new[] { "key Mouse0", "click 480 540", "click 810 630", "wait 30" }.Select(Game.Type));
+            Assert.Contains("[anchor] body anchored at STORAGE-01", said);
+            said = string.Concat(new[] { "key Escape", "key Escape", "click 960 596", "click 640 604" }.Select(Game.Type));
+            Assert.Contains("[pause] left the run (the anchor kept for it)", said);
         }
         finally { HNRStart.ForgetSavedRuns(); }
     }

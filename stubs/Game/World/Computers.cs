@@ -2,11 +2,14 @@
 // and system data), OS_Manager (its operating system: filesystem, windows, messages, sounds, the disk drive's
 // DiskController), OS_Filesystem (file kinds, icons, the desktop folder), OS_File, OS_Window, Message_Manager and the
 // App_* pages (save/anchor, perks, documents). Plain: windows and files are objects with their data; nothing is drawn.
+// Using the computer in the world (a click on it) makes its OS the active one: its canvas then covers the screen and
+// takes the mouse (message boxes have their buttons), and its exit button (or Escape) leaves it.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 public class OS_Filesystem : MonoBehaviour
@@ -150,6 +153,7 @@ public class Message_Manager : MonoBehaviour
     public readonly List<Message_Packet> messages = new List<Message_Packet>();
     public Transform messageParent;
     readonly Dictionary<Message_Packet, float> opened = new Dictionary<Message_Packet, float>();
+    readonly Dictionary<Message_Packet, GameObject> boxes = new Dictionary<Message_Packet, GameObject>();
 
     void Awake()
     {
@@ -161,14 +165,46 @@ public class Message_Manager : MonoBehaviour
         if (packet == null) return;
         messages.Add(packet);
         opened[packet] = Time.unscaledTime;
+        boxes[packet] = Box(packet);
+    }
+
+    /// <summary>The message's box, 600x300 at its screen position: its text, its close button (none while loading) and
+    /// its option A button when it has one, side by side along the bottom.</summary>
+    GameObject Box(Message_Packet packet)
+    {
+        var box = new GameObject("Message", typeof(RectTransform));
+        var rt = (RectTransform)box.transform;
+        rt.SetParent(messageParent, false);
+        rt.sizeDelta = new Vector2(600f, 300f);
+        rt.anchoredPosition = packet.screenPos;
+        box.AddComponent<Image>();
+        OS_Manager.Part(box, "Text", 0.05f, 0.4f, 0.95f, 0.95f).AddComponent<TextMeshProUGUI>().text = packet.message;
+        if (packet.type != "loading") Choice(box, "Close", 0.05f, packet.closeText, () => CloseMessage(packet));
+        if (!string.IsNullOrEmpty(packet.aText)) Choice(box, "OptionA", 0.55f, packet.aText, () => { if (Remove(packet)) packet.optionAFunction?.Invoke(); });
+        return box;
+    }
+
+    static void Choice(GameObject box, string name, float x, string text, UnityAction press)
+    {
+        GameObject b = OS_Manager.Part(box, name, x, 0.1f, x + 0.4f, 0.3f);
+        b.AddComponent<Image>();
+        b.AddComponent<Button>().onClick.AddListener(press);
+        OS_Manager.Part(b, "Text", 0f, 0f, 1f, 1f).AddComponent<TextMeshProUGUI>().text = text;
+    }
+
+    bool Remove(Message_Packet packet)
+    {
+        if (packet == null || !messages.Remove(packet)) return false;
+        opened.Remove(packet);
+        if (boxes.TryGetValue(packet, out GameObject box)) Destroy(box);
+        boxes.Remove(packet);
+        return true;
     }
 
     /// <summary>Closes a message as its close button does: it goes, and its close function runs.</summary>
     public void CloseMessage(Message_Packet packet)
     {
-        if (packet == null || !messages.Remove(packet)) return;
-        opened.Remove(packet);
-        packet.closeFunction?.Invoke();
+        if (Remove(packet)) packet.closeFunction?.Invoke();
     }
 
     /// <summary>A loading message closes by itself once its time (its first data string, in seconds) has passed.</summary>
@@ -263,10 +299,23 @@ public class OS_Manager : MonoBehaviour
         win.file = file;
         return win;
     }
+
+    /// <summary>A part of the screen: a child rect spanning the fractions (from the bottom left) of its parent's rect.</summary>
+    internal static GameObject Part(GameObject parent, string name, float xMin, float yMin, float xMax, float yMax)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        var rt = (RectTransform)go.transform;
+        rt.SetParent(parent.transform, false);
+        rt.anchorMin = new Vector2(xMin, yMin);
+        rt.anchorMax = new Vector2(xMax, yMax);
+        rt.sizeDelta = Vector2.zero;
+        rt.anchoredPosition = Vector2.zero;
+        return go;
+    }
 }
 
 /// <summary>The computer in the world: using it makes its OS the active one.</summary>
-public class OS_Computer_Interface : MonoBehaviour
+public class OS_Computer_Interface : MonoBehaviour, Clickable
 {
     [Serializable]
     public class SystemData
@@ -289,11 +338,32 @@ public class OS_Computer_Interface : MonoBehaviour
 
     public OS_Manager GetComputer() => computer;
 
+    public bool CanInteract(Interaction info) => computer != null && systemData.powered && !OS_Manager.inUse;
+
+    /// <summary>Sits the player at the computer: its OS is the active one, its screen takes the mouse (the cursor
+    /// shown), and the player neither moves nor looks around until it is left.</summary>
+    public void Interact(Clickable.InteractionInfo info)
+    {
+        if (!CanInteract(null)) return;
+        OS_Manager.activeComputer = computer;
+        OS_Manager.inUse = true;
+        CL_GameManager.showCursor = true;
+        if (computer.canvas != null) computer.canvas.enabled = true;
+        ENT_Player p = info?.player != null ? info.player : ENT_Player.playerObject;
+        if (p != null) { p.Lock(); p.LockCamera(); }
+    }
+
+    public GameObject GetGameObject() => gameObject;
+
+    public ObjectTagger GetTagger() => GetComponent<ObjectTagger>();
+
     public void DeactivateComputer()
     {
         if (OS_Manager.activeComputer == computer) OS_Manager.activeComputer = null;
         OS_Manager.inUse = false;
         CL_GameManager.showCursor = false;
+        if (computer != null && computer.canvas != null) computer.canvas.enabled = false;
+        if (ENT_Player.playerObject != null) ENT_Player.playerObject.UnLock();
     }
 
     public void SetLeverState(bool pulled)

@@ -153,7 +153,7 @@ public static class GameAssets
         Box(safe, "Wall", new Vector3(-2.1f, 2.5f, 0f), new Vector3(0.4f, 5f, 6f));
         Radio(safe, new Vector3(0f, 2.6f, -1.5f));
         GameObject storage = Level("M1_Silos_Storage_01", false);
-        Computer(storage, "STORAGE-01");
+        Computer(storage, "STORAGE-01", new Vector3(-3f, 2.6f, 1.5f));
         Trader(storage, new Vector3(0f, 1f, 2.5f));
         Vending(storage, new Vector3(-2f, 2.6f, -1.5f));
         Deposit(storage, new Vector3(0f, 2.6f, -1.5f));
@@ -429,17 +429,22 @@ public static class GameAssets
         return go;
     }
 
-    /// <summary>A computer in a level: its world interface and lever, its OS with a filesystem (the desktop folder
-    /// and the default file kinds), a message box manager and its sounds.</summary>
-    static void Computer(GameObject level, string id)
+    /// <summary>A computer in a level, facing -z to be used from in front: its world interface and lever, its OS with
+    /// a filesystem (the desktop folder and the default file kinds), a message box manager and its sounds. Its screen
+    /// is a canvas over the whole screen, shown while the computer is in use: the save page on the left half, the perk
+    /// page on the right, the message boxes over them, and the exit button in the top right corner.</summary>
+    static void Computer(GameObject level, string id, Vector3 at)
     {
-        GameObject pc = Child(level, "Computer_" + id);
+        GameObject pc = Box(level, "Computer_" + id, at, new Vector3(1f, 0.8f, 0.2f));
         OS_Computer_Interface ci = pc.AddComponent<OS_Computer_Interface>();
         ci.computerID = id;
         ci.lever = Child(pc, "Lever").AddComponent<CL_ToggleButton>();
-        GameObject screen = Child(pc, "OS");
+        var screen = new GameObject("OS", typeof(RectTransform));
+        screen.transform.SetParent(pc.transform, false);
+        Canvas canvas = screen.AddComponent<Canvas>();
+        canvas.enabled = false;
+        screen.AddComponent<UnityEngine.UI.GraphicRaycaster>();
         screen.AddComponent<UT_AudioClipHandler>();
-        Child(screen, "Messages").AddComponent<Message_Manager>();
         OS_Filesystem fs = Child(screen, "Filesystem").AddComponent<OS_Filesystem>();
         foreach ((OS_Filesystem.FileInfo.fileType type, string name) in new[]
         {
@@ -449,48 +454,69 @@ public static class GameAssets
             fs.defaultFiletypes.Add(new OS_Filesystem.FileInfoDefault { name = name, info = new OS_Filesystem.FileInfo { type = type, name = name } });
         fs.icons.Add(new OS_Filesystem.IconEntry { name = "disk" });
         fs.icons.Add(new OS_Filesystem.IconEntry { name = "folder" });
-        GameObject desktop = Child(screen, "Desktop");
+        GameObject desktop = OS_Manager.Part(screen, "Desktop", 0f, 0f, 1f, 1f);
         fs.desktop = desktop.AddComponent<OS_File>();
         fs.desktop.fileInfo = new OS_Filesystem.FileInfo { type = OS_Filesystem.FileInfo.fileType.FOLDER, name = "Desktop", children = new List<OS_Filesystem.FileInfo>() };
         OS_Manager os = screen.AddComponent<OS_Manager>();
+        os.canvas = canvas;
         os.filesystem = fs;
         os.worldInterface = ci;
         fs.desktop.os = os;
         ci.computer = os;
         os.windows.Add(SavePage(screen, os));
-        GameObject perks = Child(screen, "Perks");
+        GameObject perks = OS_Manager.Part(screen, "Perks", 0.5f, 0f, 1f, 1f);
         perks.AddComponent<OS_Window>().Initialize(os, "perks", null);
-        perks.AddComponent<App_PerkPage>().iconParent = Child(perks, "Icons").transform;
+        perks.AddComponent<App_PerkPage>().iconParent = OS_Manager.Part(perks, "Icons", 0f, 0f, 1f, 1f).transform;
         os.windows.Add(perks.GetComponent<OS_Window>());
+        os.messageManager = OS_Manager.Part(screen, "Messages", 0f, 0f, 1f, 1f).AddComponent<Message_Manager>();
+        os.exitButton = CloseButton(screen, "Exit", 0.95f, 0.95f, ci, nameof(OS_Computer_Interface.DeactivateComputer));
+        os.exitButton.gameObject.AddComponent<UI_CloseButtonOnBack>();
+    }
+
+    /// <summary>A button in the top right corner of a screen part, from (x, y) of its rect on, calling the target's method.</summary>
+    static Button CloseButton(GameObject parent, string name, float x, float y, UnityEngine.Object target, string method)
+    {
+        GameObject go = OS_Manager.Part(parent, name, x, y, 1f, 1f);
+        go.AddComponent<Image>();
+        Button b = go.AddComponent<Button>();
+        b.onClick.AddPersistentListener(target, method);
+        return b;
     }
 
     /// <summary>The save terminal's page, open on the computer: the brain picture, the floppy label, the backup
-    /// option, and the windows its backup opens (a caution to read, the scan, the scan's end).</summary>
+    /// option (mid-page), and the windows its backup opens (a caution to read, the scan, the scan's end).</summary>
     static OS_Window SavePage(GameObject screen, OS_Manager os)
     {
-        GameObject page = Child(screen, "Save");
+        GameObject page = OS_Manager.Part(screen, "Save", 0f, 0f, 0.5f, 1f);
         OS_Window window = page.AddComponent<OS_Window>();
         window.Initialize(os, "save", null);
         App_SavePage save = page.AddComponent<App_SavePage>();
-        GameObject contents = Child(page, "Contents");
-        Child(Child(contents, "Background"), "Brain").AddComponent<Image>();
-        GameObject backup = Child(Child(Child(contents, "Main Screen"), "Options"), "Prepare Backup");
+        GameObject contents = OS_Manager.Part(page, "Contents", 0f, 0f, 1f, 1f);
+        OS_Manager.Part(OS_Manager.Part(contents, "Background", 0f, 0f, 1f, 1f), "Brain", 0.3f, 0.6f, 0.7f, 0.85f).AddComponent<Image>();
+        GameObject options = OS_Manager.Part(OS_Manager.Part(contents, "Main Screen", 0f, 0f, 1f, 1f), "Options", 0f, 0f, 1f, 1f);
+        GameObject backup = OS_Manager.Part(options, "Prepare Backup", 0.25f, 0.45f, 0.75f, 0.55f);
+        backup.AddComponent<Image>();
         backup.AddComponent<Button>();
-        Child(backup, "Text").AddComponent<TMPro.TextMeshProUGUI>();
-        save.floppyText = Child(contents, "Floppy").AddComponent<TMPro.TextMeshProUGUI>();
+        OS_Manager.Part(backup, "Text", 0f, 0f, 1f, 1f).AddComponent<TMPro.TextMeshProUGUI>();
+        save.floppyText = OS_Manager.Part(contents, "Floppy", 0.05f, 0.9f, 0.95f, 0.97f).AddComponent<TMPro.TextMeshProUGUI>();
         save.fulfillmentWindow = SaveWindow("Save_Caution");
         save.scanWindow = SaveWindow("Save_Scan");
         save.scanFinishWindow = SaveWindow("Save_ScanFinish");
         return window;
     }
 
+    /// <summary>A window the save page opens, 768x432 mid-screen: its title, its text, and its close button.</summary>
     static GameObject SaveWindow(string name)
     {
-        GameObject w = Prefab(name);
-        w.AddComponent<OS_Window>();
-        GameObject contents = Child(w, "Contents");
-        Child(contents, "Title").AddComponent<TMPro.TextMeshProUGUI>();
-        Child(contents, "Description").AddComponent<TMPro.TextMeshProUGUI>();
+        var w = new GameObject(name, typeof(RectTransform));
+        EngineHost.MakePrefab(w);
+        ((RectTransform)w.transform).sizeDelta = new Vector2(768f, 432f);
+        w.AddComponent<Image>();
+        OS_Window window = w.AddComponent<OS_Window>();
+        GameObject contents = OS_Manager.Part(w, "Contents", 0f, 0f, 1f, 1f);
+        OS_Manager.Part(contents, "Title", 0.05f, 0.8f, 0.85f, 0.95f).AddComponent<TMPro.TextMeshProUGUI>();
+        OS_Manager.Part(contents, "Description", 0.05f, 0.1f, 0.95f, 0.75f).AddComponent<TMPro.TextMeshProUGUI>();
+        CloseButton(w, "Close", 0.9f, 0.85f, window, nameof(OS_Window.Close));
         return w;
     }
 

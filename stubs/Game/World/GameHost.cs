@@ -1,7 +1,7 @@
 // Stand-in for the host game's own start-up and scenes (no counterpart in the game's API; the host contract's
 // GameHost): Start makes the persistent managers and the asset databases, scans the cosmetics, and loads the main
-// menu; BuildScene fills each scene the game loads (the main menu, a gamemode's game scene with its managers, world
-// and player); Play starts a run of a gamemode; Quit ends the game.
+// menu; BuildScene fills each scene the game loads (the main menu, a gamemode's game scene with its managers and
+// event system, world and player); Play starts a run of a gamemode; Quit ends the game.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -136,6 +136,7 @@ public static class GameHost
         game.AddComponent<CL_EventManager>();
         game.AddComponent<FXManager>();
         game.AddComponent<CL_SaveManager>();
+        game.AddComponent<UnityEngine.EventSystems.EventSystem>();
         CL_GameManager gm = game.AddComponent<CL_GameManager>();
         foreach (WKAssetDatabase db in DatabasesOf())
             foreach (GameObject e in db.entityPrefabs)

@@ -116,7 +116,8 @@ public class CL_GameManager : MonoBehaviour
         if (!isPaused) gameTime += Time.deltaTime;
         Cursor.visible = showCursor;
         Cursor.lockState = showCursor ? CursorLockMode.None : CursorLockMode.Locked;
-        if (Input.GetKeyDown(KeyCode.Escape) && !runHasEnded)
+        // At a computer, Escape leaves the computer instead.
+        if (Input.GetKeyDown(KeyCode.Escape) && !runHasEnded && !OS_Manager.inUse)
         {
             if (isPaused) UnPause();
             else Pause();

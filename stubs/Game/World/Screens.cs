@@ -189,8 +189,17 @@ public class UI_Gamemode_Button : MonoBehaviour
     }
 }
 
+/// <summary>On a close button: the back button (Escape) presses it, while it can be pressed on an enabled canvas.</summary>
 public class UI_CloseButtonOnBack : MonoBehaviour
 {
+    // Late, so that what the same key does in the frame's updates (the pause) still sees the screen open.
+    void LateUpdate()
+    {
+        Button b = GetComponent<Button>();
+        Canvas c = GetComponentInParent<Canvas>();
+        if (b != null && b.IsInteractable() && c != null && c.isActiveAndEnabled && InputManager.GetButton("UIBackButton").Down)
+            b.onClick.Invoke();
+    }
 }
 
 public class UI_RoachBankPopup : MonoBehaviour
