@@ -338,7 +338,10 @@ public class OS_Computer_Interface : MonoBehaviour, Clickable
 
     public OS_Manager GetComputer() => computer;
 
-    public bool CanInteract(Interaction info) => computer != null && systemData.powered && !OS_Manager.inUse;
+    // The frame it was left in: the click that pressed its exit button does not use it again.
+    int leftFrame = -1;
+
+    public bool CanInteract(Interaction info) => computer != null && systemData.powered && !OS_Manager.inUse && Time.frameCount != leftFrame;
 
     /// <summary>Sits the player at the computer: its OS is the active one, its screen takes the mouse (the cursor
     /// shown), and the player neither moves nor looks around until it is left.</summary>
@@ -361,6 +364,7 @@ public class OS_Computer_Interface : MonoBehaviour, Clickable
     {
         if (OS_Manager.activeComputer == computer) OS_Manager.activeComputer = null;
         OS_Manager.inUse = false;
+        leftFrame = Time.frameCount;
         CL_GameManager.showCursor = false;
         if (computer != null && computer.canvas != null) computer.canvas.enabled = false;
         if (ENT_Player.playerObject != null) ENT_Player.playerObject.UnLock();
