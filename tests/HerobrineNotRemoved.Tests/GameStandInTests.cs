@@ -43,8 +43,12 @@ public class GameStandInTests
     public void AnAnchorSetAtTheStorageComputerLetsTheRunBeLeftFromThePauseScreen()
     {
         Part1DungeonTests.OwnRun("steve");
-        // along the way into the storage level, which is not a safe area, to stand before its computer
-        Hold(KeyCode.D, 700);
+        // along the way into the storage level, which is not a safe area, to stand before its computer (the walk's
+        // speed is the run's: what earlier tests left on Steve slows it)
+        Transform pc = Object.FindObjectOfType<OS_Computer_Interface>().transform;
+        EngineHost.PressKey(KeyCode.D);
+        while (ENT_Player.playerObject.transform.position.x < pc.position.x) Game.Run(1);
+        EngineHost.ReleaseKey(KeyCode.D);
         Assert.False(CL_GameManager.IsSafe());
         try
         {
