@@ -31,10 +31,9 @@ public static class GameAssets
         Item("Item_Hammer", "Hammer", 0, new[] { "hammer", "tool", "melee" }, hammer);
         GameObject rebarHold = Prefab("Item_Rebar_Handhold");
         rebarHold.AddComponent<CL_Handhold>();
-        // the rod's box, standing out of the wall back along the throw (-z)
+        // the rod's box, through the point it struck: half in, half standing out back along the throw (-z)
         BoxCollider rod = rebarHold.AddComponent<BoxCollider>();
-        rod.center = new Vector3(0f, 0f, -0.4f);
-        rod.size = new Vector3(0.15f, 0.15f, 0.8f);
+        rod.size = new Vector3(0.15f, 0.15f, 1.6f);
         Item("Item_Rebar", "Rebar", 5, new[] { "rebar", "tool", "projectile" },
             Shooter("Item_Hands_Rebar", Projectile<Projectile_ReturnRebar>("Projectile_Rebar", rebarHold)));
         Item("Item_RebarRope", "Rope Rebar", 10, new[] { "rebar", "rope", "tool", "projectile" },
@@ -85,7 +84,12 @@ public static class GameAssets
         Item("Item_Beans", "Beans", 5, new[] { "food", "beans" }, beans);
         Item("Item_Injector", "Injector", 10, new[] { "medical" }, Buff<HandItem_Buff>("Item_Hands_Injector", ("healing", 1f)));
         Item("Item_Pillbottle", "Pills", 10, new[] { "medical" }, Buff<HandItem_Buff>("Item_Hands_Pillbottle", ("pilled", 1f)));
-        Item("Item_SlugGrub", "Slug Grub", 5, new[] { "food", "grub" }, Buff<HandItem_Buff_Grub>("Item_Hands_SlugGrub", ("grubbed", 1f)));
+        // the grub drawn in the fist: its body's sprites under its root, the fingers closed over it, animated
+        HandItem_Buff_Grub grub = Buff<HandItem_Buff_Grub>("Item_Hands_SlugGrub", ("grubbed", 1f));
+        Child(Child(grub.gameObject, "Slub_Root"), "Slub_Body").AddComponent<SpriteRenderer>();
+        Child(grub.gameObject, "Slub_Fingers").AddComponent<SpriteRenderer>();
+        grub.gameObject.AddComponent<Animator>();
+        Item("Item_SlugGrub", "Slug Grub", 5, new[] { "food", "grub" }, grub);
 
         // ---- artifacts ----
         HandItem glove = Hand<HandItem>("Item_Hands_EVAGlove");
@@ -93,6 +97,8 @@ public static class GameAssets
         GameObject eva = Item("Item_Artifact_EVAGlove", "E.V.A. Glove", 50, new[] { "artifact" }, glove);
         eva.AddComponent<MeshRenderer>();
         GameObject cube = Item("Item_Artifact_CraftCube", "Craft Cube", 50, new[] { "artifact" }, null);
+        // Rho's stone, used from the hand as a buff item is
+        Item("Item_RhoStone", "Rho Stone", 50, new[] { "artifact" }, Buff<HandItem_Buff>("Item_Hands_RhoStone"));
 
         // ---- trinkets (each an item and a trinket asset) ----
         var trinkets = ScriptableObject.CreateInstance<TrinketList>();
@@ -152,15 +158,30 @@ public static class GameAssets
         GameObject safe = Level("M1_Silos_SafeArea_01", true);
         Box(safe, "Wall", new Vector3(-2.1f, 2.5f, 0f), new Vector3(0.4f, 5f, 6f));
         Radio(safe, new Vector3(0f, 2.6f, -1.5f));
+        // two small wooden crates stacked ahead on the right, that a few blows break
+        foreach (float y in new[] { 1.6f, 2.4f })
+        {
+            CL_Prop crate = Box(safe, "Prop_Crate_Small", new Vector3(1f, y, 1.5f), new Vector3(0.8f, 0.8f, 0.8f)).AddComponent<CL_Prop>();
+            crate.entityPrefabID = "Prop_Crate_Small";
+            crate.health = crate.maxHealth = 2f;
+        }
         GameObject storage = Level("M1_Silos_Storage_01", false);
-        Computer(storage, "STORAGE-01");
+        Computer(storage, "STORAGE-01", new Vector3(-3f, 2.6f, 1.5f));
         Trader(storage, new Vector3(0f, 1f, 2.5f));
         Vending(storage, new Vector3(-2f, 2.6f, -1.5f));
         Deposit(storage, new Vector3(0f, 2.6f, -1.5f));
         Bazaar(storage, new Vector3(-1.5f, 0f, 1.5f));
         Blow(storage, new Vector3(4f, 2f, 0f), 10f, "nonlethal");
         GameObject transit = Level("M4_Abyss_Transit_03", false);
-        Child(transit, "ENV_RhoAltar").AddComponent<ENV_RhoAltar>().sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
+        // Rho's altar a few steps ahead of where the level is entered, its mouth a box the player can drop into
+        GameObject altarAt = Child(transit, "ENV_RhoAltar");
+        altarAt.transform.localPosition = new Vector3(0f, 0f, 6f);
+        ENV_RhoAltar altar = altarAt.AddComponent<ENV_RhoAltar>();
+        altar.sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
+        altar.zone = altarAt.AddComponent<BoxCollider>();
+        altar.zone.isTrigger = true;
+        altar.zone.center = new Vector3(0f, 2f, 0f);
+        altar.zone.size = new Vector3(2f, 2f, 2f);
         Prison(Level("Campaign_Interlude_Abyss_To_Nest_01_Prison", false));
 
         // ---- gamemodes ----
@@ -273,10 +294,8 @@ public static class GameAssets
         GameObject go = Prefab(name);
         T e = go.AddComponent<T>();
         e.entityPrefabID = name;
-        // A body to be hit, bitten or pulled by: a box the size of a small creature, standing on its feet.
-        BoxCollider body = go.AddComponent<BoxCollider>();
-        body.size = Vector3.one * 0.8f;
-        body.center = Vector3.up * 0.4f;
+        // its body, what strikes it hits
+        go.AddComponent<BoxCollider>();
         Base.entityPrefabs.Add(go);
         return e;
     }
@@ -435,17 +454,22 @@ public static class GameAssets
         return go;
     }
 
-    /// <summary>A computer in a level: its world interface and lever, its OS with a filesystem (the desktop folder
-    /// and the default file kinds), a message box manager and its sounds.</summary>
-    static void Computer(GameObject level, string id)
+    /// <summary>A computer in a level, facing -z to be used from in front: its world interface and lever, its OS with
+    /// a filesystem (the desktop folder and the default file kinds), a message box manager and its sounds. Its screen
+    /// is a canvas over the whole screen, shown while the computer is in use: the save page on the left half, the perk
+    /// page on the right, the message boxes over them, and the exit button in the top right corner.</summary>
+    static void Computer(GameObject level, string id, Vector3 at)
     {
-        GameObject pc = Child(level, "Computer_" + id);
+        GameObject pc = Box(level, "Computer_" + id, at, new Vector3(1f, 0.8f, 0.2f));
         OS_Computer_Interface ci = pc.AddComponent<OS_Computer_Interface>();
         ci.computerID = id;
         ci.lever = Child(pc, "Lever").AddComponent<CL_ToggleButton>();
-        GameObject screen = Child(pc, "OS");
+        var screen = new GameObject("OS", typeof(RectTransform));
+        screen.transform.SetParent(pc.transform, false);
+        Canvas canvas = screen.AddComponent<Canvas>();
+        canvas.enabled = false;
+        screen.AddComponent<UnityEngine.UI.GraphicRaycaster>();
         screen.AddComponent<UT_AudioClipHandler>();
-        Child(screen, "Messages").AddComponent<Message_Manager>();
         OS_Filesystem fs = Child(screen, "Filesystem").AddComponent<OS_Filesystem>();
         foreach ((OS_Filesystem.FileInfo.fileType type, string name) in new[]
         {
@@ -455,48 +479,69 @@ public static class GameAssets
             fs.defaultFiletypes.Add(new OS_Filesystem.FileInfoDefault { name = name, info = new OS_Filesystem.FileInfo { type = type, name = name } });
         fs.icons.Add(new OS_Filesystem.IconEntry { name = "disk" });
         fs.icons.Add(new OS_Filesystem.IconEntry { name = "folder" });
-        GameObject desktop = Child(screen, "Desktop");
+        GameObject desktop = OS_Manager.Part(screen, "Desktop", 0f, 0f, 1f, 1f);
         fs.desktop = desktop.AddComponent<OS_File>();
         fs.desktop.fileInfo = new OS_Filesystem.FileInfo { type = OS_Filesystem.FileInfo.fileType.FOLDER, name = "Desktop", children = new List<OS_Filesystem.FileInfo>() };
         OS_Manager os = screen.AddComponent<OS_Manager>();
+        os.canvas = canvas;
         os.filesystem = fs;
         os.worldInterface = ci;
         fs.desktop.os = os;
         ci.computer = os;
         os.windows.Add(SavePage(screen, os));
-        GameObject perks = Child(screen, "Perks");
+        GameObject perks = OS_Manager.Part(screen, "Perks", 0.5f, 0f, 1f, 1f);
         perks.AddComponent<OS_Window>().Initialize(os, "perks", null);
-        perks.AddComponent<App_PerkPage>().iconParent = Child(perks, "Icons").transform;
+        perks.AddComponent<App_PerkPage>().iconParent = OS_Manager.Part(perks, "Icons", 0f, 0f, 1f, 1f).transform;
         os.windows.Add(perks.GetComponent<OS_Window>());
+        os.messageManager = OS_Manager.Part(screen, "Messages", 0f, 0f, 1f, 1f).AddComponent<Message_Manager>();
+        os.exitButton = CloseButton(screen, "Exit", 0.95f, 0.95f, ci, nameof(OS_Computer_Interface.DeactivateComputer));
+        os.exitButton.gameObject.AddComponent<UI_CloseButtonOnBack>();
+    }
+
+    /// <summary>A button in the top right corner of a screen part, from (x, y) of its rect on, calling the target's method.</summary>
+    static Button CloseButton(GameObject parent, string name, float x, float y, UnityEngine.Object target, string method)
+    {
+        GameObject go = OS_Manager.Part(parent, name, x, y, 1f, 1f);
+        go.AddComponent<Image>();
+        Button b = go.AddComponent<Button>();
+        b.onClick.AddPersistentListener(target, method);
+        return b;
     }
 
     /// <summary>The save terminal's page, open on the computer: the brain picture, the floppy label, the backup
-    /// option, and the windows its backup opens (a caution to read, the scan, the scan's end).</summary>
+    /// option (mid-page), and the windows its backup opens (a caution to read, the scan, the scan's end).</summary>
     static OS_Window SavePage(GameObject screen, OS_Manager os)
     {
-        GameObject page = Child(screen, "Save");
+        GameObject page = OS_Manager.Part(screen, "Save", 0f, 0f, 0.5f, 1f);
         OS_Window window = page.AddComponent<OS_Window>();
         window.Initialize(os, "save", null);
         App_SavePage save = page.AddComponent<App_SavePage>();
-        GameObject contents = Child(page, "Contents");
-        Child(Child(contents, "Background"), "Brain").AddComponent<Image>();
-        GameObject backup = Child(Child(Child(contents, "Main Screen"), "Options"), "Prepare Backup");
+        GameObject contents = OS_Manager.Part(page, "Contents", 0f, 0f, 1f, 1f);
+        OS_Manager.Part(OS_Manager.Part(contents, "Background", 0f, 0f, 1f, 1f), "Brain", 0.3f, 0.6f, 0.7f, 0.85f).AddComponent<Image>();
+        GameObject options = OS_Manager.Part(OS_Manager.Part(contents, "Main Screen", 0f, 0f, 1f, 1f), "Options", 0f, 0f, 1f, 1f);
+        GameObject backup = OS_Manager.Part(options, "Prepare Backup", 0.25f, 0.45f, 0.75f, 0.55f);
+        backup.AddComponent<Image>();
         backup.AddComponent<Button>();
-        Child(backup, "Text").AddComponent<TMPro.TextMeshProUGUI>();
-        save.floppyText = Child(contents, "Floppy").AddComponent<TMPro.TextMeshProUGUI>();
+        OS_Manager.Part(backup, "Text", 0f, 0f, 1f, 1f).AddComponent<TMPro.TextMeshProUGUI>();
+        save.floppyText = OS_Manager.Part(contents, "Floppy", 0.05f, 0.9f, 0.95f, 0.97f).AddComponent<TMPro.TextMeshProUGUI>();
         save.fulfillmentWindow = SaveWindow("Save_Caution");
         save.scanWindow = SaveWindow("Save_Scan");
         save.scanFinishWindow = SaveWindow("Save_ScanFinish");
         return window;
     }
 
+    /// <summary>A window the save page opens, 768x432 mid-screen: its title, its text, and its close button.</summary>
     static GameObject SaveWindow(string name)
     {
-        GameObject w = Prefab(name);
-        w.AddComponent<OS_Window>();
-        GameObject contents = Child(w, "Contents");
-        Child(contents, "Title").AddComponent<TMPro.TextMeshProUGUI>();
-        Child(contents, "Description").AddComponent<TMPro.TextMeshProUGUI>();
+        var w = new GameObject(name, typeof(RectTransform));
+        EngineHost.MakePrefab(w);
+        ((RectTransform)w.transform).sizeDelta = new Vector2(768f, 432f);
+        w.AddComponent<Image>();
+        OS_Window window = w.AddComponent<OS_Window>();
+        GameObject contents = OS_Manager.Part(w, "Contents", 0f, 0f, 1f, 1f);
+        OS_Manager.Part(contents, "Title", 0.05f, 0.8f, 0.85f, 0.95f).AddComponent<TMPro.TextMeshProUGUI>();
+        OS_Manager.Part(contents, "Description", 0.05f, 0.1f, 0.95f, 0.75f).AddComponent<TMPro.TextMeshProUGUI>();
+        CloseButton(w, "Close", 0.9f, 0.85f, window, nameof(OS_Window.Close));
         return w;
     }
 

@@ -116,7 +116,8 @@ public class CL_GameManager : MonoBehaviour
         if (!isPaused) gameTime += Time.deltaTime;
         Cursor.visible = showCursor;
         Cursor.lockState = showCursor ? CursorLockMode.None : CursorLockMode.Locked;
-        if (Input.GetKeyDown(KeyCode.Escape) && !runHasEnded)
+        // At a computer, Escape leaves the computer instead.
+        if (Input.GetKeyDown(KeyCode.Escape) && !runHasEnded && !OS_Manager.inUse)
         {
             if (isPaused) UnPause();
             else Pause();
@@ -253,7 +254,7 @@ public class CL_GameManager : MonoBehaviour
         SceneManager.LoadScene(scene);
     }
 
-    /// <summary>Starts a tester run through the named levels.</summary>
+    /// <summary>Starts a tester run through the named levels: a fresh run of the Level Tester gamemode.</summary>
     public void LoadLevels(string[] levels)
     {
         WorldLoader.levelsToLoad = new List<string>(levels ?? new string[0]);
