@@ -210,7 +210,7 @@ public class Part1CharactersTests
     {
         Part1DungeonTests.OwnRun("admin");
         // Over a drop: the level's ground is well below the feet.
-        ENT_Player.playerObject.transform.position += Vector3.up * 3f;
+        ENT_Player.playerObject.transform.position += Vector3.up * 6f;
         Item block = CL_AssetManager.GetAssetGameObject("Item_CommandBlock", "").GetComponent<Item_Object>().itemData.GetClone();
         var fill = AdminCommands.All.Find(c => c.name == "fill");
         int from = Game.Log.Length;
