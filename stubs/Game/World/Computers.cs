@@ -370,6 +370,12 @@ public class OS_Computer_Interface : MonoBehaviour, Clickable
         if (ENT_Player.playerObject != null) ENT_Player.playerObject.UnLock();
     }
 
+    // A computer unloaded while in use leaves the player free of it.
+    void OnDestroy()
+    {
+        if (OS_Manager.inUse && OS_Manager.activeComputer == computer) DeactivateComputer();
+    }
+
     public void SetLeverState(bool pulled)
     {
         systemData.leverPulled = pulled;
