@@ -79,16 +79,11 @@ public class OS_File : MonoBehaviour
     /// <summary>Makes a folder icon inside this folder.</summary>
     public OS_File NewFolder(Vector2 position, string name, Sprite icon, bool openOnCreate = false)
     {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(transform, false);
-        go.AddComponent<Image>();
-        OS_File f = go.AddComponent<OS_File>();
-        f.os = os;
-        f.fileInfo = new OS_Filesystem.FileInfo
+        OS_File f = Icon(transform, new OS_Filesystem.FileInfo
         {
             type = OS_Filesystem.FileInfo.fileType.FOLDER, name = name, position = position, icon = icon,
             openIcon = icon, children = new List<OS_Filesystem.FileInfo>(),
-        };
+        }, os);
         if (fileInfo != null)
         {
             fileInfo.children ??= new List<OS_Filesystem.FileInfo>();
@@ -96,6 +91,22 @@ public class OS_File : MonoBehaviour
         }
         childFiles.Add(f);
         if (openOnCreate) f.OpenFile();
+        return f;
+    }
+
+    /// <summary>A file's icon, 64x64 at its position from the middle of its parent: a click opens the file.</summary>
+    internal static OS_File Icon(Transform parent, OS_Filesystem.FileInfo info, OS_Manager os)
+    {
+        var go = new GameObject(info.name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        var rt = (RectTransform)go.transform;
+        rt.sizeDelta = new Vector2(64f, 64f);
+        rt.anchoredPosition = info.position;
+        go.AddComponent<Image>();
+        OS_File f = go.AddComponent<OS_File>();
+        f.os = os;
+        f.fileInfo = info;
+        go.AddComponent<Button>().onClick.AddListener(f.OpenFile);
         return f;
     }
 
@@ -293,10 +304,18 @@ public class OS_Manager : MonoBehaviour
         return win;
     }
 
+    /// <summary>A file's window (a document's from the document prefab); a folder's, 768x432 mid-screen, shows the
+    /// icons of what it holds.</summary>
     public OS_Window OpenFileWindow(OS_File file)
     {
-        OS_Window win = CreateAppWindow(documentWindow, "file-" + file.fileInfo?.name);
+        bool folder = file.fileInfo?.type == OS_Filesystem.FileInfo.fileType.FOLDER;
+        OS_Window win = CreateAppWindow(folder ? null : documentWindow, "file-" + file.fileInfo?.name);
         win.file = file;
+        if (folder && win.transform.childCount == 0 && file.fileInfo.children != null)
+        {
+            ((RectTransform)win.transform).sizeDelta = new Vector2(768f, 432f);
+            foreach (OS_Filesystem.FileInfo c in file.fileInfo.children) file.childFiles.Add(OS_File.Icon(win.transform, c, this));
+        }
         return win;
     }
 
@@ -338,7 +357,7 @@ public class OS_Computer_Interface : MonoBehaviour, Clickable
 
     public OS_Manager GetComputer() => computer;
 
-    // The frame it was left in: the click that pressed its exit button does not use it again.
+    // The frame it was left in (or a disk put in): the click that pressed its exit button does not use it again.
     int leftFrame = -1;
 
     public bool CanInteract(Interaction info) => computer != null && systemData.powered && !OS_Manager.inUse && Time.frameCount != leftFrame;
@@ -348,10 +367,21 @@ public class OS_Computer_Interface : MonoBehaviour, Clickable
     public void Interact(Clickable.InteractionInfo info)
     {
         if (!CanInteract(null)) return;
+        // a disk used on it from the hand goes into its drive (the hand lets it go)
+        if (info != null && info.interactionString == "disk")
+        {
+            Item disk = info.hand?.inventoryHand?.currentItem;
+            if (disk != null) computer.diskController.disks.Add(disk);
+            // the click that put it in does not sit the player at it too
+            leftFrame = Time.frameCount;
+            return;
+        }
         OS_Manager.activeComputer = computer;
         OS_Manager.inUse = true;
         CL_GameManager.showCursor = true;
         if (computer.canvas != null) computer.canvas.enabled = true;
+        // the desktop built anew: a folder for each disk in the drive
+        computer.diskController.CreateDiskContents();
         ENT_Player p = info?.player != null ? info.player : ENT_Player.playerObject;
         if (p != null) { p.Lock(); p.LockCamera(); }
     }

@@ -56,7 +56,14 @@ public static class GameAssets
         HandItem_Note note = Hand<HandItem_Note>("Item_Hands_Note");
         note.noteObject = Child(note.gameObject, "Note").AddComponent<SpriteRenderer>();
         Item("Item_Note_01", "Note", 0, new[] { "note", "paper" }, note);
-        Item("Item_Floppy_T1", "Floppy Disk", 5, new[] { "floppy", "disk" }, Hand<HandItem>("Item_Hands_Floppy"));
+        // a floppy held in the hand is put into the computer drive it is used on
+        HandItem floppyHand = Hand<HandItem>("Item_Hands_Floppy");
+        floppyHand.interactionModules.Add(new Item_InteractionModule
+        {
+            interactorName = "Insert", interactionTag = FloppyTag, interactData = "disk",
+            interactionType = Item_InteractionModule.InteractionType.Deposit,
+        });
+        Item("Item_Floppy_T1", "Floppy Disk", 5, new[] { "floppy", "disk" }, floppyHand);
         Item("Item_Rubble", "Rubble", 0, new[] { "rubble", "junk" }, null);
         // a roach held in the hand is paid into what its deposit module's tag names
         HandItem roachHand = Hand<HandItem>("Item_Hands_Roach");
@@ -183,9 +190,11 @@ public static class GameAssets
         altar.zone.center = new Vector3(0f, 2f, 0f);
         altar.zone.size = new Vector3(2f, 2f, 2f);
         Prison(Level("Campaign_Interlude_Abyss_To_Nest_01_Prison", false));
+        Level("Campaign_Interlude_Abyss_To_Nest_01_SafeArea", true);
 
         // ---- gamemodes ----
-        Gamemode("GM_Campaign", "Campaign", trinkets, "M1_Silos_SafeArea_01", "M1_Silos_Storage_01", "M4_Abyss_Transit_03");
+        Gamemode("GM_Campaign", "Campaign", trinkets, "M1_Silos_SafeArea_01", "M1_Silos_Storage_01", "M4_Abyss_Transit_03",
+            "Campaign_Interlude_Abyss_To_Nest_01_SafeArea");
         Gamemode("GM_Endless", "Endless", trinkets, "M1_Silos_Storage_01").competitive = true;
         M_Gamemode tester = Gamemode("GM_Level_Tester", "Level Tester", trinkets, "M1_Silos_Storage_01");
         tester.devOnly = true;
@@ -314,6 +323,7 @@ public static class GameAssets
 
     /// <summary>The tag of what takes roaches (vending machine slots, the roach deposit).</summary>
     public const string RoachDepositTag = "RoachDeposit";
+    public const string FloppyTag = "FloppyInserter";
 
     /// <summary>A solid box in a level.</summary>
     static GameObject Box(GameObject level, string name, Vector3 center, Vector3 size)
@@ -464,6 +474,9 @@ public static class GameAssets
         OS_Computer_Interface ci = pc.AddComponent<OS_Computer_Interface>();
         ci.computerID = id;
         ci.lever = Child(pc, "Lever").AddComponent<CL_ToggleButton>();
+        // its floppy drive on its front: a disk used on the computer from the hand goes in
+        Child(pc, "ENV_FloppyInserter").transform.localPosition = new Vector3(0.3f, -0.3f, -0.1f);
+        pc.AddComponent<ObjectTagger>().tags.Add(FloppyTag);
         var screen = new GameObject("OS", typeof(RectTransform));
         screen.transform.SetParent(pc.transform, false);
         Canvas canvas = screen.AddComponent<Canvas>();
