@@ -507,6 +507,9 @@ public static class GameAssets
         perks.AddComponent<App_PerkPage>().iconParent = OS_Manager.Part(perks, "Icons", 0f, 0f, 1f, 1f).transform;
         os.windows.Add(perks.GetComponent<OS_Window>());
         os.messageManager = OS_Manager.Part(screen, "Messages", 0f, 0f, 1f, 1f).AddComponent<Message_Manager>();
+        // the document reader a file other than a folder opens in: a save window with its description as the text
+        os.documentWindow = SaveWindow("App_DocumentReader");
+        os.documentWindow.AddComponent<App_DocumentReader>().text = os.documentWindow.transform.Find("Contents/Description").GetComponent<TMPro.TMP_Text>();
         os.exitButton = CloseButton(screen, "Exit", 0.95f, 0.95f, ci, nameof(OS_Computer_Interface.DeactivateComputer));
         os.exitButton.gameObject.AddComponent<UI_CloseButtonOnBack>();
     }
