@@ -3,7 +3,9 @@
 // DiskController), OS_Filesystem (file kinds, icons, the desktop folder), OS_File, OS_Window, Message_Manager and the
 // App_* pages (save/anchor, perks, documents). Plain: windows and files are objects with their data; nothing is drawn.
 // Using the computer in the world (a click on it) makes its OS the active one: its canvas then covers the screen and
-// takes the mouse (message boxes have their buttons), and its exit button (or Escape) leaves it.
+// takes the mouse (message boxes have their buttons), and its exit button (or Escape) leaves it. A disk used on it from
+// the hand goes into its drive (DiskController.disks); using it then makes a desktop folder for each disk, and a click on
+// a file's icon opens it (a folder's window shows its files' icons, a document opens in the reader).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
