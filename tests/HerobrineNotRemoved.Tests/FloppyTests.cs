@@ -13,7 +13,7 @@ public class FloppyTests
     {
         Part1DungeonTests.OwnRun("steve");
         Assert.Contains("in the left hand", Play("spawnitem " + FloppyMaze.Prefab, "wait 3"));
-        Play("hold D", "wait 700", "release D");
+        GameStandInTests.WalkToTheStorageComputer();
         Assert.Contains("[floppymaze] in a computer: help.txt", Play("key Mouse0", "wait 2", "key Mouse0", "wait 2"));
         Play("click 900 640", "wait 2", "click 820 565", "wait 2");
         Assert.True(Achievements.Has("maze_read"));

@@ -39,16 +39,22 @@ public class GameStandInTests
         Assert.Contains("[bazaar] a door (ENV_Bazaar_Entrance, level seed ", Game.Type("hnr-loadlevels M1_Silos_Storage_01") + Game.Run(5));
     }
 
+    /// <summary>Walks (D held) until the player stands before the storage computer.</summary>
+    internal static void WalkToTheStorageComputer()
+    {
+        Transform pc = Object.FindObjectOfType<OS_Computer_Interface>().transform;
+        EngineHost.PressKey(KeyCode.D);
+        while (ENT_Player.playerObject.transform.position.x < pc.position.x) Game.Run(1);
+        EngineHost.ReleaseKey(KeyCode.D);
+    }
+
     [Fact]
     public void AnAnchorSetAtTheStorageComputerLetsTheRunBeLeftFromThePauseScreen()
     {
         Part1DungeonTests.OwnRun("steve");
         // along the way into the storage level, which is not a safe area, to stand before its computer (the walk's
         // speed is the run's: what earlier tests left on Steve slows it)
-        Transform pc = Object.FindObjectOfType<OS_Computer_Interface>().transform;
-        EngineHost.PressKey(KeyCode.D);
-        while (ENT_Player.playerObject.transform.position.x < pc.position.x) Game.Run(1);
-        EngineHost.ReleaseKey(KeyCode.D);
+        WalkToTheStorageComputer();
         Assert.False(CL_GameManager.IsSafe());
         try
         {
