@@ -457,19 +457,24 @@ namespace UnityEngine
         private static HashSet<(Collider, Collider)> s_Inside = new HashSet<(Collider, Collider)>();
 
         /// <summary>The physics step's trigger messages: OnTriggerEnter when a trigger and another collider, one of
-        /// the two on a Rigidbody, come to overlap, OnTriggerExit when they part; each to the scripts on both.</summary>
+        /// the two on a Rigidbody or a character controller, come to overlap, OnTriggerExit when they part; each to
+        /// the scripts on both.</summary>
         internal static void SendTriggers()
         {
             var now = new HashSet<(Collider, Collider)>();
             foreach (Collider t in Candidates(AllLayers, QueryTriggerInteraction.Collide))
                 if (t.isTrigger)
                     foreach (Collider c in Overlap(t.WorldShape(), AllLayers, QueryTriggerInteraction.Collide))
-                        if (c != t && !now.Contains((c, t)) && (t.attachedRigidbody != null || c.attachedRigidbody != null)) now.Add((t, c));
+                        if (c != t && !now.Contains((c, t)) && (Moves(t) || Moves(c))) now.Add((t, c));
             var was = s_Inside;
             s_Inside = now;
             foreach (var p in now) if (!was.Contains(p) && !was.Contains((p.Item2, p.Item1))) Tell(p, "OnTriggerEnter");
             foreach (var p in was) if (!now.Contains(p) && !now.Contains((p.Item2, p.Item1))) Tell(p, "OnTriggerExit");
         }
+
+        /// <summary>What a trigger's contact needs on one side: a Rigidbody, or a character controller (which the
+        /// engine moves as a kinematic body).</summary>
+        private static bool Moves(Collider c) => c.attachedRigidbody != null || c is CharacterController;
 
         private static void Tell((Collider, Collider) p, string message)
         {

@@ -262,17 +262,6 @@ public class UT_TriggerZone : MonoBehaviour
     public UnityEvent triggerEvent = new UnityEvent();
     public bool once = true;
     bool fired;
-    bool playerInside;
-
-    /// <summary>The engine's trigger contact, for the player's body: entering the zone's collider.</summary>
-    void Update()
-    {
-        Collider zone = GetComponent<Collider>();
-        Collider body = ENT_Player.playerObject != null ? ENT_Player.playerObject.GetComponent<Collider>() : null;
-        bool inside = zone != null && body != null && zone.bounds.Intersects(body.bounds);
-        if (inside && !playerInside) OnTriggerEnter(body);
-        playerInside = inside;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnTriggerEnter(Collider other)
