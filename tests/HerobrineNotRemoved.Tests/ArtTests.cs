@@ -7,29 +7,16 @@ public class ArtTests
 {
     static string Since(int from) => Game.Log.Substring(from);
 
-    /// <summary>Puts the item in the main hand's slot and lets the inventory hand it over.</summary>
-    static void Hold(Item it)
-    {
-        int slot = MinerInv.SlotOfHand(MinerInv.MainId);
-        MinerInv.Rebuild();
-        foreach (Item was in MinerInv.Slots[slot].ToList()) MinerInv.Discard(was);
-        MinerInv.Slots[slot].Add(it);
-        MinerInv.RetagAll();
-        MinerInv.Sync();
-        Game.Run(5);
-        Assert.True(MinerInv.HandHolding(it) >= 0, "not in a hand");
-    }
-
     [Fact]
     public void AHeldBlockAndTheWithersCommandBlockAreStagedFromTheirArt()
     {
         Part1DungeonTests.OwnRun("admin");
         int from = Game.Log.Length;
-        Hold(MCItems.Create("crafting_table", 1));
+        ItemsTests.Hold(MCItems.Create("crafting_table", 1));
         Assert.DoesNotContain("Exception", Since(from));
         Assert.Contains("the Wither's command block given", Game.Type("hnr-lorlador-cmd"));
         from = Game.Log.Length;
-        Hold(LorladorOp.Obj.itemData.GetClone(null));
+        ItemsTests.Hold(LorladorOp.Obj.itemData.GetClone(null));
         Assert.DoesNotContain("Exception", Since(from));
     }
 
@@ -48,7 +35,7 @@ public class ArtTests
         Part1DungeonTests.OwnRun("steve");
         foreach (Item it in new[] { EnderPearl.Obj.itemData.GetClone(null, false), EnderEye.Make() })
         {
-            Hold(it);
+            ItemsTests.Hold(it);
             Assert.Contains(it.GetHandItem().GetComponentsInChildren<UnityEngine.Transform>(true), t => t.name == "RedPearl");
         }
     }

@@ -10,7 +10,7 @@ using Xunit;
 public class ItemsTests
 {
     /// <summary>Puts the item in the main hand's slot and lets the inventory hand it over.</summary>
-    static Item Hold(Item it)
+    internal static Item Hold(Item it)
     {
         Assert.NotNull(it);
         int slot = MinerInv.SlotOfHand(MinerInv.MainId);

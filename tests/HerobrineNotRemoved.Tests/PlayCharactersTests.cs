@@ -10,16 +10,14 @@ public class PlayCharactersTests
     public void UnitsBladeBitesIntoAWallAndHangsThereAfterTheButtonIsLetGo()
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("unit");
-        Transform cam = pl.cam.transform;
-        var wall = new GameObject("PlayCharactersTests_Wall");
-        wall.transform.SetPositionAndRotation(cam.position + cam.forward * 1.5f, cam.rotation);
-        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 0.2f);
+        GameObject wall = ToolsTests.WallAhead();
+        wall.transform.position += pl.cam.transform.forward * 0.5f;
         try
         {
             EngineHost.PressKey(KeyCode.Mouse0);
             Game.Run(60);
             EngineHost.ReleaseKey(KeyCode.Mouse0);
-            Assert.Contains("[unit] the blade bit into PlayCharactersTests_Wall", Game.Run(10));
+            Assert.Contains("[unit] the blade bit into ToolsTests_Wall", Game.Run(10));
             Assert.Equal(ENT_Player.InteractType.GrabedPoor, pl.hands[0].interactState);
             Assert.NotNull(Object.FindObjectOfType<UnitArmWall>());
             // A new press pulls the blade out.

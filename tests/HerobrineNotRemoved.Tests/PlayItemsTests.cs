@@ -25,17 +25,13 @@ public class PlayItemsTests
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("steve");
         Select("Item_MinerPickaxe");
-        Transform cam = pl.cam.transform;
-        var wall = new GameObject("PlayItems_Wall");
-        wall.transform.position = cam.position + cam.forward * 1f;
-        wall.transform.rotation = cam.rotation;
-        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 0.2f);
+        GameObject wall = ToolsTests.WallAhead();
         try
         {
             EngineHost.PressKey(KeyCode.Mouse1);
             Game.Run(60);
             EngineHost.ReleaseKey(KeyCode.Mouse1);
-            Assert.Contains("[pickaxe] stone bit into PlayItems_Wall", Game.Run(2));
+            Assert.Contains("[pickaxe] stone bit into ToolsTests_Wall", Game.Run(2));
             Assert.True(MinerPickaxe.IsLodged(pl.hands[1]));
             Play("key Space", "wait 30");
             Assert.False(MinerPickaxe.IsLodged(pl.hands[1]));

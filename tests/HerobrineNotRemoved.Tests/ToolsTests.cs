@@ -26,7 +26,7 @@ public class ToolsTests
     }
 
     /// <summary>A plain wall one unit ahead of the player's view.</summary>
-    static GameObject WallAhead()
+    internal static GameObject WallAhead()
     {
         Transform cam = ENT_Player.GetPlayer().cam.transform;
         var wall = new GameObject("ToolsTests_Wall");
