@@ -109,18 +109,23 @@ public class PlayDungeonTests
         try
         {
             Game.Type("hnr-book haste");
+            // Aimed where the climber's aim plane lies (0.9 above his feet), a frame before each throw.
+            AimAt(w, Pos(w) + Step(w) * 2 + Vector3.up * 0.9f);
+            Game.Run(1);
             MinerInv.Selected = Array.FindIndex(MinerInv.Slots, s => s.Any(i => Enchants.BookOf(i) == "haste"));
             string said = Game.Type("key Q");
             for (int i = 0; i < 10 && !said.Contains("[archie] a book rises"); i++) said += Game.Run(30);
             Assert.Contains("[archie] a book rises as his altar, in the dungeon", said);
             Item pick = InHand(MCItems.Create("iron_pickaxe", 1));
+            AimAt(w, (Vector3)F(F(w, "tome"), "ground") + Vector3.up * 0.9f);
+            Game.Run(1);
             Game.Type("key Q");
             said = Game.Run(300);
             Assert.Contains("[archie] rite over the book, in the dungeon: " + pick.prefabName, said);
             Assert.Contains("[archie] " + pick.prefabName + " enchanted by his own hand, in the dungeon", said);
             Assert.True(Enchants.Has(pick, "haste"));
         }
-        finally { w.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
     }
 
     [Fact]
