@@ -210,15 +210,14 @@ namespace UnityEngine
         {
             RenderTexture rt = RenderTexture.active;
             int sx = (int)source.x, sy = (int)source.y, sw = (int)source.width, sh = (int)source.height;
+            Color black = Store(new Color(0, 0, 0, 1));
             for (int j = 0; j < sh; j++)
                 for (int i = 0; i < sw; i++)
                 {
                     int dx = destX + i, dy = destY + j;
                     if (dx < 0 || dy < 0 || dx >= w || dy >= h) continue;
                     int x = sx + i, y = sy + j;
-                    Color c = new Color(0, 0, 0, 1);
-                    if (rt != null && x >= 0 && y >= 0 && x < rt.w && y < rt.h) c = rt.pixels[y * rt.w + x];
-                    pixels[dy * w + dx] = Store(c);
+                    pixels[dy * w + dx] = rt != null && x >= 0 && y >= 0 && x < rt.w && y < rt.h ? Store(rt.pixels[y * rt.w + x]) : black;
                 }
         }
 

@@ -1,6 +1,7 @@
 // Part 1, the dungeon (the Hex's voxel world): stepping in from a run of the plug-in's own, its console commands,
 // and the pieces the world rests on (chests, the anvil's names).
 using System.Linq;
+using HarmonyLib;
 using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
@@ -23,6 +24,9 @@ public class Part1DungeonTests
     internal static ENT_Player OwnRun(string who)
     {
         Game.Boot();
+        // A glitch an earlier test set off plays out first, as it sets the time scale while it lasts.
+        Datamosh mosh = Traverse.Create(typeof(Datamosh)).Field("instance").GetValue<Datamosh>();
+        while (mosh != null && SceneClock.Now < Traverse.Create(mosh).Field("until").GetValue<float>()) Game.Run(10);
         if (Dungeon.Active) Dungeon.World.Out(false);
         var c = HNRCharacters.All.Find(x => x.id == who);
         bool had = HNRCharacters.Unlocked(c);
