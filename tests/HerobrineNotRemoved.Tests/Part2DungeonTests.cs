@@ -2,6 +2,7 @@
 // climber is in (monsters, the ring, mines and their seeds, loose items, explosions, death), driven through the
 // console commands and the plug-in's own entry points.
 using System.Collections;
+using System.Linq;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using HerobrineNotRemoved;
@@ -72,6 +73,8 @@ public class Part2DungeonTests
         CL_SaveManager.instance.SaveSession();
         Assert.Contains($"{dug.x},{dug.y},{dug.z}", CL_GameManager.GetGameFlag("hnr_mines").data);
         w.Out(false);
+        // The dug cell and whatever the mine's own life changed meanwhile (a monster's work, a fall).
+        int kept = Newtonsoft.Json.Linq.JObject.Parse(CL_GameManager.GetGameFlag("hnr_mines").data)["mines"][m.Groups[1].Value]["changes"].Children().Count();
         Dungeon.Enter("t2 another fracture");
         Assert.Contains("[dungeon] mine t2 another fracture: ", Game.Log);
         Dungeon.World.Out(false);
@@ -79,7 +82,8 @@ public class Part2DungeonTests
         DungeonWorld.AskedTheme = "quarry";
         int from = Game.Log.Length;
         Dungeon.Enter(m.Groups[1].Value);
-        Assert.Contains($"[dungeon] mine {m.Groups[1].Value}: rift, seed {m.Groups[2].Value}, 1 changes", Game.Log.Substring(from));
+        string back = Game.Log.Substring(from);
+        Assert.True(back.Contains($"[dungeon] mine {m.Groups[1].Value}: rift, seed {m.Groups[2].Value}, {kept} changes"), back);
         Assert.False(cells.Contains(dug));
         Dungeon.World.Out(false);
     }
