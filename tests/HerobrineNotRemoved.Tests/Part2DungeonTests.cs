@@ -181,6 +181,10 @@ public class Part2DungeonTests
         EngineHost.Click(0);
         Game.Run(2);
         Assert.Equal(!was, HNRSettings.DungeonCut);
+        // And back, as the setting is kept for the tests after this one.
+        EngineHost.Click(0);
+        Game.Run(2);
+        Assert.Equal(was, HNRSettings.DungeonCut);
         EngineHost.MoveMouse(Vector2.zero);
         w.Out(false);
     }
@@ -196,8 +200,11 @@ public class Part2DungeonTests
         object source = AccessTools.Method(typeof(DungeonWorld), "SourceOf").Invoke(null, new object[] { (byte)1 });
         Assert.True((bool)wall.Invoke(w, new object[] { new Vector3Int(1, 1, 0) }));
         Vector3Int at = Vector3Int.zero;
+        bool open(Vector3Int c) => !(bool)wall.Invoke(w, new object[] { c }) && !fluids.Contains(c);
+        // On a floor with room on its four sides, so that it has somewhere to spread.
         foreach (Vector3Int k in cells.Keys)
-            if (!(bool)wall.Invoke(w, new object[] { k + Vector3Int.up }) && !fluids.Contains(k + Vector3Int.up)) { at = k + Vector3Int.up; break; }
+            if (open(k + Vector3Int.up) && open(k + new Vector3Int(1, 1, 0)) && open(k + new Vector3Int(-1, 1, 0))
+                && open(k + new Vector3Int(0, 1, 1)) && open(k + new Vector3Int(0, 1, -1))) { at = k + Vector3Int.up; break; }
         int before = fluids.Count;
         set.Invoke(w, new[] { at, source });
         Game.Run(120);
