@@ -14,11 +14,7 @@ public class Part2DungeonTests
     /// <summary>A fresh run as Steve, then into the dungeon through its console command.</summary>
     static DungeonWorld Inside(string theme)
     {
-        Game.Boot();
-        if (Dungeon.Active) Dungeon.World.Out(false);
-        HNRCharacters.Unlock("steve");
-        HNRStart.Start(CL_AssetManager.GetGamemodeAsset("Campaign", ""), HNRCharacters.All.Find(c => c.id == "steve"));
-        Game.Run(5);
+        Part1DungeonTests.OwnRun("steve");
         Game.Type("hnr-dungeon " + theme);
         Game.Run(2);
         Assert.True(Dungeon.Active, "not inside");
