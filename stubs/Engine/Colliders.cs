@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine's Collider and its kinds (BoxCollider, SphereCollider, CapsuleCollider, MeshCollider,
 // CharacterController), Rigidbody with its enums (ForceMode, RigidbodyInterpolation, CollisionDetectionMode,
 // RigidbodyConstraints, CollisionFlags) and Collision. Shapes are placed from the Transform in world space for
-// the physics queries (a mesh collider as its mesh's box); a Rigidbody keeps its values plainly (no simulation),
-// a CharacterController moves by sweeping its capsule against the other colliders.
+// the physics queries (a mesh collider as its mesh's box); a Rigidbody keeps its values plainly and moves by its
+// velocity each fixed step (no gravity or contacts), a CharacterController moves by sweeping its capsule against the other colliders.
 using System;
 using System.Collections.Generic;
 
@@ -277,9 +277,29 @@ namespace UnityEngine
         FreezeAll = 126
     }
 
-    /// <summary>Plain values; forces change the velocity at once, nothing integrates them.</summary>
+    /// <summary>Plain values; forces change the velocity at once, and each fixed step a body that isn't kinematic
+    /// moves by its velocity (nothing else: no gravity, no contacts).</summary>
     public class Rigidbody : Component
     {
+        private static readonly List<Rigidbody> s_All = new List<Rigidbody>();
+
+        public Rigidbody() { s_All.Add(this); }
+
+        internal override void ResetForClone(GameObject owner)
+        {
+            base.ResetForClone(owner);
+            s_All.Add(this);
+        }
+
+        /// <summary>One fixed step: the live bodies that aren't kinematic move by their velocity.</summary>
+        internal static void Move(float dt)
+        {
+            s_All.RemoveAll(b => b.m_Destroyed);
+            foreach (Rigidbody b in s_All.ToArray())
+                if (!b.isKinematic && b.m_GameObject.m_SceneHandle != 0 && b.m_GameObject.activeInHierarchy && b.linearVelocity != Vector3.zero)
+                    b.transform.position += b.linearVelocity * dt;
+        }
+
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;

@@ -1,6 +1,6 @@
 // The engine's main loop, for the start program and the tests (no counterpart in the engine's API): Step() runs
-// one frame (time, Start, FixedUpdate, Update, coroutines, Invoke, LateUpdate, OnGUI once per GUI event,
-// end-of-frame destroys and scene loads), Run(n) runs n frames, Reset() destroys everything; input simulation,
+// one frame (time, Start, FixedUpdate and the bodies' moves, Update, coroutines, Invoke, LateUpdate, OnGUI once per
+// GUI event, end-of-frame destroys and scene loads), Run(n) runs n frames, Reset() destroys everything; input simulation,
 // folders, the scene builder hook and the quit flag. Also the life cycle bookkeeping (Awake/OnEnable/OnDisable/
 // OnDestroy) and the reflection lookup of the messages by name.
 using System;
@@ -83,6 +83,7 @@ namespace UnityEngine
                     try
                     {
                         Broadcast(m => m.FixedUpdate);
+                        Rigidbody.Move(Time.fixedDeltaTime);
                         Physics.SendTriggers();
                         Coroutines.Advance(Coroutines.FixedUpdate);
                     }

@@ -623,4 +623,24 @@ public class Part5Tests
         Assert.Contains("[witheromeo] stance: Tractor Beam", said);
         Assert.Equal(WStance.Beam, WitheromeoStances.Current);
     }
+
+    [Fact]
+    public void WitheromeosBeamPullsALooseItemToHisMouthAndSwallowsIt()
+    {
+        Game.Boot();
+        HNRCharacters.Unlock("witheromeo");
+        ENT_Player pl = StartAs("witheromeo");
+        WitheromeoStances.Take(WStance.Beam);
+        pl.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+        Game.Run(1);
+        Transform cam = pl.cam.transform;
+        GameObject hammer = UnityEngine.Object.Instantiate(CL_AssetManager.GetAssetGameObject("Item_Hammer", ""), cam.position + cam.forward * 3f, Quaternion.identity);
+        hammer.name = "Item_Hammer";
+        Game.Run(2);
+        EngineHost.PressKey(KeyCode.Mouse1);
+        string said = Game.Run(240);
+        EngineHost.ReleaseKey(KeyCode.Mouse1);
+        Assert.Contains("[witheromeo] beam took Item_Hammer", said);
+        Assert.Contains("[witheromeo] ate Item_Hammer", said);
+    }
 }
