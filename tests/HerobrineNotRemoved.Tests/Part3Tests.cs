@@ -139,6 +139,14 @@ public class Part3Tests
     }
 
     [Fact]
+    public void AConsoleSkeletonSeesTheClimberAndShootsHim()
+    {
+        RunAs("steve");
+        Assert.Contains("Spawned 1 mob(s).", Game.Type("spawnentity Denizen_Skeleton"));
+        Assert.Contains("[herobrine] arrow struck the climber", Game.Run(300));
+    }
+
+    [Fact]
     public void BazaarCommandOpensTheVoidOnlyInACharactersRun()
     {
         Game.Type("scene Main-Menu");

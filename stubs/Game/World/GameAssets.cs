@@ -156,6 +156,7 @@ public static class GameAssets
         Barnacle();
         DEN_Face face = Entity<DEN_Face>("Denizen_Face");
         face.movementModule = face.gameObject.AddComponent<DenizenMovement_SteeringVehicle>();
+        face.movementModule.blockMask = LayerMask.GetMask("Default");   // the levels' layer, not the player's
         Entity<DEN_Gasbag>("Denizen_Gasbag");
         Entity<DEN_SlugGrub>("Denizen_SlugGrub");
 
