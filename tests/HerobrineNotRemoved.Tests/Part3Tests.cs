@@ -115,6 +115,14 @@ public class Part3Tests
     }
 
     [Fact]
+    public void ABazaarsVoidIsMadeFromItsDoorsSeed()
+    {
+        RunAs("steve");
+        string log = Game.Type("hnr-bazaar") + Game.Run(5);
+        Assert.Contains($"[bazaar] its void made (seed {Object.FindObjectOfType<BazaarDoor>().Seed})", log);
+    }
+
+    [Fact]
     public void LoadLevelsWithoutLevelsPrintsItsUsage()
     {
         RunAs("steve");

@@ -28,8 +28,8 @@ public class UT_ChamberLoader : MonoBehaviour
         M_Chamber prefab = chambers[UnityEngine.Random.Range(0, chambers.Count)];
         if (prefab == null) return;
         currentChamber = Instantiate(prefab.gameObject, transform.position + Vector3.down * 500f, Quaternion.identity).GetComponent<M_Chamber>();
-        currentChamber.gameObject.SetActive(true);
         currentChamber.Initialize(this);
+        currentChamber.gameObject.SetActive(true);
         if (hideWorldOnLoad && WorldLoader.instance != null) WorldLoader.instance.gameObject.SetActive(false);
         ENT_Player p = ENT_Player.playerObject;
         if (p != null)
