@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Networking: UnityWebRequest (+ Result), UnityWebRequestAsyncOperation,
 // UnityWebRequestMultimedia and the audio-clip download handler. file:// addresses are read for real when the
-// request is sent (a clip named from its file, its length read from the WAV/OGG header, else 1 s, no decoding);
-// there is no network, so other addresses fail to connect.
+// request is sent (a clip with an empty name, as the engine gives it, its length read from the WAV/OGG header, else
+// 1 s, no decoding); there is no network, so other addresses fail to connect.
 using System;
 using System.IO;
 
@@ -108,7 +108,8 @@ namespace UnityEngine.Networking
             {
                 seconds = 1f; channels = 2; frequency = 44100;
             }
-            audioClip = AudioClip.Silent(Path.GetFileNameWithoutExtension(path), seconds, channels, frequency);
+            // As the engine's, a clip loaded from a file has an empty name.
+            audioClip = AudioClip.Silent("", seconds, channels, frequency);
         }
 
         public static AudioClip GetContent(UnityWebRequest www)

@@ -185,8 +185,8 @@ public class Part34MoreTests
             AudioSource[] layers = Object.FindObjectsOfType<KingMusic>().SelectMany(m => m.GetComponents<AudioSource>()).Where(a => a.clip != null).ToArray();
             Assert.Equal(2, layers.Length);
             Assert.All(layers, a => Assert.True(a.isPlaying));
-            Assert.True(layers.Single(a => a.clip.name == "kinglayer1").volume > 0.3f);
-            Assert.Equal(0f, layers.Single(a => a.clip.name == "kinglayer2").volume, 3);
+            Assert.True(layers.Single(a => a.clip.name == "hnr_king_kinglayer1").volume > 0.3f);
+            Assert.Equal(0f, layers.Single(a => a.clip.name == "hnr_king_kinglayer2").volume, 3);
         }
         finally { YellowKing.Current = null; Object.Destroy(king.gameObject); }
     }
