@@ -338,7 +338,8 @@ public class Part5Tests
         M_Level lv = UnityEngine.Object.FindObjectsOfType<M_Level>()[0];
         UnityEngine.Object.Instantiate(Totem.Obj.gameObject, lv.transform);
         Assert.Matches($@"\[save\] {lv.name}: \d+ thing\(s\) kept - (.*, )?{Totem.Prefab}", Game.Type("save"));
-        Assert.Contains($"[save] {lv.name}: 1 thing(s) made again", Game.Type("continue"));
+        // the totem, and the level's own radio and two crates
+        Assert.Contains($"[save] {lv.name}: 4 thing(s) made again", Game.Type("continue"));
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<SavedThing>(), t => t.name.StartsWith(Totem.Prefab));
 
         // An older save named it by what it was cloned from; the saved id inside puts that right.

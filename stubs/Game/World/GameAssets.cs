@@ -167,12 +167,10 @@ public static class GameAssets
         Box(safe, "Wall", new Vector3(-2.1f, 2.5f, 0f), new Vector3(0.4f, 5f, 6f));
         Radio(safe, new Vector3(0f, 2.6f, -1.5f));
         // two small wooden crates stacked ahead on the right, that a few blows break
+        CL_Prop crate = Prop("Prop_Crate_Small", new Vector3(0.8f, 0.8f, 0.8f));
+        crate.health = crate.maxHealth = 2f;
         foreach (float y in new[] { 1.6f, 2.4f })
-        {
-            CL_Prop crate = Box(safe, "Prop_Crate_Small", new Vector3(1f, y, 1.5f), new Vector3(0.8f, 0.8f, 0.8f)).AddComponent<CL_Prop>();
-            crate.entityPrefabID = "Prop_Crate_Small";
-            crate.health = crate.maxHealth = 2f;
-        }
+            Place(safe, crate.gameObject, new Vector3(1f, y, 1.5f));
         GameObject storage = Level("M1_Silos_Storage_01", false);
         Computer(storage, "STORAGE-01", new Vector3(-3f, 2.6f, 1.5f));
         Trader(storage, new Vector3(0f, 1f, 2.5f));
@@ -347,12 +345,31 @@ public static class GameAssets
     /// <summary>A radio prop: its button switches it on and off; it has one (silent) song.</summary>
     static void Radio(GameObject level, Vector3 at)
     {
-        GameObject go = Box(level, "Prop_Radio", at, new Vector3(0.4f, 0.3f, 0.2f));
-        go.AddComponent<CL_Prop>().entityPrefabID = "Prop_Radio";
+        GameObject go = Prop("Prop_Radio", new Vector3(0.4f, 0.3f, 0.2f)).gameObject;
         go.AddComponent<AudioSource>();
         ENV_Radio radio = go.AddComponent<ENV_Radio>();
         radio.songs = new[] { AudioClip.Create("Radio_Song", 44100 * 3, 1, 44100, false) };
         go.AddComponent<CL_Button>().activeEvent.AddPersistentListener(radio, nameof(ENV_Radio.Toggle));
+        Place(level, go, at);
+    }
+
+    /// <summary>A prop's prefab, a box of that size, among the database's entities (a save makes it again by its id).</summary>
+    static CL_Prop Prop(string name, Vector3 size)
+    {
+        GameObject go = Prefab(name);
+        go.AddComponent<BoxCollider>().size = size;
+        CL_Prop prop = go.AddComponent<CL_Prop>();
+        prop.entityPrefabID = name;
+        Base.entityPrefabs.Add(go);
+        return prop;
+    }
+
+    /// <summary>A copy of a prefab in a level, at that place.</summary>
+    static void Place(GameObject level, GameObject prefab, Vector3 at)
+    {
+        GameObject go = UnityEngine.Object.Instantiate(prefab, level.transform);
+        go.name = prefab.name;
+        go.transform.localPosition = at;
     }
 
     /// <summary>A roach slot, tagged as the roach deposit module's tag.</summary>
