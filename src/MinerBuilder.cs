@@ -95,6 +95,10 @@ namespace HerobrineNotRemoved
         internal const string ThingHandsId = "thing_hands";
         internal static Perk ThingPerk;
 
+        internal const string TrolordPerkId = "Perk_Character_Trolord";
+        internal const string TrolordTrinketName = "Trinket_Trolord";
+        internal static Perk TrolordPerk;
+
         /// <summary>
         /// A player counts as a character exactly when HNRCharacters.IdOf returns a non-empty
         /// string for them.
@@ -118,7 +122,8 @@ namespace HerobrineNotRemoved
                 || name == ArchieTrinketName || name == CuprumTrinketName
                 || name == WBonesTrinketName || name == UnitTrinketName
                 || name == EndPillarTrinketName || name == EleanorTrinketName
-                || name == WitheromeoTrinketName || name == ThingTrinketName;
+                || name == WitheromeoTrinketName || name == ThingTrinketName
+                || name == TrolordTrinketName;
         }
 
         static Sprite face;
@@ -172,6 +177,7 @@ namespace HerobrineNotRemoved
             BuildDrowned(target);
             BuildDerek(target);
             BuildPopbob(target);
+            BuildTrolord(target);
             BuildArchie(target);
             BuildCuprum(target);
             BuildWBones(target);
@@ -560,6 +566,35 @@ namespace HerobrineNotRemoved
             Plugin.Log.LogInfo("[popbob] character registered");
         }
 
+        static void BuildTrolord(CL_AssetManager.WKDatabaseHolder target)
+        {
+            TrolordPerk = UnityEngine.Object.Instantiate(MinerPerk);
+            TrolordPerk.name = TrolordPerkId;
+            TrolordPerk.id = TrolordPerkId;
+            TrolordPerk.title = "Trolord";
+            TrolordPerk.description = "There's no good or bad, only winning.";
+            // Both hands (-1).
+            TrolordPerk.modules = new List<PerkModule>
+            {
+                new PerkModule_PlayerHandCosmeticOverride
+                {
+                    hands = -1,
+                    cosmeticName = PopbobHandsId,
+                    removeCosmetics = true,
+                },
+            };
+
+            Trinket trinket = UnityEngine.Object.Instantiate(minerTrinket);
+            trinket.name = TrolordTrinketName;
+            trinket.title = "Trolord";
+            trinket.description = "There's no good or bad, only winning.";
+            trinket.perksToGrant = new List<Perk> { TrolordPerk };
+
+            if (target.database.trinketAssets != null && !target.database.trinketAssets.Contains(trinket))
+                target.database.trinketAssets.Add(trinket);
+            Plugin.Log.LogInfo("[trolord] character registered");
+        }
+
         static void BuildDerek(CL_AssetManager.WKDatabaseHolder target)
         {
             DerekPerk = UnityEngine.Object.Instantiate(MinerPerk);
@@ -832,6 +867,10 @@ namespace HerobrineNotRemoved
                 {
                     LehBag.Grant();
                 }
+                else if (trinket == TrolordTrinketName)
+                {
+                    TrolordChaos.Grant();
+                }
                 else if (trinket == ArchieTrinketName)
                 {
                     // The enchanted book is granted first and then the pickaxe. Each grant goes
@@ -875,6 +914,7 @@ namespace HerobrineNotRemoved
                 case "eleanor": return EleanorTrinketName;
                 case "witheromeo": return WitheromeoTrinketName;
                 case "thing": return ThingTrinketName;
+                case HNRCharacters.TwistedBobId: return TrolordTrinketName;
                 default: return TrinketName;
             }
         }
@@ -1000,7 +1040,7 @@ namespace HerobrineNotRemoved
                 // HnrMachines.OwnPerk.
                 __result = Is(MinerPerk) ?? Is(AdminPerk) ?? Is(AlexPerk) ?? Is(KnightPerk) ?? Is(JessePerk)
                     ?? Is(DrownedPerk) ?? Is(DerekPerk) ?? Is(PopbobPerk) ?? Is(ArchiePerk) ?? Is(CuprumPerk) ?? Is(WBonesPerk)
-                    ?? Is(UnitPerk) ?? Is(EndPillarPerk) ?? Is(EleanorPerk) ?? Is(WitheromeoPerk) ?? Is(ThingPerk)
+                    ?? Is(UnitPerk) ?? Is(EndPillarPerk) ?? Is(EleanorPerk) ?? Is(WitheromeoPerk) ?? Is(ThingPerk) ?? Is(TrolordPerk)
                     ?? HnrMachines.OwnPerk(id);
             }
         }

@@ -171,6 +171,21 @@ public class Part34MoreTests
     }
 
     [Fact]
+    public void PlayingTheTrolordGivesHisPerkTheChaosAndFullTrollfaces()
+    {
+        // Pop Bob's twisted self, picked with the menu's twist on, which lists him once Bob is unlocked.
+        Game.Boot();
+        bool twisted = HNRCharacters.Twisted, bob = HNRCharacters.UnlockedIds.Contains("popbob");
+        HNRCharacters.Twisted = true;
+        HNRCharacters.Unlock("popbob");
+        try { Part1DungeonTests.OwnRun(HNRCharacters.TwistedBobId); }
+        finally { HNRCharacters.Twisted = twisted; if (!bob) HNRCharacters.UnlockedIds.Remove("popbob"); }
+        Assert.True(MinerInv.Active);
+        Assert.Contains("[pickaxe] 1 hammer(s) taken, chaos given", Game.Log);
+        Assert.Matches(@"Trolord: 20 trollfaces, holding [1-9]", Game.Type("hnr-trolord"));
+    }
+
+    [Fact]
     public void TheKingsMusicFadesInItsCalmLayerWhileHeIsHereUnseen()
     {
         Part1DungeonTests.OwnRun("steve");
