@@ -463,6 +463,7 @@ namespace HerobrineNotRemoved
         internal static void OpenSmithing(Item template)
         {
             if (instance == null || Open || template == null) return;
+            tableThere = () => true; // opened from the hand, not at a table: no table to stay by
             instance.OpenScreen(ScreenKind.Smithing);
             // Plant the given template so the recipe can accept it
             for (int i = 0; i < 41; i++)

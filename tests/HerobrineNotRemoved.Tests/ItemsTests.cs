@@ -136,6 +136,7 @@ public class ItemsTests
         Part1DungeonTests.OwnRun("steve");
         Item template = Hold(Make(SmithingTemplate.Obj));
         template.Use();
+        Game.Run(2);                                  // no smithing table held: the screen stays open all the same
         Assert.True(MinerInvUI.Open);
         Game.Type("key Escape");
         Item helmet = MCItems.Create("diamond_helmet");
