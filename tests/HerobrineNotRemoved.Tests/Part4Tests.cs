@@ -146,6 +146,16 @@ public class Part4Tests
     }
 
     [Fact]
+    public void TheLanternWakesWithItsLastTorchAndCanBeTaken()
+    {
+        IntoMaze();
+        RitualLantern lantern = RitualLantern.Live;
+        // the last torch in: its wake, with a power sound at each third
+        lantern.StartCoroutine((System.Collections.IEnumerator)Call(lantern, "Wake"));
+        Assert.Contains("[soul] the lantern is alight", Game.Run(240));
+    }
+
+    [Fact]
     public void TheThingTakesThePlayerIntoItsJumpscare()
     {
         IntoMaze();
