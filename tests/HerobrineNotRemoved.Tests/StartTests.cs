@@ -61,4 +61,23 @@ public class StartTests
         Assert.True(was < 0.2f && HNRSettings.VoiceVolume > 0.5f, was + " -> " + HNRSettings.VoiceVolume);
         Game.Type("key Escape");
     }
+
+    [Fact]
+    public void EscapeClosesTheInventoryWithoutPausingAndGoesBackAPageOfThePauseScreenBeforeResuming()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Game.Type("key E");
+        Game.Run(5);
+        Assert.True(MinerInvUI.Open);
+        Game.Type("key Escape");
+        Game.Run(5);
+        Assert.False(MinerInvUI.Open || CL_GameManager.gMan.isPaused);
+        // Escape, Options, Escape (back to the first page), Escape (back to the game)
+        foreach (string line in new[] { "key Escape", "wait 20", "click 748 436", "wait 20", "key Escape", "wait 5" })
+            Game.Type(line);
+        Assert.True(CL_GameManager.gMan.isPaused);
+        Game.Type("key Escape");
+        Game.Run(5);
+        Assert.False(CL_GameManager.gMan.isPaused);
+    }
 }

@@ -116,11 +116,12 @@ public class CL_GameManager : MonoBehaviour
         if (!isPaused) gameTime += Time.deltaTime;
         Cursor.visible = showCursor;
         Cursor.lockState = showCursor ? CursorLockMode.None : CursorLockMode.Locked;
-        // At a computer, Escape leaves the computer instead.
-        if (Input.GetKeyDown(KeyCode.Escape) && !runHasEnded && !OS_Manager.inUse)
+        // The "Pause" button pauses, and resumes while the game's own pause menu shows. At a computer, Escape leaves the
+        // computer instead.
+        if (InputManager.GetButton("Pause").Down && !runHasEnded && !OS_Manager.inUse)
         {
-            if (isPaused) UnPause();
-            else Pause();
+            if (!isPaused) Pause();
+            else if (pauseMenu == null || pauseMenu.activeSelf) UnPause();
         }
         if (freezeUntil > 0f && Time.unscaledTime >= freezeUntil)
         {
