@@ -341,4 +341,12 @@ public class ItemsTests
             UnityEngine.Object.Destroy(lying.gameObject);
         }
     }
+
+    [Fact]
+    public void AGameTrinketShowsItsTrinketsIconInTheInventory()
+    {
+        Game.Boot();
+        Item it = Make(CL_AssetManager.GetAssetGameObject("Item_Trinket_Headlamp", "").GetComponent<Item_Object>());
+        Assert.Equal("trinket_Trinket_Headlamp_Icon", MinerItems.Icon(it)?.name);
+    }
 }

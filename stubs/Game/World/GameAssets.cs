@@ -122,6 +122,7 @@ public static class GameAssets
             var trinket = ScriptableObject.CreateInstance<Trinket>();
             trinket.name = "Trinket_" + t;
             trinket.title = t;
+            trinket.icon = Icon("Trinket_" + t + "_Icon");
             trinket.cost = 1;
             Base.trinketAssets.Add(trinket);
             trinkets.trinkets.Add(trinket);
@@ -211,6 +212,19 @@ public static class GameAssets
     public static Sprite PlainSprite(string name)
     {
         Sprite sp = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f);
+        sp.name = name;
+        return sp;
+    }
+
+    /// <summary>A trinket's icon: a plain opaque 16x16 picture of that name (its art doesn't ship).</summary>
+    static Sprite Icon(string name)
+    {
+        var tex = new Texture2D(16, 16) { name = name };
+        var px = new Color[16 * 16];
+        for (int i = 0; i < px.Length; i++) px[i] = Color.white;
+        tex.SetPixels(px);
+        tex.Apply();
+        Sprite sp = Sprite.Create(tex, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 100f);
         sp.name = name;
         return sp;
     }
