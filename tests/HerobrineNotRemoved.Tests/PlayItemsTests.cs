@@ -94,7 +94,8 @@ public class PlayItemsTests
         ENT_Player pl = ENT_Player.playerObject;
         Vector3 to = Object.FindObjectOfType<Testificate>().GetComponent<Collider>().bounds.center - pl.cam.transform.position;
         pl.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
-        pl.camRoot.transform.localRotation = Quaternion.Euler(-8f, 0f, 0f);
+        // 10 degrees above his middle, which stands higher or lower with the void's seed
+        pl.camRoot.transform.localRotation = Quaternion.Euler(Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg - 10f, 0f, 0f);
         string said = Play("hold Mouse0", "wait 25", "release Mouse0", "wait 10");
         Assert.True(said.Contains("[testificate] shot (projectile)"), said);
         Assert.Matches(@"\[testificate\] MinerSpear_Stuck_iron\(Clone\) stuck in its (Head|Body)", said);
