@@ -202,7 +202,9 @@ public class PlayDungeonTests
         Game.Run(30);
         ENT_Player pl = ENT_Player.playerObject;
         Vector3 at = what();
-        pl.Teleport(new Vector3(at.x, pl.transform.position.y, at.z - away), Quaternion.identity);
+        // on the shop island's ground, which stands higher or lower with the void's seed
+        Physics.Raycast(new Vector3(at.x, at.y + 2f, at.z - away), Vector3.down, out RaycastHit ground, 10f, ~0, QueryTriggerInteraction.Ignore);
+        pl.Teleport(new Vector3(at.x, ground.point.y, at.z - away), Quaternion.identity);
         // A level look, whatever the mouse did before.
         (pl.camRoot != pl.gameObject ? pl.camRoot.transform : pl.cam.transform).localEulerAngles = Vector3.zero;
         Game.Run(2);
