@@ -190,7 +190,9 @@ public static class GameAssets
         altar.zone.center = new Vector3(0f, 2f, 0f);
         altar.zone.size = new Vector3(2f, 2f, 2f);
         Prison(Level("Campaign_Interlude_Abyss_To_Nest_01_Prison", false));
-        Level("Campaign_Interlude_Abyss_To_Nest_01_SafeArea", true);
+        GameObject interlude = Level("Campaign_Interlude_Abyss_To_Nest_01_SafeArea", true);
+        // a lower floor a step down behind the ground, its top at the level's own height, where the maze's floppy is laid
+        Box(interlude, "Floor_Lower", new Vector3(-12.5f, -0.5f, -40f), new Vector3(25f, 1f, 30f));
 
         // ---- gamemodes ----
         Gamemode("GM_Campaign", "Campaign", trinkets, "M1_Silos_SafeArea_01", "M1_Silos_Storage_01", "M4_Abyss_Transit_03",
