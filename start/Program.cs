@@ -10,18 +10,18 @@ public static class Host
     /// <summary>The plug-in's build (the dll and its assets/ folder), copied beside this program.</summary>
     public static string PluginBuild => Path.Combine(AppContext.BaseDirectory, "plugin");
 
-    /// <summary>Lays out a fresh game folder: BepInEx/plugins/HerobrineNotRemoved/ holding the dll with its assets/
-    /// beside it, and BepInEx/config/.</summary>
+    /// <summary>Lays out the game folder: BepInEx/plugins/HerobrineNotRemoved/ holding the dll with its assets/
+    /// beside it, and BepInEx/config/. The plug-in's files are laid over what is there; the rest (the saves, the
+    /// config) is kept.</summary>
     public static void Lay(string root)
     {
-        if (Directory.Exists(root)) Directory.Delete(root, true);
         string plugin = Path.Combine(root, "BepInEx", "plugins", "HerobrineNotRemoved");
         Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
         foreach (string f in Directory.GetFiles(PluginBuild, "*", SearchOption.AllDirectories))
         {
             string to = Path.Combine(plugin, Path.GetRelativePath(PluginBuild, f));
             Directory.CreateDirectory(Path.GetDirectoryName(to));
-            File.Copy(f, to);
+            File.Copy(f, to, true);
         }
     }
 

@@ -1,4 +1,4 @@
-// Starts the game once for the whole test run, the way the start program does (a fresh game folder, the loader,
+// Starts the game once for the whole test run, the way the start program does (in a new game folder, the loader,
 // the main menu), and keeps everything it printed, so that each test can read the log and type console lines.
 using System;
 using System.IO;
@@ -28,7 +28,8 @@ public static class Game
             Console.SetOut(new Tee(Console.Out, log));
             // The loader reuses the copy of the plug-in that this test assembly references.
             _ = typeof(HerobrineNotRemoved.Plugin).Assembly;
-            Root = Path.Combine(Path.GetTempPath(), "hnr-tests-" + Environment.ProcessId);
+            // a new folder, so that nothing an earlier run saved is found
+            Root = Directory.CreateTempSubdirectory("hnr-tests-").FullName;
             Host.Lay(Root);
             Host.Boot(Root);
         }
