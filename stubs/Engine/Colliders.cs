@@ -2,7 +2,8 @@
 // CharacterController), Rigidbody with its enums (ForceMode, RigidbodyInterpolation, CollisionDetectionMode,
 // RigidbodyConstraints, CollisionFlags) and Collision. Shapes are placed from the Transform in world space for
 // the physics queries (a mesh collider as its mesh's box); a Rigidbody keeps its values plainly and moves by its
-// velocity each fixed step (no gravity or contacts), a CharacterController moves by sweeping its capsule against the other colliders.
+// velocity each fixed step (no gravity or contacts), a CharacterController moves by sweeping its capsule against the
+// other colliders.
 using System;
 using System.Collections.Generic;
 
