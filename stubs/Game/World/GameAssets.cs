@@ -122,6 +122,7 @@ public static class GameAssets
             var trinket = ScriptableObject.CreateInstance<Trinket>();
             trinket.name = "Trinket_" + t;
             trinket.title = t;
+            trinket.icon = Icon("Trinket_" + t + "_Icon");
             trinket.cost = 1;
             Base.trinketAssets.Add(trinket);
             trinkets.trinkets.Add(trinket);
@@ -189,7 +190,9 @@ public static class GameAssets
         altar.zone.center = new Vector3(0f, 2f, 0f);
         altar.zone.size = new Vector3(2f, 2f, 2f);
         Prison(Level("Campaign_Interlude_Abyss_To_Nest_01_Prison", false));
-        Level("Campaign_Interlude_Abyss_To_Nest_01_SafeArea", true);
+        GameObject interlude = Level("Campaign_Interlude_Abyss_To_Nest_01_SafeArea", true);
+        // a lower floor a step down behind the ground, its top at the level's own height, where the maze's floppy is laid
+        Box(interlude, "Floor_Lower", new Vector3(-12.5f, -0.5f, -40f), new Vector3(25f, 1f, 30f));
 
         // ---- gamemodes ----
         Gamemode("GM_Campaign", "Campaign", trinkets, "M1_Silos_SafeArea_01", "M1_Silos_Storage_01", "M4_Abyss_Transit_03",
@@ -211,6 +214,19 @@ public static class GameAssets
     public static Sprite PlainSprite(string name)
     {
         Sprite sp = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f);
+        sp.name = name;
+        return sp;
+    }
+
+    /// <summary>A trinket's icon: a plain opaque 16x16 picture of that name (its art doesn't ship).</summary>
+    static Sprite Icon(string name)
+    {
+        var tex = new Texture2D(16, 16) { name = name };
+        var px = new Color[16 * 16];
+        for (int i = 0; i < px.Length; i++) px[i] = Color.white;
+        tex.SetPixels(px);
+        tex.Apply();
+        Sprite sp = Sprite.Create(tex, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 100f);
         sp.name = name;
         return sp;
     }
