@@ -262,12 +262,15 @@ namespace HerobrineNotRemoved
                     // the whole pass.
                     if (s == null || s.point == null || s.point.Length < 3) continue;
                     if (s.level != now) continue;
-                    // A place is skipped when its flag is set or a copy from it is still held, so
-                    // one place never yields two skulls at once.
-                    if (Used(i) || Carried(i))
+                    // A place is skipped when its flag is set, a copy from it is still held or one
+                    // kept by the save lies in the level again, so one place never yields two
+                    // skulls at once.
+                    bool kept = Array.Exists(level.GetComponentsInChildren<Item_Object>(true),
+                        o => Is(o.itemData) && MCItems.Data(o.itemData, SpotKey) == i.ToString());
+                    if (Used(i) || Carried(i) || kept)
                     {
                         Plugin.Log.LogInfo("[witherskull] " + s.label + ": "
-                            + (Used(i) ? "already fitted" : "carried") + ", none laid");
+                            + (Used(i) ? "already fitted" : kept ? "kept in the level" : "carried") + ", none laid");
                         continue;
                     }
                     Vector3 at = level.TransformPoint(

@@ -165,9 +165,11 @@ internal static class FloppyMaze
             if (Obj == null || !HnrMachines.Run || level == null) return;
             // Spawned levels carry "(Clone)", so it is stripped before the name is compared.
             if ((level.name ?? "").Replace("(Clone)", "").Trim() != Level) return;
-            if (Carried()) // none laid while one is carried
+            // none laid while one is carried, or while the one kept by the save lies here again
+            bool kept = level.GetComponentsInChildren<Item_Object>(true).Any(o => Is(o.itemData));
+            if (kept || Carried())
             {
-                Plugin.Log.LogInfo("[floppymaze] carried: none laid");
+                Plugin.Log.LogInfo(kept ? "[floppymaze] kept in the level: none laid" : "[floppymaze] carried: none laid");
                 return;
             }
             // It is lifted a little along the level's up axis, 0.04 units, so it rests on the

@@ -351,6 +351,23 @@ public class Part5Tests
     }
 
     [Fact]
+    public void TheSkullAndTheMazeFloppyKeptByASaveAreNotLaidAgainOnContinue()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Game.Run(120);                                      // the levels' first look lays both
+        Game.Type("save");
+        try
+        {
+            Game.Type("continue");
+            Game.Run(120);
+            Item_Object[] all = UnityEngine.Object.FindObjectsOfType<Item_Object>();
+            Assert.Single(all, o => WitherSkull.Is(o.itemData));
+            Assert.Single(all, o => FloppyMaze.Is(o.itemData));
+        }
+        finally { HNRStart.ForgetSavedRuns(); }
+    }
+
+    [Fact]
     public void TotemHeldInTheMainHandKeepsADeathAwayThenGuardsThreeSeconds()
     {
         ENT_Player pl = StartAs("steve");
