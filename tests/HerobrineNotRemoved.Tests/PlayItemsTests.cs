@@ -155,13 +155,15 @@ public class PlayItemsTests
     public void TheChaosUsedFromTheHandOpensItsScreenWhoseButtonRollsOnTheItemPutIn()
     {
         Part1DungeonTests.OwnRun("steve");
-        // the Chaos in the left hand, a diamond in the right one (the hotbar's second slot)
-        Play("spawnitem Item_HNR_Chaos", "wait 3", "key Alpha2", "spawnitem Item_MC_diamond", "wait 3", "key Mouse0", "wait 3");
+        // the Chaos in the left hand, a diamond in the right one (the hotbar's second slot); every trollface lost, as
+        // a Trolord played earlier leaves his faces
+        Play("hnr-trolord lost 99", "spawnitem Item_HNR_Chaos", "wait 3", "key Alpha2", "spawnitem Item_MC_diamond", "wait 3", "key Mouse0", "wait 3");
         Assert.True(MinerInvUI.Open);
         Assert.Equal("Chaos", LehBag.ScreenTitle);
         // shift-clicked into the bag's slot, then its button
         Assert.Contains("[trolord] Chaos missed (0", Play("hold LeftShift", "click 798 741", "release LeftShift", "wait 2", "click 960 465", "wait 2"));
         Assert.DoesNotContain(Inventory.instance.GetAllItems(), i => i.prefabName == "Item_MC_diamond");
+        Game.Type("hnr-trolord lost 0");
     }
 
     [Fact]
