@@ -85,8 +85,10 @@ public class ItemsTests
         Assert.Contains("firework rockets given", Game.Type("hnr-firework"));
         Item rockets = Hold(Make(Firework.Obj));
         MCItems.SetCount(rockets, 6);
+        Vector3 from = ENT_Player.playerObject.transform.position;
         Assert.Contains("[firework] launched", LogOf(() => rockets.Use()));
         Assert.Contains("[firework] spent", Game.Run(90));
+        Assert.True(Vector3.Distance(from, ENT_Player.playerObject.transform.position) > 3f);
         Assert.Equal(5, MCItems.Count(rockets));
     }
 

@@ -44,6 +44,22 @@ public class Part3Tests
     }
 
     [Fact]
+    public void AClimberWhoStepsOffTheEndsIslandFallsIntoTheVoidWhichHurts()
+    {
+        RunAs("steve");
+        Game.Type("hnr-end");
+        Game.Run(40);
+        ENT_Player pl = ENT_Player.playerObject;
+        // backwards off the island's rim behind the arrival, and down
+        Game.Type("hold S");
+        Game.Run(120);
+        Game.Type("release S");
+        Game.Run(240);
+        Assert.True(pl.transform.position.y < EndDimension.VoidY, pl.transform.position + " above " + EndDimension.VoidY);
+        Assert.True(pl.health < pl.maxHealth);
+    }
+
+    [Fact]
     public void QuickFightReleasesAHerobrineThatMovesEveryFrame()
     {
         RunAs("steve");

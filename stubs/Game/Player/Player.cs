@@ -334,12 +334,14 @@ public class ENT_Player : GameEntity
     public float healingRate = 1f;
     public float gripStrengthTimer = 5f;
     public float breathMax = 10f;
-    public float heavyLandCutoff = 10f;
+    public float heavyLandCutoff = 10f / VelScale;
     public float interactDistance = 2.5f;
     public bool godMode;
 
     // ---- state the game keeps private (the plug-in reaches some of it by name) --------------------------------------
 
+    /// <summary>vel is kept in the game's velocity units: metres a second divided by this.</summary>
+    const float VelScale = 175f;
     Vector3 vel;
     Vector3 lastVel;
     bool camLocked;
@@ -533,14 +535,18 @@ public class ENT_Player : GameEntity
         }
         else
         {
-            vel.x = wish.x;
-            vel.z = wish.z;
-            if (!isGrounded && !IsFlying()) vel.y -= gravity * tempGravityMult * dt;
+            // on the ground the walk takes over the sideways velocity quickly; in the air what was given carries
+            Vector3 side = Vector3.Lerp(new Vector3(vel.x, 0f, vel.z), wish / VelScale, isGrounded ? 1f - Mathf.Exp(-dt * 15f) : 0f);
+            vel.x = side.x;
+            vel.z = side.z;
+            if (!isGrounded && !IsFlying()) vel.y -= gravity / VelScale * tempGravityMult * dt;
             else if (vel.y < 0f) vel.y = 0f;
         }
+        // the gravity's multiplier lasts a frame: what lightens the player sets it each frame
+        tempGravityMult = 1f;
         vel += tonguePull;
         tonguePull = Vector3.zero;
-        Vector3 step = vel * dt;
+        Vector3 step = vel * VelScale * dt;
         if (cCon != null && cCon.enabled) cCon.Move(step);
         else transform.position += step;
         bool was = isGrounded;
@@ -554,7 +560,7 @@ public class ENT_Player : GameEntity
                 bool heavy = -lastVel.y > heavyLandCutoff;
                 PlaySet("movement", heavy ? "land-heavy" : "land");
                 if (-lastVel.y > heavyLandCutoff * 2f && ignoreFallDamageTime <= 0f)
-                    Damage(Damageable.DamageInfo.CreateDamageInfo((-lastVel.y - heavyLandCutoff * 2f) * 2f, "fall"));
+                    Damage(Damageable.DamageInfo.CreateDamageInfo((-lastVel.y - heavyLandCutoff * 2f) * VelScale * 2f, "fall"));
             }
         }
         else timeSinceGrounded += dt;
@@ -573,13 +579,14 @@ public class ENT_Player : GameEntity
     }
 
     /// <summary>Ground is what the controller stands on (or, without one, any collider just under the feet); with nothing
-    /// at all below, the player stands where it is.</summary>
+    /// below, the player falls. Feet that sank into the ground (it came under them mid-fall) stand back on it.</summary>
     bool GroundCheck()
     {
-        if (vel.y > 0.01f) return false;
+        if (vel.y > 0.01f / VelScale) return false;
         Vector3 feet = cCon != null ? cCon.bounds.min + new Vector3(cCon.bounds.extents.x, 0.1f, cCon.bounds.extents.z) : transform.position + Vector3.up * 0.1f;
-        if ((cCon != null && cCon.enabled && cCon.isGrounded) || CastPastPlayer(feet, 0f, Vector3.down, 0.25f, ~0, out _)) return true;
-        return !CastPastPlayer(feet, 0f, Vector3.down, 1000f, ~0, out _);
+        bool under = CastPastPlayer(feet, 0f, Vector3.down, 0.25f, ~0, out RaycastHit ground);
+        if (under && ground.distance < 0.1f) transform.position += Vector3.up * (0.1f - ground.distance);
+        return (cCon != null && cCon.enabled && cCon.isGrounded) || under;
     }
 
     void Healing(float dt)
@@ -592,7 +599,7 @@ public class ENT_Player : GameEntity
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Jump()
     {
-        float up = Mathf.Sqrt(2f * gravity * Mathf.Max(0f, jumpHeight + curBuffs.GetBuff("addJump")));
+        float up = Mathf.Sqrt(2f * gravity * Mathf.Max(0f, jumpHeight + curBuffs.GetBuff("addJump"))) / VelScale;
         if (IsHanging())
             foreach (Hand h in hands)
             {
@@ -618,7 +625,7 @@ public class ENT_Player : GameEntity
         }
         if (n == 0) return vel;
         Vector3 target = sum / n - Vector3.up * 1.2f;
-        return (target - transform.position) * 10f;
+        return (target - transform.position) * 10f / VelScale;
     }
 
     /// <summary>A gripping hand tires; a resting one recovers.</summary>
@@ -635,8 +642,8 @@ public class ENT_Player : GameEntity
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void FootstepAudio()
     {
-        if (!isGrounded || new Vector2(vel.x, vel.z).magnitude < 0.5f) return;
-        stepTravel += Time.deltaTime * new Vector2(vel.x, vel.z).magnitude;
+        if (!isGrounded || new Vector2(vel.x, vel.z).magnitude * VelScale < 0.5f) return;
+        stepTravel += Time.deltaTime * new Vector2(vel.x, vel.z).magnitude * VelScale;
         if (stepTravel < 2f) return;
         stepTravel = 0f;
         // footstepTime advances once per step: the time of the last one
