@@ -660,7 +660,7 @@ public class ENT_Player : GameEntity
     public virtual void InteractCheck(int hand)
     {
         Hand h = hands[hand];
-        if (h.lockHand || IsLocked() || h.GetHandItem() != null || cam == null) return;
+        if (h.lockHand || IsLocked() || cam == null) return;
         InputManager.ButtonInput button = InputManager.GetButton(h.fireButton);
         if (h.interactState != InteractType.None)
         {
@@ -670,7 +670,8 @@ public class ENT_Player : GameEntity
         }
         if (!CastPastPlayer(cam.transform.position, 0f, cam.transform.forward, GetInteractDistance(hand), interactMask, out RaycastHit hit)) return;
         Clickable target = hit.collider.GetComponentInParent<Clickable>();
-        if (target == null) return;
+        // a hand that holds an item grabs no handhold; what it uses decides with the item
+        if (target == null || (h.GetHandItem() != null && target is CL_Handhold)) return;
         Interaction interaction = new Interaction { curhand = h, item = h.inventoryHand != null ? h.inventoryHand.currentItem : null, target = target };
         bool interacting = false;
         Sprite interactSprite = null;
