@@ -95,7 +95,7 @@ public class PlayItemsTests
         Vector3 to = Object.FindObjectOfType<Testificate>().GetComponent<Collider>().bounds.center - pl.cam.transform.position;
         pl.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
         pl.camRoot.transform.localRotation = Quaternion.Euler(-8f, 0f, 0f);
-        string said = Play("hold Mouse0", "wait 25", "release Mouse0", "wait 10");
+        string said = Play("hold Mouse0", "wait 25", "release Mouse0", "wait 40");
         Assert.True(said.Contains("[testificate] shot (projectile)"), said);
         Assert.Matches(@"\[testificate\] MinerSpear_Stuck_iron\(Clone\) stuck in its (Head|Body)", said);
         Play("wait 250");
@@ -135,6 +135,16 @@ public class PlayItemsTests
         Assert.Contains("[trident] called home (stuck)", said);
         Assert.Contains("[trident] home in the hand", said);
         Assert.Equal("Item_MinerSpear_Trident", pl.hands[0].inventoryHand.currentItem?.prefabName);
+    }
+
+    [Fact]
+    public void ATridentHeldAimedFourSecondsChargesARiptideThatCarriesThePlayerWhenLetGo()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Vector3 from = pl.transform.position;
+        Assert.Contains("[trident] charged: a Riptide", Play("spawnitem Item_MinerSpear_Trident", "wait 3", "hold Mouse0", "wait 240"));
+        Assert.Contains("[drowned] Riptide: ", Play("release Mouse0", "wait 60"));
+        Assert.True(Vector3.Distance(from, pl.transform.position) > 5f, from + " -> " + pl.transform.position);
     }
 
     [Fact]

@@ -117,6 +117,7 @@ public class ToolsTests
         {
             // Held, then let go: thrown, it leaves the hand and sticks in the wall as a handhold.
             Swing(40);
+            Game.Run(30);
             SpearStuck stuck = Object.FindObjectsOfType<SpearStuck>().Single();
             Assert.Equal(wall.transform, stuck.transform.parent);
             Assert.Equal("Item_MinerSpear_Trident", stuck.Held.prefabName);
@@ -176,10 +177,9 @@ public class ToolsTests
     {
         EngineHost.PressKey(KeyCode.Mouse1);
         Game.Run(frames);
-        DiscFlight[] flying = Object.FindObjectsOfType<DiscFlight>();
         EngineHost.ReleaseKey(KeyCode.Mouse1);
-        Game.Run(1);
-        return flying;
+        Game.Run(15);
+        return Object.FindObjectsOfType<DiscFlight>();
     }
 
     [Fact]

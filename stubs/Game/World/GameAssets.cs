@@ -34,8 +34,11 @@ public static class GameAssets
         // the rod's box, through the point it struck: half in, half standing out back along the throw (-z)
         BoxCollider rod = rebarHold.AddComponent<BoxCollider>();
         rod.size = new Vector3(0.15f, 0.15f, 1.6f);
-        Item("Item_Rebar", "Rebar", 5, new[] { "rebar", "tool", "projectile" },
-            Shooter("Item_Hands_Rebar", Projectile<Projectile_ReturnRebar>("Projectile_Rebar", rebarHold)));
+        HandItem_Shoot rebarHand = Shooter("Item_Hands_Rebar", Projectile<Projectile_ReturnRebar>("Projectile_Rebar", rebarHold));
+        // the rod drawn in the hand, aimed while the button is held and thrown when it comes up
+        rebarHand.transform.Find("Sprite").GetComponent<SpriteRenderer>().sprite = PlainSprite("Item_Hands_Rebar");
+        rebarHand.shootOnStopUse = true;
+        Item("Item_Rebar", "Rebar", 5, new[] { "rebar", "tool", "projectile" }, rebarHand);
         Item("Item_RebarRope", "Rope Rebar", 10, new[] { "rebar", "rope", "tool", "projectile" },
             Shooter("Item_Hands_RebarRope", Projectile<Projectile>("Projectile_RebarRope", RopeHit())));
         GameObject blast = Prefab("FX_Rebar_Explosion");
