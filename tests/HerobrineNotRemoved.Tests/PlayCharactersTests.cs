@@ -7,6 +7,16 @@ using Xunit;
 public class PlayCharactersTests
 {
     [Fact]
+    public void WitheromeosOwnVoiceIsPutOverThePlayersSoundsInHisRun()
+    {
+        int from = Game.Log.Length;
+        ENT_Player pl = Part1DungeonTests.OwnRun("witheromeo");
+        Game.Run(30);
+        Assert.Contains("[voice] witheromeo's own voice on (over Steve's)", Game.Log.Substring(from));
+        Assert.Equal(2, pl.clipHandler.overrides.Count);
+    }
+
+    [Fact]
     public void UnitsBladeBitesIntoAWallAndHangsThereAfterTheButtonIsLetGo()
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("unit");

@@ -173,6 +173,9 @@ public static class GameHost
         player.layer = LayerMask.NameToLayer("Player");   // the game's player sits on its own layer
         player.AddComponent<ObjectTagger>().tags.Add("Player");
         player.AddComponent<Inventory>();
+        // the player's sounds, that voices are put over
+        player.AddComponent<AudioSource>();
+        player.AddComponent<UT_AudioClipHandler>();
         player.transform.position = new Vector3(0f, 1f, 0f);
         gm.localPlayer = player.AddComponent<ENT_Player>();
     }
