@@ -60,6 +60,24 @@ public class Part3Tests
     }
 
     [Fact]
+    public void TheFirstHoldOnTheEndsPillarIsGrippedWhileTheButtonIsHeld()
+    {
+        RunAs("steve");
+        Game.Type("hnr-end");
+        Game.Run(40);
+        ENT_Player pl = ENT_Player.playerObject;
+        // up to the pillar ahead, looking down at the first hold on its face
+        foreach (string line in new[] { "hold W", "wait 120", "release W", "wait 5" })
+            Game.Type(line);
+        pl.camRoot.transform.localRotation = Quaternion.Euler(43f, 0f, 0f);
+        Game.Type("hold Mouse0");
+        Game.Run(5);
+        Assert.Equal(ENT_Player.InteractType.HOLD, pl.hands[0].interactState);
+        Game.Type("release Mouse0");
+        Assert.Equal(ENT_Player.InteractType.None, pl.hands[0].interactState);
+    }
+
+    [Fact]
     public void QuickFightReleasesAHerobrineThatMovesEveryFrame()
     {
         RunAs("steve");

@@ -138,6 +138,12 @@ public static class GameHost
         game.AddComponent<CL_SaveManager>();
         game.AddComponent<UnityEngine.EventSystems.EventSystem>();
         CL_GameManager gm = game.AddComponent<CL_GameManager>();
+        // the kinds of handhold, the plain one first
+        var hold = new GameObject("Handhold");
+        hold.AddComponent<ObjectTagger>().tags.Add("Handhold");
+        hold.AddComponent<CL_Handhold>();
+        EngineHost.MakePrefab(hold);
+        game.AddComponent<HandholdManager>().handholdTypes.Add(new HandholdManager.HandholdType { name = "Handhold", prefab = hold });
         foreach (WKAssetDatabase db in DatabasesOf())
             foreach (GameObject e in db.entityPrefabs)
             {
