@@ -193,6 +193,17 @@ public class PlayDungeonTests
         }
     }
 
+    [Fact]
+    public void AStepOffTheBazaarsDoorIslandFallsIntoTheVoid()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("Into a bazaar's void.", Game.Type("hnr-bazaar"));
+        Game.Run(120);
+        string said = Game.Type("hold A") + Game.Run(300);
+        Game.Type("release A");
+        Assert.Contains("[bazaar] fell into the void", said);
+    }
+
     /// <summary>Into a bazaar's void and across to its shop island (the stand-in's player can't leap the gap that
     /// the game's climbing crosses), standing <paramref name="away"/> in front of <paramref name="what"/>, facing it.</summary>
     static ENT_Player AtTheShop(Func<Vector3> what, float away)

@@ -584,7 +584,7 @@ public class ENT_Player : GameEntity
     {
         if (vel.y > 0.01f / VelScale) return false;
         Vector3 feet = cCon != null ? cCon.bounds.min + new Vector3(cCon.bounds.extents.x, 0.1f, cCon.bounds.extents.z) : transform.position + Vector3.up * 0.1f;
-        bool under = CastPastPlayer(feet, 0f, Vector3.down, 0.25f, ~0, out RaycastHit ground);
+        bool under = CastPastPlayer(feet, 0f, Vector3.down, 0.25f, ~0, out RaycastHit ground) && !ground.collider.isTrigger;
         if (under && ground.distance < 0.1f) transform.position += Vector3.up * (0.1f - ground.distance);
         return (cCon != null && cCon.enabled && cCon.isGrounded) || under;
     }
