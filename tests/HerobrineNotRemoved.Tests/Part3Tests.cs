@@ -44,6 +44,40 @@ public class Part3Tests
     }
 
     [Fact]
+    public void AClimberWhoStepsOffTheEndsIslandFallsIntoTheVoidWhichHurts()
+    {
+        RunAs("steve");
+        Game.Type("hnr-end");
+        Game.Run(40);
+        ENT_Player pl = ENT_Player.playerObject;
+        // backwards off the island's rim behind the arrival, and down
+        Game.Type("hold S");
+        Game.Run(120);
+        Game.Type("release S");
+        Game.Run(240);
+        Assert.True(pl.transform.position.y < EndDimension.VoidY, pl.transform.position + " above " + EndDimension.VoidY);
+        Assert.True(pl.health < pl.maxHealth);
+    }
+
+    [Fact]
+    public void TheFirstHoldOnTheEndsPillarIsGrippedWhileTheButtonIsHeld()
+    {
+        RunAs("steve");
+        Game.Type("hnr-end");
+        Game.Run(40);
+        ENT_Player pl = ENT_Player.playerObject;
+        // up to the pillar ahead, looking down at the first hold on its face
+        foreach (string line in new[] { "hold W", "wait 120", "release W", "wait 5" })
+            Game.Type(line);
+        pl.camRoot.transform.localRotation = Quaternion.Euler(43f, 0f, 0f);
+        Game.Type("hold Mouse0");
+        Game.Run(5);
+        Assert.Equal(ENT_Player.InteractType.HOLD, pl.hands[0].interactState);
+        Game.Type("release Mouse0");
+        Assert.Equal(ENT_Player.InteractType.None, pl.hands[0].interactState);
+    }
+
+    [Fact]
     public void QuickFightReleasesAHerobrineThatMovesEveryFrame()
     {
         RunAs("steve");

@@ -138,6 +138,12 @@ public static class GameHost
         game.AddComponent<CL_SaveManager>();
         game.AddComponent<UnityEngine.EventSystems.EventSystem>();
         CL_GameManager gm = game.AddComponent<CL_GameManager>();
+        // the kinds of handhold, the plain one first
+        var hold = new GameObject("Handhold");
+        hold.AddComponent<ObjectTagger>().tags.Add("Handhold");
+        hold.AddComponent<CL_Handhold>();
+        EngineHost.MakePrefab(hold);
+        game.AddComponent<HandholdManager>().handholdTypes.Add(new HandholdManager.HandholdType { name = "Handhold", prefab = hold });
         foreach (WKAssetDatabase db in DatabasesOf())
             foreach (GameObject e in db.entityPrefabs)
             {
@@ -173,6 +179,9 @@ public static class GameHost
         player.layer = LayerMask.NameToLayer("Player");   // the game's player sits on its own layer
         player.AddComponent<ObjectTagger>().tags.Add("Player");
         player.AddComponent<Inventory>();
+        // the player's sounds, that voices are put over
+        player.AddComponent<AudioSource>();
+        player.AddComponent<UT_AudioClipHandler>();
         player.transform.position = new Vector3(0f, 1f, 0f);
         gm.localPlayer = player.AddComponent<ENT_Player>();
     }
