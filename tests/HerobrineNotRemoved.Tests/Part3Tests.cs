@@ -78,6 +78,23 @@ public class Part3Tests
     }
 
     [Fact]
+    public void AClimberFallingPastTheIslandsRimWithTheButtonHeldCatchesTheFirstHoldUnderIt()
+    {
+        RunAs("steve");
+        Game.Type("hnr-end");
+        Game.Run(160);
+        ENT_Player pl = ENT_Player.playerObject;
+        // just past the rim on the -x side, where the row of holds under the island starts, facing in and looking up
+        EndDimension.Stand(pl, EndDimension.At(-17f, 0f, 0f), Vector3.right);
+        pl.camRoot.transform.localRotation = Quaternion.Euler(-40f, 0f, 0f);
+        Game.Type("hold Mouse0");
+        Game.Run(60);
+        Assert.Equal(ENT_Player.InteractType.HOLD, pl.hands[0].interactState);
+        Assert.True(pl.hands[0].holdTarget.position.y < EndDimension.Root.position.y);
+        Game.Type("release Mouse0");
+    }
+
+    [Fact]
     public void QuickFightReleasesAHerobrineThatMovesEveryFrame()
     {
         RunAs("steve");

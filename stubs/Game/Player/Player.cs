@@ -182,7 +182,8 @@ public class ENT_Player : GameEntity
         {
             // gripStrength is the grip left: holding spends it, and an empty grip lets go.
             gripStrength -= amount;
-            if (gripStrength <= 0f && interactState != InteractType.None) DropHand(true);
+            // a spent hand lets go and waits a second before it grabs again
+            if (gripStrength <= 0f && interactState != InteractType.None) { DropHand(true); grabWait = 1f; }
         }
 
         public void ShakeHand(float amount)
@@ -676,7 +677,8 @@ public class ENT_Player : GameEntity
         bool interacting = false;
         Sprite interactSprite = null;
         Interact(interaction, ref interacting, ref interactSprite);
-        if (interacting && button.Down)
+        // a handhold in reach is grabbed while the button is held, once the hand's grab wait is over; the rest on the press
+        if (interacting && (target is CL_Handhold ? button.Pressed && h.grabWait <= 0f : button.Down))
         {
             if (target is CL_Handhold hold) h.GrabHold(hit.collider.transform, hit.point, hold);
             else target.Interact(new Clickable.InteractionInfo { player = this, hand = h });
