@@ -78,7 +78,7 @@ public class Part3Tests
     }
 
     [Fact]
-    public void AClimberFallingPastTheIslandsRimWithTheButtonHeldCatchesTheFirstHoldUnderIt()
+    public void AClimberFallingPastTheIslandsRimWithTheButtonHeldCatchesTheFirstHoldUnderItAndHangsBeneathIt()
     {
         RunAs("steve");
         Game.Type("hnr-end");
@@ -91,6 +91,8 @@ public class Part3Tests
         Game.Run(60);
         Assert.Equal(ENT_Player.InteractType.HOLD, pl.hands[0].interactState);
         Assert.True(pl.hands[0].holdTarget.position.y < EndDimension.Root.position.y);
+        // under the island's underside, in from its rim, not pressed up against it beside the hold
+        Assert.True(pl.transform.position.x > EndDimension.At(-16.5f, 0f, 0f).x, pl.transform.position.ToString());
         Game.Type("release Mouse0");
     }
 

@@ -612,7 +612,8 @@ public class ENT_Player : GameEntity
         isGrounded = false;
     }
 
-    /// <summary>The velocity while hanging from the hands: pulled towards the holds.</summary>
+    /// <summary>The velocity while hanging from the hands: pulled towards the holds, beneath them (the holds over the head, so
+    /// a hold under a ceiling keeps the body under it).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual Vector3 Hang()
     {
@@ -625,7 +626,7 @@ public class ENT_Player : GameEntity
             n++;
         }
         if (n == 0) return vel;
-        Vector3 target = sum / n - Vector3.up * 1.2f;
+        Vector3 target = sum / n - Vector3.up * 2.1f;
         return (target - transform.position) * 10f / VelScale;
     }
 
