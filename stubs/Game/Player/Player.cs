@@ -182,7 +182,8 @@ public class ENT_Player : GameEntity
         {
             // gripStrength is the grip left: holding spends it, and an empty grip lets go.
             gripStrength -= amount;
-            if (gripStrength <= 0f && interactState != InteractType.None) DropHand(true);
+            // a spent hand lets go and waits a second before it grabs again
+            if (gripStrength <= 0f && interactState != InteractType.None) { DropHand(true); grabWait = 1f; }
         }
 
         public void ShakeHand(float amount)
@@ -611,7 +612,8 @@ public class ENT_Player : GameEntity
         isGrounded = false;
     }
 
-    /// <summary>The velocity while hanging from the hands: pulled towards the holds.</summary>
+    /// <summary>The velocity while hanging from the hands: pulled towards the holds, beneath them (the holds over the head, so
+    /// a hold under a ceiling keeps the body under it).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual Vector3 Hang()
     {
@@ -624,7 +626,7 @@ public class ENT_Player : GameEntity
             n++;
         }
         if (n == 0) return vel;
-        Vector3 target = sum / n - Vector3.up * 1.2f;
+        Vector3 target = sum / n - Vector3.up * 2.1f;
         return (target - transform.position) * 10f / VelScale;
     }
 
@@ -676,7 +678,8 @@ public class ENT_Player : GameEntity
         bool interacting = false;
         Sprite interactSprite = null;
         Interact(interaction, ref interacting, ref interactSprite);
-        if (interacting && button.Down)
+        // a handhold in reach is grabbed while the button is held, once the hand's grab wait is over; the rest on the press
+        if (interacting && (target is CL_Handhold ? button.Pressed && h.grabWait <= 0f : button.Down))
         {
             if (target is CL_Handhold hold) h.GrabHold(hit.collider.transform, hit.point, hold);
             else target.Interact(new Clickable.InteractionInfo { player = this, hand = h });
