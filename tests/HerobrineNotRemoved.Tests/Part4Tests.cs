@@ -146,7 +146,7 @@ public class Part4Tests
     }
 
     [Fact]
-    public void TheLanternWakesWithItsLastTorchAndCanBeTaken()
+    public void TheLanternWakesWithItsLastTorch()
     {
         IntoMaze();
         RitualLantern lantern = RitualLantern.Live;

@@ -199,13 +199,18 @@ public class PlayDungeonTests
         Part1DungeonTests.OwnRun("steve");
         Assert.Contains("Into a bazaar's void.", Game.Type("hnr-bazaar"));
         Game.Run(120);
+        // About 2.3 blocks on towards the shop island, then left: the door island's rim rises behind and beside
+        // the door, never on this row, and the shop island lies farther on, whatever the void's seed.
+        Game.Type("hold W");
+        Game.Run(43);
+        Game.Type("release W");
         string said = Game.Type("hold A") + Game.Run(300);
         Game.Type("release A");
         Assert.Contains("[bazaar] fell into the void", said);
     }
 
-    /// <summary>Into a bazaar's void and across to its shop island (the stand-in's player can't leap the gap that
-    /// the game's climbing crosses), standing <paramref name="away"/> in front of <paramref name="what"/>, facing it.</summary>
+    /// <summary>Into a bazaar's void and across to its shop island (put there, not sprint-jumped across the gap),
+    /// standing <paramref name="away"/> in front of <paramref name="what"/>, facing it.</summary>
     static ENT_Player AtTheShop(Func<Vector3> what, float away)
     {
         Game.Run(60);
