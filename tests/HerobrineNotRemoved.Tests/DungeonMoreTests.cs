@@ -83,6 +83,8 @@ public class DungeonMoreTests
         return c;
     }
 
+    /// <summary>The mouse on a point of the dungeon. Each test moves it back and runs a frame before it leaves, as a
+    /// move that no frame has seen turns the view of the run the next test starts.</summary>
     static void AimAt(DungeonWorld w, Vector3 local)
     {
         ((IList)F(w, "mobs")).Clear();
@@ -118,7 +120,7 @@ public class DungeonMoreTests
             Assert.Equal(cobbles + 1, Cobbles(w));
             Assert.True(MinerPickaxe.Uses(pick) < uses);
         }
-        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); w.Out(false); }
     }
 
     [Fact]
@@ -198,7 +200,7 @@ public class DungeonMoreTests
             Assert.Equal(before + 1, Around(cells, c, "stone"));
             Assert.Equal(1, MinerInv.Count(MinerInv.Slots[MinerInv.Selected]));
         }
-        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); w.Out(false); }
     }
 
     [Fact]
@@ -229,7 +231,7 @@ public class DungeonMoreTests
             Assert.Equal("iron_ingot", MCItems.IdOf(back.slots[DungeonFurnace.Result].Single()));
             Assert.Empty(back.slots[DungeonFurnace.Input]);
         }
-        finally { EngineHost.MoveMouse(Vector2.zero); Dungeon.World?.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); Dungeon.World?.Out(false); }
     }
 
     [Fact]
@@ -248,7 +250,7 @@ public class DungeonMoreTests
             EngineHost.ReleaseKey(KeyCode.Mouse0);
             Assert.Matches(@"\[dungeon\] no Minecraft sound for tuff \([1-9]\d* blocks known\): the generic one", Game.Log);
         }
-        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); w.Out(false); }
     }
 
     [Fact]

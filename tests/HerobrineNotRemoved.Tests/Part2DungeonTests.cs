@@ -182,6 +182,7 @@ public class Part2DungeonTests
         Game.Run(2);
         Assert.Equal(was, HNRSettings.DungeonCut);
         EngineHost.MoveMouse(Vector2.zero);
+        Game.Run(1);
         w.Out(false);
     }
 

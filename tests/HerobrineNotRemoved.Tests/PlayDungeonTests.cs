@@ -55,6 +55,8 @@ public class PlayDungeonTests
         return Mathf.Abs(to.x) > Mathf.Abs(to.z) ? new Vector3(Mathf.Sign(to.x), 0, 0) : new Vector3(0, 0, Mathf.Sign(to.z));
     }
 
+    /// <summary>The mouse on a point of the dungeon. Each test moves it back and runs a frame before it leaves, as a
+    /// move that no frame has seen turns the view of the run the next test starts.</summary>
     static void AimAt(DungeonWorld w, Vector3 local)
     {
         Vector3 s = ((Camera)F(w, "cam")).WorldToScreenPoint(w.transform.TransformPoint(local));
@@ -99,7 +101,7 @@ public class PlayDungeonTests
             Assert.Null(F(piglin, "admiring"));
             Assert.Equal(had + 1, MinerInv.Slots.Sum(s => s.Count));
         }
-        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); w.Out(false); }
     }
 
     [Fact]
@@ -125,7 +127,7 @@ public class PlayDungeonTests
             Assert.Contains("[archie] " + pick.prefabName + " enchanted by his own hand, in the dungeon", said);
             Assert.True(Enchants.Has(pick, "haste"));
         }
-        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); w.Out(false); }
     }
 
     [Fact]
@@ -150,7 +152,7 @@ public class PlayDungeonTests
             Assert.Equal("oak_log", (string)F(cells[s], "id"));
             Assert.True(MCItems.Count(meal) < 64);
         }
-        finally { EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+        finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); w.Out(false); }
     }
 
     [Fact]
@@ -168,7 +170,7 @@ public class PlayDungeonTests
             Assert.True(MCItems.DurabilityLeft(shield) < whole);
             Assert.Equal(health, ENT_Player.playerObject.health);
         }
-        finally { EngineHost.ReleaseKey(KeyCode.Mouse1); EngineHost.MoveMouse(Vector2.zero); w.Out(false); }
+        finally { EngineHost.ReleaseKey(KeyCode.Mouse1); EngineHost.MoveMouse(Vector2.zero); Game.Run(1); w.Out(false); }
     }
 
     [Fact]
@@ -189,6 +191,7 @@ public class PlayDungeonTests
         {
             foreach (var k in new[] { KeyCode.Mouse1, KeyCode.W, KeyCode.LeftControl }) EngineHost.ReleaseKey(k);
             EngineHost.MoveMouse(Vector2.zero);
+            Game.Run(1);
             w.Out(false);
         }
     }
