@@ -406,8 +406,9 @@ public class Part5Tests
     public void ASkullHeldInTheHandIsFittedIntoTheWitherHusksShrineWithAClick()
     {
         StartAs("steve");
-        // into the End, before the husk, a skull in the hand, three steps nearer, and a click on the shrine
-        string said = string.Concat(new[] { "hnr-end", "wait 40", "hnr-husk", "wait 10", "spawnitem Item_HNR_WitherSkull", "wait 3",
+        // into the End (its glitch, which jumbles the time scale, played out), before the husk, a skull in the hand,
+        // three steps nearer, and a click on the shrine
+        string said = string.Concat(new[] { "hnr-end", "wait 90", "hnr-husk", "wait 10", "spawnitem Item_HNR_WitherSkull", "wait 3",
             "hold W", "wait 30", "release W", "wait 5", "key Mouse0", "wait 2" }.Select(Game.Type));
         Assert.Contains("[witherhusk] a skull set on its middle", said);
     }
