@@ -25,7 +25,7 @@ public class DungeonMoreTests
     static void OutOfTheCore(DungeonWorld w)
     {
         var cells = (IDictionary)F(w, "cells");
-        foreach (Vector3Int k in cells.Keys)
+        foreach (Vector3Int k in new System.Collections.Generic.List<Vector3Int>((System.Collections.Generic.IEnumerable<Vector3Int>)cells.Keys))
         {
             bool ok = true;
             for (int x = -3; x <= 3 && ok; x++)
@@ -36,7 +36,8 @@ public class DungeonMoreTests
             Traverse.Create(w).Field("pos").SetValue(k + new Vector3(0.5f, 1f, 0.5f));
             Traverse.Create(w).Field("vel").SetValue(Vector3.zero);
             Game.Run(120);
-            return;
+            // Ground that the climber did not stay on (it fell, or gave way) is passed over.
+            if (((Vector3)F(w, "pos") - (k + new Vector3(0.5f, 1f, 0.5f))).sqrMagnitude < 0.01f) return;
         }
         Assert.Fail("no open ground");
     }
