@@ -200,6 +200,22 @@ public class Part3Tests
     }
 
     [Fact]
+    public void HerobrinesBlowKnocksTheClimberAFewBlocksAndHeStaysOnTheLevel()
+    {
+        RunAs("steve");
+        ENT_Player pl = ENT_Player.playerObject;
+        Game.Type("spawnentity Denizen_Herobrine");
+        Vector3 at = pl.transform.position;
+        for (int i = 0; i < 1200 && !Game.Run(1).Contains("[herobrine] struck the climber"); i++) at = pl.transform.position;
+        // one blow: he goes, and the climber comes down on the level (or on the radio behind)
+        HerobrineManager.DespawnAll(true);
+        Game.Run(120);
+        Vector3 to = pl.transform.position;
+        Assert.InRange(new Vector2(to.x - at.x, to.z - at.z).magnitude, 1f, 8f);
+        Assert.True(to.y > at.y - 0.5f && pl.IsGrounded(true), at + " -> " + to);
+    }
+
+    [Fact]
     public void AConsoleSkeletonSeesTheClimberAndShootsHim()
     {
         RunAs("steve");

@@ -80,4 +80,16 @@ public class StartTests
         Game.Run(5);
         Assert.False(CL_GameManager.gMan.isPaused);
     }
+
+    [Fact]
+    public void AClickOnThePauseScreenDoesNotUseWhatTheHandHolds()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("Beans in the left hand", Game.Type("spawnitem Item_Beans") + Game.Run(2));
+        // Escape, End Run (the left button), Cancel, Escape
+        foreach (string line in new[] { "key Escape", "wait 20", "click 1172 692", "wait 20", "click 1280 604", "wait 20", "key Escape", "wait 5" })
+            Game.Type(line);
+        Assert.False(CL_GameManager.gMan.isPaused);
+        Assert.Equal("Item_Beans", pl.hands[0].inventoryHand.currentItem?.prefabName);
+    }
 }

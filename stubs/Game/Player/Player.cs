@@ -348,6 +348,7 @@ public class ENT_Player : GameEntity
     bool camLocked;
     bool paused;
     bool isGrounded = true;
+    float jumpSpeed;
     float camY;
     float curBreathAmount;
     float footstepTime;
@@ -459,7 +460,7 @@ public class ENT_Player : GameEntity
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Update()
     {
-        if (dead || paused) return;
+        if (dead || paused || (CL_GameManager.gMan != null && CL_GameManager.gMan.isPaused)) return;
         float dt = Time.deltaTime;
         curBuffs.Tick(dt);
         for (int i = 0; i < hands.Length; i++)
@@ -536,11 +537,16 @@ public class ENT_Player : GameEntity
         }
         else
         {
-            // on the ground the walk takes over the sideways velocity quickly; in the air what was given carries
-            Vector3 side = Vector3.Lerp(new Vector3(vel.x, 0f, vel.z), wish / VelScale, isGrounded ? 1f - Mathf.Exp(-dt * 15f) : 0f);
+            // the walk takes over the sideways velocity quickly, on the ground and in the air (not flying), so that a push
+            // dies away within a few blocks; speed upward past a jump's dies away as fast (a fall is left to gravity)
+            bool air = !isGrounded && !IsFlying();
+            float rate = isGrounded || air ? 1f - Mathf.Exp(-dt * 15f) : 0f;
+            Vector3 side = Vector3.Lerp(new Vector3(vel.x, 0f, vel.z), wish / VelScale, rate);
             vel.x = side.x;
             vel.z = side.z;
-            if (!isGrounded && !IsFlying()) vel.y -= gravity / VelScale * tempGravityMult * dt;
+            float jump = Mathf.Max(jumpSpeed, Mathf.Sqrt(2f * gravity * jumpHeight) / VelScale);
+            if (air && vel.y > jump) vel.y = Mathf.Lerp(vel.y, jump, rate);
+            if (air) vel.y -= gravity / VelScale * tempGravityMult * dt;
             else if (vel.y < 0f) vel.y = 0f;
         }
         // the gravity's multiplier lasts a frame: what lightens the player sets it each frame
@@ -609,6 +615,7 @@ public class ENT_Player : GameEntity
                 h.DropHand(false);
             }
         vel.y = up;
+        jumpSpeed = up;
         isGrounded = false;
     }
 
