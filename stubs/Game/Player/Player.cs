@@ -348,7 +348,6 @@ public class ENT_Player : GameEntity
     bool camLocked;
     bool paused;
     bool isGrounded = true;
-    float jumpSpeed;
     float camY;
     float curBreathAmount;
     float footstepTime;
@@ -373,6 +372,8 @@ public class ENT_Player : GameEntity
     float fovShock;
     AIGameEntity.Grappler grappler;
     Vector3 tonguePull;
+    /// <summary>What AddForce gives, apart from vel: it dies away.</summary>
+    Vector3 push;
 
     // ---- life cycle -----------------------------------------------------------------------------------------------
 
@@ -537,23 +538,21 @@ public class ENT_Player : GameEntity
         }
         else
         {
-            // the walk takes over the sideways velocity quickly, on the ground and in the air (not flying), so that a push
-            // dies away within a few blocks; speed upward past a jump's dies away as fast (a fall is left to gravity)
-            bool air = !isGrounded && !IsFlying();
-            float rate = isGrounded || air ? 1f - Mathf.Exp(-dt * 15f) : 0f;
-            Vector3 side = Vector3.Lerp(new Vector3(vel.x, 0f, vel.z), wish / VelScale, rate);
+            // on the ground the walk takes over the sideways velocity quickly; in the air what was given carries
+            Vector3 side = Vector3.Lerp(new Vector3(vel.x, 0f, vel.z), wish / VelScale, isGrounded ? 1f - Mathf.Exp(-dt * 15f) : 0f);
             vel.x = side.x;
             vel.z = side.z;
-            float jump = Mathf.Max(jumpSpeed, Mathf.Sqrt(2f * gravity * jumpHeight) / VelScale);
-            if (air && vel.y > jump) vel.y = Mathf.Lerp(vel.y, jump, rate);
-            if (air) vel.y -= gravity / VelScale * tempGravityMult * dt;
+            if (!isGrounded && !IsFlying()) vel.y -= gravity / VelScale * tempGravityMult * dt;
             else if (vel.y < 0f) vel.y = 0f;
         }
         // the gravity's multiplier lasts a frame: what lightens the player sets it each frame
         tempGravityMult = 1f;
         vel += tonguePull;
         tonguePull = Vector3.zero;
-        Vector3 step = vel * VelScale * dt;
+        // a push (AddForce) dies away within a few blocks, as the game's own physics bleeds it off; what is written into
+        // vel carries on
+        push *= Mathf.Exp(-dt * 15f);
+        Vector3 step = (vel + push) * VelScale * dt;
         if (cCon != null && cCon.enabled) cCon.Move(step);
         else transform.position += step;
         bool was = isGrounded;
@@ -615,7 +614,6 @@ public class ENT_Player : GameEntity
                 h.DropHand(false);
             }
         vel.y = up;
-        jumpSpeed = up;
         isGrounded = false;
     }
 
@@ -777,16 +775,16 @@ public class ENT_Player : GameEntity
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void AddForce(Vector3 v, string source = "")
     {
-        vel += v;
+        push += v;
         if (v.y > 0f) isGrounded = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void AddForce(Vector3 v, float maxSpeed, string source, float maxSpeedMult)
     {
-        vel += v;
+        push += v;
         float max = maxSpeed * (maxSpeedMult > 0f ? maxSpeedMult : 1f);
-        if (max > 0f && vel.magnitude > max) vel = vel.normalized * max;
+        if (max > 0f && push.magnitude > max) push = push.normalized * max;
         if (v.y > 0f) isGrounded = false;
     }
 
