@@ -208,7 +208,7 @@ namespace HerobrineNotRemoved
             // short; Max(1, …) keeps the divisor nonzero at three hearts or fewer.
             float full = Mathf.Clamp01(
                 Mathf.FloorToInt((mx - MCSurvival.HealthPoints(pl)) / 2f + 0.001f)
-                / Mathf.Max(1, steps - 3));
+                / (float)Mathf.Max(1, steps - 3));
             return Mathf.Pow(full, 1.8f);
         }
 

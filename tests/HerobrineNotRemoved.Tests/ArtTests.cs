@@ -83,6 +83,21 @@ public class ArtTests
     }
 
     [Fact]
+    public void JohnsBossBarIsDrawnWhileHeHasTheClimber()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        try
+        {
+            Game.Type("hnr-john");
+            Assert.Contains("[john] has the climber", Game.Type("hnr-john-grab"));
+            // shown stays -1 until OnGUI gets past its art to the bar
+            Assert.True(HarmonyLib.Traverse.Create<JohnShow>().Field("instance").Field("shown").GetValue<float>() >= 0f);
+            Assert.Contains("[john] the run is over", Game.Run(180));
+        }
+        finally { Curses.ForRun = null; }
+    }
+
+    [Fact]
     public void TheCommandDisksTrolledAnimationIsMadeForTheComputersScreen()
     {
         Part1DungeonTests.OwnRun("steve");

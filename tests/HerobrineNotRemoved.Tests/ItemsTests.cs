@@ -55,6 +55,8 @@ public class ItemsTests
         hand.StopUse();
         Assert.True((pl.transform.position - from).magnitude > 0.5f);
         Assert.Equal(2, EnderPearl.UsesOf(pearl));
+        Game.Run(2);
+        Assert.Equal("RedPearl_p2_base", hand.GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.name == "Pearl").sprite?.name);
         for (int i = 0; i < 2; i++) { pearl.Use(); hand.StopUse(); }
         Assert.Equal(0, EnderPearl.UsesOf(pearl));
         Assert.False(pearl.hasBeenDestroyed);

@@ -185,13 +185,18 @@ public class Part1MoreTests
         ENT_Player pl = ENT_Player.playerObject;
         pl.maxHealth = 100f; pl.health = 100f;
         Game.Run(300);                            // any turn still going ends
-        pl.Damage(new Damageable.DamageInfo { amount = 60f });
+        Color bare = CuprumOxide.Skin.GetPixel(0, 0);
+        pl.Damage(new Damageable.DamageInfo { amount = 15f });      // two hearts of his eight: a step
         CuprumOxide runner = Object.FindObjectsOfType<CuprumOxide>().Single();
         Assert.True(runner.enabled, "no turn started");
         Game.Run(3);
         Assert.True(runner.enabled, "the turn is not gradual");
-        Game.Run(600);
+        Game.Run(300);
         Assert.False(runner.enabled, "the turn never ends");
+        Assert.Equal(bare, CuprumOxide.Skin.GetPixel(0, 0));
+        pl.Damage(new Damageable.DamageInfo { amount = 15f });      // four: past the figure's turn at half way
+        Game.Run(300);
+        Assert.NotEqual(bare, CuprumOxide.Skin.GetPixel(0, 0));
     }
 
     [Fact]

@@ -208,6 +208,7 @@ public class Part4Tests
         Assert.Equal(10, rows.Count);
         Assert.All(rows, r => Assert.StartsWith("\u00a7c", r));
         Assert.All(rows, r => Assert.InRange(MCFont.Width(r.Substring(2)), 1, 320));
+        Assert.All(rows, r => Assert.Equal(4, r.Count(c => c == ' ')));     // five words of 60 px and their spaces
     }
 
     [Fact]

@@ -132,6 +132,8 @@ public class PlayItemsTests
         Play("spawnitem Item_MinerSpear_Trident", "wait 3", "hold Mouse0", "wait 40", "release Mouse0", "wait 30");
         Assert.NotNull(Object.FindObjectOfType<SpearStuck>());
         Assert.Null(pl.hands[0].inventoryHand.currentItem);
+        Assert.NotEmpty((System.Collections.IList)typeof(MCParticles)      // its runes rise from where it stuck
+            .GetField("live", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null));
         string said = Play("hold LeftControl", "wait 2", "key Mouse0", "wait 60", "release LeftControl");
         Assert.Contains("[trident] called home (stuck)", said);
         Assert.Contains("[trident] home in the hand", said);
