@@ -170,7 +170,8 @@ namespace UnityEngine
         internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
             => CapsuleCollider.CapsuleShape(position, Quaternion.identity, scale, center, radius, height, 1);
 
-        /// <summary>Moves by motion, stopping short of the first collider the capsule would run into.</summary>
+        /// <summary>Moves by motion, stopping short of the first collider the capsule would run into; one it starts in or
+        /// touching stops a motion into it, not one away from it, as the engine's controller does.</summary>
         public CollisionFlags Move(Vector3 motion)
         {
             Transform t = transform;
@@ -181,43 +182,27 @@ namespace UnityEngine
             {
                 Shape me = WorldShape();
                 Vector3 dir = motion / dist;
-                float allowed = dist;
-                Vector3 stopN = Vector3.zero;
-                foreach (RaycastHit h in Physics.Sweep(me.A, me.B, me.Radius, dir, dist + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
-                {
-                    if (!Blocks(h)) continue;
-                    float d = Math.Max(0f, h.distance - skinWidth);
-                    if (d < allowed)
-                    {
-                        allowed = d;
-                        stopN = h.normal;
-                        flags = h.normal.y > 0.7f ? CollisionFlags.Below : h.normal.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;
-                    }
-                }
+                float allowed = Free(me, dir, dist, out Vector3 stopN);
+                if (allowed < dist) flags = stopN.y > 0.7f ? CollisionFlags.Below : stopN.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;
                 t.position = start + dir * allowed;
                 // a ledge no higher than stepOffset is stepped onto, as the engine's controller does
                 if (flags == CollisionFlags.Sides && stepOffset > 0f && Math.Abs(dir.y) < 0.5f)
                 {
                     Vector3 lift = Vector3.up * stepOffset;
-                    float free = dist;
-                    foreach (RaycastHit h in Physics.Sweep(me.A + lift, me.B + lift, me.Radius, dir, dist + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
-                        if (Blocks(h)) free = Math.Min(free, Math.Max(0f, h.distance - skinWidth));
+                    float free = Free(Shape.Capsule(me.A + lift, me.B + lift, me.Radius), dir, dist, out _);
                     if (free > allowed) { t.position = start + lift + dir * free; flags = CollisionFlags.None; }
                 }
-                // the rest of the motion slides along what stopped it, as the engine's controller does
-                if (flags != CollisionFlags.None && allowed < dist)
+                // the rest of the motion slides along what stopped it, and on along what stops that, as the engine's
+                // controller does
+                Vector3 rest = dir * (dist - allowed);
+                for (int pass = 0; pass < 3 && flags != CollisionFlags.None; pass++)
                 {
-                    Vector3 rest = Vector3.ProjectOnPlane(dir * (dist - allowed), stopN);
+                    rest = Vector3.ProjectOnPlane(rest, stopN);
                     float len = rest.magnitude;
-                    if (len >= minMoveDistance)
-                    {
-                        Shape at = WorldShape();
-                        Vector3 along = rest / len;
-                        float go = len;
-                        foreach (RaycastHit h in Physics.Sweep(at.A, at.B, at.Radius, along, len + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, false))
-                            if (Blocks(h) && Vector3.Dot(h.normal, along) < 0f) go = Math.Min(go, Math.Max(0f, h.distance - skinWidth));
-                        t.position += along * go;
-                    }
+                    if (len < minMoveDistance) break;
+                    float go = Free(WorldShape(), rest / len, len, out stopN);
+                    t.position += rest / len * go;
+                    rest *= 1f - go / len;
                 }
             }
             if (flags == CollisionFlags.None && motion.y <= 0f)
@@ -234,9 +219,34 @@ namespace UnityEngine
             return flags;
         }
 
+        /// <summary>How far the capsule me goes along dir (a unit vector), up to dist: skinWidth short of the first
+        /// collider it would run into, and not at all into one it starts in or touching; stop is that one's normal.</summary>
+        private float Free(Shape me, Vector3 dir, float dist, out Vector3 stop)
+        {
+            float free = dist;
+            stop = Vector3.zero;
+            foreach (RaycastHit h in Physics.Sweep(me.A, me.B, me.Radius, dir, dist + skinWidth, Physics.AllLayers, QueryTriggerInteraction.Ignore, true))
+            {
+                if (!Blocks(h)) continue;
+                Vector3 n = h.distance > 0f ? h.normal : Away(me, h.collider.WorldShape());
+                float d = Math.Max(0f, h.distance - skinWidth);
+                if (Vector3.Dot(n, dir) < 0f && d < free) { free = d; stop = n; }
+            }
+            return free;
+        }
+
+        /// <summary>The way out of a collider the capsule me is in or touches.</summary>
+        private static Vector3 Away(Shape me, Shape other)
+        {
+            float d = Physics.CoreDistance(me, other, out Vector3 ps, out Vector3 pt);
+            if (d > 1e-5f) return (ps - pt) / d;
+            Physics.Penetration(me, other, out Vector3 dir, out _);
+            return dir;
+        }
+
         /// <summary>A hit on another collider that this one's layer collides with.</summary>
         private bool Blocks(RaycastHit h)
-            => h.collider != this && !h.collider.transform.IsChildOf(transform) && h.distance > 0f
+            => h.collider != this && !h.collider.transform.IsChildOf(transform)
                && !Physics.GetIgnoreLayerCollision(m_GameObject.layer, h.collider.gameObject.layer);
     }
 

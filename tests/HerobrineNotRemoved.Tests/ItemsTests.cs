@@ -327,6 +327,30 @@ public class ItemsTests
     }
 
     [Fact]
+    public void GrippingWBonesSwordFromStandingLeavesThePlayerOnTheFloor()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Game.Type("hnr-loadlevels M1_Silos_Storage_01");
+        Game.Run(30);
+        Assert.Contains("W. Bones pinned at his place", Game.Type("hnr-wbones"));
+        ENT_Player pl = ENT_Player.playerObject;
+        float feet = pl.transform.position.y;
+        // looking down at the hilt, 1.5 up and 2 ahead, with the empty left hand's button held
+        Collider hilt = UnityEngine.Object.FindObjectsOfType<PinnedSword>().Select(s => s.GetComponent<Collider>())
+            .OrderBy(c => Vector3.Distance(c.bounds.center, pl.transform.position)).First();
+        Vector3 to = hilt.bounds.center - pl.cam.transform.position;
+        pl.camRoot.transform.localRotation = Quaternion.Euler(Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+        Game.Type("hold Mouse0");
+        try
+        {
+            Game.Run(30);
+            Assert.Same(hilt.GetComponent<CL_Handhold>(), pl.hands[0].handhold);
+            Assert.True(pl.transform.position.y > feet - 0.05f, pl.transform.position + " from " + feet);
+        }
+        finally { Game.Type("release Mouse0"); }
+    }
+
+    [Fact]
     public void AnEnchantedBookLyingNearArchieRisesAsHisAltarButNotNearAnother()
     {
         foreach (string who in new[] { "steve", "archie" })

@@ -78,6 +78,34 @@ public class Part3Tests
     }
 
     [Fact]
+    public void TheEndsPillarIsClimbedHandOverHandPastItsThirdRow()
+    {
+        RunAs("steve");
+        Game.Type("key Alpha8");
+        Game.Type("hnr-end");
+        Game.Run(40);
+        ENT_Player pl = ENT_Player.playerObject;
+        foreach (string line in new[] { "hold W", "wait 120", "release W", "wait 5" })
+            Game.Type(line);
+        // rows 1 to 4 of the -z face, 0, 1, 0 and -1 blocks along it: each gripped by the free hand, the other let go
+        float[] along = { 0f, 1f, 0f, -1f };
+        for (int row = 1; row <= 4; row++)
+        {
+            Vector3 to = EndDimension.At(along[row - 1], row - 0.05f, -9.66f) - pl.cam.transform.position;
+            pl.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
+            pl.camRoot.transform.localRotation = Quaternion.Euler(Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+            Game.Type("hold Mouse" + (1 - row % 2));
+            Game.Run(3);
+            Game.Type("release Mouse" + row % 2);
+            Game.Run(60);
+        }
+        Transform grip = pl.hands[1].holdTarget;
+        Game.Type("release Mouse1");
+        Assert.NotNull(grip);
+        Assert.Equal(4f, Mathf.Round(EndDimension.Root.InverseTransformPoint(grip.position).y / EndDimension.B));
+    }
+
+    [Fact]
     public void AClimberFallingPastTheIslandsRimWithTheButtonHeldCatchesTheFirstHoldUnderItAndHangsBeneathIt()
     {
         RunAs("steve");

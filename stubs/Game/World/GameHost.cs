@@ -138,8 +138,11 @@ public static class GameHost
         game.AddComponent<CL_SaveManager>();
         game.AddComponent<UnityEngine.EventSystems.EventSystem>();
         CL_GameManager gm = game.AddComponent<CL_GameManager>();
-        // the kinds of handhold, the plain one first
+        // the kinds of handhold, the plain one first, on the layer of what is used but not bumped into: the player's
+        // body passes the holds it climbs by
         var hold = new GameObject("Handhold");
+        hold.layer = LayerMask.NameToLayer("Interactable No Collide");
+        Physics.IgnoreLayerCollision(LayerMask.NameToLayer("Player"), hold.layer);
         hold.AddComponent<ObjectTagger>().tags.Add("Handhold");
         hold.AddComponent<CL_Handhold>();
         EngineHost.MakePrefab(hold);
