@@ -136,13 +136,15 @@ public class Part2Tests
     {
         ENT_Player pl = StartAs("eleanor");
         Game.Run(1);
-        var vel = HarmonyLib.AccessTools.FieldRefAccess<ENT_Player, Vector3>("vel");
-        vel(pl) = Vector3.zero;
+        // the stand-in keeps what AddForce gives apart from vel, as a push that dies away
+        var push = HarmonyLib.AccessTools.FieldRefAccess<ENT_Player, Vector3>("push");
+        push(pl) = Vector3.zero;
         pl.AddForce(Vector3.forward * 8f, "mc_mob");
-        Assert.Equal(5f, vel(pl).z, 3);
-        vel(pl) = Vector3.zero;
+        Assert.Equal(5f, push(pl).z, 3);
+        push(pl) = Vector3.zero;
         pl.AddForce(Vector3.forward * 8f, "explosion");
-        Assert.Equal(8f, vel(pl).z, 3);
+        Assert.Equal(8f, push(pl).z, 3);
+        push(pl) = Vector3.zero;
     }
 
     // ---- the End Pillar ------------------------------------------------------------------------------------
