@@ -267,6 +267,18 @@ public class PlayDungeonTests
         finally { if (had) HNRCharacters.Unlock("cuprum"); }
     }
 
+    /// <summary>His counter's box lies on the Ignore Raycast layer: a click and a spear thrown over it reach him.</summary>
+    [Fact]
+    public void AClickAndASpearOverTheCounterReachTestificate()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        AtTheShop(() => Live<CounterZone>().GetComponent<Collider>().bounds.center, 1.2f);
+        Game.Type("key Mouse0");
+        Assert.True(Live<Testificate>().Nodding);
+        Assert.Contains("Iron Spear (4.75) in the left hand", Game.Type("spawnitem Item_MinerSpear_Iron") + Game.Run(60));
+        Assert.Contains("[testificate] shot (projectile)", Game.Type("hold Mouse0") + Game.Run(25) + Game.Type("release Mouse0") + Game.Run(40));
+    }
+
     [Fact]
     public void ASwingAtTestificateStrikesHimDown()
     {

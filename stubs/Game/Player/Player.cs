@@ -325,7 +325,7 @@ public class ENT_Player : GameEntity
     public BuffHolder curBuffs = new BuffHolder();
     public List<Perk> perks = new List<Perk>();
     public CL_Handhold[] grabAnywhereFakeHandholds = new CL_Handhold[0];
-    public LayerMask interactMask = ~0;
+    public LayerMask interactMask = Physics.DefaultRaycastLayers;
     public List<Footsteps> footsteps = new List<Footsteps>();
     public float jumpHeight = 1.2f;
     public float moveSpeed = 4f;

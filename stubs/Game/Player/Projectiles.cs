@@ -1,6 +1,7 @@
 // Stand-in for the host game's projectiles (Projectile and its kinds): made by a gun (HandItem_Shoot.CreateProjectile),
-// they fly each frame along their velocity with gravity, and on the first collider in the way they hit it
-// (OnCollisionHit, then CreateHitEffect): damage to what can be hurt, a push, the stuck rebar left behind.
+// they fly each frame along their velocity with gravity, and on the first collider in the way (triggers and the Ignore
+// Raycast layer let through) they hit it (OnCollisionHit, then CreateHitEffect): damage to what can be hurt, a push,
+// the stuck rebar left behind.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -31,7 +32,7 @@ public class Projectile : MonoBehaviour
     public float hitForceBase = 1f;
     public float hitForceMultiplier = 0.1f;
     public string hitForceTag = "";
-    public LayerMask hitMask = ~0;
+    public LayerMask hitMask = Physics.DefaultRaycastLayers;
     /// <summary>Left where the projectile hits (the stuck rebar).</summary>
     public GameObject hitEffect;
     public GameObject lifetimeBreakEffectPrefab;
@@ -81,7 +82,7 @@ public class Projectile : MonoBehaviour
         float dist = step.magnitude;
         if (dist > 0f)
         {
-            foreach (RaycastHit h in Physics.RaycastAll(transform.position, step / dist, dist, hitMask))
+            foreach (RaycastHit h in Physics.RaycastAll(transform.position, step / dist, dist, hitMask, QueryTriggerInteraction.Ignore))
             {
                 if (h.collider == null || Ignored(h.collider)) continue;
                 ObjectTagger tagger = h.collider.GetComponentInParent<ObjectTagger>();
