@@ -267,6 +267,23 @@ public class PlayDungeonTests
         finally { if (had) HNRCharacters.Unlock("cuprum"); }
     }
 
+    /// <summary>A spawned paper's world copy is gone once it is picked up: dropped on the counter, it is made again from
+    /// its prefab and given.</summary>
+    [Fact]
+    public void OxidesPaperSpawnedAndDroppedOnTheCounterIsGivenToTestificate()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        bool had = HNRCharacters.UnlockedIds.Remove("cuprum");
+        try
+        {
+            AtTheShop(() => Live<CounterZone>().GetComponent<Collider>().bounds.center, 1.2f);
+            // into the free left hand, swapped into the selected slot (F) and dropped (Q)
+            Assert.Contains("Paper in the left hand", Game.Type("spawnitem Item_HNR_OxidePaper") + Game.Run(3));
+            Assert.Contains("[cuprum] the paper given to TESTIFICATE", Game.Type("key F") + Game.Type("key Q") + Game.Run(5));
+        }
+        finally { if (had) HNRCharacters.Unlock("cuprum"); }
+    }
+
     /// <summary>His counter's box lies on the Ignore Raycast layer: a click and a spear thrown over it reach him.</summary>
     [Fact]
     public void AClickAndASpearOverTheCounterReachTestificate()

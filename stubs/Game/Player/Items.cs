@@ -217,10 +217,12 @@ public class Item
         return includeInactive || dropObject.gameObject.activeInHierarchy ? dropObject : null;
     }
 
-    /// <summary>Puts the item into the world as a copy of its prefab at that place.</summary>
+    /// <summary>Puts the item into the world as a copy of its prefab at that place (the database's prefab of its name
+    /// when the world copy it came from is gone).</summary>
     public Item_Object PlaceInWorld(Vector3 position, bool activate)
     {
         RemoveHandItem();
+        if (itemAsset == null) itemAsset = CL_AssetManager.GetAssetGameObject(prefabName, "")?.GetComponent<Item_Object>();
         if (itemAsset == null) return null;
         Item_Object io = UnityEngine.Object.Instantiate(itemAsset, position, Quaternion.identity);
         io.gameObject.name = prefabName;
