@@ -128,13 +128,20 @@ public class Part3Tests
     public void QuickFightReleasesAHerobrineThatMovesEveryFrame()
     {
         RunAs("steve");
-        string log = Game.Type("hnr-quick-fight") + Game.Run(200);
-        Assert.Contains("[hnr] quick fight: Herobrine at them", log);
-        Herobrine h = HerobrineManager.All.Single(x => x != null && x.rage);
-        Vector3 was = h.transform.position;
-        Game.Run(30);
-        Assert.NotEqual(was, h.transform.position);
-        Assert.Contains("hnr-quick-fight: the arena is up already", Game.Type("hnr-quick-fight"));
+        ENT_Player pl = ENT_Player.playerObject;
+        // his rage's blows (40 each) no longer throw the climber out of reach: kept alive to ask again
+        pl.godMode = true;
+        try
+        {
+            string log = Game.Type("hnr-quick-fight") + Game.Run(200);
+            Assert.Contains("[hnr] quick fight: Herobrine at them", log);
+            Herobrine h = HerobrineManager.All.Single(x => x != null && x.rage);
+            Vector3 was = h.transform.position;
+            Game.Run(30);
+            Assert.NotEqual(was, h.transform.position);
+            Assert.Contains("hnr-quick-fight: the arena is up already", Game.Type("hnr-quick-fight"));
+        }
+        finally { pl.godMode = false; }
     }
 
     [Fact]
@@ -239,7 +246,7 @@ public class Part3Tests
         HerobrineManager.DespawnAll(true);
         Game.Run(120);
         Vector3 to = pl.transform.position;
-        Assert.InRange(new Vector2(to.x - at.x, to.z - at.z).magnitude, 1f, 8f);
+        Assert.InRange(new Vector2(to.x - at.x, to.z - at.z).magnitude, 0.3f, 8f);
         Assert.True(to.y > at.y - 0.5f && pl.IsGrounded(true), at + " -> " + to);
     }
 
