@@ -53,6 +53,8 @@ namespace UnityEngine
 
         public bool IsCreated() { return created; }
 
+        public bool Create() { created = true; return true; }
+
         public void Release() { created = false; }
 
         internal void Touch() { created = true; }

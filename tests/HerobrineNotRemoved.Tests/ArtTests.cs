@@ -86,19 +86,21 @@ public class ArtTests
     public void TheCommandDisksTrolledAnimationIsMadeForTheComputersScreen()
     {
         Part1DungeonTests.OwnRun("steve");
-        OS_Manager os = UnityEngine.Object.FindObjectOfType<OS_Manager>();
-        OS_Manager.activeComputer = os;
-        os.diskController.disks.Add(TrollyDisk.Obj.itemData.GetClone(null, false));
-        os.diskController.CreateDiskContents();
-        OS_File trl = new UnityEngine.GameObject(TrollyDisk.FileName).AddComponent<OS_File>();
-        trl.fileInfo = os.GetFilesystem().desktop.childFiles.SelectMany(f => f.fileInfo?.children
-            ?? new System.Collections.Generic.List<OS_Filesystem.FileInfo>()).Last(i => i.name == TrollyDisk.FileName);
-        trl.os = os;
+        GameStandInTests.WalkToTheStorageComputer();
+        UnityEngine.Transform pc = UnityEngine.Object.FindObjectOfType<OS_Computer_Interface>().transform;
         try
         {
-            trl.OpenFile();
-            Assert.Contains("[trolly] its gif made for a screen", Game.Run(60));
+            // the disk into the drive, the computer used, the disk's folder opened and the file in it
+            string said = string.Concat(new[] { "spawnitem Item_HNR_TrollyDisk", "wait 2", "key Mouse0", "key Mouse0", "click 900 640", "click 890 565", "wait 60" }.Select(Game.Type));
+            Assert.Contains("[trolly] its gif made for a screen", said);
+            Assert.StartsWith("HNR_Trolled", pc.Find("Screen").GetComponent<UnityEngine.Renderer>().sharedMaterial.mainTexture.name);
         }
-        finally { Game.Type("hnr-trolly clear"); }
+        finally
+        {
+            Game.Type("hnr-trolly clear");
+            if (OS_Manager.inUse) Game.Type("key Escape");
+            UnityEngine.EngineHost.MoveMouse(UnityEngine.Vector2.zero);
+            Game.Run(1);
+        }
     }
 }

@@ -68,15 +68,24 @@ public class GameStandInTests
     }
 
     [Fact]
-    public void TheStorageComputersPerkPageHidesTheCharactersBinding()
+    public void TheStorageComputersPerkPageIsMadeWhenUsedAndHidesTheCharactersBinding()
     {
         ENT_Player pl = Part1DungeonTests.OwnRun("steve");
-        Assert.Contains(pl.perks, p => p.id == "Perk_Binding_Miner");
-        App_PerkPage page = Object.FindObjectOfType<App_PerkPage>();
-        page.gameObject.SetActive(false);
-        page.gameObject.SetActive(true);
-        Game.Run(1);
-        Assert.Equal(pl.perks.Count(p => !HiddenBindings.Hidden(p)), page.iconParent.childCount);
+        // a perk of the game's beside Steve's binding, given after the level was built
+        pl.AddPerk(CL_AssetManager.GetPerkAsset("Perk_Lucky"));
+        WalkToTheStorageComputer();
+        try
+        {
+            Game.Type("key Mouse0");
+            Game.Run(1);
+            Transform icons = Object.FindObjectOfType<App_PerkPage>().iconParent;
+            Assert.Equal(1, icons.childCount);
+        }
+        finally
+        {
+            if (OS_Manager.inUse) Game.Type("key Escape");
+            pl.RemovePerk("Perk_Lucky", true);
+        }
     }
 
     [Fact]

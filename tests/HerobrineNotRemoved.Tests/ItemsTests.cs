@@ -204,6 +204,42 @@ public class ItemsTests
     }
 
     [Fact]
+    public void AnAdaptedHookLaidAtTheWallIsHammeredAndGrabbed()
+    {
+        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        // the first level's wall on the left; Steve's pickaxe (the hotbar's first slot) in the right hand
+        pl.transform.rotation = Quaternion.Euler(0f, -90f, 0f);
+        Game.Type("key Alpha1");
+        Game.Type("spawnitem Item_AdaptedHook 3");
+        Game.Run(2);
+        Game.Type("key Mouse0");
+        CL_Handhold hold = UnityEngine.Object.FindObjectOfType<AdaptedHookHold>().GetComponent<CL_Handhold>();
+        try
+        {
+            bool hammered = false;
+            hold.hammerEvent.AddListener(() => hammered = true);
+            // the pickaxe swung charged at it
+            EngineHost.PressKey(KeyCode.Mouse1);
+            Game.Run(40);
+            EngineHost.ReleaseKey(KeyCode.Mouse1);
+            Assert.Contains("[pickaxe] no bite: target is a creature or a handhold (Item_AdaptedHook_Handhold", Game.Run(2));
+            Assert.True(hammered);
+            // the right hand freed, then its button held at the hook
+            Game.Type("key Alpha8");
+            EngineHost.PressKey(KeyCode.Mouse1);
+            Game.Run(30);
+            Assert.Contains(pl.hands, h => h.handhold == hold);
+        }
+        finally
+        {
+            EngineHost.ReleaseKey(KeyCode.Mouse1);
+            Game.Run(2);
+            Game.Type("key Alpha1");
+            UnityEngine.Object.Destroy(hold.gameObject);
+        }
+    }
+
+    [Fact]
     public void EnchantedFlintLetsAFireballGoThenOnlyFizzlesWhileItCools()
     {
         Part1DungeonTests.OwnRun("steve");

@@ -3,9 +3,10 @@
 // DiskController), OS_Filesystem (file kinds, icons, the desktop folder), OS_File, OS_Window, Message_Manager and the
 // App_* pages (save/anchor, perks, documents). Plain: windows and files are objects with their data; nothing is drawn.
 // Using the computer in the world (a click on it) makes its OS the active one: its canvas then covers the screen and
-// takes the mouse (message boxes have their buttons), and its exit button (or Escape) leaves it. A disk used on it from
-// the hand goes into its drive (DiskController.disks); using it then makes a desktop folder for each disk, and a click on
-// a file's icon opens it (a folder's window shows its files' icons, a document opens in the reader).
+// takes the mouse (message boxes have their buttons), its perk page is shown (and made), and its exit button (or
+// Escape) leaves it. A disk used on it from the hand goes into its drive (DiskController.disks); using it then makes a
+// desktop folder for each disk, and a click on a file's icon opens it (a folder's window shows its files' icons, a
+// document opens in the reader).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -384,6 +385,8 @@ public class OS_Computer_Interface : MonoBehaviour, Clickable
         if (computer.canvas != null) computer.canvas.enabled = true;
         // the desktop built anew: a folder for each disk in the drive
         computer.diskController.CreateDiskContents();
+        // the perk page shown, made for the perks the player has now
+        foreach (App_PerkPage page in computer.GetComponentsInChildren<App_PerkPage>(true)) page.gameObject.SetActive(true);
         ENT_Player p = info?.player != null ? info.player : ENT_Player.playerObject;
         if (p != null) { p.Lock(); p.LockCamera(); }
     }
@@ -399,6 +402,7 @@ public class OS_Computer_Interface : MonoBehaviour, Clickable
         leftFrame = Time.frameCount;
         CL_GameManager.showCursor = false;
         if (computer != null && computer.canvas != null) computer.canvas.enabled = false;
+        if (computer != null) foreach (App_PerkPage page in computer.GetComponentsInChildren<App_PerkPage>(true)) page.gameObject.SetActive(false);
         if (ENT_Player.playerObject != null) ENT_Player.playerObject.UnLock();
     }
 
@@ -424,7 +428,7 @@ public class App_SavePage : MonoBehaviour
     public GameObject scanFinishWindow;
 }
 
-/// <summary>The perk machine's page: an icon for each of the player's perks.</summary>
+/// <summary>The perk machine's page: an icon for each of the player's perks, made anew each time it is shown.</summary>
 public class App_PerkPage : MonoBehaviour
 {
     public Transform iconParent;
@@ -434,10 +438,12 @@ public class App_PerkPage : MonoBehaviour
         GenerateIcons();
     }
 
+    /// <summary>The icons made before go (at the frame's end), and one is added for each perk, in list order.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void GenerateIcons()
     {
         if (iconParent == null) return;
+        foreach (Transform old in iconParent) Destroy(old.gameObject);
         ENT_Player p = CL_GameManager.gMan != null ? CL_GameManager.gMan.localPlayer : null;
         if (p == null || p.perks == null) return;
         foreach (Perk perk in p.perks)

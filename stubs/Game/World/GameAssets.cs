@@ -45,8 +45,14 @@ public static class GameAssets
         blast.AddComponent<UT_Explosion>();
         Item("Item_Rebar_Explosive", "Explosive Rebar", 15, new[] { "rebar", "tool", "projectile", "explosive" },
             Shooter("Item_Hands_Rebar_Explosive", Projectile<Projectile>("Projectile_Rebar_Explosive", blast)));
-        GameObject pitonHold = Prefab("Item_Piton_Handhold_GEO");
+        GameObject pitonHold = Prefab("Item_Piton_Handhold");
+        pitonHold.AddComponent<ObjectTagger>().tags.Add("Handhold");
         pitonHold.AddComponent<CL_Handhold>();
+        // the piton's box, through the point it went in: half in, half standing out along the wall's normal (+z)
+        pitonHold.AddComponent<BoxCollider>().size = new Vector3(0.15f, 0.15f, 0.6f);
+        GameObject pitonGeo = Child(pitonHold, "Item_Piton_Handhold_GEO");
+        pitonGeo.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Item_Piton_Handhold_GEO" };
+        pitonGeo.AddComponent<MeshRenderer>().sharedMaterial = Mat("Item_Piton");
         HandItem_Piton piton = Hand<HandItem_Piton>("Item_Hands_Piton");
         piton.pitonWorldObject = pitonHold;
         Item("Item_Piton", "Piton", 3, new[] { "piton", "tool" }, piton);
@@ -502,9 +508,10 @@ public static class GameAssets
     }
 
     /// <summary>A computer in a level, facing -z to be used from in front: its world interface and lever, its OS with
-    /// a filesystem (the desktop folder and the default file kinds), a message box manager and its sounds. Its screen
-    /// is a canvas over the whole screen, shown while the computer is in use: the save page on the left half, the perk
-    /// page on the right, the message boxes over them, and the exit button in the top right corner.</summary>
+    /// a filesystem (the desktop folder and the default file kinds), a message box manager and its sounds, and its
+    /// screen on its front showing the OS's render texture. The OS is a canvas over the whole screen, shown while the
+    /// computer is in use: the save page on the left half, the perk page on the right (made when the computer is
+    /// used), the message boxes over them, and the exit button in the top right corner.</summary>
     static void Computer(GameObject level, string id, Vector3 at)
     {
         GameObject pc = Box(level, "Computer_" + id, at, new Vector3(1f, 0.8f, 0.2f));
@@ -534,6 +541,12 @@ public static class GameAssets
         fs.desktop.fileInfo = new OS_Filesystem.FileInfo { type = OS_Filesystem.FileInfo.fileType.FOLDER, name = "Desktop", children = new List<OS_Filesystem.FileInfo>() };
         OS_Manager os = screen.AddComponent<OS_Manager>();
         os.canvas = canvas;
+        // its screen in the world: the OS drawn into its render texture, which the screen's material shows
+        os.renderTexture = new RenderTexture(640, 480, 24) { name = "RT_Computer_" + id };
+        os.renderTexture.Create();
+        GameObject face = Child(pc, "Screen");
+        face.transform.localPosition = new Vector3(0f, 0.1f, -0.11f);
+        face.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Computer_Screen", mainTexture = os.renderTexture };
         os.filesystem = fs;
         os.worldInterface = ci;
         fs.desktop.os = os;
@@ -542,6 +555,7 @@ public static class GameAssets
         GameObject perks = OS_Manager.Part(screen, "Perks", 0.5f, 0f, 1f, 1f);
         perks.AddComponent<OS_Window>().Initialize(os, "perks", null);
         perks.AddComponent<App_PerkPage>().iconParent = OS_Manager.Part(perks, "Icons", 0f, 0f, 1f, 1f).transform;
+        perks.SetActive(false);
         os.windows.Add(perks.GetComponent<OS_Window>());
         os.messageManager = OS_Manager.Part(screen, "Messages", 0f, 0f, 1f, 1f).AddComponent<Message_Manager>();
         // the document reader a file other than a folder opens in: a save window with its description as the text
