@@ -11,12 +11,13 @@ public static class Host
     public static string PluginBuild => Path.Combine(AppContext.BaseDirectory, "plugin");
 
     /// <summary>Lays out the game folder: BepInEx/plugins/HerobrineNotRemoved/ holding the dll with its assets/
-    /// beside it, and BepInEx/config/. The plug-in's files are laid over what is there; the rest (the saves, the
+    /// beside it, BepInEx/config/, and save/ (the engine's persistent data folder, which always exists). The plug-in's files are laid over what is there; the rest (the saves, the
     /// config) is kept.</summary>
     public static void Lay(string root)
     {
         string plugin = Path.Combine(root, "BepInEx", "plugins", "HerobrineNotRemoved");
         Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+        Directory.CreateDirectory(Path.Combine(root, "save"));
         foreach (string f in Directory.GetFiles(PluginBuild, "*", SearchOption.AllDirectories))
         {
             string to = Path.Combine(plugin, Path.GetRelativePath(PluginBuild, f));
