@@ -145,6 +145,7 @@ public class Projectile : MonoBehaviour
 /// <summary>A rebar that comes back to the thrower.</summary>
 public class Projectile_ReturnRebar : Projectile
 {
-    public float returnHitForce = 10f;
-    public float returnHitUpForce = 2f;
+    /// <summary>Its push on what it passes, in the game's velocity units (metres a second over 175), as a blow's.</summary>
+    public float returnHitForce = 0.2f;
+    public float returnHitUpForce = 0.04f;
 }
