@@ -11,8 +11,8 @@ public static class Host
     public static string PluginBuild => Path.Combine(AppContext.BaseDirectory, "plugin");
 
     /// <summary>Lays out the game folder: BepInEx/plugins/HerobrineNotRemoved/ holding the dll with its assets/
-    /// beside it, BepInEx/config/, and save/ (the engine's persistent data folder, which always exists). The plug-in's files are laid over what is there; the rest (the saves, the
-    /// config) is kept.</summary>
+    /// beside it, BepInEx/config/, and save/ (the engine's persistent data folder, which always exists). The plug-in's
+    /// files are laid over what is there; the rest (the saves, the config) is kept.</summary>
     public static void Lay(string root)
     {
         string plugin = Path.Combine(root, "BepInEx", "plugins", "HerobrineNotRemoved");
