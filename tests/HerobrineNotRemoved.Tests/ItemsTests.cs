@@ -215,17 +215,23 @@ public class ItemsTests
         Game.Type("spawnitem Item_AdaptedHook 3");
         Game.Run(2);
         Game.Type("key Mouse0");
+        // placed, it clicks with its own clip
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.clip?.name == "hnr_adapted_hook_click");
         CL_Handhold hold = UnityEngine.Object.FindObjectOfType<AdaptedHookHold>().GetComponent<CL_Handhold>();
         try
         {
-            bool hammered = false;
-            hold.hammerEvent.AddListener(() => hammered = true);
+            // the pickaxe's hold sounds as the blow drives the hook in
+            var pick = (HandItem_Melee)pl.hands.Select(h => h.GetHandItem()).First(i => i is HandItem_Melee);
+            List<string> knocks = null;
+            hold.hammerEvent.AddListener(() => knocks = pick.aud?.GetGroup("hit").GetSet("hit-piton").clips.ConvertAll(c => c.name));
             // the pickaxe swung charged at it
             EngineHost.PressKey(KeyCode.Mouse1);
             Game.Run(40);
             EngineHost.ReleaseKey(KeyCode.Mouse1);
             Assert.Contains("[pickaxe] no bite: target is a creature or a handhold (Item_AdaptedHook_Handhold", Game.Run(2));
-            Assert.True(hammered);
+            // the hook's own hit clips, for that swing only
+            Assert.Equal(Enumerable.Range(1, 6).Select(i => "hnr_adapted_hook_hit" + i), knocks);
+            Assert.Empty(pick.aud.GetGroup("hit").GetSet("hit-piton").clips);
             // the right hand freed, then its button held at the hook
             Game.Type("key Alpha8");
             EngineHost.PressKey(KeyCode.Mouse1);

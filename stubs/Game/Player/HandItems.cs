@@ -225,7 +225,12 @@ public class HandItem_Melee : HandItem
         if (isChargedAttack && hitTagger != null && hitTagger.HasTag("Handhold"))
         {
             CL_Handhold hold = hit.collider.GetComponentInParent<CL_Handhold>();
-            if (hold != null) hold.HammerIn(0.25f);
+            if (hold != null)
+            {
+                hold.HammerIn(0.25f);
+                // the hold's own sound: "hit-secure" once it is driven all the way
+                if (aud != null) aud.PlaySound(hold.secure ? "hit:hit-secure" : "hit:hit-piton");
+            }
         }
         foreach (HammerHitEffect e in hitEffects)
         {

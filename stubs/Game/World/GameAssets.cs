@@ -28,6 +28,12 @@ public static class GameAssets
         GameObject palm = Child(hammer.transform.Find("Sprite").gameObject, "Hand");
         palm.AddComponent<SpriteRenderer>().sprite = PlainSprite("Hand");
         Child(palm, "Fingers").AddComponent<SpriteRenderer>();
+        // its sounds: the "hit" group's sets for a hold it hammers in, and for one it makes secure
+        hammer.aud = hammer.gameObject.AddComponent<UT_AudioClipHandler>();
+        var hits = new UT_AudioClipHandler.AudioGroup { name = "hit" };
+        hits.audioSets.Add(new UT_AudioClipHandler.AudioSet { name = "hit-piton" });
+        hits.audioSets.Add(new UT_AudioClipHandler.AudioSet { name = "hit-secure" });
+        hammer.aud.groups.Add(hits);
         Item("Item_Hammer", "Hammer", 0, new[] { "hammer", "tool", "melee" }, hammer);
         GameObject rebarHold = Prefab("Item_Rebar_Handhold");
         rebarHold.AddComponent<CL_Handhold>();
