@@ -186,6 +186,9 @@ public class Part1MoreTests
         pl.maxHealth = 100f; pl.health = 100f;
         Game.Run(300);                            // any turn still going ends
         Color bare = CuprumOxide.Skin.GetPixel(0, 0);
+        // the hand sprite his right hand wears, turned in place as the figure is
+        Texture2D hand = pl.hands[1].currentCosmetics.Single(c => c.name == "cuprum_hands").cosmeticData.swapSprites.Single().replacementSprites[0].texture;
+        Assert.Equal(bare, hand.GetPixel(0, 0));
         pl.Damage(new Damageable.DamageInfo { amount = 15f });      // two hearts of his eight: a step
         CuprumOxide runner = Object.FindObjectsOfType<CuprumOxide>().Single();
         Assert.True(runner.enabled, "no turn started");
@@ -197,6 +200,8 @@ public class Part1MoreTests
         pl.Damage(new Damageable.DamageInfo { amount = 15f });      // four: past the figure's turn at half way
         Game.Run(300);
         Assert.NotEqual(bare, CuprumOxide.Skin.GetPixel(0, 0));
+        Assert.Equal(CuprumOxide.Skin.GetPixel(0, 0), hand.GetPixel(0, 0));
+        Assert.All(Enumerable.Range(0, 3), j => Assert.NotNull(CuprumOxide.Shard(7, j)));   // a lost heart breaks in three
     }
 
     [Fact]
