@@ -327,6 +327,24 @@ public class Part4Tests
     }
 
     [Fact]
+    public void TheKingsPullDrawsAStandingClimberWithoutAFall()
+    {
+        StartAs("derek");
+        ENT_Player pl = ENT_Player.playerObject;
+        Vector3 at = pl.transform.position;
+        // he floats above and ahead of her and pulls her up toward him each frame, before his tongue's first lash
+        string log = Game.Type("hnr-king") + Game.Run(150);
+        try
+        {
+            Assert.Contains("[king] he is here", log);
+            Assert.DoesNotContain("[hnr] death screen", log);
+            Assert.False(pl.dead);
+            Assert.True(Vector3.Distance(pl.transform.position, at) > 0.5f, at + " -> " + pl.transform.position);
+        }
+        finally { YellowKing.Vanish(); }
+    }
+
+    [Fact]
     public void TheKingsAttentionBuildsOnD3rLord3OverMinutes()
     {
         StartAs("derek");

@@ -561,6 +561,8 @@ public class ENT_Player : GameEntity
         {
             timeSinceGrounded = 0f;
             tempGravityMult = 1f;
+            // the ground ends the fall's speed as it lands (a push that ungrounds him each frame would else build it up)
+            if (vel.y < 0f) vel.y = 0f;
             if (!was)
             {
                 bool heavy = -lastVel.y > heavyLandCutoff;
