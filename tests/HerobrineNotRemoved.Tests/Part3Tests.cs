@@ -88,8 +88,18 @@ public class Part3Tests
         foreach (string line in new[] { "hold W", "wait 120", "release W", "wait 5" })
             Game.Type(line);
         // rows 1 to 4 of the -z face, 0, 1, 0 and -1 blocks along it: each gripped by the free hand, the other let go
-        float[] along = { 0f, 1f, 0f, -1f };
-        for (int row = 1; row <= 4; row++)
+        HandOverHand(pl, 0f, 1f, 0f, -1f);
+        Transform grip = pl.hands[1].holdTarget;
+        Game.Type("release Mouse1");
+        Assert.NotNull(grip);
+        Assert.Equal(4f, Mathf.Round(EndDimension.Root.InverseTransformPoint(grip.position).y / EndDimension.B));
+    }
+
+    /// <summary>Up the -z face of the End's pillar from its foot, a row at a time, this far along it: each row gripped by
+    /// the free hand (the left first), the other let go.</summary>
+    static void HandOverHand(ENT_Player pl, params float[] along)
+    {
+        for (int row = 1; row <= along.Length; row++)
         {
             Vector3 to = EndDimension.At(along[row - 1], row - 0.05f, -9.66f) - pl.cam.transform.position;
             pl.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
@@ -99,10 +109,25 @@ public class Part3Tests
             Game.Type("release Mouse" + row % 2);
             Game.Run(60);
         }
-        Transform grip = pl.hands[1].holdTarget;
-        Game.Type("release Mouse1");
-        Assert.NotNull(grip);
-        Assert.Equal(4f, Mathf.Round(EndDimension.Root.InverseTransformPoint(grip.position).y / EndDimension.B));
+    }
+
+    [Fact]
+    public void FromTheSillOfTheEndsFirstAlcoveTheForwardMoveClimbsIntoIt()
+    {
+        RunAs("steve");
+        Game.Type("key Alpha8");
+        Game.Type("hnr-end");
+        Game.Run(40);
+        ENT_Player pl = ENT_Player.playerObject;
+        foreach (string line in new[] { "hold W", "wait 120", "release W", "wait 5" })
+            Game.Type(line);
+        // rows 1 to 4, then the sill along the lip of the first alcove's floor (row 5), which has no hold above it
+        HandOverHand(pl, 0f, 1f, 0f, -1f, 0f);
+        string log = Game.Type("hold W") + Game.Run(80) + Game.Type("release W");
+        Game.Type("release Mouse0");
+        Assert.Contains("[end] milestone 1:", log);
+        Assert.InRange(EndDimension.Root.InverseTransformPoint(EndDimension.Feet(pl)).y / EndDimension.B, 4.95f, 5.1f);
+        Assert.All(pl.hands, h => Assert.Equal(ENT_Player.InteractType.None, h.interactState));
     }
 
     [Fact]

@@ -329,6 +329,7 @@ public class ENT_Player : GameEntity
     public List<Footsteps> footsteps = new List<Footsteps>();
     public float jumpHeight = 1.2f;
     public float moveSpeed = 4f;
+    public float climbSpeed = 2.5f;
     public float sprintMult = 1.6f;
     public float gravity = 20f;
     public float healDelay = 5f;
@@ -374,6 +375,10 @@ public class ENT_Player : GameEntity
     Vector3 tonguePull;
     /// <summary>What AddForce gives, apart from vel: it dies away.</summary>
     Vector3 push;
+    readonly Collider[] roomCheck = new Collider[16];
+    bool climbing;
+    Vector3 climbGrip;
+    Vector3 climbTo;
 
     // ---- life cycle -----------------------------------------------------------------------------------------------
 
@@ -618,7 +623,8 @@ public class ENT_Player : GameEntity
     }
 
     /// <summary>The velocity while hanging from the hands: pulled towards the holds, beneath them (the holds over the head, so
-    /// a hold under a ceiling keeps the body under it).</summary>
+    /// a hold under a ceiling keeps the body under it). With the forward move held and room for the body over the holds, the
+    /// climb: lifted up past them, then on over them onto what is there, where the hands let go.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual Vector3 Hang()
     {
@@ -631,8 +637,63 @@ public class ENT_Player : GameEntity
             n++;
         }
         if (n == 0) return vel;
-        Vector3 target = sum / n - Vector3.up * 2.1f;
+        Vector3 grip = sum / n;
+        // the climb, begun off the ground, goes to the spot found over these holds while the forward move is held
+        if (IsMoveLocked() || InputManager.GetVector("Move").vector.y <= 0.1f) climbing = false;
+        else if ((!climbing && !isGrounded) || (climbing && climbGrip != grip)) { climbing = ClimbSpot(grip, out climbTo); climbGrip = grip; }
+        if (climbing)
+        {
+            // up until the feet are over what is there, then on over it; set on it, the hands let go
+            Vector3 on = climbTo - transform.position;
+            on.y = 0f;
+            if (transform.position.y < climbTo.y + 0.1f) return Vector3.up * climbSpeed / VelScale;
+            if (on.magnitude > 0.05f) return on.normalized * Mathf.Min(climbSpeed, on.magnitude * 10f) / VelScale;
+            climbing = false;
+            DropHang(0.5f, 0f, false, "climb");
+            return Vector3.zero;
+        }
+        Vector3 target = grip - Vector3.up * 2.1f;
+        // with no room for the body right under the holds (their wall, the lintel of an alcove hung out of), it hangs out
+        // from what is in the way, sideways
+        if (cCon != null)
+            for (int i = 0, k = BodyAt(target); i < k; i++)
+                if (Stops(roomCheck[i]) && Physics.ComputePenetration(cCon, target, Quaternion.identity, roomCheck[i], roomCheck[i].transform.position, roomCheck[i].transform.rotation, out Vector3 outOf, out float depth) && Mathf.Abs(outOf.y) < 0.5f)
+                    target += new Vector3(outOf.x, 0f, outOf.z).normalized * (depth + 0.02f);
         return (target - transform.position) * 10f / VelScale;
+    }
+
+    /// <summary>Where the feet are set over a hold: on what is there just past the grip (on its far side from the body, or
+    /// the way the player faces when right under it), no higher than a block and a half over it, with room there for the
+    /// body (none under stone, nor against a wall going on up).</summary>
+    bool ClimbSpot(Vector3 grip, out Vector3 spot)
+    {
+        spot = default;
+        float r = cCon != null ? cCon.radius : 0.5f;
+        Vector3 ahead = grip - transform.position;
+        ahead.y = 0f;
+        if (ahead.magnitude < 0.05f) ahead = new Vector3(transform.forward.x, 0f, transform.forward.z);
+        Vector3 over = grip + ahead.normalized * (r + 0.2f) + Vector3.up * 1.5f;
+        bool found = false;
+        foreach (RaycastHit h in Physics.RaycastAll(over, Vector3.down, 1.8f, ~0, QueryTriggerInteraction.Ignore))
+            if (Stops(h.collider) && (!found || h.point.y > spot.y)) { spot = h.point; found = true; }
+        if (!found) return false;
+        for (int i = 0, k = BodyAt(spot + Vector3.up * 0.05f); i < k; i++)
+            if (Stops(roomCheck[i])) return false;
+        return true;
+    }
+
+    /// <summary>What the body would overlap, set at a point (into roomCheck); the count.</summary>
+    int BodyAt(Vector3 at)
+    {
+        float r = cCon != null ? cCon.radius : 0.5f, half = (cCon != null ? cCon.height : 2f) * 0.5f - r;
+        Vector3 mid = at + (cCon != null ? cCon.center : Vector3.up);
+        return Physics.OverlapCapsuleNonAlloc(mid - Vector3.up * half, mid + Vector3.up * half, r, roomCheck, ~0, QueryTriggerInteraction.Ignore);
+    }
+
+    /// <summary>A collider the player's body doesn't pass.</summary>
+    bool Stops(Collider c)
+    {
+        return c != null && !c.isTrigger && !c.transform.IsChildOf(transform) && !Physics.GetIgnoreLayerCollision(gameObject.layer, c.gameObject.layer);
     }
 
     /// <summary>A gripping hand tires; a resting one recovers.</summary>
