@@ -77,24 +77,6 @@ public class Part3Tests
         Assert.Equal(ENT_Player.InteractType.None, pl.hands[0].interactState);
     }
 
-    [Fact]
-    public void TheEndsPillarIsClimbedHandOverHandPastItsThirdRow()
-    {
-        RunAs("steve");
-        Game.Type("key Alpha8");
-        Game.Type("hnr-end");
-        Game.Run(40);
-        ENT_Player pl = ENT_Player.playerObject;
-        foreach (string line in new[] { "hold W", "wait 120", "release W", "wait 5" })
-            Game.Type(line);
-        // rows 1 to 4 of the -z face, 0, 1, 0 and -1 blocks along it: each gripped by the free hand, the other let go
-        HandOverHand(pl, 0f, 1f, 0f, -1f);
-        Transform grip = pl.hands[1].holdTarget;
-        Game.Type("release Mouse1");
-        Assert.NotNull(grip);
-        Assert.Equal(4f, Mathf.Round(EndDimension.Root.InverseTransformPoint(grip.position).y / EndDimension.B));
-    }
-
     /// <summary>Up the -z face of the End's pillar from its foot, a row at a time, this far along it: each row gripped by
     /// the free hand (the left first), the other let go.</summary>
     static void HandOverHand(ENT_Player pl, params float[] along)
@@ -112,7 +94,7 @@ public class Part3Tests
     }
 
     [Fact]
-    public void FromTheSillOfTheEndsFirstAlcoveTheForwardMoveClimbsIntoIt()
+    public void TheEndsPillarIsClimbedHandOverHandToTheSillOfItsFirstAlcoveAndOverItIntoIt()
     {
         RunAs("steve");
         Game.Type("key Alpha8");
@@ -123,6 +105,7 @@ public class Part3Tests
             Game.Type(line);
         // rows 1 to 4, then the sill along the lip of the first alcove's floor (row 5), which has no hold above it
         HandOverHand(pl, 0f, 1f, 0f, -1f, 0f);
+        Assert.Equal(5f, Mathf.Round(EndDimension.Root.InverseTransformPoint(pl.hands[0].holdTarget.position).y / EndDimension.B));
         string log = Game.Type("hold W") + Game.Run(80) + Game.Type("release W");
         Game.Type("release Mouse0");
         Assert.Contains("[end] milestone 1:", log);
