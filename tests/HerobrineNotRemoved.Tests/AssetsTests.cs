@@ -36,13 +36,16 @@ public class AssetsTests
         Game.Type("hnr-dungeon");
         try
         {
+            // summoned where the climber looks; it walks until he watches it, then stands frozen
+            Game.Type("mouse 960 540");
             Assert.Contains("Summoned new End Pillar", Game.Type("hnr-summon end_pillar"));
             Assert.Contains("Summoned new Creaking", Game.Type("hnr-summon creaking"));
-            Game.Run(60);
             Transform[] all = Object.FindObjectsOfType<Transform>(true);
             Assert.Contains(all, t => t.name == "torso" && t.parent?.parent?.name == "Mob_end_pillar");
             Transform leg = all.First(t => t.name == "right_leg" && t.parent?.parent?.name == "Mob_creaking");
-            Assert.NotEqual(Quaternion.identity, leg.localRotation);
+            float swing = 0f;
+            for (int i = 0; i < 60; i++, Game.Run(1)) swing = Mathf.Max(swing, Quaternion.Angle(Quaternion.identity, leg.localRotation));
+            Assert.True(swing > 1f, "the leg swung " + swing + " degrees");
         }
         finally { Dungeon.World?.Out(false); }
     }
