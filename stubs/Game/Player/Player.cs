@@ -670,7 +670,7 @@ public class ENT_Player : GameEntity
     bool ClimbSpot(Vector3 grip, out Vector3 spot)
     {
         spot = default;
-        float r = cCon != null ? cCon.radius : 0.5f;
+        float r = cCon.radius;
         Vector3 ahead = grip - transform.position;
         ahead.y = 0f;
         if (ahead.magnitude < 0.05f) ahead = new Vector3(transform.forward.x, 0f, transform.forward.z);
@@ -684,12 +684,11 @@ public class ENT_Player : GameEntity
         return true;
     }
 
-    /// <summary>What the body would overlap, set at a point (into roomCheck); the count.</summary>
+    /// <summary>What the body (the controller's capsule) would overlap, set at a point (into roomCheck); the count.</summary>
     int BodyAt(Vector3 at)
     {
-        float r = cCon != null ? cCon.radius : 0.5f, half = (cCon != null ? cCon.height : 2f) * 0.5f - r;
-        Vector3 mid = at + (cCon != null ? cCon.center : Vector3.up);
-        return Physics.OverlapCapsuleNonAlloc(mid - Vector3.up * half, mid + Vector3.up * half, r, roomCheck, ~0, QueryTriggerInteraction.Ignore);
+        Shape body = cCon.ShapeAt(at, Quaternion.identity);
+        return Physics.OverlapCapsuleNonAlloc(body.A, body.B, body.Radius, roomCheck, ~0, QueryTriggerInteraction.Ignore);
     }
 
     /// <summary>A collider the player's body doesn't pass.</summary>
