@@ -44,7 +44,11 @@ public class AssetsTests
             Assert.Contains(all, t => t.name == "torso" && t.parent?.parent?.name == "Mob_end_pillar");
             Transform leg = all.First(t => t.name == "right_leg" && t.parent?.parent?.name == "Mob_creaking");
             float swing = 0f;
-            for (int i = 0; i < 60; i++, Game.Run(1)) swing = Mathf.Max(swing, Quaternion.Angle(Quaternion.identity, leg.localRotation));
+            for (int i = 0; i < 60; i++)
+            {
+                Game.Run(1);
+                swing = Mathf.Max(swing, Quaternion.Angle(Quaternion.identity, leg.localRotation));
+            }
             Assert.True(swing > 1f, "the leg swung " + swing + " degrees");
         }
         finally { Dungeon.World?.Out(false); }
