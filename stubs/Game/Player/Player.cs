@@ -552,12 +552,11 @@ public class ENT_Player : GameEntity
         }
         // the gravity's multiplier lasts a frame: what lightens the player sets it each frame
         tempGravityMult = 1f;
-        vel += tonguePull;
-        tonguePull = Vector3.zero;
         // a push (AddForce) dies away within a few blocks, as the game's own physics bleeds it off; what is written into
-        // vel carries on
+        // vel carries on. A tongue's pull draws the body by what it gives, in metres, at a barnacle's pace
         push *= Mathf.Exp(-dt * 15f);
-        Vector3 step = (vel + push) * VelScale * dt;
+        Vector3 step = (vel + push) * VelScale * dt + tonguePull;
+        tonguePull = Vector3.zero;
         if (cCon != null && cCon.enabled) cCon.Move(step);
         else transform.position += step;
         bool was = isGrounded;
@@ -838,7 +837,7 @@ public class ENT_Player : GameEntity
     public virtual void AddForce(Vector3 v, string source = "")
     {
         push += v;
-        if (v.y > 0f) isGrounded = false;
+        if (v.y > gravity / VelScale * Time.deltaTime) isGrounded = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -847,7 +846,7 @@ public class ENT_Player : GameEntity
         push += v;
         float max = maxSpeed * (maxSpeedMult > 0f ? maxSpeedMult : 1f);
         if (max > 0f && push.magnitude > max) push = push.normalized * max;
-        if (v.y > 0f) isGrounded = false;
+        if (v.y > gravity / VelScale * Time.deltaTime) isGrounded = false;
     }
 
     public void AddRotationVelocity(Vector3 v)
