@@ -186,6 +186,9 @@ public class Part1MoreTests
         pl.maxHealth = 100f; pl.health = 100f;
         Game.Run(300);                            // any turn still going ends
         Color bare = CuprumOxide.Skin.GetPixel(0, 0);
+        // his own hands over the chosen ones: the right his alone, the left's last
+        Assert.Equal(new[] { "cuprum_hands" }, pl.hands[1].currentCosmetics.Select(c => c.name));
+        Assert.Equal("cuprum_hands_left", pl.hands[0].currentCosmetics.Last().name);
         // the hand sprite his right hand wears, turned in place as the figure is
         Texture2D hand = pl.hands[1].currentCosmetics.Single(c => c.name == "cuprum_hands").cosmeticData.swapSprites.Single().replacementSprites[0].texture;
         Assert.Equal(bare, hand.GetPixel(0, 0));

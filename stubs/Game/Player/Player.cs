@@ -412,6 +412,12 @@ public class ENT_Player : GameEntity
         if (hands == null || hands.Length == 0)
             hands = new[] { MakeHand(0, "Hand-Left", "Throw-L"), MakeHand(1, "Hand-Right", "Throw-R") };
         foreach (Hand h in hands) h.player = this;
+        // the chosen hands go on as the player is made, before a perk can put others over them
+        for (int i = 0; i < hands.Length; i++)
+        {
+            Cosmetic_HandItem c = CL_CosmeticManager.GetCosmeticInHand(i);
+            if (c != null && !hands[i].currentCosmetics.Contains(c)) hands[i].currentCosmetics.Add(c);
+        }
         // The grab-anywhere holds, one per hand, kept off until a hand grabs a wall.
         if (grabAnywhereFakeHandholds.Length == 0)
         {
@@ -456,11 +462,6 @@ public class ENT_Player : GameEntity
     public virtual void Start()
     {
         if (Inventory.instance != null) Inventory.instance.LinkHands(this);
-        for (int i = 0; i < hands.Length; i++)
-        {
-            Cosmetic_HandItem c = CL_CosmeticManager.GetCosmeticInHand(i);
-            if (c != null && !hands[i].currentCosmetics.Contains(c)) hands[i].currentCosmetics.Add(c);
-        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
