@@ -108,8 +108,9 @@ public class GameStandInTests
         Item hammer = CL_AssetManager.GetAssetGameObject("Item_Hammer", "").GetComponent<Item_Object>().itemData.GetClone();
         Inventory.instance.AddItemToHand(hammer, pl.hands[1]);
         SpriteRenderer palm = hammer.GetHandItem().GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.name == "Hand");
-        Assert.Equal("Hand_Default", palm.sprite.name);
+        Sprite worn = CL_CosmeticManager.GetCosmeticInHand(1).cosmeticData.swapSprites.Single().replacementSprites[0];
+        Assert.Same(worn, palm.sprite);
         hammer.RemoveHandItem();
-        Assert.Equal("Hand", palm.sprite.name);
+        Assert.NotSame(worn, palm.sprite);
     }
 }

@@ -189,6 +189,10 @@ public class Part1MoreTests
         // his own hands over the chosen ones: the right his alone, the left's last
         Assert.Equal(new[] { "cuprum_hands" }, pl.hands[1].currentCosmetics.Select(c => c.name));
         Assert.Equal("cuprum_hands_left", pl.hands[0].currentCosmetics.Last().name);
+        Item held = CL_AssetManager.GetAssetGameObject("Item_Hammer", "").GetComponent<Item_Object>().itemData.GetClone();
+        Inventory.instance.AddItemToHand(held, pl.hands[0]);     // drawn with the left's last hands, over the chosen
+        Assert.Same(pl.hands[0].currentCosmetics.Last().cosmeticData.swapSprites.Single().replacementSprites[0],
+            held.GetHandItem().GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.name == "Hand").sprite);
         // the hand sprite his right hand wears, turned in place as the figure is
         Texture2D hand = pl.hands[1].currentCosmetics.Single(c => c.name == "cuprum_hands").cosmeticData.swapSprites.Single().replacementSprites[0].texture;
         Assert.Equal(bare, hand.GetPixel(0, 0));

@@ -132,7 +132,7 @@ public class CL_CosmeticManager : MonoBehaviour
             c.name = DefaultHands;
             c.cosmeticInfo.id = DefaultHands;
             c.cosmeticInfo.title = "Default";
-            c.cosmeticData.swapSprites.Add(new Cosmetic_HandItem.SwapSprite { spriteName = "Hand", replacementSprites = new List<Sprite> { GameAssets.PlainSprite("Hand_Default") } });
+            c.cosmeticData.swapSprites.Add(new Cosmetic_HandItem.SwapSprite { spriteName = "Hand", replacementSprites = new List<Sprite> { GameAssets.PlainSprite("Hand") } });
             cosmeticHandDict[DefaultHands] = c;
         }
         for (int hand = 0; hand < 2; hand++)
