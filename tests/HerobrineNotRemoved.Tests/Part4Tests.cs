@@ -340,6 +340,35 @@ public class Part4Tests
             Assert.DoesNotContain("[hnr] death screen", log);
             Assert.False(pl.dead);
             Assert.True(Vector3.Distance(pl.transform.position, at) > 0.5f, at + " -> " + pl.transform.position);
+            // walking back over a whole pulse of his pull takes her back: she stands between its peaks, and her walk steers
+            at = pl.transform.position;
+            Game.Type("hold S");
+            Game.Run(150);
+            Game.Type("release S");
+            Assert.True(at.z - pl.transform.position.z > 1f, at + " -> " + pl.transform.position);
+        }
+        finally { YellowKing.Vanish(); }
+    }
+
+    [Fact]
+    public void TheKingsTongueHoldsACaughtClimberAndTiresWithoutTakingHer()
+    {
+        StartAs("derek");
+        string log = Game.Type("hnr-king");
+        try
+        {
+            // his next lash is now, till his tongue has her
+            for (int i = 0; i < 60 && !log.Contains("[king] his tongue has the climber"); i++)
+            {
+                HarmonyLib.Traverse.Create(YellowKing.Current).Field("nextLash").SetValue(0f);
+                log += Game.Run(5);
+            }
+            Assert.Contains("[king] his tongue has the climber", log);
+            // standing still, she is held at a barnacle's pace for the hold's 2.5 s, and let go out of his reach
+            log = Game.Run(160);
+            Assert.Contains("[king] his tongue tires and lets go", log);
+            Assert.DoesNotContain("[king] he has Derek", log);
+            Assert.False(ENT_Player.playerObject.dead);
         }
         finally { YellowKing.Vanish(); }
     }
