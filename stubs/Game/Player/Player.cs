@@ -532,7 +532,7 @@ public class ENT_Player : GameEntity
 
     void Movement(float dt)
     {
-        lastVel = vel;
+        lastVel = vel + push;
         Vector2 move = IsMoveLocked() || moveInputLocked ? Vector2.zero : InputManager.GetVector("Move").vector;
         sprinting = move.y > 0.1f && InputManager.GetButton("Sprint").Pressed;
         float load = Inventory.instance != null ? Inventory.instance.GetEncumberance() : 1f;
