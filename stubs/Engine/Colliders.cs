@@ -244,9 +244,9 @@ namespace UnityEngine
             return dir;
         }
 
-        /// <summary>A hit on another collider that this one's layer collides with.</summary>
+        /// <summary>A hit on another collider that this one collides with (its layer, and not ignored by IgnoreCollision).</summary>
         private bool Blocks(RaycastHit h)
-            => h.collider != this && !h.collider.transform.IsChildOf(transform)
+            => h.collider != this && !h.collider.transform.IsChildOf(transform) && !Physics.IgnoresCollision(this, h.collider)
                && !Physics.GetIgnoreLayerCollision(m_GameObject.layer, h.collider.gameObject.layer);
     }
 

@@ -120,6 +120,8 @@ namespace UnityEngine
             else s_IgnorePairs.Remove(PairKey(collider1, collider2));
         }
 
+        internal static bool IgnoresCollision(Collider a, Collider b) => s_IgnorePairs.Contains(PairKey(a, b));
+
         // ---- geometry helpers ----
 
         internal static Vector3 ClosestOnSegment(Vector3 p, Vector3 a, Vector3 b)

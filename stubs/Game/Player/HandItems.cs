@@ -194,25 +194,25 @@ public class HandItem_Melee : HandItem
         StartUse(hasChargedEnough);
     }
 
-    /// <summary>The swing, charged or not.</summary>
+    /// <summary>The swing, charged or not: it finds the first thing in reach along the view, then its blow lands.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void StartUse(bool charged = false)
     {
         isChargedAttack = charged;
         if (anim != null) anim.SetTrigger("Use");
         if (aud != null) aud.PlaySound(charged ? chargeSwingAudioName : swingAudioName);
+        Transform aim = Aim();
+        hasHit = ENT_Player.CastPastPlayer(aim.position, sphereCastSize, aim.forward, range, hitMask, out hit);
+        hitTagger = hasHit ? hit.collider.GetComponentInParent<ObjectTagger>() : null;
         Hit();
     }
 
-    /// <summary>The blow lands on the first thing in reach along the view.</summary>
+    /// <summary>The blow lands on what the swing found.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Hit()
     {
-        Transform aim = Aim();
-        hasHit = ENT_Player.CastPastPlayer(aim.position, sphereCastSize, aim.forward, range, hitMask, out hit);
-        hitTagger = null;
         if (!hasHit) return;
-        hitTagger = hit.collider.GetComponentInParent<ObjectTagger>();
+        Transform aim = Aim();
         float amount = isChargedAttack ? chargeAttackDamage : damage;
         Damageable target = hit.collider.GetComponentInParent<Damageable>();
         if (target != null)

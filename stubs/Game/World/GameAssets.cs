@@ -339,14 +339,23 @@ public static class GameAssets
         return e;
     }
 
-    /// <summary>The small barnacle: its sounds, and the tongue interface with one tongue (a root and its mesh).</summary>
+    /// <summary>The small barnacle: its sounds, and the tongue interface with one tongue (a root and its mesh). The mesh
+    /// runs along z from the root, 0 to 1, stretched to the tip; its box is what a blow lands on, a damageable part that a
+    /// charged blow cuts.</summary>
     static void Barnacle()
     {
         DEN_Barnacle b = Entity<DEN_Barnacle>("Denizen_Barnacle_Small");
         b.clipHandler = b.gameObject.AddComponent<UT_AudioClipHandler>();
         Barnacle_Tongue_Interface_Module_Basic tongues = Child(b.gameObject, "Tongue_Interface").AddComponent<Barnacle_Tongue_Interface_Module_Basic>();
         GameObject tongue = Child(tongues.gameObject, "Tongue");
-        Child(tongue, "Tongue_Mesh").AddComponent<MeshRenderer>().sharedMaterial = Mat("Tongue");
+        GameObject mesh = Child(tongue, "Tongue_Mesh");
+        mesh.AddComponent<MeshRenderer>().sharedMaterial = Mat("Tongue");
+        BoxCollider box = mesh.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0f, 0.5f);
+        box.size = new Vector3(0.2f, 0.2f, 1f);
+        UT_Damage hurt = mesh.AddComponent<UT_Damage>();
+        hurt.health = hurt.maxHealth = 3f;
+        mesh.AddComponent<ObjectTagger>().tags.Add("Damageable");
         tongues.tongues.Add(new Barnacle_Tongue_Interface_Module_Basic.Tongue { tongue = tongue.transform });
         b.tongueInterface = tongues;
     }
