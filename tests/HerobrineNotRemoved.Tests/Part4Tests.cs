@@ -345,6 +345,33 @@ public class Part4Tests
     }
 
     [Fact]
+    public void AChargedSwingAtTheKingsTongueWhileItHoldsCutsItLoose()
+    {
+        StartAs("derek");
+        ENT_Player pl = ENT_Player.playerObject;
+        // the iron pickaxe in the right hand, and a plain swing with it at the floor first, as after mining
+        string pick = MinerPickaxe.TierByMcId("iron_pickaxe").obj.itemData.prefabName;
+        Game.Type("key Alpha" + (Enumerable.Range(0, 9).First(i => MinerInv.Slots[i].Count > 0 && MinerInv.Slots[i][0].prefabName == pick) + 1));
+        pl.camRoot.transform.localRotation = Quaternion.Euler(80f, 0f, 0f);
+        string log = Game.Run(2) + Game.Type("key Mouse1") + Game.Run(2) + Game.Type("hnr-king");
+        try
+        {
+            Assert.Contains("[pickaxe] no bite: swing was not fully charged", log);
+            for (int i = 0; i < 900 && !log.Contains("[king] his tongue has the climber"); i++) log += Game.Run(1);
+            Assert.Contains("[king] his tongue has the climber", log);
+            // charged, then swung looking at the tongue a metre up from her
+            Game.Type("hold Mouse1");
+            Game.Run(35);
+            Transform tongue = YellowKing.Current.GetComponentsInChildren<Transform>().Single(t => t.name == "Tongue_Mesh");
+            Vector3 to = Vector3.MoveTowards(tongue.TransformPoint(Vector3.forward), tongue.position, 1f) - pl.cam.transform.position;
+            pl.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
+            pl.camRoot.transform.localRotation = Quaternion.Euler(Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+            Assert.Contains("[king] his tongue is cut loose", Game.Type("release Mouse1"));
+        }
+        finally { Game.Type("release Mouse1"); YellowKing.Vanish(); }
+    }
+
+    [Fact]
     public void TheKingsAttentionBuildsOnD3rLord3OverMinutes()
     {
         StartAs("derek");
