@@ -138,11 +138,14 @@ public class Part4Tests
         Assert.True(KingAudience.Running);
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "The King's Court");
         Assert.InRange(ENT_Player.playerObject.transform.position.z - z, 11990f, 12010f);
-        Plugin.Instance.StartCoroutine(KingAudience.Seen());
-        log = Game.Run(200);
+        log = Game.Run(200);                     // he is in her view: his watch sees her
         Assert.Contains("[king] the audience is over", log);
         Assert.True(Achievements.Has("audience"));
         Assert.Equal("Main-Menu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Game.Run(60);
+        Assert.True(HNRMenu.TitleUp);
+        Game.Type("key Escape");                 // the title it ends on, closed, for the tests after
+        Game.Run(60);
     }
 
     [Fact]
