@@ -524,10 +524,17 @@ public class ENT_Player : GameEntity
         Vector2 look = InputManager.GetLookVector();
         if (look == Vector2.zero) return;
         transform.Rotate(0f, look.x, 0f);
+        Pitch(-look.y);
+    }
+
+    /// <summary>Turns the view's pitch (down positive) by the given degrees, short of straight up or down.</summary>
+    void Pitch(float by)
+    {
+        if (cam == null) return;
         Transform pitchOf = camRoot != null && camRoot != gameObject ? camRoot.transform : cam.transform;
         Vector3 e = pitchOf.localEulerAngles;
         float pitch = e.x > 180f ? e.x - 360f : e.x;
-        pitchOf.localEulerAngles = new Vector3(Mathf.Clamp(pitch - look.y, -89f, 89f), 0f, 0f);
+        pitchOf.localEulerAngles = new Vector3(Mathf.Clamp(pitch + by, -89f, 89f), 0f, 0f);
     }
 
     void Movement(float dt)
@@ -580,6 +587,7 @@ public class ENT_Player : GameEntity
         if (rotationVelocity != Vector3.zero)
         {
             transform.Rotate(0f, rotationVelocity.y * dt, 0f);
+            Pitch(rotationVelocity.x * dt);
             rotationVelocity = Vector3.MoveTowards(rotationVelocity, Vector3.zero, dt * 60f);
         }
     }
