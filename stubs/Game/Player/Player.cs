@@ -447,6 +447,8 @@ public class ENT_Player : GameEntity
         // The hand sprites are drawn with the sprite material, as every sprite renderer is.
         var sprite = model.AddComponent<SpriteRenderer>();
         sprite.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+        // the hand's blank palm, the picture a hand cosmetic covers, as the held items' palms are
+        sprite.sprite = GameAssets.PlainSprite("Hand");
         return new Hand
         {
             id = id,
