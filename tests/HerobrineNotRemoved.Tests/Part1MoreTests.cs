@@ -209,6 +209,17 @@ public class Part1MoreTests
         Assert.NotEqual(bare, CuprumOxide.Skin.GetPixel(0, 0));
         Assert.Equal(CuprumOxide.Skin.GetPixel(0, 0), hand.GetPixel(0, 0));
         Assert.All(Enumerable.Range(0, 3), j => Assert.NotNull(CuprumOxide.Shard(7, j)));   // a lost heart breaks in three
+        GameObject wall = ToolsTests.WallAhead();
+        try
+        {
+            EngineHost.PressKey(KeyCode.Mouse1);     // his copper hoe, swung charged: bitten into the wall
+            Game.Run(60);
+            EngineHost.ReleaseKey(KeyCode.Mouse1);
+            Assert.Contains("[pickaxe] hoe_copper bit into ToolsTests_Wall", Game.Run(2));
+            // the hand gripping it draws his own hand, as green
+            Assert.Same(hand, Object.FindObjectsOfType<PickaxeGripHand>().Single().GetComponentInChildren<SpriteRenderer>().sprite.texture);
+        }
+        finally { Object.Destroy(wall); }
     }
 
     [Fact]
