@@ -336,8 +336,9 @@ namespace HerobrineNotRemoved {
         }
 
         internal static void Vanish() {
+            // At once, so his OnDestroy still finds him Current and clears the shared statics.
             if (Current != null) {
-                Destroy(Current.gameObject);
+                DestroyImmediate(Current.gameObject);
             }
             Current = null;
         }
