@@ -354,6 +354,27 @@ public class Part4Tests
     }
 
     [Fact]
+    public void TheKingsPullTurnsAStandingClimbersLookUpToHimAndHeComesOnScreen()
+    {
+        StartAs("derek");
+        // standing still, looking ahead; he floats over her head, and a whole pulse of his pull turns her look up
+        string log = Game.Type("hnr-king") + Game.Run(180);
+        try
+        {
+            Assert.Contains("[king] he is here", log);
+            Vector3 look = ENT_Player.playerObject.cam.transform.forward;
+            Assert.True(look.y > 0.9f, look.ToString());
+            Assert.True(YellowKing.OnScreen);
+            Assert.True(YellowKing.Pressure > 0f);
+            // sent away while he is seen, he leaves neither his gaze nor his pressure to the next king
+            Assert.Contains("He is gone", Game.Type("hnr-king"));
+            Assert.False(YellowKing.OnScreen);
+            Assert.Equal(0f, YellowKing.Pressure);
+        }
+        finally { YellowKing.Vanish(); }
+    }
+
+    [Fact]
     public void TheKingsTongueHoldsACaughtClimberAndTiresWithoutTakingHer()
     {
         StartAs("derek");
