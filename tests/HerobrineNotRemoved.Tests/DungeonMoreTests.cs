@@ -231,6 +231,10 @@ public class DungeonMoreTests
             var back = (DungeonFurnace)((IDictionary)F(w, "furnaces"))[f.cell];
             Assert.Equal("iron_ingot", MCItems.IdOf(back.slots[DungeonFurnace.Result].Single()));
             Assert.Empty(back.slots[DungeonFurnace.Input]);
+            // Taken down again, so that the tests after it find steve's island as it was (a stone left floating there
+            // stood in the way of a run on a floor beside it).
+            Call(w, "Unraise", c);
+            Call(w, "Unraise", f.cell);
         }
         finally { EngineHost.MoveMouse(Vector2.zero); Game.Run(1); Dungeon.World?.Out(false); }
     }
