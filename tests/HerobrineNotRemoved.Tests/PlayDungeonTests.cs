@@ -118,8 +118,13 @@ public class PlayDungeonTests
             string said = Game.Type("key Q");
             for (int i = 0; i < 10 && !said.Contains("[archie] a book rises"); i++) said += Game.Run(30);
             Assert.Contains("[archie] a book rises as his altar, in the dungeon", said);
+            // The book flew as far as chance threw it, his head level; the pick, thrown as he looks down at the
+            // risen book, falls about a block shorter, at times short of the ring: he steps to 2 blocks from the book.
+            Vector3 ground = (Vector3)F(F(w, "tome"), "ground");
+            Traverse.Create(w).Field("pos").SetValue(ground + (Pos(w) - ground).normalized * 2f);
+            Game.Run(60);
             Item pick = InHand(MCItems.Create("iron_pickaxe", 1));
-            AimAt(w, (Vector3)F(F(w, "tome"), "ground") + Vector3.up * 0.9f);
+            AimAt(w, ground + Vector3.up * 0.9f);
             Game.Run(1);
             Game.Type("key Q");
             said = Game.Run(300);
