@@ -179,7 +179,15 @@ public class PlayDungeonTests
         DungeonWorld w = OnAFloor("steve", "quarry");
         try
         {
+            // The view turned so that W runs out from the island, along the floor's farther axis from its middle: the
+            // island's columns all lie within 8 blocks of its middle, none within 3 of the floor's, so none lie ahead.
+            Vector3 p = Pos(w);
+            float yaw = Mathf.Abs(p.x) > Mathf.Abs(p.z) ? Mathf.Sign(p.x) * 90f : p.z > 0 ? 0f : 180f;
+            foreach (var f in new[] { "viewYaw", "viewShown" }) Traverse.Create(w).Field(f).SetValue(yaw);
+            Game.Run(1);
+            // Hunting him from the start, as it does once it notices him, it comes at him and never strolls off ahead.
             object zombie = Summon(w, "zombie", -9);
+            Traverse.Create(zombie).Field("huntsPlayer").SetValue(true);
             InHand(MCItems.Create("iron_spear", 1));
             EngineHost.PressKey(KeyCode.LeftControl);
             EngineHost.PressKey(KeyCode.W);
@@ -190,6 +198,7 @@ public class PlayDungeonTests
         finally
         {
             foreach (var k in new[] { KeyCode.Mouse1, KeyCode.W, KeyCode.LeftControl }) EngineHost.ReleaseKey(k);
+            foreach (var f in new[] { "viewYaw", "viewShown" }) Traverse.Create(w).Field(f).SetValue(0f);
             EngineHost.MoveMouse(Vector2.zero);
             Game.Run(1);
             w.Out(false);
