@@ -86,13 +86,19 @@ public class PlayDungeonTests
         DungeonWorld w = OnAFloor("steve", "nether");
         try
         {
-            // Gold worn keeps it calm.
+            // The nether's own lava may lie by the floor; gold worn keeps the piglin calm.
+            Call(w, "ClearFluids", false);
             MinerInv.Insert(MCItems.Create("golden_boots", 1), 36, false);
-            object piglin = Summon(w, "piglin", 3);
             int had = MinerInv.Slots.Sum(s => s.Count);
             InHand(MCItems.Create("gold_ingot", 1));
-            AimAt(w, (Vector3)F(piglin, "p"));
+            AimAt(w, Pos(w) + Step(w) * 3 + Vector3.down * 0.5f);
             Game.Type("key Q");
+            Game.Run(60);
+            // The piglin is summoned a block short of where the gold fell.
+            Vector3 gold = (Vector3)F(((IList)F(w, "loose"))[0], "p");
+            AimAt(w, Vector3.MoveTowards(gold, Pos(w), 1f) + Vector3.down * 0.5f);
+            Assert.Contains("Summoned new", Game.Type("hnr-summon piglin"));
+            object piglin = ((IList)F(w, "mobs"))[((IList)F(w, "mobs")).Count - 1];
             for (int i = 0; i < 10 && F(piglin, "admiring") == null; i++) Game.Run(30);
             Assert.NotNull(F(piglin, "admiring"));
             Assert.Empty((IList)F(w, "loose"));
