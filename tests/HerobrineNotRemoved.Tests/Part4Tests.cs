@@ -318,6 +318,26 @@ public class Part4Tests
     }
 
     [Fact]
+    public void TheMotherTurnsTheEyesOfAClimberWhoComesLookingUpToHerAsSheSpeaks()
+    {
+        Part1DungeonTests.OwnRun("steve");
+        Assert.Contains("[mother] armed", Game.Type("hnr-mother") + Game.Run(90));
+        ENT_Player pl = ENT_Player.playerObject;
+        pl.transform.rotation = Quaternion.identity;
+        pl.camRoot.transform.localRotation = Quaternion.Euler(-30f, 0f, 0f);
+        string log = Game.Type("hold W");
+        for (int i = 0; i < 600 && !log.Contains("[mother] she speaks to steve"); i++) log += Game.Run(1);
+        Game.Type("release W");
+        Assert.Contains("[mother] the climber came to her", log);
+        // carried to her trade spot, then held looking 6 m over her while her first line plays
+        Game.Run(240);
+        Vector3 to = UnityEngine.Object.FindObjectOfType<DEN_Mother>().transform.position + Vector3.up * 6f - pl.cam.transform.position;
+        Assert.InRange(Vector3.Angle(pl.cam.transform.forward, to), 0f, 2f);
+        for (int i = 0; i < 3000 && !log.Contains("[mother] the scene is over"); i++) log += Game.Run(1);
+        Assert.Contains("[mother] the scene is over", log);
+    }
+
+    [Fact]
     public void TheMassTurnsToSculkInAModRun()
     {
         StartAs("steve");

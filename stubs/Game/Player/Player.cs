@@ -349,6 +349,7 @@ public class ENT_Player : GameEntity
     bool camLocked;
     bool paused;
     bool isGrounded = true;
+    /// <summary>The view's pitch (down positive), held on camTransform.</summary>
     float camY;
     float curBreathAmount;
     float footstepTime;
@@ -407,8 +408,7 @@ public class ENT_Player : GameEntity
         }
         if (camRoot == null) camRoot = cam.transform.parent != null ? cam.transform.parent.gameObject : cam.gameObject;
         if (mainCamTarget == null) mainCamTarget = camRoot.transform;
-        camTransform = cam.transform;
-        camY = camTransform.localPosition.y;
+        camTransform = camRoot != gameObject ? camRoot.transform : cam.transform;
         if (hands == null || hands.Length == 0)
             hands = new[] { MakeHand(0, "Hand-Left", "Throw-L"), MakeHand(1, "Hand-Right", "Throw-R") };
         foreach (Hand h in hands) h.player = this;
@@ -532,11 +532,10 @@ public class ENT_Player : GameEntity
     /// <summary>Turns the view's pitch (down positive) by the given degrees, short of straight up or down.</summary>
     void Pitch(float by)
     {
-        if (cam == null) return;
-        Transform pitchOf = camRoot != null && camRoot != gameObject ? camRoot.transform : cam.transform;
-        Vector3 e = pitchOf.localEulerAngles;
-        float pitch = e.x > 180f ? e.x - 360f : e.x;
-        pitchOf.localEulerAngles = new Vector3(Mathf.Clamp(pitch + by, -89f, 89f), 0f, 0f);
+        if (camTransform == null) return;
+        Vector3 e = camTransform.localEulerAngles;
+        camY = Mathf.Clamp((e.x > 180f ? e.x - 360f : e.x) + by, -89f, 89f);
+        camTransform.localEulerAngles = new Vector3(camY, 0f, 0f);
     }
 
     void Movement(float dt)
