@@ -39,10 +39,12 @@ public class AssetsTests
             // summoned where the climber looks; it walks until he watches it, then stands frozen
             Game.Type("mouse 960 540");
             Assert.Contains("Summoned new End Pillar", Game.Type("hnr-summon end_pillar"));
+            // A mine with a pale garden may have a creaking of its heart's by now: the leg is the summoned one's.
+            Transform[] before = Object.FindObjectsOfType<Transform>(true);
             Assert.Contains("Summoned new Creaking", Game.Type("hnr-summon creaking"));
             Transform[] all = Object.FindObjectsOfType<Transform>(true);
             Assert.Contains(all, t => t.name == "torso" && t.parent?.parent?.name == "Mob_end_pillar");
-            Transform leg = all.First(t => t.name == "right_leg" && t.parent?.parent?.name == "Mob_creaking");
+            Transform leg = all.Except(before).First(t => t.name == "right_leg" && t.parent?.parent?.name == "Mob_creaking");
             float swing = 0f;
             for (int i = 0; i < 60; i++)
             {
