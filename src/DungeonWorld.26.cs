@@ -102,7 +102,7 @@ namespace HerobrineNotRemoved
 				if(l.fly<0&&!l.held&&Loved(IdOf(l.item))&&(l.p-m.p).sqrMagnitude<64f&&Sees(m,l.p+Vector3.up*0.25f)){m.wantsItem=l;Drop(m);break;}
 			if(m.wantsItem!=null)
 			{
-				if((m.wantsItem.p-m.p).sqrMagnitude<1.5f)TakeUp(m,m.wantsItem);else MoveTo(m,m.wantsItem.p,1f);
+				if((m.wantsItem.p-m.p).sqrMagnitude<1.5f)TakeUp(m,m.wantsItem);else{MoveTo(m,m.wantsItem.p,1f);if(m.path==null)m.wanted=m.wantsItem.p;}
 				return;
 			}
 			if(m.anger<=0&&m.huntsPlayer&&WearsGold())Drop(m);

@@ -94,9 +94,13 @@ public class PlayDungeonTests
             AimAt(w, Pos(w) + Step(w) * 3 + Vector3.down * 0.5f);
             Game.Type("key Q");
             Game.Run(60);
-            // The piglin is summoned a block short of where the gold fell.
-            Vector3 gold = (Vector3)F(((IList)F(w, "loose"))[0], "p");
-            AimAt(w, Vector3.MoveTowards(gold, Pos(w), 1f) + Vector3.down * 0.5f);
+            // The gold is laid still 2 blocks off by the far edge of its cell, seen from the piglin summoned 4 blocks off
+            // it to the side: the piglin's path ends in the cell beside the gold's, out of its reach.
+            Vector3 at = Pos(w) + Step(w) * 2, side = Vector3.Cross(Step(w), Vector3.up);
+            Traverse gold = Traverse.Create(((IList)F(w, "loose"))[0]);
+            gold.Field("p").SetValue(at - side * 0.4f);
+            gold.Field("v").SetValue(Vector3.zero);
+            AimAt(w, at + side * 4 + Vector3.down * 0.5f);
             Assert.Contains("Summoned new", Game.Type("hnr-summon piglin"));
             object piglin = ((IList)F(w, "mobs"))[((IList)F(w, "mobs")).Count - 1];
             for (int i = 0; i < 10 && F(piglin, "admiring") == null; i++) Game.Run(30);
