@@ -335,15 +335,25 @@ public class Part4Tests
         StartAs("derek");
         ENT_Player pl = ENT_Player.playerObject;
         Vector3 at = pl.transform.position;
-        // he floats above and ahead of her and pulls her up toward him each frame, before his tongue's first lash
-        string log = Game.Type("hnr-king") + Game.Run(150);
+        // he floats above and ahead of her and pulls her up toward him each frame; his tongue's first lash (3 to 5 s
+        // after he comes, at random) is held off past the walk back, as a tongue that has her stops her walk
+        string log = Game.Type("hnr-king");
         try
         {
+            HarmonyLib.Traverse.Create(YellowKing.Current).Field("nextLash").SetValue(Time.time + 60f);
+            log += Game.Run(150);
             Assert.Contains("[king] he is here", log);
             Assert.DoesNotContain("[hnr] death screen", log);
             Assert.False(pl.dead);
             Assert.True(Vector3.Distance(pl.transform.position, at) > 0.5f, at + " -> " + pl.transform.position);
-            // walking back over a whole pulse of his pull takes her back: she stands between its peaks, and her walk steers
+            // walking back over a whole pulse of his pull, from a low of it to the next, takes her back: she stands between
+            // its peaks, and her walk steers
+            float was = YellowKing.GripPulse;
+            for (int i = 0; i < 180 && !(YellowKing.GripPulse > was && YellowKing.GripPulse < 0.05f); i++)
+            {
+                was = YellowKing.GripPulse;
+                Game.Run(1);
+            }
             at = pl.transform.position;
             Game.Type("hold S");
             Game.Run(150);
