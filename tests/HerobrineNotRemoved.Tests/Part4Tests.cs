@@ -387,8 +387,9 @@ public class Part4Tests
     public void TheKingsPullTurnsAStandingClimbersLookUpToHimAndHeComesOnScreen()
     {
         StartAs("derek");
-        // standing still, looking ahead; he floats over her head, and a whole pulse of his pull turns her look up
-        string log = Game.Type("hnr-king") + Game.Run(180);
+        // standing still, looking ahead; he floats over her head, and the pulses of his pull (one every 2.4 s) turn her
+        // look up to him, reached in 6 to 7.5 s
+        string log = Game.Type("hnr-king") + Game.Run(540);
         try
         {
             Assert.Contains("[king] he is here", log);
@@ -402,6 +403,36 @@ public class Part4Tests
             Assert.Equal(0f, YellowKing.Pressure);
         }
         finally { YellowKing.Vanish(); }
+    }
+
+    [Fact]
+    public void TheKingsPullKeepsTheLookOfAClimberWalkingBackOnHim()
+    {
+        StartAs("derek");
+        ENT_Player pl = ENT_Player.playerObject;
+        // out on the floor, she walks back from him as he comes; his tongue is held off, and each pulse of his pull
+        // turns her look up to him and settles it there: once up, never down past level while he is over her
+        Game.Type("hold W");
+        Game.Run(300);
+        Game.Type("release W");
+        string log = Game.Type("hnr-king");
+        try
+        {
+            HarmonyLib.Traverse.Create(YellowKing.Current).Field("nextLash").SetValue(Time.time + 60f);
+            Game.Type("hold S");
+            float low = 1f;
+            bool up = false;
+            for (int i = 0; i < 420; i++)
+            {
+                log += Game.Run(1);
+                up |= pl.cam.transform.forward.y > 0.3f;
+                if (up) low = Mathf.Min(low, pl.cam.transform.forward.y);
+            }
+            Game.Type("release S");
+            Assert.Contains("[king] he is here", log);
+            Assert.True(low > 0f, "her look went down to " + low);
+        }
+        finally { Game.Type("release S"); YellowKing.Vanish(); }
     }
 
     [Fact]

@@ -589,7 +589,8 @@ public class ENT_Player : GameEntity
         {
             transform.Rotate(0f, rotationVelocity.y * dt, 0f);
             Pitch(rotationVelocity.x * dt);
-            rotationVelocity = Vector3.MoveTowards(rotationVelocity, Vector3.zero, dt * 60f);
+            // the turn's speed dies away in proportion to itself, under a tenth of it left after a quarter second
+            rotationVelocity = rotationVelocity.sqrMagnitude < 0.0001f ? Vector3.zero : rotationVelocity * Mathf.Exp(-10f * dt);
         }
     }
 
