@@ -642,6 +642,8 @@ public class Part5Tests
     {
         StartAs("witheromeo");
         WitheromeoStances.Take(WStance.Jaws);
+        // no stance is picked mid-chew, and a swallow just before (the beam's test) is chewed for 1.05 s
+        Game.Run(70);
         KeyCode k = HNRSettings.AbilityKey;
         EngineHost.PressKey(k);
         Game.Run(2);
