@@ -428,7 +428,6 @@ public class Part4Tests
                 up |= pl.cam.transform.forward.y > 0.3f;
                 if (up) low = Mathf.Min(low, pl.cam.transform.forward.y);
             }
-            Game.Type("release S");
             Assert.Contains("[king] he is here", log);
             Assert.True(low > 0f, "her look went down to " + low);
         }

@@ -102,7 +102,8 @@ public class PlayDungeonTests
             gold.Field("v").SetValue(Vector3.zero);
             AimAt(w, at + side * 4 + Vector3.down * 0.5f);
             Assert.Contains("Summoned new", Game.Type("hnr-summon piglin"));
-            object piglin = ((IList)F(w, "mobs"))[((IList)F(w, "mobs")).Count - 1];
+            IList mobs = (IList)F(w, "mobs");
+            object piglin = mobs[mobs.Count - 1];
             for (int i = 0; i < 10 && F(piglin, "admiring") == null; i++) Game.Run(30);
             Assert.NotNull(F(piglin, "admiring"));
             Assert.Empty((IList)F(w, "loose"));
