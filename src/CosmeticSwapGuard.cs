@@ -21,6 +21,11 @@ internal static class CosmeticSwapGuard
     /// Materials put back by a return during this round; the sweep never destroys these.
     /// </summary>
     private static readonly HashSet<Material> worn = new();
+    /// <summary>
+    /// Copies whose hand was handed to the game's return during this round; each copy hands
+    /// a return to the game at most once.
+    /// </summary>
+    private static readonly HashSet<Material> handed = new();
 
     // Before the game's swap each hand's material is noted; after it, a hand that now
     // holds a different material has that material listed as a copy.
@@ -81,12 +86,13 @@ internal static class CosmeticSwapGuard
                 if (hand == null || hand.transform == null) return false;
 
                 var now = hand.sharedMaterial;
-                // Removing here means each copy hands a return to the game at most once.
-                if (now != null && copies.Remove(now))
+                // The copy stays listed so the sweep can still destroy it once it is unworn.
+                if (now != null && copies.Contains(now) && handed.Add(now))
                 {
                     // The game's own return handles this hand; the material it puts
-                    // back is kept as worn.
+                    // back is kept as worn, or the copy itself when it puts none back.
                     if (Mat.GetValue(__instance) is Material kept && kept != null) worn.Add(kept);
+                    else worn.Add(now);
                     // The game's return then runs for this hand.
                     return true;
                 }
@@ -119,9 +125,10 @@ internal static class CosmeticSwapGuard
             // sprites are back.
             foreach (var m in copies)
                 if (m != null && !worn.Contains(m)) UnityEngine.Object.Destroy(m);
-            // Both sets start empty for the next round of swaps.
+            // The sets start empty for the next round of swaps.
             copies.Clear();
             worn.Clear();
+            handed.Clear();
         }
     }
 }

@@ -113,4 +113,23 @@ public class GameStandInTests
         hammer.RemoveHandItem();
         Assert.NotSame(worn, palm.sprite);
     }
+
+    [Fact]
+    public void AHandsMaterialCopyIsDestroyedOnceItsOwnMaterialIsBack()
+    {
+        Game.Boot();
+        var skin = ScriptableObject.CreateInstance<Cosmetic_HandItem>();
+        skin.cosmeticData.swapSprites.Add(new Cosmetic_HandItem.SwapSprite { spriteName = "Hand", replacementSprites = { GameAssets.PlainSprite("Hand") } });
+        SpriteRenderer palm = new GameObject("Hand").AddComponent<SpriteRenderer>();
+        palm.sprite = GameAssets.PlainSprite("Hand");
+        Material own = palm.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+        skin.SpriteSwap(palm.gameObject, null);
+        Material copy = palm.sharedMaterial;
+        Assert.NotSame(own, copy);
+        skin.ReturnSprites();
+        Game.Run(1);
+        Assert.Same(own, palm.sharedMaterial);
+        Assert.True(copy == null);
+        UnityEngine.Object.Destroy(palm.gameObject);
+    }
 }
