@@ -500,7 +500,7 @@ namespace HerobrineNotRemoved
                 }
                 // Pooled: a rebuild turns spare lights off rather than
                 // destroying them.
-                if (i >= glows.Count)
+                if (i >= glows.Count || glows[i] == null)
                 {
                     var go = new GameObject("Glow") { layer = layer };
                     go.transform.SetParent(stage, false);
@@ -508,7 +508,7 @@ namespace HerobrineNotRemoved
                     light.type = LightType.Point;
                     light.shadows = LightShadows.None;
                     light.cullingMask = 1 << layer;
-                    glows.Add(light);
+                    if (i >= glows.Count) { glows.Add(light); } else { glows[i] = light; }
                 }
                 var l = glows[i];
                 l.enabled = true;
