@@ -78,7 +78,7 @@ namespace HerobrineNotRemoved
             {
                 Pulled p = pulled[i];
                 Loose l = p.l;
-                if (!loose.Contains(l) || l.t == null) { pulled.RemoveAt(i); continue; }
+                if (!loose.Contains(l) || l.t == null) { l.held = false; pulled.RemoveAt(i); continue; }
                 p.t += dt;
                 // 0 to 0.5 s: glyphs stream to the landing spot; at 0.5 s it reappears and grows
                 // over 0.3 s; at 1.25 s it settles.
