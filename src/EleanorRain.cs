@@ -397,7 +397,7 @@ namespace HerobrineNotRemoved
                     float dist = Mathf.Sqrt(cx * cx + cz * cz);
 
                     float a = dist / (Radius * B);
-                    float alpha = 1f - a * a;
+                    float alpha = Mathf.Max(0f, 1f - a * a);
                     // A falloff that reaches zero at the edge. Example: at half the radius, (1 −
                     // 0.25)² × 0.7 × level ≈ 0.39 × level.
                     alpha *= alpha * Density * level;

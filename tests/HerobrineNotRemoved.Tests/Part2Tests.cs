@@ -219,6 +219,22 @@ public class Part2Tests
     }
 
     [Fact]
+    public void EleanorsRainStreaksFallOnlyWithinTheirRadius()
+    {
+        StartAs("eleanor");
+        Game.Type("hnr-weather rain");
+        Game.Run(120);
+        Mesh streaks = Object.FindObjectOfType<EleanorRain>().transform.Find("Streaks").GetComponent<MeshFilter>().sharedMesh;
+        Vector3[] v = streaks.vertices;
+        Vector3 eye = streaks.bounds.center;
+        Assert.NotEmpty(v);
+        // each streak's middle, between its first two corners, stands within 10 blocks of the eye
+        for (int k = 0; k < v.Length; k += 4)
+            Assert.True(Vector2.Distance(new Vector2((v[k].x + v[k + 1].x) / 2f, (v[k].z + v[k + 1].z) / 2f), new Vector2(eye.x, eye.z)) <= 10f * 1.25f);
+        Game.Type("hnr-weather end");
+    }
+
+    [Fact]
     public void HerRadioSongFoundAfterHnrRadioIsHeardToTheEndAndBreaksTheRadio()
     {
         ENT_Player pl = StartAs("eleanor");
