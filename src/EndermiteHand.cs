@@ -287,6 +287,11 @@ public class EndermiteHand : MonoBehaviour
         hitB = null;
       }
     }
+    else if (hitB != null)
+    {
+      Endermite.Call(hitB, "OnBlinkEnd");
+      hitB = null;
+    }
     Physics.queriesHitBackfaces = bf;
   }
 
