@@ -96,15 +96,15 @@ namespace HerobrineNotRemoved
                     buffs.Add(new BuffContainer.Buff { id = b.id, maxAmount = b.maxAmount * BarShare });
                 }
                 eatenHand.useBuff = true;
-                // This buff replaces the doubled one set up above. The loseRate is twice the
+                // This buff replaces the doubled one set up above. The loseRate is half the
                 // bar's; the log line below reads its duration as 1/loseRate, so a rate of 0.01
-                // gives 100 s here and 200 s for the bar.
+                // gives 100 s for the bar and 200 s here.
                 eatenHand.buff = new BuffContainer
                 {
                     id = "golden_beans",
                     desc = "",
                     buffs = buffs,
-                    loseRate = barBuff.loseRate * 2f,
+                    loseRate = barBuff.loseRate / 2f,
                     loseOverTime = barBuff.loseOverTime,
                     loseRateEffectedByPerks = barBuff.loseRateEffectedByPerks
                 };
