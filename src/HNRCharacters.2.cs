@@ -244,20 +244,23 @@ namespace HerobrineNotRemoved {
         private static void MoveIslandsOut() {
             // Nothing to move means no rewrite of hnr.json.
             if (save.hubs.Count == 0) return;
+            int n = save.hubs.Count;
             bool all = true;
-            foreach (var kv in save.hubs) {
+            foreach (var kv in save.hubs.ToList()) {
                 if (kv.Value == null) continue;
-                all &= WriteNow(IslandPath(kv.Key), JsonConvert.SerializeObject(kv.Value));
+                bool ok = WriteNow(IslandPath(kv.Key), JsonConvert.SerializeObject(kv.Value));
+                all &= ok;
                 // Drops any cached island so HubOf rereads the file just written.
-                islands.Remove(kv.Key);
+                if (ok) { save.hubs.Remove(kv.Key); islands.Remove(kv.Key); }
+                else islands[kv.Key] = kv.Value;
             }
-            // If any island failed to write, hubs stays in hnr.json so no island is lost; the move
-            // is retried on the next load.
+            // Islands that failed to write stay in hnr.json so no island is lost; the move is
+            // retried on the next load.
             if (!all) {
                 Plugin.Log.LogWarning("[hnr] the islands could not all be moved out of hnr.json: kept there for now");
+                WriteNow(SavePath, JsonConvert.SerializeObject(save, Formatting.Indented));
                 return;
             }
-            int n = save.hubs.Count;
             save.hubs.Clear();
             // Written at once, not queued, so hnr.json without hubs is only on disk after every
             // island file exists.
@@ -386,10 +389,10 @@ namespace HerobrineNotRemoved {
                 if (save.unlocked == null) save.unlocked = new List<string>();
                 if (save.achievements == null) save.achievements = new List<string>();
                 if (save.enderChest == null) save.enderChest = new List<string>();
-                WriteNow(SavePath, JsonConvert.SerializeObject(save, Formatting.Indented));
-                // The old save is deleted only once the new one reads back, so a failed write
-                // never loses progress.
-                if (Read(SavePath) == null) {
+                bool wrote = WriteNow(SavePath, JsonConvert.SerializeObject(save, Formatting.Indented));
+                // The old save is deleted only once the new one is written and reads back, so a
+                // failed write never loses progress.
+                if (!wrote || Read(SavePath) == null) {
                     Plugin.Log.LogWarning("[hnr] the moved save could not be read back: the old one kept");
                     return;
                 }
@@ -454,6 +457,7 @@ namespace HerobrineNotRemoved {
                                  chests = new List<string>(h.chests), signs = new List<string>(h.signs),
                                  fires = new List<string>(h.fires), leftAt = h.leftAt };
             WriteSoon(IslandPath(who), () => JsonConvert.SerializeObject(copy));
+            if (Data.hubs.ContainsKey(who)) Write();
         }
         private static readonly Dictionary<string, Texture2D> skins = new Dictionary<string, Texture2D>();
         private static readonly Dictionary<string, string> models = new Dictionary<string, string>();
