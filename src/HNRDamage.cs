@@ -48,9 +48,11 @@ internal sealed class Overlaps
     internal int Box(BoxCollider zone, int mask)
     {
         var t = zone.transform;
+        Vector3 s = t.lossyScale;
+        Vector3 half = Vector3.Scale(zone.size, new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z))) / 2f;
         while (true)
         {
-            int n = Physics.OverlapBoxNonAlloc(t.position, zone.size / 2f, hits, t.rotation, mask);
+            int n = Physics.OverlapBoxNonAlloc(t.position, half, hits, t.rotation, mask);
             // A count equal to the buffer length may mean hits were cut off, so the buffer doubles
             // and the test runs again; a count below the length is complete.
             if (n < hits.Length) return n;
