@@ -1496,8 +1496,8 @@ namespace HerobrineNotRemoved
             // The title's art rolls up first, then the lines.
             float aspect = title != null ? (float)title.height / title.width : .31f;
             // The crawl runs from below the screen, through the title art and a 40 gap, and 12 per
-            // line.
-            float total = H + 50 + 256 * aspect + 40 + legend.Count * 12;
+            // line, and 20 more past the top.
+            float total = H + 50 + 256 * aspect + 40 + legend.Count * 12 + 20;
             if (e.type == EventType.ScrollWheel)
             { legendTarget = Mathf.Clamp(legendTarget + e.delta.y * 12f, 0, total); e.Use(); }
             if (e.type == EventType.Repaint)
@@ -1509,13 +1509,14 @@ namespace HerobrineNotRemoved
                 // Crawls at 10 pixels a second, 50 with space held and 150 with shift as well.
                 legendTarget = Mathf.Min(total, legendTarget + dt * 20f * .5f * (fast ? 15 : held ? 5 : 1));
                 legendScroll = Mathf.Lerp(legendScroll, legendTarget, 1 - Mathf.Exp(-10f * dt));
+                if (Mathf.Abs(legendScroll - legendTarget) < .05f) legendScroll = legendTarget;
             }
 
             float scrollY = H + 50 - (legendScroll);
             float endY = scrollY + 256 * aspect + 40;
             // Finishes once the last line is 20 pixels above the top; legendDone stops GoTo being
             // called again.
-            if (endY + legend.Count * 12 < -20 && !legendDone)
+            if (legendScroll >= total && !legendDone)
             {
                 // Everything scrolled by: back to the title.
                 legendDone = true;
