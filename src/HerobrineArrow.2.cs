@@ -227,6 +227,7 @@ namespace HerobrineNotRemoved
                 if (shooter != null) shooter.ArrowLanded();
             }
             HerobrineFX.PlayNear(HerobrineFX.BowHit, at, 1f, 4f, 1.2f / (Random.value * 0.2f + 0.9f));
+            stuckAt = Time.time;
             Destroy(gameObject);
         }
     }
