@@ -177,6 +177,7 @@ namespace HerobrineNotRemoved
             }
             // The sound and the removal happen even when the player is already dead.
             HerobrineFX.PlayNear(HerobrineFX.BowHit, at, 1f, 4f, 1.2f / (UnityEngine.Random.value * 0.2f + 0.9f));
+            stuckAt = Time.time; // stops further ticks before the deferred destroy
             UnityEngine.Object.Destroy(gameObject);
         }
     }

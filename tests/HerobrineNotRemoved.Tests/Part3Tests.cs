@@ -267,6 +267,22 @@ public class Part3Tests
     }
 
     [Fact]
+    public void AnArrowReachingTheClimberInALongFrameStrikesHimOnce()
+    {
+        RunAs("steve");
+        Assert.True(HerobrineBow.Load());
+        Vector3 body = ENT_Player.playerObject.cCon.bounds.center;
+        HerobrineArrow.Shoot(null, body - Vector3.forward, Vector3.forward * 0.5f, false, 0);
+        // a frame of 0.2 s runs the arrow's four ticks at once
+        float frame = EngineHost.FrameDelta;
+        EngineHost.FrameDelta = 0.2f;
+        string said;
+        try { said = Game.Run(1); }
+        finally { EngineHost.FrameDelta = frame; }
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(said, "arrow struck the climber"));
+    }
+
+    [Fact]
     public void BazaarCommandOpensTheVoidOnlyInACharactersRun()
     {
         Game.Type("scene Main-Menu");
