@@ -176,6 +176,7 @@ namespace HerobrineNotRemoved
             if(d.magnitude > 0.55f * 2.5f) return;
 
             deflected = true;
+            seek = null;
             // A deflected ball flies straight along the view at 1.25 units per tick, which is
             // faster than the 0.6875 launch speed.
             vel = fwd * ExplosionPower;
