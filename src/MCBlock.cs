@@ -37,7 +37,8 @@ namespace HerobrineNotRemoved
             var s = MCData.StateByKey(def, key);
             // A missing state gets a full unit cube centred in the cell.
             var b = s != null ? MCData.QuadBounds(s.quads) : new Bounds(Vector3.one * 0.5f, Vector3.one);
-            var col = GetComponent<BoxCollider>() ?? gameObject.AddComponent<BoxCollider>();
+            var col = GetComponent<BoxCollider>();
+            if (col == null) col = gameObject.AddComponent<BoxCollider>();
             col.center = b.center;
             // Each side is at least 0.05, so flat models still have a collider to aim at.
             col.size = new Vector3(
