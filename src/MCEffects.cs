@@ -23,11 +23,30 @@ namespace HerobrineNotRemoved
 		/// <summary>
 		/// A duplicate grant is ignored, so one Revoke always removes the effect completely.
 		/// </summary>
-		internal static void Grant(MCEffect e) { if (!granted.Contains(e)) granted.Add(e); }
+		internal static void Grant(MCEffect e) { if (!granted.Contains(e)) { granted.Add(e); combined = null; } }
 		internal static void Revoke(MCEffect e) { granted.Remove(e); }
 
 		[HarmonyPatch(typeof(CL_GameManager), "Start")]
 		static class ClearGranted { static void Postfix() => granted.Clear(); }
+
+		// the height before the first jump patch scaled it, -1 when nothing is scaled
+		static float jumpBase = -1f;
+
+		internal static void ScaleJump(ENT_Player pl, float scale)
+		{
+			if (jumpBase < 0f)
+				jumpBase = pl.jumpHeight;
+			pl.jumpHeight *= scale;
+		}
+
+		internal static void RestoreJump(ENT_Player pl)
+		{
+			if (jumpBase >= 0f)
+			{
+				pl.jumpHeight = jumpBase;
+				jumpBase = -1f;
+			}
+		}
 
 		// a perk that already knows how to draw itself
 		// nothing to load, nothing to forget
@@ -206,8 +225,8 @@ namespace HerobrineNotRemoved
 			if (granted.Count == 0)
 				return RunMode.Worn(list, WitherCurse.Spares(pl), CheatersBlessing.Mine(pl) ? CheatersBlessing.EffectOf(id) : null);
 
-			// The merged list is rebuilt only when the base list reference or the number of grants
-			// changes. Callers share the returned list and must not modify it.
+			// The merged list is rebuilt only when the base list reference or the grants
+			// change. Callers share the returned list and must not modify it.
 			if (combined == null || combinedBase != list || combinedCount != granted.Count)
 			{
 				combined = new List<MCEffect>(list);
@@ -820,14 +839,14 @@ namespace HerobrineNotRemoved
 					// The unscaled height is saved so the multiplier does not build up across
 					// jumps.
 					__state = __instance.jumpHeight;
-					__instance.jumpHeight *= scale;
+					ScaleJump(__instance, scale);
 				}
 			}
 
 			static void Postfix(ENT_Player __instance, float __state)
 			{
 				if (__state >= 0f)
-					__instance.jumpHeight = __state;
+					RestoreJump(__instance);
 			}
 		}
 
@@ -891,14 +910,14 @@ namespace HerobrineNotRemoved
 				if (UndeadOn(__instance))
 				{
 					__state = __instance.jumpHeight;
-					__instance.jumpHeight *= UndeadSlow;
+					ScaleJump(__instance, UndeadSlow);
 				}
 			}
 
 			static void Postfix(ENT_Player __instance, float __state)
 			{
 				if (__state >= 0f)
-					__instance.jumpHeight = __state;
+					RestoreJump(__instance);
 			}
 		}
 
@@ -953,14 +972,14 @@ namespace HerobrineNotRemoved
 				if (__instance == ENT_Player.playerObject && Has(__instance, Reckless))
 				{
 					__state = __instance.jumpHeight;
-					__instance.jumpHeight *= RecklessJump;
+					ScaleJump(__instance, RecklessJump);
 				}
 			}
 
 			static void Postfix(ENT_Player __instance, float __state)
 			{
 				if (__state >= 0f)
-					__instance.jumpHeight = __state;
+					RestoreJump(__instance);
 			}
 		}
 

@@ -277,6 +277,30 @@ public class Part4Tests
     }
 
     [Fact]
+    public void TwoJumpEffectsPutTheJumpHeightBackAfterEachJump()
+    {
+        StartAs("drowned");
+        ENT_Player pl = ENT_Player.playerObject;
+        float height = pl.jumpHeight;
+        MCEffects.Grant(MCEffects.Reckless);
+        for (int i = 0; i < 3; i++) pl.Jump();
+        Assert.Equal(height, pl.jumpHeight);
+    }
+
+    [Fact]
+    public void AnEffectGrantedInPlaceOfARevokedOneIsWornInstead()
+    {
+        StartAs("drowned");
+        ENT_Player pl = ENT_Player.playerObject;
+        MCEffects.Grant(MCEffects.Reckless);
+        Assert.Contains(MCEffects.Reckless, MCEffects.Of(pl));
+        MCEffects.Revoke(MCEffects.Reckless);
+        MCEffects.Grant(MCEffects.Nimble);
+        Assert.DoesNotContain(MCEffects.Reckless, MCEffects.Of(pl));
+        Assert.Contains(MCEffects.Nimble, MCEffects.Of(pl));
+    }
+
+    [Fact]
     public void TheKnightsHeavyArmourSlowsHisWalk()
     {
         StartAs("steve");
