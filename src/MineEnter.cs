@@ -326,9 +326,11 @@ namespace HerobrineNotRemoved
             // The camera moves every frame, so the lamp is moved again before anything else is
             // done.
             Place();
-            // The lamp is only ever turned off here; nothing in this method lights it again.
+            // The lantern's lamp is turned off here while it is out, and lit again once it is relit.
             if (lamp != null && kind == 2 && MazeSoul.LanternOut && lamp.lampActive)
                 lamp.lampActive = false;
+            else if (lamp != null && kind == 2 && !MazeSoul.LanternOut && !lamp.lampActive)
+                lamp.lampActive = true;
             if (kind == 1) MazeSoul.Guide();
             List<Sprite> frames = Torch.FramesOf(kind);
             if (slot == null || frames.Count == 0) return;
