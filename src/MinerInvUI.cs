@@ -238,7 +238,7 @@ namespace HerobrineNotRemoved
             {
                 // while a name is typed on the anvil the inventory key is a letter
                 if ((Input.GetKeyDown(HNRSettings.InventoryKey) && !AnvilTyping()) || Input.GetKeyDown(KeyCode.Escape)
-                    || ENT_Player.playerObject.dead
+                    || ENT_Player.playerObject == null || ENT_Player.playerObject.dead
                     || (screen == ScreenKind.Crafting && (tableThere != null ? !tableThere() : !HoldsTable()))
                     || (screen == ScreenKind.EnderChest && !ChestInReach())
                     || (screen == ScreenKind.Smithing && (tableThere != null ? !tableThere() : !HoldsTable("smithing_table")))
