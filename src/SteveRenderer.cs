@@ -82,7 +82,7 @@ namespace HerobrineNotRemoved
             if (skinTex == null || skinTex != current) return;
             // the same texture with new pixels: reread them and drop the
             // cached render so the next frame draws it again
-            skin = skinTex.GetPixels32();
+            Init(skinTex, currentModel);
             // Forces Render past its input cache and its 30-per-second throttle.
             lastPx = -1;
         }
