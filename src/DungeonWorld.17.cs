@@ -402,7 +402,7 @@ public partial class DungeonWorld : MonoBehaviour
                 if (i < glows.Count && glows[i] != null) glows[i].enabled = false;
                 continue;
             }
-            if (i >= glows.Count)
+            if (i >= glows.Count || glows[i] == null)
             {
                 var obj = new GameObject("Glow") { layer = layer };
                 obj.transform.SetParent(stage, false);
@@ -411,7 +411,7 @@ public partial class DungeonWorld : MonoBehaviour
                 l.shadows = LightShadows.None;
                 // Each light shines only on the stage's own layer.
                 l.cullingMask = 1 << layer;
-                glows.Add(l);
+                if (i >= glows.Count) glows.Add(l); else glows[i] = l;
             }
             var light = glows[i];
             light.enabled = true;
