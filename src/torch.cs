@@ -282,10 +282,11 @@ public class TorchHand : MonoBehaviour
     private void LateUpdate()
     {
         Place();
-        // Once put out, the lantern stays dark: only Style sets lampActive to true, and Style runs
-        // only in Start.
+        // The lantern's lamp goes dark while it is out, and lights again once it is relit.
         if (lamp != null && kind == 2 && MazeSoul.LanternOut && lamp.lampActive)
             lamp.lampActive = false;
+        else if (lamp != null && kind == 2 && !MazeSoul.LanternOut && !lamp.lampActive)
+            lamp.lampActive = true;
         if (kind == 1) MazeSoul.Guide();
         List<Sprite> frames = Torch.FramesOf(kind);
         if (slot == null || frames.Count == 0) return;

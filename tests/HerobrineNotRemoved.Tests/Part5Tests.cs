@@ -609,6 +609,26 @@ public class Part5Tests
     }
 
     [Fact]
+    public void HeldSoulLanternLightsAgainOnceRelit()
+    {
+        StartAs("steve");
+        var hand = new GameObject("t5-lantern");
+        hand.AddComponent<TorchHand>().kind = 2;
+        Game.Run(2);
+        CL_Lamp lamp = hand.GetComponentInChildren<CL_Lamp>();
+        try
+        {
+            MazeSoul.LanternOut = true;
+            Game.Run(1);
+            Assert.False(lamp.lampActive);
+            MazeSoul.LanternOut = false;
+            Game.Run(1);
+            Assert.True(lamp.lampActive);
+        }
+        finally { MazeSoul.LanternOut = false; UnityEngine.Object.Destroy(hand); }
+    }
+
+    [Fact]
     public void LorladorSwapsHisBlockAndOpsHimselfOnceRhoHasDecided()
     {
         StartAs("steve");
