@@ -435,7 +435,7 @@ namespace HerobrineNotRemoved
             if (Open)
             {
                 if (Input.GetKeyDown(KeyCode.E) || Input.GetKeyDown(KeyCode.Escape)
-                    || ENT_Player.playerObject.dead
+                    || ENT_Player.playerObject == null || ENT_Player.playerObject.dead
                     || (screen == ScreenKind.Crafting
                         && (tableThere != null ? !tableThere() : !HoldsTable()))
                     || (screen == ScreenKind.EnderChest && !ChestInReach())
