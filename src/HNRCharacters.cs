@@ -319,22 +319,25 @@ namespace HerobrineNotRemoved
         private static void MoveIslandsOut()
         {
             if (save.hubs.Count == 0) return;
+            int moved = save.hubs.Count;
             bool all = true;
-            foreach (KeyValuePair<string, Hub> h in save.hubs)
+            foreach (KeyValuePair<string, Hub> h in save.hubs.ToList())
             {
                 if (h.Value == null) continue;
-                all &= WriteNow(IslandPath(h.Key), JsonConvert.SerializeObject(h.Value));
+                bool ok = WriteNow(IslandPath(h.Key), JsonConvert.SerializeObject(h.Value));
+                all &= ok;
                 // Any cached copy is dropped, so the next HubOf reads the file just written.
-                islands.Remove(h.Key);
+                if (ok) { save.hubs.Remove(h.Key); islands.Remove(h.Key); }
+                else islands[h.Key] = h.Value;
             }
-            // If any file fails, the islands stay in hnr.json and the move is tried again on the
+            // If any file fails, those islands stay in hnr.json and the move is tried again on the
             // next load.
             if (!all)
             {
                 Plugin.Log.LogWarning("[hnr] the islands could not all be moved out of hnr.json: kept there for now");
+                WriteNow(SavePath, JsonConvert.SerializeObject(save, Formatting.Indented));
                 return;
             }
-            int moved = save.hubs.Count;
             save.hubs.Clear();
             // hnr.json is rewritten now without the islands.
             WriteNow(SavePath, JsonConvert.SerializeObject(save, Formatting.Indented));
@@ -516,9 +519,9 @@ namespace HerobrineNotRemoved
                 save.unlocked ??= new List<string>();
                 save.achievements ??= new List<string>();
                 save.enderChest ??= new List<string>();
-                WriteNow(SavePath, JsonConvert.SerializeObject(save, Formatting.Indented));
-                /* the old file is deleted only once the new one reads back */
-                if (Read(SavePath) == null) { Plugin.Log.LogWarning("[hnr] the moved save could not be read back: the old one kept"); return; }
+                bool wrote = WriteNow(SavePath, JsonConvert.SerializeObject(save, Formatting.Indented));
+                /* the old file is deleted only once the new one is written and reads back */
+                if (!wrote || Read(SavePath) == null) { Plugin.Log.LogWarning("[hnr] the moved save could not be read back: the old one kept"); return; }
                 // Reached only when the moved save has read back.
                 File.Delete(old);
                 string folder = Path.GetDirectoryName(old);
@@ -683,6 +686,7 @@ namespace HerobrineNotRemoved
             // The lambda holds the copy, so later building on this island doesn't change what this
             // write holds. A later SaveHub for the same key replaces it if it is still queued.
             WriteSoon(IslandPath(who), () => JsonConvert.SerializeObject(copy));
+            if (Data.hubs.ContainsKey(who)) Write();
         }
         /// <summary>Which run this is, kept in a game flag together with the game time last seen:
         /// no id yet, or a clock that went back, starts a new run</summary>

@@ -316,6 +316,42 @@ public class Part3Tests
         Assert.DoesNotContain("john_slain@hardcore", HNRCharacters.MarksOf("alex") ?? new System.Collections.Generic.List<string>());
     }
 
+    [Fact]
+    public void AnIslandThatCouldNotMoveOutOfTheSaveKeepsWhatIsBuiltOnItAtTheNextLoad()
+    {
+        Game.Boot();
+        var chars = HarmonyLib.Traverse.Create(typeof(HNRCharacters));
+        var islands = chars.Field("islands").GetValue<System.Collections.Generic.Dictionary<string, HNRCharacters.Hub>>();
+        string dir = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "HerobrineNotRemoved"), file = System.IO.Path.Combine(dir, "hnr.json");
+        string island = System.IO.Path.Combine(dir, "islands", "isle_test.json");
+        HNRCharacters.SaveEnderChest(HNRCharacters.EnderChestSaved);
+        HNRCharacters.FlushWrites();
+        // an island still kept in hnr.json, whose own file can't be written at this load
+        var json = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(file));
+        json["hubs"] = Newtonsoft.Json.Linq.JObject.Parse("{\"isle_test\": {\"blocks\": [\"0,0,0,stone\"]}}");
+        System.IO.File.WriteAllText(file, json.ToString());
+        System.IO.Directory.CreateDirectory(island);
+        try
+        {
+            chars.Field("save").SetValue(null);
+            HNRCharacters.HubOf("isle_test");
+            System.IO.Directory.Delete(island);
+            HNRCharacters.HubOf("isle_test").blocks.Add("1,1,1,stone");
+            HNRCharacters.SaveHub("isle_test");
+            HNRCharacters.FlushWrites();
+            // the next start reads the save and the island again
+            chars.Field("save").SetValue(null);
+            islands.Remove("isle_test");
+            Assert.Contains("1,1,1,stone", HNRCharacters.HubOf("isle_test").blocks);
+        }
+        finally
+        {
+            if (System.IO.Directory.Exists(island)) System.IO.Directory.Delete(island);
+            foreach (string f in new[] { island, island + ".bak", island + ".tmp" }) System.IO.File.Delete(f);
+            islands.Remove("isle_test");
+        }
+    }
+
     /// <summary>A left click at a point of the menu's GUI (1920x1080 drawn at scale 4, so 480x270), then
     /// the frames for the page's fade.</summary>
     static string Click(float x, float y)
