@@ -253,13 +253,13 @@ internal static class KnightKit
             __state = -1f;
             if (!HeavyOn(__instance)) return;
             __state = __instance.jumpHeight;
-            __instance.jumpHeight *= Heavy;
+            MCEffects.ScaleJump(__instance, Heavy);
         }
 
         private static void Postfix(ENT_Player __instance, float __state)
         {
             if (__state >= 0f)
-                __instance.jumpHeight = __state;
+                MCEffects.RestoreJump(__instance);
         }
     }
 
