@@ -62,13 +62,13 @@ namespace HerobrineNotRemoved
                 // -1 marks "not changed", so the postfix restores the height only when the prefix
                 // altered it.
                 __state = -1f;
-                if (On(__instance)) { __state = __instance.jumpHeight; __instance.jumpHeight *= Jump; }
+                if (On(__instance)) { __state = __instance.jumpHeight; MCEffects.ScaleJump(__instance, Jump); }
             }
             /// <summary>
             /// Putting the height back keeps each jump at 0.8 of the stored height instead of
             /// shrinking it jump after jump.
             /// </summary>
-            static void Postfix(ENT_Player __instance, float __state) { if (__state >= 0f) __instance.jumpHeight = __state; }
+            static void Postfix(ENT_Player __instance, float __state) { if (__state >= 0f) MCEffects.RestoreJump(__instance); }
         }
         // a claw-climb: the velocity change made while hanging and the returned value both at 0.8
         [HarmonyPatch(typeof(ENT_Player), "Hang")]
