@@ -986,7 +986,7 @@ namespace HerobrineNotRemoved
                     want *= Mathf.Min (would * 2f, 1f) / Mathf.Max (.01f, Mathf.Min (weight * 2f, 1f));
                 }
 
-                __instance.jumpHeight *= want;
+                MCEffects.ScaleJump (__instance, want);
             }
 
             private static void Postfix (ENT_Player __instance, (float height, bool grounded) __state)
@@ -994,7 +994,7 @@ namespace HerobrineNotRemoved
                 if (__state.height >= 0f)
                 {
                     // Put back every time, so the scaling never builds up across jumps.
-                    __instance.jumpHeight = __state.height;
+                    MCEffects.RestoreJump (__instance);
                     if (__state.grounded)
                         CuprumVoice.Piston (__instance.transform.position, true);
                 }
