@@ -151,10 +151,10 @@ public partial class DungeonWorld
             return slot;
         }
         // Takes only cells already stored, since it looks them up through index.
-        float local(Vector3Int c) => nodes[index[c]].y == c.y ? compute(m, c) : compute(m, Vector3Int.FloorToInt(new Vector3(c.x + 0.5f, c.y - 0.1f, c.z + 0.5f)));
+        float Guess(Vector3Int c) => nodes[index[c]].y == c.y ? DistanceGuess(m, c) : DistanceGuess(m, Vector3Int.FloorToInt(new Vector3(c.x + 0.5f, c.y - 0.1f, c.z + 0.5f)));
         int start0 = Store(start, 0f, -1, 0f);
-        open.Add((local(start), start0));
-        int best = start0; float bestScore = local(start);
+        open.Add((Guess(start), start0));
+        int best = start0; float bestScore = Guess(start);
         var closed = pathClosed; closed.Clear();
         int guard = 0;
         // The guard caps expansions at maxNodes; running out still yields the path to the best
@@ -169,7 +169,7 @@ public partial class DungeonWorld
             if (!closed.Add(j)) continue;
             // The closest spot found so far, by heuristic.
             var node = nodes[j];
-            float lj = local(node);
+            float lj = Guess(node);
             if (lj < bestScore) { bestScore = lj; best = j; }
             // A node counts as the goal when its heuristic is under 1.01 and it is within one
             // block of the goal's height.
@@ -217,7 +217,7 @@ public partial class DungeonWorld
                     else k = Store(t, gn, j, walks);
                     // Here the heuristic is weighted by DiscMax, while best is picked by the raw
                     // heuristic.
-                    open.Add((gn + local(t) * DiscMax, k));
+                    open.Add((gn + Guess(t) * DiscMax, k));
                 }
             }
         }

@@ -13,7 +13,7 @@ namespace HerobrineNotRemoved
         /// before the search): the blocks to walk along each axis, a hair over 1 a block so that
         /// nearer cells win ties.
         /// </summary>
-        private static float compute(Mob m, Vector3Int c)
+        private static float DistanceGuess(Mob m, Vector3Int c)
         {
             Vector3Int d = m.pathGoal - c;
             return (Mathf.Abs(d.x) + Mathf.Abs(d.y) + Mathf.Abs(d.z)) * 1.0001f;
