@@ -551,7 +551,7 @@ namespace HerobrineNotRemoved
                 var s = new Sheet();
                 void Plane(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Rect uv)
                 {
-                    var q = new fo { a = a, b = b, d = d, c = c };
+                    var q = new QuadCorners { a = a, b = b, d = d, c = c };
                     Vector3 n = Vector3.Cross(q.b - q.a, q.d - q.a).normalized;
                     int w = Mathf.RoundToInt(uv.width * tw), h = Mathf.RoundToInt(uv.height * th);
                     int x0 = Mathf.RoundToInt(uv.xMin * tw), y0 = Mathf.RoundToInt(uv.yMax * th);
@@ -569,7 +569,7 @@ namespace HerobrineNotRemoved
                         foreach (bool back in new[] { false, true })
                         {
                             int bi = s.v.Count;
-                            s.v.Add(aip(u0, v0, ref q)); s.v.Add(aip(u1, v0, ref q)); s.v.Add(aip(u1, v1, ref q)); s.v.Add(aip(u0, v1, ref q));
+                            s.v.Add(QuadPoint(u0, v0, ref q)); s.v.Add(QuadPoint(u1, v0, ref q)); s.v.Add(QuadPoint(u1, v1, ref q)); s.v.Add(QuadPoint(u0, v1, ref q));
                             for (int k = 0; k < 4; k++) { s.uv.Add(t); s.n.Add(back ? -n : n); }
                             // The back face reverses the winding so it faces the other way and
                             // matches the flipped normal.

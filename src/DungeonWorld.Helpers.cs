@@ -20,7 +20,7 @@ namespace HerobrineNotRemoved
         }
 
         /// <summary>A quad's four corners: a to b along one edge, d to c along the other.</summary>
-        private struct fo
+        private struct QuadCorners
         {
             internal Vector3 a, b, c, d;
         }
@@ -29,7 +29,7 @@ namespace HerobrineNotRemoved
         /// The point at u along the quad's edges and v across them: u = 0, v = 0 is a and u = 1,
         /// v = 1 is c.
         /// </summary>
-        private static Vector3 aip(float u, float v, ref fo q)
+        private static Vector3 QuadPoint(float u, float v, ref QuadCorners q)
         {
             Vector3 near = Vector3.Lerp(q.a, q.b, u);
             Vector3 far = Vector3.Lerp(q.d, q.c, u);
