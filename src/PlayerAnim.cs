@@ -17,7 +17,7 @@ internal sealed class BlockMesh
     private readonly List<(Vector3 a, Vector3 b)> boxes = new List<(Vector3 a, Vector3 b)>();
 
     /// <summary>
-    /// Coordinates are in blocks; aig scales every vertex by 1.25 and Attach scales the colliders
+    /// Coordinates are in blocks; AddFace scales every vertex by 1.25 and Attach scales the colliders
     /// the same way, so boxes line up with their faces.
     /// </summary>
     internal void Box(Vector3 a, Vector3 b, BlockMesh front = null)
@@ -37,23 +37,23 @@ internal sealed class BlockMesh
         Vector3 du = new Vector3(b.x - a.x, 0f, 0f);
         Vector3 du2 = new Vector3(0f, b.y - a.y, 0f);
         Vector3 dv = new Vector3(0f, 0f, b.z - a.z);
-        this.aig(new Vector3(a.x, b.y, a.z), du, dv, Vector3.up, z0, t0, z1, t1);
-        this.aig(new Vector3(a.x, a.y, a.z), du, dv, Vector3.down, z0, t0, z1, t1);
+        this.AddFace(new Vector3(a.x, b.y, a.z), du, dv, Vector3.up, z0, t0, z1, t1);
+        this.AddFace(new Vector3(a.x, a.y, a.z), du, dv, Vector3.down, z0, t0, z1, t1);
         // When `front` is given, the back-facing quad goes into that mesh, with u offset by the
         // fractional x so it lines up with the texture grid.
         if (front != null)
         {
             float u02 = a.x - Mathf.Floor(a.x + 1E-4f);
-            this.aig(new Vector3(a.x, a.y, a.z), du, du2, Vector3.back, u02, v0, Mathf.Min(1f, u02 + (b.x - a.x)), v1, front);
+            this.AddFace(new Vector3(a.x, a.y, a.z), du, du2, Vector3.back, u02, v0, Mathf.Min(1f, u02 + (b.x - a.x)), v1, front);
         }
         else
         {
-            this.aig(new Vector3(a.x, a.y, a.z), du, du2, Vector3.back, z0, v0, z1, v1);
+            this.AddFace(new Vector3(a.x, a.y, a.z), du, du2, Vector3.back, z0, v0, z1, v1);
         }
 
-        this.aig(new Vector3(a.x, a.y, b.z), du, du2, Vector3.forward, z0, v0, z1, v1);
-        this.aig(new Vector3(a.x, a.y, a.z), dv, du2, Vector3.left, t0, v0, t1, v1);
-        this.aig(new Vector3(b.x, a.y, a.z), dv, du2, Vector3.right, t0, v0, t1, v1);
+        this.AddFace(new Vector3(a.x, a.y, b.z), du, du2, Vector3.forward, z0, v0, z1, v1);
+        this.AddFace(new Vector3(a.x, a.y, a.z), dv, du2, Vector3.left, t0, v0, t1, v1);
+        this.AddFace(new Vector3(b.x, a.y, a.z), dv, du2, Vector3.right, t0, v0, t1, v1);
     }
 
     internal void Attach(GameObject parent, string name, Material m)
@@ -90,7 +90,7 @@ internal sealed class BlockMesh
         }
     }
 
-    private void aig(
+    private void AddFace(
         Vector3 o,
         Vector3 du,
         Vector3 dv,
