@@ -55,7 +55,7 @@ namespace HerobrineNotRemoved
             float k = t < 0.5f ? 4f * t * t * t : 1f - Mathf.Pow(-2f * t + 2f, 3f) / 2f;
             // Aims at where the held disc shows its catch on screen;
             // otherwise at the hand model, or a spot in front of the camera.
-            Vector3 wiedh = hand.handModel != null
+            Vector3 target = hand.handModel != null
                 ? hand.handModel.position : cam.position + cam.forward * 0.6f;
             float endscale = startScale * 0.25f;
             DiscHand dh = null;
@@ -65,7 +65,7 @@ namespace HerobrineNotRemoved
                 && cz > 0.001f)
             {
                 // Placed 0.5 units in front of the camera at the catch's screen point.
-                wiedh = pl.cam.ViewportToWorldPoint(new Vector3(vp.x, vp.y, 0.5f));
+                target = pl.cam.ViewportToWorldPoint(new Vector3(vp.x, vp.y, 0.5f));
                 // Frustum half-height at depth cz: cz 0.5 at a 60° view gives 0.289, so endscale
                 // is 0.33.
                 float v = cz * Mathf.Tan(pl.cam.fieldOfView
@@ -76,7 +76,7 @@ namespace HerobrineNotRemoved
             // A curve from the wall spot out through the point 0.4 units off the wall, then on to
             // the target.
             body.position = Vector3.Lerp(Vector3.Lerp(start, yanked, k),
-                Vector3.Lerp(yanked, wiedh, k), k);
+                Vector3.Lerp(yanked, target, k), k);
             Quaternion lookAt = Quaternion.LookRotation(cam.forward, cam.up);
             body.rotation = Quaternion.Slerp(startRot, lookAt, k)
                 * Quaternion.Euler(0f, 0f, k * 720f);
