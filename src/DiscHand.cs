@@ -388,14 +388,14 @@ namespace HerobrineNotRemoved {
                                    Vector4 from, Vector4 speed) {
             // The palm is required; the fingers are optional.
             if (dh == null || placing == null || palm == null) return;
-            Transform derelt = dh.transform;
+            Transform handT = dh.transform;
             GameObject go = new("HNR_DiscFollow") { layer = dh.gameObject.layer };
             // A sibling of the hand with the same local transform, so it stays in the hand's space
             // after the item is discarded.
-            go.transform.SetParent(derelt.parent, false);
-            go.transform.localPosition = derelt.localPosition;
-            go.transform.localRotation = derelt.localRotation;
-            go.transform.localScale = derelt.localScale;
+            go.transform.SetParent(handT.parent, false);
+            go.transform.localPosition = handT.localPosition;
+            go.transform.localRotation = handT.localRotation;
+            go.transform.localScale = handT.localScale;
 
             DiscFollow df = go.AddComponent<DiscFollow>();
             df.hand = dh.Hand;
