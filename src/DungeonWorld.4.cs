@@ -272,15 +272,15 @@ namespace HerobrineNotRemoved
                                   Quaternion.AngleAxis(lean * Mathf.Rad2Deg, Vector3.right);
                 Vector3 neck = new Vector3(0f, crabDrop, 0f);
                 float waist = hipY - bodyTop;
-                float womb = 0f;
-                float cheek = 0f;
+                float legShiftZ = 0f;
+                float legShiftY = 0f;
                 // The leg shifts are needed only while leaning and stay 0 otherwise.
                 if (lean != 0f)
                 {
-                    Vector3 nowhere = throat + Quaternion.AngleAxis(lean * Mathf.Rad2Deg, Vector3.right) *
+                    Vector3 waistAt = throat + Quaternion.AngleAxis(lean * Mathf.Rad2Deg, Vector3.right) *
                                       new Vector3(0f, waist, 0f) + neck;
-                    womb = nowhere.z * 0.695f;
-                    cheek = nowhere.y - hipY - 1.53f * bodySize;
+                    legShiftZ = waistAt.z * 0.695f;
+                    legShiftY = waistAt.y - hipY - 1.53f * bodySize;
                 }
 
                 foreach (var (part, slot, basis) in parts)
@@ -320,10 +320,10 @@ namespace HerobrineNotRemoved
                             break;
                         }
                         case SlotLegR:
-                            Pose(part, basis.x, basis.y + cheek, basis.z + womb, gLeg, 0f, 0f);
+                            Pose(part, basis.x, basis.y + legShiftY, basis.z + legShiftZ, gLeg, 0f, 0f);
                             break;
                         case SlotLegL:
-                            Pose(part, basis.x, basis.y + cheek, basis.z + womb, gLeg2, 0f, 0f);
+                            Pose(part, basis.x, basis.y + legShiftY, basis.z + legShiftZ, gLeg2, 0f, 0f);
                             break;
                         default:
                         {
