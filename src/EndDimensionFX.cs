@@ -136,9 +136,9 @@ public class EndDimensionFX : MonoBehaviour
             name = "hnr_end_sky", renderQueue = 1000,
             color = Color.black
         };
-        var yanSky = (Renderer)tagSky.AddComponent<MeshRenderer>();
-        yanSky.sharedMaterial = skyMat;
-        yanSky.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        var rendSky = (Renderer)tagSky.AddComponent<MeshRenderer>();
+        rendSky.sharedMaterial = skyMat;
+        rendSky.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
         // The cache is rebuilt when it is empty, when a destroyed texture or mesh leaves a null
         // behind, or when the two lists no longer match.
