@@ -749,11 +749,11 @@ namespace HerobrineNotRemoved
             if (repaint)
             {
                 Texture2D tex = over ? buttonHover : button;
-                float harf = Mathf.Floor(r.width / 2);   // its two ends, cut in two to fit the width
-                MCAssets.Blit(tex, r.x, r.y, 0, 0, harf, 20);
+                float half = Mathf.Floor(r.width / 2);   // its two ends, cut in two to fit the width
+                MCAssets.Blit(tex, r.x, r.y, 0, 0, half, 20);
                 // The right half is taken from the right end of the 200-wide texture, so both end
                 // caps show at any width up to 200.
-                MCAssets.Blit(tex, r.x + harf, r.y, 200 - (r.width - harf), 0, r.width - harf, 20);
+                MCAssets.Blit(tex, r.x + half, r.y, 200 - (r.width - half), 0, r.width - half, 20);
                 MCFont.Draw(label, Mathf.Floor(r.center.x - MCFont.Width(label) / 2f), r.y + (20 - 8) / 2f, over ? new Color(1, 1, 0.63f) : Color.white, true);
             }
             return over;
