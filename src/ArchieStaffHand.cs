@@ -345,11 +345,11 @@ namespace HerobrineNotRemoved {
             turn = Mathf.Repeat(turn + dt / ArchieStaff.OrbFrameTime * Mathf.Lerp(0.4f, 1f, power), frames.Count);
             int f = Mathf.Min((int)turn, frames.Count - 1);
             Set(curse, frames[f]);
-            System.Collections.Generic.List<Sprite> greies = ArchieStaff.OrbGrey;
+            System.Collections.Generic.List<Sprite> greys = ArchieStaff.OrbGrey;
             // The grey layer is used only when it has exactly one sprite per orb frame. Otherwise
             // it is hidden.
-            bool hasGrey = greies.Count == frames.Count;
-            Set(grey, hasGrey ? greies[f] : null);
+            bool hasGrey = greys.Count == frames.Count;
+            Set(grey, hasGrey ? greys[f] : null);
 
             // Full brightness only at full power; with a grey layer the colour fades with the strength.
             float tint = 0.7f + 0.3f * power; curse.color = new Color(tint, tint, tint, hasGrey ? Mathf.Pow(power, RipRise) : 1f);
