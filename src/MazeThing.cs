@@ -3,7 +3,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Networking;
-using UW = UnityEngine.Networking.UnityWebRequestMultimedia;
 using static HerobrineNotRemoved.MazeScare;
 
 namespace HerobrineNotRemoved
@@ -213,7 +212,7 @@ namespace HerobrineNotRemoved
             {
                 string path = System.IO.Path.Combine(Dir, name + i + ".wav");
                 if (!System.IO.File.Exists(path)) continue;
-                using (var req = UW.GetAudioClip("file://" + path, AudioType.WAV))
+                using (var req = UnityWebRequestMultimedia.GetAudioClip("file://" + path, AudioType.WAV))
                 {
                     yield return req.SendWebRequest();
                     if (req.result == UnityWebRequest.Result.Success) l.Add(HnrClip.Named(req));
@@ -1325,7 +1324,7 @@ namespace HerobrineNotRemoved
                 "steve-voice", "clips", "fallbig1.wav");
             if (System.IO.File.Exists(fall))
             {
-                using (var rq = UW.GetAudioClip("file://" + fall, AudioType.WAV))
+                using (var rq = UnityWebRequestMultimedia.GetAudioClip("file://" + fall, AudioType.WAV))
                 {
                     yield return rq.SendWebRequest();
                     if (rq.result == UnityWebRequest.Result.Success) fallClip = HnrClip.Named(rq);
@@ -1337,7 +1336,7 @@ namespace HerobrineNotRemoved
             {
                 string br = System.IO.Path.Combine(EndPortalFX.Dir, "blaze_breathe" + n + ".ogg");
                 if (!System.IO.File.Exists(br)) continue;
-                using (var brq = UW.GetAudioClip("file://" + br, AudioType.OGGVORBIS))
+                using (var brq = UnityWebRequestMultimedia.GetAudioClip("file://" + br, AudioType.OGGVORBIS))
                 {
                     yield return brq.SendWebRequest();
                     if (brq.result == UnityWebRequest.Result.Success) PantClips.Add(HnrClip.Named(brq));
@@ -1345,7 +1344,7 @@ namespace HerobrineNotRemoved
             }
             string p = System.IO.Path.Combine(Dir, "jumpscare.wav");
             if (!System.IO.File.Exists(p)) yield break;
-            using (var req = UW.GetAudioClip("file://" + p, AudioType.WAV))
+            using (var req = UnityWebRequestMultimedia.GetAudioClip("file://" + p, AudioType.WAV))
             {
                 yield return req.SendWebRequest();
                 if (req.result != UnityWebRequest.Result.Success) yield break;
