@@ -360,9 +360,7 @@ namespace HerobrineNotRemoved
                                 { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
                             tex.SetPixels32(sc);
                             tex.Apply(false);
-                            var sca = sc;
-                            var sga = sg;
-                            shards[k, j] = Make(tex, sc, smine, when, i => sca[i], i => sga[i]);
+                            shards[k, j] = Make(tex, sc, smine, when, i => sc[i], i => sg[i]);
                             FindEyes(shards[k, j], hw, hh);
                         }
                     }
