@@ -575,8 +575,7 @@ namespace HerobrineNotRemoved
 
         internal static Material Unlit(Texture2D tex, Color c)
         {
-            Material m = new Material(Shader.Find("Sprites/Default")) { mainTexture = tex, color = c };
-            return m;
+            return new Material(Shader.Find("Sprites/Default")) { mainTexture = tex, color = c };
         }
 
         /// The beam's texture: white, its alpha rising toward the edges and shimmering along its length,
