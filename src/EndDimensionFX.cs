@@ -136,7 +136,7 @@ public class EndDimensionFX : MonoBehaviour
             name = "hnr_end_sky", renderQueue = 1000,
             color = Color.black
         };
-        var rendSky = (Renderer)tagSky.AddComponent<MeshRenderer>();
+        var rendSky = tagSky.AddComponent<MeshRenderer>();
         rendSky.sharedMaterial = skyMat;
         rendSky.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
@@ -178,7 +178,7 @@ public class EndDimensionFX : MonoBehaviour
         if (moonFrames.Count > 0)
             moonMat.mainTexture = moonDepthMat.mainTexture = moonFrames[0];
         // Two sub-meshes: the depth material's, then the art's.
-        var rendMoon = (Renderer)tagMoon.AddComponent<MeshRenderer>();
+        var rendMoon = tagMoon.AddComponent<MeshRenderer>();
         rendMoon.sharedMaterials = new[] { moonDepthMat, moonMat };
         rendMoon.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 

@@ -188,7 +188,7 @@ namespace HerobrineNotRemoved
             var g = new GameObject(name) { layer = palm.gameObject.layer };
             g.transform.SetParent(palm.transform, false);
             g.AddComponent<MeshFilter>().sharedMesh = QuadMesh();
-            var mr = (Renderer)g.AddComponent<MeshRenderer>();
+            var mr = g.AddComponent<MeshRenderer>();
             m = new Material(Shader.Find("Sprites/Default")) { mainTexture = rt, name = name };
             mr.sharedMaterial = m; mr.sortingLayerID = palm.sortingLayerID; mr.sortingOrder = order;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; mr.receiveShadows = false;
