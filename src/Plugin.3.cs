@@ -670,7 +670,7 @@ namespace HerobrineNotRemoved
             {
                 try
                 {
-                    CommandConsole.AddCommand("hnr-lorlador-cmd", (Action<string[]>)(args =>
+                    CommandConsole.AddCommand("hnr-lorlador-cmd", args =>
                     {
                         var pl = ENT_Player.playerObject;
                         var inv = Inventory.instance;
@@ -697,7 +697,7 @@ namespace HerobrineNotRemoved
                         SetFlag(SwapFlag, true);
                         WitherHusk.Current?.ShowCommandBlock(true);
                         CommandConsole.Log("the Wither's command block given, Lorlador's in its T");
-                    }), true);
+                    }, true);
                 }
                 catch (Exception e) { Plugin.Log.LogWarning($"[lorlador-op] commands: {e.Message}"); }
             }
