@@ -366,13 +366,13 @@ namespace HerobrineNotRemoved
 
         private static float Hash01(int x, int z)
         {
-            int xactz = 3121;
-            int xactx = 45238971;
-            int zactx = 418711;
-            int zact  = 13761;
+            int xxMul = 3121;
+            int xMul  = 45238971;
+            int zzMul = 418711;
+            int zMul  = 13761;
             // Operator precedence makes this (x·x·3121 + x·45238971) ^ (z·z·418711 + z·13761); int
             // overflow just wraps.
-            int hash = x * x * xactz + x * xactx ^ z * z * zactx + z * zact;
+            int hash = x * x * xxMul + x * xMul ^ z * z * zzMul + z * zMul;
             hash = (hash ^ (hash >> 13)) * 1540483477;
             // Keeps the low 16 bits, so the result runs from 0 to 1.
             return ((hash ^ (hash >> 15)) & 65535) / 65535f;
