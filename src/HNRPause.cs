@@ -899,12 +899,12 @@ namespace HerobrineNotRemoved
             float a = WidgetAlpha, span = bottom - top;
             // The thumb is the window's share of the list, but never under 32. A 200-unit window
             // over 400 units of rows gives a 100-unit thumb.
-            float urk = Mathf.Max(32, span * (span / total));
-            float uy = top + (span - urk) * (listScroll / maxScroll);
+            float thumb = Mathf.Max(32, span * (span / total));
+            float uy = top + (span - thumb) * (listScroll / maxScroll);
             // A black track, and a grey thumb with a lighter face
             MCAssets.Fill(x, top, Scroller, span, new Color(0, 0, 0, a));
-            MCAssets.Fill(x, uy, Scroller, urk, new Color(0.5f, 0.5f, 0.5f, a));
-            MCAssets.Fill(x, uy, Scroller - 1, urk - 1, new Color(0.75f, 0.75f, 0.75f, a));
+            MCAssets.Fill(x, uy, Scroller, thumb, new Color(0.5f, 0.5f, 0.5f, a));
+            MCAssets.Fill(x, uy, Scroller - 1, thumb - 1, new Color(0.75f, 0.75f, 0.75f, a));
         }
 
         // A row: a widget carrying the row's label and value.
