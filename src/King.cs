@@ -128,11 +128,11 @@ namespace HerobrineNotRemoved
             shown = Mathf.Lerp(from, to, Mathf.Clamp01((Time.unscaledTime - setAt) / 0.1f));
 
             // Finds the largest whole factor that still leaves at least 320x240 and uses one step
-            // less, times 0.8. At 1920x1080, 1920/5 = 384 but 1080/5 = 216, so dunno is 4 and
+            // less, times 0.8. At 1920x1080, 1920/5 = 384 but 1080/5 = 216, so factor is 4 and
             // scale is 3 * 0.8 = 2.4.
-            int dunno = 1;
-            while (Screen.width / (dunno + 1) >= 320 && Screen.height / (dunno + 1) >= 240) dunno++;
-            float scale = Mathf.Max(1, dunno - 1) * 0.8f;
+            int factor = 1;
+            while (Screen.width / (factor + 1) >= 320 && Screen.height / (factor + 1) >= 240) factor++;
+            float scale = Mathf.Max(1, factor - 1) * 0.8f;
             GUI.depth = -1001;
             var old = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
