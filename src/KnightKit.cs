@@ -119,27 +119,27 @@ internal static class KnightKit
         var worn = false;
         for (var k = 0; k < Set.Length; k++)
         {
-            var send = Set[k].name;
-            var desk = Set[k].slot;
-            var at = MinerInv.Slots[desk];
-            var desked = at.Count > 0 && IsBound(at[0]) && MCItems.IdOf(at[0]) == send;
+            var id = Set[k].name;
+            var home = Set[k].slot;
+            var at = MinerInv.Slots[home];
+            var atHome = at.Count > 0 && IsBound(at[0]) && MCItems.IdOf(at[0]) == id;
             // Scans backwards so that RemoveAt does not skip the next entry.
             for (var s = 0; s < 52; s++)
             {
-                if (s == desk) continue;
+                if (s == home) continue;
                 var list = MinerInv.Slots[s];
                 for (var i = list.Count - 1; i >= 0; i--)
                 {
                     var c = list[i];
-                    if (!IsBound(c) || MCItems.IdOf(c) != send) continue;
+                    if (!IsBound(c) || MCItems.IdOf(c) != id) continue;
                     list.RemoveAt(i); // off its own slot: put it back
                     dirty = true;
                     // Only the first stray copy goes home, and only into an empty slot. Any extra
                     // copies are discarded so the piece appears once.
-                    if (!desked && at.Count == 0)
+                    if (!atHome && at.Count == 0)
                     {
                         at.Add(c);
-                        desked = true;
+                        atHome = true;
                     }
                     else
                     {
@@ -156,7 +156,7 @@ internal static class KnightKit
                     MinerInv.Carried.RemoveAt(i);
                     dirty = true;
                 }
-            if (!desked) worn = true;
+            if (!atHome) worn = true;
         }
         if (dirty)
         {
