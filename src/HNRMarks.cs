@@ -909,8 +909,8 @@ namespace HerobrineNotRemoved
                 var d = puff[i];
                 // Puffs spread from 11 to 20 pixels out and move up to 6 vertically as k goes from
                 // 0 to 1, fading out by the end.
-                var spready = 11f + 9f * Mathf.Sqrt(k);
-                var px = Mathf.Round(cx + d.x * spready);
+                var spread = 11f + 9f * Mathf.Sqrt(k);
+                var px = Mathf.Round(cx + d.x * spread);
                 var py = Mathf.Round(cy + Size / 2f - 2f + d.y * 6f * Mathf.Sqrt(k));
                 // Gap doubles as a 2-pixel puff; alternate puffs are 1 pixel.
                 var size = i % 2 == 0 ? Gap : 1f;
