@@ -480,12 +480,12 @@ public class FlintSteelHand : HandItem
         fire.enabled = flameNow > 0.01f;
         if (fire.enabled)
         {
-            var gut = 1f + (Mathf.PerlinNoise(ph * 12f, 0.5f) * 0.18f);
+            var flicker = 1f + (Mathf.PerlinNoise(ph * 12f, 0.5f) * 0.18f);
             fireT.localPosition = FirePoint();
             // The fire and the bits face the miniature camera so their sprites read flat.
             fireT.rotation = cam.transform.rotation;
-            fireT.localScale = Vector3.one * (0.62f * EaseOut(flameNow) * gut);
-            glow.intensity = 3.2f * flameNow * gut;
+            fireT.localScale = Vector3.one * (0.62f * EaseOut(flameNow) * flicker);
+            glow.intensity = 3.2f * flameNow * flicker;
             if (mode == Mode.Striking && Random.value < 0.5f + flameNow) Emit(FlameSet, FirePoint()
                 + Random.insideUnitSphere * 0.12f * flameNow, Vector3.up * Random.Range(0.4f, 0.9f)
                 + (Random.insideUnitSphere * 0.15f), Random.Range(0.25f, 0.45f), 0.05f + 0.03f * flameNow, 0f, 1.2f);
