@@ -550,10 +550,10 @@ namespace HerobrineNotRemoved
         {
             int piece = UnityEngine.Random.Range(0, 3);
             // 35% of trades pick a variant take, the rest the plain take 0.
-            int mut = UnityEngine.Random.value < MoshChance ? UnityEngine.Random.Range(1, 3) : 0;
+            int take = UnityEngine.Random.value < MoshChance ? UnityEngine.Random.Range(1, 3) : 0;
             // Variant takes are 1 or 2; a missing variant falls back to take 0, and a missing take
             // 0 plays nothing.
-            AudioClip c = trade[piece, mut] ?? trade[piece, 0];
+            AudioClip c = trade[piece, take] ?? trade[piece, 0];
             if (c != null) AudioManager.PlaySound(c, at, 0.9f);
         }
 
