@@ -409,10 +409,10 @@ public class EndermiteHand : MonoBehaviour
     tiltVel *= Mathf.Exp(-9f * dt);
     tilt += tiltVel * dt;
     sink = Mathf.MoveTowards(sink, crush ? k * k * .035f : 0f, dt * .25f);
-    float jit = c * c * .006f + k * k * .016f;
+    float jitter = c * c * .006f + k * k * .016f;
     Vector3 shake = new Vector3(
       (Mathf.PerlinNoise(now * 38f, .3f) - .5f) * 2f,
-      (Mathf.PerlinNoise(.7f, now * 41f) - .5f) * 2f, 0) * jit;
+      (Mathf.PerlinNoise(.7f, now * 41f) - .5f) * 2f, 0) * jitter;
     Vector3 breathe = new Vector3(Mathf.Sin(now * 1.3f) * .002f, Mathf.Sin(now * 2.1f) * .004f, 0) * (1f - c) * (1f - k);
     body.localPosition = breathe + shake + Vector3.down * sink;
     body.localRotation = Quaternion.Euler(0, 0,
