@@ -1112,8 +1112,8 @@ namespace HerobrineNotRemoved
             // full reach.
             flap += dt * 20f * stance;
             // Amplitude is 16.2° free, rising to 42.1° when held at a stroke peak.
-            float excite = 16.2f * (1f + reach * (0.7f + 0.9f * peak));
-            float wing = Mathf.Cos(flap * Mathf.Deg2Rad) * excite;
+            float amplitude = 16.2f * (1f + reach * (0.7f + 0.9f * peak));
+            float wing = Mathf.Cos(flap * Mathf.Deg2Rad) * amplitude;
             if (leftWing >= 0)
             {
                 parts[leftWing].localRotation = Rot(bones[leftWing].rest + new Vector3(0f, wing, 0f));
