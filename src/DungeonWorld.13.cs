@@ -14,30 +14,30 @@ public partial class DungeonWorld : MonoBehaviour
     private void MitesComing(float dt)
     {
         // Walks backwards because finished entries are removed inside the loop.
-        for (int num = comingMites.Count - 1; num >= 0; num--)
+        for (int i = comingMites.Count - 1; i >= 0; i--)
         {
-            MiteComing miteComing = comingMites[num];
+            MiteComing miteComing = comingMites[i];
             miteComing.left -= dt;
-            Vector3 vector = miteComing.at + Vector3.up * 0.25f;
+            Vector3 centre = miteComing.at + Vector3.up * 0.25f;
             if (miteComing.left > 0f)
             {
                 // Progress from 0, with 1.1 s left, to 1 on arrival. For example, 0.55 s left
                 // gives 0.5, which speeds the spin and tightens the ring.
-                float num2 = 1f - miteComing.left / 1.1f;
-                miteComing.spin += dt * (3f + num2 * 9f);
-                for (int i = Mathf.Max(1, Mathf.RoundToInt(dt * (25f + num2 * LayerOff))); i > 0; i--)
+                float progress = 1f - miteComing.left / 1.1f;
+                miteComing.spin += dt * (3f + progress * 9f);
+                for (int n = Mathf.Max(1, Mathf.RoundToInt(dt * (25f + progress * LayerOff))); n > 0; n--)
                 {
-                    float num3 = miteComing.spin + UnityEngine.Random.value * MathF.PI * 2f;
-                    float num4 = 1.4f - num2 * 0.6f + UnityEngine.Random.value * HexW;
-                    Vector3 vector2 = vector + new Vector3(Mathf.Cos(num3) * num4, (UnityEngine.Random.value - 0.3f) * 1.2f, Mathf.Sin(num3) * num4);
+                    float angle = miteComing.spin + UnityEngine.Random.value * MathF.PI * 2f;
+                    float radius = 1.4f - progress * 0.6f + UnityEngine.Random.value * HexW;
+                    Vector3 from = centre + new Vector3(Mathf.Cos(angle) * radius, (UnityEngine.Random.value - 0.3f) * 1.2f, Mathf.Sin(angle) * radius);
                     int life = 7 + UnityEngine.Random.Range(0, 5);
                     // This velocity carries the fleck to the centre in exactly its life, which is
                     // 7 to 11 ticks.
-                    Vector3 vel = (vector - vector2) / life;
+                    Vector3 vel = (centre - from) / life;
                     // A sideways push at right angles to the radius, so the flecks swirl instead
                     // of flying straight in.
-                    Vector3 vector3 = new Vector3(0f - Mathf.Sin(num3), 0f, Mathf.Cos(num3)) * 0.04f;
-                    AddFleck(FleckKind.Smoke, vector2, vel + vector3, life, 0.05f * (DiscBounce + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
+                    Vector3 swirl = new Vector3(0f - Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * 0.04f;
+                    AddFleck(FleckKind.Smoke, from, vel + swirl, life, 0.05f * (DiscBounce + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
                 }
                 // Chance scaled by dt, so the rate stays about the same at any frame rate while dt
                 // * DeathTicks stays below 1.
@@ -50,7 +50,7 @@ public partial class DungeonWorld : MonoBehaviour
             {
                 // The entry is dropped before the fit check, so a blocked or unknown spot loses
                 // that mite for good.
-                comingMites.RemoveAt(num);
+                comingMites.RemoveAt(i);
                 MobType mobType = TypeOf("endermite");
                 if (mobType == null || !FitsAt(mobType, miteComing.at))
                 {
@@ -62,11 +62,11 @@ public partial class DungeonWorld : MonoBehaviour
                 mob.speedMul = MiteHaste;
                 for (int j = 0; j < 18; j++)
                 {
-                    Vector3 vector4 = UnityEngine.Random.onUnitSphere;
-                    vector4.y = Mathf.Abs(vector4.y) * HexH;
-                    PortalFleck(vector + vector4 * 0.1f, vector4 * (0.06f + UnityEngine.Random.value * 0.06f), 0.06f);
+                    Vector3 dir = UnityEngine.Random.onUnitSphere;
+                    dir.y = Mathf.Abs(dir.y) * HexH;
+                    PortalFleck(centre + dir * 0.1f, dir * (0.06f + UnityEngine.Random.value * 0.06f), 0.06f);
                 }
-                SoundAt((UnityEngine.Random.value < 0.5f) ? "endermen_portal" : "endermen_portal2", vector, 1.2f, 1.2f + UnityEngine.Random.value * 0.25f);
+                SoundAt((UnityEngine.Random.value < 0.5f) ? "endermen_portal" : "endermen_portal2", centre, 1.2f, 1.2f + UnityEngine.Random.value * 0.25f);
                 mob.hurtTime = 0;
             }
         }
@@ -78,49 +78,49 @@ public partial class DungeonWorld : MonoBehaviour
     /// </summary>
     private void PillarBack(Mob m)
     {
-        Vector3 vector = default(Vector3);
-        bool flag = false;
+        Vector3 at = default(Vector3);
+        bool found = false;
         for (int i = 0; i < 16; i++)
         {
-            if (flag)
+            if (found)
             {
                 break;
             }
             float f = UnityEngine.Random.value * MathF.PI * 2f;
-            float num = 8f + UnityEngine.Random.value * 8f;
-            float x = pos.x + Mathf.Cos(f) * num;
-            float z = pos.z + Mathf.Sin(f) * num;
-            float num2 = FloorBelow(x, z, 12f);
-            if (num2 != float.MinValue && !(num2 < -2f) && !(PastShore(x, z) < 1f))
+            float dist = 8f + UnityEngine.Random.value * 8f;
+            float x = pos.x + Mathf.Cos(f) * dist;
+            float z = pos.z + Mathf.Sin(f) * dist;
+            float floorY = FloorBelow(x, z, 12f);
+            if (floorY != float.MinValue && !(floorY < -2f) && !(PastShore(x, z) < 1f))
             {
-                vector = new Vector3(x, num2, z);
-                flag = FitsAt(m.type, vector);
+                at = new Vector3(x, floorY, z);
+                found = FitsAt(m.type, at);
             }
         }
-        if (!flag)
+        if (!found)
         {
-            vector = pos + Vector3.up * 0.5f;
+            at = pos + Vector3.up * 0.5f;
         }
         // Setting last as well keeps interpolation from sliding the mob across from its old spot.
-        m.p = (m.last = vector);
+        m.p = (m.last = at);
         m.v = Vector3.zero;
         m.fall = 0f;
         StopPath(m);
         for (int j = 0; j < SoulBurnEvery; j++)
         {
-            PortalFleck(vector + new Vector3(Rnd(0.6f), UnityEngine.Random.value * 2.6f, Rnd(0.6f)), new Vector3(Rnd(0.08f), UnityEngine.Random.value * 0.08f, Rnd(0.08f)), 0.08f);
+            PortalFleck(at + new Vector3(Rnd(0.6f), UnityEngine.Random.value * 2.6f, Rnd(0.6f)), new Vector3(Rnd(0.08f), UnityEngine.Random.value * 0.08f, Rnd(0.08f)), 0.08f);
         }
-        SoundAt((UnityEngine.Random.value < 0.5f) ? "endermen_portal" : "endermen_portal2", vector + Vector3.up, 1.3f, HexH);
+        SoundAt((UnityEngine.Random.value < 0.5f) ? "endermen_portal" : "endermen_portal2", at + Vector3.up, 1.3f, HexH);
     }
 
     private void RemoveRingMobs()
     {
         // Backwards, so no entry is skipped if RemoveMob takes the mob out of the list.
-        for (int num = mobs.Count - 1; num >= 0; num--)
+        for (int i = mobs.Count - 1; i >= 0; i--)
         {
-            if (mobs[num].ringBorn)
+            if (mobs[i].ringBorn)
             {
-                RemoveMob(mobs[num]);
+                RemoveMob(mobs[i]);
             }
         }
     }
@@ -144,15 +144,15 @@ public partial class DungeonWorld : MonoBehaviour
             return "No ring: the End Pillar is unlocked.";
         }
         // Close to the middle the angle is not meaningful, so a random one is used.
-        float num = ((FromMiddle(pos.x, pos.z) > 1f) ? AngleOf(pos.x, pos.z) : (UnityEngine.Random.value * MathF.PI * 2f));
+        float angle = ((FromMiddle(pos.x, pos.z) > 1f) ? AngleOf(pos.x, pos.z) : (UnityEngine.Random.value * MathF.PI * 2f));
         // At least half a block past the shore, whatever into is.
-        float num2 = ShoreAt(num) + Mathf.Max(0.5f, into);
-        Vector2 vector = new Vector2(Spawn.x + Mathf.Cos(num) * num2, Spawn.z + Mathf.Sin(num) * num2);
+        float radius = ShoreAt(angle) + Mathf.Max(0.5f, into);
+        Vector2 spot = new Vector2(Spawn.x + Mathf.Cos(angle) * radius, Spawn.z + Mathf.Sin(angle) * radius);
         // The column is built before the floor lookup so FloorBelow can find its ground.
-        MakeRingCol(new Vector2Int(Mathf.FloorToInt(vector.x / PullRange), Mathf.FloorToInt(vector.y / PullRange)));
-        float num3 = FloorBelow(vector.x, vector.y, 12f);
+        MakeRingCol(new Vector2Int(Mathf.FloorToInt(spot.x / PullRange), Mathf.FloorToInt(spot.y / PullRange)));
+        float floorY = FloorBelow(spot.x, spot.y, 12f);
         // With no floor found, the player is placed at height 6.
-        pos = new Vector3(vector.x, ((num3 == float.MinValue) ? 6f : (num3 + 0.01f)), vector.y);
+        pos = new Vector3(spot.x, ((floorY == float.MinValue) ? 6f : (floorY + 0.01f)), spot.y);
         vel = Vector3.zero;
         camAt = pos + Vector3.up * stature;
         return $"To the ring, {into:0} blocks in from its shore.";
@@ -198,25 +198,25 @@ public partial class DungeonWorld : MonoBehaviour
             ringMus = new AudioSource[2];
             for (int i = 0; i < 2; i++)
             {
-                AudioSource audioSource = base.gameObject.AddComponent<AudioSource>();
-                audioSource.playOnAwake = false;
-                audioSource.loop = true;
-                audioSource.spatialBlend = 0f;
-                audioSource.ignoreListenerPause = true;
-                audioSource.volume = 0f;
-                ringMus[i] = audioSource;
+                AudioSource source = base.gameObject.AddComponent<AudioSource>();
+                source.playOnAwake = false;
+                source.loop = true;
+                source.spatialBlend = 0f;
+                source.ignoreListenerPause = true;
+                source.volume = 0f;
+                ringMus[i] = source;
             }
         }
         if (AudioManager.instance != null)
         {
             AudioSource[] array = ringMus;
-            foreach (AudioSource audioSource2 in array)
+            foreach (AudioSource source in array)
             {
                 // Fills in a mixer group only where none is set. This repeats each call until an
                 // AudioManager exists.
-                if (!(audioSource2.outputAudioMixerGroup != null))
+                if (!(source.outputAudioMixerGroup != null))
                 {
-                    audioSource2.outputAudioMixerGroup = AudioManager.instance.soundtrackMixer;
+                    source.outputAudioMixerGroup = AudioManager.instance.soundtrackMixer;
                 }
             }
         }
@@ -224,7 +224,7 @@ public partial class DungeonWorld : MonoBehaviour
         // current track and is tried again on the next call.
         if (want != ringTrack && (want == 0 || TrackOf(want) != null))
         {
-            bool num = ringVol[0] > 0.01f || ringVol[1] > 0.01f;
+            bool sounding = ringVol[0] > 0.01f || ringVol[1] > 0.01f;
             ringTrack = want;
             ringPending = null;
             ringDelay = 0f;
@@ -234,17 +234,17 @@ public partial class DungeonWorld : MonoBehaviour
             if (want != 0)
             {
                 ringFront ^= 1;
-                AudioSource obj = ringMus[ringFront];
-                obj.Stop();
-                obj.clip = TrackOf(want);
-                obj.time = 0f;
+                AudioSource front = ringMus[ringFront];
+                front.Stop();
+                front.clip = TrackOf(want);
+                front.time = 0f;
                 ringVol[ringFront] = 0f;
-                obj.volume = 0f;
+                front.volume = 0f;
                 // While the old track is still audible, the new one waits ringDelay, then fades in
                 // at 16.67 per second, which is about 0.06 s.
-                if (num)
+                if (sounding)
                 {
-                    ringPending = obj.clip;
+                    ringPending = front.clip;
                     ringDelay = HexW;
                     ringIn = 16.666668f;
                 }
@@ -252,7 +252,7 @@ public partial class DungeonWorld : MonoBehaviour
                 {
                     // From silence, the fight track fades in at 2.5 per second, which is 0.4 s.
                     ringIn = ((want == 3) ? 2.5f : HexW);
-                    obj.Play();
+                    front.Play();
                 }
             }
         }
@@ -263,15 +263,15 @@ public partial class DungeonWorld : MonoBehaviour
         }
         for (int k = 0; k < 2; k++)
         {
-            AudioSource audioSource3 = ringMus[k];
+            AudioSource source = ringMus[k];
             // Only the front source, with a track chosen and nothing pending, fades up. The other
             // one fades down and is stopped once silent.
-            bool flag = k == ringFront && ringTrack != 0 && ringPending == null;
-            ringVol[k] = Mathf.MoveTowards(ringVol[k], flag ? 1 : 0, dt * (flag ? ringIn : ringOut));
-            audioSource3.volume = ringVol[k] * 0.85f;
-            if (!flag && ringVol[k] <= 0f && audioSource3.isPlaying)
+            bool toFront = k == ringFront && ringTrack != 0 && ringPending == null;
+            ringVol[k] = Mathf.MoveTowards(ringVol[k], toFront ? 1 : 0, dt * (toFront ? ringIn : ringOut));
+            source.volume = ringVol[k] * 0.85f;
+            if (!toFront && ringVol[k] <= 0f && source.isPlaying)
             {
-                audioSource3.Stop();
+                source.Stop();
             }
         }
     }
@@ -296,12 +296,12 @@ public partial class DungeonWorld : MonoBehaviour
     private void DrawRingBar()
     {
         Mob mob = null;
-        foreach (Mob mob2 in mobs)
+        foreach (Mob m in mobs)
         {
             // Dying pillars count too, so the bar stays up through the death animation.
-            if (mob2.type.kind == MobKind.EndPillar && mob2.huntsPlayer && (mob2.Alive || mob2.deathTime > 0))
+            if (m.type.kind == MobKind.EndPillar && m.huntsPlayer && (m.Alive || m.deathTime > 0))
             {
-                mob = mob2;
+                mob = m;
                 break;
             }
         }
@@ -316,49 +316,49 @@ public partial class DungeonWorld : MonoBehaviour
             }
             return;
         }
-        Texture2D texture2D = MobTex("boss_pink_background");
-        Texture2D texture2D2 = MobTex("boss_pink_progress");
-        if (!(texture2D == null) && !(texture2D2 == null))
+        Texture2D background = MobTex("boss_pink_background");
+        Texture2D bar = MobTex("boss_pink_progress");
+        if (!(background == null) && !(bar == null))
         {
-            float num = Mathf.Clamp01(mob.hp / mob.type.hp);
+            float health = Mathf.Clamp01(mob.hp / mob.type.hp);
             float unscaledTime = Time.unscaledTime;
             if (barShown < 0f)
             {
-                barShown = (barFrom = (barTo = num));
+                barShown = (barFrom = (barTo = health));
                 barSetAt = unscaledTime;
             }
-            if (!Mathf.Approximately(num, barTo))
+            if (!Mathf.Approximately(health, barTo))
             {
                 barFrom = barShown;
-                barTo = num;
+                barTo = health;
                 barSetAt = unscaledTime;
             }
             // Eases to a new value over 0.1 s of unscaled time, so it still moves while the game
             // is paused or slowed.
             barShown = Mathf.Lerp(barFrom, barTo, Mathf.Clamp01((unscaledTime - barSetAt) / 0.1f));
-            int num2 = 1;
+            int guiScale = 1;
             // Picks the largest whole GUI scale that still leaves at least 320x240 per step. For
             // 1920x1080: 4 gives 480x270 and 5 gives 384x216, which fails on height, so the loop
             // stops at 4. The scale used is one step below that, never less than 1, times HexH.
-            while (Screen.width / (num2 + 1) >= 320 && Screen.height / (num2 + 1) >= 240)
+            while (Screen.width / (guiScale + 1) >= 320 && Screen.height / (guiScale + 1) >= 240)
             {
-                num2++;
+                guiScale++;
             }
-            float num3 = (float)Mathf.Max(1, num2 - 1) * HexH;
+            float scale = (float)Mathf.Max(1, guiScale - 1) * HexH;
             Matrix4x4 matrix = GUI.matrix;
-            GUI.matrix = Matrix4x4.Scale(new Vector3(num3, num3, 1f));
+            GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             try
             {
-                float num4 = Mathf.Floor((float)Screen.width / num3);
-                float num5 = Mathf.Floor(num4 / 2f) - 91f;
-                float num6 = 17f;
-                MCAssets.Blit(texture2D, num5, num6, 0f, 0f, 182f, 5f);
-                int num7 = Mathf.RoundToInt(Mathf.Clamp01(barShown) * 182f);
-                if (num7 > 0)
+                float width = Mathf.Floor((float)Screen.width / scale);
+                float x = Mathf.Floor(width / 2f) - 91f;
+                float y = 17f;
+                MCAssets.Blit(background, x, y, 0f, 0f, 182f, 5f);
+                int filled = Mathf.RoundToInt(Mathf.Clamp01(barShown) * 182f);
+                if (filled > 0)
                 {
-                    MCAssets.Blit(texture2D2, num5, num6, 0f, 0f, num7, 5f);
+                    MCAssets.Blit(bar, x, y, 0f, 0f, filled, 5f);
                 }
-                MCFont.Draw("End Pillar", Mathf.Floor(num4 / 2f - MCFont.Width("End Pillar") / 2f), num6 - 9f, Color.white, shadow: true);
+                MCFont.Draw("End Pillar", Mathf.Floor(width / 2f - MCFont.Width("End Pillar") / 2f), y - 9f, Color.white, shadow: true);
             }
             finally
             {
@@ -422,19 +422,19 @@ public partial class DungeonWorld : MonoBehaviour
             }
             return;
         }
-        float num = (winT += dt);
-        if (winStage == 0 && num >= 0.25f)
+        float t = (winT += dt);
+        if (winStage == 0 && t >= 0.25f)
         {
             winStage = 1;
             Hush();
         }
         winProfWorst = Mathf.Max(winProfWorst, Time.unscaledDeltaTime * 1000f);
-        if (num - winProfAt >= 0.5f)
+        if (t - winProfAt >= 0.5f)
         {
-            ProfReport(num);
+            ProfReport(t);
         }
         long stamp = ProfStart();
-        BodyTick(num, dt);
+        BodyTick(t, dt);
         Prof(1, stamp);
         if (winPending.Count > 0)
         {
@@ -449,34 +449,34 @@ public partial class DungeonWorld : MonoBehaviour
         }
         if (winDrone != null)
         {
-            winDrone.volume = Mathf.MoveTowards(winDrone.volume, (num < WinDrop) ? HexH : 1f, dt * 1.2f);
+            winDrone.volume = Mathf.MoveTowards(winDrone.volume, (t < WinDrop) ? HexH : 1f, dt * 1.2f);
         }
-        if (num >= WinShrink)
+        if (t >= WinShrink)
         {
             stamp = ProfStart();
             if (winCells == null)
             {
                 ShrinkBegin();
             }
-            float num2 = Mathf.Clamp01((num - WinShrink) / 2.1f);
+            float progress = Mathf.Clamp01((t - WinShrink) / 2.1f);
             // Smoothstep over 2.1 s. At a quarter of the way the radius is 15.6% of the way from
             // WinFar to 3.5.
-            num2 = num2 * num2 * (3f - 2f * num2);
-            Shrink(Mathf.Lerp(WinFar, 3.5f, num2), dt);
+            progress = progress * progress * (3f - 2f * progress);
+            Shrink(Mathf.Lerp(WinFar, 3.5f, progress), dt);
             Prof(2, stamp);
-            winCam = Mathf.Clamp01((num - WinShrink) / 2.5f);
+            winCam = Mathf.Clamp01((t - WinShrink) / 2.5f);
         }
-        if (num >= 4.375f && num < 6.55f)
+        if (t >= 4.375f && t < 6.55f)
         {
-            Swirl(Mathf.Clamp01((num - WinShrink - 1.5749999f) / 1.7750002f), dt);
+            Swirl(Mathf.Clamp01((t - WinShrink - 1.5749999f) / 1.7750002f), dt);
         }
-        if (num >= WinPortal)
+        if (t >= WinPortal)
         {
             stamp = ProfStart();
-            PortalOpen(Mathf.Clamp01((num - WinPortal) / 0.6f));
+            PortalOpen(Mathf.Clamp01((t - WinPortal) / 0.6f));
             Prof(4, stamp);
         }
-        if (num >= WinDrop && winHeld)
+        if (t >= WinDrop && winHeld)
         {
             winHeld = false;
         }
@@ -487,7 +487,7 @@ public partial class DungeonWorld : MonoBehaviour
         }
         // The portal closes once the player's head is below the old floor, or at 6.65 s at the
         // latest.
-        if ((bool)winPortal && !winHeld && num >= WinDrop && (pos.y + stature < winFeetY || num >= 6.65f))
+        if ((bool)winPortal && !winHeld && t >= WinDrop && (pos.y + stature < winFeetY || t >= 6.65f))
         {
             winClosing = true;
         }
@@ -497,7 +497,7 @@ public partial class DungeonWorld : MonoBehaviour
             winPortalR = Mathf.MoveTowards(winPortalR, 0f, dt * 4.2f / 0.35f);
             PortalSquares(false);
         }
-        if (num >= WinCut)
+        if (t >= WinCut)
         {
             Arrive();
         }
@@ -508,9 +508,9 @@ public partial class DungeonWorld : MonoBehaviour
         StopRingMusic();
         quake = 0f;
         comingMites.Clear();
-        for (int num = mobs.Count - 1; num >= 0; num--)
+        for (int i = mobs.Count - 1; i >= 0; i--)
         {
-            Mob m = mobs[num];
+            Mob m = mobs[i];
             if (m.ringBorn && m != winBody)
             {
                 WarpOut(m);
@@ -565,22 +565,22 @@ public partial class DungeonWorld : MonoBehaviour
         {
             return;
         }
-        float num = mob.relicHip / 6f;
+        float hip = mob.relicHip / 6f;
         // Phases: to 0.55 s the hip drops to a sixth with an ease-in; to 1.2 s it lies flat; after
         // that it sits up over 1.1 s with a wobble.
         if (t < 0.55f)
         {
-            float num2 = t / 0.55f;
-            mob.relicHipY = Mathf.Lerp(mob.relicHip, num, num2 * num2);
+            float drop = t / 0.55f;
+            mob.relicHipY = Mathf.Lerp(mob.relicHip, hip, drop * drop);
             // Leg angle is acos of how far the hip has dropped. 1 at the start gives 0°, and 0 at
             // the bottom gives -90°, so the legs fold in step with the hip. 57.29578 converts
             // radians to degrees.
-            mob.relicLegs = (0f - Mathf.Acos(Mathf.Clamp01((mob.relicHipY - num) / (mob.relicHip - num)))) * 57.29578f;
-            mob.relicLean = -90f * Mathf.Pow(num2, ArcHigh);
+            mob.relicLegs = (0f - Mathf.Acos(Mathf.Clamp01((mob.relicHipY - hip) / (mob.relicHip - hip)))) * 57.29578f;
+            mob.relicLean = -90f * Mathf.Pow(drop, ArcHigh);
         }
         else if (t < 1.2f)
         {
-            mob.relicHipY = num;
+            mob.relicHipY = hip;
             mob.relicLegs = (mob.relicLean = -90f);
             // Landing sounds and flecks play only once.
             if (!mob.relicLanded)
@@ -596,28 +596,28 @@ public partial class DungeonWorld : MonoBehaviour
         }
         else
         {
-            float num3 = Mathf.Clamp01((t - 1.2f) / 1.1f);
-            float num4 = num3 * num3 * (3f - 2f * num3);
-            num4 -= Mathf.Sin(num3 * MathF.PI) * 0.12f * Mathf.Max(0f, Mathf.Sin(num3 * 11f));
-            mob.relicSit = Mathf.Clamp01(num4);
-            mob.relicHipY = num;
+            float progress = Mathf.Clamp01((t - 1.2f) / 1.1f);
+            float sit = progress * progress * (3f - 2f * progress);
+            sit -= Mathf.Sin(progress * MathF.PI) * 0.12f * Mathf.Max(0f, Mathf.Sin(progress * 11f));
+            mob.relicSit = Mathf.Clamp01(sit);
+            mob.relicHipY = hip;
             mob.relicLegs = -90f;
             mob.relicLean = Mathf.Lerp(-90f, -14f, mob.relicSit) + Mathf.Sin(t * 37f) * 1.1f * mob.relicSit + Mathf.Sin(t * 23f + 1f) * DiscBounce;
-            float num5 = Mathf.Atan2(pos.x - mob.p.x, pos.z - mob.p.z) * 57.29578f;
+            float toward = Mathf.Atan2(pos.x - mob.p.x, pos.z - mob.p.z) * 57.29578f;
             // Head turn toward the player, capped at ±1.3 radians and scaled by how far it has sat
             // up.
-            float num6 = Mathf.Clamp(Mathf.DeltaAngle(mob.bodyYaw, num5) * ((float)Math.PI / 180f), -1.3f, 1.3f);
+            float look = Mathf.Clamp(Mathf.DeltaAngle(mob.bodyYaw, toward) * ((float)Math.PI / 180f), -1.3f, 1.3f);
             // Frame-rate independent easing: each call closes 1 - 0.15^dt of the gap. With dt = 1
             // that is 85% per second.
-            mob.relicHead = Mathf.Lerp(mob.relicHead, num6 * mob.relicSit, 1f - Mathf.Pow(0.15f, dt));
+            mob.relicHead = Mathf.Lerp(mob.relicHead, look * mob.relicSit, 1f - Mathf.Pow(0.15f, dt));
         }
         if (t >= 2f && !mob.relicDead)
         {
             mob.relicDead = true;
-            Texture2D texture2D = MobTex("end_pillar_dead");
-            if ((bool)texture2D && (bool)mob.body.mat)
+            Texture2D dead = MobTex("end_pillar_dead");
+            if ((bool)dead && (bool)mob.body.mat)
             {
-                mob.body.mat.mainTexture = texture2D;
+                mob.body.mat.mainTexture = dead;
             }
             SoundOf("chorus_death", 3, mob.p + Vector3.up * 3f, 1f, HexH);
         }
@@ -648,18 +648,18 @@ public partial class DungeonWorld : MonoBehaviour
             Vector3 a = stage.InverseTransformPoint(bounds.min);
             Vector3 b = stage.InverseTransformPoint(bounds.max);
             // Min and max are taken again because the stage transform can flip axes.
-            Vector3 vector = Vector3.Min(a, b);
-            Vector3 vector2 = Vector3.Max(a, b) - vector;
+            Vector3 min = Vector3.Min(a, b);
+            Vector3 size = Vector3.Max(a, b) - min;
             // Rubble count is volume × 60, clamped to 3 to 9. A 0.5 cube gives 7.5, which rounds
             // to 8.
-            for (int i = Mathf.Clamp(Mathf.RoundToInt(vector2.x * vector2.y * vector2.z * 60f), 3, 9); i > 0; i--)
+            for (int i = Mathf.Clamp(Mathf.RoundToInt(size.x * size.y * size.z * 60f), 3, 9); i > 0; i--)
             {
-                Vector3 pos = vector + Vector3.Scale(vector2, new Vector3(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value));
+                Vector3 pos = min + Vector3.Scale(size, new Vector3(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value));
                 AddRubble(pos, new Vector3(Rnd(0.5f), UnityEngine.Random.value * 0.6f - DiscPull, Rnd(0.5f)), CarrySwing + UnityEngine.Random.value * EyeBlink, 1f);
             }
             for (int j = 0; j < 4; j++)
             {
-                PortalFleck(vector + Vector3.Scale(vector2, new Vector3(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value)), new Vector3(Rnd(FollowRun), 0.04f, Rnd(FollowRun)), 0.05f);
+                PortalFleck(min + Vector3.Scale(size, new Vector3(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value)), new Vector3(Rnd(FollowRun), 0.04f, Rnd(FollowRun)), 0.05f);
             }
         }
         value.Item1.gameObject.SetActive(false);
@@ -687,37 +687,37 @@ public partial class DungeonWorld : MonoBehaviour
         winFeetY = Mathf.FloorToInt(pos.y + 0.05f);
         foreach (Vector2Int ringCol in ringCols)
         {
-            float num = ringCol.x * 16;
-            float num2 = ringCol.y * 16;
-            float num3 = Mathf.Clamp(winMid.x, num, num + PullRange) - winMid.x;
-            float num4 = Mathf.Clamp(winMid.z, num2, num2 + PullRange) - winMid.z;
+            float colX = ringCol.x * 16;
+            float colZ = ringCol.y * 16;
+            float dx = Mathf.Clamp(winMid.x, colX, colX + PullRange) - winMid.x;
+            float dz = Mathf.Clamp(winMid.z, colZ, colZ + PullRange) - winMid.z;
             // 784 is 28 squared. Chunk columns whose nearest point is more than 28 blocks from the
             // centre are hidden outright rather than eaten cell by cell.
-            if (num3 * num3 + num4 * num4 > 784f)
+            if (dx * dx + dz * dz > 784f)
             {
                 HideRingCol(ringCol);
             }
         }
         winCells = new List<(Vector3Int, float)>();
-        int num5 = Mathf.CeilToInt(29f);
-        int num6 = Mathf.FloorToInt(winMid.x);
-        int num7 = Mathf.FloorToInt(winMid.z);
-        int num8 = Mathf.Min(topY, EatTicks);
-        for (int i = num6 - num5; i <= num6 + num5; i++)
+        int span = Mathf.CeilToInt(29f);
+        int midX = Mathf.FloorToInt(winMid.x);
+        int midZ = Mathf.FloorToInt(winMid.z);
+        int top = Mathf.Min(topY, EatTicks);
+        for (int i = midX - span; i <= midX + span; i++)
         {
-            for (int j = num7 - num5; j <= num7 + num5; j++)
+            for (int j = midZ - span; j <= midZ + span; j++)
             {
-                float f = (float)i + 0.5f - winMid.x;
-                float f2 = (float)j + 0.5f - winMid.z;
-                float num9 = Mathf.Sqrt(f * f + f2 * f2);
-                if (!(num9 > 29f) && RingCell(new Vector3Int(i, 0, j)))
+                float dx = (float)i + 0.5f - winMid.x;
+                float dz = (float)j + 0.5f - winMid.z;
+                float dist = Mathf.Sqrt(dx * dx + dz * dz);
+                if (!(dist > 29f) && RingCell(new Vector3Int(i, 0, j)))
                 {
-                    for (int k = MinY; k <= num8; k++)
+                    for (int k = MinY; k <= top; k++)
                     {
-                        Vector3Int vector3Int = new Vector3Int(i, k, j);
-                        if (cells.ContainsKey(vector3Int))
+                        Vector3Int cell = new Vector3Int(i, k, j);
+                        if (cells.ContainsKey(cell))
                         {
-                            winCells.Add((vector3Int, num9));
+                            winCells.Add((cell, dist));
                         }
                     }
                 }
@@ -756,17 +756,17 @@ public partial class DungeonWorld : MonoBehaviour
                 }
             }
         }
-        foreach (Vector3Int item2 in winDirty)
+        foreach (Vector3Int chunk in winDirty)
         {
-            winPending.Add(item2);
+            winPending.Add(chunk);
         }
-        int num = Mathf.RoundToInt(dt * LayerOneAt);
-        for (int i = 0; i < num; i++)
+        int count = Mathf.RoundToInt(dt * LayerOneAt);
+        for (int i = 0; i < count; i++)
         {
             float f = UnityEngine.Random.value * MathF.PI * 2f;
-            Vector3 vector = new Vector3(winMid.x + Mathf.Cos(f) * r, (float)winFeetY + UnityEngine.Random.value * 0.6f, winMid.z + Mathf.Sin(f) * r);
-            Vector3 vector2 = new Vector3(winMid.x - vector.x, 0f, winMid.z - vector.z).normalized;
-            PortalFleck(vector, vector2 * (0.08f + UnityEngine.Random.value * 0.08f) + Vector3.up * (0.03f + UnityEngine.Random.value * 0.04f), 0.06f);
+            Vector3 at = new Vector3(winMid.x + Mathf.Cos(f) * r, (float)winFeetY + UnityEngine.Random.value * 0.6f, winMid.z + Mathf.Sin(f) * r);
+            Vector3 inward = new Vector3(winMid.x - at.x, 0f, winMid.z - at.z).normalized;
+            PortalFleck(at, inward * (0.08f + UnityEngine.Random.value * 0.08f) + Vector3.up * (0.03f + UnityEngine.Random.value * 0.04f), 0.06f);
         }
     }
 
@@ -778,19 +778,19 @@ public partial class DungeonWorld : MonoBehaviour
     private List<Vector3Int> IslandCells(int y0, int y1)
     {
         List<Vector3Int> list = new List<Vector3Int>();
-        int num = Mathf.FloorToInt(winMid.x);
-        int num2 = Mathf.FloorToInt(winMid.z);
-        int num3 = Mathf.CeilToInt(5.5f);
-        for (int i = num - num3; i <= num + num3; i++)
+        int midX = Mathf.FloorToInt(winMid.x);
+        int midZ = Mathf.FloorToInt(winMid.z);
+        int span = Mathf.CeilToInt(5.5f);
+        for (int i = midX - span; i <= midX + span; i++)
         {
-            for (int j = num2 - num3; j <= num2 + num3; j++)
+            for (int j = midZ - span; j <= midZ + span; j++)
             {
                 for (int k = y0; k <= y1; k++)
                 {
-                    Vector3Int vector3Int = new Vector3Int(i, k, j);
-                    if (cells.ContainsKey(vector3Int) && !(Flat(vector3Int) > 5f))
+                    Vector3Int cell = new Vector3Int(i, k, j);
+                    if (cells.ContainsKey(cell) && !(Flat(cell) > 5f))
                     {
-                        list.Add(vector3Int);
+                        list.Add(cell);
                     }
                 }
             }
@@ -812,9 +812,9 @@ public partial class DungeonWorld : MonoBehaviour
         {
             winDirty.Add(ChunkOf(c));
             Vector3Int[] faces = Faces;
-            foreach (Vector3Int vector3Int in faces)
+            foreach (Vector3Int face in faces)
             {
-                winDirty.Add(ChunkOf(c + vector3Int));
+                winDirty.Add(ChunkOf(c + face));
             }
         }
         if (!ring && !RingCell(c))
@@ -837,26 +837,26 @@ public partial class DungeonWorld : MonoBehaviour
 
     private void RingDrops()
     {
-        Vector2Int vector2Int = ringDrops[ringDrops.Count - 1];
+        Vector2Int col = ringDrops[ringDrops.Count - 1];
         ringDrops.RemoveAt(ringDrops.Count - 1);
-        DropRingCol(vector2Int);
+        DropRingCol(col);
     }
 
     private void Swirl(float k, float dt)
     {
-        Vector3 vector = new Vector3(pos.x, (float)winFeetY + StormWide, pos.z);
-        int num = Mathf.Max(1, Mathf.RoundToInt(dt * (30f + k * 110f)));
-        float num2 = winT * (2f + k * 6f);
-        for (int i = 0; i < num; i++)
+        Vector3 centre = new Vector3(pos.x, (float)winFeetY + StormWide, pos.z);
+        int count = Mathf.Max(1, Mathf.RoundToInt(dt * (30f + k * 110f)));
+        float spin = winT * (2f + k * 6f);
+        for (int i = 0; i < count; i++)
         {
-            float num3 = num2 + UnityEngine.Random.value * MathF.PI * 2f;
-            float num4 = 3.2f - k * 1.6f + UnityEngine.Random.value * 0.5f;
-            Vector3 vector2 = vector + new Vector3(Mathf.Cos(num3) * num4, (UnityEngine.Random.value - HexW) * ArcHigh, Mathf.Sin(num3) * num4);
+            float angle = spin + UnityEngine.Random.value * MathF.PI * 2f;
+            float radius = 3.2f - k * 1.6f + UnityEngine.Random.value * 0.5f;
+            Vector3 from = centre + new Vector3(Mathf.Cos(angle) * radius, (UnityEngine.Random.value - HexW) * ArcHigh, Mathf.Sin(angle) * radius);
             int life = 8 + UnityEngine.Random.Range(0, 6);
             // Flecks travel 60% of the way to the centre over their life, so the swirl stays wide.
-            Vector3 vel = (vector - vector2) / (float)life * 0.6f;
-            Vector3 vector3 = new Vector3(0f - Mathf.Sin(num3), 0f, Mathf.Cos(num3)) * (0.05f + k * 0.08f);
-            AddFleck(FleckKind.Smoke, vector2, vel + vector3, life, 0.055f * (DiscBounce + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
+            Vector3 vel = (centre - from) / (float)life * 0.6f;
+            Vector3 swirl = new Vector3(0f - Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * (0.05f + k * 0.08f);
+            AddFleck(FleckKind.Smoke, from, vel + swirl, life, 0.055f * (DiscBounce + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
         }
     }
 }
