@@ -29,13 +29,13 @@ namespace HerobrineNotRemoved
 				// Falling or empty pillars are not saved.
 				if (OnIsland(pillar.c) == island && pillar.made.Count != 0 && !pillar.falling)
 				{
-					global::System.Collections.Generic.List<string> list2 = new global::System.Collections.Generic.List<string>();
+					global::System.Collections.Generic.List<string> heights = new global::System.Collections.Generic.List<string>();
 					foreach (Vector3Int item in pillar.made)
 					{
 						// Soul fire cells are saved as heights above the pillar base.
-						list2.Add((item.y - pillar.c.y).ToString());
+						heights.Add((item.y - pillar.c.y).ToString());
 					}
-					list.Add(string.Format("{0},{1},{2},{3},{4}", pillar.c.x, pillar.c.y, pillar.c.z, SoulLine, string.Join(";", list2)));
+					list.Add(string.Format("{0},{1},{2},{3},{4}", pillar.c.x, pillar.c.y, pillar.c.z, SoulLine, string.Join(";", heights)));
 				}
 			}
 			return list;
@@ -58,8 +58,8 @@ namespace HerobrineNotRemoved
 					if (!fires.ContainsKey(c) && EmptyAt(c) && FireCanSurvive(c))
 					{
 						// A count that fails to parse loads as 0.
-						int.TryParse(rest, out var result);
-						fires[c] = Mathf.Clamp(result, 0, 15);
+						int.TryParse(rest, out var count);
+						fires[c] = Mathf.Clamp(count, 0, 15);
 						// Start ticks are spread out so restored fires do not all update on the
 						// same tick.
 						fireDue[c] = (worldTick + 30 + fireRng.Next(MostGlows), tickSeq++);
@@ -87,9 +87,9 @@ namespace HerobrineNotRemoved
 				{
 					// Only heights 0 to 2 load, and heights above 0 only once the pillar holds a
 					// cell.
-					if (int.TryParse(s, out var result2) && result2 >= 0 && result2 < 3 && (result2 == 0 || pillar.made.Count > 0) && SoulAt(c + Vector3Int.up * result2, pillar))
+					if (int.TryParse(s, out var height) && height >= 0 && height < 3 && (height == 0 || pillar.made.Count > 0) && SoulAt(c + Vector3Int.up * height, pillar))
 					{
-						soulFires[c + Vector3Int.up * result2].born = soulClock - 100;
+						soulFires[c + Vector3Int.up * height].born = soulClock - 100;
 					}
 				}
 				pillar.lastBorn = soulClock - 100;
@@ -179,32 +179,32 @@ namespace HerobrineNotRemoved
 
 		private static void FlameSheets(FluidSheet[] sheets, float half, float height)
 		{
-			// Each quad is 1.4 units tall, scaled by num, with a new layer every 0.45. With half
-			// 0.3 and height 1.8, num is 0.84 and about 2.14 units are covered, which gives five
+			// Each quad is 1.4 units tall, scaled by size, with a new layer every 0.45. With half
+			// 0.3 and height 1.8, size is 0.84 and about 2.14 units are covered, which gives five
 			// quads.
-			float num = half * 2f * 1.4f;
-			float num2 = 0.5f;
-			float num3 = 0f;
-			float num4 = 0f;
-			float num5 = height / num;
-			int num6 = 0;
-			while (num5 > 0f)
+			float size = half * 2f * 1.4f;
+			float halfW = 0.5f;
+			float y = 0f;
+			float z = 0f;
+			float left = height / size;
+			int quad = 0;
+			while (left > 0f)
 			{
-				float num7 = 0f;
-				float num8 = 1f;
+				float uNegX = 0f;
+				float uPosX = 1f;
 				// Quads alternate between the two sheets, and the UVs flip horizontally on every
 				// second pair.
-				if (num6 / 2 % 2 == 0)
+				if (quad / 2 % 2 == 0)
 				{
-					num7 = 1f;
-					num8 = 0f;
+					uNegX = 1f;
+					uPosX = 0f;
 				}
-				sheets[num6 % 2].Quad(new Vector3(num2, num3, num4) * num, new Vector3(0f - num2, num3, num4) * num, new Vector3(0f - num2, 1.4f + num3, num4) * num, new Vector3(num2, 1.4f + num3, num4) * num, new Vector2(num8, 1f), new Vector2(num7, 1f), new Vector2(num7, 0f), new Vector2(num8, 0f), global::UnityEngine.Color.white);
-				num5 -= 0.45f;
-				num3 += 0.45f;
-				num2 *= StormWide;
-				num4 -= 0.03f;
-				num6++;
+				sheets[quad % 2].Quad(new Vector3(halfW, y, z) * size, new Vector3(0f - halfW, y, z) * size, new Vector3(0f - halfW, 1.4f + y, z) * size, new Vector3(halfW, 1.4f + y, z) * size, new Vector2(uPosX, 1f), new Vector2(uNegX, 1f), new Vector2(uNegX, 0f), new Vector2(uPosX, 0f), global::UnityEngine.Color.white);
+				left -= 0.45f;
+				y += 0.45f;
+				halfW *= StormWide;
+				z -= 0.03f;
+				quad++;
 			}
 		}
 
@@ -226,13 +226,13 @@ namespace HerobrineNotRemoved
 			{
 				return;
 			}
-			Vector3 vector = stage.InverseTransformPoint(cam.transform.position);
+			Vector3 camPos = stage.InverseTransformPoint(cam.transform.position);
 			foreach (Mob mob in mobs)
 			{
-				bool flag = mob.soulTicks > 0;
-				bool flag2 = mob.body != null && (flag || mob.fireTicks > 0) && mob.deathTime == 0;
+				bool soul = mob.soulTicks > 0;
+				bool burning = mob.body != null && (soul || mob.fireTicks > 0) && mob.deathTime == 0;
 				mobFlames.TryGetValue(mob, out var value);
-				if (!flag2)
+				if (!burning)
 				{
 					// Flames are hidden rather than destroyed so they can be shown again without
 					// rebuilding the meshes.
@@ -249,13 +249,13 @@ namespace HerobrineNotRemoved
 						layer = layer
 					};
 					value.transform.SetParent(stage, worldPositionStays: false);
-					FluidSheet[] array = new FluidSheet[2]
+					FluidSheet[] flameSheets = new FluidSheet[2]
 					{
 						new FluidSheet(),
 						new FluidSheet()
 					};
 					// The flame shape is fixed from the mob's size when it is first built.
-					FlameSheets(array, mob.Half, mob.type.height);
+					FlameSheets(flameSheets, mob.Half, mob.type.height);
 					for (int i = 0; i < 2; i++)
 					{
 						GameObject obj = new GameObject("Flames" + i)
@@ -263,7 +263,7 @@ namespace HerobrineNotRemoved
 							layer = layer
 						};
 						obj.transform.SetParent(value.transform, worldPositionStays: false);
-						obj.AddComponent<MeshFilter>().sharedMesh = SheetMesh(array[i], new Mesh
+						obj.AddComponent<MeshFilter>().sharedMesh = SheetMesh(flameSheets[i], new Mesh
 						{
 							name = "hnr_mob_flames"
 						});
@@ -280,20 +280,20 @@ namespace HerobrineNotRemoved
 					MeshRenderer component = value.transform.GetChild(j).GetComponent<MeshRenderer>();
 					// Soul flames use animations 6 and 7. Ordinary flames use 4 and 5, one for
 					// each sheet.
-					Material material = anims[flag ? ((j == 0) ? 6 : 7) : ((j == 0) ? 4 : 5)].mat;
+					Material material = anims[soul ? ((j == 0) ? 6 : 7) : ((j == 0) ? 4 : 5)].mat;
 					if (component.sharedMaterial != material)
 					{
 						component.sharedMaterial = material;
 					}
 				}
-				Vector3 vector2 = Vector3.Lerp(mob.last, mob.p, a);
-				Vector3 vector3 = vector - vector2;
+				Vector3 at = Vector3.Lerp(mob.last, mob.p, a);
+				Vector3 toCam = camPos - at;
 				// The flames turn only about the vertical axis to face the camera, which is in
 				// stage space.
-				vector3.y = 0f;
-				Quaternion quaternion = ((vector3.sqrMagnitude > 1E-06f) ? global::UnityEngine.Quaternion.LookRotation(-vector3.normalized, global::UnityEngine.Vector3.up) : global::UnityEngine.Quaternion.identity);
+				toCam.y = 0f;
+				Quaternion quaternion = ((toCam.sqrMagnitude > 1E-06f) ? global::UnityEngine.Quaternion.LookRotation(-toCam.normalized, global::UnityEngine.Vector3.up) : global::UnityEngine.Quaternion.identity);
 				value.transform.localRotation = quaternion;
-				value.transform.localPosition = vector2 + quaternion * new Vector3(0f, 0f, -(0.3f - (float)(int)(mob.type.height / (mob.Half * WinShrink)) * FollowRun) * mob.Half * WinShrink);
+				value.transform.localPosition = at + quaternion * new Vector3(0f, 0f, -(0.3f - (float)(int)(mob.type.height / (mob.Half * WinShrink)) * FollowRun) * mob.Half * WinShrink);
 			}
 			// Dead entries are collected first because the dictionary cannot be changed while it
 			// is being enumerated.
@@ -378,22 +378,22 @@ namespace HerobrineNotRemoved
 			{
 				return;
 			}
-			GameObject gameObject = new GameObject("Fleck")
+			GameObject go = new GameObject("Fleck")
 			{
 				layer = layer
 			};
-			gameObject.transform.SetParent(stage, worldPositionStays: false);
-			gameObject.transform.localPosition = at;
-			gameObject.transform.localScale = Vector3.one * size * ((kind == FleckKind.Smoke) ? HexH : 1f);
+			go.transform.SetParent(stage, worldPositionStays: false);
+			go.transform.localPosition = at;
+			go.transform.localScale = Vector3.one * size * ((kind == FleckKind.Smoke) ? HexH : 1f);
 			if (cam != null)
 			{
-				gameObject.transform.localRotation = Quaternion.Inverse(stage.rotation) * cam.transform.rotation;
+				go.transform.localRotation = Quaternion.Inverse(stage.rotation) * cam.transform.rotation;
 			}
-			gameObject.AddComponent<MeshFilter>().sharedMesh = FleckQuad();
+			go.AddComponent<MeshFilter>().sharedMesh = FleckQuad();
 			Fleck item = new Fleck
 			{
-				t = gameObject.transform,
-				r = gameObject.AddComponent<MeshRenderer>(),
+				t = go.transform,
+				r = go.AddComponent<MeshRenderer>(),
 				p = at,
 				last = at,
 				v = v,
@@ -428,11 +428,11 @@ namespace HerobrineNotRemoved
 				fleck.frame = -1;
 				if (to.HasValue)
 				{
-					Vector3 valueOrDefault = to.GetValueOrDefault();
+					Vector3 target = to.GetValueOrDefault();
 					fleck.seek = true;
 					// Home is 1.2 above the target. The seek motion sinks by up to 1.2 near the
 					// end of life, so the glyph closes in on the target itself.
-					fleck.home = valueOrDefault + Vector3.up * 1.2f;
+					fleck.home = target + Vector3.up * 1.2f;
 					fleck.off = at - fleck.home;
 				}
 				FleckFrame(fleck);
@@ -468,18 +468,18 @@ namespace HerobrineNotRemoved
 			{
 				return value;
 			}
-			Texture2D texture2D = MobTex(name);
-			return fleckMats[name] = ((texture2D == null) ? null : new Material(Shader.Find("Sprites/Default"))
+			Texture2D tex = MobTex(name);
+			return fleckMats[name] = ((tex == null) ? null : new Material(Shader.Find("Sprites/Default"))
 			{
 				name = "hnr_fleck_" + name,
-				mainTexture = texture2D,
+				mainTexture = tex,
 				renderQueue = 3000
 			});
 		}
 
 		private void FleckFrame(Fleck k)
 		{
-			int num = 0;
+			int frame = 0;
 			string text;
 			switch (k.kind)
 			{
@@ -496,14 +496,14 @@ namespace HerobrineNotRemoved
 				text = "generic_0";
 				break;
 			case FleckKind.Spark:
-				// The frame counts down through eight images. With life 16 and age 4, num is 2,
+				// The frame counts down through eight images. With life 16 and age 4, frame is 2,
 				// which shows GenericFrames[5].
-				num = Mathf.Clamp(k.age * 8 / k.life, 0, 7);
-				text = GenericFrames[7 - num];
+				frame = Mathf.Clamp(k.age * 8 / k.life, 0, 7);
+				text = GenericFrames[7 - frame];
 				break;
 			default:
-				num = Mathf.Clamp(k.age * 8 / k.life, 0, 7);
-				text = GenericFrames[7 - num];
+				frame = Mathf.Clamp(k.age * 8 / k.life, 0, 7);
+				text = GenericFrames[7 - frame];
 				break;
 			}
 			if (k.kind == FleckKind.Glyph)
@@ -529,15 +529,15 @@ namespace HerobrineNotRemoved
 			else
 			{
 				// The material is only reassigned when the frame changes.
-				if (num == k.frame && k.r.sharedMaterial != null)
+				if (frame == k.frame && k.r.sharedMaterial != null)
 				{
 					return;
 				}
-				k.frame = num;
-				Material material2 = FleckMat(text);
-				if (material2 != null)
+				k.frame = frame;
+				Material material = FleckMat(text);
+				if (material != null)
 				{
-					k.r.sharedMaterial = material2;
+					k.r.sharedMaterial = material;
 				}
 				if (k.kind == FleckKind.Spark || k.kind == FleckKind.Smoke || k.kind == FleckKind.Crit || k.kind == FleckKind.Trail)
 				{
@@ -561,29 +561,29 @@ namespace HerobrineNotRemoved
 
 		private void CritsTick()
 		{
-			for (int num = critBursts.Count - 1; num >= 0; num--)
+			for (int i = critBursts.Count - 1; i >= 0; i--)
 			{
-				var (mob, num2) = critBursts[num];
-				for (int i = 0; i < 16; i++)
+				var (mob, ticks) = critBursts[i];
+				for (int n = 0; n < 16; n++)
 				{
-					Vector3 vector = new Vector3(Random.value * 2f - 1f, Random.value * 2f - 1f, Random.value * 2f - 1f);
+					Vector3 offset = new Vector3(Random.value * 2f - 1f, Random.value * 2f - 1f, Random.value * 2f - 1f);
 					// Points outside the unit sphere are dropped, so a burst adds at most 16
 					// flecks per tick.
-					if (!(vector.sqrMagnitude > 1f))
+					if (!(offset.sqrMagnitude > 1f))
 					{
-						Vector3 at = mob.p + new Vector3(mob.type.width * vector.x / 4f, mob.type.height * (0.5f + vector.y / 4f), mob.type.width * vector.z / 4f);
-						Vector3 v = (Rnd3(1f).normalized * ((Random.value + Random.value + 1f) * 0.15f * HexW) + new Vector3(0f, 0.1f, 0f)) * 0.1f + new global::UnityEngine.Vector3(vector.x, vector.y + DiscPull, vector.z) * HexW;
-						float num3 = Random.value * 0.3f + 0.6f;
+						Vector3 at = mob.p + new Vector3(mob.type.width * offset.x / 4f, mob.type.height * (0.5f + offset.y / 4f), mob.type.width * offset.z / 4f);
+						Vector3 v = (Rnd3(1f).normalized * ((Random.value + Random.value + 1f) * 0.15f * HexW) + new Vector3(0f, 0.1f, 0f)) * 0.1f + new global::UnityEngine.Vector3(offset.x, offset.y + DiscPull, offset.z) * HexW;
+						float grey = Random.value * 0.3f + 0.6f;
 						int life = Mathf.Max(1, (int)(6f / (Random.value * HexH + 0.6f)));
-						AddFleck(FleckKind.Crit, at, v, life, 0.1f * (Random.value * 0.5f + 0.5f) * 2f * 0.75f, new Color(num3, num3, num3), DiscBounce);
+						AddFleck(FleckKind.Crit, at, v, life, 0.1f * (Random.value * 0.5f + 0.5f) * 2f * 0.75f, new Color(grey, grey, grey), DiscBounce);
 					}
 				}
 				// The tuple is a copy, so the incremented count has to be written back. A burst
 				// emits on three ticks and then ends.
-				critBursts[num] = (mob, ++num2);
-				if (num2 >= 3)
+				critBursts[i] = (mob, ++ticks);
+				if (ticks >= 3)
 				{
-					critBursts.RemoveAt(num);
+					critBursts.RemoveAt(i);
 				}
 			}
 		}
@@ -595,9 +595,9 @@ namespace HerobrineNotRemoved
 				CritsTick();
 			}
 			// Iterating backwards lets RemoveAt run inside the loop.
-			for (int num = flecks.Count - 1; num >= 0; num--)
+			for (int i = flecks.Count - 1; i >= 0; i--)
 			{
-				Fleck k = flecks[num];
+				Fleck k = flecks[i];
 				k.last = k.p;
 				// A fleck also goes if its transform was destroyed somewhere else.
 				if (++k.age >= k.life || k.t == null)
@@ -606,18 +606,18 @@ namespace HerobrineNotRemoved
 					{
 						global::UnityEngine.Object.Destroy(k.t.gameObject);
 					}
-					flecks.RemoveAt(num);
+					flecks.RemoveAt(i);
 					continue;
 				}
 				if (k.seek)
 				{
-					// num2 falls from 1 to 0. The sink is (age/life)^4 * 1.2, so at half its life
+					// rest falls from 1 to 0. The sink is (age/life)^4 * 1.2, so at half its life
 					// the glyph has sunk only 0.075.
-					float num2 = 1f - (float)k.age / (float)k.life;
-					float num3 = 1f - num2;
-					num3 *= num3;
-					num3 *= num3;
-					k.p = k.home + k.off * num2 - Vector3.up * (num3 * 1.2f);
+					float rest = 1f - (float)k.age / (float)k.life;
+					float sink = 1f - rest;
+					sink *= sink;
+					sink *= sink;
+					k.p = k.home + k.off * rest - Vector3.up * (sink * 1.2f);
 					continue;
 				}
 				if (k.kind == FleckKind.Trail)
@@ -667,11 +667,11 @@ namespace HerobrineNotRemoved
 				{
 					// age plus the frame fraction, over life, gives the fade. Most kinds shrink to
 					// half size at the end. Smoke grows, while sparks and glyphs keep their size.
-					float num = ((float)fleck.age + a) / (float)fleck.life;
-					float num2 = ((fleck.kind == FleckKind.Smoke) ? (fleck.size * (HexH + num * 0.6f)) : ((fleck.kind != FleckKind.Spark && fleck.kind != FleckKind.Glyph) ? (fleck.size * (1f - num * num * 0.5f)) : fleck.size));
+					float t = ((float)fleck.age + a) / (float)fleck.life;
+					float size = ((fleck.kind == FleckKind.Smoke) ? (fleck.size * (HexH + t * 0.6f)) : ((fleck.kind != FleckKind.Spark && fleck.kind != FleckKind.Glyph) ? (fleck.size * (1f - t * t * 0.5f)) : fleck.size));
 					fleck.t.localPosition = global::UnityEngine.Vector3.Lerp(fleck.last, fleck.p, a);
 					fleck.t.localRotation = quaternion;
-					fleck.t.localScale = Vector3.one * num2;
+					fleck.t.localScale = Vector3.one * size;
 				}
 			}
 		}
@@ -770,15 +770,15 @@ namespace HerobrineNotRemoved
 
 		private float FluidHeight(Vector3Int c)
 		{
-			if (!fluids.TryGetValue(c, out var value))
+			if (!fluids.TryGetValue(c, out var here))
 			{
 				return 0f;
 			}
 			// Fluid with the same kind above it counts as a full block, whatever its own amount
 			// is.
-			if (!fluids.TryGetValue(c + Vector3Int.up, out var value2) || value2.kind != value.kind)
+			if (!fluids.TryGetValue(c + Vector3Int.up, out var above) || above.kind != here.kind)
 			{
-				return value.Own;
+				return here.Own;
 			}
 			return 1f;
 		}
@@ -838,22 +838,22 @@ namespace HerobrineNotRemoved
 				fireDirty = true;
 			}
 			Vector3Int[] neighbourOrder = NeighbourOrder;
-			foreach (Vector3Int vector3Int in neighbourOrder)
+			foreach (Vector3Int dir in neighbourOrder)
 			{
-				Vector3Int vector3Int2 = c + vector3Int;
-				if (fluids.TryGetValue(vector3Int2, out var value2))
+				Vector3Int next = c + dir;
+				if (fluids.TryGetValue(next, out var nextFluid))
 				{
 					fluidDirty = true;
-					if (ShouldSpreadLiquid(vector3Int2))
+					if (ShouldSpreadLiquid(next))
 					{
-						ScheduleFluid(vector3Int2, value2.kind, TickDelay(value2.kind));
+						ScheduleFluid(next, nextFluid.kind, TickDelay(nextFluid.kind));
 					}
 				}
-				else if (fires.ContainsKey(vector3Int2))
+				else if (fires.ContainsKey(next))
 				{
-					if (!FireCanSurvive(vector3Int2))
+					if (!FireCanSurvive(next))
 					{
-						RemoveFire(vector3Int2);
+						RemoveFire(next);
 					}
 					else
 					{
@@ -872,9 +872,9 @@ namespace HerobrineNotRemoved
 			// This has a side effect: lava touching water turns into obsidian if it is a source,
 			// or cobblestone otherwise. It then returns false so the cell is not scheduled.
 			Vector3Int[] lavaMeets = LavaMeets;
-			foreach (Vector3Int vector3Int in lavaMeets)
+			foreach (Vector3Int dir in lavaMeets)
 			{
-				if (fluids.TryGetValue(c + vector3Int, out var value2) && value2.kind == 1)
+				if (fluids.TryGetValue(c + dir, out var other) && other.kind == 1)
 				{
 					FluidBlock(c, value.source ? "obsidian" : "cobblestone");
 					Fizz(c);
@@ -936,18 +936,18 @@ namespace HerobrineNotRemoved
 			dueNow.Sort((a, b) => (a.Item1 != b.Item1) ? a.Item1.CompareTo(b.Item1) : a.Item2.CompareTo(b.Item2));
 			dueRun.Clear();
 			dueRun.AddRange(dueNow);
-			foreach (var item2 in dueRun)
+			foreach (var due in dueRun)
 			{
-				Vector3Int item3 = item2.Item3;
-				if (fluidDue.TryGetValue(item3, out var value))
+				Vector3Int cell = due.Item3;
+				if (fluidDue.TryGetValue(cell, out var value))
 				{
 					// The entry is removed before the tick runs so FluidTick can schedule this
 					// cell again. A cell whose entry is already gone, or whose fluid changed kind,
 					// is skipped.
-					fluidDue.Remove(item3);
-					if (fluids.TryGetValue(item3, out var value2) && value2.kind == value.Item3)
+					fluidDue.Remove(cell);
+					if (fluids.TryGetValue(cell, out var fluid) && fluid.kind == value.Item3)
 					{
-						FluidTick(item3, value2);
+						FluidTick(cell, fluid);
 					}
 				}
 			}
@@ -961,7 +961,7 @@ namespace HerobrineNotRemoved
 				Fluid mine = NewLiquid(c, fs.kind);
 				// The delay is worked out from the old and new state before the new state is
 				// stored.
-				int num = SpreadDelay(c, fs, mine);
+				int delay = SpreadDelay(c, fs, mine);
 				if (mine.Empty)
 				{
 					SetFluid(c, default(Fluid));
@@ -970,7 +970,7 @@ namespace HerobrineNotRemoved
 				else if (!mine.Equals(fs))
 				{
 					SetFluid(c, mine);
-					ScheduleFluid(c, mine.kind, num);
+					ScheduleFluid(c, mine.kind, delay);
 					fs = mine;
 				}
 			}
