@@ -415,9 +415,9 @@ namespace HerobrineNotRemoved
                 case 6:
                     {
                         // Hollows in the ground, more of them in a swamp.
-                        int num = th.swampy ? 3 + rng.Next(2) : rng.Next(3);
+                        int count = th.swampy ? 3 + rng.Next(2) : rng.Next(3);
                         var hollows = new List<(Vector2 p, float rp)>();
-                        for (int i = 0; i < num; i++)
+                        for (int i = 0; i < count; i++)
                         {
                             float an = F() * Mathf.PI * 2f;
                             float d = F() * 0.6f;
@@ -513,9 +513,9 @@ namespace HerobrineNotRemoved
             bool nether = th.dig == 5;
             // This gives at least two veins. For example, 550 rock cells give 5, or 13 in the
             // nether.
-            int num = Mathf.Max(2, rock.Count / (nether ? 40 : 110));
+            int veins = Mathf.Max(2, rock.Count / (nether ? 40 : 110));
             float total = th.coal + th.iron + th.copper + th.gold;
-            for (int v = 0; v < num; v++)
+            for (int v = 0; v < veins; v++)
             {
                 float roll = (float)rng.NextDouble() * total;
                 string ore = roll < th.coal ? "coal" : roll < th.coal + th.iron ? "iron"
