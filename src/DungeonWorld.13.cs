@@ -209,8 +209,7 @@ public partial class DungeonWorld : MonoBehaviour
         }
         if (AudioManager.instance != null)
         {
-            AudioSource[] array = ringMus;
-            foreach (AudioSource source in array)
+            foreach (AudioSource source in ringMus)
             {
                 // Fills in a mixer group only where none is set. This repeats each call until an
                 // AudioManager exists.
@@ -344,7 +343,7 @@ public partial class DungeonWorld : MonoBehaviour
             {
                 guiScale++;
             }
-            float scale = (float)Mathf.Max(1, guiScale - 1) * HexH;
+            float scale = Mathf.Max(1, guiScale - 1) * HexH;
             Matrix4x4 matrix = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             try

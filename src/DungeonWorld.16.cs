@@ -82,8 +82,7 @@ namespace HerobrineNotRemoved
 					lastBorn = soulClock - 100
 				};
 				pillars.Add(pillar);
-				string[] array = (rest ?? "").Split(';');
-				foreach (string s in array)
+				foreach (string s in (rest ?? "").Split(';'))
 				{
 					// Only heights 0 to 2 load, and heights above 0 only once the pillar holds a
 					// cell.

@@ -613,7 +613,7 @@ namespace HerobrineNotRemoved
         {
             unchecked
             {
-                int h = seed * 374761393 + x * 668265263 + y * (int)-2048144777 + z * (int)-1028477379;
+                int h = seed * 374761393 + x * 668265263 + y * -2048144777 + z * -1028477379;
                 h = (h ^ (int)((uint)h >> 13)) * 1274126177;
                 return (uint)(h ^ (int)((uint)h >> 16));
             }
