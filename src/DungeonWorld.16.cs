@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using I2.Loc;
 using static HerobrineNotRemoved.MCData;
-// using MiC;   (no such namespace: nothing here uses it)
-// using Mount; (no such namespace: nothing here uses it)
 using Rewired;
 using Rewired.Components;
 using UnityEngine;
