@@ -714,7 +714,7 @@ namespace HerobrineNotRemoved
 		/// </summary>
 		private static int TickDelay(byte kind)
 		{
-			if (kind != 2)
+			if (kind != LavaKind)
 			{
 				return 5;
 			}
@@ -723,7 +723,7 @@ namespace HerobrineNotRemoved
 
 		private static int DropOff(byte kind)
 		{
-			if (kind != 2)
+			if (kind != LavaKind)
 			{
 				return 1;
 			}
@@ -732,7 +732,7 @@ namespace HerobrineNotRemoved
 
 		private static int SlopeFind(byte kind)
 		{
-			if (kind != 2)
+			if (kind != LavaKind)
 			{
 				return 4;
 			}
@@ -784,7 +784,7 @@ namespace HerobrineNotRemoved
 		{
 			if (!FluidWall(c) && c.y >= MinY)
 			{
-				SetFluid(c, SourceOf(lava ? (byte)2 : (byte)1));
+				SetFluid(c, SourceOf(lava ? LavaKind : WaterKind));
 			}
 		}
 
@@ -862,7 +862,7 @@ namespace HerobrineNotRemoved
 
 		private bool ShouldSpreadLiquid(Vector3Int c)
 		{
-			if (!fluids.TryGetValue(c, out var value) || value.kind != 2)
+			if (!fluids.TryGetValue(c, out var value) || value.kind != LavaKind)
 			{
 				return true;
 			}
@@ -871,7 +871,7 @@ namespace HerobrineNotRemoved
 			Vector3Int[] lavaMeets = LavaMeets;
 			foreach (Vector3Int dir in lavaMeets)
 			{
-				if (fluids.TryGetValue(c + dir, out var other) && other.kind == 1)
+				if (fluids.TryGetValue(c + dir, out var other) && other.kind == WaterKind)
 				{
 					FluidBlock(c, value.source ? "obsidian" : "cobblestone");
 					Fizz(c);

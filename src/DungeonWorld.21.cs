@@ -74,7 +74,7 @@ namespace HerobrineNotRemoved
         // A source the player made must come back as a source, or the first time it settled
         // would be the last.
         static string FluidLine(Vector3Int c, byte kind) =>
-            c.x + "," + c.y + "," + c.z + "," + (kind == 2 ? LavaLine : WaterLine) + ",";
+            c.x + "," + c.y + "," + c.z + "," + (kind == LavaKind ? LavaLine : WaterLine) + ",";
 
         void SaveChanges()
         {
