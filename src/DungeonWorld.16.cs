@@ -277,7 +277,7 @@ namespace HerobrineNotRemoved
 					MeshRenderer component = value.transform.GetChild(j).GetComponent<MeshRenderer>();
 					// Soul flames use animations 6 and 7. Ordinary flames use 4 and 5, one for
 					// each sheet.
-					Material material = anims[soul ? ((j == 0) ? 6 : 7) : ((j == 0) ? 4 : 5)].mat;
+					Material material = anims[soul ? ((j == 0) ? SoulFire0 : SoulFire1) : ((j == 0) ? Fire0 : Fire1)].mat;
 					if (component.sharedMaterial != material)
 					{
 						component.sharedMaterial = material;
