@@ -23,7 +23,7 @@ public partial class DungeonWorld : MonoBehaviour
             {
                 // Progress from 0, with 1.1 s left, to 1 on arrival. For example, 0.55 s left
                 // gives 0.5, which speeds the spin and tightens the ring.
-                float progress = 1f - miteComing.left / 1.1f;
+                float progress = 1f - miteComing.left / MiteWarp;
                 miteComing.spin += dt * (3f + progress * 9f);
                 for (int n = Mathf.Max(1, Mathf.RoundToInt(dt * (25f + progress * LayerOff))); n > 0; n--)
                 {
@@ -267,7 +267,7 @@ public partial class DungeonWorld : MonoBehaviour
             // one fades down and is stopped once silent.
             bool toFront = k == ringFront && ringTrack != 0 && ringPending == null;
             ringVol[k] = Mathf.MoveTowards(ringVol[k], toFront ? 1 : 0, dt * (toFront ? ringIn : ringOut));
-            source.volume = ringVol[k] * 0.85f;
+            source.volume = ringVol[k] * RingVolume;
             if (!toFront && ringVol[k] <= 0f && source.isPlaying)
             {
                 source.Stop();
@@ -422,7 +422,7 @@ public partial class DungeonWorld : MonoBehaviour
             return;
         }
         float t = (winT += dt);
-        if (winStage == 0 && t >= 0.25f)
+        if (winStage == 0 && t >= WinHush)
         {
             winStage = 1;
             Hush();
@@ -457,11 +457,11 @@ public partial class DungeonWorld : MonoBehaviour
             {
                 ShrinkBegin();
             }
-            float progress = Mathf.Clamp01((t - WinShrink) / 2.1f);
+            float progress = Mathf.Clamp01((t - WinShrink) / WinShrinkFor);
             // Smoothstep over 2.1 s. At a quarter of the way the radius is 15.6% of the way from
             // WinFar to 3.5.
             progress = progress * progress * (3f - 2f * progress);
-            Shrink(Mathf.Lerp(WinFar, 3.5f, progress), dt);
+            Shrink(Mathf.Lerp(WinFar, WinIsland, progress), dt);
             Prof(2, stamp);
             winCam = Mathf.Clamp01((t - WinShrink) / 2.5f);
         }
@@ -472,7 +472,7 @@ public partial class DungeonWorld : MonoBehaviour
         if (t >= WinPortal)
         {
             stamp = ProfStart();
-            PortalOpen(Mathf.Clamp01((t - WinPortal) / 0.6f));
+            PortalOpen(Mathf.Clamp01((t - WinPortal) / WinPortalFor));
             Prof(4, stamp);
         }
         if (t >= WinDrop && winHeld)
@@ -567,9 +567,9 @@ public partial class DungeonWorld : MonoBehaviour
         float hip = mob.relicHip / 6f;
         // Phases: to 0.55 s the hip drops to a sixth with an ease-in; to 1.2 s it lies flat; after
         // that it sits up over 1.1 s with a wobble.
-        if (t < 0.55f)
+        if (t < WinFall)
         {
-            float drop = t / 0.55f;
+            float drop = t / WinFall;
             mob.relicHipY = Mathf.Lerp(mob.relicHip, hip, drop * drop);
             // Leg angle is acos of how far the hip has dropped. 1 at the start gives 0°, and 0 at
             // the bottom gives -90°, so the legs fold in step with the hip. 57.29578 converts
@@ -577,7 +577,7 @@ public partial class DungeonWorld : MonoBehaviour
             mob.relicLegs = (0f - Mathf.Acos(Mathf.Clamp01((mob.relicHipY - hip) / (mob.relicHip - hip)))) * 57.29578f;
             mob.relicLean = -90f * Mathf.Pow(drop, ArcHigh);
         }
-        else if (t < 1.2f)
+        else if (t < WinSit)
         {
             mob.relicHipY = hip;
             mob.relicLegs = (mob.relicLean = -90f);
@@ -595,7 +595,7 @@ public partial class DungeonWorld : MonoBehaviour
         }
         else
         {
-            float progress = Mathf.Clamp01((t - 1.2f) / 1.1f);
+            float progress = Mathf.Clamp01((t - WinSit) / WinSitFor);
             float sit = progress * progress * (3f - 2f * progress);
             sit -= Mathf.Sin(progress * MathF.PI) * 0.12f * Mathf.Max(0f, Mathf.Sin(progress * 11f));
             mob.relicSit = Mathf.Clamp01(sit);
@@ -610,7 +610,7 @@ public partial class DungeonWorld : MonoBehaviour
             // that is 85% per second.
             mob.relicHead = Mathf.Lerp(mob.relicHead, look * mob.relicSit, 1f - Mathf.Pow(0.15f, dt));
         }
-        if (t >= 2f && !mob.relicDead)
+        if (t >= WinChorus && !mob.relicDead)
         {
             mob.relicDead = true;
             Texture2D dead = MobTex("end_pillar_dead");
@@ -621,12 +621,12 @@ public partial class DungeonWorld : MonoBehaviour
             SoundOf("chorus_death", 3, mob.p + Vector3.up * 3f, 1f, HexH);
         }
         // Crumbles one part every 0.1 s from WinCrumble. A long frame catches up several at once.
-        while (winCrumbled < CrumbleOrder.Length && t >= WinCrumble + (float)winCrumbled * 0.1f)
+        while (winCrumbled < CrumbleOrder.Length && t >= WinCrumble + (float)winCrumbled * WinCrumbleEach)
         {
             CrumblePart(mob, CrumbleOrder[winCrumbled++]);
         }
         // The body is removed 0.1 s after the last part's slot.
-        if (winCrumbled >= CrumbleOrder.Length && t >= WinCrumble + (float)CrumbleOrder.Length * 0.1f + 0.1f)
+        if (winCrumbled >= CrumbleOrder.Length && t >= WinCrumble + (float)CrumbleOrder.Length * WinCrumbleEach + WinCrumbleEach)
         {
             RemoveMob(mob);
             winBody = null;
