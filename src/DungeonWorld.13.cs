@@ -686,8 +686,8 @@ public partial class DungeonWorld : MonoBehaviour
         winFeetY = Mathf.FloorToInt(pos.y + 0.05f);
         foreach (Vector2Int ringCol in ringCols)
         {
-            float colX = ringCol.x * 16;
-            float colZ = ringCol.y * 16;
+            float colX = ringCol.x * Chunk;
+            float colZ = ringCol.y * Chunk;
             float dx = Mathf.Clamp(winMid.x, colX, colX + PullRange) - winMid.x;
             float dz = Mathf.Clamp(winMid.z, colZ, colZ + PullRange) - winMid.z;
             // 784 is 28 squared. Chunk columns whose nearest point is more than 28 blocks from the

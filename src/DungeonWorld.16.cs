@@ -84,7 +84,7 @@ namespace HerobrineNotRemoved
 				{
 					// Only heights 0 to 2 load, and heights above 0 only once the pillar holds a
 					// cell.
-					if (int.TryParse(s, out var height) && height >= 0 && height < 3 && (height == 0 || pillar.made.Count > 0) && SoulAt(c + Vector3Int.up * height, pillar))
+					if (int.TryParse(s, out var height) && height >= 0 && height < PillarCells && (height == 0 || pillar.made.Count > 0) && SoulAt(c + Vector3Int.up * height, pillar))
 					{
 						soulFires[c + Vector3Int.up * height].born = soulClock - 100;
 					}
@@ -144,7 +144,7 @@ namespace HerobrineNotRemoved
 			// counter goes down.
 			if (soulTicks % SoulBurnEvery == 0)
 			{
-				Hurt(pl, 2f, OnFireDeath, fireHurtClips);
+				Hurt(pl, SoulBurnHurt, OnFireDeath, fireHurtClips);
 			}
 			soulTicks--;
 			// Soul burning replaces ordinary burning.
@@ -169,7 +169,7 @@ namespace HerobrineNotRemoved
 			m.fireTicks = 0;
 			if (m.soulTicks % SoulBurnEvery == 0)
 			{
-				HurtMob(m, 2f, null, false, m.p, false, null, true);
+				HurtMob(m, SoulBurnHurt, null, false, m.p, false, null, true);
 			}
 			m.soulTicks--;
 		}

@@ -82,7 +82,7 @@ namespace HerobrineNotRemoved
             // LoadMine.
             FlushFireSave();
             // The island is written at most every half second.
-            if (islandDirty && saveDue < 0f) saveDue = Time.unscaledTime + 0.5f;
+            if (islandDirty && saveDue < 0f) saveDue = Time.unscaledTime + SaveGather;
         }
 
         void KeepSoon(bool island)
@@ -96,7 +96,7 @@ namespace HerobrineNotRemoved
             if (fireSaveIsland || fireSaveMine) FlushFireSave();
             // This is set only when nothing is pending, and never pushed back. A steady stream of
             // changes is still written within half a second of the first.
-            if (islandDirty && saveDue < 0f) saveDue = Time.unscaledTime + 0.5f;
+            if (islandDirty && saveDue < 0f) saveDue = Time.unscaledTime + SaveGather;
             if (saveDue >= 0f && Time.unscaledTime >= saveDue)
             {
                 saveDue = -1f;
@@ -245,7 +245,7 @@ namespace HerobrineNotRemoved
         void GenerateMine(int seed, Theme th)
         {
             // A forest mine takes its look from the mine's biome.
-            if (th.dig == 6) th = ForestTheme(th, mine?.biome);
+            if (th.dig == ForestDig) th = ForestTheme(th, mine?.biome);
             // Every draw from this generator, in this order, fixes the layout a saved seed stands
             // for. Saved changes are kept by coordinate, so adding, removing or reordering a draw
             // here, in Digger, OldDig or Ores moves every mine already kept out from under its
@@ -335,7 +335,7 @@ namespace HerobrineNotRemoved
             if (th.dig != 5) GravelBlobs(seed, rocks);
             Bridge(th, seed, origin, dir, impact); // a road, where this mine has one
             Wet(th, seed, rockStart, oldLog);      // water settles where the earth was left open
-            if (th.dig == 6) Forest(seed, mine?.biome, rockStart); // the soil it is, and what grows in it
+            if (th.dig == ForestDig) Forest(seed, mine?.biome, rockStart); // the soil it is, and what grows in it
         }
 
         static string Rock(Theme th, int seed, int x, int y, int z, int top)
@@ -348,7 +348,7 @@ namespace HerobrineNotRemoved
                 case 1: return top - y < 2f + Noise(seed + 21, x * DiscPull, 0f, z * DiscPull) * 3f ? (n > 0.75f ? "andesite" : "stone") : (n2 > DiscBounce ? "tuff" : "deepslate");
                 case 2: return Mathf.Repeat((y + Noise(seed + 31, x * 0.1f, 0f, z * 0.1f) * 4f) / 6f, 1f) < 0.22f ? "calcite" : (n > 0.77f ? "stone" : "tuff");
                 case 3: return n > PlayedWide ? "andesite" : "stone";
-                case 6: // the ground the trees grow from, and stone under it
+                case ForestDig: // the ground the trees grow from, and stone under it
                     return top - y < (th.ground == "mud" ? 2f : 3f) + Noise(seed + 61, x * 0.25f, 0f, z * 0.25f) * DiscMax
                         ? (th.ground ?? "dirt") : (n > 0.73f ? "andesite" : "stone");
                 case 5: // blackstone and netherrack, with basalt columns
@@ -412,7 +412,7 @@ namespace HerobrineNotRemoved
                             return d;
                         };
                     }
-                case 6:
+                case ForestDig:
                     {
                         // Hollows in the ground, more of them in a swamp.
                         int count = th.swampy ? 3 + rng.Next(2) : rng.Next(3);
