@@ -25,10 +25,10 @@ public partial class DungeonWorld : MonoBehaviour
                 // gives 0.5, which speeds the spin and tightens the ring.
                 float progress = 1f - miteComing.left / MiteWarp;
                 miteComing.spin += dt * (3f + progress * 9f);
-                for (int n = Mathf.Max(1, Mathf.RoundToInt(dt * (25f + progress * LayerOff))); n > 0; n--)
+                for (int n = Mathf.Max(1, Mathf.RoundToInt(dt * (25f + progress * 70f))); n > 0; n--)
                 {
                     float angle = miteComing.spin + UnityEngine.Random.value * MathF.PI * 2f;
-                    float radius = 1.4f - progress * 0.6f + UnityEngine.Random.value * HexW;
+                    float radius = 1.4f - progress * 0.6f + UnityEngine.Random.value * 0.4f;
                     Vector3 from = centre + new Vector3(Mathf.Cos(angle) * radius, (UnityEngine.Random.value - 0.3f) * 1.2f, Mathf.Sin(angle) * radius);
                     int life = 7 + UnityEngine.Random.Range(0, 5);
                     // This velocity carries the fleck to the centre in exactly its life, which is
@@ -37,11 +37,11 @@ public partial class DungeonWorld : MonoBehaviour
                     // A sideways push at right angles to the radius, so the flecks swirl instead
                     // of flying straight in.
                     Vector3 swirl = new Vector3(0f - Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * 0.04f;
-                    AddFleck(FleckKind.Smoke, from, vel + swirl, life, 0.05f * (DiscBounce + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
+                    AddFleck(FleckKind.Smoke, from, vel + swirl, life, 0.05f * (0.7f + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
                 }
                 // Chance scaled by dt, so the rate stays about the same at any frame rate while dt
-                // * DeathTicks stays below 1.
-                if (UnityEngine.Random.value < dt * DeathTicks)
+                // * 20 stays below 1.
+                if (UnityEngine.Random.value < dt * 20f)
                 {
                     PortalFleck(miteComing.at + new Vector3(Rnd(0.15f), 0f, Rnd(0.15f)), new Vector3(0f, 0.06f + UnityEngine.Random.value * 0.05f, 0f), 0.045f);
                 }
@@ -63,7 +63,7 @@ public partial class DungeonWorld : MonoBehaviour
                 for (int j = 0; j < 18; j++)
                 {
                     Vector3 dir = UnityEngine.Random.onUnitSphere;
-                    dir.y = Mathf.Abs(dir.y) * HexH;
+                    dir.y = Mathf.Abs(dir.y) * 0.8f;
                     PortalFleck(centre + dir * 0.1f, dir * (0.06f + UnityEngine.Random.value * 0.06f), 0.06f);
                 }
                 SoundAt((UnityEngine.Random.value < 0.5f) ? "endermen_portal" : "endermen_portal2", centre, 1.2f, 1.2f + UnityEngine.Random.value * 0.25f);
@@ -106,11 +106,11 @@ public partial class DungeonWorld : MonoBehaviour
         m.v = Vector3.zero;
         m.fall = 0f;
         StopPath(m);
-        for (int j = 0; j < SoulBurnEvery; j++)
+        for (int j = 0; j < 30; j++)
         {
             PortalFleck(at + new Vector3(Rnd(0.6f), UnityEngine.Random.value * 2.6f, Rnd(0.6f)), new Vector3(Rnd(0.08f), UnityEngine.Random.value * 0.08f, Rnd(0.08f)), 0.08f);
         }
-        SoundAt((UnityEngine.Random.value < 0.5f) ? "endermen_portal" : "endermen_portal2", at + Vector3.up, 1.3f, HexH);
+        SoundAt((UnityEngine.Random.value < 0.5f) ? "endermen_portal" : "endermen_portal2", at + Vector3.up, 1.3f, 0.8f);
     }
 
     private void RemoveRingMobs()
@@ -149,7 +149,7 @@ public partial class DungeonWorld : MonoBehaviour
         float radius = ShoreAt(angle) + Mathf.Max(0.5f, into);
         Vector2 spot = new Vector2(Spawn.x + Mathf.Cos(angle) * radius, Spawn.z + Mathf.Sin(angle) * radius);
         // The column is built before the floor lookup so FloorBelow can find its ground.
-        MakeRingCol(new Vector2Int(Mathf.FloorToInt(spot.x / PullRange), Mathf.FloorToInt(spot.y / PullRange)));
+        MakeRingCol(new Vector2Int(Mathf.FloorToInt(spot.x / Chunk), Mathf.FloorToInt(spot.y / Chunk)));
         float floorY = FloorBelow(spot.x, spot.y, 12f);
         // With no floor found, the player is placed at height 6.
         pos = new Vector3(spot.x, ((floorY == float.MinValue) ? 6f : (floorY + 0.01f)), spot.y);
@@ -244,13 +244,13 @@ public partial class DungeonWorld : MonoBehaviour
                 if (sounding)
                 {
                     ringPending = front.clip;
-                    ringDelay = HexW;
+                    ringDelay = 0.4f;
                     ringIn = 16.666668f;
                 }
                 else
                 {
                     // From silence, the fight track fades in at 2.5 per second, which is 0.4 s.
-                    ringIn = ((want == 3) ? 2.5f : HexW);
+                    ringIn = ((want == 3) ? 2.5f : 0.4f);
                     front.Play();
                 }
             }
@@ -338,12 +338,12 @@ public partial class DungeonWorld : MonoBehaviour
             int guiScale = 1;
             // Picks the largest whole GUI scale that still leaves at least 320x240 per step. For
             // 1920x1080: 4 gives 480x270 and 5 gives 384x216, which fails on height, so the loop
-            // stops at 4. The scale used is one step below that, never less than 1, times HexH.
+            // stops at 4. The scale used is one step below that, never less than 1, times 0.8.
             while (Screen.width / (guiScale + 1) >= 320 && Screen.height / (guiScale + 1) >= 240)
             {
                 guiScale++;
             }
-            float scale = Mathf.Max(1, guiScale - 1) * HexH;
+            float scale = Mathf.Max(1, guiScale - 1) * 0.8f;
             Matrix4x4 matrix = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             try
@@ -448,7 +448,7 @@ public partial class DungeonWorld : MonoBehaviour
         }
         if (winDrone != null)
         {
-            winDrone.volume = Mathf.MoveTowards(winDrone.volume, (t < WinDrop) ? HexH : 1f, dt * 1.2f);
+            winDrone.volume = Mathf.MoveTowards(winDrone.volume, (t < WinDrop) ? 0.8f : 1f, dt * 1.2f);
         }
         if (t >= WinShrink)
         {
@@ -550,7 +550,7 @@ public partial class DungeonWorld : MonoBehaviour
                 winDrone.outputAudioMixerGroup = AudioManager.instance.gameMixer;
             }
             winDrone.clip = value;
-            winDrone.pitch = WriteWindUp;
+            winDrone.pitch = 0.32f;
             winDrone.volume = 0f;
             winDrone.Play();
         }
@@ -575,7 +575,7 @@ public partial class DungeonWorld : MonoBehaviour
             // the bottom gives -90°, so the legs fold in step with the hip. 57.29578 converts
             // radians to degrees.
             mob.relicLegs = (0f - Mathf.Acos(Mathf.Clamp01((mob.relicHipY - hip) / (mob.relicHip - hip)))) * 57.29578f;
-            mob.relicLean = -90f * Mathf.Pow(drop, ArcHigh);
+            mob.relicLean = -90f * Mathf.Pow(drop, 2.2f);
         }
         else if (t < WinSit)
         {
@@ -586,10 +586,10 @@ public partial class DungeonWorld : MonoBehaviour
             {
                 mob.relicLanded = true;
                 BlockSoundAt("end_stone", mob.p, 1f);
-                SoundAt("endermen_hit1", mob.p + Vector3.up, 0.6f, HexW);
-                for (int i = 0; i < MostGlows; i++)
+                SoundAt("endermen_hit1", mob.p + Vector3.up, 0.6f, 0.4f);
+                for (int i = 0; i < 10; i++)
                 {
-                    PortalFleck(mob.p + new Vector3(Rnd(HexH), 0.1f, Rnd(1.6f)), new Vector3(Rnd(0.05f), FollowRun, Rnd(0.05f)), 0.06f);
+                    PortalFleck(mob.p + new Vector3(Rnd(0.8f), 0.1f, Rnd(1.6f)), new Vector3(Rnd(0.05f), 0.02f, Rnd(0.05f)), 0.06f);
                 }
             }
         }
@@ -601,7 +601,7 @@ public partial class DungeonWorld : MonoBehaviour
             mob.relicSit = Mathf.Clamp01(sit);
             mob.relicHipY = hip;
             mob.relicLegs = -90f;
-            mob.relicLean = Mathf.Lerp(-90f, -14f, mob.relicSit) + Mathf.Sin(t * 37f) * 1.1f * mob.relicSit + Mathf.Sin(t * 23f + 1f) * DiscBounce;
+            mob.relicLean = Mathf.Lerp(-90f, -14f, mob.relicSit) + Mathf.Sin(t * 37f) * 1.1f * mob.relicSit + Mathf.Sin(t * 23f + 1f) * 0.7f;
             float toward = Mathf.Atan2(pos.x - mob.p.x, pos.z - mob.p.z) * 57.29578f;
             // Head turn toward the player, capped at ±1.3 radians and scaled by how far it has sat
             // up.
@@ -618,7 +618,7 @@ public partial class DungeonWorld : MonoBehaviour
             {
                 mob.body.mat.mainTexture = dead;
             }
-            SoundOf("chorus_death", 3, mob.p + Vector3.up * 3f, 1f, HexH);
+            SoundOf("chorus_death", 3, mob.p + Vector3.up * 3f, 1f, 0.8f);
         }
         // Crumbles one part every 0.1 s from WinCrumble. A long frame catches up several at once.
         while (winCrumbled < CrumbleOrder.Length && t >= WinCrumble + (float)winCrumbled * WinCrumbleEach)
@@ -654,11 +654,11 @@ public partial class DungeonWorld : MonoBehaviour
             for (int i = Mathf.Clamp(Mathf.RoundToInt(size.x * size.y * size.z * 60f), 3, 9); i > 0; i--)
             {
                 Vector3 pos = min + Vector3.Scale(size, new Vector3(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value));
-                AddRubble(pos, new Vector3(Rnd(0.5f), UnityEngine.Random.value * 0.6f - DiscPull, Rnd(0.5f)), CarrySwing + UnityEngine.Random.value * EyeBlink, 1f);
+                AddRubble(pos, new Vector3(Rnd(0.5f), UnityEngine.Random.value * 0.6f - 0.2f, Rnd(0.5f)), 0.18f + UnityEngine.Random.value * 0.16f, 1f);
             }
             for (int j = 0; j < 4; j++)
             {
-                PortalFleck(min + Vector3.Scale(size, new Vector3(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value)), new Vector3(Rnd(FollowRun), 0.04f, Rnd(FollowRun)), 0.05f);
+                PortalFleck(min + Vector3.Scale(size, new Vector3(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value)), new Vector3(Rnd(0.02f), 0.04f, Rnd(0.02f)), 0.05f);
             }
         }
         value.Item1.gameObject.SetActive(false);
@@ -688,8 +688,8 @@ public partial class DungeonWorld : MonoBehaviour
         {
             float colX = ringCol.x * Chunk;
             float colZ = ringCol.y * Chunk;
-            float dx = Mathf.Clamp(winMid.x, colX, colX + PullRange) - winMid.x;
-            float dz = Mathf.Clamp(winMid.z, colZ, colZ + PullRange) - winMid.z;
+            float dx = Mathf.Clamp(winMid.x, colX, colX + Chunk) - winMid.x;
+            float dz = Mathf.Clamp(winMid.z, colZ, colZ + Chunk) - winMid.z;
             // 784 is 28 squared. Chunk columns whose nearest point is more than 28 blocks from the
             // centre are hidden outright rather than eaten cell by cell.
             if (dx * dx + dz * dz > 784f)
@@ -701,7 +701,7 @@ public partial class DungeonWorld : MonoBehaviour
         int span = Mathf.CeilToInt(29f);
         int midX = Mathf.FloorToInt(winMid.x);
         int midZ = Mathf.FloorToInt(winMid.z);
-        int top = Mathf.Min(topY, EatTicks);
+        int top = Mathf.Min(topY, 32);
         for (int i = midX - span; i <= midX + span; i++)
         {
             for (int j = midZ - span; j <= midZ + span; j++)
@@ -726,7 +726,7 @@ public partial class DungeonWorld : MonoBehaviour
         // front with a single cursor as the radius falls.
         winCells.Sort(((Vector3Int, float) a, (Vector3Int, float) b) => (a.Item2 == b.Item2) ? b.Item1.y.CompareTo(a.Item1.y) : b.Item2.CompareTo(a.Item2));
         winCellAt = 0;
-        SoundAt("endermen_portal", winMid, 1f, HexW);
+        SoundAt("endermen_portal", winMid, 1f, 0.4f);
     }
 
     private void Shrink(float r, float dt)
@@ -759,7 +759,7 @@ public partial class DungeonWorld : MonoBehaviour
         {
             winPending.Add(chunk);
         }
-        int count = Mathf.RoundToInt(dt * LayerOneAt);
+        int count = Mathf.RoundToInt(dt * 90f);
         for (int i = 0; i < count; i++)
         {
             float f = UnityEngine.Random.value * MathF.PI * 2f;
@@ -843,19 +843,19 @@ public partial class DungeonWorld : MonoBehaviour
 
     private void Swirl(float k, float dt)
     {
-        Vector3 centre = new Vector3(pos.x, (float)winFeetY + StormWide, pos.z);
+        Vector3 centre = new Vector3(pos.x, (float)winFeetY + 0.9f, pos.z);
         int count = Mathf.Max(1, Mathf.RoundToInt(dt * (30f + k * 110f)));
         float spin = winT * (2f + k * 6f);
         for (int i = 0; i < count; i++)
         {
             float angle = spin + UnityEngine.Random.value * MathF.PI * 2f;
             float radius = 3.2f - k * 1.6f + UnityEngine.Random.value * 0.5f;
-            Vector3 from = centre + new Vector3(Mathf.Cos(angle) * radius, (UnityEngine.Random.value - HexW) * ArcHigh, Mathf.Sin(angle) * radius);
+            Vector3 from = centre + new Vector3(Mathf.Cos(angle) * radius, (UnityEngine.Random.value - 0.4f) * 2.2f, Mathf.Sin(angle) * radius);
             int life = 8 + UnityEngine.Random.Range(0, 6);
             // Flecks travel 60% of the way to the centre over their life, so the swirl stays wide.
             Vector3 vel = (centre - from) / (float)life * 0.6f;
             Vector3 swirl = new Vector3(0f - Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * (0.05f + k * 0.08f);
-            AddFleck(FleckKind.Smoke, from, vel + swirl, life, 0.055f * (DiscBounce + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
+            AddFleck(FleckKind.Smoke, from, vel + swirl, life, 0.055f * (0.7f + UnityEngine.Random.value * 0.6f), PortalTint(), 1f);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace HerobrineNotRemoved
 						fires[c] = Mathf.Clamp(count, 0, 15);
 						// Start ticks are spread out so restored fires do not all update on the
 						// same tick.
-						fireDue[c] = (worldTick + 30 + fireRng.Next(MostGlows), tickSeq++);
+						fireDue[c] = (worldTick + 30 + fireRng.Next(10), tickSeq++);
 						fireDirty = true;
 					}
 					continue;
@@ -137,7 +137,7 @@ namespace HerobrineNotRemoved
 			{
 				// Water ends soul burning at once, with a fizz.
 				soulTicks = 0;
-				PlayLoose(fizz, DiscBounce, 1.6f + (Random.value - Random.value) * HexW);
+				PlayLoose(fizz, 0.7f, 1.6f + (Random.value - Random.value) * 0.4f);
 				return;
 			}
 			// Damage lands when the counter is a multiple of SoulBurnEvery, checked before the
@@ -199,7 +199,7 @@ namespace HerobrineNotRemoved
 				sheets[quad % 2].Quad(new Vector3(halfW, y, z) * size, new Vector3(0f - halfW, y, z) * size, new Vector3(0f - halfW, 1.4f + y, z) * size, new Vector3(halfW, 1.4f + y, z) * size, new Vector2(uPosX, 1f), new Vector2(uNegX, 1f), new Vector2(uNegX, 0f), new Vector2(uPosX, 0f), global::UnityEngine.Color.white);
 				left -= 0.45f;
 				y += 0.45f;
-				halfW *= StormWide;
+				halfW *= 0.9f;
 				z -= 0.03f;
 				quad++;
 			}
@@ -290,7 +290,7 @@ namespace HerobrineNotRemoved
 				toCam.y = 0f;
 				Quaternion quaternion = ((toCam.sqrMagnitude > 1E-06f) ? global::UnityEngine.Quaternion.LookRotation(-toCam.normalized, global::UnityEngine.Vector3.up) : global::UnityEngine.Quaternion.identity);
 				value.transform.localRotation = quaternion;
-				value.transform.localPosition = at + quaternion * new Vector3(0f, 0f, -(0.3f - (float)(int)(mob.type.height / (mob.Half * WinShrink)) * FollowRun) * mob.Half * WinShrink);
+				value.transform.localPosition = at + quaternion * new Vector3(0f, 0f, -(0.3f - (float)(int)(mob.type.height / (mob.Half * 2.8f)) * 0.02f) * mob.Half * 2.8f);
 			}
 			// Dead entries are collected first because the dictionary cannot be changed while it
 			// is being enumerated.
@@ -381,7 +381,7 @@ namespace HerobrineNotRemoved
 			};
 			go.transform.SetParent(stage, worldPositionStays: false);
 			go.transform.localPosition = at;
-			go.transform.localScale = Vector3.one * size * ((kind == FleckKind.Smoke) ? HexH : 1f);
+			go.transform.localScale = Vector3.one * size * ((kind == FleckKind.Smoke) ? 0.8f : 1f);
 			if (cam != null)
 			{
 				go.transform.localRotation = Quaternion.Inverse(stage.rotation) * cam.transform.rotation;
@@ -569,10 +569,10 @@ namespace HerobrineNotRemoved
 					if (!(offset.sqrMagnitude > 1f))
 					{
 						Vector3 at = mob.p + new Vector3(mob.type.width * offset.x / 4f, mob.type.height * (0.5f + offset.y / 4f), mob.type.width * offset.z / 4f);
-						Vector3 v = (Rnd3(1f).normalized * ((Random.value + Random.value + 1f) * 0.15f * HexW) + new Vector3(0f, 0.1f, 0f)) * 0.1f + new global::UnityEngine.Vector3(offset.x, offset.y + DiscPull, offset.z) * HexW;
+						Vector3 v = (Rnd3(1f).normalized * ((Random.value + Random.value + 1f) * 0.15f * 0.4f) + new Vector3(0f, 0.1f, 0f)) * 0.1f + new global::UnityEngine.Vector3(offset.x, offset.y + 0.2f, offset.z) * 0.4f;
 						float grey = Random.value * 0.3f + 0.6f;
-						int life = Mathf.Max(1, (int)(6f / (Random.value * HexH + 0.6f)));
-						AddFleck(FleckKind.Crit, at, v, life, 0.1f * (Random.value * 0.5f + 0.5f) * 2f * 0.75f, new Color(grey, grey, grey), DiscBounce);
+						int life = Mathf.Max(1, (int)(6f / (Random.value * 0.8f + 0.6f)));
+						AddFleck(FleckKind.Crit, at, v, life, 0.1f * (Random.value * 0.5f + 0.5f) * 2f * 0.75f, new Color(grey, grey, grey), 0.7f);
 					}
 				}
 				// The tuple is a copy, so the incremented count has to be written back. A burst
@@ -628,14 +628,14 @@ namespace HerobrineNotRemoved
 				k.v *= k.drag;
 				if (k.kind == FleckKind.Spark)
 				{
-					k.v.y -= FollowRun;
+					k.v.y -= 0.02f;
 				}
 				else if (k.kind == FleckKind.Crit)
 				{
-					k.v.y -= FollowRun;
+					k.v.y -= 0.02f;
 					// Crit flecks keep frame 0 and FleckFrame returns early for them, so their
 					// fading colour has to be pushed here every tick.
-					k.col = new global::UnityEngine.Color(k.col.r, k.col.g * 0.96f, k.col.b * StormWide, 1f);
+					k.col = new global::UnityEngine.Color(k.col.r, k.col.g * 0.96f, k.col.b * 0.9f, 1f);
 					if (fleckBlock == null)
 					{
 						fleckBlock = new MaterialPropertyBlock();
@@ -645,7 +645,7 @@ namespace HerobrineNotRemoved
 				}
 				else if (k.kind == FleckKind.Smoke)
 				{
-					k.v.y += FollowWalk;
+					k.v.y += 0.002f;
 				}
 				FleckFrame(k);
 			}
@@ -665,7 +665,7 @@ namespace HerobrineNotRemoved
 					// age plus the frame fraction, over life, gives the fade. Most kinds shrink to
 					// half size at the end. Smoke grows, while sparks and glyphs keep their size.
 					float t = ((float)fleck.age + a) / (float)fleck.life;
-					float size = ((fleck.kind == FleckKind.Smoke) ? (fleck.size * (HexH + t * 0.6f)) : ((fleck.kind != FleckKind.Spark && fleck.kind != FleckKind.Glyph) ? (fleck.size * (1f - t * t * 0.5f)) : fleck.size));
+					float size = ((fleck.kind == FleckKind.Smoke) ? (fleck.size * (0.8f + t * 0.6f)) : ((fleck.kind != FleckKind.Spark && fleck.kind != FleckKind.Glyph) ? (fleck.size * (1f - t * t * 0.5f)) : fleck.size));
 					fleck.t.localPosition = global::UnityEngine.Vector3.Lerp(fleck.last, fleck.p, a);
 					fleck.t.localRotation = quaternion;
 					fleck.t.localScale = Vector3.one * size;
@@ -709,7 +709,7 @@ namespace HerobrineNotRemoved
 		}
 
 		/// <summary>
-		/// Kind 2 is lava: it ticks every SoulBurnEvery ticks, loses 2 per step and looks 2 cells
+		/// Kind 2 is lava: it ticks every 30 ticks, loses 2 per step and looks 2 cells
 		/// for a slope. Water uses 5, 1 and 4.
 		/// </summary>
 		private static int TickDelay(byte kind)
@@ -718,7 +718,7 @@ namespace HerobrineNotRemoved
 			{
 				return 5;
 			}
-			return SoulBurnEvery;
+			return 30;
 		}
 
 		private static int DropOff(byte kind)
@@ -901,7 +901,7 @@ namespace HerobrineNotRemoved
 
 		private void Fizz(Vector3Int c)
 		{
-			PlayAt(fizz, (Vector3)c + Vector3.one * 0.5f, 0.5f, 2.6f + (Random.value - Random.value) * HexH);
+			PlayAt(fizz, (Vector3)c + Vector3.one * 0.5f, 0.5f, 2.6f + (Random.value - Random.value) * 0.8f);
 		}
 
 		private void ScheduleFluid(Vector3Int c, byte kind, int delay)

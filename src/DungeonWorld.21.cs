@@ -260,7 +260,7 @@ namespace HerobrineNotRemoved
             // This finds the farthest bedrock at y = 0 along the heading, in quarter steps. For
             // example, with impact 10, rock 4 and rim 6.5, the stone starts 14 along and the
             // crater's middle is 20.5 along.
-            for (float s = 0f; s < DeathTicks; s += 0.25f) // how far the bedrock reaches along the way
+            for (float s = 0f; s < 20f; s += 0.25f) // how far the bedrock reaches along the way
             {
                 var p = origin + dir * s;
                 if (cells.TryGetValue(new Vector3Int(Mathf.FloorToInt(p.x), 0, Mathf.FloorToInt(p.y)), out var c)
@@ -286,7 +286,7 @@ namespace HerobrineNotRemoved
                 var p = centre + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * rim * rr;
                 // A skipped pond draws nothing more, so the rolled count is an upper bound.
                 if ((p - rockStart).magnitude <= 3.5f) continue; // never across the shaft
-                pools.Add((p, 1f + F(), DiscMax + F() * DiscMax));
+                pools.Add((p, 1f + F(), 1.5f + F() * 1.5f));
             }
 
             int cminx = Mathf.FloorToInt(centre.x - rim - 1), cmaxx = Mathf.CeilToInt(centre.x + rim + 1);
@@ -310,8 +310,8 @@ namespace HerobrineNotRemoved
                             float pd = (p - pp).magnitude;
                             if (pd < rp) top = Mathf.Max(top, Mathf.RoundToInt(am * (1f - pd / rp)));
                         }
-                    int floorY = -Mathf.RoundToInt(4f + 5f * Mathf.Pow(1f - n, DiscMax)
-                        + Noise(seed + 2, x * DiscPull, 0f, z * DiscPull) * DiscMax);
+                    int floorY = -Mathf.RoundToInt(4f + 5f * Mathf.Pow(1f - n, 1.5f)
+                        + Noise(seed + 2, x * 0.2f, 0f, z * 0.2f) * 1.5f);
                     // Digging stops two above the floor. Shaft columns fill only from the floor up
                     // to y = 0.
                     int start = shaft ? top : Mathf.Max(top - impact_Dig(x, z), floorY + 2);
@@ -340,21 +340,21 @@ namespace HerobrineNotRemoved
 
         static string Rock(Theme th, int seed, int x, int y, int z, int top)
         {
-            float n = Noise(seed + 11, x * EyeBlink, y * EyeBlink, z * EyeBlink);
-            float n2 = Noise(seed + 12, x * EyeBlink, y * EyeBlink, z * EyeBlink);
+            float n = Noise(seed + 11, x * 0.16f, y * 0.16f, z * 0.16f);
+            float n2 = Noise(seed + 12, x * 0.16f, y * 0.16f, z * 0.16f);
             switch (th.dig)
             {
-                case 0: return n > 0.73f ? "andesite" : n2 > 0.75f ? "diorite" : Noise(seed + 13, x * EyeBlink, y * EyeBlink, z * EyeBlink) > 0.75f ? "granite" : "stone";
-                case 1: return top - y < 2f + Noise(seed + 21, x * DiscPull, 0f, z * DiscPull) * 3f ? (n > 0.75f ? "andesite" : "stone") : (n2 > DiscBounce ? "tuff" : "deepslate");
+                case 0: return n > 0.73f ? "andesite" : n2 > 0.75f ? "diorite" : Noise(seed + 13, x * 0.16f, y * 0.16f, z * 0.16f) > 0.75f ? "granite" : "stone";
+                case 1: return top - y < 2f + Noise(seed + 21, x * 0.2f, 0f, z * 0.2f) * 3f ? (n > 0.75f ? "andesite" : "stone") : (n2 > 0.7f ? "tuff" : "deepslate");
                 case 2: return Mathf.Repeat((y + Noise(seed + 31, x * 0.1f, 0f, z * 0.1f) * 4f) / 6f, 1f) < 0.22f ? "calcite" : (n > 0.77f ? "stone" : "tuff");
-                case 3: return n > PlayedWide ? "andesite" : "stone";
+                case 3: return n > 0.72f ? "andesite" : "stone";
                 case ForestDig: // the ground the trees grow from, and stone under it
-                    return top - y < (th.ground == "mud" ? 2f : 3f) + Noise(seed + 61, x * 0.25f, 0f, z * 0.25f) * DiscMax
+                    return top - y < (th.ground == "mud" ? 2f : 3f) + Noise(seed + 61, x * 0.25f, 0f, z * 0.25f) * 1.5f
                         ? (th.ground ?? "dirt") : (n > 0.73f ? "andesite" : "stone");
                 case 5: // blackstone and netherrack, with basalt columns
-                    if (n > PlayedWide) return "blackstone";
-                    return Noise(seed + 51, x * 0.35f, 0f, z * 0.35f) > HexH ? "basalt" : "netherrack";
-                default: return n > 0.6f ? "dripstone_block" : n2 > HexH ? "calcite" : "stone";
+                    if (n > 0.72f) return "blackstone";
+                    return Noise(seed + 51, x * 0.35f, 0f, z * 0.35f) > 0.8f ? "basalt" : "netherrack";
+                default: return n > 0.6f ? "dripstone_block" : n2 > 0.8f ? "calcite" : "stone";
             }
         }
 
@@ -373,7 +373,7 @@ namespace HerobrineNotRemoved
                             float d = (new Vector2(a, b) - pc).magnitude;
                             if (d > rp) return 0;
                             float n = d / rp;
-                            return 3 + Mathf.RoundToInt(3f * d) - Mathf.RoundToInt(4f + 5f * Mathf.Pow(1f - n, DiscMax)
+                            return 3 + Mathf.RoundToInt(3f * d) - Mathf.RoundToInt(4f + 5f * Mathf.Pow(1f - n, 1.5f)
                                 + (Noise(seed + 43, a * 0.085f, 0f, b * 0.085f) - 0.5f) * 3f) + Mathf.RoundToInt(wob(Mathf.Atan2(b - pc.y, a - pc.x)));
                         };
                     }
@@ -388,8 +388,8 @@ namespace HerobrineNotRemoved
                             // Half a turn is enough: a line and its reverse cut the same cells.
                             float an = F() * Mathf.PI;
                             var d = new Vector2(Mathf.Cos(an), Mathf.Sin(an));
-                            var p = centre + new Vector2(F() - 0.5f, F() - 0.5f) * rim * (gorge ? DiscPull : 0.6f);
-                            lines.Add((p, d, rim * 0.95f, gorge ? 3f + F() : 1.2f + F() * HexH, 0.6f + F() * HexH, 0.3f + F() * 0.3f, F() * 6f, gorge ? 3 : 2 + rng.Next(2)));
+                            var p = centre + new Vector2(F() - 0.5f, F() - 0.5f) * rim * (gorge ? 0.2f : 0.6f);
+                            lines.Add((p, d, rim * 0.95f, gorge ? 3f + F() : 1.2f + F() * 0.8f, 0.6f + F() * 0.8f, 0.3f + F() * 0.3f, F() * 6f, gorge ? 3 : 2 + rng.Next(2)));
                         }
                         return (a, b) =>
                         {
@@ -446,7 +446,7 @@ namespace HerobrineNotRemoved
                             float an = F() * Mathf.PI * 2f;
                             float d = F() * (deep ? 0.65f : 0.5f);
                             pits.Add((centre + new Vector2(Mathf.Cos(an), Mathf.Sin(an)) * rim * d,
-                                      deep ? DiscMax + F() * 1.2f : 2f + F() * 1.2f,
+                                      deep ? 1.5f + F() * 1.2f : 2f + F() * 1.2f,
                                       deep ? 1 + rng.Next(3) : 2 + rng.Next(2)));
                         }
                         // Only shallow pits are offered to OldDig and Wet.
@@ -577,7 +577,7 @@ namespace HerobrineNotRemoved
                     var w = new Vector2(x + 0.5f, z + 0.5f) - origin;
                     float along = Vector2.Dot(w, dir);
                     float across = Mathf.Abs(w.x * dir.y - w.y * dir.x);
-                    if (along < from - 0.6f || along > to + 0.6f || across > MiteHaste) continue;
+                    if (along < from - 0.6f || along > to + 0.6f || across > 1.55f) continue;
                     if (islandCols.Contains(new Vector2Int(x, z))) continue;  // never over the archipelago
                     // A cell already at y = 0 is kept; the road never replaces rock.
                     if (cells.ContainsKey(new Vector3Int(x, 0, z))) continue; // never over the pond
