@@ -43,7 +43,7 @@ namespace HerobrineNotRemoved
                 // Heading almost straight into the surface leaves nothing to slide along, so a way
                 // round is picked by score. In the air, the third and fourth entries of candidates
                 // are tried as they stand.
-                if (glide.sqrMagnitude < Tick)
+                if (glide.sqrMagnitude < 0.05f)
                 {
                     var best = Vector3.zero; var bestScore = -1f;
                     var side = Vector3.Cross(Vector3.up, normal).normalized;
@@ -281,7 +281,7 @@ namespace HerobrineNotRemoved
         bool FloorBelow(Vector3 feet, float reach, out RaycastHit hit)
         {
             var o = feet + Vector3.up * 0.45f;
-            return FloorSphere(o, 0.36f, Vector3.down, reach + 0.4f + Tick, out hit) && hit.normal.y > 0.55f;
+            return FloorSphere(o, 0.36f, Vector3.down, reach + 0.4f + 0.05f, out hit) && hit.normal.y > 0.55f;
         }
 
         /// <summary>Whether two floor points are on one floor: nothing between them a little above it, and floor at the same height all along.</summary>
@@ -490,12 +490,12 @@ namespace HerobrineNotRemoved
                     var d2 = Sweep(raisedAt, height, dir, len, out _);
                     // He steps up only if he rose at all and the raised sweep gets further than
                     // the blocked one.
-                    if (up > Tick && d2 > d + 0.01f)
+                    if (up > 0.05f && d2 > d + 0.01f)
                     {
                         var cleared = raisedAt + dir * d2;
-                        // He settles back down by the rise plus Tick, so he lands on the ledge
+                        // He settles back down by the rise plus 0.05, so he lands on the ledge
                         // rather than hanging above it.
-                        var back = Sweep(cleared, height, Vector3.down, up + Tick, out _);
+                        var back = Sweep(cleared, height, Vector3.down, up + 0.05f, out _);
                         transform.position = cleared + Vector3.down * back;
                         flat = Vector3.zero;
                     }
@@ -711,10 +711,10 @@ namespace HerobrineNotRemoved
             float bodyY = Reach * ag;
             float armY = 2f + Reach * ag;
             // Breathing: the arms sway slowly
-            armRZ += Mathf.Cos(flap * 0.09f) * Tick + Tick;
-            armLZ -= Mathf.Cos(flap * 0.09f) * Tick + Tick;
-            armRX += Mathf.Sin(flap * 0.067f) * Tick;
-            armLX -= Mathf.Sin(flap * 0.067f) * Tick;
+            armRZ += Mathf.Cos(flap * 0.09f) * 0.05f + 0.05f;
+            armLZ -= Mathf.Cos(flap * 0.09f) * 0.05f + 0.05f;
+            armRX += Mathf.Sin(flap * 0.067f) * 0.05f;
+            armLX -= Mathf.Sin(flap * 0.067f) * 0.05f;
             if (shieldGo != null)
             {
                 // The shield held up in front of him while it lasts

@@ -67,8 +67,8 @@ namespace HerobrineNotRemoved
                 }
                 else
                 {
-                    flickUntil = now + UnityEngine.Random.Range(Tick, SneakScale);
-                    nextFlick = flickUntil + UnityEngine.Random.Range(Tick, 0.35f);
+                    flickUntil = now + UnityEngine.Random.Range(0.05f, SneakScale);
+                    nextFlick = flickUntil + UnityEngine.Random.Range(0.05f, 0.35f);
                 }
             }
             bool steve = now < flickUntil;
@@ -394,7 +394,7 @@ namespace HerobrineNotRemoved
                     MCParticles.Sprite(HerobrineFX.GenericFrames,
                         transform.position + flat * 0.3f + Vector3.up * 0.1f,
                         (flat * 0.18f + Vector3.up * 0.02f) * pace, 0f, 0.86f,
-                        UnityEngine.Random.Range(10, 16), Tick * 3f, new Color(0.62f, 0.62f, 0.62f));
+                        UnityEngine.Random.Range(10, 16), 0.05f * 3f, new Color(0.62f, 0.62f, 0.62f));
                 }
                 HerobrineFX.PlayNear(HerobrineFX.Swing, transform.position, 1f, 6f, 0.55f);
             }
@@ -453,7 +453,7 @@ namespace HerobrineNotRemoved
                 MCParticles.Sprite(HerobrineFireballArt.Spark,
                     tip + UnityEngine.Random.insideUnitSphere * 0.1f,
                     (fbFwd * 0.08f + UnityEngine.Random.insideUnitSphere * 0.12f
-                        + Vector3.up * Tick) * 1.25f, 0.75f, 0.98f,
+                        + Vector3.up * 0.05f) * 1.25f, 0.75f, 0.98f,
                     UnityEngine.Random.Range(10, 18), 0.06f, Color.white);
             }
             if (catches)
@@ -462,7 +462,7 @@ namespace HerobrineNotRemoved
                 {
                     MCParticles.Sprite(HerobrineFireballArt.Flame,
                         tip + UnityEngine.Random.insideUnitSphere * (SneakScale * 2f / 3f),
-                        UnityEngine.Random.insideUnitSphere * Tick * 1.25f,
+                        UnityEngine.Random.insideUnitSphere * 0.05f * 1.25f,
                         0f, 0.96f, UnityEngine.Random.Range(8, 14), 0.08f, Color.white);
                 }
             }

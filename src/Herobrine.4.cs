@@ -16,7 +16,7 @@ namespace HerobrineNotRemoved
             float breathe=Mathf.Sin(Time.time*1.4f)*0.035f;
             float upX=Mathf.Lerp(-0.95f+breathe,-0.22f,lowered), upY=Mathf.Lerp(-0.18f,0f,lowered);
             float upZ=Mathf.Lerp(TSwap,Last,lowered);
-            float shieldX=Mathf.Lerp(-0.32f-breathe*0.6f,Tick,lowered);
+            float shieldX=Mathf.Lerp(-0.32f-breathe*0.6f,0.05f,lowered);
             float shieldY=Mathf.Lerp(0.12f,0f,lowered), shieldZ=Mathf.Lerp(-0.32f,-0.08f,lowered);
             float rx,ry,rz,lx,ly,lz;
             if(u<SneakScale)
@@ -271,7 +271,7 @@ namespace HerobrineNotRemoved
             float[] outs={rArmX,rArmY,rArmZ,lArmX,lArmY,lArmZ,rLegX,lLegX,bodyX,0f};
             // Around the throw the arm springs get stiffer and more damped, so the hands keep up
             // with the quick beats instead of trailing them.
-            bool cast=throwAt>=0f && Time.time>=throwAt-Tick && Time.time<throwAt+GroundSame;
+            bool cast=throwAt>=0f && Time.time>=throwAt-0.05f && Time.time<throwAt+GroundSame;
             if(!lifeOn)
             {
                 lifeOn=true;
@@ -402,9 +402,9 @@ namespace HerobrineNotRemoved
             // seizeW is smoothstepped, so the flail eases in and out.
             float blend=seizeW*seizeW*(3f-2f*seizeW);
             float flail=Mathf.Sin(now*5.1f)*0.12f
-                      +Mathf.Sin(now*8.3f)*Tick;
+                      +Mathf.Sin(now*8.3f)*0.05f;
             float flail2=Mathf.Sin(now*4.3f+1f)*0.12f
-                       +Mathf.Sin(now*7.7f+2f)*Tick;
+                       +Mathf.Sin(now*7.7f+2f)*0.05f;
             float sRx=0.35f+flail, sRy=0f, sRz=FbStrike1+flail2;
             float sLx=SneakScale-flail2, sLy=0f, sLz=-1.1f-flail;
             float sBodyX=-0.12f+flail*SneakScale;
@@ -661,7 +661,7 @@ namespace HerobrineNotRemoved
             {
                 Vector3 from=hand+Random.insideUnitSphere*0.08f;
                 Color tint=Random.value<SneakScale?new Color(0.95f,0.75f,1f,1f):new Color(0.75f,SneakScale,1f,1f);
-                MCParticles.Swirl(FlintSteel.Smoke,from,centre+Vector3.up*Tick,orbitDir*Random.Range(1.6f,2.6f),
+                MCParticles.Swirl(FlintSteel.Smoke,from,centre+Vector3.up*0.05f,orbitDir*Random.Range(1.6f,2.6f),
                     Random.Range(0f,1.6f),Random.Range(FbStrike1,1.5f),Random.Range(Last,0.18f),tint);
             }
         }

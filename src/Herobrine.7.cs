@@ -276,9 +276,9 @@ public partial class Herobrine : MonoBehaviour
             var delta = around - centre;
             var dist = delta.magnitude;
             var toFeet = centre - Vector3.up * 1.125f;
-            // The open line counts with up to one Tick of shortfall, so a sweep stopping just
+            // The open line counts with up to 0.05 of shortfall, so a sweep stopping just
             // short of the player still passes.
-            if (dist < 0.01f || Sweep(toFeet, Height, delta / dist, dist, out _) >= dist - Tick)
+            if (dist < 0.01f || Sweep(toFeet, Height, delta / dist, dist, out _) >= dist - 0.05f)
             {
                 ScoreSpot(sp, centre, crouched, 2, around, eye, fwd);
                 continue;
@@ -505,7 +505,7 @@ public partial class Herobrine : MonoBehaviour
         }
 
         // In the rage arena's lava: back near the player in a moment.
-        if (rage && EndDimension.ArenaUp && transform.position.y < EndDimension.LavaY + Tick)
+        if (rage && EndDimension.ArenaUp && transform.position.y < EndDimension.LavaY + 0.05f)
         {
             Plugin.Log.LogInfo("[herobrine] rage: in the lava - back near the climber");
             HerobrineFX.Portal(transform.position, transform.position, 0.4f, Height);
@@ -738,7 +738,7 @@ public partial class Herobrine : MonoBehaviour
                     var dy = transform.position.y - stareAltitude;
                     // Within the band it taps a random way, so the hover never sits fixed.
                     hoverTap = dy > Faint ? -1 : (dy < -0.25f ? 1 : (UnityEngine.Random.value < 0.5f ? 1 : -1));
-                    hoverTapUntil = Time.time + UnityEngine.Random.Range(Tick, 0.15f);
+                    hoverTapUntil = Time.time + UnityEngine.Random.Range(0.05f, 0.15f);
                 }
                 if (Time.time < hoverTapUntil) vert = hoverTap;
                 if (crouchTapped) vert = -1;              // a crouch tap: drop

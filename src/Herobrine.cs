@@ -34,12 +34,12 @@ public partial class Herobrine : MonoBehaviour
             }
         }
         // A wanted change before keysAt is dropped and tried again on the next call, so each key
-        // set is held for a random Tick to 0.12 s.
+        // set is held for a random 0.05 to 0.12 s.
         if ((f != keyF || s != keyS) && Time.time >= keysAt)
         {
             keyF = f;
             keyS = s;
-            keysAt = Time.time + UnityEngine.Random.Range(Tick, 0.12f);
+            keysAt = Time.time + UnityEngine.Random.Range(0.05f, 0.12f);
         }
         if (wantVert != keyV && Time.time >= vertAt)
         {
@@ -311,7 +311,7 @@ public partial class Herobrine : MonoBehaviour
                 {
                     critJump = false;
                     Swing();
-                    nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? Tick : 0.15f);
+                    nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? 0.05f : 0.15f);
                     // The swing starts within 3.5, but damage lands only inside Reach, so some
                     // swings miss.
                     if (dist < Reach) Strike(pl, goal, true);
@@ -322,7 +322,7 @@ public partial class Herobrine : MonoBehaviour
             else if (dist < 3.5f)
             {
                 Swing();
-                nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? Tick : 0.15f);
+                nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? 0.05f : 0.15f);
                 if (dist < Reach) Strike(pl, goal, false);
             }
         }
