@@ -55,7 +55,7 @@ namespace HerobrineNotRemoved
                         var c = (cand[k] + normal * 0.2f).normalized;
                         // Score is the free distance up to 2, plus a bias toward the way he is
                         // already moving.
-                        var s = Sweep(o, ch, c, 2f, out _) + Vector3.Dot(c, velocity.normalized) * SneakScale;
+                        var s = Sweep(o, ch, c, 2f, out _) + Vector3.Dot(c, velocity.normalized) * 0.3f;
                         if (s > bestScore) { bestScore = s; best = c; }
                     }
                     glide = best;
@@ -139,9 +139,9 @@ namespace HerobrineNotRemoved
             // Goes down where crouched he gets further than standing
             if (!want && step.sqrMagnitude > 1e-6f)
             {
-                // The test reaches SneakScale past the step, so he crouches a little before
+                // The test reaches 0.3 past the step, so he crouches a little before
                 // reaching a low gap.
-                var dir = step.normalized; var len = step.magnitude + SneakScale;
+                var dir = step.normalized; var len = step.magnitude + 0.3f;
                 var tall = Sweep(transform.position, Height, dir, len, out _);
                 // Crouches only if standing is blocked and crouched gets more than 0.2 further.
                 if (tall < len && Sweep(transform.position, CrouchHeight, dir, len, out _) > tall + 0.2f) want = true;
@@ -367,7 +367,7 @@ namespace HerobrineNotRemoved
             {
                 // A landing not finished in 4 s (2 s in a rage) is dropped. Landing is then held
                 // off until landAgain.
-                if (Time.time - landingSince > (rage ? 2f : 4f)) { wantLand = false; landAgain = Time.time + (rage ? SneakScale : 2f); }
+                if (Time.time - landingSince > (rage ? 2f : 4f)) { wantLand = false; landAgain = Time.time + (rage ? 0.3f : 2f); }
                 return;
             }
             if (Time.time < nextLandCheck) return;
@@ -436,7 +436,7 @@ namespace HerobrineNotRemoved
             if (!walking || takeoffAt >= 0f) return;
             // Jump now, and fly once the short delay has run
             keyJumpTap = true;
-            takeoffAt = Time.time + UnityEngine.Random.Range(0.12f, SneakScale);
+            takeoffAt = Time.time + UnityEngine.Random.Range(0.12f, 0.3f);
             landAgain = Time.time + (rage ? HitCooldown : 3f);
             stuckFor = 0f;
             Plugin.Log.LogInfo("[herobrine] flying again (" + why + ")");
@@ -624,9 +624,9 @@ namespace HerobrineNotRemoved
         {
             if (attackTime >= 0f)
             {
-                // A swing runs attackTime from 0 to 1 over SneakScale seconds, then goes back to
+                // A swing runs attackTime from 0 to 1 over 0.3 seconds, then goes back to
                 // -1.
-                attackTime += dt / SneakScale;
+                attackTime += dt / 0.3f;
                 if (attackTime >= 1f) attackTime = -1f;
             }
 

@@ -67,7 +67,7 @@ namespace HerobrineNotRemoved
                 }
                 else
                 {
-                    flickUntil = now + UnityEngine.Random.Range(0.05f, SneakScale);
+                    flickUntil = now + UnityEngine.Random.Range(0.05f, 0.3f);
                     nextFlick = flickUntil + UnityEngine.Random.Range(0.05f, 0.35f);
                 }
             }
@@ -374,7 +374,7 @@ namespace HerobrineNotRemoved
                 // Without a visible flint, the flame comes from a point ahead of his upper body.
                 return flintGo != null && flintGo.activeInHierarchy
                     ? flintGo.transform.position
-                    : Centre + Vector3.up * (height * SneakScale) + fbFwd * 0.5f;
+                    : Centre + Vector3.up * (height * 0.3f) + fbFwd * 0.5f;
             }
         }
 
@@ -433,7 +433,7 @@ namespace HerobrineNotRemoved
                 for (int i = 0; i < 8; i++)
                 {
                     MCParticles.Sprite(HerobrineFX.GenericFrames,
-                        flame + UnityEngine.Random.insideUnitSphere * SneakScale,
+                        flame + UnityEngine.Random.insideUnitSphere * 0.3f,
                         (dir * 0.1f + UnityEngine.Random.insideUnitSphere * 0.06f) * pace,
                         0f, 0.9f, UnityEngine.Random.Range(8, 14), 0.14f, new Color(0.5f, 0.5f, 0.5f));
                 }
@@ -461,7 +461,7 @@ namespace HerobrineNotRemoved
                 for (int i = 0; i < 8; i++)
                 {
                     MCParticles.Sprite(HerobrineFireballArt.Flame,
-                        tip + UnityEngine.Random.insideUnitSphere * (SneakScale * 2f / 3f),
+                        tip + UnityEngine.Random.insideUnitSphere * (0.3f * 2f / 3f),
                         UnityEngine.Random.insideUnitSphere * 0.05f * 1.25f,
                         0f, 0.96f, UnityEngine.Random.Range(8, 14), 0.08f, Color.white);
                 }
@@ -666,7 +666,7 @@ namespace HerobrineNotRemoved
                 }
                 Vector3 feet = hit.point + Vector3.up * 0.02f;
                 if (Physics.CheckCapsule(feet + Vector3.up * (0.4f * s),
-                    feet + Vector3.up * (1.6f * s), SneakScale * s, blockMask,
+                    feet + Vector3.up * (1.6f * s), 0.3f * s, blockMask,
                     QueryTriggerInteraction.Ignore))
                 {
                     continue;

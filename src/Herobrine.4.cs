@@ -19,9 +19,9 @@ namespace HerobrineNotRemoved
             float shieldX=Mathf.Lerp(-0.32f-breathe*0.6f,0.05f,lowered);
             float shieldY=Mathf.Lerp(0.12f,0f,lowered), shieldZ=Mathf.Lerp(-0.32f,-0.08f,lowered);
             float rx,ry,rz,lx,ly,lz;
-            if(u<SneakScale)
+            if(u<0.3f)
             {
-                float k=Mathf.SmoothStep(0f,1f,u/SneakScale);
+                float k=Mathf.SmoothStep(0f,1f,u/0.3f);
                 // The draw starts from whatever pose came in, so the guard joins any prior motion.
                 rx=Mathf.Lerp(rArmX,0.42f,k); ry=Mathf.Lerp(rArmY,0f,k); rz=Mathf.Lerp(rArmZ,0.32f,k);
                 lx=Mathf.Lerp(lArmX,0.15f,k); ly=Mathf.Lerp(lArmY,0f,k); lz=Mathf.Lerp(lArmZ,-0.22f,k);
@@ -30,8 +30,8 @@ namespace HerobrineNotRemoved
             {
                 // EaseBack with LerpUnclamped overshoots the raised guard and settles back over
                 // 0.45 s. A clamped Lerp would cut off the overshoot.
-                float a=EaseBack((u-SneakScale)/0.45f);
-                float b=Mathf.SmoothStep(0f,1f,(u-SneakScale)/ShieldUp);
+                float a=EaseBack((u-0.3f)/0.45f);
+                float b=Mathf.SmoothStep(0f,1f,(u-0.3f)/ShieldUp);
                 rx=Mathf.LerpUnclamped(0.42f,upX,a); ry=Mathf.LerpUnclamped(0f,upY,a); rz=Mathf.LerpUnclamped(0.32f,upZ,a);
                 lx=Mathf.Lerp(0.15f,shieldX,b); ly=Mathf.Lerp(0f,shieldY,b); lz=Mathf.Lerp(-0.22f,shieldZ,b);
             }
@@ -74,7 +74,7 @@ namespace HerobrineNotRemoved
             // If he sits on the eye point, the shove falls back to straight behind him.
             dir=dir.sqrMagnitude>0.0001f?dir.normalized:-transform.forward;
             // The shove is at most 0.625 units long, scaled by the startle.
-            return (dir+Vector3.up*SneakScale).normalized*(0.625f*k);
+            return (dir+Vector3.up*0.3f).normalized*(0.625f*k);
         }
 
         private void StartlePose(ref float rArmX,ref float rArmZ,ref float lArmX,ref float lArmZ,
@@ -84,7 +84,7 @@ namespace HerobrineNotRemoved
             if(k<=0.001f){return;}
             rArmZ+=0.6f*k; lArmZ-=0.6f*k;
             rArmX-=0.55f*k; lArmX-=0.45f*k;
-            rLegX-=SneakScale*k; lLegX+=0.15f*k; headX-=SneakScale*k; bodyX-=0.28f*k;
+            rLegX-=0.3f*k; lLegX+=0.15f*k; headX-=0.3f*k; bodyX-=0.28f*k;
         }
 
         // The storm's eye while it is present, turning and zapping.
@@ -406,9 +406,9 @@ namespace HerobrineNotRemoved
             float flail2=Mathf.Sin(now*4.3f+1f)*0.12f
                        +Mathf.Sin(now*7.7f+2f)*0.05f;
             float sRx=0.35f+flail, sRy=0f, sRz=FbStrike1+flail2;
-            float sLx=SneakScale-flail2, sLy=0f, sLz=-1.1f-flail;
-            float sBodyX=-0.12f+flail*SneakScale;
-            float legR=0.45f+Mathf.Sin(now*3.6f)*0.2f, legL=SneakScale-Mathf.Sin(now*3.6f+1.3f)*0.2f;
+            float sLx=0.3f-flail2, sLy=0f, sLz=-1.1f-flail;
+            float sBodyX=-0.12f+flail*0.3f;
+            float legR=0.45f+Mathf.Sin(now*3.6f)*0.2f, legL=0.3f-Mathf.Sin(now*3.6f+1.3f)*0.2f;
             if(throwAt>=0f && now>=throwAt && now<throwAt+RageSpeed)
             {
                 float u=now-throwAt;
@@ -429,7 +429,7 @@ namespace HerobrineNotRemoved
                 // This is the same rise and decay shape as Startled, with a 0.35 s time constant.
                 float blend2=k<0.07f?k/0.07f:Mathf.Exp(-(k-0.07f)/0.35f);
                 rArmZ+=0.45f*blend2; lArmZ-=0.6f*blend2; rArmX-=0.5f*blend2; lArmX-=0.4f*blend2;
-                rLegX-=0.35f*blend2; lLegX+=0.2f*blend2; bodyX-=SneakScale*blend2;
+                rLegX-=0.35f*blend2; lLegX+=0.2f*blend2; bodyX-=0.3f*blend2;
             }
         }
 
@@ -660,7 +660,7 @@ namespace HerobrineNotRemoved
             for(int i=0;i<count;i++)
             {
                 Vector3 from=hand+Random.insideUnitSphere*0.08f;
-                Color tint=Random.value<SneakScale?new Color(0.95f,0.75f,1f,1f):new Color(0.75f,SneakScale,1f,1f);
+                Color tint=Random.value<0.3f?new Color(0.95f,0.75f,1f,1f):new Color(0.75f,0.3f,1f,1f);
                 MCParticles.Swirl(FlintSteel.Smoke,from,centre+Vector3.up*0.05f,orbitDir*Random.Range(1.6f,2.6f),
                     Random.Range(0f,1.6f),Random.Range(FbStrike1,1.5f),Random.Range(Last,0.18f),tint);
             }

@@ -29,7 +29,7 @@ public partial class Herobrine : MonoBehaviour
             // A hit from exactly his own position has no horizontal direction; he is pushed
             // backward along his facing instead of normalizing a zero vector.
             away = away.sqrMagnitude > 0.0001f ? away.normalized : -transform.forward;
-            var burst = SneakScale;
+            var burst = 0.3f;
             // Half the current horizontal speed is kept and the burst added, so repeated knocks
             // stack but decay rather than adding up fully.
             if (knock) vel = new Vector3(vel.x * 0.5f + away.x * burst, vel.y,
@@ -256,7 +256,7 @@ public partial class Herobrine : MonoBehaviour
             if (sp.blink)
             {
                 // A blink: a short, flattened hop from where he stands.
-                dir.y *= SneakScale;
+                dir.y *= 0.3f;
                 // Here crouched holds the feet position and is tested at his current height.
                 crouched = from + dir.normalized * UnityEngine.Random.Range(4f, 8f);
                 if (!Fits(crouched, height)) continue;
@@ -663,7 +663,7 @@ public partial class Herobrine : MonoBehaviour
         // Walking, close in with nothing in hand: a crit jump half the time, tried at most
         // once a second, timed for the next swing.
         if (walking && grounded && holding == HeldItem.None && !eating && !critJump && sees && dist < 3.8f && dist > 1.2f
-            && Time.time >= nextCritTry && Time.time >= nextSwing - SneakScale)
+            && Time.time >= nextCritTry && Time.time >= nextSwing - 0.3f)
         { nextCritTry = Time.time + 1f; if (UnityEngine.Random.value < 0.5f && Fits(transform.position + Vector3.up * 1.5f, height)) { critJump = true; critJumpAt = Time.time; } }
 
         // Right at the player: drop the part of the move that pushes into him.

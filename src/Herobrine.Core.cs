@@ -16,7 +16,7 @@ namespace HerobrineNotRemoved
         // --- Fixed numbers. One block is 1.25 world units; a tick is a twentieth of a second. ---
 
         const float Tick = 0.05f;                 // one game tick
-        const float SneakScale = 0.3f;            // crouched speed, and a swing's length in seconds
+        const float SneakScale = 0.3f;            // crouched speed
         const float Faint = 0.25f;                // life fraction where the fading starts
         const float Last = 0.1f;                  // life fraction of the last stage; a tenth
         const float ThrowAfter = 0.9f;            // eye height as a share of his height
@@ -619,7 +619,7 @@ namespace HerobrineNotRemoved
             Vector3 away = Centre - shieldAt;
             away.y = 0f;
             away = away.sqrMagnitude > 1e-4f ? away.normalized : -transform.forward;
-            vel += away * SneakScale;
+            vel += away * 0.3f;
             nextSwing = Mathf.Max(nextSwing, Time.time + AttackCooldown);
             sprintBlockedUntil = Time.time + 0.5f;
         }
@@ -659,10 +659,10 @@ namespace HerobrineNotRemoved
                 FireballBreak();
                 Vector3 away = -toHit;
                 away = away.sqrMagnitude > 1e-4f ? away.normalized : -transform.forward;
-                if (knock) vel = new Vector3(vel.x * 0.5f + away.x * SneakScale, vel.y, vel.z * 0.5f + away.z * SneakScale);
+                if (knock) vel = new Vector3(vel.x * 0.5f + away.x * 0.3f, vel.y, vel.z * 0.5f + away.z * 0.3f);
                 if (knock && walking && grounded)
                 {
-                    vel.y = Mathf.Min(SneakScale, vel.y * 0.5f + SneakScale);
+                    vel.y = Mathf.Min(0.3f, vel.y * 0.5f + 0.3f);
                     grounded = false;
                 }
                 HerobrineFX.PlayNear(HerobrineFX.Hurt, Centre, 1f, 4f, 1f + (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f);

@@ -201,7 +201,7 @@ public partial class Herobrine : MonoBehaviour
             want = Mathf.Abs(Mathf.DeltaAngle(camYaw, way)) > 95f ? way + 180f : way;   // backing away keeps facing the climber.
         }
         if (attackTime >= 0f) want = camYaw;
-        bodyYaw += Mathf.DeltaAngle(bodyYaw, want) * SneakScale;
+        bodyYaw += Mathf.DeltaAngle(bodyYaw, want) * 0.3f;
         float gap = Mathf.DeltaAngle(bodyYaw, camYaw);
         // For example, a gap of 70° turns the body 20°, leaving it exactly 50° from the look.
         if (Mathf.Abs(gap) > 50f) bodyYaw += gap - Mathf.Sign(gap) * 50f;
@@ -303,7 +303,7 @@ public partial class Herobrine : MonoBehaviour
         if (holding == HeldItem.Pickaxe && !eating && sees && Time.time >= nextSwing)
         {
             // A crit swing comes only while he falls within 3.5. The pending crit is dropped when
-            // he is flying, has been grounded for more than SneakScale seconds since the jump, or
+            // he is flying, has been grounded for more than 0.3 seconds since the jump, or
             // 1.5 s have passed.
             if (critJump)
             {
@@ -316,7 +316,7 @@ public partial class Herobrine : MonoBehaviour
                     // swings miss.
                     if (dist < Reach) Strike(pl, goal, true);
                 }
-                else if (!walking || (walking && grounded && Time.time - critJumpAt > SneakScale) || Time.time - critJumpAt > 1.5f)
+                else if (!walking || (walking && grounded && Time.time - critJumpAt > 0.3f) || Time.time - critJumpAt > 1.5f)
                     critJump = false;        // it landed, or flying, so the next swing is a plain one.
             }
             else if (dist < 3.5f)
@@ -415,7 +415,7 @@ public partial class Herobrine : MonoBehaviour
         for (int i = 0; i < 5; i++)
         {
             Vector3 flake = look * new Vector3((UnityEngine.Random.value - 0.5f) * Last, UnityEngine.Random.value * Last + Last, 0f) * 1.25f;
-            HerobrineFX.Crumb(mouth + look * new Vector3((UnityEngine.Random.value - 0.5f) * SneakScale, -UnityEngine.Random.value * 0.6f - SneakScale, 0.6f) * 1.25f, flake);
+            HerobrineFX.Crumb(mouth + look * new Vector3((UnityEngine.Random.value - 0.5f) * 0.3f, -UnityEngine.Random.value * 0.6f - 0.3f, 0.6f) * 1.25f, flake);
         }
     }
 
