@@ -63,7 +63,7 @@ namespace HerobrineNotRemoved
                 // q is 0 at the edge of the look-ahead and 1 when touching the surface. With d at
                 // three quarters of look, q = 0.25 and the turn weight is 0.65.
                 float q = 1f - d / look;
-                dir = Vector3.Slerp(dir, (glide.normalized + normal * Faint * q).normalized, Mathf.Clamp01(0.4f + q));
+                dir = Vector3.Slerp(dir, (glide.normalized + normal * 0.25f * q).normalized, Mathf.Clamp01(0.4f + q));
             }
 
             // Repeller: six rays out at each height, each hit pushing him the other way
@@ -166,7 +166,7 @@ namespace HerobrineNotRemoved
             if (Time.time - progressAt >= 0.5f)
             {
                 var moved = Vector3.Distance(transform.position, progressFrom);
-                if (want.sqrMagnitude > Faint && moved < speed * 0.5f * Faint) stuckFor += Time.time - progressAt; else stuckFor = 0f;
+                if (want.sqrMagnitude > 0.25f && moved < speed * 0.5f * 0.25f) stuckFor += Time.time - progressAt; else stuckFor = 0f;
                 progressAt = Time.time; progressFrom = transform.position;
                 // After 1 s stuck the path is rebuilt on the next check.
                 if (stuckFor >= 1f) repathAt = 0f;
@@ -371,8 +371,8 @@ namespace HerobrineNotRemoved
                 return;
             }
             if (Time.time < nextLandCheck) return;
-            // The landing test runs at most once every Faint seconds.
-            nextLandCheck = Time.time + Faint;
+            // The landing test runs at most once every 0.25 seconds.
+            nextLandCheck = Time.time + 0.25f;
             if (!CanLand(pl, goal)) return;
             wantLand = true; landingSince = Time.time;
             Plugin.Log.LogInfo("[herobrine] coming down to walk");
@@ -448,7 +448,7 @@ namespace HerobrineNotRemoved
             if (takeoffAt < 0f || Time.time < takeoffAt) return;
             takeoffAt = -1f;
             walking = grounded = false;
-            holdUpUntil = Time.time + UnityEngine.Random.Range(Faint, 0.5f);
+            holdUpUntil = Time.time + UnityEngine.Random.Range(0.25f, 0.5f);
         }
 
         void WalkChecks(ENT_Player pl, Vector3 goal, float dt)
@@ -540,7 +540,7 @@ namespace HerobrineNotRemoved
                 if (dy < 0f && d < Mathf.Abs(dy) - 1e-4f && h.normal.y > 0.55f)
                 {
                     transform.position += to * d;
-                    if (!grounded && airborneFor > Faint) HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, 0.75f, 4f, 1f);
+                    if (!grounded && airborneFor > 0.25f) HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, 0.75f, 4f, 1f);
                     grounded = true; airborneFor = 0f; vel.y = 0f;
                     return;
                 }

@@ -9,9 +9,9 @@ namespace HerobrineNotRemoved
         {
             get
             {
-                // Steve shows only for Faint seconds after showingSteveAt, and only while some
+                // Steve shows only for 0.25 seconds after showingSteveAt, and only while some
                 // raging foe is fading.
-                if (showingSteve && Time.time - showingSteveAt < Faint)
+                if (showingSteve && Time.time - showingSteveAt < 0.25f)
                 {
                     return HerobrineManager.All.Exists(h =>
                         h != null && h.rage && h.FadingStage > 0);
@@ -62,7 +62,7 @@ namespace HerobrineNotRemoved
                     // One gap in three or so is short, giving a quick double flicker.
                     nextFlick = UnityEngine.Random.value < 0.35f
                         ? flickUntil + UnityEngine.Random.Range(0.04f, Last)
-                        : flickUntil + UnityEngine.Random.Range(Mathf.Lerp(0.9f, Faint, critical),
+                        : flickUntil + UnityEngine.Random.Range(Mathf.Lerp(0.9f, 0.25f, critical),
                             Mathf.Lerp(1.8f, 0.6f, critical));
                 }
                 else

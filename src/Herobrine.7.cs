@@ -454,7 +454,7 @@ public partial class Herobrine : MonoBehaviour
                 if (Physics.ComputePenetration(col, transform.position, transform.rotation,
                     other, other.transform.position, other.transform.rotation,
                     out var dir, out float depth))
-                    transform.position += dir * Mathf.Min(depth, Faint);   // a small push out per frame
+                    transform.position += dir * Mathf.Min(depth, 0.25f);   // a small push out per frame
             }
             catch { }
         }
@@ -737,7 +737,7 @@ public partial class Herobrine : MonoBehaviour
                     nextHoverTap = Time.time + UnityEngine.Random.Range(HitCooldown, 2.4f);
                     var dy = transform.position.y - stareAltitude;
                     // Within the band it taps a random way, so the hover never sits fixed.
-                    hoverTap = dy > Faint ? -1 : (dy < -0.25f ? 1 : (UnityEngine.Random.value < 0.5f ? 1 : -1));
+                    hoverTap = dy > 0.25f ? -1 : (dy < -0.25f ? 1 : (UnityEngine.Random.value < 0.5f ? 1 : -1));
                     hoverTapUntil = Time.time + UnityEngine.Random.Range(0.05f, 0.15f);
                 }
                 if (Time.time < hoverTapUntil) vert = hoverTap;

@@ -234,7 +234,7 @@ public partial class Herobrine : MonoBehaviour
                 {
                     Hold(HeldItem.Bow);
                     burst = 3;
-                    nextShotAt = Time.time + Faint;     // a beat to bring it up.
+                    nextShotAt = Time.time + 0.25f;     // a beat to bring it up.
                     Plugin.Log.LogInfo("[herobrine] rage: the bow, three shots");
                 }
                 if (rage)
@@ -667,7 +667,7 @@ public partial class Herobrine : MonoBehaviour
             // next sprint hit needs a fresh sprint.
             vel.x *= 0.6f;
             vel.z *= 0.6f;
-            sprintBlockedUntil = Time.time + UnityEngine.Random.Range(Faint, 0.45f);
+            sprintBlockedUntil = Time.time + UnityEngine.Random.Range(0.25f, 0.45f);
         }
         else
         {
