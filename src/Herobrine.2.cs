@@ -661,7 +661,7 @@ namespace HerobrineNotRemoved
             {
                 // Drawing the bow: both arms raised along his gaze
                 armRY = -0.1f + headYaw;
-                armLY = Last + headYaw + 0.4f;
+                armLY = 0.1f + headYaw + 0.4f;
                 armRX = -Mathf.PI / 2f + headPitch;
                 armLX = -Mathf.PI / 2f + headPitch;
             }

@@ -61,7 +61,7 @@ namespace HerobrineNotRemoved
                     flickUntil = now + UnityEngine.Random.Range(0.04f, 0.14f);
                     // One gap in three or so is short, giving a quick double flicker.
                     nextFlick = UnityEngine.Random.value < 0.35f
-                        ? flickUntil + UnityEngine.Random.Range(0.04f, Last)
+                        ? flickUntil + UnityEngine.Random.Range(0.04f, 0.1f)
                         : flickUntil + UnityEngine.Random.Range(Mathf.Lerp(0.9f, 0.25f, critical),
                             Mathf.Lerp(1.8f, 0.6f, critical));
                 }

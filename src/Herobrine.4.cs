@@ -15,7 +15,7 @@ namespace HerobrineNotRemoved
             float u=ws-WaryDraw;
             float breathe=Mathf.Sin(Time.time*1.4f)*0.035f;
             float upX=Mathf.Lerp(-0.95f+breathe,-0.22f,lowered), upY=Mathf.Lerp(-0.18f,0f,lowered);
-            float upZ=Mathf.Lerp(TSwap,Last,lowered);
+            float upZ=Mathf.Lerp(TSwap,0.1f,lowered);
             float shieldX=Mathf.Lerp(-0.32f-breathe*0.6f,0.05f,lowered);
             float shieldY=Mathf.Lerp(0.12f,0f,lowered), shieldZ=Mathf.Lerp(-0.32f,-0.08f,lowered);
             float rx,ry,rz,lx,ly,lz;
@@ -42,7 +42,7 @@ namespace HerobrineNotRemoved
             float leg=Mathf.SmoothStep(0f,1f,u/HitCooldown)*(1f-lowered*ShieldUp);
             rLegX=Mathf.Lerp(rLegX,-0.22f,leg);
             lLegX=Mathf.Lerp(lLegX,TStrike1,leg);
-            bodyX=bodyX+Last*leg;
+            bodyX=bodyX+0.1f*leg;
         }
 
         internal void StormStartle(float delay)
@@ -414,7 +414,7 @@ namespace HerobrineNotRemoved
                 float u=now-throwAt;
                 Sample(ThrowKeys,u,throwPose,2);
                 // k rises after 0.62 s and falls 0.2 s before FbStrike1, clamped to 0..1.
-                float k=Mathf.Clamp01(Mathf.Min((u-0.62f)/Last,(FbStrike1-u)/0.2f));
+                float k=Mathf.Clamp01(Mathf.Min((u-0.62f)/0.1f,(FbStrike1-u)/0.2f));
                 sRx=throwPose[0]; sRy=throwPose[1]; sRz=throwPose[2];
                 sLx=throwPose[3]+headX*k; sLy=throwPose[4]; sLz=throwPose[5];
                 sBodyX=throwPose[6];
@@ -662,7 +662,7 @@ namespace HerobrineNotRemoved
                 Vector3 from=hand+Random.insideUnitSphere*0.08f;
                 Color tint=Random.value<0.3f?new Color(0.95f,0.75f,1f,1f):new Color(0.75f,0.3f,1f,1f);
                 MCParticles.Swirl(FlintSteel.Smoke,from,centre+Vector3.up*0.05f,orbitDir*Random.Range(1.6f,2.6f),
-                    Random.Range(0f,1.6f),Random.Range(FbStrike1,1.5f),Random.Range(Last,0.18f),tint);
+                    Random.Range(0f,1.6f),Random.Range(FbStrike1,1.5f),Random.Range(0.1f,0.18f),tint);
             }
         }
     }

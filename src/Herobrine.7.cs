@@ -71,7 +71,7 @@ public partial class Herobrine : MonoBehaviour
             teleportNear = true;
             // An already scheduled teleport is left at its time, so further bites of damage don't
             // keep pushing it later.
-            if (teleportAt < 0f) teleportAt = Time.time + Last;
+            if (teleportAt < 0f) teleportAt = Time.time + 0.1f;
         }
         return false;
     }
@@ -487,8 +487,8 @@ public partial class Herobrine : MonoBehaviour
         // the player changes.
         if (pl == null || pl != owner || (!fromCommand && !MinerInv.Active))
         { Destroy(gameObject); return; }
-        // With the step capped at Last, a long frame runs slower instead of moving him further.
-        float dt = Mathf.Min(Time.deltaTime, Last);   // a hitch shouldn't fling him through terrain
+        // With the step capped at 0.1 s, a long frame runs slower instead of moving him further.
+        float dt = Mathf.Min(Time.deltaTime, 0.1f);   // a hitch shouldn't fling him through terrain
         if (dt <= 0f) return;
         if (scripted) { Stand(pl, dt); return; }
         if (orbiting)

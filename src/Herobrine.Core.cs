@@ -637,7 +637,7 @@ namespace HerobrineNotRemoved
             if (Banished || amount <= 0f || fallen) return false;
             if (orbiting)
             {
-                if (seized == Seized.None && teleportAt < 0f) teleportAt = Time.time + Last;
+                if (seized == Seized.None && teleportAt < 0f) teleportAt = Time.time + 0.1f;
                 return false;
             }
             Vector3 toHit = from - Centre;
@@ -699,7 +699,7 @@ namespace HerobrineNotRemoved
             if (eating)
             {
                 teleportNear = true;
-                if (teleportAt < 0f) teleportAt = Time.time + Last;
+                if (teleportAt < 0f) teleportAt = Time.time + 0.1f;
             }
             return false;
         }

@@ -44,7 +44,7 @@ public partial class Herobrine : MonoBehaviour
         if (wantVert != keyV && Time.time >= vertAt)
         {
             keyV = wantVert;
-            vertAt = Time.time + UnityEngine.Random.Range(0.04f, Last);
+            vertAt = Time.time + UnityEngine.Random.Range(0.04f, 0.1f);
         }
         keySprint = wantSprint && keyF == 1 && !crouching && drawStart < 0f && !eating && Time.time >= sprintBlockedUntil;
         keyJump = wantJump;
@@ -403,7 +403,7 @@ public partial class Herobrine : MonoBehaviour
         else { hasApple = false; banishes = Mathf.Max(0, banishes - 5); }
         resistUntil = Time.time + 30f;
         ShowHeld();
-        HerobrineFX.PlayNear(HerobrineFX.Burp, Centre, 0.5f, 4f, UnityEngine.Random.value * Last + ThrowAfter);
+        HerobrineFX.PlayNear(HerobrineFX.Burp, Centre, 0.5f, 4f, UnityEngine.Random.value * 0.1f + ThrowAfter);
         Plugin.Log.LogInfo($"[herobrine] ate the golden apple: worn out {banishes}/{BanishesToEnd}, resistance for 30 s");
     }
 
@@ -414,7 +414,7 @@ public partial class Herobrine : MonoBehaviour
         var mouth = transform.position + Vector3.up * (height * ThrowAfter);
         for (int i = 0; i < 5; i++)
         {
-            Vector3 flake = look * new Vector3((UnityEngine.Random.value - 0.5f) * Last, UnityEngine.Random.value * Last + Last, 0f) * 1.25f;
+            Vector3 flake = look * new Vector3((UnityEngine.Random.value - 0.5f) * 0.1f, UnityEngine.Random.value * 0.1f + 0.1f, 0f) * 1.25f;
             HerobrineFX.Crumb(mouth + look * new Vector3((UnityEngine.Random.value - 0.5f) * 0.3f, -UnityEngine.Random.value * 0.6f - 0.3f, 0.6f) * 1.25f, flake);
         }
     }
@@ -536,7 +536,7 @@ public partial class Herobrine : MonoBehaviour
         bowAim = goal + vv * flight * leadGuess + Vector3.up * (0.5f * 24.999998f * flight * flight * dropGuess);
         if (drawStart < 0f)
         {
-            if (Time.time >= nextShotAt && seenFor >= (rage ? Last : 0.6f) && dist < 35f)
+            if (Time.time >= nextShotAt && seenFor >= (rage ? 0.1f : 0.6f) && dist < 35f)
             {
                 drawStart = Time.time;
                 // fixed for the whole draw, so it is also the whole of how bad a miss can be.
@@ -598,7 +598,7 @@ public partial class Herobrine : MonoBehaviour
             }
         }
         // A draw this weak still uses up the shot and its 5 s wait, but no arrow leaves.
-        if (power < Last) return;
+        if (power < 0.1f) return;
         float yaw = camYaw * Mathf.Deg2Rad;
         float pitch = camPitch * Mathf.Deg2Rad;
         Vector3 shot = (new Vector3(Mathf.Sin(yaw) * Mathf.Cos(pitch), -Mathf.Sin(pitch), Mathf.Cos(yaw) * Mathf.Cos(pitch))
@@ -725,10 +725,10 @@ public partial class Herobrine : MonoBehaviour
         }
         noPathFor = 0f;
         while (path.Count > 1 && (path[0] - from).sqrMagnitude < 0.5f) path.RemoveAt(0);
-        // He checks at most 8 points ahead, farthest first, and only once every Last seconds.
+        // He checks at most 8 points ahead, farthest first, and only once every 0.1 seconds.
         if (Time.time >= nextSkip)
         {
-            nextSkip = Time.time + Last;
+            nextSkip = Time.time + 0.1f;
             // skip ahead to the furthest of the next points he can already reach in a straight line.
             for (int i = Mathf.Min(path.Count - 1, 8); i > 0; i--)
             {
