@@ -568,7 +568,7 @@ namespace HerobrineNotRemoved
         {
             if (Time.time < nextAmbient) return;
             nextAmbient = Time.time + UnityEngine.Random.Range(FarAway, 90f);
-            if (!sees && dist < 30f) HerobrineFX.Play(HerobrineFX.CaveAmbient, Centre, ThrowAfter);
+            if (!sees && dist < 30f) HerobrineFX.Play(HerobrineFX.CaveAmbient, Centre, 0.9f);
         }
 
         /// <summary>

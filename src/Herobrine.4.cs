@@ -214,7 +214,7 @@ namespace HerobrineNotRemoved
         // The head: a damped spring from the facing to the look point.
         private void LookSpring(Vector3 look,float k,float dt)
         {
-            Vector3 dir=look-(transform.position+Vector3.up*(height*ThrowAfter));
+            Vector3 dir=look-(transform.position+Vector3.up*(height*0.9f));
             float wantYaw=Mathf.Atan2(dir.x,dir.z)*Mathf.Rad2Deg;
             float wantPitch=Mathf.Clamp(-Mathf.Atan2(dir.y,new Vector2(dir.x,dir.z).magnitude)*Mathf.Rad2Deg,-80f,80f);
             // 1.44·√k against the critical 2·√k gives a damping ratio of 0.72. For example, k 150

@@ -310,14 +310,14 @@ namespace HerobrineNotRemoved
             {
                 float t0 = SceneClock.Now;
                 // This stops early if the fracture is destroyed elsewhere, and otherwise runs one
-                // frame per step until ThrowAfter has passed.
-                while (fracture != null && SceneClock.Now < t0 + ThrowAfter)
+                // frame per step until 0.9 s has passed.
+                while (fracture != null && SceneClock.Now < t0 + 0.9f)
                 {
-                    // k runs from 0 to 1 over ThrowAfter, and the scale steps down in eighths
+                    // k runs from 0 to 1 over 0.9 s, and the scale steps down in eighths
                     // along 1 - k². At k = 0.5, (1 - 0.25) * 8 = 6, so the scale is 0.75; at k =
                     // 0.9, 0.19 * 8 = 1.52 rounds up to 2, so 0.25. While k < 1 the ceiling keeps
                     // it at 1/8 or more.
-                    float k = Mathf.Clamp01((SceneClock.Now - t0) / ThrowAfter), scale = Mathf.Ceil((1 - k * k) * 8) / 8;
+                    float k = Mathf.Clamp01((SceneClock.Now - t0) / 0.9f), scale = Mathf.Ceil((1 - k * k) * 8) / 8;
                     // Only x and y shrink and z stays at 1. The 0.02 floor keeps the scale from
                     // reaching zero.
                     fracture.transform.localScale = new Vector3(Mathf.Max(0.02f, scale), Mathf.Max(0.02f, scale), 1); yield return null;

@@ -693,7 +693,7 @@ public partial class Herobrine : MonoBehaviour
 
                 // At a ledge, unless the player is on lower ground: in rage he stops,
                 // otherwise he takes off.
-                var ahead = transform.position + dir * ThrowAfter;
+                var ahead = transform.position + dir * 0.9f;
                 // The ledge is ignored when the player's floor is more than a block below, so he
                 // follows down.
                 if (!FloorRay(ahead + Vector3.up * 0.75f, Vector3.down, 1.95f, out _)
@@ -754,7 +754,7 @@ public partial class Herobrine : MonoBehaviour
     // Perlin jitter, so nothing snaps.
     void MouseLook(float dt)
     {
-        var from = transform.position + Vector3.up * (height * ThrowAfter);
+        var from = transform.position + Vector3.up * (height * 0.9f);
         var delta = lookAt - from;
         if (delta.sqrMagnitude < 0.0001f) return;
         float want = Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg + (Mathf.PerlinNoise(seed + Time.time * ShieldUp, 3.1f) - 0.5f) * 2f;

@@ -19,7 +19,7 @@ namespace HerobrineNotRemoved
         const float SneakScale = 0.3f;            // crouched speed
         const float Faint = 0.25f;                // life fraction where the fading starts
         const float Last = 0.1f;                  // life fraction of the last stage; a tenth
-        const float ThrowAfter = 0.9f;            // eye height as a share of his height
+        const float ThrowAfter = 0.9f;            // seconds from the storm's grab to his seized throw
         const float HitCooldown = 0.8f;           // least time between his damaging blows
         const float ShieldUp = 0.7f;              // how much of each colour the hurt tint keeps
         const float GroundSame = 0.6f;            // most height difference on one floor

@@ -403,7 +403,7 @@ public partial class Herobrine : MonoBehaviour
         else { hasApple = false; banishes = Mathf.Max(0, banishes - 5); }
         resistUntil = Time.time + 30f;
         ShowHeld();
-        HerobrineFX.PlayNear(HerobrineFX.Burp, Centre, 0.5f, 4f, UnityEngine.Random.value * 0.1f + ThrowAfter);
+        HerobrineFX.PlayNear(HerobrineFX.Burp, Centre, 0.5f, 4f, UnityEngine.Random.value * 0.1f + 0.9f);
         Plugin.Log.LogInfo($"[herobrine] ate the golden apple: worn out {banishes}/{BanishesToEnd}, resistance for 30 s");
     }
 
@@ -411,7 +411,7 @@ public partial class Herobrine : MonoBehaviour
     private void Crumbs()
     {
         var look = Quaternion.Euler(camPitch, camYaw, 0f);
-        var mouth = transform.position + Vector3.up * (height * ThrowAfter);
+        var mouth = transform.position + Vector3.up * (height * 0.9f);
         for (int i = 0; i < 5; i++)
         {
             Vector3 flake = look * new Vector3((UnityEngine.Random.value - 0.5f) * 0.1f, UnityEngine.Random.value * 0.1f + 0.1f, 0f) * 1.25f;
@@ -502,7 +502,7 @@ public partial class Herobrine : MonoBehaviour
         {
             float pull = (Time.time - drawStart) / Tick * Tick;
             // the draw shows in three stages by how long it has been held.
-            stage = pull < 0.65f ? 1 : pull < ThrowAfter ? 2 : 3;
+            stage = pull < 0.65f ? 1 : pull < 0.9f ? 2 : 3;
         }
         if (stage == bowStage) return;
         bowStage = stage;
@@ -528,7 +528,7 @@ public partial class Herobrine : MonoBehaviour
             return;
         }
         // Aim from the hand, ahead of the climber and above for the arrow's drop.
-        Vector3 from = transform.position + Vector3.up * (height * ThrowAfter);
+        Vector3 from = transform.position + Vector3.up * (height * 0.9f);
         float flight = Vector3.Distance(from, goal) / 75f;
         Vector3 vv = pl.cCon != null ? pl.cCon.velocity : Vector3.zero;
         // Leads by the climber's velocity over the flight time and raises the aim by half of
@@ -606,7 +606,7 @@ public partial class Herobrine : MonoBehaviour
         // His own motion is added to the shot; the vertical part is left out while he stands on
         // the ground.
         shot += new Vector3(vel.x, walking && grounded ? 0f : vel.y, vel.z);
-        Vector3 at = transform.position + Vector3.up * (height * ThrowAfter - 0.125f);
+        Vector3 at = transform.position + Vector3.up * (height * 0.9f - 0.125f);
         HerobrineArrow.Shoot(this, at, shot, power >= 1f, blockMask, "herobrine_arrow");
         HerobrineFX.PlayNear(HerobrineFX.BowShoot, at, 1f, 6f, 1f / (UnityEngine.Random.value * 0.4f + 1.2f) + power * 0.5f);
         Plugin.Log.LogInfo($"[herobrine] arrow loosed (power {power:0.##})");
@@ -637,7 +637,7 @@ public partial class Herobrine : MonoBehaviour
                 position = Centre,
                 direction = dir,
                 sourceObject = gameObject,
-                intensity = crit ? ThrowAfter : 0.6f
+                intensity = crit ? 0.9f : 0.6f
             });
             MCShield.StrongBlow = false;
             // A block recorded in this same frame counts as blocking this blow, so no knockback
