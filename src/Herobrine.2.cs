@@ -255,8 +255,8 @@ namespace HerobrineNotRemoved
             if (c != null)
             {
                 var b = c.bounds;
-                // The ray reaches from the controller's centre to HitCooldown past its bottom.
-                if (FloorRay(b.center, Vector3.down, b.extents.y + HitCooldown, out var h))
+                // The ray reaches from the controller's centre to 0.8 past its bottom.
+                if (FloorRay(b.center, Vector3.down, b.extents.y + 0.8f, out var h))
                 {
                     playerFloor = h.point; playerOnFloor = true;
                 }
@@ -437,7 +437,7 @@ namespace HerobrineNotRemoved
             // Jump now, and fly once the short delay has run
             keyJumpTap = true;
             takeoffAt = Time.time + UnityEngine.Random.Range(0.12f, 0.3f);
-            landAgain = Time.time + (rage ? HitCooldown : 3f);
+            landAgain = Time.time + (rage ? 0.8f : 3f);
             stuckFor = 0f;
             Plugin.Log.LogInfo("[herobrine] flying again (" + why + ")");
         }

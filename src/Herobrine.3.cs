@@ -414,7 +414,7 @@ namespace HerobrineNotRemoved
             }
             if (Due(4, 3.3f, t))
             {
-                HerobrineFX.PlayNear(HerobrineFX.Swing, Centre, HitCooldown, 6f, ShieldUp);
+                HerobrineFX.PlayNear(HerobrineFX.Swing, Centre, 0.8f, 6f, ShieldUp);
             }
             // If the ball is already gone, the throw is skipped but its bit is still spent.
             if (Due(5, 3.53f, t) && fbBall != null)
@@ -727,7 +727,7 @@ namespace HerobrineNotRemoved
             Vector3 away = Centre - at;
             away.y = 0f;
             away = away.sqrMagnitude > 1e-4f ? away.normalized : -transform.forward;
-            float push = (direct ? GroundSame : HitCooldown * f) * 1.25f;
+            float push = (direct ? GroundSame : 0.8f * f) * 1.25f;
             vel = away * push + Vector3.up * (push * 0.3f);
             walking = true;
             grounded = false;

@@ -39,7 +39,7 @@ namespace HerobrineNotRemoved
             // incoming values.
             rArmX=rx;rArmY=ry;rArmZ=rz;lArmX=lx;lArmY=ly;lArmZ=lz;
             // The leg stance fades out as the guard is lowered.
-            float leg=Mathf.SmoothStep(0f,1f,u/HitCooldown)*(1f-lowered*ShieldUp);
+            float leg=Mathf.SmoothStep(0f,1f,u/0.8f)*(1f-lowered*ShieldUp);
             rLegX=Mathf.Lerp(rLegX,-0.22f,leg);
             lLegX=Mathf.Lerp(lLegX,TStrike1,leg);
             bodyX=bodyX+0.1f*leg;
@@ -110,7 +110,7 @@ namespace HerobrineNotRemoved
             // Dropping castTarget and teleportAt cancels any cast or pending teleport, and the
             // throw is scheduled ThrowAfter seconds on.
             castTarget=0f; teleportAt=-1f; throwAt=seizedAt+ThrowAfter;
-            HerobrineFX.PlayNear(HerobrineFX.Hurt,Centre,HitCooldown,6f,FbStrike1);
+            HerobrineFX.PlayNear(HerobrineFX.Hurt,Centre,0.8f,6f,FbStrike1);
             Plugin.Log.LogInfo("[herobrine] the turned storm's beam has him");
         }
 
@@ -170,7 +170,7 @@ namespace HerobrineNotRemoved
                 // 0.22 s.
                 seizedVel*=Mathf.Exp(-dt/0.22f);
                 transform.position+=seizedVel*dt
-                    +Vector3.up*(Mathf.Sin(now*HitCooldown)*0.12f*dt);
+                    +Vector3.up*(Mathf.Sin(now*0.8f)*0.12f*dt);
                 Vector3 eye=pl.cam!=null?pl.cam.transform.position:pl.transform.position+Vector3.up;
                 // For the first 0.4 s after release he still stares at the storm, then turns
                 // slowly toward the player's view.
@@ -288,7 +288,7 @@ namespace HerobrineNotRemoved
                 }
                 else if(i<6)
                 {
-                    lagK=cast?1100f:190f; rb2=cast?HitCooldown:0.5f;
+                    lagK=cast?1100f:190f; rb2=cast?0.8f:0.5f;
                 }
                 else if(i<8)
                 {
@@ -370,7 +370,7 @@ namespace HerobrineNotRemoved
             if(ThrowDue(1,TStrike1,u)){Strike(false);}
             if(ThrowDue(2,TCatch,u)){Strike(true); heldBall=HerobrineFireball.Make(Hand);} // spawns small and grows as he holds it
             if(ThrowDue(3,TBack,u)){HoldFlint(false);}
-            if(ThrowDue(4,0.66f,u)){HerobrineFX.PlayNear(HerobrineFX.Swing,Centre,HitCooldown,6f,0.85f);}
+            if(ThrowDue(4,0.66f,u)){HerobrineFX.PlayNear(HerobrineFX.Swing,Centre,0.8f,6f,0.85f);}
             // The ball follows his hand and grows.
             if(heldBall!=null && u<TLoose)
             {
@@ -491,7 +491,7 @@ namespace HerobrineNotRemoved
             orbitDir=Random.value<0.5f?-1f:1f;
             Vector3 to=Orbit(orbitAng,0f);
             HerobrineFX.Play(HerobrineFX.EndermanPortal,from+Vector3.up,1f);
-            HerobrineFX.Portal(from,to,HitCooldown,Height);
+            HerobrineFX.Portal(from,to,0.8f,Height);
             // Both previous positions match the new one, so interpolation draws no streak across
             // the teleport.
             transform.position=lastTickPos=prevTickPos=to;
@@ -613,7 +613,7 @@ namespace HerobrineNotRemoved
             stormCall=null;
             StormQuiet=BarHidden=false;
             HerobrineFX.Play(HerobrineFX.EndermanPortal,Centre,1f);
-            HerobrineFX.Portal(transform.position,transform.position,HitCooldown,Height);
+            HerobrineFX.Portal(transform.position,transform.position,0.8f,Height);
             Show(false);
             Return(pl,true);
             ShowHeld();

@@ -342,7 +342,7 @@ public partial class Herobrine : MonoBehaviour
         transform.position = lastTickPos = prevTickPos = best;
         // A rested return, after banishment or from lava, shows the portal only at the landing
         // spot instead of from where he was.
-        HerobrineFX.Portal(rested ? best : from, best, HitCooldown, Height);
+        HerobrineFX.Portal(rested ? best : from, best, 0.8f, Height);
         walking = grounded = wantLand = false;
         takeoffAt = -1f;
         search = null;
@@ -609,12 +609,12 @@ public partial class Herobrine : MonoBehaviour
                     if (Time.time >= strafeFlipAt)
                     {
                         strafeSign = -strafeSign;
-                        strafeFlipAt = Time.time + UnityEngine.Random.Range(HitCooldown, WaryBack);
+                        strafeFlipAt = Time.time + UnityEngine.Random.Range(0.8f, WaryBack);
                     }
                     var flat = goal - from; flat.y = 0f;
                     var side = Vector3.Cross(Vector3.up, flat.normalized) * strafeSign;
                     // Inside 7 he also backs off while strafing so the bow keeps its range.
-                    var back = dist < 7f ? -flat.normalized * HitCooldown : Vector3.zero;
+                    var back = dist < 7f ? -flat.normalized * 0.8f : Vector3.zero;
                     wantMove = Steer(from + side + back, from, walking);
                 }
                 else
@@ -707,7 +707,7 @@ public partial class Herobrine : MonoBehaviour
                 // A step up: blocked low ahead but open one and a half higher with room to stand
                 // there.
                 if (ahead0 < 0.6f
-                    && Sweep(transform.position + Vector3.up * 1.5f, height, dir, HitCooldown, out _) >= HitCooldown
+                    && Sweep(transform.position + Vector3.up * 1.5f, height, dir, 0.8f, out _) >= 0.8f
                     && Fits(transform.position + Vector3.up * 1.5f, height))
                     wantJump = true;
                 if (criting)
@@ -734,7 +734,7 @@ public partial class Herobrine : MonoBehaviour
                 vert = 0;
                 if (Time.time >= nextHoverTap)      // one small altitude correction, then still again
                 {
-                    nextHoverTap = Time.time + UnityEngine.Random.Range(HitCooldown, 2.4f);
+                    nextHoverTap = Time.time + UnityEngine.Random.Range(0.8f, 2.4f);
                     var dy = transform.position.y - stareAltitude;
                     // Within the band it taps a random way, so the hover never sits fixed.
                     hoverTap = dy > 0.25f ? -1 : (dy < -0.25f ? 1 : (UnityEngine.Random.value < 0.5f ? 1 : -1));

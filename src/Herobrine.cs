@@ -285,7 +285,7 @@ public partial class Herobrine : MonoBehaviour
                 // He reverses direction with about a 60% chance per second.
                 if (UnityEngine.Random.value < Time.deltaTime * 0.6f) circleSign = -circleSign;
                 if (Time.time >= modeUntil || !sees)
-                    SetMode(sees ? Mode.Lunge : Mode.Chase, sees ? HitCooldown : 0f);
+                    SetMode(sees ? Mode.Lunge : Mode.Chase, sees ? 0.8f : 0f);
                 break;
             case Mode.Lunge:
                 if (Time.time >= modeUntil) SetMode(Mode.Chase, 0f);
@@ -460,7 +460,7 @@ public partial class Herobrine : MonoBehaviour
         vel = velocity = Vector3.zero;
         // An old path no longer starts from where he now stands.
         path.Clear();
-        HerobrineFX.Portal(from, best, HitCooldown, Height);
+        HerobrineFX.Portal(from, best, 0.8f, Height);
         HerobrineFX.Play(HerobrineFX.EndermanPortal, Centre, 1f);
         if (col != null) col.enabled = true;
     }
@@ -541,7 +541,7 @@ public partial class Herobrine : MonoBehaviour
                 drawStart = Time.time;
                 // fixed for the whole draw, so it is also the whole of how bad a miss can be.
                 leadGuess = UnityEngine.Random.Range(0.6f, 1.2f);
-                dropGuess = UnityEngine.Random.Range(HitCooldown, 1.25f);
+                dropGuess = UnityEngine.Random.Range(0.8f, 1.25f);
             }
             return;
         }
@@ -658,7 +658,7 @@ public partial class Herobrine : MonoBehaviour
         if (crit)
         {
             HerobrineFX.PlayNear(HerobrineFX.Crit, goal, 1f, 4f, 1f);
-            HerobrineFX.Crits(goal, pl.cCon != null ? pl.cCon.radius * 2f : HitCooldown, pl.cCon != null ? pl.cCon.height : 1.8f);
+            HerobrineFX.Crits(goal, pl.cCon != null ? pl.cCon.radius * 2f : 0.8f, pl.cCon != null ? pl.cCon.height : 1.8f);
         }
         else if (sprintHit)
         {
