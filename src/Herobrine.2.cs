@@ -694,7 +694,7 @@ namespace HerobrineNotRemoved
                 ay *= ay;
                 ay = 1f - ay;
                 float pitch = Mathf.Sin(ay * Mathf.PI);
-                float loose = Mathf.Sin(attackTime * Mathf.PI) * -(headPitch - ShieldUp) * 0.75f;
+                float loose = Mathf.Sin(attackTime * Mathf.PI) * -(headPitch - 0.7f) * 0.75f;
                 armRX -= pitch * 1.2f + loose;
                 armRY += swingY * 2f;
                 armRZ += Mathf.Sin(attackTime * Mathf.PI) * -0.4f;
@@ -741,7 +741,7 @@ namespace HerobrineNotRemoved
             // The jitter speed moves only halfway toward k. At k = 3 the noise runs twice as fast.
             float ks = 1f + (k - 1f) * 0.5f;
             // Noise is shifted by -0.5 so the jitter centres on zero.
-            float JA(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 22f * ks + part * 7.3f, axis * 3.1f + seed) - 0.5f) * ShieldUp * k; }
+            float JA(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 22f * ks + part * 7.3f, axis * 3.1f + seed) - 0.5f) * 0.7f * k; }
             float JR(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 18f * ks + part * 5.1f, axis * 2.3f + seed + 50f) - 0.5f) * TSwap * k; }
 
             Pose(head, JA(0, 0), headY + JA(0, 1), JA(0, 2), headPitch + JR(0, 0), headYaw + JR(0, 1), JR(0, 2) + LifeTilt);

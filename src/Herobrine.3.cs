@@ -144,7 +144,7 @@ namespace HerobrineNotRemoved
         }
 
         /// <summary>
-        /// Scales each colour by ShieldUp and adds 76.5 to red; alpha is kept. Point filtering
+        /// Scales each colour by 0.7 and adds 76.5 to red; alpha is kept. Point filtering
         /// without mipmaps keeps the pixels sharp.
         /// </summary>
         static Texture2D Red(Texture2D src)
@@ -158,9 +158,9 @@ namespace HerobrineNotRemoved
             for (int i = 0; i < pixels.Length; i++)
             {
                 pixels[i] = new Color32(
-                    (byte)(pixels[i].r * ShieldUp + 76.5f),
-                    (byte)(pixels[i].g * ShieldUp),
-                    (byte)(pixels[i].b * ShieldUp),
+                    (byte)(pixels[i].r * 0.7f + 76.5f),
+                    (byte)(pixels[i].g * 0.7f),
+                    (byte)(pixels[i].b * 0.7f),
                     pixels[i].a);
             }
             tex.SetPixels32(pixels);
@@ -414,7 +414,7 @@ namespace HerobrineNotRemoved
             }
             if (Due(4, 3.3f, t))
             {
-                HerobrineFX.PlayNear(HerobrineFX.Swing, Centre, 0.8f, 6f, ShieldUp);
+                HerobrineFX.PlayNear(HerobrineFX.Swing, Centre, 0.8f, 6f, 0.7f);
             }
             // If the ball is already gone, the throw is skipped but its bit is still spent.
             if (Due(5, 3.53f, t) && fbBall != null)

@@ -31,7 +31,7 @@ namespace HerobrineNotRemoved
                 // EaseBack with LerpUnclamped overshoots the raised guard and settles back over
                 // 0.45 s. A clamped Lerp would cut off the overshoot.
                 float a=EaseBack((u-0.3f)/0.45f);
-                float b=Mathf.SmoothStep(0f,1f,(u-0.3f)/ShieldUp);
+                float b=Mathf.SmoothStep(0f,1f,(u-0.3f)/0.7f);
                 rx=Mathf.LerpUnclamped(0.42f,upX,a); ry=Mathf.LerpUnclamped(0f,upY,a); rz=Mathf.LerpUnclamped(0.32f,upZ,a);
                 lx=Mathf.Lerp(0.15f,shieldX,b); ly=Mathf.Lerp(0f,shieldY,b); lz=Mathf.Lerp(-0.22f,shieldZ,b);
             }
@@ -39,7 +39,7 @@ namespace HerobrineNotRemoved
             // incoming values.
             rArmX=rx;rArmY=ry;rArmZ=rz;lArmX=lx;lArmY=ly;lArmZ=lz;
             // The leg stance fades out as the guard is lowered.
-            float leg=Mathf.SmoothStep(0f,1f,u/0.8f)*(1f-lowered*ShieldUp);
+            float leg=Mathf.SmoothStep(0f,1f,u/0.8f)*(1f-lowered*0.7f);
             rLegX=Mathf.Lerp(rLegX,-0.22f,leg);
             lLegX=Mathf.Lerp(lLegX,TStrike1,leg);
             bodyX=bodyX+0.1f*leg;
@@ -199,7 +199,7 @@ namespace HerobrineNotRemoved
             prevBodyYaw=bodyYaw;
             tickClock=0f;
             float seizeWant=seized==Seized.Pulled?1f:0f;
-            seizeW=Mathf.MoveTowards(seizeW,seizeWant,dt/(seized==Seized.Pulled?0.18f:ShieldUp));
+            seizeW=Mathf.MoveTowards(seizeW,seizeWant,dt/(seized==Seized.Pulled?0.18f:0.7f));
             Animate(dt);
         }
 

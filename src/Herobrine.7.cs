@@ -98,9 +98,9 @@ public partial class Herobrine : MonoBehaviour
             // Each channel is scaled and red gets a 30% lift; alpha stays as it was so the skin's
             // cutouts survive.
             for (int i = 0; i < px.Length; i++)
-                px[i] = new Color32((byte)(px[i].r * ShieldUp + 255f * 0.30f),
-                                    (byte)(px[i].g * ShieldUp),
-                                    (byte)(px[i].b * ShieldUp), px[i].a);
+                px[i] = new Color32((byte)(px[i].r * 0.7f + 255f * 0.30f),
+                                    (byte)(px[i].g * 0.7f),
+                                    (byte)(px[i].b * 0.7f), px[i].a);
             tex.SetPixels32(px);
             tex.Apply(false);
             hurtMat = new Material(SkinMat()) { name = "Herobrine_Hurt", mainTexture = tex };
@@ -757,8 +757,8 @@ public partial class Herobrine : MonoBehaviour
         var from = transform.position + Vector3.up * (height * 0.9f);
         var delta = lookAt - from;
         if (delta.sqrMagnitude < 0.0001f) return;
-        float want = Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg + (Mathf.PerlinNoise(seed + Time.time * ShieldUp, 3.1f) - 0.5f) * 2f;
-        float wantP = -Mathf.Atan2(delta.y, new Vector2(delta.x, delta.z).magnitude) * Mathf.Rad2Deg + (Mathf.PerlinNoise(7.7f, seed + Time.time * ShieldUp) - 0.5f) * 2f;
+        float want = Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg + (Mathf.PerlinNoise(seed + Time.time * 0.7f, 3.1f) - 0.5f) * 2f;
+        float wantP = -Mathf.Atan2(delta.y, new Vector2(delta.x, delta.z).magnitude) * Mathf.Rad2Deg + (Mathf.PerlinNoise(7.7f, seed + Time.time * 0.7f) - 0.5f) * 2f;
         wantP = Mathf.Clamp(wantP, -90f, 90f);
         // Integrated in 20ms substeps (a hitch doesn't yaw faster) with mouse inertia:
         // acceleration toward the turn rate, damped.

@@ -21,7 +21,6 @@ namespace HerobrineNotRemoved
         const float Last = 0.1f;                  // life fraction of the last stage; a tenth
         const float ThrowAfter = 0.9f;            // seconds from the storm's grab to his seized throw
         const float HitCooldown = 0.8f;           // least time between his damaging blows
-        const float ShieldUp = 0.7f;              // how much of each colour the hurt tint keeps
         const float GroundSame = 0.6f;            // most height difference on one floor
         const float FarAway = 45f;                // beyond this he comes back near the climber
         const float FbStrike1 = 1.15f;            // the fireball's dry strike
