@@ -727,7 +727,7 @@ namespace HerobrineNotRemoved
             Vector3 away = Centre - at;
             away.y = 0f;
             away = away.sqrMagnitude > 1e-4f ? away.normalized : -transform.forward;
-            float push = (direct ? GroundSame : 0.8f * f) * 1.25f;
+            float push = (direct ? 0.6f : 0.8f * f) * 1.25f;
             vel = away * push + Vector3.up * (push * 0.3f);
             walking = true;
             grounded = false;

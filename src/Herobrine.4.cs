@@ -271,7 +271,7 @@ namespace HerobrineNotRemoved
             float[] outs={rArmX,rArmY,rArmZ,lArmX,lArmY,lArmZ,rLegX,lLegX,bodyX,0f};
             // Around the throw the arm springs get stiffer and more damped, so the hands keep up
             // with the quick beats instead of trailing them.
-            bool cast=throwAt>=0f && Time.time>=throwAt-0.05f && Time.time<throwAt+GroundSame;
+            bool cast=throwAt>=0f && Time.time>=throwAt-0.05f && Time.time<throwAt+0.6f;
             if(!lifeOn)
             {
                 lifeOn=true;

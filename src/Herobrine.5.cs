@@ -167,7 +167,7 @@ namespace HerobrineNotRemoved
             if (Lively)
             {
                 float w = WaryS;
-                LookSpring(pt, w < 0 ? 70f : w < GroundSame ? 170f : w < WaryBack ? 90f : w < 3.1f ? 50f : 120f, dt);
+                LookSpring(pt, w < 0 ? 70f : w < 0.6f ? 170f : w < WaryBack ? 90f : w < 3.1f ? 50f : 120f, dt);
             }
             else { camYaw = Mathf.MoveTowardsAngle(camYaw, wantYaw, 240f * dt); camPitch = Mathf.MoveTowards(camPitch, Mathf.Clamp(wantPitch, -80f, 80f), 160f * dt); }
             float span = Mathf.DeltaAngle(bodyYaw, camYaw);
