@@ -567,7 +567,7 @@ namespace HerobrineNotRemoved
         void Ambient(ENT_Player pl, bool sees, float dist)
         {
             if (Time.time < nextAmbient) return;
-            nextAmbient = Time.time + UnityEngine.Random.Range(FarAway, 90f);
+            nextAmbient = Time.time + UnityEngine.Random.Range(45f, 90f);
             if (!sees && dist < 30f) HerobrineFX.Play(HerobrineFX.CaveAmbient, Centre, 0.9f);
         }
 

@@ -193,9 +193,9 @@ namespace HerobrineNotRemoved
             // The exponential factor keeps the catch-up independent of frame rate. The body
             // follows faster while pulled.
             bodyYaw+=dyaw*(1f-Mathf.Exp(-dt*(seized==Seized.Pulled?5f:2.5f)));
-            // The body never trails the head by more than FarAway degrees. If it would, it is
+            // The body never trails the head by more than 45 degrees. If it would, it is
             // pinned to that edge.
-            if(Mathf.Abs(Mathf.DeltaAngle(bodyYaw,camYaw))>FarAway){bodyYaw=camYaw-Mathf.Sign(Mathf.DeltaAngle(bodyYaw,camYaw))*FarAway;}
+            if(Mathf.Abs(Mathf.DeltaAngle(bodyYaw,camYaw))>45f){bodyYaw=camYaw-Mathf.Sign(Mathf.DeltaAngle(bodyYaw,camYaw))*45f;}
             prevBodyYaw=bodyYaw;
             tickClock=0f;
             float seizeWant=seized==Seized.Pulled?1f:0f;
@@ -315,7 +315,7 @@ namespace HerobrineNotRemoved
             lArmX=lifeX[3]; lArmY=lifeX[4]; lArmZ=lifeX[5];
             rLegX=lifeX[6]; lLegX=lifeX[7]; bodyX=lifeX[8];
             // The tilt spring has damping ratio 1.2/2 = 0.6, so it settles with a slight sway.
-            float f=FarAway, ku=1.2f*Mathf.Sqrt(f);
+            float f=45f, ku=1.2f*Mathf.Sqrt(f);
             lifeTiltV+=(f*(TiltWant()-lifeTilt)-ku*lifeTiltV)*dt; lifeTilt+=lifeTiltV*dt;
         }
 

@@ -174,9 +174,9 @@ namespace HerobrineNotRemoved
             // Exponential easing makes the catch-up independent of frame rate. At dt = 0.02 and a
             // rate of 2.5 the body closes 1 - e^-0.05, about 5% of the gap, each frame.
             bodyYaw += span * (1 - Mathf.Exp(-dt * (WaryS >= 3.1f ? 4f : 2.5f)));
-            // However slow the easing, the body never trails the head by more than FarAway
+            // However slow the easing, the body never trails the head by more than 45
             // degrees.
-            if (Mathf.Abs(Mathf.DeltaAngle(bodyYaw, camYaw)) > FarAway) bodyYaw = camYaw - Mathf.Sign(Mathf.DeltaAngle(bodyYaw, camYaw)) * FarAway;
+            if (Mathf.Abs(Mathf.DeltaAngle(bodyYaw, camYaw)) > 45f) bodyYaw = camYaw - Mathf.Sign(Mathf.DeltaAngle(bodyYaw, camYaw)) * 45f;
             prevBodyYaw = bodyYaw; tickClock = 0f;
             Animate(dt);
         }
