@@ -77,7 +77,7 @@ namespace HerobrineNotRemoved
                     // The fan of six rays is turned by seed.
                     var a = k * 60f + seed;
                     var dirK = Quaternion.Euler(0f, a, 0f) * Vector3.forward;
-                    if (!Physics.Raycast(point, dirK, out var hit, FbStrike1, blockMask, QueryTriggerInteraction.Ignore)) continue;
+                    if (!Physics.Raycast(point, dirK, out var hit, 1.15f, blockMask, QueryTriggerInteraction.Ignore)) continue;
                     // A hit 0.4 away pushes with weight 1, and one 0.775 away with weight 0.5.
                     push -= dirK * (1f - (hit.distance - 0.4f) / 0.75f);
                 }
@@ -92,9 +92,9 @@ namespace HerobrineNotRemoved
             }
 
             // In the air, off the floor below and the ceiling above
-            if (Physics.Raycast(mid + Vector3.up * 0.4f, Vector3.down, out var down, FbStrike1, blockMask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(mid + Vector3.up * 0.4f, Vector3.down, out var down, 1.15f, blockMask, QueryTriggerInteraction.Ignore))
                 push += Vector3.up * (1f - (down.distance - 0.4f) / 0.75f);
-            if (Physics.Raycast(mid + Vector3.up * (height - 0.4f), Vector3.up, out var up, FbStrike1, blockMask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(mid + Vector3.up * (height - 0.4f), Vector3.up, out var up, 1.15f, blockMask, QueryTriggerInteraction.Ignore))
                 push += Vector3.down * (1f - (up.distance - 0.4f) / 0.75f);
             return (dir + push * 0.35f).normalized;
         }

@@ -398,7 +398,7 @@ namespace HerobrineNotRemoved
                 }
                 HerobrineFX.PlayNear(HerobrineFX.Swing, transform.position, 1f, 6f, 0.55f);
             }
-            if (Due(1, 1.15f, t))
+            if (Due(1, FbStrike1, t))
             {
                 Strike(false);
             }

@@ -110,7 +110,7 @@ namespace HerobrineNotRemoved
             // Dropping castTarget and teleportAt cancels any cast or pending teleport, and the
             // throw is scheduled ThrowAfter seconds on.
             castTarget=0f; teleportAt=-1f; throwAt=seizedAt+ThrowAfter;
-            HerobrineFX.PlayNear(HerobrineFX.Hurt,Centre,0.8f,6f,FbStrike1);
+            HerobrineFX.PlayNear(HerobrineFX.Hurt,Centre,0.8f,6f,1.15f);
             Plugin.Log.LogInfo("[herobrine] the turned storm's beam has him");
         }
 
@@ -405,7 +405,7 @@ namespace HerobrineNotRemoved
                       +Mathf.Sin(now*8.3f)*0.05f;
             float flail2=Mathf.Sin(now*4.3f+1f)*0.12f
                        +Mathf.Sin(now*7.7f+2f)*0.05f;
-            float sRx=0.35f+flail, sRy=0f, sRz=FbStrike1+flail2;
+            float sRx=0.35f+flail, sRy=0f, sRz=1.15f+flail2;
             float sLx=0.3f-flail2, sLy=0f, sLz=-1.1f-flail;
             float sBodyX=-0.12f+flail*0.3f;
             float legR=0.45f+Mathf.Sin(now*3.6f)*0.2f, legL=0.3f-Mathf.Sin(now*3.6f+1.3f)*0.2f;
@@ -413,8 +413,8 @@ namespace HerobrineNotRemoved
             {
                 float u=now-throwAt;
                 Sample(ThrowKeys,u,throwPose,2);
-                // k rises after 0.62 s and falls 0.2 s before FbStrike1, clamped to 0..1.
-                float k=Mathf.Clamp01(Mathf.Min((u-0.62f)/0.1f,(FbStrike1-u)/0.2f));
+                // k rises after 0.62 s and falls 0.2 s before 1.15 s, clamped to 0..1.
+                float k=Mathf.Clamp01(Mathf.Min((u-0.62f)/0.1f,(1.15f-u)/0.2f));
                 sRx=throwPose[0]; sRy=throwPose[1]; sRz=throwPose[2];
                 sLx=throwPose[3]+headX*k; sLy=throwPose[4]; sLz=throwPose[5];
                 sBodyX=throwPose[6];
@@ -662,7 +662,7 @@ namespace HerobrineNotRemoved
                 Vector3 from=hand+Random.insideUnitSphere*0.08f;
                 Color tint=Random.value<0.3f?new Color(0.95f,0.75f,1f,1f):new Color(0.75f,0.3f,1f,1f);
                 MCParticles.Swirl(FlintSteel.Smoke,from,centre+Vector3.up*0.05f,orbitDir*Random.Range(1.6f,2.6f),
-                    Random.Range(0f,1.6f),Random.Range(FbStrike1,1.5f),Random.Range(0.1f,0.18f),tint);
+                    Random.Range(0f,1.6f),Random.Range(1.15f,1.5f),Random.Range(0.1f,0.18f),tint);
             }
         }
     }
