@@ -742,7 +742,7 @@ namespace HerobrineNotRemoved
             float ks = 1f + (k - 1f) * 0.5f;
             // Noise is shifted by -0.5 so the jitter centres on zero.
             float JA(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 22f * ks + part * 7.3f, axis * 3.1f + seed) - 0.5f) * 0.7f * k; }
-            float JR(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 18f * ks + part * 5.1f, axis * 2.3f + seed + 50f) - 0.5f) * TSwap * k; }
+            float JR(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 18f * ks + part * 5.1f, axis * 2.3f + seed + 50f) - 0.5f) * 0.06f * k; }
 
             Pose(head, JA(0, 0), headY + JA(0, 1), JA(0, 2), headPitch + JR(0, 0), headYaw + JR(0, 1), JR(0, 2) + LifeTilt);
             Pose(body, JA(1, 0), bodyY + JA(1, 1), JA(1, 2), bodyBow + JR(1, 0), swingY + JR(1, 1), JR(1, 2));

@@ -15,7 +15,7 @@ namespace HerobrineNotRemoved
             float u=ws-WaryDraw;
             float breathe=Mathf.Sin(Time.time*1.4f)*0.035f;
             float upX=Mathf.Lerp(-0.95f+breathe,-0.22f,lowered), upY=Mathf.Lerp(-0.18f,0f,lowered);
-            float upZ=Mathf.Lerp(TSwap,0.1f,lowered);
+            float upZ=Mathf.Lerp(0.06f,0.1f,lowered);
             float shieldX=Mathf.Lerp(-0.32f-breathe*0.6f,0.05f,lowered);
             float shieldY=Mathf.Lerp(0.12f,0f,lowered), shieldZ=Mathf.Lerp(-0.32f,-0.08f,lowered);
             float rx,ry,rz,lx,ly,lz;
@@ -41,7 +41,7 @@ namespace HerobrineNotRemoved
             // The leg stance fades out as the guard is lowered.
             float leg=Mathf.SmoothStep(0f,1f,u/0.8f)*(1f-lowered*0.7f);
             rLegX=Mathf.Lerp(rLegX,-0.22f,leg);
-            lLegX=Mathf.Lerp(lLegX,TStrike1,leg);
+            lLegX=Mathf.Lerp(lLegX,0.26f,leg);
             bodyX=bodyX+0.1f*leg;
         }
 
@@ -231,11 +231,11 @@ namespace HerobrineNotRemoved
         private float TiltWant()
         {
             float ws=WaryS;
-            // This returns TStrike1 only in the 2.35–3.1 span of the wary pose, and only when not
+            // This returns 0.26 only in the 2.35–3.1 span of the wary pose, and only when not
             // seized.
             if(seized==Seized.None && ws>=2.3500001f && ws<3.1f)
             {
-                return TStrike1;
+                return 0.26f;
             }
             // After his line he tilts 0.14 for WaryBack seconds, unless the storm has noticed him.
             if(saidAt>=0f && Time.time-saidAt<WaryBack && noticeAt<0f)
