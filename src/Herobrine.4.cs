@@ -409,7 +409,7 @@ namespace HerobrineNotRemoved
             float sLx=0.3f-flail2, sLy=0f, sLz=-1.1f-flail;
             float sBodyX=-0.12f+flail*0.3f;
             float legR=0.45f+Mathf.Sin(now*3.6f)*0.2f, legL=0.3f-Mathf.Sin(now*3.6f+1.3f)*0.2f;
-            if(throwAt>=0f && now>=throwAt && now<throwAt+RageSpeed)
+            if(throwAt>=0f && now>=throwAt && now<throwAt+1.35f)
             {
                 float u=now-throwAt;
                 Sample(ThrowKeys,u,throwPose,2);

@@ -29,7 +29,6 @@ namespace HerobrineNotRemoved
         const float TCatch = 0.44f;               // the seized throw: the flame catches
         const float TBack = 0.56f;                // the seized throw: the flint goes away
         const float TLoose = 0.76f;               // the seized throw: the ball leaves his hand
-        const float RageSpeed = 1.35f;            // rage speed factor, and the seized throw's length
         const float WaryDraw = 3.7f;              // seconds after the turned storm's zap: his weapon out
         const float SkinWidth = 0.04f;            // gap kept from walls by his sweeps
         const float BlowPush = 0.45f;             // push of his plain blow
