@@ -809,7 +809,7 @@ namespace HerobrineNotRemoved
 
         void WaryTick(float dt)
         {
-            bool idle = WaryS >= 3.7f;
+            bool idle = WaryS >= WaryDraw;
             if (idle != weaponOut && pickGo != null)
             {
                 weaponOut = idle;

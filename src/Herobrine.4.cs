@@ -531,7 +531,7 @@ namespace HerobrineNotRemoved
                 if(Gone(pl)){yield break;}
                 Say(StormLines[i]);
             }
-            yield return SceneClock.Wait(WaryDraw);
+            yield return SceneClock.Wait(3.7f);
             if(Gone(pl)){yield break;}
             Vector3 centre=EndDimension.TopCentre;
             castAt=centre;
