@@ -56,11 +56,11 @@ namespace HerobrineNotRemoved
             get
             {
                 // A negative startleAt means no startle. The value rises linearly to 1 over 0.07 s
-                // and then decays with time constant BlowPush; for example, 0.035 s in gives 0.5.
+                // and then decays with time constant 0.45 s; for example, 0.035 s in gives 0.5.
                 if(startleAt<0f || Time.time<startleAt){return 0f;}
                 float a=Time.time-startleAt;
                 if(a<0.07f){return a/0.07f;}
-                return Mathf.Exp(-(a-0.07f)/BlowPush);
+                return Mathf.Exp(-(a-0.07f)/0.45f);
             }
         }
 

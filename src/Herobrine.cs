@@ -181,7 +181,7 @@ public partial class Herobrine : MonoBehaviour
                 // Counting from stepDist rather than nextStep means one long tick cannot queue
                 // several steps.
                 nextStep = stepDist + 1f;
-                HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, crouching ? BlowPush : 0.75f, 4f, 1f);
+                HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, crouching ? 0.45f : 0.75f, 4f, 1f);
             }
         }
     }
