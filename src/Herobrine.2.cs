@@ -333,7 +333,7 @@ namespace HerobrineNotRemoved
                             hit.collider.name, LayerMask.LayerToName(hit.collider.gameObject.layer), hit.collider.gameObject.layer, hit.collider.isTrigger, hit.distance);
                 }
             }
-            else if (across > MinionGapMax) why = loud ? "too far across (" + across.ToString("0.#") + ")" : "too far across";
+            else if (across > 12f) why = loud ? "too far across (" + across.ToString("0.#") + ")" : "too far across";
             else if (!FloorBelow(at, 4f, out var here)) why = "no floor under him";
             else
             {
@@ -706,7 +706,7 @@ namespace HerobrineNotRemoved
             armRX += 0.4f * ag;
             armLX += 0.4f * ag;
             float legZ = 4f * ag;
-            float legY = MinionGapMax + 0.2f * ag;
+            float legY = 12f + 0.2f * ag;
             float headY = 4.2f * ag;
             float bodyY = Reach * ag;
             float armY = 2f + Reach * ag;

@@ -389,7 +389,7 @@ namespace HerobrineNotRemoved
             ball.Launch(eye-src,this,(int)blockMask);
             ball.Seek(()=>ws!=null?ws.EyePoint:eye,
                 at=>ws?.StunByFireball(),1.05f);
-            HerobrineFX.PlayNear(HerobrineFireballArt.GhastFireball,src,1f,MinionGapMax,1.05f);
+            HerobrineFX.PlayNear(HerobrineFireballArt.GhastFireball,src,1f,12f,1.05f);
             CL_CameraControl.Shake?.Invoke(0.04f);
             Plugin.Log.LogInfo("[herobrine] seized: a fireball into its face");
         }

@@ -32,7 +32,7 @@ namespace HerobrineNotRemoved
         const float WaryDraw = 3.7f;              // seconds after the turned storm's zap: his weapon out
         const float SkinWidth = 0.04f;            // gap kept from walls by his sweeps
         const float BlowPush = 0.45f;             // push of his plain blow
-        const float MinionGapMax = 12f;           // longest gap between minions; also a leg's pivot height
+        const float MinionGapMax = 12f;           // longest gap between minions
         const int MinionMax = 10;                 // most mobs alive at once; also the ticks of jump delay
         const float DashGapMin = 15f, DashGapMax = 25f;
         const float EatTicks = 32f;               // a golden apple takes 32 ticks
