@@ -318,9 +318,9 @@ public partial class Herobrine : MonoBehaviour
         }
         else
         {
-            // Sight and view add at most 2, so ranking by way holds as long as MinionMax exceeds
-            // 2.
-            score = way * MinionMax;
+            // Sight and view add at most 2, so ranking by way holds as long as its weight, 10,
+            // exceeds 2.
+            score = way * 10;
             if (!Physics.Linecast(eye, centre, blockMask, QueryTriggerInteraction.Ignore))
                 score += 1f;
             if (Vector3.Dot(fwd, (centre - eye).normalized) < 0.2f) score += 1f;

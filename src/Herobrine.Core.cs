@@ -33,7 +33,7 @@ namespace HerobrineNotRemoved
         const float SkinWidth = 0.04f;            // gap kept from walls by his sweeps
         const float BlowPush = 0.45f;             // push of his plain blow
         const float MinionGapMax = 12f;           // longest gap between minions
-        const int MinionMax = 10;                 // most mobs alive at once; also the ticks of jump delay
+        const int MinionMax = 10;                 // most mobs alive at once
         const float DashGapMin = 15f, DashGapMax = 25f;
         const float EatTicks = 32f;               // a golden apple takes 32 ticks
         const float Reach = 3.2f;                 // his pickaxe reaches this far

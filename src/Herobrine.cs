@@ -146,7 +146,7 @@ public partial class Herobrine : MonoBehaviour
         else if (keyJump && air && noJumpDelay == 0)
         {
             jump = true;
-            noJumpDelay = MinionMax;       // a held jump waits before it hops again.
+            noJumpDelay = 10;       // a held jump waits before it hops again.
         }
         // Letting go of jump clears the wait, so a fresh press hops straight away.
         if (!keyJump) noJumpDelay = 0;
@@ -368,7 +368,7 @@ public partial class Herobrine : MonoBehaviour
         {
             bool want = rage
                 ? vulnerable && rageApples > 0 && rageLife < RageLife * 0.6f && !FireballBusy
-                : hasApple && banishes >= MinionMax;
+                : hasApple && banishes >= 10;
             // Without the apple model he never starts eating.
             if (want && appleGo != null)
             {
