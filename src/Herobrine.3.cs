@@ -659,7 +659,7 @@ namespace HerobrineNotRemoved
                 }
                 RaycastHit hit;
                 if (!Physics.Raycast(spot + Vector3.up * (4f * s), Vector3.down,
-                    out hit, DashGapMin * s, blockMask, QueryTriggerInteraction.Ignore)
+                    out hit, 15f * s, blockMask, QueryTriggerInteraction.Ignore)
                     || hit.normal.y < 0.5f || Mathf.Abs(hit.point.y - arena.y) > 1.5f * s)
                 {
                     continue;

@@ -331,7 +331,7 @@ public partial class Herobrine : MonoBehaviour
 
     void FinishReturn(Vector3 best, float bestScore, bool rested)
     {
-        if (bestScore < DashGapMin)
+        if (bestScore < 15f)
             Plugin.Log.LogInfo("[herobrine] no open way from anywhere he could land; landing anyway");
         var from = transform.position;
         // The departure sound plays only if he was visible; after a banishment the renderers are
@@ -768,8 +768,8 @@ public partial class Herobrine : MonoBehaviour
             float h = Mathf.Min(left, sub);
             // A spring toward the target angle with damping; DeltaAngle turns the short way
             // around.
-            camYawVel += (230f * Mathf.DeltaAngle(camYaw, want) - DashGapMax * camYawVel) * h;
-            camPitchVel += (230f * (wantP - camPitch) - DashGapMax * camPitchVel) * h;
+            camYawVel += (230f * Mathf.DeltaAngle(camYaw, want) - 25f * camYawVel) * h;
+            camPitchVel += (230f * (wantP - camPitch) - 25f * camPitchVel) * h;
             camYawVel = Mathf.Clamp(camYawVel, -600f, 600f);
             camPitchVel = Mathf.Clamp(camPitchVel, -600f, 600f);
             // Yaw is wrapped into -180..180; pitch is clamped instead.

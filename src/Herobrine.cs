@@ -392,8 +392,8 @@ public partial class Herobrine : MonoBehaviour
         for (int k = eatEffectsDone + 1; k <= due && k < EatTicks; k++)
         {
             int left = 32 - k;                          // the vanilla eating job's countdown
-            // For example, k = 4 gives left = 28, which plays only when 28 is at most DashGapMax.
-            if (left <= DashGapMax && left % 4 == 0) { Crumbs(); HerobrineFX.PlayNear(HerobrineFX.Eat, Centre, 0.5f + 0.5f * UnityEngine.Random.Range(0, 2), 4f, (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f + 1f); }
+            // For example, k = 4 gives left = 28, which plays only when 28 is at most 25.
+            if (left <= 25f && left % 4 == 0) { Crumbs(); HerobrineFX.PlayNear(HerobrineFX.Eat, Centre, 0.5f + 0.5f * UnityEngine.Random.Range(0, 2), 4f, (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f + 1f); }
         }
         eatEffectsDone = Mathf.Max(eatEffectsDone, due);
         if (eatTicks < EatTicks) return;
