@@ -19,7 +19,7 @@ public partial class Herobrine : MonoBehaviour
             // case out.
             bool held = keyF != 0 || keyS != 0;
             float h = Mathf.Atan2(keyS, keyF) * Mathf.Rad2Deg;
-            if (held && Mathf.Abs(Mathf.DeltaAngle(off, h)) < EatTicks)
+            if (held && Mathf.Abs(Mathf.DeltaAngle(off, h)) < 32f)
             {
                 f = keyF;
                 s = keyS;
