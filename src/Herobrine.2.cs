@@ -708,8 +708,8 @@ namespace HerobrineNotRemoved
             float legZ = 4f * ag;
             float legY = 12f + 0.2f * ag;
             float headY = 4.2f * ag;
-            float bodyY = Reach * ag;
-            float armY = 2f + Reach * ag;
+            float bodyY = 3.2f * ag;
+            float armY = 2f + 3.2f * ag;
             // Breathing: the arms sway slowly
             armRZ += Mathf.Cos(flap * 0.09f) * 0.05f + 0.05f;
             armLZ -= Mathf.Cos(flap * 0.09f) * 0.05f + 0.05f;

@@ -524,7 +524,7 @@ namespace HerobrineNotRemoved
         // waits out the storm before coming back to the fight.
         private IEnumerator StormCall(ENT_Player pl)
         {
-            float[] gaps={1.4f,2.4f,2.8f,Reach,4.6f};
+            float[] gaps={1.4f,2.4f,2.8f,3.2f,4.6f};
             for(int i=0;i<StormLines.Length;i++)
             {
                 yield return SceneClock.Wait(gaps[i]);

@@ -263,7 +263,7 @@ public partial class Herobrine : MonoBehaviour
                     // not every time he closes in, or it becomes a tell.
                     SetMode(Mode.Circle, UnityEngine.Random.Range(1.2f, 2.4f));
                     circleSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-                    circleRadius = Mathf.Clamp(new Vector2(goal.x - from.x, goal.z - from.z).magnitude, Reach, 4.5f);
+                    circleRadius = Mathf.Clamp(new Vector2(goal.x - from.x, goal.z - from.z).magnitude, 3.2f, 4.5f);
                     nextCircle = Time.time + UnityEngine.Random.Range(7f, 14f);
                 }
                 break;
