@@ -484,7 +484,7 @@ namespace HerobrineNotRemoved
                 // k runs from fbFrom toward fbTo over the first 0.9 s and equals 1 from then on.
                 // Before that the cubic and square terms shape the rise.
                 float u = Mathf.Clamp01(t / 0.9f);
-                float k = 1f + Herobrine.WaryBack
+                float k = 1f + 2.2f
                         * Mathf.Pow(u - 1f, 3f) + 1.2f * Mathf.Pow(u - 1f, 2f);
                 goal = Vector3.LerpUnclamped(fbFrom, fbTo, k);
                 float rise = Mathf.Clamp01((t - 0.6f) / 0.6f);
@@ -801,9 +801,9 @@ namespace HerobrineNotRemoved
             {
                 return 1f;
             }
-            // Pace drops to half over 0.4 to 1.6 s, then to zero from 3.1 s over WaryBack seconds.
+            // Pace drops to half over 0.4 to 1.6 s, then to zero from 3.1 s over 2.2 seconds.
             float turn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((s - 0.4f) / 1.2f));
-            float back = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((s - 3.1f) / WaryBack));
+            float back = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((s - 3.1f) / 2.2f));
             return Mathf.Lerp(Mathf.Lerp(1f, 0.5f, turn), 0f, back);
         }
 

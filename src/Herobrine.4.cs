@@ -237,8 +237,8 @@ namespace HerobrineNotRemoved
             {
                 return 0.26f;
             }
-            // After his line he tilts 0.14 for WaryBack seconds, unless the storm has noticed him.
-            if(saidAt>=0f && Time.time-saidAt<WaryBack && noticeAt<0f)
+            // After his line he tilts 0.14 for 2.2 seconds, unless the storm has noticed him.
+            if(saidAt>=0f && Time.time-saidAt<2.2f && noticeAt<0f)
             {
                 return 0.14f;
             }

@@ -609,7 +609,7 @@ public partial class Herobrine : MonoBehaviour
                     if (Time.time >= strafeFlipAt)
                     {
                         strafeSign = -strafeSign;
-                        strafeFlipAt = Time.time + UnityEngine.Random.Range(0.8f, WaryBack);
+                        strafeFlipAt = Time.time + UnityEngine.Random.Range(0.8f, 2.2f);
                     }
                     var flat = goal - from; flat.y = 0f;
                     var side = Vector3.Cross(Vector3.up, flat.normalized) * strafeSign;

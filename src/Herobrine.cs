@@ -239,7 +239,7 @@ public partial class Herobrine : MonoBehaviour
                 }
                 if (rage)
                 {
-                    if (holding == HeldItem.Pickaxe && sees && dist < 7f && dist > WaryBack && Time.time >= nextCircle)
+                    if (holding == HeldItem.Pickaxe && sees && dist < 7f && dist > 2.2f && Time.time >= nextCircle)
                     {
                         SetMode(Mode.Circle, UnityEngine.Random.Range(0.6f, 1.2f));
                         circleSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
