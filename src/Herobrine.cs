@@ -170,7 +170,7 @@ public partial class Herobrine : MonoBehaviour
         float fric = air ? GroundFriction : AirFriction;
         vel.x *= fric;
         vel.z *= fric;
-        vel.y = (vel.y - GravityTick) * InputScale;
+        vel.y = (vel.y - GravityTick) * 0.98f;
         if (grounded)
         {
             Vector3 moved = transform.position - from;
