@@ -112,7 +112,7 @@ public partial class Herobrine : MonoBehaviour
     /// <summary>One flying tick: the keys push him, up and down too, then he moves and slows.</summary>
     private void FlyTick()
     {
-        float accel = TopSpeed() * Tick * (1f - 0.91f) / InputScale;
+        float accel = TopSpeed() * Tick * (1f - AirFriction) / InputScale;
         Vector3 drive = InputDir() * InputScale * accel;
         float vert = Mathf.Max(CurrentSpeed(), speed) * VerticalRatio * Tick;
         // With the 0.6 damping below, a held up or down key settles at vert per tick: v = 0.6v +
