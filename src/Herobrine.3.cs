@@ -278,15 +278,15 @@ namespace HerobrineNotRemoved
             if (Physics.SphereCast(Centre, 0.18f * 2f, Vector3.up, out hit,
                 rise + height * 0.5f, blockMask, QueryTriggerInteraction.Ignore))
             {
-                // Stops 0.1 below any ceiling, but never rises less than CrouchHeight.
-                rise = Mathf.Max(CrouchHeight, hit.distance - height * 0.5f - 0.1f);
+                // Stops 0.1 below any ceiling, but never rises less than 1.875.
+                rise = Mathf.Max(1.875f, hit.distance - height * 0.5f - 0.1f);
             }
             if (col != null)
             {
                 col.enabled = true;
             }
-            // The target is lifted and pulled back CrouchHeight against the facing.
-            fbTo = fbFrom + Vector3.up * rise - fbFwd * CrouchHeight;
+            // The target is lifted and pulled back 1.875 against the facing.
+            fbTo = fbFrom + Vector3.up * rise - fbFwd * 1.875f;
             critJump = false;
             // Clears every other attack so none resumes mid-fireball.
             drawStart = -1f;
