@@ -277,9 +277,9 @@ namespace HerobrineNotRemoved
                 if ((blinkIn -= dt) <= 0f)
                 {
                     blink = 0.14f;
-                    // The gap until the next blink is drawn from HoverY plus up to HeightBlocks
+                    // The gap until the next blink is drawn from 2.2 plus up to 3.4
                     // seconds.
-                    blinkIn = HoverY + R() * HeightBlocks;
+                    blinkIn = 2.2f + R() * 3.4f;
                 }
                 blink = Mathf.Max(0f, blink - dt);
                 if (twitchy)
@@ -294,7 +294,7 @@ namespace HerobrineNotRemoved
                     {
                         jerk = new Vector3((R() - 0.5f) * 16f, (R() - 0.5f) * HoldGain, (R() - 0.5f) * 30f);
                         jerkHold = 0.9f + R() * 1.2f;
-                        jerkIn = 2.5f + R() * HeightBlocks;
+                        jerkIn = 2.5f + R() * 3.4f;
                     }
                 }
                 bool calm = ov != null && ov.calm;
@@ -531,7 +531,7 @@ namespace HerobrineNotRemoved
                 catch (Exception x) { Plugin.Log.LogError("[storm] the arena: " + x); }
                 // If raising the arena failed, the storm is not spawned.
                 if (!EndDimension.ArenaUp) yield break;
-                yield return SceneClock.Wait(HoverY);
+                yield return SceneClock.Wait(2.2f);
                 Vector3 top = EndDimension.TopCentre;
                 Vector3 away = pl.transform.position - top;
                 away.y = 0f;

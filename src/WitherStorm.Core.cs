@@ -26,7 +26,6 @@ namespace HerobrineNotRemoved
         static readonly Vector3 Pivot = new Vector3(0f, 28f, 0f);
         internal const float MaxLife = 220f;
         const float HoverY = 2.2f;          // its hovering height over the arena, in blocks
-        const float HeightBlocks = 3.4f;    // how tall it stands
         const float HoverDist = 5.5f;       // how far from the climber its attacks end
         const float SkullSize = 1f;         // near enough to a goal to stop there; a skull's size
         const float SkullSpeed = 12f;       // a skull's speed in blocks a second; beyond it, only skulls
