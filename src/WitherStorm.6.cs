@@ -538,7 +538,7 @@ namespace HerobrineNotRemoved
                 // The storm is placed on the side of the arena centre opposite the player; if the
                 // player is within one unit horizontally it falls back to world forward.
                 Vector3 dir = away.sqrMagnitude > 1f ? -away.normalized : Vector3.forward;
-                Spawn(pl, top, top + dir * (6f * K) + Vector3.up * (2.2f * K));
+                Spawn(pl, top, top + dir * (6f * K) + Vector3.up * (HoverY * K));
             }
         }
 
