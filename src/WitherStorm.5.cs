@@ -377,7 +377,7 @@ namespace HerobrineNotRemoved
             v?.StormDevours();
         }
 
-        internal float life = 220f;
+        internal float life = MaxLife;
 
         internal void Tame(Vector3 feet)
         {
