@@ -429,7 +429,7 @@ namespace HerobrineNotRemoved
                     // k runs 0..1 from root to tip; a single segment uses divisor 1.
                     float k = (float)i / Mathf.Max(1, n - 1);
                     float amp = ch.amp * Mathf.Deg2Rad;
-                    float inAng  = amp * (2.5f + HoverDist * k) * Mathf.Sin(t * ch.f * Mathf.PI - i * 0.55f + ch.ph);
+                    float inAng  = amp * (2.5f + 5.5f * k) * Mathf.Sin(t * ch.f * Mathf.PI - i * 0.55f + ch.ph);
                     // Only the first two segments wander strongly; the rest tilt a little.
                     float outAng = amp * (i < 2 ? 4f : 1.5f) * Mathf.Sin(t * ch.f2 * 6.28f + ch.ph2)
                                  + curl * (i > 0 ? HoldGain : 4f) * Mathf.Deg2Rad * (ch.stub ? 0.5f : 1);
