@@ -24,7 +24,7 @@ namespace HerobrineNotRemoved
             var pupilTex = new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "hnr_storm_lorlador_pupil", filterMode = FilterMode.Point };
             pupilTex.SetPixel(0, 0, PupilYellow);
             pupilTex.Apply(false, false);
-            var pupilMat = GlowEyeMat(pupilTex, "hnr_storm_lorlador_pupil", SkullSize);
+            var pupilMat = GlowEyeMat(pupilTex, "hnr_storm_lorlador_pupil", 1f);
             foreach (string wall in new[] { "main", "side" })
             {
                 var eb = B(wall + "_eye");

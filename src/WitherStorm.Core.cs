@@ -27,7 +27,7 @@ namespace HerobrineNotRemoved
         internal const float MaxLife = 220f;
         const float HoverY = 2.2f;          // its hovering height over the arena, in blocks
         const float HoverDist = 5.5f;       // how far from the climber its attacks end
-        const float SkullSize = 1f;         // near enough to a goal to stop there; a skull's size
+        const float SkullSize = 1f;         // a skull's size
         const float SkullSpeed = 12f;       // a skull's speed in blocks a second; beyond it, only skulls
         const float SkullHitReach = 0.5f;   // a skull bursts this near the climber
         const float ZapHit = 0.3f;

@@ -40,8 +40,8 @@ namespace HerobrineNotRemoved
                 // The speed is capped at 2.8 and falls off within about 2.5 of the goal, so it
                 // slows as it arrives.
                 want = dist > 1e-3f ? (d / dist) * Mathf.Min(2.8f, dist * 1.1f) : Vector3.zero;
-                // Once within SkullSize it holds for 0.5 to 1.8 s before picking a new goal.
-                if (dist < SkullSize) { pausing = true; holdUntil = clock + UnityEngine.Random.Range(0.5f, 1.8f); }
+                // Once within 1 block it holds for 0.5 to 1.8 s before picking a new goal.
+                if (dist < 1f) { pausing = true; holdUntil = clock + UnityEngine.Random.Range(0.5f, 1.8f); }
             }
 
             // A floor and a roof.
