@@ -28,7 +28,7 @@ namespace HerobrineNotRemoved
         const float HoverY = 2.2f;          // its hovering height over the arena, in blocks
         const float HoverDist = 5.5f;       // how far from the climber its attacks end
         const float SkullSize = 1f;         // a skull's size
-        const float SkullSpeed = 12f;       // a skull's speed in blocks a second; beyond it, only skulls
+        const float SkullSpeed = 12f;       // a skull's speed in blocks a second
         const float SkullHitReach = 0.5f;   // a skull bursts this near the climber
         const float ZapHit = 0.3f;
         const float BiteReach = 1.6f, BiteSideReach = 1.3f, NipReach = 0.9f;

@@ -109,7 +109,7 @@ namespace HerobrineNotRemoved
             }
 
             // Too far off for anything else: skulls.
-            if (to.magnitude > SkullSpeed) { StartAttack("skulls"); return; }
+            if (to.magnitude > 12f) { StartAttack("skulls"); return; }
 
             // Weighted by what the moves are worth, the same one back to back made less likely.
             List<(string, float)> options = new List<(string, float)>
