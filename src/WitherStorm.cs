@@ -120,13 +120,13 @@ namespace HerobrineNotRemoved
             float total = 0f;
             // A repeat of the last attack is weighted the same way in the total and in the roll,
             // so the choice stays in proportion.
-            foreach ((string k, float w) in options) total += w * (k == lastAttack ? SkullHitReach : 1f);
+            foreach ((string k, float w) in options) total += w * (k == lastAttack ? 0.5f : 1f);
             float roll = UnityEngine.Random.value * total;
             // If rounding leaves roll above zero after the loop, the first option is used.
             string attackName = options[0].Item1;
             foreach ((string k, float w) in options)
             {
-                roll -= w * (k == lastAttack ? SkullHitReach : 1f);
+                roll -= w * (k == lastAttack ? 0.5f : 1f);
                 if (roll <= 0f) { attackName = k; break; }
             }
             StartAttack(attackName);
