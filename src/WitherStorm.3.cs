@@ -365,9 +365,9 @@ namespace HerobrineNotRemoved
                 {
                     smoked++;
                     Vector3 pos = t.b.filter.transform.TransformPoint(t.c);
-                    bool ashful = Random.value < ZapHit;
+                    bool ashful = Random.value < 0.3f;
                     MCParticles.Sprite(FlintSteel.Smoke, pos,
-                        (Vector3.up * 0.5f + Random.insideUnitSphere * ZapHit) * 0.05f,
+                        (Vector3.up * 0.5f + Random.insideUnitSphere * 0.3f) * 0.05f,
                         -0.07f, 0.92f, Random.Range(14, 30),
                         Random.Range(0.12f, ashful ? 0.2f : 0.34f),
                         ashful ? Ember : Ash);

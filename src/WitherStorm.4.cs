@@ -286,9 +286,9 @@ namespace HerobrineNotRemoved
                 // Lurch is taken at the attached box, not the bone pivot.
                 var rel = b.t.TransformVector(b.boxCentre);
                 // Lurch torque is the cross of the box direction with the reversed acceleration,
-                // divided by the arm length. The length has a floor of ZapHit so short arms don't
+                // divided by the arm length. The length has a floor of 0.3 so short arms don't
                 // blow up.
-                var bulk = rel.sqrMagnitude > 1e-6f ? Vector3.Cross(rel.normalized, -s.aP) / Mathf.Max(ZapHit, rel.magnitude) * s.lurch : Vector3.zero;
+                var bulk = rel.sqrMagnitude > 1e-6f ? Vector3.Cross(rel.normalized, -s.aP) / Mathf.Max(0.3f, rel.magnitude) * s.lurch : Vector3.zero;
 
                 // Semi-implicit spring: stiffness k is freq squared and damping c is 2 * damp *
                 // freq, so damp 1 is critical. With freq 4.6 and damp 0.32, k = 21.16 and c =

@@ -109,7 +109,7 @@ namespace HerobrineNotRemoved
                     var c = px[i];
                     if (c.a == 0 || c.b <= c.r) continue;
                     byte v = (byte)Mathf.Max(c.r, Mathf.Max(c.g, c.b));
-                    px[i] = new Color32(v, (byte)(c.g * 0.5f), (byte)(c.g * ZapHit), c.a);
+                    px[i] = new Color32(v, (byte)(c.g * 0.5f), (byte)(c.g * 0.3f), c.a);
                 }
                 made = new Texture2D(src.width, src.height, TextureFormat.RGBA32, false) { name = src.name + "_lorlador", filterMode = src.filterMode, wrapMode = src.wrapMode };
                 made.SetPixels32(px);

@@ -360,8 +360,8 @@ namespace HerobrineNotRemoved
                 ws.Rot(allHead, pitchNow + jerkPitch + (ov != null ? ov.pitchAdd * w : 0f), yawNow + jerkYaw, rollNow + jerkRoll);
                 ws.Pos(allHead, 0f, 0f, ov?.thrust ?? 0f);
                 ws.Rot(lowJaw, jawNow + shake, 0f, 0f);
-                // The upper jaw moves against the lower jaw's shake, scaled by ZapHit.
-                ws.Rot(upJaw, upj - shake * ZapHit, 0f, 0f);
+                // The upper jaw moves against the lower jaw's shake, scaled by 0.3.
+                ws.Rot(upJaw, upj - shake * 0.3f, 0f, 0f);
                 ws.Rot(neck, pitchNow * 0.25f + Mathf.Sin(t * 1.25f + p.Length) * 1.5f, 0f, 0f);
                 // During the 0.14 s blink the eye's vertical scale drops to 6 percent.
                 float lid = blink > 0f ? 0.06f : 1f;
@@ -390,7 +390,7 @@ namespace HerobrineNotRemoved
             {
                 l = gameObject.AddComponent<Light>();
                 l.type = LightType.Point;
-                l.color = new Color(1f, 0.62f, ZapHit);
+                l.color = new Color(1f, 0.62f, 0.3f);
                 l.range = 6f * K;
                 l.intensity = 3f;
                 l.shadows = LightShadows.None;

@@ -30,7 +30,6 @@ namespace HerobrineNotRemoved
         const float SkullSize = 1f;         // a skull's size
         const float SkullSpeed = 12f;       // a skull's speed in blocks a second
         const float SkullHitReach = 0.5f;   // a skull bursts this near the climber
-        const float ZapHit = 0.3f;
         const float BiteReach = 1.6f, BiteSideReach = 1.3f, NipReach = 0.9f;
         const float SlamHarm = 8f, SlamReach = 2.2f;
         static readonly float[] SlamHarm3 = { 4f, 5f, 7f };
