@@ -235,7 +235,7 @@ namespace HerobrineNotRemoved
                 // Motes beyond the current reach are hidden, so none show past an extending tip.
                 m.tf.gameObject.SetActive(cx < A.beamReach);
                 m.tf.localScale = Vector3.one * (0.05f * K * (0.6f + 0.8f * Mathf.Min(1f, cx * 3f)));
-                m.tf.rotation = Quaternion.Euler(m.ph * Mathf.Rad2Deg, m.ph * BiteReach * Mathf.Rad2Deg, 0);
+                m.tf.rotation = Quaternion.Euler(m.ph * Mathf.Rad2Deg, m.ph * 1.6f * Mathf.Rad2Deg, 0);
             }
         }
 

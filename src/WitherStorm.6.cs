@@ -298,7 +298,7 @@ namespace HerobrineNotRemoved
                     }
                 }
                 bool calm = ov != null && ov.calm;
-                float scanYaw = cur.scan > 0f && !calm ? 20f * Mathf.Sin(t * BiteReach) : 0f;
+                float scanYaw = cur.scan > 0f && !calm ? 20f * Mathf.Sin(t * 1.6f) : 0f;
                 float jaw = cur.jaw + (cur.chatter > 0f ? -9f * Mathf.Abs(Mathf.Sin(t * 22f)) : 0f)
                     + Mathf.Sin(t * SlamReach + p.Length) * 1.5f;
                 float upj = cur.upj;
@@ -311,7 +311,7 @@ namespace HerobrineNotRemoved
                 float yaw = Mathf.Clamp(lookYaw + scanYaw, -25f, 25f) + (ov != null ? ov.yawAdd * ov.w : 0f);
                 float eye = cur.eye * (1f + 0.04f * Mathf.Sin(t * 3f));
                 float squint = cur.squint;
-                float eyeX = cur.scan > 0f ? Mathf.Sin(t * BiteReach + 0.4f) : 0f;
+                float eyeX = cur.scan > 0f ? Mathf.Sin(t * 1.6f + 0.4f) : 0f;
                 float w = ov != null ? ov.w : 1f;
                 if (ov != null)
                 {
