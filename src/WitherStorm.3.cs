@@ -157,7 +157,7 @@ namespace HerobrineNotRemoved
                 // Checked again after the wait, because another call may have raised a storm in
                 // the meantime.
                 if (Current != null) yield break;
-                PlayLoose("unableToAffect", Pivot * U, 1f, NipReach);
+                PlayLoose("unableToAffect", Pivot * U, 1f, 0.9f);
                 Puff(FlintSteel.Smoke, Pivot * U, Ash);
                 Puff(FlintSteel.Flame, Pivot * U, Color.white);
 #pragma warning disable CS0618
@@ -237,7 +237,7 @@ namespace HerobrineNotRemoved
             {
                 case "emergeRise": Play("spawn", EyeWorld(), 1.0f, 0.92f);                                       CL_CameraControl.Shake.Invoke(0.03f); return true;
                 case "emergeGrowl": Play("idle", MouthMain(-16f), 0.9f, 0.95f); return true;
-                case "emergeNotice": Play("growl", MouthMain(-16f), 1.0f, NipReach); return true;
+                case "emergeNotice": Play("growl", MouthMain(-16f), 1.0f, 0.9f); return true;
                 case "emergeRoar": Play("roar", MouthMain(-16f), 1.0f, 0.95f); Play("scream", EyeWorld(), 0.6f, 0.85f); CL_CameraControl.Shake.Invoke(0.06f); return true;
             }
             return false;
