@@ -23,7 +23,7 @@ namespace HerobrineNotRemoved
                     // loop writes 32 UVs and the mesh must have that many vertices in the same
                     // order. V grows with beam length in blocks, so longer beams tile more bands,
                     // and time scrolls them along the axis.
-                    float v = (RingV[j] * lenBlocks * 7f + t * SlamHarm) / Mathf.PI / 2f;
+                    float v = (RingV[j] * lenBlocks * 7f + t * 8f) / Mathf.PI / 2f;
                     scrollUv.Add(new Vector2(0, v));
                     scrollUv.Add(new Vector2(1, v));
                 }

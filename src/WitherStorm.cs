@@ -116,7 +116,7 @@ namespace HerobrineNotRemoved
             {
                 ("biteA", 3f), ("biteB", 2.5f), ("slam", 2.2f), ("slam3", 1.7f), ("skulls", 5.6f),
             };
-            if (clock - lastBeam > SlamHarm && lastAttack != "beam") options.Add(("beam", 2.2f));
+            if (clock - lastBeam > 8f && lastAttack != "beam") options.Add(("beam", 2.2f));
             float total = 0f;
             // A repeat of the last attack is weighted the same way in the total and in the roll,
             // so the choice stays in proportion.
