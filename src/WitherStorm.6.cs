@@ -300,7 +300,7 @@ namespace HerobrineNotRemoved
                 bool calm = ov != null && ov.calm;
                 float scanYaw = cur.scan > 0f && !calm ? 20f * Mathf.Sin(t * 1.6f) : 0f;
                 float jaw = cur.jaw + (cur.chatter > 0f ? -9f * Mathf.Abs(Mathf.Sin(t * 22f)) : 0f)
-                    + Mathf.Sin(t * SlamReach + p.Length) * 1.5f;
+                    + Mathf.Sin(t * 2.2f + p.Length) * 1.5f;
                 float upj = cur.upj;
                 // Calm drops the expression's own pitch and roll but keeps the look pitch, so the
                 // head still tracks its target.
