@@ -252,7 +252,7 @@ namespace HerobrineNotRemoved
         private void BuildSways()
         {
             sways = new[] {
-                S("leg_right", 4.6f, 0.32f, 24, 0.45f), S("leg_left", BeamBite, 0.28f, 24, 0.5f), S("arm_left", 5.4f, 0.34f, 20, 0.4f),
+                S("leg_right", 4.6f, 0.32f, 24, 0.45f), S("leg_left", 4.2f, 0.28f, 24, 0.5f), S("arm_left", 5.4f, 0.34f, 20, 0.4f),
                 S("head_main", 6.2f, 0.42f, 8f, 0.25f), S("main_all_head", 9f, 0.38f, 9, 0.15f),
                 S("side_neck", 5.4f, 0.4f, 8f, 0.25f), S("side_all_head", 8.2f, 0.36f, 9, 0.15f),
             };
