@@ -84,7 +84,7 @@ namespace HerobrineNotRemoved
             beamLoop.loop = true;
             beamLoop.spatialBlend = 1f;
             beamLoop.minDistance = 6f;
-            beamLoop.maxDistance = HoldMax;
+            beamLoop.maxDistance = 48f;
             beamLoop.pitch = 1;
             beamLoop.volume = 0.5f;
             beamLoop.playOnAwake = false;
@@ -501,7 +501,7 @@ namespace HerobrineNotRemoved
             s.volume = vol * 0.5f;
             s.spatialBlend = 1;
             s.minDistance = 8;
-            s.maxDistance = HoldMax;
+            s.maxDistance = 48f;
             s.rolloffMode = AudioRolloffMode.Logarithmic;
             s.pitch = pitch;
             if (Placed.Contains(slot)) s.priority = 40;

@@ -652,7 +652,7 @@ namespace HerobrineNotRemoved
             s.volume = vol * 0.5f;
             s.spatialBlend = 1f;
             s.minDistance = 8f;
-            s.maxDistance = HoldMax;
+            s.maxDistance = 48f;
             s.pitch = pitch;
             if (AudioManager.instance != null) s.outputAudioMixerGroup = AudioManager.instance.gameMixer;
             s.Play();
