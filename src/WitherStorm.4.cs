@@ -432,7 +432,7 @@ namespace HerobrineNotRemoved
                     float inAng  = amp * (2.5f + 5.5f * k) * Mathf.Sin(t * ch.f * Mathf.PI - i * 0.55f + ch.ph);
                     // Only the first two segments wander strongly; the rest tilt a little.
                     float outAng = amp * (i < 2 ? 4f : 1.5f) * Mathf.Sin(t * ch.f2 * 6.28f + ch.ph2)
-                                 + curl * (i > 0 ? HoldGain : 4f) * Mathf.Deg2Rad * (ch.stub ? 0.5f : 1);
+                                 + curl * (i > 0 ? 6f : 4f) * Mathf.Deg2Rad * (ch.stub ? 0.5f : 1);
                     var ax = amp * (1.5f + 3 * k) * Mathf.Sin(t * ch.f * 6.28f * 0.37f - i * 0.4f + ch.ph2);
 
                     var q = s.q0 * Quaternion.AngleAxis((inAng + outAng) * Mathf.Rad2Deg, Vector3.forward)

@@ -292,7 +292,7 @@ namespace HerobrineNotRemoved
                     }
                     else if ((jerkIn -= dt) <= 0f)
                     {
-                        jerk = new Vector3((R() - 0.5f) * 16f, (R() - 0.5f) * HoldGain, (R() - 0.5f) * 30f);
+                        jerk = new Vector3((R() - 0.5f) * 16f, (R() - 0.5f) * 6f, (R() - 0.5f) * 30f);
                         jerkHold = 0.9f + R() * 1.2f;
                         jerkIn = 2.5f + R() * 3.4f;
                     }
