@@ -404,7 +404,7 @@ namespace HerobrineNotRemoved
             // step on land, and the creature rests 2.3 past the rim.
             for (float d = 3f; d < 18f; d += 0.25f)
             {
-                if (EndDimension.AfterGround(src + dir * (d * 1.25f))) go = d;
+                if (EndDimension.AfterGround(src + dir * (d * K))) go = d;
                 else break;
             }
             tameOut = dir;
