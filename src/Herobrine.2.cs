@@ -43,7 +43,7 @@ namespace HerobrineNotRemoved
                 // Heading almost straight into the surface leaves nothing to slide along, so a way
                 // round is picked by score. In the air, the third and fourth entries of candidates
                 // are tried as they stand.
-                if (glide.sqrMagnitude < Tick)
+                if (glide.sqrMagnitude < 0.05f)
                 {
                     var best = Vector3.zero; var bestScore = -1f;
                     var side = Vector3.Cross(Vector3.up, normal).normalized;
@@ -55,7 +55,7 @@ namespace HerobrineNotRemoved
                         var c = (cand[k] + normal * 0.2f).normalized;
                         // Score is the free distance up to 2, plus a bias toward the way he is
                         // already moving.
-                        var s = Sweep(o, ch, c, 2f, out _) + Vector3.Dot(c, velocity.normalized) * SneakScale;
+                        var s = Sweep(o, ch, c, 2f, out _) + Vector3.Dot(c, velocity.normalized) * 0.3f;
                         if (s > bestScore) { bestScore = s; best = c; }
                     }
                     glide = best;
@@ -63,7 +63,7 @@ namespace HerobrineNotRemoved
                 // q is 0 at the edge of the look-ahead and 1 when touching the surface. With d at
                 // three quarters of look, q = 0.25 and the turn weight is 0.65.
                 float q = 1f - d / look;
-                dir = Vector3.Slerp(dir, (glide.normalized + normal * Faint * q).normalized, Mathf.Clamp01(0.4f + q));
+                dir = Vector3.Slerp(dir, (glide.normalized + normal * 0.25f * q).normalized, Mathf.Clamp01(0.4f + q));
             }
 
             // Repeller: six rays out at each height, each hit pushing him the other way
@@ -77,7 +77,7 @@ namespace HerobrineNotRemoved
                     // The fan of six rays is turned by seed.
                     var a = k * 60f + seed;
                     var dirK = Quaternion.Euler(0f, a, 0f) * Vector3.forward;
-                    if (!Physics.Raycast(point, dirK, out var hit, FbStrike1, blockMask, QueryTriggerInteraction.Ignore)) continue;
+                    if (!Physics.Raycast(point, dirK, out var hit, 1.15f, blockMask, QueryTriggerInteraction.Ignore)) continue;
                     // A hit 0.4 away pushes with weight 1, and one 0.775 away with weight 0.5.
                     push -= dirK * (1f - (hit.distance - 0.4f) / 0.75f);
                 }
@@ -92,9 +92,9 @@ namespace HerobrineNotRemoved
             }
 
             // In the air, off the floor below and the ceiling above
-            if (Physics.Raycast(mid + Vector3.up * 0.4f, Vector3.down, out var down, FbStrike1, blockMask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(mid + Vector3.up * 0.4f, Vector3.down, out var down, 1.15f, blockMask, QueryTriggerInteraction.Ignore))
                 push += Vector3.up * (1f - (down.distance - 0.4f) / 0.75f);
-            if (Physics.Raycast(mid + Vector3.up * (height - 0.4f), Vector3.up, out var up, FbStrike1, blockMask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(mid + Vector3.up * (height - 0.4f), Vector3.up, out var up, 1.15f, blockMask, QueryTriggerInteraction.Ignore))
                 push += Vector3.down * (1f - (up.distance - 0.4f) / 0.75f);
             return (dir + push * 0.35f).normalized;
         }
@@ -139,9 +139,9 @@ namespace HerobrineNotRemoved
             // Goes down where crouched he gets further than standing
             if (!want && step.sqrMagnitude > 1e-6f)
             {
-                // The test reaches SneakScale past the step, so he crouches a little before
+                // The test reaches 0.3 past the step, so he crouches a little before
                 // reaching a low gap.
-                var dir = step.normalized; var len = step.magnitude + SneakScale;
+                var dir = step.normalized; var len = step.magnitude + 0.3f;
                 var tall = Sweep(transform.position, Height, dir, len, out _);
                 // Crouches only if standing is blocked and crouched gets more than 0.2 further.
                 if (tall < len && Sweep(transform.position, CrouchHeight, dir, len, out _) > tall + 0.2f) want = true;
@@ -166,7 +166,7 @@ namespace HerobrineNotRemoved
             if (Time.time - progressAt >= 0.5f)
             {
                 var moved = Vector3.Distance(transform.position, progressFrom);
-                if (want.sqrMagnitude > Faint && moved < speed * 0.5f * Faint) stuckFor += Time.time - progressAt; else stuckFor = 0f;
+                if (want.sqrMagnitude > 0.25f && moved < speed * 0.5f * 0.25f) stuckFor += Time.time - progressAt; else stuckFor = 0f;
                 progressAt = Time.time; progressFrom = transform.position;
                 // After 1 s stuck the path is rebuilt on the next check.
                 if (stuckFor >= 1f) repathAt = 0f;
@@ -255,8 +255,8 @@ namespace HerobrineNotRemoved
             if (c != null)
             {
                 var b = c.bounds;
-                // The ray reaches from the controller's centre to HitCooldown past its bottom.
-                if (FloorRay(b.center, Vector3.down, b.extents.y + HitCooldown, out var h))
+                // The ray reaches from the controller's centre to 0.8 past its bottom.
+                if (FloorRay(b.center, Vector3.down, b.extents.y + 0.8f, out var h))
                 {
                     playerFloor = h.point; playerOnFloor = true;
                 }
@@ -281,7 +281,7 @@ namespace HerobrineNotRemoved
         bool FloorBelow(Vector3 feet, float reach, out RaycastHit hit)
         {
             var o = feet + Vector3.up * 0.45f;
-            return FloorSphere(o, 0.36f, Vector3.down, reach + 0.4f + Tick, out hit) && hit.normal.y > 0.55f;
+            return FloorSphere(o, 0.36f, Vector3.down, reach + 0.4f + 0.05f, out hit) && hit.normal.y > 0.55f;
         }
 
         /// <summary>Whether two floor points are on one floor: nothing between them a little above it, and floor at the same height all along.</summary>
@@ -333,7 +333,7 @@ namespace HerobrineNotRemoved
                             hit.collider.name, LayerMask.LayerToName(hit.collider.gameObject.layer), hit.collider.gameObject.layer, hit.collider.isTrigger, hit.distance);
                 }
             }
-            else if (across > MinionGapMax) why = loud ? "too far across (" + across.ToString("0.#") + ")" : "too far across";
+            else if (across > 12f) why = loud ? "too far across (" + across.ToString("0.#") + ")" : "too far across";
             else if (!FloorBelow(at, 4f, out var here)) why = "no floor under him";
             else
             {
@@ -367,12 +367,12 @@ namespace HerobrineNotRemoved
             {
                 // A landing not finished in 4 s (2 s in a rage) is dropped. Landing is then held
                 // off until landAgain.
-                if (Time.time - landingSince > (rage ? 2f : 4f)) { wantLand = false; landAgain = Time.time + (rage ? SneakScale : 2f); }
+                if (Time.time - landingSince > (rage ? 2f : 4f)) { wantLand = false; landAgain = Time.time + (rage ? 0.3f : 2f); }
                 return;
             }
             if (Time.time < nextLandCheck) return;
-            // The landing test runs at most once every Faint seconds.
-            nextLandCheck = Time.time + Faint;
+            // The landing test runs at most once every 0.25 seconds.
+            nextLandCheck = Time.time + 0.25f;
             if (!CanLand(pl, goal)) return;
             wantLand = true; landingSince = Time.time;
             Plugin.Log.LogInfo("[herobrine] coming down to walk");
@@ -436,8 +436,8 @@ namespace HerobrineNotRemoved
             if (!walking || takeoffAt >= 0f) return;
             // Jump now, and fly once the short delay has run
             keyJumpTap = true;
-            takeoffAt = Time.time + UnityEngine.Random.Range(0.12f, SneakScale);
-            landAgain = Time.time + (rage ? HitCooldown : 3f);
+            takeoffAt = Time.time + UnityEngine.Random.Range(0.12f, 0.3f);
+            landAgain = Time.time + (rage ? 0.8f : 3f);
             stuckFor = 0f;
             Plugin.Log.LogInfo("[herobrine] flying again (" + why + ")");
         }
@@ -448,7 +448,7 @@ namespace HerobrineNotRemoved
             if (takeoffAt < 0f || Time.time < takeoffAt) return;
             takeoffAt = -1f;
             walking = grounded = false;
-            holdUpUntil = Time.time + UnityEngine.Random.Range(Faint, 0.5f);
+            holdUpUntil = Time.time + UnityEngine.Random.Range(0.25f, 0.5f);
         }
 
         void WalkChecks(ENT_Player pl, Vector3 goal, float dt)
@@ -490,12 +490,12 @@ namespace HerobrineNotRemoved
                     var d2 = Sweep(raisedAt, height, dir, len, out _);
                     // He steps up only if he rose at all and the raised sweep gets further than
                     // the blocked one.
-                    if (up > Tick && d2 > d + 0.01f)
+                    if (up > 0.05f && d2 > d + 0.01f)
                     {
                         var cleared = raisedAt + dir * d2;
-                        // He settles back down by the rise plus Tick, so he lands on the ledge
+                        // He settles back down by the rise plus 0.05, so he lands on the ledge
                         // rather than hanging above it.
-                        var back = Sweep(cleared, height, Vector3.down, up + Tick, out _);
+                        var back = Sweep(cleared, height, Vector3.down, up + 0.05f, out _);
                         transform.position = cleared + Vector3.down * back;
                         flat = Vector3.zero;
                     }
@@ -540,7 +540,7 @@ namespace HerobrineNotRemoved
                 if (dy < 0f && d < Mathf.Abs(dy) - 1e-4f && h.normal.y > 0.55f)
                 {
                     transform.position += to * d;
-                    if (!grounded && airborneFor > Faint) HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, 0.75f, 4f, 1f);
+                    if (!grounded && airborneFor > 0.25f) HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, 0.75f, 4f, 1f);
                     grounded = true; airborneFor = 0f; vel.y = 0f;
                     return;
                 }
@@ -567,8 +567,8 @@ namespace HerobrineNotRemoved
         void Ambient(ENT_Player pl, bool sees, float dist)
         {
             if (Time.time < nextAmbient) return;
-            nextAmbient = Time.time + UnityEngine.Random.Range(FarAway, 90f);
-            if (!sees && dist < 30f) HerobrineFX.Play(HerobrineFX.CaveAmbient, Centre, ThrowAfter);
+            nextAmbient = Time.time + UnityEngine.Random.Range(45f, 90f);
+            if (!sees && dist < 30f) HerobrineFX.Play(HerobrineFX.CaveAmbient, Centre, 0.9f);
         }
 
         /// <summary>
@@ -624,9 +624,9 @@ namespace HerobrineNotRemoved
         {
             if (attackTime >= 0f)
             {
-                // A swing runs attackTime from 0 to 1 over SneakScale seconds, then goes back to
+                // A swing runs attackTime from 0 to 1 over 0.3 seconds, then goes back to
                 // -1.
-                attackTime += dt / SneakScale;
+                attackTime += dt / 0.3f;
                 if (attackTime >= 1f) attackTime = -1f;
             }
 
@@ -661,7 +661,7 @@ namespace HerobrineNotRemoved
             {
                 // Drawing the bow: both arms raised along his gaze
                 armRY = -0.1f + headYaw;
-                armLY = Last + headYaw + 0.4f;
+                armLY = 0.1f + headYaw + 0.4f;
                 armRX = -Mathf.PI / 2f + headPitch;
                 armLX = -Mathf.PI / 2f + headPitch;
             }
@@ -694,7 +694,7 @@ namespace HerobrineNotRemoved
                 ay *= ay;
                 ay = 1f - ay;
                 float pitch = Mathf.Sin(ay * Mathf.PI);
-                float loose = Mathf.Sin(attackTime * Mathf.PI) * -(headPitch - ShieldUp) * 0.75f;
+                float loose = Mathf.Sin(attackTime * Mathf.PI) * -(headPitch - 0.7f) * 0.75f;
                 armRX -= pitch * 1.2f + loose;
                 armRY += swingY * 2f;
                 armRZ += Mathf.Sin(attackTime * Mathf.PI) * -0.4f;
@@ -706,15 +706,15 @@ namespace HerobrineNotRemoved
             armRX += 0.4f * ag;
             armLX += 0.4f * ag;
             float legZ = 4f * ag;
-            float legY = MinionGapMax + 0.2f * ag;
+            float legY = 12f + 0.2f * ag;
             float headY = 4.2f * ag;
-            float bodyY = Reach * ag;
-            float armY = 2f + Reach * ag;
+            float bodyY = 3.2f * ag;
+            float armY = 2f + 3.2f * ag;
             // Breathing: the arms sway slowly
-            armRZ += Mathf.Cos(flap * 0.09f) * Tick + Tick;
-            armLZ -= Mathf.Cos(flap * 0.09f) * Tick + Tick;
-            armRX += Mathf.Sin(flap * 0.067f) * Tick;
-            armLX -= Mathf.Sin(flap * 0.067f) * Tick;
+            armRZ += Mathf.Cos(flap * 0.09f) * 0.05f + 0.05f;
+            armLZ -= Mathf.Cos(flap * 0.09f) * 0.05f + 0.05f;
+            armRX += Mathf.Sin(flap * 0.067f) * 0.05f;
+            armLX -= Mathf.Sin(flap * 0.067f) * 0.05f;
             if (shieldGo != null)
             {
                 // The shield held up in front of him while it lasts
@@ -741,8 +741,8 @@ namespace HerobrineNotRemoved
             // The jitter speed moves only halfway toward k. At k = 3 the noise runs twice as fast.
             float ks = 1f + (k - 1f) * 0.5f;
             // Noise is shifted by -0.5 so the jitter centres on zero.
-            float JA(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 22f * ks + part * 7.3f, axis * 3.1f + seed) - 0.5f) * ShieldUp * k; }
-            float JR(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 18f * ks + part * 5.1f, axis * 2.3f + seed + 50f) - 0.5f) * TSwap * k; }
+            float JA(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 22f * ks + part * 7.3f, axis * 3.1f + seed) - 0.5f) * 0.7f * k; }
+            float JR(int part, int axis) { if (!rage) return 0f; return (Mathf.PerlinNoise(Time.time * 18f * ks + part * 5.1f, axis * 2.3f + seed + 50f) - 0.5f) * 0.06f * k; }
 
             Pose(head, JA(0, 0), headY + JA(0, 1), JA(0, 2), headPitch + JR(0, 0), headYaw + JR(0, 1), JR(0, 2) + LifeTilt);
             Pose(body, JA(1, 0), bodyY + JA(1, 1), JA(1, 2), bodyBow + JR(1, 0), swingY + JR(1, 1), JR(1, 2));

@@ -9,9 +9,9 @@ namespace HerobrineNotRemoved
         {
             get
             {
-                // Steve shows only for Faint seconds after showingSteveAt, and only while some
+                // Steve shows only for 0.25 seconds after showingSteveAt, and only while some
                 // raging foe is fading.
-                if (showingSteve && Time.time - showingSteveAt < Faint)
+                if (showingSteve && Time.time - showingSteveAt < 0.25f)
                 {
                     return HerobrineManager.All.Exists(h =>
                         h != null && h.rage && h.FadingStage > 0);
@@ -61,14 +61,14 @@ namespace HerobrineNotRemoved
                     flickUntil = now + UnityEngine.Random.Range(0.04f, 0.14f);
                     // One gap in three or so is short, giving a quick double flicker.
                     nextFlick = UnityEngine.Random.value < 0.35f
-                        ? flickUntil + UnityEngine.Random.Range(0.04f, Last)
-                        : flickUntil + UnityEngine.Random.Range(Mathf.Lerp(0.9f, Faint, critical),
+                        ? flickUntil + UnityEngine.Random.Range(0.04f, 0.1f)
+                        : flickUntil + UnityEngine.Random.Range(Mathf.Lerp(0.9f, 0.25f, critical),
                             Mathf.Lerp(1.8f, 0.6f, critical));
                 }
                 else
                 {
-                    flickUntil = now + UnityEngine.Random.Range(Tick, SneakScale);
-                    nextFlick = flickUntil + UnityEngine.Random.Range(Tick, 0.35f);
+                    flickUntil = now + UnityEngine.Random.Range(0.05f, 0.3f);
+                    nextFlick = flickUntil + UnityEngine.Random.Range(0.05f, 0.35f);
                 }
             }
             bool steve = now < flickUntil;
@@ -144,7 +144,7 @@ namespace HerobrineNotRemoved
         }
 
         /// <summary>
-        /// Scales each colour by ShieldUp and adds 76.5 to red; alpha is kept. Point filtering
+        /// Scales each colour by 0.7 and adds 76.5 to red; alpha is kept. Point filtering
         /// without mipmaps keeps the pixels sharp.
         /// </summary>
         static Texture2D Red(Texture2D src)
@@ -158,9 +158,9 @@ namespace HerobrineNotRemoved
             for (int i = 0; i < pixels.Length; i++)
             {
                 pixels[i] = new Color32(
-                    (byte)(pixels[i].r * ShieldUp + 76.5f),
-                    (byte)(pixels[i].g * ShieldUp),
-                    (byte)(pixels[i].b * ShieldUp),
+                    (byte)(pixels[i].r * 0.7f + 76.5f),
+                    (byte)(pixels[i].g * 0.7f),
+                    (byte)(pixels[i].b * 0.7f),
                     pixels[i].a);
             }
             tex.SetPixels32(pixels);
@@ -278,15 +278,15 @@ namespace HerobrineNotRemoved
             if (Physics.SphereCast(Centre, 0.18f * 2f, Vector3.up, out hit,
                 rise + height * 0.5f, blockMask, QueryTriggerInteraction.Ignore))
             {
-                // Stops 0.1 below any ceiling, but never rises less than CrouchHeight.
-                rise = Mathf.Max(CrouchHeight, hit.distance - height * 0.5f - 0.1f);
+                // Stops 0.1 below any ceiling, but never rises less than 1.875.
+                rise = Mathf.Max(1.875f, hit.distance - height * 0.5f - 0.1f);
             }
             if (col != null)
             {
                 col.enabled = true;
             }
-            // The target is lifted and pulled back CrouchHeight against the facing.
-            fbTo = fbFrom + Vector3.up * rise - fbFwd * CrouchHeight;
+            // The target is lifted and pulled back 1.875 against the facing.
+            fbTo = fbFrom + Vector3.up * rise - fbFwd * 1.875f;
             critJump = false;
             // Clears every other attack so none resumes mid-fireball.
             drawStart = -1f;
@@ -374,7 +374,7 @@ namespace HerobrineNotRemoved
                 // Without a visible flint, the flame comes from a point ahead of his upper body.
                 return flintGo != null && flintGo.activeInHierarchy
                     ? flintGo.transform.position
-                    : Centre + Vector3.up * (height * SneakScale) + fbFwd * 0.5f;
+                    : Centre + Vector3.up * (height * 0.3f) + fbFwd * 0.5f;
             }
         }
 
@@ -394,11 +394,11 @@ namespace HerobrineNotRemoved
                     MCParticles.Sprite(HerobrineFX.GenericFrames,
                         transform.position + flat * 0.3f + Vector3.up * 0.1f,
                         (flat * 0.18f + Vector3.up * 0.02f) * pace, 0f, 0.86f,
-                        UnityEngine.Random.Range(10, 16), Tick * 3f, new Color(0.62f, 0.62f, 0.62f));
+                        UnityEngine.Random.Range(10, 16), 0.05f * 3f, new Color(0.62f, 0.62f, 0.62f));
                 }
                 HerobrineFX.PlayNear(HerobrineFX.Swing, transform.position, 1f, 6f, 0.55f);
             }
-            if (Due(1, 1.15f, t))
+            if (Due(1, FbStrike1, t))
             {
                 Strike(false);
             }
@@ -414,7 +414,7 @@ namespace HerobrineNotRemoved
             }
             if (Due(4, 3.3f, t))
             {
-                HerobrineFX.PlayNear(HerobrineFX.Swing, Centre, HitCooldown, 6f, ShieldUp);
+                HerobrineFX.PlayNear(HerobrineFX.Swing, Centre, 0.8f, 6f, 0.7f);
             }
             // If the ball is already gone, the throw is skipped but its bit is still spent.
             if (Due(5, 3.53f, t) && fbBall != null)
@@ -433,7 +433,7 @@ namespace HerobrineNotRemoved
                 for (int i = 0; i < 8; i++)
                 {
                     MCParticles.Sprite(HerobrineFX.GenericFrames,
-                        flame + UnityEngine.Random.insideUnitSphere * SneakScale,
+                        flame + UnityEngine.Random.insideUnitSphere * 0.3f,
                         (dir * 0.1f + UnityEngine.Random.insideUnitSphere * 0.06f) * pace,
                         0f, 0.9f, UnityEngine.Random.Range(8, 14), 0.14f, new Color(0.5f, 0.5f, 0.5f));
                 }
@@ -453,7 +453,7 @@ namespace HerobrineNotRemoved
                 MCParticles.Sprite(HerobrineFireballArt.Spark,
                     tip + UnityEngine.Random.insideUnitSphere * 0.1f,
                     (fbFwd * 0.08f + UnityEngine.Random.insideUnitSphere * 0.12f
-                        + Vector3.up * Tick) * 1.25f, 0.75f, 0.98f,
+                        + Vector3.up * 0.05f) * 1.25f, 0.75f, 0.98f,
                     UnityEngine.Random.Range(10, 18), 0.06f, Color.white);
             }
             if (catches)
@@ -461,8 +461,8 @@ namespace HerobrineNotRemoved
                 for (int i = 0; i < 8; i++)
                 {
                     MCParticles.Sprite(HerobrineFireballArt.Flame,
-                        tip + UnityEngine.Random.insideUnitSphere * (SneakScale * 2f / 3f),
-                        UnityEngine.Random.insideUnitSphere * Tick * 1.25f,
+                        tip + UnityEngine.Random.insideUnitSphere * (0.3f * 2f / 3f),
+                        UnityEngine.Random.insideUnitSphere * 0.05f * 1.25f,
                         0f, 0.96f, UnityEngine.Random.Range(8, 14), 0.08f, Color.white);
                 }
             }
@@ -484,7 +484,7 @@ namespace HerobrineNotRemoved
                 // k runs from fbFrom toward fbTo over the first 0.9 s and equals 1 from then on.
                 // Before that the cubic and square terms shape the rise.
                 float u = Mathf.Clamp01(t / 0.9f);
-                float k = 1f + Herobrine.WaryBack
+                float k = 1f + 2.2f
                         * Mathf.Pow(u - 1f, 3f) + 1.2f * Mathf.Pow(u - 1f, 2f);
                 goal = Vector3.LerpUnclamped(fbFrom, fbTo, k);
                 float rise = Mathf.Clamp01((t - 0.6f) / 0.6f);
@@ -659,14 +659,14 @@ namespace HerobrineNotRemoved
                 }
                 RaycastHit hit;
                 if (!Physics.Raycast(spot + Vector3.up * (4f * s), Vector3.down,
-                    out hit, DashGapMin * s, blockMask, QueryTriggerInteraction.Ignore)
+                    out hit, 15f * s, blockMask, QueryTriggerInteraction.Ignore)
                     || hit.normal.y < 0.5f || Mathf.Abs(hit.point.y - arena.y) > 1.5f * s)
                 {
                     continue;
                 }
                 Vector3 feet = hit.point + Vector3.up * 0.02f;
                 if (Physics.CheckCapsule(feet + Vector3.up * (0.4f * s),
-                    feet + Vector3.up * (1.6f * s), SneakScale * s, blockMask,
+                    feet + Vector3.up * (1.6f * s), 0.3f * s, blockMask,
                     QueryTriggerInteraction.Ignore))
                 {
                     continue;
@@ -727,7 +727,7 @@ namespace HerobrineNotRemoved
             Vector3 away = Centre - at;
             away.y = 0f;
             away = away.sqrMagnitude > 1e-4f ? away.normalized : -transform.forward;
-            float push = (direct ? GroundSame : HitCooldown * f) * 1.25f;
+            float push = (direct ? 0.6f : 0.8f * f) * 1.25f;
             vel = away * push + Vector3.up * (push * 0.3f);
             walking = true;
             grounded = false;
@@ -801,15 +801,15 @@ namespace HerobrineNotRemoved
             {
                 return 1f;
             }
-            // Pace drops to half over 0.4 to 1.6 s, then to zero from 3.1 s over WaryBack seconds.
+            // Pace drops to half over 0.4 to 1.6 s, then to zero from 3.1 s over 2.2 seconds.
             float turn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((s - 0.4f) / 1.2f));
-            float back = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((s - 3.1f) / WaryBack));
+            float back = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((s - 3.1f) / 2.2f));
             return Mathf.Lerp(Mathf.Lerp(1f, 0.5f, turn), 0f, back);
         }
 
         void WaryTick(float dt)
         {
-            bool idle = WaryS >= 3.7f;
+            bool idle = WaryS >= WaryDraw;
             if (idle != weaponOut && pickGo != null)
             {
                 weaponOut = idle;

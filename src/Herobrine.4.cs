@@ -15,13 +15,13 @@ namespace HerobrineNotRemoved
             float u=ws-WaryDraw;
             float breathe=Mathf.Sin(Time.time*1.4f)*0.035f;
             float upX=Mathf.Lerp(-0.95f+breathe,-0.22f,lowered), upY=Mathf.Lerp(-0.18f,0f,lowered);
-            float upZ=Mathf.Lerp(TSwap,Last,lowered);
-            float shieldX=Mathf.Lerp(-0.32f-breathe*0.6f,Tick,lowered);
+            float upZ=Mathf.Lerp(0.06f,0.1f,lowered);
+            float shieldX=Mathf.Lerp(-0.32f-breathe*0.6f,0.05f,lowered);
             float shieldY=Mathf.Lerp(0.12f,0f,lowered), shieldZ=Mathf.Lerp(-0.32f,-0.08f,lowered);
             float rx,ry,rz,lx,ly,lz;
-            if(u<SneakScale)
+            if(u<0.3f)
             {
-                float k=Mathf.SmoothStep(0f,1f,u/SneakScale);
+                float k=Mathf.SmoothStep(0f,1f,u/0.3f);
                 // The draw starts from whatever pose came in, so the guard joins any prior motion.
                 rx=Mathf.Lerp(rArmX,0.42f,k); ry=Mathf.Lerp(rArmY,0f,k); rz=Mathf.Lerp(rArmZ,0.32f,k);
                 lx=Mathf.Lerp(lArmX,0.15f,k); ly=Mathf.Lerp(lArmY,0f,k); lz=Mathf.Lerp(lArmZ,-0.22f,k);
@@ -30,8 +30,8 @@ namespace HerobrineNotRemoved
             {
                 // EaseBack with LerpUnclamped overshoots the raised guard and settles back over
                 // 0.45 s. A clamped Lerp would cut off the overshoot.
-                float a=EaseBack((u-SneakScale)/0.45f);
-                float b=Mathf.SmoothStep(0f,1f,(u-SneakScale)/ShieldUp);
+                float a=EaseBack((u-0.3f)/0.45f);
+                float b=Mathf.SmoothStep(0f,1f,(u-0.3f)/0.7f);
                 rx=Mathf.LerpUnclamped(0.42f,upX,a); ry=Mathf.LerpUnclamped(0f,upY,a); rz=Mathf.LerpUnclamped(0.32f,upZ,a);
                 lx=Mathf.Lerp(0.15f,shieldX,b); ly=Mathf.Lerp(0f,shieldY,b); lz=Mathf.Lerp(-0.22f,shieldZ,b);
             }
@@ -39,10 +39,10 @@ namespace HerobrineNotRemoved
             // incoming values.
             rArmX=rx;rArmY=ry;rArmZ=rz;lArmX=lx;lArmY=ly;lArmZ=lz;
             // The leg stance fades out as the guard is lowered.
-            float leg=Mathf.SmoothStep(0f,1f,u/HitCooldown)*(1f-lowered*ShieldUp);
+            float leg=Mathf.SmoothStep(0f,1f,u/0.8f)*(1f-lowered*0.7f);
             rLegX=Mathf.Lerp(rLegX,-0.22f,leg);
-            lLegX=Mathf.Lerp(lLegX,TStrike1,leg);
-            bodyX=bodyX+Last*leg;
+            lLegX=Mathf.Lerp(lLegX,0.26f,leg);
+            bodyX=bodyX+0.1f*leg;
         }
 
         internal void StormStartle(float delay)
@@ -56,11 +56,11 @@ namespace HerobrineNotRemoved
             get
             {
                 // A negative startleAt means no startle. The value rises linearly to 1 over 0.07 s
-                // and then decays with time constant BlowPush; for example, 0.035 s in gives 0.5.
+                // and then decays with time constant 0.45 s; for example, 0.035 s in gives 0.5.
                 if(startleAt<0f || Time.time<startleAt){return 0f;}
                 float a=Time.time-startleAt;
                 if(a<0.07f){return a/0.07f;}
-                return Mathf.Exp(-(a-0.07f)/BlowPush);
+                return Mathf.Exp(-(a-0.07f)/0.45f);
             }
         }
 
@@ -74,7 +74,7 @@ namespace HerobrineNotRemoved
             // If he sits on the eye point, the shove falls back to straight behind him.
             dir=dir.sqrMagnitude>0.0001f?dir.normalized:-transform.forward;
             // The shove is at most 0.625 units long, scaled by the startle.
-            return (dir+Vector3.up*SneakScale).normalized*(0.625f*k);
+            return (dir+Vector3.up*0.3f).normalized*(0.625f*k);
         }
 
         private void StartlePose(ref float rArmX,ref float rArmZ,ref float lArmX,ref float lArmZ,
@@ -84,7 +84,7 @@ namespace HerobrineNotRemoved
             if(k<=0.001f){return;}
             rArmZ+=0.6f*k; lArmZ-=0.6f*k;
             rArmX-=0.55f*k; lArmX-=0.45f*k;
-            rLegX-=SneakScale*k; lLegX+=0.15f*k; headX-=SneakScale*k; bodyX-=0.28f*k;
+            rLegX-=0.3f*k; lLegX+=0.15f*k; headX-=0.3f*k; bodyX-=0.28f*k;
         }
 
         // The storm's eye while it is present, turning and zapping.
@@ -110,7 +110,7 @@ namespace HerobrineNotRemoved
             // Dropping castTarget and teleportAt cancels any cast or pending teleport, and the
             // throw is scheduled ThrowAfter seconds on.
             castTarget=0f; teleportAt=-1f; throwAt=seizedAt+ThrowAfter;
-            HerobrineFX.PlayNear(HerobrineFX.Hurt,Centre,HitCooldown,6f,FbStrike1);
+            HerobrineFX.PlayNear(HerobrineFX.Hurt,Centre,0.8f,6f,1.15f);
             Plugin.Log.LogInfo("[herobrine] the turned storm's beam has him");
         }
 
@@ -170,7 +170,7 @@ namespace HerobrineNotRemoved
                 // 0.22 s.
                 seizedVel*=Mathf.Exp(-dt/0.22f);
                 transform.position+=seizedVel*dt
-                    +Vector3.up*(Mathf.Sin(now*HitCooldown)*0.12f*dt);
+                    +Vector3.up*(Mathf.Sin(now*0.8f)*0.12f*dt);
                 Vector3 eye=pl.cam!=null?pl.cam.transform.position:pl.transform.position+Vector3.up;
                 // For the first 0.4 s after release he still stares at the storm, then turns
                 // slowly toward the player's view.
@@ -193,13 +193,13 @@ namespace HerobrineNotRemoved
             // The exponential factor keeps the catch-up independent of frame rate. The body
             // follows faster while pulled.
             bodyYaw+=dyaw*(1f-Mathf.Exp(-dt*(seized==Seized.Pulled?5f:2.5f)));
-            // The body never trails the head by more than FarAway degrees. If it would, it is
+            // The body never trails the head by more than 45 degrees. If it would, it is
             // pinned to that edge.
-            if(Mathf.Abs(Mathf.DeltaAngle(bodyYaw,camYaw))>FarAway){bodyYaw=camYaw-Mathf.Sign(Mathf.DeltaAngle(bodyYaw,camYaw))*FarAway;}
+            if(Mathf.Abs(Mathf.DeltaAngle(bodyYaw,camYaw))>45f){bodyYaw=camYaw-Mathf.Sign(Mathf.DeltaAngle(bodyYaw,camYaw))*45f;}
             prevBodyYaw=bodyYaw;
             tickClock=0f;
             float seizeWant=seized==Seized.Pulled?1f:0f;
-            seizeW=Mathf.MoveTowards(seizeW,seizeWant,dt/(seized==Seized.Pulled?0.18f:ShieldUp));
+            seizeW=Mathf.MoveTowards(seizeW,seizeWant,dt/(seized==Seized.Pulled?0.18f:0.7f));
             Animate(dt);
         }
 
@@ -214,7 +214,7 @@ namespace HerobrineNotRemoved
         // The head: a damped spring from the facing to the look point.
         private void LookSpring(Vector3 look,float k,float dt)
         {
-            Vector3 dir=look-(transform.position+Vector3.up*(height*ThrowAfter));
+            Vector3 dir=look-(transform.position+Vector3.up*(height*0.9f));
             float wantYaw=Mathf.Atan2(dir.x,dir.z)*Mathf.Rad2Deg;
             float wantPitch=Mathf.Clamp(-Mathf.Atan2(dir.y,new Vector2(dir.x,dir.z).magnitude)*Mathf.Rad2Deg,-80f,80f);
             // 1.44·√k against the critical 2·√k gives a damping ratio of 0.72. For example, k 150
@@ -231,14 +231,14 @@ namespace HerobrineNotRemoved
         private float TiltWant()
         {
             float ws=WaryS;
-            // This returns TStrike1 only in the 2.35–3.1 span of the wary pose, and only when not
+            // This returns 0.26 only in the 2.35–3.1 span of the wary pose, and only when not
             // seized.
             if(seized==Seized.None && ws>=2.3500001f && ws<3.1f)
             {
-                return TStrike1;
+                return 0.26f;
             }
-            // After his line he tilts 0.14 for WaryBack seconds, unless the storm has noticed him.
-            if(saidAt>=0f && Time.time-saidAt<WaryBack && noticeAt<0f)
+            // After his line he tilts 0.14 for 2.2 seconds, unless the storm has noticed him.
+            if(saidAt>=0f && Time.time-saidAt<2.2f && noticeAt<0f)
             {
                 return 0.14f;
             }
@@ -271,7 +271,7 @@ namespace HerobrineNotRemoved
             float[] outs={rArmX,rArmY,rArmZ,lArmX,lArmY,lArmZ,rLegX,lLegX,bodyX,0f};
             // Around the throw the arm springs get stiffer and more damped, so the hands keep up
             // with the quick beats instead of trailing them.
-            bool cast=throwAt>=0f && Time.time>=throwAt-Tick && Time.time<throwAt+GroundSame;
+            bool cast=throwAt>=0f && Time.time>=throwAt-0.05f && Time.time<throwAt+0.6f;
             if(!lifeOn)
             {
                 lifeOn=true;
@@ -288,7 +288,7 @@ namespace HerobrineNotRemoved
                 }
                 else if(i<6)
                 {
-                    lagK=cast?1100f:190f; rb2=cast?HitCooldown:0.5f;
+                    lagK=cast?1100f:190f; rb2=cast?0.8f:0.5f;
                 }
                 else if(i<8)
                 {
@@ -315,7 +315,7 @@ namespace HerobrineNotRemoved
             lArmX=lifeX[3]; lArmY=lifeX[4]; lArmZ=lifeX[5];
             rLegX=lifeX[6]; lLegX=lifeX[7]; bodyX=lifeX[8];
             // The tilt spring has damping ratio 1.2/2 = 0.6, so it settles with a slight sway.
-            float f=FarAway, ku=1.2f*Mathf.Sqrt(f);
+            float f=45f, ku=1.2f*Mathf.Sqrt(f);
             lifeTiltV+=(f*(TiltWant()-lifeTilt)-ku*lifeTiltV)*dt; lifeTilt+=lifeTiltV*dt;
         }
 
@@ -370,7 +370,7 @@ namespace HerobrineNotRemoved
             if(ThrowDue(1,TStrike1,u)){Strike(false);}
             if(ThrowDue(2,TCatch,u)){Strike(true); heldBall=HerobrineFireball.Make(Hand);} // spawns small and grows as he holds it
             if(ThrowDue(3,TBack,u)){HoldFlint(false);}
-            if(ThrowDue(4,0.66f,u)){HerobrineFX.PlayNear(HerobrineFX.Swing,Centre,HitCooldown,6f,0.85f);}
+            if(ThrowDue(4,0.66f,u)){HerobrineFX.PlayNear(HerobrineFX.Swing,Centre,0.8f,6f,0.85f);}
             // The ball follows his hand and grows.
             if(heldBall!=null && u<TLoose)
             {
@@ -389,8 +389,8 @@ namespace HerobrineNotRemoved
             ball.Launch(eye-src,this,(int)blockMask);
             ball.Seek(()=>ws!=null?ws.EyePoint:eye,
                 at=>ws?.StunByFireball(),1.05f);
-            HerobrineFX.PlayNear(HerobrineFireballArt.GhastFireball,src,1f,MinionGapMax,1.05f);
-            CL_CameraControl.Shake?.Invoke(SkinWidth);
+            HerobrineFX.PlayNear(HerobrineFireballArt.GhastFireball,src,1f,12f,1.05f);
+            CL_CameraControl.Shake?.Invoke(0.04f);
             Plugin.Log.LogInfo("[herobrine] seized: a fireball into its face");
         }
 
@@ -402,19 +402,19 @@ namespace HerobrineNotRemoved
             // seizeW is smoothstepped, so the flail eases in and out.
             float blend=seizeW*seizeW*(3f-2f*seizeW);
             float flail=Mathf.Sin(now*5.1f)*0.12f
-                      +Mathf.Sin(now*8.3f)*Tick;
+                      +Mathf.Sin(now*8.3f)*0.05f;
             float flail2=Mathf.Sin(now*4.3f+1f)*0.12f
-                       +Mathf.Sin(now*7.7f+2f)*Tick;
-            float sRx=0.35f+flail, sRy=0f, sRz=FbStrike1+flail2;
-            float sLx=SneakScale-flail2, sLy=0f, sLz=-1.1f-flail;
-            float sBodyX=-0.12f+flail*SneakScale;
-            float legR=0.45f+Mathf.Sin(now*3.6f)*0.2f, legL=SneakScale-Mathf.Sin(now*3.6f+1.3f)*0.2f;
-            if(throwAt>=0f && now>=throwAt && now<throwAt+RageSpeed)
+                       +Mathf.Sin(now*7.7f+2f)*0.05f;
+            float sRx=0.35f+flail, sRy=0f, sRz=1.15f+flail2;
+            float sLx=0.3f-flail2, sLy=0f, sLz=-1.1f-flail;
+            float sBodyX=-0.12f+flail*0.3f;
+            float legR=0.45f+Mathf.Sin(now*3.6f)*0.2f, legL=0.3f-Mathf.Sin(now*3.6f+1.3f)*0.2f;
+            if(throwAt>=0f && now>=throwAt && now<throwAt+1.35f)
             {
                 float u=now-throwAt;
                 Sample(ThrowKeys,u,throwPose,2);
-                // k rises after 0.62 s and falls 0.2 s before FbStrike1, clamped to 0..1.
-                float k=Mathf.Clamp01(Mathf.Min((u-0.62f)/Last,(FbStrike1-u)/0.2f));
+                // k rises after 0.62 s and falls 0.2 s before 1.15 s, clamped to 0..1.
+                float k=Mathf.Clamp01(Mathf.Min((u-0.62f)/0.1f,(1.15f-u)/0.2f));
                 sRx=throwPose[0]; sRy=throwPose[1]; sRz=throwPose[2];
                 sLx=throwPose[3]+headX*k; sLy=throwPose[4]; sLz=throwPose[5];
                 sBodyX=throwPose[6];
@@ -429,7 +429,7 @@ namespace HerobrineNotRemoved
                 // This is the same rise and decay shape as Startled, with a 0.35 s time constant.
                 float blend2=k<0.07f?k/0.07f:Mathf.Exp(-(k-0.07f)/0.35f);
                 rArmZ+=0.45f*blend2; lArmZ-=0.6f*blend2; rArmX-=0.5f*blend2; lArmX-=0.4f*blend2;
-                rLegX-=0.35f*blend2; lLegX+=0.2f*blend2; bodyX-=SneakScale*blend2;
+                rLegX-=0.35f*blend2; lLegX+=0.2f*blend2; bodyX-=0.3f*blend2;
             }
         }
 
@@ -491,7 +491,7 @@ namespace HerobrineNotRemoved
             orbitDir=Random.value<0.5f?-1f:1f;
             Vector3 to=Orbit(orbitAng,0f);
             HerobrineFX.Play(HerobrineFX.EndermanPortal,from+Vector3.up,1f);
-            HerobrineFX.Portal(from,to,HitCooldown,Height);
+            HerobrineFX.Portal(from,to,0.8f,Height);
             // Both previous positions match the new one, so interpolation draws no streak across
             // the teleport.
             transform.position=lastTickPos=prevTickPos=to;
@@ -524,14 +524,14 @@ namespace HerobrineNotRemoved
         // waits out the storm before coming back to the fight.
         private IEnumerator StormCall(ENT_Player pl)
         {
-            float[] gaps={1.4f,2.4f,2.8f,Reach,4.6f};
+            float[] gaps={1.4f,2.4f,2.8f,3.2f,4.6f};
             for(int i=0;i<StormLines.Length;i++)
             {
                 yield return SceneClock.Wait(gaps[i]);
                 if(Gone(pl)){yield break;}
                 Say(StormLines[i]);
             }
-            yield return SceneClock.Wait(WaryDraw);
+            yield return SceneClock.Wait(3.7f);
             if(Gone(pl)){yield break;}
             Vector3 centre=EndDimension.TopCentre;
             castAt=centre;
@@ -613,7 +613,7 @@ namespace HerobrineNotRemoved
             stormCall=null;
             StormQuiet=BarHidden=false;
             HerobrineFX.Play(HerobrineFX.EndermanPortal,Centre,1f);
-            HerobrineFX.Portal(transform.position,transform.position,HitCooldown,Height);
+            HerobrineFX.Portal(transform.position,transform.position,0.8f,Height);
             Show(false);
             Return(pl,true);
             ShowHeld();
@@ -660,9 +660,9 @@ namespace HerobrineNotRemoved
             for(int i=0;i<count;i++)
             {
                 Vector3 from=hand+Random.insideUnitSphere*0.08f;
-                Color tint=Random.value<SneakScale?new Color(0.95f,0.75f,1f,1f):new Color(0.75f,SneakScale,1f,1f);
-                MCParticles.Swirl(FlintSteel.Smoke,from,centre+Vector3.up*Tick,orbitDir*Random.Range(1.6f,2.6f),
-                    Random.Range(0f,1.6f),Random.Range(FbStrike1,1.5f),Random.Range(Last,0.18f),tint);
+                Color tint=Random.value<0.3f?new Color(0.95f,0.75f,1f,1f):new Color(0.75f,0.3f,1f,1f);
+                MCParticles.Swirl(FlintSteel.Smoke,from,centre+Vector3.up*0.05f,orbitDir*Random.Range(1.6f,2.6f),
+                    Random.Range(0f,1.6f),Random.Range(1.15f,1.5f),Random.Range(0.1f,0.18f),tint);
             }
         }
     }

@@ -29,7 +29,7 @@ public partial class Herobrine : MonoBehaviour
             // A hit from exactly his own position has no horizontal direction; he is pushed
             // backward along his facing instead of normalizing a zero vector.
             away = away.sqrMagnitude > 0.0001f ? away.normalized : -transform.forward;
-            var burst = SneakScale;
+            var burst = 0.3f;
             // Half the current horizontal speed is kept and the burst added, so repeated knocks
             // stack but decay rather than adding up fully.
             if (knock) vel = new Vector3(vel.x * 0.5f + away.x * burst, vel.y,
@@ -71,7 +71,7 @@ public partial class Herobrine : MonoBehaviour
             teleportNear = true;
             // An already scheduled teleport is left at its time, so further bites of damage don't
             // keep pushing it later.
-            if (teleportAt < 0f) teleportAt = Time.time + Last;
+            if (teleportAt < 0f) teleportAt = Time.time + 0.1f;
         }
         return false;
     }
@@ -98,9 +98,9 @@ public partial class Herobrine : MonoBehaviour
             // Each channel is scaled and red gets a 30% lift; alpha stays as it was so the skin's
             // cutouts survive.
             for (int i = 0; i < px.Length; i++)
-                px[i] = new Color32((byte)(px[i].r * ShieldUp + 255f * 0.30f),
-                                    (byte)(px[i].g * ShieldUp),
-                                    (byte)(px[i].b * ShieldUp), px[i].a);
+                px[i] = new Color32((byte)(px[i].r * 0.7f + 255f * 0.30f),
+                                    (byte)(px[i].g * 0.7f),
+                                    (byte)(px[i].b * 0.7f), px[i].a);
             tex.SetPixels32(px);
             tex.Apply(false);
             hurtMat = new Material(SkinMat()) { name = "Herobrine_Hurt", mainTexture = tex };
@@ -256,7 +256,7 @@ public partial class Herobrine : MonoBehaviour
             if (sp.blink)
             {
                 // A blink: a short, flattened hop from where he stands.
-                dir.y *= SneakScale;
+                dir.y *= 0.3f;
                 // Here crouched holds the feet position and is tested at his current height.
                 crouched = from + dir.normalized * UnityEngine.Random.Range(4f, 8f);
                 if (!Fits(crouched, height)) continue;
@@ -276,9 +276,9 @@ public partial class Herobrine : MonoBehaviour
             var delta = around - centre;
             var dist = delta.magnitude;
             var toFeet = centre - Vector3.up * 1.125f;
-            // The open line counts with up to one Tick of shortfall, so a sweep stopping just
+            // The open line counts with up to 0.05 of shortfall, so a sweep stopping just
             // short of the player still passes.
-            if (dist < 0.01f || Sweep(toFeet, Height, delta / dist, dist, out _) >= dist - Tick)
+            if (dist < 0.01f || Sweep(toFeet, Height, delta / dist, dist, out _) >= dist - 0.05f)
             {
                 ScoreSpot(sp, centre, crouched, 2, around, eye, fwd);
                 continue;
@@ -318,9 +318,9 @@ public partial class Herobrine : MonoBehaviour
         }
         else
         {
-            // Sight and view add at most 2, so ranking by way holds as long as MinionMax exceeds
-            // 2.
-            score = way * MinionMax;
+            // Sight and view add at most 2, so ranking by way holds as long as its weight, 10,
+            // exceeds 2.
+            score = way * 10;
             if (!Physics.Linecast(eye, centre, blockMask, QueryTriggerInteraction.Ignore))
                 score += 1f;
             if (Vector3.Dot(fwd, (centre - eye).normalized) < 0.2f) score += 1f;
@@ -331,7 +331,7 @@ public partial class Herobrine : MonoBehaviour
 
     void FinishReturn(Vector3 best, float bestScore, bool rested)
     {
-        if (bestScore < DashGapMin)
+        if (bestScore < 15f)
             Plugin.Log.LogInfo("[herobrine] no open way from anywhere he could land; landing anyway");
         var from = transform.position;
         // The departure sound plays only if he was visible; after a banishment the renderers are
@@ -342,7 +342,7 @@ public partial class Herobrine : MonoBehaviour
         transform.position = lastTickPos = prevTickPos = best;
         // A rested return, after banishment or from lava, shows the portal only at the landing
         // spot instead of from where he was.
-        HerobrineFX.Portal(rested ? best : from, best, HitCooldown, Height);
+        HerobrineFX.Portal(rested ? best : from, best, 0.8f, Height);
         walking = grounded = wantLand = false;
         takeoffAt = -1f;
         search = null;
@@ -454,7 +454,7 @@ public partial class Herobrine : MonoBehaviour
                 if (Physics.ComputePenetration(col, transform.position, transform.rotation,
                     other, other.transform.position, other.transform.rotation,
                     out var dir, out float depth))
-                    transform.position += dir * Mathf.Min(depth, Faint);   // a small push out per frame
+                    transform.position += dir * Mathf.Min(depth, 0.25f);   // a small push out per frame
             }
             catch { }
         }
@@ -487,8 +487,8 @@ public partial class Herobrine : MonoBehaviour
         // the player changes.
         if (pl == null || pl != owner || (!fromCommand && !MinerInv.Active))
         { Destroy(gameObject); return; }
-        // With the step capped at Last, a long frame runs slower instead of moving him further.
-        float dt = Mathf.Min(Time.deltaTime, Last);   // a hitch shouldn't fling him through terrain
+        // With the step capped at 0.1 s, a long frame runs slower instead of moving him further.
+        float dt = Mathf.Min(Time.deltaTime, 0.1f);   // a hitch shouldn't fling him through terrain
         if (dt <= 0f) return;
         if (scripted) { Stand(pl, dt); return; }
         if (orbiting)
@@ -505,7 +505,7 @@ public partial class Herobrine : MonoBehaviour
         }
 
         // In the rage arena's lava: back near the player in a moment.
-        if (rage && EndDimension.ArenaUp && transform.position.y < EndDimension.LavaY + Tick)
+        if (rage && EndDimension.ArenaUp && transform.position.y < EndDimension.LavaY + 0.05f)
         {
             Plugin.Log.LogInfo("[herobrine] rage: in the lava - back near the climber");
             HerobrineFX.Portal(transform.position, transform.position, 0.4f, Height);
@@ -609,12 +609,12 @@ public partial class Herobrine : MonoBehaviour
                     if (Time.time >= strafeFlipAt)
                     {
                         strafeSign = -strafeSign;
-                        strafeFlipAt = Time.time + UnityEngine.Random.Range(HitCooldown, WaryBack);
+                        strafeFlipAt = Time.time + UnityEngine.Random.Range(0.8f, 2.2f);
                     }
                     var flat = goal - from; flat.y = 0f;
                     var side = Vector3.Cross(Vector3.up, flat.normalized) * strafeSign;
                     // Inside 7 he also backs off while strafing so the bow keeps its range.
-                    var back = dist < 7f ? -flat.normalized * HitCooldown : Vector3.zero;
+                    var back = dist < 7f ? -flat.normalized * 0.8f : Vector3.zero;
                     wantMove = Steer(from + side + back, from, walking);
                 }
                 else
@@ -663,7 +663,7 @@ public partial class Herobrine : MonoBehaviour
         // Walking, close in with nothing in hand: a crit jump half the time, tried at most
         // once a second, timed for the next swing.
         if (walking && grounded && holding == HeldItem.None && !eating && !critJump && sees && dist < 3.8f && dist > 1.2f
-            && Time.time >= nextCritTry && Time.time >= nextSwing - SneakScale)
+            && Time.time >= nextCritTry && Time.time >= nextSwing - 0.3f)
         { nextCritTry = Time.time + 1f; if (UnityEngine.Random.value < 0.5f && Fits(transform.position + Vector3.up * 1.5f, height)) { critJump = true; critJumpAt = Time.time; } }
 
         // Right at the player: drop the part of the move that pushes into him.
@@ -693,7 +693,7 @@ public partial class Herobrine : MonoBehaviour
 
                 // At a ledge, unless the player is on lower ground: in rage he stops,
                 // otherwise he takes off.
-                var ahead = transform.position + dir * ThrowAfter;
+                var ahead = transform.position + dir * 0.9f;
                 // The ledge is ignored when the player's floor is more than a block below, so he
                 // follows down.
                 if (!FloorRay(ahead + Vector3.up * 0.75f, Vector3.down, 1.95f, out _)
@@ -707,7 +707,7 @@ public partial class Herobrine : MonoBehaviour
                 // A step up: blocked low ahead but open one and a half higher with room to stand
                 // there.
                 if (ahead0 < 0.6f
-                    && Sweep(transform.position + Vector3.up * 1.5f, height, dir, HitCooldown, out _) >= HitCooldown
+                    && Sweep(transform.position + Vector3.up * 1.5f, height, dir, 0.8f, out _) >= 0.8f
                     && Fits(transform.position + Vector3.up * 1.5f, height))
                     wantJump = true;
                 if (criting)
@@ -734,11 +734,11 @@ public partial class Herobrine : MonoBehaviour
                 vert = 0;
                 if (Time.time >= nextHoverTap)      // one small altitude correction, then still again
                 {
-                    nextHoverTap = Time.time + UnityEngine.Random.Range(HitCooldown, 2.4f);
+                    nextHoverTap = Time.time + UnityEngine.Random.Range(0.8f, 2.4f);
                     var dy = transform.position.y - stareAltitude;
                     // Within the band it taps a random way, so the hover never sits fixed.
-                    hoverTap = dy > Faint ? -1 : (dy < -0.25f ? 1 : (UnityEngine.Random.value < 0.5f ? 1 : -1));
-                    hoverTapUntil = Time.time + UnityEngine.Random.Range(Tick, 0.15f);
+                    hoverTap = dy > 0.25f ? -1 : (dy < -0.25f ? 1 : (UnityEngine.Random.value < 0.5f ? 1 : -1));
+                    hoverTapUntil = Time.time + UnityEngine.Random.Range(0.05f, 0.15f);
                 }
                 if (Time.time < hoverTapUntil) vert = hoverTap;
                 if (crouchTapped) vert = -1;              // a crouch tap: drop
@@ -754,11 +754,11 @@ public partial class Herobrine : MonoBehaviour
     // Perlin jitter, so nothing snaps.
     void MouseLook(float dt)
     {
-        var from = transform.position + Vector3.up * (height * ThrowAfter);
+        var from = transform.position + Vector3.up * (height * 0.9f);
         var delta = lookAt - from;
         if (delta.sqrMagnitude < 0.0001f) return;
-        float want = Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg + (Mathf.PerlinNoise(seed + Time.time * ShieldUp, 3.1f) - 0.5f) * 2f;
-        float wantP = -Mathf.Atan2(delta.y, new Vector2(delta.x, delta.z).magnitude) * Mathf.Rad2Deg + (Mathf.PerlinNoise(7.7f, seed + Time.time * ShieldUp) - 0.5f) * 2f;
+        float want = Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg + (Mathf.PerlinNoise(seed + Time.time * 0.7f, 3.1f) - 0.5f) * 2f;
+        float wantP = -Mathf.Atan2(delta.y, new Vector2(delta.x, delta.z).magnitude) * Mathf.Rad2Deg + (Mathf.PerlinNoise(7.7f, seed + Time.time * 0.7f) - 0.5f) * 2f;
         wantP = Mathf.Clamp(wantP, -90f, 90f);
         // Integrated in 20ms substeps (a hitch doesn't yaw faster) with mouse inertia:
         // acceleration toward the turn rate, damped.
@@ -768,8 +768,8 @@ public partial class Herobrine : MonoBehaviour
             float h = Mathf.Min(left, sub);
             // A spring toward the target angle with damping; DeltaAngle turns the short way
             // around.
-            camYawVel += (230f * Mathf.DeltaAngle(camYaw, want) - DashGapMax * camYawVel) * h;
-            camPitchVel += (230f * (wantP - camPitch) - DashGapMax * camPitchVel) * h;
+            camYawVel += (230f * Mathf.DeltaAngle(camYaw, want) - 25f * camYawVel) * h;
+            camPitchVel += (230f * (wantP - camPitch) - 25f * camPitchVel) * h;
             camYawVel = Mathf.Clamp(camYawVel, -600f, 600f);
             camPitchVel = Mathf.Clamp(camPitchVel, -600f, 600f);
             // Yaw is wrapped into -180..180; pitch is clamped instead.

@@ -19,7 +19,7 @@ public partial class Herobrine : MonoBehaviour
             // case out.
             bool held = keyF != 0 || keyS != 0;
             float h = Mathf.Atan2(keyS, keyF) * Mathf.Rad2Deg;
-            if (held && Mathf.Abs(Mathf.DeltaAngle(off, h)) < EatTicks)
+            if (held && Mathf.Abs(Mathf.DeltaAngle(off, h)) < 32f)
             {
                 f = keyF;
                 s = keyS;
@@ -34,17 +34,17 @@ public partial class Herobrine : MonoBehaviour
             }
         }
         // A wanted change before keysAt is dropped and tried again on the next call, so each key
-        // set is held for a random Tick to 0.12 s.
+        // set is held for a random 0.05 to 0.12 s.
         if ((f != keyF || s != keyS) && Time.time >= keysAt)
         {
             keyF = f;
             keyS = s;
-            keysAt = Time.time + UnityEngine.Random.Range(Tick, 0.12f);
+            keysAt = Time.time + UnityEngine.Random.Range(0.05f, 0.12f);
         }
         if (wantVert != keyV && Time.time >= vertAt)
         {
             keyV = wantVert;
-            vertAt = Time.time + UnityEngine.Random.Range(0.04f, Last);
+            vertAt = Time.time + UnityEngine.Random.Range(0.04f, 0.1f);
         }
         keySprint = wantSprint && keyF == 1 && !crouching && drawStart < 0f && !eating && Time.time >= sprintBlockedUntil;
         keyJump = wantJump;
@@ -112,7 +112,7 @@ public partial class Herobrine : MonoBehaviour
     /// <summary>One flying tick: the keys push him, up and down too, then he moves and slows.</summary>
     private void FlyTick()
     {
-        float accel = TopSpeed() * Tick * (1f - 0.91f) / InputScale;
+        float accel = TopSpeed() * Tick * (1f - AirFriction) / InputScale;
         Vector3 drive = InputDir() * InputScale * accel;
         float vert = Mathf.Max(CurrentSpeed(), speed) * VerticalRatio * Tick;
         // With the 0.6 damping below, a held up or down key settles at vert per tick: v = 0.6v +
@@ -146,7 +146,7 @@ public partial class Herobrine : MonoBehaviour
         else if (keyJump && air && noJumpDelay == 0)
         {
             jump = true;
-            noJumpDelay = MinionMax;       // a held jump waits before it hops again.
+            noJumpDelay = 10;       // a held jump waits before it hops again.
         }
         // Letting go of jump clears the wait, so a fresh press hops straight away.
         if (!keyJump) noJumpDelay = 0;
@@ -170,7 +170,7 @@ public partial class Herobrine : MonoBehaviour
         float fric = air ? GroundFriction : AirFriction;
         vel.x *= fric;
         vel.z *= fric;
-        vel.y = (vel.y - GravityTick) * InputScale;
+        vel.y = (vel.y - GravityTick) * 0.98f;
         if (grounded)
         {
             Vector3 moved = transform.position - from;
@@ -181,7 +181,7 @@ public partial class Herobrine : MonoBehaviour
                 // Counting from stepDist rather than nextStep means one long tick cannot queue
                 // several steps.
                 nextStep = stepDist + 1f;
-                HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, crouching ? BlowPush : 0.75f, 4f, 1f);
+                HerobrineFX.PlayNear(HerobrineFX.Step, transform.position, crouching ? 0.45f : 0.75f, 4f, 1f);
             }
         }
     }
@@ -201,7 +201,7 @@ public partial class Herobrine : MonoBehaviour
             want = Mathf.Abs(Mathf.DeltaAngle(camYaw, way)) > 95f ? way + 180f : way;   // backing away keeps facing the climber.
         }
         if (attackTime >= 0f) want = camYaw;
-        bodyYaw += Mathf.DeltaAngle(bodyYaw, want) * SneakScale;
+        bodyYaw += Mathf.DeltaAngle(bodyYaw, want) * 0.3f;
         float gap = Mathf.DeltaAngle(bodyYaw, camYaw);
         // For example, a gap of 70° turns the body 20°, leaving it exactly 50° from the look.
         if (Mathf.Abs(gap) > 50f) bodyYaw += gap - Mathf.Sign(gap) * 50f;
@@ -234,12 +234,12 @@ public partial class Herobrine : MonoBehaviour
                 {
                     Hold(HeldItem.Bow);
                     burst = 3;
-                    nextShotAt = Time.time + Faint;     // a beat to bring it up.
+                    nextShotAt = Time.time + 0.25f;     // a beat to bring it up.
                     Plugin.Log.LogInfo("[herobrine] rage: the bow, three shots");
                 }
                 if (rage)
                 {
-                    if (holding == HeldItem.Pickaxe && sees && dist < 7f && dist > WaryBack && Time.time >= nextCircle)
+                    if (holding == HeldItem.Pickaxe && sees && dist < 7f && dist > 2.2f && Time.time >= nextCircle)
                     {
                         SetMode(Mode.Circle, UnityEngine.Random.Range(0.6f, 1.2f));
                         circleSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
@@ -263,7 +263,7 @@ public partial class Herobrine : MonoBehaviour
                     // not every time he closes in, or it becomes a tell.
                     SetMode(Mode.Circle, UnityEngine.Random.Range(1.2f, 2.4f));
                     circleSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-                    circleRadius = Mathf.Clamp(new Vector2(goal.x - from.x, goal.z - from.z).magnitude, Reach, 4.5f);
+                    circleRadius = Mathf.Clamp(new Vector2(goal.x - from.x, goal.z - from.z).magnitude, 3.2f, 4.5f);
                     nextCircle = Time.time + UnityEngine.Random.Range(7f, 14f);
                 }
                 break;
@@ -285,7 +285,7 @@ public partial class Herobrine : MonoBehaviour
                 // He reverses direction with about a 60% chance per second.
                 if (UnityEngine.Random.value < Time.deltaTime * 0.6f) circleSign = -circleSign;
                 if (Time.time >= modeUntil || !sees)
-                    SetMode(sees ? Mode.Lunge : Mode.Chase, sees ? HitCooldown : 0f);
+                    SetMode(sees ? Mode.Lunge : Mode.Chase, sees ? 0.8f : 0f);
                 break;
             case Mode.Lunge:
                 if (Time.time >= modeUntil) SetMode(Mode.Chase, 0f);
@@ -303,7 +303,7 @@ public partial class Herobrine : MonoBehaviour
         if (holding == HeldItem.Pickaxe && !eating && sees && Time.time >= nextSwing)
         {
             // A crit swing comes only while he falls within 3.5. The pending crit is dropped when
-            // he is flying, has been grounded for more than SneakScale seconds since the jump, or
+            // he is flying, has been grounded for more than 0.3 seconds since the jump, or
             // 1.5 s have passed.
             if (critJump)
             {
@@ -311,18 +311,18 @@ public partial class Herobrine : MonoBehaviour
                 {
                     critJump = false;
                     Swing();
-                    nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? Tick : 0.15f);
+                    nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? 0.05f : 0.15f);
                     // The swing starts within 3.5, but damage lands only inside Reach, so some
                     // swings miss.
                     if (dist < Reach) Strike(pl, goal, true);
                 }
-                else if (!walking || (walking && grounded && Time.time - critJumpAt > SneakScale) || Time.time - critJumpAt > 1.5f)
+                else if (!walking || (walking && grounded && Time.time - critJumpAt > 0.3f) || Time.time - critJumpAt > 1.5f)
                     critJump = false;        // it landed, or flying, so the next swing is a plain one.
             }
             else if (dist < 3.5f)
             {
                 Swing();
-                nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? Tick : 0.15f);
+                nextSwing = Time.time + AttackCooldown + UnityEngine.Random.Range(0f, rage ? 0.05f : 0.15f);
                 if (dist < Reach) Strike(pl, goal, false);
             }
         }
@@ -368,7 +368,7 @@ public partial class Herobrine : MonoBehaviour
         {
             bool want = rage
                 ? vulnerable && rageApples > 0 && rageLife < RageLife * 0.6f && !FireballBusy
-                : hasApple && banishes >= MinionMax;
+                : hasApple && banishes >= 10;
             // Without the apple model he never starts eating.
             if (want && appleGo != null)
             {
@@ -392,8 +392,8 @@ public partial class Herobrine : MonoBehaviour
         for (int k = eatEffectsDone + 1; k <= due && k < EatTicks; k++)
         {
             int left = 32 - k;                          // the vanilla eating job's countdown
-            // For example, k = 4 gives left = 28, which plays only when 28 is at most DashGapMax.
-            if (left <= DashGapMax && left % 4 == 0) { Crumbs(); HerobrineFX.PlayNear(HerobrineFX.Eat, Centre, 0.5f + 0.5f * UnityEngine.Random.Range(0, 2), 4f, (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f + 1f); }
+            // For example, k = 4 gives left = 28, which plays only when 28 is at most 25.
+            if (left <= 25f && left % 4 == 0) { Crumbs(); HerobrineFX.PlayNear(HerobrineFX.Eat, Centre, 0.5f + 0.5f * UnityEngine.Random.Range(0, 2), 4f, (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f + 1f); }
         }
         eatEffectsDone = Mathf.Max(eatEffectsDone, due);
         if (eatTicks < EatTicks) return;
@@ -403,7 +403,7 @@ public partial class Herobrine : MonoBehaviour
         else { hasApple = false; banishes = Mathf.Max(0, banishes - 5); }
         resistUntil = Time.time + 30f;
         ShowHeld();
-        HerobrineFX.PlayNear(HerobrineFX.Burp, Centre, 0.5f, 4f, UnityEngine.Random.value * Last + ThrowAfter);
+        HerobrineFX.PlayNear(HerobrineFX.Burp, Centre, 0.5f, 4f, UnityEngine.Random.value * 0.1f + 0.9f);
         Plugin.Log.LogInfo($"[herobrine] ate the golden apple: worn out {banishes}/{BanishesToEnd}, resistance for 30 s");
     }
 
@@ -411,11 +411,11 @@ public partial class Herobrine : MonoBehaviour
     private void Crumbs()
     {
         var look = Quaternion.Euler(camPitch, camYaw, 0f);
-        var mouth = transform.position + Vector3.up * (height * ThrowAfter);
+        var mouth = transform.position + Vector3.up * (height * 0.9f);
         for (int i = 0; i < 5; i++)
         {
-            Vector3 flake = look * new Vector3((UnityEngine.Random.value - 0.5f) * Last, UnityEngine.Random.value * Last + Last, 0f) * 1.25f;
-            HerobrineFX.Crumb(mouth + look * new Vector3((UnityEngine.Random.value - 0.5f) * SneakScale, -UnityEngine.Random.value * 0.6f - SneakScale, 0.6f) * 1.25f, flake);
+            Vector3 flake = look * new Vector3((UnityEngine.Random.value - 0.5f) * 0.1f, UnityEngine.Random.value * 0.1f + 0.1f, 0f) * 1.25f;
+            HerobrineFX.Crumb(mouth + look * new Vector3((UnityEngine.Random.value - 0.5f) * 0.3f, -UnityEngine.Random.value * 0.6f - 0.3f, 0.6f) * 1.25f, flake);
         }
     }
 
@@ -460,7 +460,7 @@ public partial class Herobrine : MonoBehaviour
         vel = velocity = Vector3.zero;
         // An old path no longer starts from where he now stands.
         path.Clear();
-        HerobrineFX.Portal(from, best, HitCooldown, Height);
+        HerobrineFX.Portal(from, best, 0.8f, Height);
         HerobrineFX.Play(HerobrineFX.EndermanPortal, Centre, 1f);
         if (col != null) col.enabled = true;
     }
@@ -502,7 +502,7 @@ public partial class Herobrine : MonoBehaviour
         {
             float pull = (Time.time - drawStart) / Tick * Tick;
             // the draw shows in three stages by how long it has been held.
-            stage = pull < 0.65f ? 1 : pull < ThrowAfter ? 2 : 3;
+            stage = pull < 0.65f ? 1 : pull < 0.9f ? 2 : 3;
         }
         if (stage == bowStage) return;
         bowStage = stage;
@@ -528,7 +528,7 @@ public partial class Herobrine : MonoBehaviour
             return;
         }
         // Aim from the hand, ahead of the climber and above for the arrow's drop.
-        Vector3 from = transform.position + Vector3.up * (height * ThrowAfter);
+        Vector3 from = transform.position + Vector3.up * (height * 0.9f);
         float flight = Vector3.Distance(from, goal) / 75f;
         Vector3 vv = pl.cCon != null ? pl.cCon.velocity : Vector3.zero;
         // Leads by the climber's velocity over the flight time and raises the aim by half of
@@ -536,12 +536,12 @@ public partial class Herobrine : MonoBehaviour
         bowAim = goal + vv * flight * leadGuess + Vector3.up * (0.5f * 24.999998f * flight * flight * dropGuess);
         if (drawStart < 0f)
         {
-            if (Time.time >= nextShotAt && seenFor >= (rage ? Last : 0.6f) && dist < 35f)
+            if (Time.time >= nextShotAt && seenFor >= (rage ? 0.1f : 0.6f) && dist < 35f)
             {
                 drawStart = Time.time;
                 // fixed for the whole draw, so it is also the whole of how bad a miss can be.
                 leadGuess = UnityEngine.Random.Range(0.6f, 1.2f);
-                dropGuess = UnityEngine.Random.Range(HitCooldown, 1.25f);
+                dropGuess = UnityEngine.Random.Range(0.8f, 1.25f);
             }
             return;
         }
@@ -598,7 +598,7 @@ public partial class Herobrine : MonoBehaviour
             }
         }
         // A draw this weak still uses up the shot and its 5 s wait, but no arrow leaves.
-        if (power < Last) return;
+        if (power < 0.1f) return;
         float yaw = camYaw * Mathf.Deg2Rad;
         float pitch = camPitch * Mathf.Deg2Rad;
         Vector3 shot = (new Vector3(Mathf.Sin(yaw) * Mathf.Cos(pitch), -Mathf.Sin(pitch), Mathf.Cos(yaw) * Mathf.Cos(pitch))
@@ -606,7 +606,7 @@ public partial class Herobrine : MonoBehaviour
         // His own motion is added to the shot; the vertical part is left out while he stands on
         // the ground.
         shot += new Vector3(vel.x, walking && grounded ? 0f : vel.y, vel.z);
-        Vector3 at = transform.position + Vector3.up * (height * ThrowAfter - 0.125f);
+        Vector3 at = transform.position + Vector3.up * (height * 0.9f - 0.125f);
         HerobrineArrow.Shoot(this, at, shot, power >= 1f, blockMask, "herobrine_arrow");
         HerobrineFX.PlayNear(HerobrineFX.BowShoot, at, 1f, 6f, 1f / (UnityEngine.Random.value * 0.4f + 1.2f) + power * 0.5f);
         Plugin.Log.LogInfo($"[herobrine] arrow loosed (power {power:0.##})");
@@ -637,7 +637,7 @@ public partial class Herobrine : MonoBehaviour
                 position = Centre,
                 direction = dir,
                 sourceObject = gameObject,
-                intensity = crit ? ThrowAfter : 0.6f
+                intensity = crit ? 0.9f : 0.6f
             });
             MCShield.StrongBlow = false;
             // A block recorded in this same frame counts as blocking this blow, so no knockback
@@ -658,7 +658,7 @@ public partial class Herobrine : MonoBehaviour
         if (crit)
         {
             HerobrineFX.PlayNear(HerobrineFX.Crit, goal, 1f, 4f, 1f);
-            HerobrineFX.Crits(goal, pl.cCon != null ? pl.cCon.radius * 2f : HitCooldown, pl.cCon != null ? pl.cCon.height : 1.8f);
+            HerobrineFX.Crits(goal, pl.cCon != null ? pl.cCon.radius * 2f : 0.8f, pl.cCon != null ? pl.cCon.height : 1.8f);
         }
         else if (sprintHit)
         {
@@ -667,7 +667,7 @@ public partial class Herobrine : MonoBehaviour
             // next sprint hit needs a fresh sprint.
             vel.x *= 0.6f;
             vel.z *= 0.6f;
-            sprintBlockedUntil = Time.time + UnityEngine.Random.Range(Faint, 0.45f);
+            sprintBlockedUntil = Time.time + UnityEngine.Random.Range(0.25f, 0.45f);
         }
         else
         {
@@ -725,10 +725,10 @@ public partial class Herobrine : MonoBehaviour
         }
         noPathFor = 0f;
         while (path.Count > 1 && (path[0] - from).sqrMagnitude < 0.5f) path.RemoveAt(0);
-        // He checks at most 8 points ahead, farthest first, and only once every Last seconds.
+        // He checks at most 8 points ahead, farthest first, and only once every 0.1 seconds.
         if (Time.time >= nextSkip)
         {
-            nextSkip = Time.time + Last;
+            nextSkip = Time.time + 0.1f;
             // skip ahead to the furthest of the next points he can already reach in a straight line.
             for (int i = Mathf.Min(path.Count - 1, 8); i > 0; i--)
             {

@@ -23,7 +23,7 @@ namespace HerobrineNotRemoved
                     // loop writes 32 UVs and the mesh must have that many vertices in the same
                     // order. V grows with beam length in blocks, so longer beams tile more bands,
                     // and time scrolls them along the axis.
-                    float v = (RingV[j] * lenBlocks * 7f + t * SlamHarm) / Mathf.PI / 2f;
+                    float v = (RingV[j] * lenBlocks * 7f + t * 8f) / Mathf.PI / 2f;
                     scrollUv.Add(new Vector2(0, v));
                     scrollUv.Add(new Vector2(1, v));
                 }
@@ -84,7 +84,7 @@ namespace HerobrineNotRemoved
             beamLoop.loop = true;
             beamLoop.spatialBlend = 1f;
             beamLoop.minDistance = 6f;
-            beamLoop.maxDistance = HoldMax;
+            beamLoop.maxDistance = 48f;
             beamLoop.pitch = 1;
             beamLoop.volume = 0.5f;
             beamLoop.playOnAwake = false;
@@ -235,7 +235,7 @@ namespace HerobrineNotRemoved
                 // Motes beyond the current reach are hidden, so none show past an extending tip.
                 m.tf.gameObject.SetActive(cx < A.beamReach);
                 m.tf.localScale = Vector3.one * (0.05f * K * (0.6f + 0.8f * Mathf.Min(1f, cx * 3f)));
-                m.tf.rotation = Quaternion.Euler(m.ph * Mathf.Rad2Deg, m.ph * BiteReach * Mathf.Rad2Deg, 0);
+                m.tf.rotation = Quaternion.Euler(m.ph * Mathf.Rad2Deg, m.ph * 1.6f * Mathf.Rad2Deg, 0);
             }
         }
 
@@ -501,7 +501,7 @@ namespace HerobrineNotRemoved
             s.volume = vol * 0.5f;
             s.spatialBlend = 1;
             s.minDistance = 8;
-            s.maxDistance = HoldMax;
+            s.maxDistance = 48f;
             s.rolloffMode = AudioRolloffMode.Logarithmic;
             s.pitch = pitch;
             if (Placed.Contains(slot)) s.priority = 40;

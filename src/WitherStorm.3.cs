@@ -157,7 +157,7 @@ namespace HerobrineNotRemoved
                 // Checked again after the wait, because another call may have raised a storm in
                 // the meantime.
                 if (Current != null) yield break;
-                PlayLoose("unableToAffect", Pivot * U, 1f, NipReach);
+                PlayLoose("unableToAffect", Pivot * U, 1f, 0.9f);
                 Puff(FlintSteel.Smoke, Pivot * U, Ash);
                 Puff(FlintSteel.Flame, Pivot * U, Color.white);
 #pragma warning disable CS0618
@@ -237,7 +237,7 @@ namespace HerobrineNotRemoved
             {
                 case "emergeRise": Play("spawn", EyeWorld(), 1.0f, 0.92f);                                       CL_CameraControl.Shake.Invoke(0.03f); return true;
                 case "emergeGrowl": Play("idle", MouthMain(-16f), 0.9f, 0.95f); return true;
-                case "emergeNotice": Play("growl", MouthMain(-16f), 1.0f, NipReach); return true;
+                case "emergeNotice": Play("growl", MouthMain(-16f), 1.0f, 0.9f); return true;
                 case "emergeRoar": Play("roar", MouthMain(-16f), 1.0f, 0.95f); Play("scream", EyeWorld(), 0.6f, 0.85f); CL_CameraControl.Shake.Invoke(0.06f); return true;
             }
             return false;
@@ -365,9 +365,9 @@ namespace HerobrineNotRemoved
                 {
                     smoked++;
                     Vector3 pos = t.b.filter.transform.TransformPoint(t.c);
-                    bool ashful = Random.value < ZapHit;
+                    bool ashful = Random.value < 0.3f;
                     MCParticles.Sprite(FlintSteel.Smoke, pos,
-                        (Vector3.up * 0.5f + Random.insideUnitSphere * ZapHit) * 0.05f,
+                        (Vector3.up * 0.5f + Random.insideUnitSphere * 0.3f) * 0.05f,
                         -0.07f, 0.92f, Random.Range(14, 30),
                         Random.Range(0.12f, ashful ? 0.2f : 0.34f),
                         ashful ? Ember : Ash);

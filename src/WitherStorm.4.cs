@@ -252,9 +252,9 @@ namespace HerobrineNotRemoved
         private void BuildSways()
         {
             sways = new[] {
-                S("leg_right", 4.6f, 0.32f, 24, 0.45f), S("leg_left", BeamBite, 0.28f, 24, 0.5f), S("arm_left", 5.4f, 0.34f, 20, 0.4f),
-                S("head_main", 6.2f, 0.42f, SlamHarm, 0.25f), S("main_all_head", 9f, 0.38f, 9, 0.15f),
-                S("side_neck", 5.4f, 0.4f, SlamHarm, 0.25f), S("side_all_head", 8.2f, 0.36f, 9, 0.15f),
+                S("leg_right", 4.6f, 0.32f, 24, 0.45f), S("leg_left", 4.2f, 0.28f, 24, 0.5f), S("arm_left", 5.4f, 0.34f, 20, 0.4f),
+                S("head_main", 6.2f, 0.42f, 8f, 0.25f), S("main_all_head", 9f, 0.38f, 9, 0.15f),
+                S("side_neck", 5.4f, 0.4f, 8f, 0.25f), S("side_all_head", 8.2f, 0.36f, 9, 0.15f),
             };
             foreach (var s in sways) s.b = B(s.name);
         }
@@ -286,9 +286,9 @@ namespace HerobrineNotRemoved
                 // Lurch is taken at the attached box, not the bone pivot.
                 var rel = b.t.TransformVector(b.boxCentre);
                 // Lurch torque is the cross of the box direction with the reversed acceleration,
-                // divided by the arm length. The length has a floor of ZapHit so short arms don't
+                // divided by the arm length. The length has a floor of 0.3 so short arms don't
                 // blow up.
-                var bulk = rel.sqrMagnitude > 1e-6f ? Vector3.Cross(rel.normalized, -s.aP) / Mathf.Max(ZapHit, rel.magnitude) * s.lurch : Vector3.zero;
+                var bulk = rel.sqrMagnitude > 1e-6f ? Vector3.Cross(rel.normalized, -s.aP) / Mathf.Max(0.3f, rel.magnitude) * s.lurch : Vector3.zero;
 
                 // Semi-implicit spring: stiffness k is freq squared and damping c is 2 * damp *
                 // freq, so damp 1 is critical. With freq 4.6 and damp 0.32, k = 21.16 and c =
@@ -429,10 +429,10 @@ namespace HerobrineNotRemoved
                     // k runs 0..1 from root to tip; a single segment uses divisor 1.
                     float k = (float)i / Mathf.Max(1, n - 1);
                     float amp = ch.amp * Mathf.Deg2Rad;
-                    float inAng  = amp * (2.5f + HoverDist * k) * Mathf.Sin(t * ch.f * Mathf.PI - i * 0.55f + ch.ph);
+                    float inAng  = amp * (2.5f + 5.5f * k) * Mathf.Sin(t * ch.f * Mathf.PI - i * 0.55f + ch.ph);
                     // Only the first two segments wander strongly; the rest tilt a little.
                     float outAng = amp * (i < 2 ? 4f : 1.5f) * Mathf.Sin(t * ch.f2 * 6.28f + ch.ph2)
-                                 + curl * (i > 0 ? HoldGain : 4f) * Mathf.Deg2Rad * (ch.stub ? 0.5f : 1);
+                                 + curl * (i > 0 ? 6f : 4f) * Mathf.Deg2Rad * (ch.stub ? 0.5f : 1);
                     var ax = amp * (1.5f + 3 * k) * Mathf.Sin(t * ch.f * 6.28f * 0.37f - i * 0.4f + ch.ph2);
 
                     var q = s.q0 * Quaternion.AngleAxis((inAng + outAng) * Mathf.Rad2Deg, Vector3.forward)

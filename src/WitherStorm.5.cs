@@ -24,7 +24,7 @@ namespace HerobrineNotRemoved
             var pupilTex = new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "hnr_storm_lorlador_pupil", filterMode = FilterMode.Point };
             pupilTex.SetPixel(0, 0, PupilYellow);
             pupilTex.Apply(false, false);
-            var pupilMat = GlowEyeMat(pupilTex, "hnr_storm_lorlador_pupil", SkullSize);
+            var pupilMat = GlowEyeMat(pupilTex, "hnr_storm_lorlador_pupil", 1f);
             foreach (string wall in new[] { "main", "side" })
             {
                 var eb = B(wall + "_eye");
@@ -109,7 +109,7 @@ namespace HerobrineNotRemoved
                     var c = px[i];
                     if (c.a == 0 || c.b <= c.r) continue;
                     byte v = (byte)Mathf.Max(c.r, Mathf.Max(c.g, c.b));
-                    px[i] = new Color32(v, (byte)(c.g * SkullHitReach), (byte)(c.g * ZapHit), c.a);
+                    px[i] = new Color32(v, (byte)(c.g * 0.5f), (byte)(c.g * 0.3f), c.a);
                 }
                 made = new Texture2D(src.width, src.height, TextureFormat.RGBA32, false) { name = src.name + "_lorlador", filterMode = src.filterMode, wrapMode = src.wrapMode };
                 made.SetPixels32(px);
@@ -377,7 +377,7 @@ namespace HerobrineNotRemoved
             v?.StormDevours();
         }
 
-        internal float life = 220f;
+        internal float life = MaxLife;
 
         internal void Tame(Vector3 feet)
         {
@@ -404,7 +404,7 @@ namespace HerobrineNotRemoved
             // step on land, and the creature rests 2.3 past the rim.
             for (float d = 3f; d < 18f; d += 0.25f)
             {
-                if (EndDimension.AfterGround(src + dir * (d * 1.25f))) go = d;
+                if (EndDimension.AfterGround(src + dir * (d * K))) go = d;
                 else break;
             }
             tameOut = dir;

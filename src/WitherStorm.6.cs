@@ -277,9 +277,9 @@ namespace HerobrineNotRemoved
                 if ((blinkIn -= dt) <= 0f)
                 {
                     blink = 0.14f;
-                    // The gap until the next blink is drawn from HoverY plus up to HeightBlocks
+                    // The gap until the next blink is drawn from 2.2 plus up to 3.4
                     // seconds.
-                    blinkIn = HoverY + R() * HeightBlocks;
+                    blinkIn = 2.2f + R() * 3.4f;
                 }
                 blink = Mathf.Max(0f, blink - dt);
                 if (twitchy)
@@ -292,15 +292,15 @@ namespace HerobrineNotRemoved
                     }
                     else if ((jerkIn -= dt) <= 0f)
                     {
-                        jerk = new Vector3((R() - 0.5f) * 16f, (R() - 0.5f) * HoldGain, (R() - 0.5f) * 30f);
+                        jerk = new Vector3((R() - 0.5f) * 16f, (R() - 0.5f) * 6f, (R() - 0.5f) * 30f);
                         jerkHold = 0.9f + R() * 1.2f;
-                        jerkIn = 2.5f + R() * HeightBlocks;
+                        jerkIn = 2.5f + R() * 3.4f;
                     }
                 }
                 bool calm = ov != null && ov.calm;
-                float scanYaw = cur.scan > 0f && !calm ? 20f * Mathf.Sin(t * BiteReach) : 0f;
+                float scanYaw = cur.scan > 0f && !calm ? 20f * Mathf.Sin(t * 1.6f) : 0f;
                 float jaw = cur.jaw + (cur.chatter > 0f ? -9f * Mathf.Abs(Mathf.Sin(t * 22f)) : 0f)
-                    + Mathf.Sin(t * SlamReach + p.Length) * 1.5f;
+                    + Mathf.Sin(t * 2.2f + p.Length) * 1.5f;
                 float upj = cur.upj;
                 // Calm drops the expression's own pitch and roll but keeps the look pitch, so the
                 // head still tracks its target.
@@ -311,7 +311,7 @@ namespace HerobrineNotRemoved
                 float yaw = Mathf.Clamp(lookYaw + scanYaw, -25f, 25f) + (ov != null ? ov.yawAdd * ov.w : 0f);
                 float eye = cur.eye * (1f + 0.04f * Mathf.Sin(t * 3f));
                 float squint = cur.squint;
-                float eyeX = cur.scan > 0f ? Mathf.Sin(t * BiteReach + 0.4f) : 0f;
+                float eyeX = cur.scan > 0f ? Mathf.Sin(t * 1.6f + 0.4f) : 0f;
                 float w = ov != null ? ov.w : 1f;
                 if (ov != null)
                 {
@@ -360,8 +360,8 @@ namespace HerobrineNotRemoved
                 ws.Rot(allHead, pitchNow + jerkPitch + (ov != null ? ov.pitchAdd * w : 0f), yawNow + jerkYaw, rollNow + jerkRoll);
                 ws.Pos(allHead, 0f, 0f, ov?.thrust ?? 0f);
                 ws.Rot(lowJaw, jawNow + shake, 0f, 0f);
-                // The upper jaw moves against the lower jaw's shake, scaled by ZapHit.
-                ws.Rot(upJaw, upj - shake * ZapHit, 0f, 0f);
+                // The upper jaw moves against the lower jaw's shake, scaled by 0.3.
+                ws.Rot(upJaw, upj - shake * 0.3f, 0f, 0f);
                 ws.Rot(neck, pitchNow * 0.25f + Mathf.Sin(t * 1.25f + p.Length) * 1.5f, 0f, 0f);
                 // During the 0.14 s blink the eye's vertical scale drops to 6 percent.
                 float lid = blink > 0f ? 0.06f : 1f;
@@ -390,7 +390,7 @@ namespace HerobrineNotRemoved
             {
                 l = gameObject.AddComponent<Light>();
                 l.type = LightType.Point;
-                l.color = new Color(1f, 0.62f, ZapHit);
+                l.color = new Color(1f, 0.62f, 0.3f);
                 l.range = 6f * K;
                 l.intensity = 3f;
                 l.shadows = LightShadows.None;
@@ -531,14 +531,14 @@ namespace HerobrineNotRemoved
                 catch (Exception x) { Plugin.Log.LogError("[storm] the arena: " + x); }
                 // If raising the arena failed, the storm is not spawned.
                 if (!EndDimension.ArenaUp) yield break;
-                yield return SceneClock.Wait(HoverY);
+                yield return SceneClock.Wait(2.2f);
                 Vector3 top = EndDimension.TopCentre;
                 Vector3 away = pl.transform.position - top;
                 away.y = 0f;
                 // The storm is placed on the side of the arena centre opposite the player; if the
                 // player is within one unit horizontally it falls back to world forward.
                 Vector3 dir = away.sqrMagnitude > 1f ? -away.normalized : Vector3.forward;
-                Spawn(pl, top, top + dir * (6f * K) + Vector3.up * (2.2f * K));
+                Spawn(pl, top, top + dir * (6f * K) + Vector3.up * (HoverY * K));
             }
         }
 

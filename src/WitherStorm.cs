@@ -40,8 +40,8 @@ namespace HerobrineNotRemoved
                 // The speed is capped at 2.8 and falls off within about 2.5 of the goal, so it
                 // slows as it arrives.
                 want = dist > 1e-3f ? (d / dist) * Mathf.Min(2.8f, dist * 1.1f) : Vector3.zero;
-                // Once within SkullSize it holds for 0.5 to 1.8 s before picking a new goal.
-                if (dist < SkullSize) { pausing = true; holdUntil = clock + UnityEngine.Random.Range(0.5f, 1.8f); }
+                // Once within 1 block it holds for 0.5 to 1.8 s before picking a new goal.
+                if (dist < 1f) { pausing = true; holdUntil = clock + UnityEngine.Random.Range(0.5f, 1.8f); }
             }
 
             // A floor and a roof.
@@ -109,24 +109,24 @@ namespace HerobrineNotRemoved
             }
 
             // Too far off for anything else: skulls.
-            if (to.magnitude > SkullSpeed) { StartAttack("skulls"); return; }
+            if (to.magnitude > 12f) { StartAttack("skulls"); return; }
 
             // Weighted by what the moves are worth, the same one back to back made less likely.
             List<(string, float)> options = new List<(string, float)>
             {
                 ("biteA", 3f), ("biteB", 2.5f), ("slam", 2.2f), ("slam3", 1.7f), ("skulls", 5.6f),
             };
-            if (clock - lastBeam > SlamHarm && lastAttack != "beam") options.Add(("beam", 2.2f));
+            if (clock - lastBeam > 8f && lastAttack != "beam") options.Add(("beam", 2.2f));
             float total = 0f;
             // A repeat of the last attack is weighted the same way in the total and in the roll,
             // so the choice stays in proportion.
-            foreach ((string k, float w) in options) total += w * (k == lastAttack ? SkullHitReach : 1f);
+            foreach ((string k, float w) in options) total += w * (k == lastAttack ? 0.5f : 1f);
             float roll = UnityEngine.Random.value * total;
             // If rounding leaves roll above zero after the loop, the first option is used.
             string attackName = options[0].Item1;
             foreach ((string k, float w) in options)
             {
-                roll -= w * (k == lastAttack ? SkullHitReach : 1f);
+                roll -= w * (k == lastAttack ? 0.5f : 1f);
                 if (roll <= 0f) { attackName = k; break; }
             }
             StartAttack(attackName);
