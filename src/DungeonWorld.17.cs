@@ -256,7 +256,7 @@ public partial class DungeonWorld : MonoBehaviour
     private void DrawFluid(Vector3Int c, Fluid f)
     {
         var kind = f.kind;
-        var lava = kind == 2;
+        var lava = kind == LavaKind;
         var above = c + Vector3Int.up;
         var below = c + Vector3Int.down;
         var top = !Same(kind, above);
@@ -377,7 +377,7 @@ public partial class DungeonWorld : MonoBehaviour
             patches[key] = (q.sum + new Vector3(p.x + 0.5f, p.y + 0.5f, p.z + 0.5f), q.n + 1, q.carried || onHand);
         }
         foreach (var e in fluids)
-            if (e.Value.kind == 2 && !Same(2, e.Key + Vector3Int.up))
+            if (e.Value.kind == LavaKind && !Same(LavaKind, e.Key + Vector3Int.up))
                 Add(e.Key, false);
         // A flame adds to its patch and makes it flicker quicker.
         foreach (var e in fires.Keys) Add(e, true);

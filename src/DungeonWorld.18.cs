@@ -72,7 +72,7 @@ namespace HerobrineNotRemoved
 				// in an order that does not depend on how the dictionary happens to be built
 				var pond = new List<Vector3Int>();
 				foreach (var kv in fluids)
-					if (kv.Value.kind != 2 && !OnIsland(kv.Key) && !fluids.ContainsKey(kv.Key + Vector3Int.up) && !cells.ContainsKey(kv.Key + Vector3Int.up))
+					if (kv.Value.kind != LavaKind && !OnIsland(kv.Key) && !fluids.ContainsKey(kv.Key + Vector3Int.up) && !cells.ContainsKey(kv.Key + Vector3Int.up))
 						pond.Add(kv.Key);
 				pond.Sort((a, b) => a.x == b.x ? (a.z == b.z ? a.y.CompareTo(b.y) : a.z.CompareTo(b.z)) : a.x.CompareTo(b.x));
 				foreach (var spot in pond)

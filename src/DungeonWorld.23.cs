@@ -622,7 +622,7 @@ namespace HerobrineNotRemoved
                 else if (a.p.y < VoidY) { RemoveArrow(a); continue; }
                 else
                 {
-                    bool inWater = fluids.TryGetValue(Vector3Int.FloorToInt(a.p), out var arrf) && arrf.kind == 1;
+                    bool inWater = fluids.TryGetValue(Vector3Int.FloorToInt(a.p), out var arrf) && arrf.kind == WaterKind;
                     if (inWater) a.v *= 0.6f;
                     Vector3 dv = a.v;
                     float mv = dv.magnitude; float step = float.MaxValue;

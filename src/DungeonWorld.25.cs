@@ -635,7 +635,7 @@ namespace HerobrineNotRemoved
                         // Fluid in the feet block only counts if its surface rises HexW above the
                         // feet. Higher cells count whenever they hold fluid.
                         if (y + FluidHeight(at) < m.p.y + (y == Mathf.FloorToInt(m.p.y) ? HexW : 0f)) continue;
-                        if (fl.kind == 1) m.inWater = true;
+                        if (fl.kind == WaterKind) m.inWater = true;
                         else m.inLava = true;
                     }
                 }

@@ -564,7 +564,7 @@ namespace HerobrineNotRemoved
             if (IsDouble(id) && Prop(state, "half") == "upper")
                 return below != null && below.id == id && Prop(below.state, "half") != "upper";
             // The cell below must be empty of blocks and hold fluid whose kind is not 2.
-            if (id == "lily_pad") return below == null && fluids.TryGetValue(c + Vector3Int.down, out Fluid wet) && wet.kind != 2;
+            if (id == "lily_pad") return below == null && fluids.TryGetValue(c + Vector3Int.down, out Fluid wet) && wet.kind != LavaKind;
             if (id == "pale_hanging_moss") return cells.TryGetValue(c + Vector3Int.up, out Cell hung) && (Full(hung) || hung.id == id);
             if (id == "snow") return below != null && Full(below);
             if (id == "moss_carpet" || id == "pale_moss_carpet") return below != null;

@@ -398,7 +398,7 @@ public partial class DungeonWorld : MonoBehaviour
         }
         if (fires.ContainsKey(c)) return ("~wall", null);
         // Fluid kind 2 is a wall; any other fluid reads as WaterLine.
-        if (fluids.TryGetValue(c, out var f)) return (f.kind == 2 ? "~wall" : WaterLine, null);
+        if (fluids.TryGetValue(c, out var f)) return (f.kind == LavaKind ? "~wall" : WaterLine, null);
         return (null, null);
     }
 

@@ -113,7 +113,7 @@ public partial class DungeonWorld
         for (int y = 0; y < h; y++) if (RowBlocked(m, c + Vector3Int.up * y)) return false;
         // One blocked cell under the footprint is floor enough. Unless fire-immune, a mob won't
         // stand in fire or fluid of kind 2.
-        if (RowBlocked(m, c + Vector3Int.down)) { if (!m.type.fireImmune) for (int x = 0; x < fu; x++) for (int z = 0; z < fu; z++) { var g = c + new Vector3Int(x, 0, z); if (fires.ContainsKey(g) || (fluids.TryGetValue(g, out var fl) && fl.kind == 2)) return false; } return true; }
+        if (RowBlocked(m, c + Vector3Int.down)) { if (!m.type.fireImmune) for (int x = 0; x < fu; x++) for (int z = 0; z < fu; z++) { var g = c + new Vector3Int(x, 0, z); if (fires.ContainsKey(g) || (fluids.TryGetValue(g, out var fl) && fl.kind == LavaKind)) return false; } return true; }
         // Without a floor, a cell only holds a mob that is in water, and only where there is
         // fluid.
         return m.inWater && fluids.ContainsKey(c);
