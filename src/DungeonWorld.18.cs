@@ -565,7 +565,7 @@ namespace HerobrineNotRemoved
 			UpdateAround(c);
 			Changed(c);
 			WakeGravel(c);
-			if (DungeonAnvil.Is(fb.id)) AnvilLandSound(c); else BlockSound(fb.id, 3);
+			if (DungeonAnvil.Is(fb.id)) AnvilLandSound(c); else BlockSound(fb.id, SoundPlace);
 		}
 
 		void EndFall(FallingBlock fb)

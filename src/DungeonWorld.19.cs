@@ -583,23 +583,23 @@ public partial class DungeonWorld : MonoBehaviour
 			Plugin.Log.LogInfo($"[dungeon] no Minecraft sound for {id} ({blockSoundType.Count} blocks known): the generic one");
 		}
 		// Code 4 has no fallback sound, and code 3 falls back to the dig sounds.
-		if (what == 4)
+		if (what == SoundFall)
 		{
 			return;
 		}
-		if (what == 3)
+		if (what == SoundPlace)
 		{
-			what = 0;
+			what = SoundBreak;
 		}
 		string kind = SoundKind(id);
 		// Metal has no clip lists of its own and uses the stone ones; only its pitch sets it
 		// apart.
-		List<AudioClip> clips = ((what == 0) ? ((kind == "wood") ? digWood : ((kind == Gravel) ? digGravel : ((kind == "grass") ? digGrass : digStone))) : ((kind == "wood") ? stepWood : ((kind == Gravel) ? stepGravel : ((!(kind == "grass")) ? steps : stepGrass))));
+		List<AudioClip> clips = ((what == SoundBreak) ? ((kind == "wood") ? digWood : ((kind == Gravel) ? digGravel : ((kind == "grass") ? digGrass : digStone))) : ((kind == "wood") ? stepWood : ((kind == Gravel) ? stepGravel : ((!(kind == "grass")) ? steps : stepGrass))));
 		if (clips.Count != 0)
 		{
 			float kindFactor = ((kind == "metal") ? DiscMax : 1f);
-			float pitch = kindFactor * ((what == 0) ? HexH : ((what == 1) ? 0.5f : 1f));
-			float volume = ((what == 0) ? 1f : ((what == 1) ? 0.25f : 0.15f));
+			float pitch = kindFactor * ((what == SoundBreak) ? HexH : ((what == SoundHit) ? 0.5f : 1f));
+			float volume = ((what == SoundBreak) ? 1f : ((what == SoundHit) ? 0.25f : 0.15f));
 			PlayLoose(clips[UnityEngine.Random.Range(0, clips.Count)], volume, pitch);
 		}
 	}

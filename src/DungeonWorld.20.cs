@@ -179,7 +179,7 @@ namespace HerobrineNotRemoved
                     // The hit sound plays on ticks 0, 4, 8 and so on of the current dig.
                     if (digTicks % 4 == 0)
                     {
-                        BlockSound(cell.id, 1);
+                        BlockSound(cell.id, SoundHit);
                     }
 
                     digTicks++;
@@ -270,7 +270,7 @@ namespace HerobrineNotRemoved
             }
 
             BreakDust(c, cell.id);
-            BlockSound(cell.id, 0);
+            BlockSound(cell.id, SoundBreak);
             NoteBroken(c, cell.id);
 
             // Drops need the correct tool. A door's upper half drops nothing, so a two-part door

@@ -457,7 +457,7 @@ public partial class DungeonWorld : MonoBehaviour
     // A block's sound at a point: its type's own sound if it has one, else a step sound chosen by material.
     void BlockSoundAt(string id, Vector3 at, float vol)
     {
-        if (PlayType(id, 2, at, vol / 0.15f)) return;
+        if (PlayType(id, SoundStep, at, vol / 0.15f)) return;
         string mat = SoundKind(id);
         PlayAt(mat == "wood" ? stepWood : mat == Gravel ? stepGravel : mat == "grass" ? stepGrass : steps, at, vol, mat == "metal" ? DiscMax : 1f);
     }
