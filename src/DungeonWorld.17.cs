@@ -52,7 +52,7 @@ public partial class DungeonWorld : MonoBehaviour
         {
             var (name, count, order, ticks) = sheets[i];
             var tex = Tex(name);
-            if (tex == null && i >= 6)
+            if (tex == null && i >= SoulFire0)
             {
                 Plugin.Log.LogWarning($"[dungeon] fluids: no {name}, plain fire instead");
                 // Soul flames borrow the plain flame two slots back. Both slots then hold one
@@ -90,10 +90,10 @@ public partial class DungeonWorld : MonoBehaviour
                 frames = frames, order = order, ticks = ticks,
                 mat = new Material(shader) { name = "hnr_dungeon_" + name, mainTexture = frames[0] },
             };
-            if (i == 2) lavaFrames.Add(frames);
+            if (i == LavaStill) lavaFrames.Add(frames);
         }
         // The soul flame's core: its first sheet washed toward white and a little seen through.
-        var soul = anims[6];
+        var soul = anims[SoulFire0];
         var cores = new Texture2D[soul.frames.Length];
         for (var f = 0; f < cores.Length; f++)
         {
@@ -114,7 +114,7 @@ public partial class DungeonWorld : MonoBehaviour
             cores[f] = core;
         }
         // The core shares the soul flame's order so the two stay in step.
-        anims[8] = new Anim
+        anims[SoulCore] = new Anim
         {
             frames = cores, order = soul.order, ticks = 1,
             mat = new Material(shader) { name = "hnr_dungeon_soul_core", mainTexture = cores[0] },
@@ -137,11 +137,11 @@ public partial class DungeonWorld : MonoBehaviour
             {
                 // Slots 0 to 3 hold water and lava, and the rest hold flames. One missing object
                 // rebuilds its whole group.
-                if (i < 4) renew = true;
+                if (i < Fire0) renew = true;
                 else renewFires = true;
             }
         for (var i = 0; i < fluidSheets.Length; i++)
-            if (i < 4 ? renew : renewFires)
+            if (i < Fire0 ? renew : renewFires)
             {
                 var sheet = fluidSheets[i];
                 sheet.v.Clear();
@@ -157,7 +157,7 @@ public partial class DungeonWorld : MonoBehaviour
             DrawFires();
         for (var i = 0; i < fluidSheets.Length; i++)
         {
-            if (i < 4 ? !renew : !renewFires) continue;
+            if (i < Fire0 ? !renew : !renewFires) continue;
             var sh = fluidSheets[i];
             if (fluidGos[i] == null)
             {
@@ -288,8 +288,8 @@ public partial class DungeonWorld : MonoBehaviour
         // The underside is lifted by 0.001, and the top and sides are inset by 0.001, off the
         // planes this cell shares with its neighbours.
         var floor = bottom ? 0.001f : 0f;
-        var still = fluidSheets[lava ? 2 : 0];
-        var flow = fluidSheets[lava ? 3 : 1];
+        var still = fluidSheets[lava ? LavaStill : WaterStill];
+        var flow = fluidSheets[lava ? LavaFlow : WaterFlow];
         // Under a block a brim-full top is not drawn.
         if (top && (!cells.ContainsKey(above) || Mathf.Min(Mathf.Min(nw, sw), Mathf.Min(se, ne)) < 1f))
         {
