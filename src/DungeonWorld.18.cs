@@ -10,8 +10,8 @@ namespace HerobrineNotRemoved
 	public partial class DungeonWorld : MonoBehaviour
 	{
 		// every cell is one full block: 0 while it is air
-		byte At(int x, int y, int z) { return (byte)(cells.ContainsKey(new Vector3Int(x, y, z)) ? 1 : 0); }
-		static bool Opaque(byte b) { return b != 0; }
+		byte At(int x, int y, int z) { return cells.ContainsKey(new Vector3Int(x, y, z)) ? Filled : Air; }
+		static bool Opaque(byte b) { return b != Air; }
 		static float HeightOf(byte b) { return 1f; }
 		Vector3 Eye { get { return pos + Vector3.up * EyeHeight; } }
 
