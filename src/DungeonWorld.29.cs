@@ -106,7 +106,7 @@ public partial class DungeonWorld : MonoBehaviour
         if (IsLog(cl.id)) return 0;
         if (!IsLeaves(cl.id)) return -1;
         // An unreadable distance counts as 7, the decaying value.
-        return int.TryParse(Prop(cl.state, "distance"), out int d) ? d : 7;
+        return int.TryParse(Prop(cl.state, "distance"), out int d) ? d : DecayDistance;
     }
 
     /// <summary>
@@ -115,13 +115,13 @@ public partial class DungeonWorld : MonoBehaviour
     /// </summary>
     int DistanceFor(Vector3Int c)
     {
-        int best = 7;
+        int best = DecayDistance;
         foreach (var o in Faces)
         {
             int d = DistanceAt(c + o);
             // A log neighbour gives 1, a leaf at 3 gives 4, and no wood gives 8, held to 7 by
             // best.
-            best = Math.Min(best, (d < 0 ? 7 : d) + 1);
+            best = Math.Min(best, (d < 0 ? DecayDistance : d) + 1);
             // Nothing beats 1, so the remaining faces are not read.
             if (best == 1) break;
         }
@@ -135,7 +135,7 @@ public partial class DungeonWorld : MonoBehaviour
     void WakeLeaves(Vector3Int c)
     {
         int mine = DistanceAt(c);
-        int through = (mine < 0 ? 7 : mine) + 1;
+        int through = (mine < 0 ? DecayDistance : mine) + 1;
         foreach (var o in Faces)
         {
             var n = c + o;
@@ -185,7 +185,7 @@ public partial class DungeonWorld : MonoBehaviour
             var c = q.Dequeue();
             int next = dist[c] + 1;
             // Distance 7 is never stored; those leaves take 7 from the fallback below.
-            if (next >= 7) continue;
+            if (next >= DecayDistance) continue;
             foreach (var o in Faces)
             {
                 var n = c + o;
@@ -197,7 +197,7 @@ public partial class DungeonWorld : MonoBehaviour
         foreach (var kv in cells)
         {
             if (!IsLeaves(kv.Value.id)) continue;
-            kv.Value.state = TreeGen.WithDistance(kv.Value.state, dist.TryGetValue(kv.Key, out int d) ? d : 7);
+            kv.Value.state = TreeGen.WithDistance(kv.Value.state, dist.TryGetValue(kv.Key, out int d) ? d : DecayDistance);
         }
     }
 
@@ -232,7 +232,7 @@ public partial class DungeonWorld : MonoBehaviour
             if (IsLeaves(cl.id))
             {
                 // Persistent leaves never decay; others decay at distance 7.
-                if (Prop(cl.state, "persistent") != "true" && DistanceAt(c) >= 7) Decay(c, cl);
+                if (Prop(cl.state, "persistent") != "true" && DistanceAt(c) >= DecayDistance) Decay(c, cl);
                 continue;
             }
             if (cl.id == Propagule && Prop(cl.state, "hanging") == "true") { Ripen(c, cl); continue; }
