@@ -250,7 +250,7 @@ namespace HerobrineNotRemoved
         readonly HashSet<string> soundMissLogged = new HashSet<string>();
         float attackSince = 99;
         int fireTicks = -20;
-        int air = 300;
+        int air = MaxAir;
         readonly List<AudioClip> hitClips = new List<AudioClip>();
         readonly List<AudioClip> fireHurtClips = new List<AudioClip>();
         readonly List<AudioClip> drownClips = new List<AudioClip>();
