@@ -29,9 +29,9 @@ public partial class DungeonWorld : MonoBehaviour
     /// Float division and then a floor, so -1 falls in chunk -1. Integer division would truncate it
     /// toward zero and put it in chunk 0.
     /// </summary>
-    static Vector3Int ChunkOf(Vector3Int c) => new(Mathf.FloorToInt(c.x / (float)PullRange),
-                                                    Mathf.FloorToInt(c.y / (float)PullRange),
-                                                    Mathf.FloorToInt(c.z / (float)PullRange));
+    static Vector3Int ChunkOf(Vector3Int c) => new(Mathf.FloorToInt(c.x / (float)Chunk),
+                                                    Mathf.FloorToInt(c.y / (float)Chunk),
+                                                    Mathf.FloorToInt(c.z / (float)Chunk));
 
     void AddNatural(Vector3Int c, string id, string state)
     {
