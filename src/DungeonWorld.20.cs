@@ -590,7 +590,7 @@ namespace HerobrineNotRemoved
             {
                 // The splash volume is capped at 1. At 0.25 or more the heavy splash plays.
                 // Otherwise the light splash plays at a volume of at least 0.08.
-                Vector3 loose2 = vel / (float)DeathTicks;
+                Vector3 loose2 = vel / 20f;
                 float impact = Mathf.Min(1f,
                     Mathf.Sqrt(loose2.x * loose2.x * DiscPull + loose2.y * loose2.y + loose2.z * loose2.z * DiscPull) *
                     DiscPull);

@@ -154,7 +154,7 @@ public partial class DungeonWorld : MonoBehaviour
             go = new GameObject($"Rock {ch}") { layer = layer };
             go.transform.SetParent(stage, false);
             go.AddComponent<MeshFilter>();
-            var r = (Renderer)go.AddComponent<MeshRenderer>();
+            var r = go.AddComponent<MeshRenderer>();
             r.sharedMaterial = Mat(MCData.Atlas);                // the atlas, opaque: trees, stone, the lot
             r.shadowCastingMode = ShadowCastingMode.Off;
             r.receiveShadows = false;

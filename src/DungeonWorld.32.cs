@@ -227,7 +227,7 @@ namespace HerobrineNotRemoved
 			/// Fill level as a fraction of 9. For example, amount 9 gives 1.0 and amount 3 gives
 			/// about 0.33.
 			/// </summary>
-			internal float Own => (float)(int)amount / 9f;
+			internal float Own => amount / 9f;
 			public bool Equals(Fluid o)
 			{
 				return kind == o.kind && amount == o.amount && falling == o.falling && source == o.source;
