@@ -598,8 +598,7 @@ namespace HerobrineNotRemoved
             var rend = go2.AddComponent<MeshRenderer>();
             rend.sharedMaterial = tex != null ? Mat(tex) : null;
             rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; // arrows cast no shadow
-            var arrow = go2.transform;
-            return arrow;
+            return go2.transform;
         }
         private void ArrowsTick(ENT_Player pl)
         {
