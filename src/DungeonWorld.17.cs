@@ -520,7 +520,7 @@ public partial class DungeonWorld : MonoBehaviour
     {
         "savanna" or "cherry_grove" or "pale_garden" => 6f,
         "snowy_taiga" or "taiga" or "windswept_forest" or "mangrove_swamp" => 5.5f,
-        _ => Reach,
+        _ => 4.5f,
     };
 
     // Grass on the top dirt, then a few of the biome's own trees, spaced apart and off the

@@ -325,7 +325,7 @@ namespace HerobrineNotRemoved
 			{
 				var g = new GameObject("Glow") { layer = layer };
 				g.transform.SetParent(c.go.transform, false);
-				g.transform.localPosition = new Vector3(0.5f, 0.6f, 0.5f) + FrontOf(f.facing) * DiscBounce;
+				g.transform.localPosition = new Vector3(0.5f, 0.6f, 0.5f) + FrontOf(f.facing) * 0.7f;
 				glow = g.AddComponent<Light>();
 				glow.type = LightType.Point;
 				glow.color = new Color(1f, 0.62f, 0.3f);
