@@ -599,10 +599,10 @@ namespace HerobrineNotRemoved
 
 		// the camera: a distance that follows the zoom, and a pitch between the near and far
 		// pitch plus the tilt, never past the highest pitch.
-		float ViewDistance { get { return Mathf.Lerp(9f, 25f, zoomShown); } }
+		float ViewDistance { get { return Mathf.Lerp(NearDistance, FarDistance, zoomShown); } }
 		/// <summary>
 		/// The pitch is kept between 10 and HighestPitch.
 		/// </summary>
-		float ViewPitch { get { return Mathf.Clamp(Mathf.Lerp(NearPitch, FarPitch, zoomShown) + tiltShown, 10f, HighestPitch); } }
+		float ViewPitch { get { return Mathf.Clamp(Mathf.Lerp(NearPitch, FarPitch, zoomShown) + tiltShown, LowestPitch, HighestPitch); } }
 	}
 }
