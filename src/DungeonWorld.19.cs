@@ -26,7 +26,7 @@ public partial class DungeonWorld : MonoBehaviour
 		safetyTex = Tex("bedrock_safety");
 		emeraldTex = MinerPickaxe.Load(Path.Combine(Emeralds.Dir, "emerald_block.png"));
 		Func<float, float> wear = Worn(20261103, 16);
-		float[] radii = new float[6] { 7.8f, 6.9f, 5.7f, 4.3f, StormCrouch, DiscMax };
+		float[] radii = new float[6] { 7.8f, 6.9f, 5.7f, 4.3f, 2.9f, 1.5f };
 		for (int depth = 0; depth < Mathf.Max(radii.Length, SafeTaper.Length); depth++)
 		{
 			for (int x = -9; x <= 9; x++)
@@ -72,13 +72,13 @@ public partial class DungeonWorld : MonoBehaviour
 				islandCols.Add(new Vector2Int(entry.Key.x, entry.Key.z));
 			}
 		}
-		crack = SpaceFracture.Floor(stage, new Vector3(0.5f, CrackY, 0.5f), HexH, 0.6f, layer, 20261103);
+		crack = SpaceFracture.Floor(stage, new Vector3(0.5f, CrackY, 0.5f), 0.8f, 0.6f, layer, 20261103);
 		Light sun = new GameObject("Sun").AddComponent<Light>();
 		sun.transform.SetParent(stage, worldPositionStays: false);
 		sun.transform.localRotation = Quaternion.Euler(55f, -35f, 0f);
 		sun.type = LightType.Directional;
-		sun.color = new Color(0.92f, StormWide, 1f);
-		sun.intensity = HexH;
+		sun.color = new Color(0.92f, 0.9f, 1f);
+		sun.intensity = 0.8f;
 		sun.shadows = LightShadows.None;
 		// The sun lights only the hub's layer.
 		sun.cullingMask = 1 << layer;
@@ -158,7 +158,7 @@ public partial class DungeonWorld : MonoBehaviour
 		renderer.sharedMaterial = new Material(Shader.Find("Sprites/Default"))
 		{
 			name = "hnr_dungeon_outline",
-			color = new Color(0f, 0f, 0f, HexW),
+			color = new Color(0f, 0f, 0f, 0.4f),
 			renderQueue = 3001
 		};
 		renderer.shadowCastingMode = ShadowCastingMode.Off;
@@ -216,7 +216,7 @@ public partial class DungeonWorld : MonoBehaviour
 		}
 		GameObject crumbleObject = new GameObject("Crumble");
 		crumbleObject.transform.SetParent(stage, worldPositionStays: false);
-		crumbleObject.transform.localScale = Vector3.one * CrackY;
+		crumbleObject.transform.localScale = Vector3.one * 1.004f;
 		crumbleObject.AddComponent<MeshFilter>().sharedMesh = Cube();
 		MeshRenderer crumbleRenderer = crumbleObject.AddComponent<MeshRenderer>();
 		// Queue 2999 draws the crumble before the outline at 3001 and the through square at 3002.
@@ -597,8 +597,8 @@ public partial class DungeonWorld : MonoBehaviour
 		List<AudioClip> clips = ((what == SoundBreak) ? ((kind == "wood") ? digWood : ((kind == Gravel) ? digGravel : ((kind == "grass") ? digGrass : digStone))) : ((kind == "wood") ? stepWood : ((kind == Gravel) ? stepGravel : ((!(kind == "grass")) ? steps : stepGrass))));
 		if (clips.Count != 0)
 		{
-			float kindFactor = ((kind == "metal") ? DiscMax : 1f);
-			float pitch = kindFactor * ((what == SoundBreak) ? HexH : ((what == SoundHit) ? 0.5f : 1f));
+			float kindFactor = ((kind == "metal") ? 1.5f : 1f);
+			float pitch = kindFactor * ((what == SoundBreak) ? 0.8f : ((what == SoundHit) ? 0.5f : 1f));
 			float volume = ((what == SoundBreak) ? 1f : ((what == SoundHit) ? 0.25f : 0.15f));
 			PlayLoose(clips[UnityEngine.Random.Range(0, clips.Count)], volume, pitch);
 		}
@@ -606,8 +606,8 @@ public partial class DungeonWorld : MonoBehaviour
 
 	private string Under()
 	{
-		// Reads the cell DiscPull below the feet.
-		Vector3Int below = new Vector3Int(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y - DiscPull), Mathf.FloorToInt(pos.z));
+		// Reads the cell 0.2 below the feet.
+		Vector3Int below = new Vector3Int(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y - 0.2f), Mathf.FloorToInt(pos.z));
 		if (!cells.TryGetValue(below, out var cell))
 		{
 			return null;
@@ -651,15 +651,15 @@ public partial class DungeonWorld : MonoBehaviour
 		dragY = y;
 		if (input && Ctrl && Input.mouseScrollDelta.y != 0f)
 		{
-			// Each wheel step moves zoom by DiscDrift whatever its size, and only while Ctrl is
+			// Each wheel step moves zoom by 0.125 whatever its size, and only while Ctrl is
 			// held.
-			zoom = Mathf.Clamp01(zoom - Mathf.Sign(Input.mouseScrollDelta.y) * DiscDrift);
+			zoom = Mathf.Clamp01(zoom - Mathf.Sign(Input.mouseScrollDelta.y) * 0.125f);
 		}
 		// This easing is frame-rate independent: the shown value closes 99% of the gap each
 		// second, whatever dt is.
 		viewShown += (viewYaw - viewShown) * (1f - Mathf.Pow(0.01f, dt));
 		tiltShown += (tilt - tiltShown) * (1f - Mathf.Pow(0.01f, dt));
-		zoomShown += (zoom - zoomShown) * (1f - Mathf.Pow(FollowWalk, dt));
+		zoomShown += (zoom - zoomShown) * (1f - Mathf.Pow(0.002f, dt));
 	}
 
 	internal static bool Ctrl
@@ -699,9 +699,9 @@ public partial class DungeonWorld : MonoBehaviour
 			next[i] = ((d[i] > 0f) ? (cell[i] + 1 - o[i]) : (o[i] - cell[i])) * delta[i];
 		}
 		float travelled = 0f;
-		// The walk stops after 512 cells or once LayerOneAt is travelled, whichever comes first.
+		// The walk stops after 512 cells or once 90 is travelled, whichever comes first.
 		// Cut cells are passed through.
-		for (int j = 0; j < 512 && travelled < LayerOneAt; j++)
+		for (int j = 0; j < 512 && travelled < 90f; j++)
 		{
 			if (cells.TryGetValue(cell, out var found) && !cut.Contains(cell))
 			{
@@ -777,14 +777,14 @@ public partial class DungeonWorld : MonoBehaviour
 		{
 			hit,
 			center,
-			center + (up + side) * HexW,
-			center + (up - side) * HexW,
-			center - (up + side) * HexW,
-			center - (up - side) * HexW
+			center + (up + side) * 0.4f,
+			center + (up - side) * 0.4f,
+			center - (up + side) * 0.4f,
+			center - (up - side) * 0.4f
 		};
 		foreach (Vector3 point in points)
 		{
-			// Any of six points (the hit, the face centre, four diagonal offsets of HexW) within
+			// Any of six points (the hit, the face centre, four diagonal offsets of 0.4) within
 			// Reach and with a clear line makes the face reachable. The 0.01 push keeps the target
 			// just outside block c.
 			if ((point - eye).magnitude <= Reach && Clear(eye, point + facing * 0.01f, c))
