@@ -628,7 +628,7 @@ public partial class DungeonWorld : MonoBehaviour
 			{
 				float turn = -(x - dragX) / Mathf.Max(Screen.width, 1) * 180f;
 				viewYaw += turn;
-				tilt = Mathf.Clamp(tilt - (y - dragY) / Mathf.Max(Screen.height, 1) * 110f, TiltDown, 40f);
+				tilt = Mathf.Clamp(tilt - (y - dragY) / Mathf.Max(Screen.height, 1) * 110f, TiltDown, TiltUp);
 				// viewSpin is a smoothed yaw rate in degrees per second, taken from this frame's
 				// turn. dt is floored so a zero-length frame can't divide by zero.
 				viewSpin = Mathf.Lerp(viewSpin, turn / Mathf.Max(dt, 0.0001f), 0.5f);
