@@ -23,7 +23,7 @@ namespace HerobrineNotRemoved
                 return;
             }
 
-            useClock -= dt * DeathTicks;
+            useClock -= dt * 20f;
             // A fresh click always acts. Holding the button repeats only once useClock has counted
             // down from 4.
             if (Charging || Using || (!click && useClock > 0f))
@@ -148,7 +148,7 @@ namespace HerobrineNotRemoved
 
                 // This is a fixed-step accumulator: each whole unit is one dig tick, so several
                 // ticks can run in one slow frame.
-                digClock += dt * DeathTicks;
+                digClock += dt * 20f;
                 while (digClock >= 1f)
                 {
                     digClock -= 1f;
@@ -370,13 +370,13 @@ namespace HerobrineNotRemoved
                 return;
             }
 
-            Vector3 start = new Vector3(c.x + 0.5f + Rnd(0.25f), c.y + 0.5f + Rnd(0.25f) - DiscDrift,
+            Vector3 start = new Vector3(c.x + 0.5f + Rnd(0.25f), c.y + 0.5f + Rnd(0.25f) - 0.125f,
                 c.z + 0.5f + Rnd(0.25f));
             Loose part = new Loose
             {
                 item = it, p = start,
-                v = new Vector3(Rnd(0.1f), DiscPull, Rnd(0.1f)),
-                delay = MostGlows, bob = Random.value * Mathf.PI * 2f
+                v = new Vector3(Rnd(0.1f), 0.2f, Rnd(0.1f)),
+                delay = 10, bob = Random.value * Mathf.PI * 2f
             };
             // last starts at the spawn point, so the first step has no movement from an earlier
             // position.
@@ -406,7 +406,7 @@ namespace HerobrineNotRemoved
                     "copper" => 190,
                     "iron" => 250,
                     "emerald" => 700,
-                    "golden" => EatTicks,
+                    "golden" => 32,
                     "diamond" => 1561,
                     "netherite" => 2031,
                     _ => 250
@@ -422,7 +422,7 @@ namespace HerobrineNotRemoved
             // broken and the break sound plays.
             if (Top(MinerInv.Selected) != tool)
             {
-                PlayLoose(toolBreak, HexH, HexH + Random.value * HexW);
+                PlayLoose(toolBreak, 0.8f, 0.8f + Random.value * 0.4f);
             }
 
             MinerInv.Sync();
@@ -444,10 +444,10 @@ namespace HerobrineNotRemoved
                     {
                         Vector3 q = new Vector3((x + 0.5f) / 4f, (y + 0.5f) / 4f, (z + 0.5f) / 4f);
                         Vector3 dir = q - Vector3.one * 0.5f +
-                                      new Vector3(Rnd(HexW), Rnd(HexW), Rnd(HexW));
+                                      new Vector3(Rnd(0.4f), Rnd(0.4f), Rnd(0.4f));
                         // 64 chips from a 4×4×4 grid fly outward from the block centre with jitter
                         // and a small upward push.
-                        dir = dir.normalized * ((Random.value + Random.value + 1f) * 0.15f * HexW) +
+                        dir = dir.normalized * ((Random.value + Random.value + 1f) * 0.15f * 0.4f) +
                               Vector3.up * 0.1f;
                         Fling(face, c + q, dir, 0.1f * (Random.value * 0.5f + 0.5f), 0.6f);
                     }
@@ -469,7 +469,7 @@ namespace HerobrineNotRemoved
             Vector3 p1 = face.x != 0 ? Vector3.up : Vector3.right;
             Vector3 p2 = Vector3.Cross(n, p1);
             Vector3 at = c + Vector3.one * 0.5f + n * 0.6f + p1 * Rnd(0.45f) + p2 * Rnd(0.45f);
-            Vector3 dir = new Vector3(Rnd(HexW), Rnd(HexW) + 0.1f, Rnd(HexW)) * DiscPull * HexW;
+            Vector3 dir = new Vector3(Rnd(0.4f), Rnd(0.4f) + 0.1f, Rnd(0.4f)) * 0.2f * 0.4f;
             Fling(tex, at, dir, 0.1f * (Random.value * 0.5f + 0.5f) * 0.6f, 0.6f);
         }
 
@@ -592,9 +592,9 @@ namespace HerobrineNotRemoved
                 // Otherwise the light splash plays at a volume of at least 0.08.
                 Vector3 loose2 = vel / 20f;
                 float impact = Mathf.Min(1f,
-                    Mathf.Sqrt(loose2.x * loose2.x * DiscPull + loose2.y * loose2.y + loose2.z * loose2.z * DiscPull) *
-                    DiscPull);
-                float pitch = 1f + (Random.value - Random.value) * HexW;
+                    Mathf.Sqrt(loose2.x * loose2.x * 0.2f + loose2.y * loose2.y + loose2.z * loose2.z * 0.2f) *
+                    0.2f);
+                float pitch = 1f + (Random.value - Random.value) * 0.4f;
                 if (impact >= 0.25f && heavySplash != null)
                 {
                     PlayLoose(heavySplash, impact, pitch);
@@ -676,10 +676,10 @@ namespace HerobrineNotRemoved
 
             if (lava)
             {
-                fireTicks = Mathf.Max(fireTicks, MaxAir);
+                fireTicks = Mathf.Max(fireTicks, 300);
                 if (Hurt(pl, 4f, LavaDeath, fireHurtClips))
                 {
-                    PlayLoose(fizz, HexW, 2f + Random.value * HexW);
+                    PlayLoose(fizz, 0.4f, 2f + Random.value * 0.4f);
                 }
             }
 
@@ -691,7 +691,7 @@ namespace HerobrineNotRemoved
 
             if (burning && fireTicks <= 0)
             {
-                PlayLoose(fizz, DiscBounce, 1.6f + (Random.value - Random.value) * HexW);
+                PlayLoose(fizz, 0.7f, 1.6f + (Random.value - Random.value) * 0.4f);
             }
 
             // Once fire is neither burning nor still counting up this tick, it drops back to -20.
@@ -714,7 +714,7 @@ namespace HerobrineNotRemoved
             // Inside the invulnerability window a hit lands only if it is larger than the last
             // one, and only the excess applies. It plays no sound and no flash. Example: a hit of
             // 1, then a hit of 4 inside the window, deals 3 in total for the second.
-            if (invulnerable > MostGlows)
+            if (invulnerable > 10)
             {
                 if (amount <= lastHurt)
                 {
@@ -726,13 +726,13 @@ namespace HerobrineNotRemoved
             else
             {
                 invulnerable = 20;
-                hurtTime = MostGlows;
+                hurtTime = 10;
                 Flush(true);
                 List<AudioClip> pool = clips != null && clips.Count > 0 ? clips : hitClips;
                 if (pool.Count > 0)
                 {
                     PlayLoose(pool[Random.Range(0, pool.Count)], 1f,
-                        (Random.value - Random.value) * DiscPull + 1f);
+                        (Random.value - Random.value) * 0.2f + 1f);
                 }
             }
 
@@ -744,7 +744,7 @@ namespace HerobrineNotRemoved
             {
                 pl.Damage(new Damageable.DamageInfo
                 {
-                    amount = half * pl.maxHealth / DeathTicks,
+                    amount = half * pl.maxHealth / 20f,
                     type = type, tags = new List<string> { "NoEffects" }
                 });
             }
@@ -835,14 +835,14 @@ namespace HerobrineNotRemoved
         {
             // Frame-rate-independent easing: the same fraction of the gap is closed per tick at
             // any frame rate. At one tick per frame, 25% of the gap closes (12% while winning).
-            float spring = 1f - Mathf.Pow(Winning ? 0.88f : 0.75f, dt * DeathTicks);
+            float spring = 1f - Mathf.Pow(Winning ? 0.88f : 0.75f, dt * 20f);
             // Moving means horizontal speed above 0.5.
             bool moving = vel.x * vel.x + vel.z * vel.z > 0.25f;
             float ahead = moving ? Mathf.Atan2(vel.x, vel.z) * Mathf.Rad2Deg : bodyYaw;
             float want = ahead;
             float wantPitch = 0f;
             placedClock = Mathf.Max(0f, placedClock - dt);
-            if (WinLook(out Vector3 look) || Interest(ahead, moving ? LayerOff : 110f, out look))
+            if (WinLook(out Vector3 look) || Interest(ahead, moving ? 70f : 110f, out look))
             {
                 Vector3 d = look - Eye;
                 float f = new Vector2(d.x, d.z).magnitude;
@@ -850,7 +850,7 @@ namespace HerobrineNotRemoved
                 // A positive pitch looks down, since a target above the eye gives a negative
                 // angle. Sneaking, a ledge ahead, and falling all tilt it further down.
                 wantPitch = Mathf.Clamp(
-                    Mathf.Atan2(-d.y, Mathf.Max(f, 0.01f)) * Mathf.Rad2Deg, -25f, CreakTear);
+                    Mathf.Atan2(-d.y, Mathf.Max(f, 0.01f)) * Mathf.Rad2Deg, -25f, 45f);
                 glanceLeft = 0f;
             }
             else
@@ -866,8 +866,8 @@ namespace HerobrineNotRemoved
                 else if ((glanceClock -= dt) <= 0f)
                 {
                     glanceClock = Random.Range(3f, 8f);
-                    glanceLeft = Random.Range(HexH, 2f);
-                    glanceYaw = Random.Range(25f, CreakTear) * (Random.value < 0.5f ? -1f : 1f);
+                    glanceLeft = Random.Range(0.8f, 2f);
+                    glanceYaw = Random.Range(25f, 45f) * (Random.value < 0.5f ? -1f : 1f);
                     glancePitch = Random.Range(-8f, 15f);
                 }
 
@@ -891,7 +891,7 @@ namespace HerobrineNotRemoved
                 }
                 else if (moving)
                 {
-                    Vector3 step = new Vector3(vel.x, 0, vel.z).normalized * HexH;
+                    Vector3 step = new Vector3(vel.x, 0, vel.z).normalized * 0.8f;
                     if (!Footing(pos + step))
                     {
                         wantPitch += 25f;
