@@ -819,8 +819,8 @@ namespace HerobrineNotRemoved
             // Whole bubbles use air - 2, so a partly spent last bubble is drawn with the bursting
             // icon. With air 151: full = ceil(1490/300) = 5, half = ceil(1510/300) - 5 = 1, so six
             // icons show. With air 150, five icons show. At 0 or below, nothing is drawn.
-            int full = Mathf.CeilToInt((airLeft - 2) * 10f / 300f);
-            int half = Mathf.CeilToInt(airLeft * 10f / 300f) - full;
+            int full = Mathf.CeilToInt((airLeft - 2) * 10f / MaxAir);
+            int half = Mathf.CeilToInt(airLeft * 10f / MaxAir) - full;
             for (int i = 0; i < full + half; i++)
             {
                 Texture2D icon = i >= full ? (airBurstTex ?? airTex) : airTex;
@@ -878,7 +878,7 @@ namespace HerobrineNotRemoved
                 }
                 else if (hasMouse)
                 {
-                    want = ahead + Mathf.Clamp(Mathf.DeltaAngle(ahead, mouseYaw) * 0.3f, -40f, 40f);
+                    want = ahead + Mathf.Clamp(Mathf.DeltaAngle(ahead, mouseYaw) * MouseShare, -MouseMost, MouseMost);
                 }
 
                 if (!grounded)
@@ -940,7 +940,7 @@ namespace HerobrineNotRemoved
             foreach (Loose part in loose)
             {
                 float f = (part.p - pos).magnitude;
-                if (f > 5f || f >= best || !InCone(part.p))
+                if (f > LookItems || f >= best || !InCone(part.p))
                 {
                     continue;
                 }
@@ -951,7 +951,7 @@ namespace HerobrineNotRemoved
 
             Vector3 orb = new Vector3(0.5f, CrackY, 0.5f);
             float ox = new Vector2(orb.x - pos.x, orb.z - pos.z).magnitude;
-            if (crack != null && ox <= 2.5f && ox < best && ox > 0.6f && InCone(orb))
+            if (crack != null && ox <= LookCrack && ox < best && ox > 0.6f && InCone(orb))
             {
                 best = ox;
                 at = orb;
