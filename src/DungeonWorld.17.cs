@@ -266,7 +266,7 @@ public partial class DungeonWorld : MonoBehaviour
         var west = !Same(kind, c + West);
         var east = !Same(kind, c + East);
         if (!top && !bottom && !north && !south && !west && !east) return;
-        var tint = lava ? Color.white : WaterTintAt(c) * 0.85f;
+        var tint = lava ? Color.white : WaterTintAt(c) * WaterLight;
         // Multiplying a Color also scales its alpha, so alpha is set back to 1.
         tint.a = 1f;
         var own = RenderHeight(kind, c);

@@ -29,9 +29,9 @@ public partial class DungeonWorld : MonoBehaviour
 		float[] radii = new float[6] { 7.8f, 6.9f, 5.7f, 4.3f, 2.9f, 1.5f };
 		for (int depth = 0; depth < Mathf.Max(radii.Length, SafeTaper.Length); depth++)
 		{
-			for (int x = -9; x <= 9; x++)
+			for (int x = -HubR; x <= HubR; x++)
 			{
-				for (int z = -9; z <= 9; z++)
+				for (int z = -HubR; z <= HubR; z++)
 				{
 					// Each deeper layer's centre shifts 0.75 in x and 0.5 in z, so the island
 					// leans. At depth 4 the disc centre sits at (3, 2).
@@ -400,13 +400,13 @@ public partial class DungeonWorld : MonoBehaviour
 		float dist = Mathf.Sqrt(x * x + z * z);
 		// In the top layer a 2.1-radius core is always safe, whatever the edge noise. Elsewhere
 		// the uneven safe radius is scaled by SafeTaper[k], and layers past the taper hold none.
-		if (k == 0 && dist < 2.1f)
+		if (k == 0 && dist < SafeLeast)
 		{
 			return true;
 		}
 		if (k < SafeTaper.Length)
 		{
-			return dist <= (SafeRadius - 1.1f * SafeEdge(Mathf.Atan2(z, x))) * SafeTaper[k];
+			return dist <= (SafeRadius - SafeWorn * SafeEdge(Mathf.Atan2(z, x))) * SafeTaper[k];
 		}
 		return false;
 	}
