@@ -80,9 +80,9 @@ public partial class DungeonWorld : MonoBehaviour
             rq.n[i] = nrm; rq.face[i] = nrmI;
             rq.flat[i] = nrmI.sqrMagnitude == 1 && OnFace(q, nrmI);
             rq.tint[i] = q.t == 1;                                  // grass: lifted toward the dimension's own grass
-            // Top faces 1, bottom 0.5, faces along z HexH, faces along x 0.6; a quad without
+            // Top faces 1, bottom 0.5, faces along z 0.8, faces along x 0.6; a quad without
             // shading stays at 1.
-            float shade = q.shade ? (nrm.y > 0.5f ? 1f : nrm.y < -0.5f ? 0.5f : Mathf.Abs(nrm.z) > 0.5f ? HexH : 0.6f) : 1f;
+            float shade = q.shade ? (nrm.y > 0.5f ? 1f : nrm.y < -0.5f ? 0.5f : Mathf.Abs(nrm.z) > 0.5f ? 0.8f : 0.6f) : 1f;
             rq.shade[i] = new Color(shade, shade, shade, 1f);       // the vanilla quad shading
             for (int k = 0; k < 4; k++)
             {
@@ -211,16 +211,16 @@ public partial class DungeonWorld : MonoBehaviour
                 break;
             case 5:
                 Basin(rng, tops, entry, true, false, 22);
-                if (F() < 0.6f) Basin(rng, tops, entry, true, true, MostGlows);
-                if (F() < DiscBounce) Spring(rng, tops, entry, lava: true);
+                if (F() < 0.6f) Basin(rng, tops, entry, true, true, 10);
+                if (F() < 0.7f) Spring(rng, tops, entry, lava: true);
                 break;
             case 0: if (F() < 0.65f) Basin(rng, tops, entry, false, false, 14); break;
             case 2:
                 Spring(rng, tops, entry, lava: false);
-                if (F() < HexW) Basin(rng, tops, entry, false, true, 8);    // and a small pool, somewhere there is room
+                if (F() < 0.4f) Basin(rng, tops, entry, false, true, 8);    // and a small pool, somewhere there is room
                 break;
             case 3:
-                if (pits != null && pits.Count > 0 && F() < DiscBounce)          // a crack's own pool, at the break
+                if (pits != null && pits.Count > 0 && F() < 0.7f)          // a crack's own pool, at the break
                 {
                     var p = pits[rng.Next(pits.Count)];
                     var pc = new Vector2Int(Mathf.FloorToInt(p.pos.x), Mathf.FloorToInt(p.pos.y));
@@ -235,7 +235,7 @@ public partial class DungeonWorld : MonoBehaviour
                 break;
             default:
                 int flows = 1 + rng.Next(2);
-                for (int i = 0; i < flows; i++) Basin(rng, tops, entry, lava: false, anyHollow: true, MostGlows);
+                for (int i = 0; i < flows; i++) Basin(rng, tops, entry, lava: false, anyHollow: true, 10);
                 break;
         }
     }
@@ -415,11 +415,11 @@ public partial class DungeonWorld : MonoBehaviour
     {
         var n when n.StartsWith("piglin_idle", StringComparison.Ordinal) => 0.66f,
         var n when n.StartsWith("piglin_angry", StringComparison.Ordinal)
-                || n.StartsWith("piglin_hurt", StringComparison.Ordinal) => DiscBounce,
+                || n.StartsWith("piglin_hurt", StringComparison.Ordinal) => 0.7f,
         var n when n.StartsWith("piglin_death", StringComparison.Ordinal) => 0.75f,
         var n when n.StartsWith("piglin_step", StringComparison.Ordinal) => 0.75f,
         var n when n.StartsWith("piglin_retreat", StringComparison.Ordinal) => 0.65f,
-        var n when n.StartsWith("piglin_", StringComparison.Ordinal) => HexH,
+        var n when n.StartsWith("piglin_", StringComparison.Ordinal) => 0.8f,
         _ => 1f,
     };
 
@@ -427,9 +427,9 @@ public partial class DungeonWorld : MonoBehaviour
 
     /// <summary>
     /// The difference of two uniform values peaks at zero, so pitches cluster around one and spread
-    /// by at most DiscPull either way.
+    /// by at most 0.2 either way.
     /// </summary>
-    static float Voice() => (UnityEngine.Random.value - UnityEngine.Random.value) * DiscPull + 1f;  // a random pitch about one
+    static float Voice() => (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f + 1f;  // a random pitch about one
 
     // Plays one of the named clips, picked at random, at the mob's eye. A mob that brings no names for an event makes no sound for it.
     void MobSound(Mob m, string[] names, float vol = 1f, float pitch = -1)  // a negative pitch picks a random voice pitch
@@ -459,7 +459,7 @@ public partial class DungeonWorld : MonoBehaviour
     {
         if (PlayType(id, SoundStep, at, vol / 0.15f)) return;
         string mat = SoundKind(id);
-        PlayAt(mat == "wood" ? stepWood : mat == Gravel ? stepGravel : mat == "grass" ? stepGrass : steps, at, vol, mat == "metal" ? DiscMax : 1f);
+        PlayAt(mat == "wood" ? stepWood : mat == Gravel ? stepGravel : mat == "grass" ? stepGrass : steps, at, vol, mat == "metal" ? 1.5f : 1f);
     }
 
     // Damage to a mob. After a hit the mob is invulnerable for a while: a weaker or equal repeat is ignored, a stronger one deals only the difference. Armour reduces the damage unless bypassed. `byPlayer` triggers retaliation and credits the kill to the player. Returns whether the hit landed (so an arrow can stick or break).
@@ -475,9 +475,9 @@ public partial class DungeonWorld : MonoBehaviour
             // an ordinary hit.
             if (crk >= 0) return crk == 1;
         }
-        if (m.invul > MostGlows)
+        if (m.invul > 10)
         {
-            // The window runs while invul is above MostGlows. A hit of 6 then 9 inside it deals 6
+            // The window runs while invul is above 10. A hit of 6 then 9 inside it deals 6
             // and then 3, and lastHurt becomes 9.
             if (amount <= m.lastHurt) return false;     // the window counts the strongest, not the sum of near-simultaneous hits
             dealt = amount - m.lastHurt;
@@ -488,7 +488,7 @@ public partial class DungeonWorld : MonoBehaviour
             dealt = amount;
             fresh = true;
             m.invul = 20;
-            m.hurtTime = MostGlows;
+            m.hurtTime = 10;
         }
         // The full blow is kept, before armour, so the next hit in the window is compared against
         // it.
@@ -497,7 +497,7 @@ public partial class DungeonWorld : MonoBehaviour
         {
             // Unless a bound applies, armour 10 against 8 damage gives 6 points, and 8 × (1 -
             // 6/25) = 6.08 is dealt.
-            float pts = Mathf.Clamp(m.type.armor - (dealt / 2f), m.type.armor * DiscPull, DeathTicks);
+            float pts = Mathf.Clamp(m.type.armor - (dealt / 2f), m.type.armor * 0.2f, 20f);
             dealt *= 1f - pts / 25f;
         }
         if (byPlayer) m.lastHurtByPlayer = 100;           // the kill counts as the player's for a while
@@ -506,7 +506,7 @@ public partial class DungeonWorld : MonoBehaviour
         m.hp -= dealt;
         // The direction points from the mob to the blow's source; Knock subtracts it, pushing the
         // mob away.
-        if (fresh && !noKnock && !m.frozen) Knock(m, HexW * (1f - m.type.knockResist), knockToward ?? (from - m.p));
+        if (fresh && !noKnock && !m.frozen) Knock(m, 0.4f * (1f - m.type.knockResist), knockToward ?? (from - m.p));
         if (m.hp <= 0) DieMob(m);
         else if (fresh) MobSound(m, m.type.hurt, 1f);
         return true;
@@ -518,8 +518,8 @@ public partial class DungeonWorld : MonoBehaviour
         if (k.sqrMagnitude < 1e-5f) k = new Vector3(UnityEngine.Random.value - 0.5f, 0, UnityEngine.Random.value - 0.5f);
         k = k.normalized * strength;
         // Existing horizontal speed is halved. Only a mob on the ground is lifted, and the lift is
-        // capped at HexW.
-        m.v = new Vector3(m.v.x / 2 - k.x, m.ground ? Mathf.Min(HexW, m.v.y / 2 + strength) : m.v.y, m.v.z / 2 - k.z);
+        // capped at 0.4.
+        m.v = new Vector3(m.v.x / 2 - k.x, m.ground ? Mathf.Min(0.4f, m.v.y / 2 + strength) : m.v.y, m.v.z / 2 - k.z);
     }
     // Knockback on the player: changes his velocity, never his position
     void KnockPlayer(float strength, Vector3 toward)
@@ -528,10 +528,10 @@ public partial class DungeonWorld : MonoBehaviour
         // Unlike a mob, the player without a horizontal direction is not knocked at all.
         if (k.sqrMagnitude < 1e-5f) return;
         k = k.normalized * strength;
-        // Scaled by DeathTicks, then back after, so the player uses the same formula as Knock.
-        Vector3 pv = vel / DeathTicks;
-        pv = new Vector3(pv.x / 2 - k.x, grounded ? Mathf.Min(HexW, pv.y / 2 + strength) : pv.y, pv.z / 2 - k.z);
-        vel = pv * DeathTicks;
+        // Scaled by 20, then back after, so the player uses the same formula as Knock.
+        Vector3 pv = vel / 20f;
+        pv = new Vector3(pv.x / 2 - k.x, grounded ? Mathf.Min(0.4f, pv.y / 2 + strength) : pv.y, pv.z / 2 - k.z);
+        vel = pv * 20f;
         if (vel.y > 0) grounded = false;               // a lift leaves the ground
     }
 
@@ -558,23 +558,23 @@ public partial class DungeonWorld : MonoBehaviour
                 m.wantsItem = null;                     // and the chase dropped with it
                 if (byPlayer)
                 {
-                    m.admireOff = MostFlecks;
+                    m.admireOff = 400;
                     m.anger = 600;
                     SetTarget(m, null, true);
                     foreach (var b in mobs)             // every piglin nearby turns on the player too
                         if (b != m && b.Alive && b.type.kind == MobKind.Piglin
-                            && Mathf.Abs(b.p.x - m.p.x) < PullRange && Mathf.Abs(b.p.z - m.p.z) < PullRange && Mathf.Abs(b.p.y - m.p.y) < PullRange)
+                            && Mathf.Abs(b.p.x - m.p.x) < 16f && Mathf.Abs(b.p.z - m.p.z) < 16f && Mathf.Abs(b.p.y - m.p.y) < 16f)
                         { b.anger = 600; SetTarget(b, null, true); }
                 }
                 else if (attacker.type.kind != MobKind.Piglin) SetTarget(m, attacker, false);   // a mob's blow wakes them too
                 break;
             case MobKind.ZombifiedPiglin:
-                m.anger = MostFlecks + MR(381);
+                m.anger = 400 + MR(381);
                 if (byPlayer)
                 {
                     // Only a piglin not already hunting the player cries, so repeated hits stay
                     // silent.
-                    if (!m.huntsPlayer) MobSound(m, m.type.angry, 2f, Voice() * Tall);   // the angry cry, once (repeat hits stay silent)
+                    if (!m.huntsPlayer) MobSound(m, m.type.angry, 2f, Voice() * 1.8f);   // the angry cry, once (repeat hits stay silent)
                     SetTarget(m, null, true);
                     AlertZombifiedPiglins(m);
                 }
@@ -598,8 +598,8 @@ public partial class DungeonWorld : MonoBehaviour
                 && Mathf.Abs(b.p.x - m.p.x) < 36 && Mathf.Abs(b.p.z - m.p.z) < 36 && Mathf.Abs(b.p.y - m.p.y) < 11)
             {
                 // Only one that was calm cries out.
-                if (b.anger <= 0) MobSound(b, b.type.angry, 2f, Voice() * Tall);
-                b.anger = MostFlecks + MR(381);
+                if (b.anger <= 0) MobSound(b, b.type.angry, 2f, Voice() * 1.8f);
+                b.anger = 400 + MR(381);
                 SetTarget(b, null, true);
             }
     }
