@@ -83,8 +83,8 @@ namespace HerobrineNotRemoved
             var l = new Loose
             {
                 item = it, p = at + Vector3.up * 0.1f,
-                v = new Vector3(Rnd(0.1f), DiscPull, Rnd(0.1f)),
-                delay = MostGlows, bob = UnityEngine.Random.value * Mathf.PI * 2f
+                v = new Vector3(Rnd(0.1f), 0.2f, Rnd(0.1f)),
+                delay = 10, bob = UnityEngine.Random.value * Mathf.PI * 2f
             };
             // last matches p, so the first frame shows no jump.
             l.last = l.p;
@@ -101,7 +101,7 @@ namespace HerobrineNotRemoved
             var l = new Loose
             {
                 item = it, p = from, v = v,
-                delay = MostGlows, bob = UnityEngine.Random.value * Mathf.PI * 2f
+                delay = 10, bob = UnityEngine.Random.value * Mathf.PI * 2f
             };
             l.last = l.p;
             loose.Add(l);
@@ -147,7 +147,7 @@ namespace HerobrineNotRemoved
             if (!Hurt(p, dmg, type)) return false; // not hurt: no knockback
             // With no direction given, the knock uses the vector from the player to the source.
             Vector3 dir = knockToward ?? (from - pos);
-            KnockPlayer(HexW, dir);
+            KnockPlayer(0.4f, dir);
             return true;
         }
 
@@ -180,8 +180,8 @@ namespace HerobrineNotRemoved
             // Resetting the clock here keeps a leftover fraction from carrying into the next
             // wither.
             if (witherLeft <= 0) { effectClock = 0f; return; }
-            // The clock is scaled by DeathTicks, so each whole unit of effectClock is one tick.
-            effectClock += dt * DeathTicks;
+            // The clock is scaled by 20, so each whole unit of effectClock is one tick.
+            effectClock += dt * 20f;
             // The loop catches up every whole tick that a long frame covers. Damage lands when the
             // count is a multiple of 40, checked before the decrement, so a fresh count of 200
             // hurts at once and then at 160, 120, 80 and 40: five points in all.
@@ -295,20 +295,20 @@ namespace HerobrineNotRemoved
             Item item = Top(MinerInv.Selected);
             float charge = Strength();
             float dmg = WeaponDamage(item) * MCEffects.MeleeScale(pl, item);
-            // A weak swing keeps only the DiscPull share. The rest grows with the square of the
+            // A weak swing keeps only the 0.2 share. The rest grows with the square of the
             // charge.
-            dmg *= DiscPull + charge * charge * HexH;
-            bool strong = charge > StormWide;
+            dmg *= 0.2f + charge * charge * 0.8f;
+            bool strong = charge > 0.9f;
             bool knockHit = sprinting && strong;
             // A crit needs a strong swing while falling, off the ground, out of water and not
             // sprinting.
             bool crit = strong && !grounded && vel.y < 0f && !InWater && !sprinting;
-            if (crit) dmg *= DiscMax;
+            if (crit) dmg *= 1.5f;
             Vector3 look = LookFlat();
             // A sweep only happens on a strong, grounded swing that is neither a crit nor a sprint
             // knock, with a sword and almost no horizontal speed.
             bool sweep = strong && !crit && !knockHit && grounded
-                && new Vector2(vel.x, vel.z).magnitude * 0.6f / DeathTicks < 0.1f && IsSword(item);
+                && new Vector2(vel.x, vel.z).magnitude * 0.6f / 20f < 0.1f && IsSword(item);
             bool hit = HurtMob(target, dmg, null, true, pos);
             Vector3 at = target.p + Vector3.up * target.type.height * 0.5f;
             // A missed hit gives no knockback, sweep, sound, tiredness or wear.
@@ -338,7 +338,7 @@ namespace HerobrineNotRemoved
                     // sight. It only takes the knock if the hit landed.
                     if ((o.p - pos).sqrMagnitude < 9f && SeenFromEye(o)
                         && HurtMob(o, 1f * charge, null, true, pos))
-                        Knock(o, HexW, -look);
+                        Knock(o, 0.4f, -look);
                 }
             }
             if (crit)
@@ -364,14 +364,14 @@ namespace HerobrineNotRemoved
                 durability = tier.material switch
                 {
                     "wooden" => 59, "stone" => 131, "copper" => 190, "iron" => 250,
-                    "emerald" => 700, "golden" => EatTicks, "diamond" => 1561, "netherite" => 2031,
+                    "emerald" => 700, "golden" => 32, "diamond" => 1561, "netherite" => 2031,
                     _ => 250
                 };
             // The wear is given in the tier's own use count. With maxUses 1000 and iron's 250, a
             // cost of 1 takes 4 uses and a cost of 2 takes 8.
             MinerPickaxe.Wear(tool, Vector3.zero, cost * tier.maxUses / durability);
             // the tool is gone from the hand: it broke
-            if (Top(MinerInv.Selected) != tool) PlayLoose(toolBreak, HexH, HexH + UnityEngine.Random.value * HexW);
+            if (Top(MinerInv.Selected) != tool) PlayLoose(toolBreak, 0.8f, 0.8f + UnityEngine.Random.value * 0.4f);
             MinerInv.Sync();
         }
 
@@ -399,7 +399,7 @@ namespace HerobrineNotRemoved
             foreach (var m in mobs)
             {
                 if (!m.Alive || m.p.y > pos.y + Height || m.p.y + m.type.height < pos.y) continue;
-                float r = m.Half + DiscDrift;
+                float r = m.Half + 0.125f;
                 if (SegmentRect(from, to, new Vector2(m.p.x - r, m.p.z - r), new Vector2(m.p.x + r, m.p.z + r)))
                     hits.Add(m);
             }
@@ -451,7 +451,7 @@ namespace HerobrineNotRemoved
             foreach (var m in AlongSpear(look, far))
             {
                 HurtMob(m, dmg, null, true, pos);
-                Knock(m, HexW, -look);
+                Knock(m, 0.4f, -look);
                 struck = true;
             }
             // Without a mob struck there is no wear and no tiredness.
@@ -480,10 +480,10 @@ namespace HerobrineNotRemoved
             bool any = false;
             foreach (var m in AlongSpear(look, Reach))
             {
-                // A mob struck within the last MostGlows handled ticks is skipped.
-                if (chargeHits.TryGetValue(m, out int mine) && chargeTick - mine < MostGlows) continue;
+                // A mob struck within the last 10 handled ticks is skipped.
+                if (chargeHits.TryGetValue(m, out int mine) && chargeTick - mine < 10) continue;
                 // closing speed: the player's run along the facing less the mob's own
-                float closing = Mathf.Max(0f, speed - Vector3.Dot(m.v * DeathTicks, look));
+                float closing = Mathf.Max(0f, speed - Vector3.Dot(m.v * 20f, look));
                 // The damage window uses the closing speed, while knockback uses the player's own
                 // speed along the facing.
                 bool dmgOk = t <= s.damageTicks && closing >= s.damageSpeed;
@@ -493,13 +493,13 @@ namespace HerobrineNotRemoved
                 // Damage is 1 plus the floor of closing speed times multiplier. A closing speed of
                 // 0.5 with multiplier 6 gives 1 + 3 = 4, before the melee scale.
                 if (dmgOk) HurtMob(m, (1f + Mathf.Floor(closing * s.multiplier)) * MCEffects.MeleeScale(ENT_Player.playerObject, Top(MinerInv.Selected)), null, true, pos);
-                if (knock) Knock(m, HexW, -look);
+                if (knock) Knock(m, 0.4f, -look);
                 any = true;
             }
             if (any)
             {
                 var snd = s.wood ? spearWoodAttack : spearAttack;
-                if (snd.Count > 0) PlayLoose(snd[UnityEngine.Random.Range(0, snd.Count)], HexH, 1.2f);
+                if (snd.Count > 0) PlayLoose(snd[UnityEngine.Random.Range(0, snd.Count)], 0.8f, 1.2f);
                 WearWeapon(chargeItem, 1); // the whole strike wears the spear once, not each mob it meets
             }
         }
@@ -517,9 +517,9 @@ namespace HerobrineNotRemoved
             // The aim point is a third of the way up the target, not its feet.
             float dx = aim.x - from.x, dy = aim.y + th / 3f - from.y, dz = aim.z - from.z;
             float horiz = Mathf.Sqrt(dx * dx + dz * dz);
-            // Lifting by the horizontal distance times DiscPull arcs the shot to reach far
+            // Lifting by the horizontal distance times 0.2 arcs the shot to reach far
             // targets.
-            Vector3 v = new Vector3(dx, dy + horiz * DiscPull, dz).normalized;
+            Vector3 v = new Vector3(dx, dy + horiz * 0.2f, dz).normalized;
             // a small triangular spread on each axis
             v += new Vector3(Tri(0.103365f), Tri(0.103365f), Tri(0.103365f));
             Arrow ar = new Arrow { p = from, last = from, v = v * speed, owner = m };
@@ -527,7 +527,7 @@ namespace HerobrineNotRemoved
             ar.damage = skeleton ? power * 2f + 0.22f + 0.57425f * (UnityEngine.Random.value - UnityEngine.Random.value) : 2f;
             arrows.Add(ar);
             ar.t = BuildArrow();
-            if (skeleton) MobSoundClip(m, "bow", 1f, 1f / (UnityEngine.Random.value * HexW + HexH));
+            if (skeleton) MobSoundClip(m, "bow", 1f, 1f / (UnityEngine.Random.value * 0.4f + 0.8f));
         }
         private static float Tri(float dev) => dev * (UnityEngine.Random.value - UnityEngine.Random.value); // a triangular draw in [-dev, dev]
 
@@ -615,7 +615,7 @@ namespace HerobrineNotRemoved
                 {
                     // When the block is gone, the arrow falls loose with a small random push. Its
                     // life count carries on.
-                    if (!cells.ContainsKey(a.inCell)) { a.inGround = false; a.v = new Vector3(UnityEngine.Random.value * DiscPull, UnityEngine.Random.value * DiscPull, UnityEngine.Random.value * DiscPull); }
+                    if (!cells.ContainsKey(a.inCell)) { a.inGround = false; a.v = new Vector3(UnityEngine.Random.value * 0.2f, UnityEngine.Random.value * 0.2f, UnityEngine.Random.value * 0.2f); }
                     else if (++a.life >= 1200) { RemoveArrow(a); continue; }
                 }
                 else if (a.p.y < VoidY) { RemoveArrow(a); continue; }
@@ -629,7 +629,7 @@ namespace HerobrineNotRemoved
                     // before the first solid spot, and stays at MaxValue when the path is clear.
                     if (mv > 1e-6f) for (float s = 0f; s <= mv; s += 0.05f) if (Collides(a.p + dv / mv * s)) { step = s / mv; break; }
                     // hit boxes grow with the arrow's age, up to 0.3
-                    float pad = Mathf.Clamp((a.age - 2) / DeathTicks, 0f, 0.3f);
+                    float pad = Mathf.Clamp((a.age - 2) / 20f, 0f, 0.3f);
                     Mob bestM = null; bool bestOnPlayer = false;
                     // Capping at 1 keeps hits within this tick's move, and hits beyond the wall
                     // are not counted.
@@ -657,7 +657,7 @@ namespace HerobrineNotRemoved
                                                 : HurtMob(bestM, hurt, a.owner, false, a.p, false, -a.v);
                         if (hit)
                         {
-                            SoundOf("bowhit", 4, a.p, 1f, 1.2f / (UnityEngine.Random.value * DiscPull + StormWide));
+                            SoundOf("bowhit", 4, a.p, 1f, 1.2f / (UnityEngine.Random.value * 0.2f + 0.9f));
                             RemoveArrow(a); continue;
                         }
                         // a blocked arrow bounces back at a fifth of its speed
@@ -672,7 +672,7 @@ namespace HerobrineNotRemoved
                         // stop just short of the wall and stick in the block ahead
                         a.p += dv * step - a.v.normalized * 0.05f;
                         a.inCell = Vector3Int.FloorToInt(a.p + a.v.normalized * 0.1f);
-                        a.inGround = true; a.shake = 7; SoundOf("bowhit", 4, a.p, 1f, 1.2f / (UnityEngine.Random.value * DiscPull + StormWide)); continue;
+                        a.inGround = true; a.shake = 7; SoundOf("bowhit", 4, a.p, 1f, 1.2f / (UnityEngine.Random.value * 0.2f + 0.9f)); continue;
                     }
                     else a.p += dv;
 
