@@ -48,7 +48,7 @@ namespace HerobrineNotRemoved
             switch (id)
             {
                 case "obsidian":        return 1200.0f;
-                case "netherrack":      return HexW;
+                case "netherrack":      return 0.4f;
                 case "basalt":          return 4.2f;
                 case "calcite":         return 0.75f;
                 case "dripstone_block": return 1.0f;
@@ -67,8 +67,8 @@ namespace HerobrineNotRemoved
                 case "snow":
                 case "pale_moss_carpet": return 0.1f;
                 case "mangrove_roots":
-                case "muddy_mangrove_roots": return DiscBounce;
-                case "vine":            return DiscPull;
+                case "muddy_mangrove_roots": return 0.7f;
+                case "vine":            return 0.2f;
                 case "grass_block":     return 0.6f;
                 case "dirt":
                 case "mud":             return 0.50f;
@@ -80,7 +80,7 @@ namespace HerobrineNotRemoved
                     // 6.
                     if (IsLog(id))       return 2.0f;
                     if (IsSign(id))      return 1.0f;
-                    if (IsLeaves(id))    return DiscPull;
+                    if (IsLeaves(id))    return 0.2f;
                     if (IsPlant(id))     return 0.0f;
                     if (id.EndsWith("_ore", StringComparison.Ordinal)) return 3.0f;
                     if (WoodOf(id) != null) return 3.0f;
@@ -103,7 +103,7 @@ namespace HerobrineNotRemoved
                         if (i > 0 && i < 15 && j > 0 && j < 15 && k > 0 && k < 15) continue;
                         Vector3 d = new Vector3(i / 15f * 2f - 1f, j / 15f * 2f - 1f,
                                                 k / 15f * 2f - 1f).normalized;
-                        float p = r * (DiscBounce + (float)rng.NextDouble() * 0.6f);
+                        float p = r * (0.7f + (float)rng.NextDouble() * 0.6f);
                         Vector3 pt = c;
                         while (p > 0.0f)
                         {
@@ -146,7 +146,7 @@ namespace HerobrineNotRemoved
                         || !ShieldBlocks(c))
                     {
                         Vector3 dir = (Eye - c).normalized;
-                        vel += dir * fall * DeathTicks;
+                        vel += dir * fall * 20f;
                         // An upward push lifts the player off the ground.
                         if (vel.y > 0) grounded = false;
                     }
@@ -189,7 +189,7 @@ namespace HerobrineNotRemoved
             // that shielded each target.
             if (nearHit.Count > 0) BreakBlown(nearHit, r, rng);
             SoundOf("explode", 4, c, 4.0f,
-                    (1.0f + (UnityEngine.Random.value - UnityEngine.Random.value) * DiscPull) * DiscBounce);
+                    (1.0f + (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f) * 0.7f);
             emitters.Add((c, 0));
         }
 
@@ -255,7 +255,7 @@ namespace HerobrineNotRemoved
                         var step = off / m;
                         bool clear = true;
                         // The march starts 0.05 from the sample point and stops short of c.
-                        for (float s2 = 0.05f; s2 < m; s2 += DiscPull)
+                        for (float s2 = 0.05f; s2 < m; s2 += 0.2f)
                             if (Collides(p + step * s2)) { clear = false; break; }
                         if (clear) exposed++;
                         sampled++;
@@ -282,7 +282,7 @@ namespace HerobrineNotRemoved
             if (smoke)
             {
                 q.life = 6 + UnityEngine.Random.Range(0, 4);
-                gray = UnityEngine.Random.value * 0.6f + HexW;
+                gray = UnityEngine.Random.value * 0.6f + 0.4f;
                 // v.x shrinks the smoke: 0 gives 2 and 1 gives 1.
                 q.size = 2.0f * (1.0f - v.x * 0.5f);
                 q.p = at; q.v = Vector3.zero;
@@ -293,9 +293,9 @@ namespace HerobrineNotRemoved
                                           : Vector3.zero);
                 // Untinted flecks start ten ticks of drift back along v.
                 q.p = tint.HasValue ? at : at - v * 10.0f;
-                gray = UnityEngine.Random.value * 0.3f + DiscBounce;
+                gray = UnityEngine.Random.value * 0.3f + 0.7f;
                 q.size = 0.1f * (UnityEngine.Random.value * UnityEngine.Random.value * 6.0f + 1.0f);
-                q.life = (int)(PullRange / (UnityEngine.Random.value * HexH + DiscPull)) + 2;
+                q.life = (int)(16f / (UnityEngine.Random.value * 0.8f + 0.2f)) + 2;
             }
             // last is set to p so the first interpolated frame does not jump.
             q.last = q.p;
@@ -351,7 +351,7 @@ namespace HerobrineNotRemoved
         // Starts the sparkle around the player that a used totem gives.
         internal void TotemGlitter()
         {
-            glitterTicks = SoulBurnEvery;
+            glitterTicks = 30;
         }
 
         // The strongest quake asked for wins.
@@ -366,7 +366,7 @@ namespace HerobrineNotRemoved
             for (int i = 0; i < 7; i++)
                 Puff(c + fwd * new Vector3(UnityEngine.Random.Range(-0.45f, 0.45f),
                                            UnityEngine.Random.Range(-0.3f, 0.35f),
-                                           UnityEngine.Random.Range(DiscBounce, 1.0f)),
+                                           UnityEngine.Random.Range(0.7f, 1.0f)),
                      new Vector3(UnityEngine.Random.value, 0.0f, 0.0f), true);
             Shake(0.12f);
         }
@@ -383,13 +383,13 @@ namespace HerobrineNotRemoved
                 float k = UnityEngine.Random.value;
                 // One fleck in four is gold, the rest green.
                 Color tint = UnityEngine.Random.Range(0, 4) == 0
-                    ? new Color(0.6f + k * DiscPull, 0.6f + k * 0.3f, k * DiscPull)
-                    : new Color(0.1f + k * DiscPull, HexW + k * 0.3f, k * DiscPull);
+                    ? new Color(0.6f + k * 0.2f, 0.6f + k * 0.3f, k * 0.2f)
+                    : new Color(0.1f + k * 0.2f, 0.4f + k * 0.3f, k * 0.2f);
                 // Flecks are placed from 0.1 to 1.0 of the height and up to 1.4 half-widths out.
                 Vector3 at = pos + new Vector3(dir.x * w * 1.4f, h * 0.55f + dir.y * h * 0.45f,
                                                dir.z * w * 1.4f);
-                Puff(at, new Vector3(dir.x, dir.y + DiscPull, dir.z).normalized
-                         * (UnityEngine.Random.Range(0.5f, 1.1f) * DiscPull), false, tint);
+                Puff(at, new Vector3(dir.x, dir.y + 0.2f, dir.z).normalized
+                         * (UnityEngine.Random.Range(0.5f, 1.1f) * 0.2f), false, tint);
             }
         }
 
@@ -428,7 +428,7 @@ namespace HerobrineNotRemoved
                     // Flecks rise and slow down; smoke holds still.
                     q.v.y += 0.004f;
                     q.p += q.v;
-                    q.v *= StormWide;
+                    q.v *= 0.9f;
                 }
                 Frame(q);
             }
@@ -475,24 +475,24 @@ namespace HerobrineNotRemoved
             List<MPart> parts = new List<MPart>
             {
                 P("head", 0, 0, 0, B(0, 0, -4, -8, -4, 8, 8, 8)),
-                P("hat", 0, 0, 0, B(Fov, 0, -4, -8, -4, 8, 8, 8, 0.5f)),
-                P("body", 0, 0, 0, B(PullRange, PullRange, -4, 0, -2, 8, 12, 4)),
+                P("hat", 0, 0, 0, B(32, 0, -4, -8, -4, 8, 8, 8, 0.5f)),
+                P("body", 0, 0, 0, B(16, 16, -4, 0, -2, 8, 12, 4)),
             };
             // Thin rigs get 2-wide arms and legs set 2 apart, against 4-wide limbs set 1.9 apart.
             if (thin)
             {
-                parts.Add(P("right_arm", -5, 2, 0, B(40, PullRange, -1, -2, -1, 2, 12, 2)));
+                parts.Add(P("right_arm", -5, 2, 0, B(40, 16, -1, -2, -1, 2, 12, 2)));
                 // The left limbs reuse the right limbs' texture area, mirrored.
-                parts.Add(P("left_arm", 5, 2, 0, B(40, PullRange, -1, -2, -1, 2, 12, 2, 0, true)));
-                parts.Add(P("right_leg", -2, 12, 0, B(0, PullRange, -1, 0, -1, 2, 12, 2)));
-                parts.Add(P("left_leg", 2, 12, 0, B(0, PullRange, -1, 0, -1, 2, 12, 2, 0, true)));
+                parts.Add(P("left_arm", 5, 2, 0, B(40, 16, -1, -2, -1, 2, 12, 2, 0, true)));
+                parts.Add(P("right_leg", -2, 12, 0, B(0, 16, -1, 0, -1, 2, 12, 2)));
+                parts.Add(P("left_leg", 2, 12, 0, B(0, 16, -1, 0, -1, 2, 12, 2, 0, true)));
             }
             else
             {
-                parts.Add(P("right_arm", -5, 2, 0, B(40, PullRange, -3, -2, -2, 4, 12, 4)));
-                parts.Add(P("left_arm", 5, 2, 0, B(40, PullRange, -1, -2, -2, 4, 12, 4, 0, true)));
-                parts.Add(P("right_leg", -1.9f, 12, 0, B(0, PullRange, -2, 0, -2, 4, 12, 4)));
-                parts.Add(P("left_leg", 1.9f, 12, 0, B(0, PullRange, -2, 0, -2, 4, 12, 4, 0, true)));
+                parts.Add(P("right_arm", -5, 2, 0, B(40, 16, -3, -2, -2, 4, 12, 4)));
+                parts.Add(P("left_arm", 5, 2, 0, B(40, 16, -1, -2, -2, 4, 12, 4, 0, true)));
+                parts.Add(P("right_leg", -1.9f, 12, 0, B(0, 16, -2, 0, -2, 4, 12, 4)));
+                parts.Add(P("left_leg", 1.9f, 12, 0, B(0, 16, -2, 0, -2, 4, 12, 4, 0, true)));
             }
             return parts;
         }
@@ -503,17 +503,17 @@ namespace HerobrineNotRemoved
             MPart head = P("head", 0, 0, 0,
                 B(0, 0, -5, -8, -4, 10, 8, 8), B(31, 1, -2, -4, -5, 4, 4, 1),
                 B(2, 4, 2, -2, -5, 1, 2, 1), B(2, 0, -3, -2, -5, 1, 2, 1));
-            MPart lEar = P("left_ear", Reach, -6, 0, B(51, 6, 0, 0, -2, 1, 5, 4));
+            MPart lEar = P("left_ear", 4.5f, -6, 0, B(51, 6, 0, 0, -2, 1, 5, 4));
             // Both ears hang from the head, tilted 30 degrees either way, given in radians.
             lEar.parent = "head"; lEar.rot = new Vector3(0, 0, -30 * MathF.PI / 180);
             MPart rEar = P("right_ear", -4.5f, -6, 0, B(39, 6, -1, 0, -2, 1, 5, 4));
             rEar.parent = "head"; rEar.rot = new Vector3(0, 0, 30 * MathF.PI / 180);
             parts.Add(head); parts.Add(lEar); parts.Add(rEar);
-            parts.Add(P("body", 0, 0, 0, B(PullRange, PullRange, -4, 0, -2, 8, 12, 4), B(PullRange, Fov, -4, 0, -2, 8, 12, 4, 0.25f)));
-            parts.Add(P("right_arm", -5, 2, 0, B(40, PullRange, -3, -2, -2, 4, 12, 4), B(40, Fov, -3, -2, -2, 4, 12, 4, 0.25f)));
-            parts.Add(P("left_arm", 5, 2, 0, B(Fov, 48, -1, -2, -2, 4, 12, 4), B(48, 48, -1, -2, -2, 4, 12, 4, 0.25f)));
-            parts.Add(P("right_leg", -1.9f, 12, 0, B(0, PullRange, -2, 0, -2, 4, 12, 4), B(0, Fov, -2, 0, -2, 4, 12, 4, 0.25f)));
-            parts.Add(P("left_leg", 1.9f, 12, 0, B(PullRange, 48, -2, 0, -2, 4, 12, 4), B(0, 48, -2, 0, -2, 4, 12, 4, 0.25f)));
+            parts.Add(P("body", 0, 0, 0, B(16, 16, -4, 0, -2, 8, 12, 4), B(16, 32, -4, 0, -2, 8, 12, 4, 0.25f)));
+            parts.Add(P("right_arm", -5, 2, 0, B(40, 16, -3, -2, -2, 4, 12, 4), B(40, 32, -3, -2, -2, 4, 12, 4, 0.25f)));
+            parts.Add(P("left_arm", 5, 2, 0, B(32, 48, -1, -2, -2, 4, 12, 4), B(48, 48, -1, -2, -2, 4, 12, 4, 0.25f)));
+            parts.Add(P("right_leg", -1.9f, 12, 0, B(0, 16, -2, 0, -2, 4, 12, 4), B(0, 32, -2, 0, -2, 4, 12, 4, 0.25f)));
+            parts.Add(P("left_leg", 1.9f, 12, 0, B(16, 48, -2, 0, -2, 4, 12, 4), B(0, 48, -2, 0, -2, 4, 12, 4, 0.25f)));
             return parts;
         }
 
@@ -522,11 +522,11 @@ namespace HerobrineNotRemoved
             List<MPart> parts = new List<MPart>
             {
                 P("head", 0, 6, 0, B(0, 0, -4, -8, -4, 8, 8, 8)),
-                P("body", 0, 6, 0, B(PullRange, PullRange, -4, 0, -2, 8, 12, 4)),
-                P("right_hind_leg", -2, StaffStick, 4, B(0, PullRange, -2, 0, -2, 4, 6, 4)),
-                P("left_hind_leg", 2, StaffStick, 4, B(0, PullRange, -2, 0, -2, 4, 6, 4)),
-                P("right_front_leg", -2, StaffStick, -4, B(0, PullRange, -2, 0, -2, 4, 6, 4)),
-                P("left_front_leg", 2, StaffStick, -4, B(0, PullRange, -2, 0, -2, 4, 6, 4)),
+                P("body", 0, 6, 0, B(16, 16, -4, 0, -2, 8, 12, 4)),
+                P("right_hind_leg", -2, 18, 4, B(0, 16, -2, 0, -2, 4, 6, 4)),
+                P("left_hind_leg", 2, 18, 4, B(0, 16, -2, 0, -2, 4, 6, 4)),
+                P("right_front_leg", -2, 18, -4, B(0, 16, -2, 0, -2, 4, 6, 4)),
+                P("left_front_leg", 2, 18, -4, B(0, 16, -2, 0, -2, 4, 6, 4)),
             };
             return parts;
         }
@@ -535,7 +535,7 @@ namespace HerobrineNotRemoved
         {
             List<MPart> parts = new List<MPart>
             {
-                P("head", 0, 15, -3, B(Fov, 4, -4, -4, -8, 8, 8, 8)),
+                P("head", 0, 15, -3, B(32, 4, -4, -4, -8, 8, 8, 8)),
                 P("body0", 0, 15, 0, B(0, 0, -3, -3, -3, 6, 6, 6)),
                 P("body1", 0, 15, 9, B(0, 12, -5, -4, -6, 10, 8, 12)),
             };
@@ -545,8 +545,8 @@ namespace HerobrineNotRemoved
                 // The legs alternate left and right, with each pair at one z from legZ.
                 bool left = i % 2 == 0;
                 parts.Add(P(SpiderLegs[i], left ? -4 : 4, 15, legZ[i], left
-                    ? B(StaffStick, 0, -15, -1f, -1f, PullRange, 2, 2)
-                    : B(StaffStick, 0, -1f, -1f, -1f, PullRange, 2, 2)));
+                    ? B(18, 0, -15, -1f, -1f, 16, 2, 2)
+                    : B(18, 0, -1f, -1f, -1f, 16, 2, 2)));
             }
             return parts;
         }
