@@ -76,7 +76,7 @@ namespace HerobrineNotRemoved
                 {
                     // bow raised and aimed
                     pitch = -0.1f + headY;
-                    pitchL = 0.1f + headY + HexW;
+                    pitchL = 0.1f + headY + 0.4f;
                     swing0 = -Mathf.PI / 2f + headX;
                     swing1 = -Mathf.PI / 2f + headX;
                     rollL = rollR = 0f;
@@ -126,8 +126,8 @@ namespace HerobrineNotRemoved
                         pitchL = -Mathf.PI / 20f;
                         swing0 = -(Mathf.PI * 0.6f) + Mathf.Cos(age * 0.09f) * 0.15f;
                         swing1 = Mathf.Cos(age * 0.19f) * 0.5f;
-                        swing0 += wave * 2.2f - wind * HexW;
-                        swing1 += wave * 1.2f - wind * HexW;
+                        swing0 += wave * 2.2f - wind * 0.4f;
+                        swing1 += wave * 1.2f - wind * 0.4f;
                     }
                     break;
                 }
@@ -151,7 +151,7 @@ namespace HerobrineNotRemoved
             {
                 // flapping ears, livelier while walking
                 float earPhase = age * 0.1f + ls * 0.5f;
-                float earLift = 0.08f + la * HexW;
+                float earLift = 0.08f + la * 0.4f;
                 rot["left_ear"] = new Vector3(0f, 0f, -Mathf.Cos(earPhase * 1.2f) * earLift);
                 rot["right_ear"] = new Vector3(0f, 0f, Mathf.Cos(earPhase) * earLift);
             }
@@ -168,8 +168,8 @@ namespace HerobrineNotRemoved
                 // legs of a pair.
                 int p = i / 2;
                 float sign = i % 2 == 0 ? 1f : -1f;
-                float leg = -Mathf.Cos(ls * 0.6662f * 2f + ph[p]) * HexW * la;
-                float flap = Mathf.Abs(Mathf.Sin(ls * 0.6662f + ph[p]) * HexW) * la;
+                float leg = -Mathf.Cos(ls * 0.6662f * 2f + ph[p]) * 0.4f * la;
+                float flap = Mathf.Abs(Mathf.Sin(ls * 0.6662f + ph[p]) * 0.4f) * la;
                 rot[SpiderLegs[i]] = new Vector3(0f, by[i] + leg * sign, bz[i] + flap * sign);
             }
         }
@@ -221,7 +221,7 @@ namespace HerobrineNotRemoved
             // interpolated pose from sweeping in from the origin. The negative random ambient
             // start staggers when mobs first speak.
             var m = new Mob { type = ty, p = at, last = at, hp = ty.hp, bodyYaw = yaw, lastBodyYaw = yaw,
-                headYaw = yaw, lastHeadYaw = yaw, yaw = yaw, ambient = -MR(DiscNoClip),
+                headYaw = yaw, lastHeadYaw = yaw, yaw = yaw, ambient = -MR(80),
                 onIsland = OnIsland(Vector3Int.FloorToInt(at)) };
             switch (ty.kind) // piglins: half crossbow, half sword
             {
@@ -543,7 +543,7 @@ namespace HerobrineNotRemoved
             // plays about one tick in ten.
             if (MR(1000) < m.ambient++)
             {
-                m.ambient = -DiscNoClip;
+                m.ambient = -80;
                 string[] say = m.anger > 0 && m.type.angry != null ? m.type.angry : m.type.say;
                 if (m.type.kind == MobKind.Piglin && (m.huntsPlayer || m.foe != null) && m.type.angry != null)
                     say = m.type.angry;
@@ -591,7 +591,7 @@ namespace HerobrineNotRemoved
             if (m.ground && moved > 0f)
             {
                 // One footstep every 1 / 0.6, about 1.67 blocks walked. Block step sounds play
-                // only within PullRange of the player.
+                // only within 16 of the player.
                 m.stepDist += moved * 0.6f;
                 if (m.stepDist >= 1f)
                 {
@@ -603,7 +603,7 @@ namespace HerobrineNotRemoved
                     else
                     {
                         string under = cells.TryGetValue(Vector3Int.FloorToInt(m.p - Vector3.up * 0.2f), out Cell c) ? c.id : null;
-                        if (under != null && Vector3.Distance(m.p, pos) < PullRange) BlockSoundAt(under, m.p, m.type.stepVol);
+                        if (under != null && Vector3.Distance(m.p, pos) < 16f) BlockSoundAt(under, m.p, m.type.stepVol);
                     }
                 }
             }
@@ -632,9 +632,9 @@ namespace HerobrineNotRemoved
                     {
                         var at = new Vector3Int(x, y, z);
                         if (!fluids.TryGetValue(at, out Fluid fl)) continue;
-                        // Fluid in the feet block only counts if its surface rises HexW above the
+                        // Fluid in the feet block only counts if its surface rises 0.4 above the
                         // feet. Higher cells count whenever they hold fluid.
-                        if (y + FluidHeight(at) < m.p.y + (y == Mathf.FloorToInt(m.p.y) ? HexW : 0f)) continue;
+                        if (y + FluidHeight(at) < m.p.y + (y == Mathf.FloorToInt(m.p.y) ? 0.4f : 0f)) continue;
                         if (fl.kind == WaterKind) m.inWater = true;
                         else m.inLava = true;
                     }
