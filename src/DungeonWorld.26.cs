@@ -77,9 +77,9 @@ namespace HerobrineNotRemoved
 			if(m.swellDir>0&&m.swell==0)MobSoundClip(m,"fuse",1f,0.5f);
 			// Swell never drops below 0. The fuse sound plays only when it rises from 0.
 			m.swell=Mathf.Max(0,m.swell+m.swellDir);
-			if(m.swell>=SoulBurnEvery)
+			if(m.swell>=30)
 			{
-				m.swell=SoulBurnEvery;
+				m.swell=30;
 				// The position is taken before the mob is removed.
 				Vector3 at=m.p;
 				m.dead=true;m.hp=0;RemoveMob(m);
@@ -106,9 +106,9 @@ namespace HerobrineNotRemoved
 				return;
 			}
 			if(m.anger<=0&&m.huntsPlayer&&WearsGold())Drop(m);
-			if(!HasTarget(m)&&MR(MostGlows)==0)
+			if(!HasTarget(m)&&MR(10)==0)
 			{
-				Mob wither=NearestSeen(m,MobKind.WitherSkeleton,PullRange);
+				Mob wither=NearestSeen(m,MobKind.WitherSkeleton,16f);
 				if(wither!=null){m.foe=wither;return;}
 				// Only an angry piglin, or one whose player wears no gold, starts hunting.
 				if((m.anger>0||!WearsGold())&&Notices(m))m.huntsPlayer=true;
@@ -196,11 +196,11 @@ namespace HerobrineNotRemoved
 			m.seeTime+=sees?1:-1;
 			Look(m,TargetEye(m));
 			// Approaches when farther than 8 blocks (64 = 8²) or when seen for fewer than 5 ticks.
-			if(d2>64f||m.seeTime<5)MoveTo(m,tp,1f,MostGlows);
+			if(d2>64f||m.seeTime<5)MoveTo(m,tp,1f,10);
 			else
 			{
 				StopPath(m);
-				if(d2<PullRange)
+				if(d2<16f)
 				{
 					m.yaw=Mathf.Atan2(tp.x-m.p.x,tp.z-m.p.z)*Mathf.Rad2Deg;
 					Strafe(m,-0.75f,0);
@@ -226,7 +226,7 @@ namespace HerobrineNotRemoved
 			}
 			// From 20 loading ticks the sprite is pulling_2.
 			m.held=m.charged?"crossbow_arrow":
-				(m.chargeTicks<0?"crossbow_standby":(m.chargeTicks<20?(m.chargeTicks<MostGlows?"crossbow_pulling_0":"crossbow_pulling_1"):"crossbow_pulling_2"));
+				(m.chargeTicks<0?"crossbow_standby":(m.chargeTicks<20?(m.chargeTicks<10?"crossbow_pulling_0":"crossbow_pulling_1"):"crossbow_pulling_2"));
 			// Rebuilds the held item only when its texture differs.
 			if(m.body!=null&&m.body.heldTex!=MobTex(m.held))HoldMob(m,m.body);
 		}
@@ -321,19 +321,19 @@ namespace HerobrineNotRemoved
 			Aabb[] r;
 			switch(KindOr(cl.id))
 			{
-				case "fence":r=Cross(cl.state,2,2,PullRange,0,PullRange);break;
-				case "wall":r=WallBoxes(cl.state,PullRange,HexHp);break;
+				case "fence":r=Cross(cl.state,2,2,16,0,16);break;
+				case "wall":r=WallBoxes(cl.state,16,14);break;
 				case "fence_gate":
-					r=new[]{AlongX(facing)?Pix(0,0,6,PullRange,PullRange,10):Pix(6,0,0,10,PullRange,PullRange)};break;
-				case "sign":r=new[]{Pix(4,0,4,12,PullRange,12)};break;
+					r=new[]{AlongX(facing)?Pix(0,0,6,16,16,10):Pix(6,0,0,10,16,16)};break;
+				case "sign":r=new[]{Pix(4,0,4,12,16,12)};break;
 				case "plant":r=PlantOutline(cl.id,cl.state);break;
 				case "wall_sign":
 					Aabb edge;
 					switch(facing){
-						case "south":edge=Pix(0,Reach,0,PullRange,12.5f,2);break;
-						case "east":edge=Pix(0,Reach,0,2,12.5f,PullRange);break;
-						case "west":edge=Pix(HexHp,Reach,0,PullRange,12.5f,PullRange);break;
-						default:edge=Pix(0,Reach,HexHp,PullRange,12.5f,PullRange);break;}
+						case "south":edge=Pix(0,4.5f,0,16,12.5f,2);break;
+						case "east":edge=Pix(0,4.5f,0,2,12.5f,16);break;
+						case "west":edge=Pix(14,4.5f,0,16,12.5f,16);break;
+						default:edge=Pix(0,4.5f,14,16,12.5f,16);break;}
 					r=new[]{edge};break;
 				case "chest":r=new[]{ChestBox(cl.state)};break;
 				default:r=ModelBoxes(cl.id,cl.state);break;
@@ -351,11 +351,11 @@ namespace HerobrineNotRemoved
 			Aabb[] r;
 			switch(KindOr(cl.id))
 			{
-				case "fence":r=Cross(cl.state,2,2,PillarRange,0,PillarRange);break;
-				case "wall":r=WallBoxes(cl.state,PillarRange,PillarRange);break;
+				case "fence":r=Cross(cl.state,2,2,24,0,24);break;
+				case "wall":r=WallBoxes(cl.state,24,24);break;
 				case "fence_gate":
 					// Only an open value of exactly "true" removes the gate's collision.
-					r=Prop(cl.state,"open")=="true"?NoBox:new[]{AlongX(facing)?Pix(0,0,6,PullRange,PillarRange,10):Pix(6,0,0,10,PillarRange,PullRange)};break;
+					r=Prop(cl.state,"open")=="true"?NoBox:new[]{AlongX(facing)?Pix(0,0,6,16,24,10):Pix(6,0,0,10,24,16)};break;
 				case "sign":
 				case "wall_sign":r=NoBox;break;
 				case "plant":r=PlantCollision(cl.id);break;
@@ -372,9 +372,9 @@ namespace HerobrineNotRemoved
 			var boxes=new List<Aabb>{Pix(8-node,0,8-node,8+node,nodeH,8+node)};
 			float lo=8-ext,hi=8+ext;
 			if(Prop(state,"north")=="true")boxes.Add(Pix(lo,extLow,0,hi,extH,hi));
-			if(Prop(state,"south")=="true")boxes.Add(Pix(lo,extLow,lo,hi,extH,PullRange));
+			if(Prop(state,"south")=="true")boxes.Add(Pix(lo,extLow,lo,hi,extH,16));
 			if(Prop(state,"west")=="true")boxes.Add(Pix(0,extLow,lo,hi,extH,hi));
-			if(Prop(state,"east")=="true")boxes.Add(Pix(lo,extLow,lo,PullRange,extH,hi));
+			if(Prop(state,"east")=="true")boxes.Add(Pix(lo,extLow,lo,16,extH,hi));
 			return boxes.ToArray();
 		}
 		// Walls: a post when "up", plus a band toward each connected side.
@@ -383,9 +383,9 @@ namespace HerobrineNotRemoved
 			var boxes=new List<Aabb>();
 			if(Prop(state,"up")=="true")boxes.Add(Pix(4,0,4,12,postH,12));
 			string n=Prop(state,"north");if(n!=null&&n!="none")boxes.Add(Pix(5,0,0,11,sideH,11));
-			string s=Prop(state,"south");if(s!=null&&s!="none")boxes.Add(Pix(5,0,5,11,sideH,PullRange));
+			string s=Prop(state,"south");if(s!=null&&s!="none")boxes.Add(Pix(5,0,5,11,sideH,16));
 			string w=Prop(state,"west");if(w!=null&&w!="none")boxes.Add(Pix(0,0,5,11,sideH,11));
-			string e=Prop(state,"east");if(e!=null&&e!="none")boxes.Add(Pix(5,0,5,PullRange,sideH,11));
+			string e=Prop(state,"east");if(e!=null&&e!="none")boxes.Add(Pix(5,0,5,16,sideH,11));
 			// A wall with no post and no sides still gets a post box, so the result is never
 			// empty.
 			return boxes.Count>0?boxes.ToArray():new[]{Pix(4,0,4,12,postH,12)};
@@ -393,7 +393,7 @@ namespace HerobrineNotRemoved
 		// A chest joined to a neighbour reaches to the block edge on that side.
 		static Aabb ChestBox(string state)
 		{
-			var box=Pix(1,0,1,15,HexHp,15);
+			var box=Pix(1,0,1,15,14,15);
 			string toward=ChestPartnerSide(state);
 			if(toward!=null)
 			{
