@@ -60,9 +60,9 @@ namespace HerobrineNotRemoved
                     {
                         // the block it was stuck in is gone - it comes loose
                         th.inGround = false; th.groundTicks = 0;
-                        // Each component is between 0 and DiscPull, so it never starts off moving
+                        // Each component is between 0 and 0.2, so it never starts off moving
                         // downward.
-                        th.v = new Vector3(UnityEngine.Random.value * DiscPull, UnityEngine.Random.value * DiscPull, UnityEngine.Random.value * DiscPull);
+                        th.v = new Vector3(UnityEngine.Random.value * 0.2f, UnityEngine.Random.value * 0.2f, UnityEngine.Random.value * 0.2f);
                     }
                     else if (!leaving && th.shake <= 0 && Touches(th)) { TakeTrident(th, false); continue; }
                     continue;
@@ -121,7 +121,7 @@ namespace HerobrineNotRemoved
             float pitch = MinerDisc.PitchOf(MinerPickaxe.TierOf(tr.item)?.key);
             if (tr.clinkCool > 0) tr.clinkCool--;
             // a whoosh every few ticks while it flies
-            if (++tr.whoosh >= 4) { tr.whoosh = 0; Swish(tr.p, EyeBlink, UnityEngine.Random.Range(1.7f, 1.95f)); }
+            if (++tr.whoosh >= 4) { tr.whoosh = 0; Swish(tr.p, 0.16f, UnityEngine.Random.Range(1.7f, 1.95f)); }
             if (tr.dealt)
             {
                 tr.homeTicks++;
@@ -171,7 +171,7 @@ namespace HerobrineNotRemoved
                 tr.pop = 1f;
                 Sparks(tr.p, -seg.normalized, 8);
                 if (MinerDisc.HitSnd.Length > 0)
-                    PlayAt(MinerDisc.HitSnd[UnityEngine.Random.Range(0, MinerDisc.HitSnd.Length)], tr.p, HexH, pitch * UnityEngine.Random.Range(0.95f, 1.1f));
+                    PlayAt(MinerDisc.HitSnd[UnityEngine.Random.Range(0, MinerDisc.HitSnd.Length)], tr.p, 0.8f, pitch * UnityEngine.Random.Range(0.95f, 1.1f));
                 TurnHome(tr);
                 return DiscWorn(tr);
             }
@@ -244,9 +244,9 @@ namespace HerobrineNotRemoved
         {
             for (int k = 0; k < count; k++)
             {
-                Vector3 dv = (n * CarrySwing + new Vector3(Rnd(0.12f), Rnd(0.12f) + 0.05f, Rnd(0.12f))) * UnityEngine.Random.Range(0.6f, 1.2f);
+                Vector3 dv = (n * 0.18f + new Vector3(Rnd(0.12f), Rnd(0.12f) + 0.05f, Rnd(0.12f))) * UnityEngine.Random.Range(0.6f, 1.2f);
                 float warm = UnityEngine.Random.Range(0.85f, 1f);
-                AddFleck(FleckKind.Crit, at, dv, UnityEngine.Random.Range(5, MostGlows), 0.11f * UnityEngine.Random.Range(0.6f, 1.1f), new Color(1f, warm, warm * DiscBounce, 1), 0.75f);
+                AddFleck(FleckKind.Crit, at, dv, UnityEngine.Random.Range(5, 10), 0.11f * UnityEngine.Random.Range(0.6f, 1.1f), new Color(1f, warm, warm * 0.7f, 1), 0.75f);
             }
         }
 
@@ -272,17 +272,17 @@ namespace HerobrineNotRemoved
             // Heading only follows horizontal motion. When flying straight up or down it keeps the
             // last heading, since LookRotation of a zero vector has no direction.
             if (fwd.sqrMagnitude > 1e-6f)
-                tr.heading = Quaternion.Slerp(tr.heading, Quaternion.LookRotation(fwd.normalized), 1f - Mathf.Exp(-dt * HexHp));
+                tr.heading = Quaternion.Slerp(tr.heading, Quaternion.LookRotation(fwd.normalized), 1f - Mathf.Exp(-dt * 14f));
             // Pitched as it climbs or dives, with a gentle rock from side to side
             float climb = Mathf.Atan2(tr.v.y, Mathf.Max(.05f, fwd.magnitude)) * Mathf.Rad2Deg * .6f;
-            float bank = Mathf.Sin((tr.age + a) * StormWide) * 6;
+            float bank = Mathf.Sin((tr.age + a) * .9f) * 6;
             // A 9 degree base tilt, less 60% of the climb angle.
             Quaternion flight = tr.heading * Quaternion.Euler(9f - climb, 0, bank);
             tr.t.localRotation = flight * Quaternion.Euler(0, tr.spin, 0);
             tr.pop = Mathf.Max(0, tr.pop - dt * 6);
             // Squaring makes the squash fall off fast, then ease out.
             float bump = tr.pop * tr.pop;
-            tr.t.localScale = new Vector3(1 + .3f * bump, 1 - HexW * bump, 1 + .3f * bump);
+            tr.t.localScale = new Vector3(1 + .3f * bump, 1 - .4f * bump, 1 + .3f * bump);
             if (tr.ghosts == null) return;
             // Echoes are invisible at speed 0.25 and below and full size from 0.85.
             float streak = Mathf.Clamp01((spd - .25f) / .6f);
@@ -313,7 +313,7 @@ namespace HerobrineNotRemoved
             // Smoothstep, 3t² - 2t³. The pose is complete after 5 held ticks.
             t *= t * (3f - 2f * t);
             // A slight tremble that comes in the longer the throw is held.
-            float breath = Mathf.Sin(Time.time * NearPitch) * .03f * Mathf.Clamp01((throwTicks - 5f) / DeathTicks);
+            float breath = Mathf.Sin(Time.time * 47f) * .03f * Mathf.Clamp01((throwTicks - 5f) / 20f);
             x = Mathf.Lerp(x, -Mathf.PI * .4f, t) + breath;
             y = Mathf.Lerp(y, -.95f * sign, t);
             z = Mathf.Lerp(z, 0f, t);
@@ -327,15 +327,15 @@ namespace HerobrineNotRemoved
                 float sign = discSwingLeft ? -1f : 1f;
                 // Up and over: forward and down through the point where it leaves the hand, and on through for
                 // a beat after, then easing back rather than snapping.
-                float e = 1 - Mathf.Pow(1 - Mathf.Clamp01(s / CarryTilt), 3);
+                float e = 1 - Mathf.Pow(1 - Mathf.Clamp01(s / .38f), 3);
                 float back = Mathf.SmoothStep(0, 1, Mathf.Clamp01((s - .55f) / .45f));
-                float left = -Mathf.PI * .4f - DiscPull * Mathf.Sin(Mathf.Clamp01(s / CarryTilt) * Mathf.PI);
+                float left = -Mathf.PI * .4f - .2f * Mathf.Sin(Mathf.Clamp01(s / .38f) * Mathf.PI);
                 float fwd = Mathf.Lerp(-.95f, .85f, e) * sign;
                 // At back 0 the throw pose replaces the arm entirely. At back 1 the incoming pose
                 // is untouched.
                 if (discSwingLeft) { lx = Mathf.Lerp(left, lx, back); ly = Mathf.Lerp(fwd, ly, back); }
                 else { rx = Mathf.Lerp(left, rx, back); ry = Mathf.Lerp(fwd, ry, back); }
-                bodyY += Mathf.Lerp(-.12f, EyeBlink, e) * sign * (1 - back); // the body turns with the throw
+                bodyY += Mathf.Lerp(-.12f, .16f, e) * sign * (1 - back); // the body turns with the throw
             }
             if (discCatch >= 0)
             {
@@ -392,17 +392,17 @@ namespace HerobrineNotRemoved
             return new PlayedPose
             {
                 lean = .3f + .1f * idle + Mathf.Abs(Mathf.Cos(ph)) * .05f * idle + sway * .025f * still
-                     + rear * .3f + crouched * HexW,
+                     + rear * .3f + crouched * .4f,
                 drop = Mathf.Abs(Mathf.Cos(ph)) * 1.4f * idle - sway * .25f * still + crouched * 1.6f,
                 roll = Mathf.Sin(ph) * .08f * idle + Mathf.Sin(age * .05f) * .025f * still,
                 twist = -Mathf.Sin(ph) * .12f * idle + into * .3f,
-                headX = -.05f + Mathf.Sin(2 * ph - StormWide) * .06f * idle + sway * .03f * still - Mathf.Max(0, rear) * DiscPull,
+                headX = -.05f + Mathf.Sin(2 * ph - .9f) * .06f * idle + sway * .03f * still - Mathf.Max(0, rear) * .2f,
                 headY = Mathf.Sin(age * .031f) * .06f * still,
-                headZ = -(Mathf.Sin(ph) * .08f * idle + Mathf.Sin(age * .05f) * .025f * still) * .6f + Mathf.Sin(ph - HexH) * .04f * idle,
-                sideX = Mathf.Sin(2 * ph - DiscMax) * .08f * idle + Mathf.Sin(age * .043f + 1) * .05f,
+                headZ = -(Mathf.Sin(ph) * .08f * idle + Mathf.Sin(age * .05f) * .025f * still) * .6f + Mathf.Sin(ph - .8f) * .04f * idle,
+                sideX = Mathf.Sin(2 * ph - 1.5f) * .08f * idle + Mathf.Sin(age * .043f + 1) * .05f,
                 sideY = Mathf.Sin(age * .027f + 2) * .12f * still,
-                sideZ = -(Mathf.Sin(ph) * .08f * idle + Mathf.Sin(age * .05f) * .025f * still) * HexW + Mathf.Sin(ph - 1.4f) * .06f * idle,
-                lArmX = Mathf.Cos(ph - .35f) * .75f * idle * (1 - Mathf.Abs(slam) / 2.6f) + .05f + sway * FollowRun * still + slam,
+                sideZ = -(Mathf.Sin(ph) * .08f * idle + Mathf.Sin(age * .05f) * .025f * still) * .4f + Mathf.Sin(ph - 1.4f) * .06f * idle,
+                lArmX = Mathf.Cos(ph - .35f) * .75f * idle * (1 - Mathf.Abs(slam) / 2.6f) + .05f + sway * .02f * still + slam,
                 lArmZ = -(.1f + Mathf.Abs(Mathf.Sin(ph)) * .06f * idle) - sway * .015f * still,
                 rLegX = Mathf.Cos(ph) * 1.05f * idle,
                 lLegX = Mathf.Cos(ph + Mathf.PI) * 1.05f * idle,
@@ -424,7 +424,7 @@ namespace HerobrineNotRemoved
             // everything to zero.
             slam = Mathf.Lerp(Mathf.Lerp(0, -2.6f, pull), -.8f, fall) * (1 - back);
             rear = Mathf.Lerp(-.12f * pull, .35f, fall) * (1 - back);
-            into = Mathf.Lerp(-.5f * pull, DiscBounce, fall) * (1 - back);
+            into = Mathf.Lerp(-.5f * pull, .7f, fall) * (1 - back);
         }
 
         // Which window of time the eye is in, and how far it has come into it - the look eases from the
@@ -442,16 +442,16 @@ namespace HerobrineNotRemoved
             // ended.
             PupilAt(seed, i - 1, out float px, out float py);
             PupilAt(seed, i, out float cx, out float cy);
-            x = Mathf.Lerp(px, cx, turn) + Mathf.Sin(age * StormWide + seed) * .015f;
-            y = Mathf.Lerp(py, cy, turn) + Mathf.Sin(age * DiscBounce + seed * 2) * .012f;
+            x = Mathf.Lerp(px, cx, turn) + Mathf.Sin(age * .9f + seed) * .015f;
+            y = Mathf.Lerp(py, cy, turn) + Mathf.Sin(age * .7f + seed * 2) * .012f;
         }
 
         private static void PupilAt(int seed, int win, out float x, out float y)
         {
             // Below 0.3 the eye looks straight ahead for the whole window.
             if (Rand01(97 + seed, win, 2) < .3f) { x = y = 0f; return; }
-            x = (Rand01(97 + seed, win, 0) * 2 - 1) * DiscSwingTime;
-            y = (Rand01(97 + seed, win, 1) * 2 - 1) * DiscCatchTime;
+            x = (Rand01(97 + seed, win, 0) * 2 - 1) * .34f;
+            y = (Rand01(97 + seed, win, 1) * 2 - 1) * .26f;
         }
 
         // How stretched the mouth is: a pulse on the beat with a smaller one trailing it
@@ -462,8 +462,8 @@ namespace HerobrineNotRemoved
             // The fourth power narrows each pulse to a sharp peak.
             gasp = gasp * gasp * gasp * gasp;
             grin = grin * grin * grin * grin;
-            // The result ranges from HexW to HexW + 0.85.
-            return HexW + .85f * Mathf.Max(gasp, grin * .6f);
+            // The result ranges from 0.4 to 1.25.
+            return .4f + .85f * Mathf.Max(gasp, grin * .6f);
         }
 
         // Different rates per segment so the parts don't move in lockstep; later segments swing wider
@@ -483,8 +483,8 @@ namespace HerobrineNotRemoved
             // The low 10 bits are never negative, so phase falls in 0 to 2π.
             float phase = (h & 1023) / 1023f * Mathf.PI * 2;
             float idle = Mathf.Clamp01(la * 1.3f), ph = ls * .6662f;
-            x = Mathf.Sin(age * .06f + phase) * .07f + Mathf.Sin(2 * ph - Tall + phase * .3f) * .1f * idle - .12f * idle;
-            z = Mathf.Sin(age * .045f + phase * 1.7f) * .09f + Mathf.Sin(ph - 1.2f + phase * DiscPull) * .08f * idle;
+            x = Mathf.Sin(age * .06f + phase) * .07f + Mathf.Sin(2 * ph - 1.8f + phase * .3f) * .1f * idle - .12f * idle;
+            z = Mathf.Sin(age * .045f + phase * 1.7f) * .09f + Mathf.Sin(ph - 1.2f + phase * .2f) * .08f * idle;
         }
 
         private static string WoodOf(string id)
