@@ -97,7 +97,7 @@ namespace HerobrineNotRemoved {
             vessel.p = tm.above + Rnd3(tm.shake);
             // The rite stays in this loop until 3 has passed since the rise ended; only then is
             // the enchantment applied.
-            if (since < 3f) {
+            if (since < TomeSealAt) {
                 return;
             }
             // A failed ApplyBook is only logged; the sound, glyphs and the Sealed stage still
@@ -415,10 +415,10 @@ namespace HerobrineNotRemoved {
             if (aim.sqrMagnitude < 0.0001f) {
                 aim = LookFlat();
             }
-            Vector3 v = aim.normalized * 1.3f + new Vector3(vel.x / 20f, grounded ? 0f : vel.y / 20f, vel.z / 20f);
+            Vector3 v = aim.normalized * DiscSpeed + new Vector3(vel.x / 20f, grounded ? 0f : vel.y / 20f, vel.z / 20f);
             string tier = MinerPickaxe.TierOf(it)?.key;
             // Discs always get loyalty 4.
-            ThrownTrident tr = new ThrownTrident { item = it, slot = slot, loyalty = 4, p = start, last = start, v = v, disc = true, @from = start, size = size };
+            ThrownTrident tr = new ThrownTrident { item = it, slot = slot, loyalty = DiscLoyalty, p = start, last = start, v = v, disc = true, @from = start, size = size };
             Vector3 flatV = new Vector3(v.x, 0f, v.z);
             // The heading is left unset when the throw is straight up or down.
             if (flatV.sqrMagnitude > 1e-06f) {

@@ -127,7 +127,7 @@ namespace HerobrineNotRemoved
                 tr.homeTicks++;
                 if (dying) return false; // while dying, it simply stops
                 // Taken back once it is near again, or regardless after a long while on the way home
-                if (!leaving && ((tr.homeTicks > 2 && Touches(tr)) || tr.homeTicks > 240)) { if (TakeTrident(tr, false)) return false; }
+                if (!leaving && ((tr.homeTicks > 2 && Touches(tr)) || tr.homeTicks > DiscGiveUp)) { if (TakeTrident(tr, false)) return false; }
                 Vector3 to = (Eye - tr.p).normalized;
                 // Decaying and homing at different rates means the pull coils rather than descending to a corner
                 tr.v += to * DiscPull;
