@@ -77,7 +77,7 @@ public partial class DungeonWorld : MonoBehaviour
             // others 5%.
             if (log != "mangrove" && log != null && UnityEngine.Random.value < (log == "jungle" ? 0.025f : 0.05f))
                 yield return MCItems.Create(log + "_sapling", 1);
-            if (UnityEngine.Random.value < FollowRun)
+            if (UnityEngine.Random.value < 0.02f)
                 yield return MCItems.Create("stick", UnityEngine.Random.Range(1, 3));
             yield break;
         }
@@ -591,9 +591,9 @@ public partial class DungeonWorld : MonoBehaviour
         {
             var pos = new Vector3(c.x + UnityEngine.Random.value, c.y + UnityEngine.Random.value,
                 c.z + UnityEngine.Random.value);
-            var vel = UnityEngine.Random.insideUnitSphere * FollowRun + Vector3.up * FollowRun;
+            var vel = UnityEngine.Random.insideUnitSphere * 0.02f + Vector3.up * 0.02f;
             Fling(tex, pos, vel, 0.05f * UnityEngine.Random.Range(0.4f, 1f), 1f,
-                UnityEngine.Random.Range(MostGlows, 40));
+                UnityEngine.Random.Range(10, 40));
         }
     }
 
