@@ -32,8 +32,8 @@ namespace HerobrineNotRemoved
 			MoveKeys = new KeyCode[] { KeyCode.W, KeyCode.A, KeyCode.S, KeyCode.D };
 			ToolPos = new Vector3(1f, -9.5f, 6f);
 			ItemPos = new Vector3(1f, -9f, 5f);
-			// The held block's depth follows Reach rather than a fixed number.
-			BlockPos = new Vector3(1f, -10f, Reach);
+			// The held block's depth is 4.5, half a unit less than the item's.
+			BlockPos = new Vector3(1f, -10f, 4.5f);
 			// Both quaternions have unit length: 2 × (0.67438² + 0.21263²) ≈ 1.
 			ToolRot = new Quaternion(0.67438f, 0.21263f, 0.67438f, 0.21263f);
 			// This is a 90° turn about X: x = sin 45° and w = cos 45°, both 0.70711.
@@ -43,15 +43,13 @@ namespace HerobrineNotRemoved
 			blockMeshes = new Dictionary<string, (Mesh, Texture2D)>();
 			crumbMats = new Dictionary<(Texture2D, float), Material>();
 			crumbQuads = new Mesh[17];
-			OrbTilt = new Vector3(DeathTicks, CreakTear, DeathTicks);
+			OrbTilt = new Vector3(20f, 45f, 20f);
 			staffK = 2;
 			cutMats = new Dictionary<Texture, Material>();
 			// An alpha of 240 out of 255 is about 94% opaque.
 			TipBack = new Color32(16, 0, 16, 240);
-			// The casts to byte are unchecked, so DiscNoClip must stay within 0 to 255 or the
-			// colour channel and alpha wrap around.
-			TipTop = new Color32((byte)DiscNoClip, 0, 255, (byte)DiscNoClip);
-			TipLow = new Color32(40, 0, 127, (byte)DiscNoClip);
+			TipTop = new Color32(80, 0, 255, 80);
+			TipLow = new Color32(40, 0, 127, 80);
 			eyeOpen = new Dictionary<int, Texture2D>();
 			// Every row must be 16 characters long and there must be 16 rows, matching the 16×16
 			// grid the art fills.
@@ -69,7 +67,7 @@ namespace HerobrineNotRemoved
 			};
 			CrumbleOrder = new string[] { "chorus", "shulker", "head", "right_arm", "left_arm", "torso", "right_leg", "left_leg" };
 			ProfNames = new string[] { "mobs", "body", "ring", "remesh", "portal" };
-			Tilt = SpE;
+			Tilt = 0.3926991f;
 			fleckMats = new Dictionary<string, Material>();
 			glyphMats = new Dictionary<Texture2D, Material>();
 			// North is -z and South is +z, so facing names and z signs stay tied together.
@@ -101,7 +99,7 @@ namespace HerobrineNotRemoved
 			// Needs a pickaxe with the "iron" harvest level.
 			EmeraldDef = new MCItemDef { id = EmeraldBlock, hardness = 5f, needsTool = true,
 				mineable = new string[] { "pickaxe" }, harvest = "iron" };
-			SafeTaper = new float[] { 1f, 0.92f, HexH, 0.66f, 0.52f, CarryTilt, 0.25f };
+			SafeTaper = new float[] { 1f, 0.92f, 0.8f, 0.66f, 0.52f, 0.38f, 0.25f };
 			SafeEdge = Worn(20261104, 9);
 			Faces = new Vector3Int[]
 			{
@@ -119,19 +117,19 @@ namespace HerobrineNotRemoved
 					dig = 0,
 					bridge = new string[] { "stone_bricks", "cracked_stone_bricks", "cobblestone" },
 					coal = 3f,
-					iron = DiscMax,
+					iron = 1.5f,
 					copper = 1f,
-					gold = HexW
+					gold = 0.4f
 				},
 				new Theme()
 				{
 					name = "rift",
 					dig = 1,
 					bridge = new string[] { "deepslate_bricks", "cracked_deepslate_bricks", "cobbled_deepslate" },
-					coal = DiscMax,
+					coal = 1.5f,
 					iron = 3f,
 					copper = 1f,
-					gold = HexH
+					gold = 0.8f
 				},
 				new Theme()
 				{
@@ -141,7 +139,7 @@ namespace HerobrineNotRemoved
 					coal = 1f,
 					iron = 1f,
 					copper = 3f,
-					gold = HexW
+					gold = 0.4f
 				},
 				new Theme()
 				{
@@ -158,7 +156,7 @@ namespace HerobrineNotRemoved
 					name = "craters",
 					dig = 4,
 					bridge = new string[] { "stone_bricks", "mossy_cobblestone", "cracked_stone_bricks" },
-					coal = DiscMax,
+					coal = 1.5f,
 					iron = 2f,
 					copper = 2.5f,
 					gold = 0.5f
@@ -178,7 +176,7 @@ namespace HerobrineNotRemoved
 					coal = 2f,
 					iron = 1.2f,
 					copper = 0.6f,
-					gold = DiscPull,
+					gold = 0.2f,
 					ground = "dirt"
 				},
 			};
@@ -205,7 +203,7 @@ namespace HerobrineNotRemoved
 				"right_middle_front_leg", "left_middle_front_leg", "right_front_leg", "left_front_leg"
 			};
 			mobTexs = new Dictionary<string, Texture2D>();
-			MiteEyeColor = new Color(1f, 0.43f, DiscSwingTime);
+			MiteEyeColor = new Color(1f, 0.43f, 0.34f);
 			heldPoses = new Dictionary<int, (Vector3, Quaternion, Vector3)>();
 			MiteSegments = new string[] { "segment0", "segment1", "segment2", "segment3" };
 			// These are radians, one per SpiderLegs entry in the same order. 0.7853982 is π/4
@@ -227,7 +225,7 @@ namespace HerobrineNotRemoved
 					width = 0.6f,
 					height = 1.95f,
 					eye = 1.74f,
-					hp = DeathTicks,
+					hp = 20f,
 					speed = 0.23f,
 					attack = 3f,
 					armor = 2f,
@@ -246,7 +244,7 @@ namespace HerobrineNotRemoved
 					width = 0.6f,
 					height = 1.99f,
 					eye = 1.74f,
-					hp = DeathTicks,
+					hp = 20f,
 					speed = 0.25f,
 					attack = 2f,
 					say = Snd("skeleton_say", 3),
@@ -263,10 +261,10 @@ namespace HerobrineNotRemoved
 					width = 0.6f,
 					height = 1.7f,
 					eye = 1.445f,
-					hp = DeathTicks,
+					hp = 20f,
 					speed = 0.25f,
 					attack = 0f,
-					stroll = HexH,
+					stroll = 0.8f,
 					say = new string[0],
 					hurt = Snd("creeper_say", 4),
 					death = new string[] { "creeper_death" },
@@ -279,14 +277,14 @@ namespace HerobrineNotRemoved
 					name = "Spider",
 					tex = "spider",
 					width = 1.4f,
-					height = StormWide,
+					height = 0.9f,
 					eye = 0.65f,
-					hp = PullRange,
+					hp = 16f,
 					speed = 0.3f,
 					attack = 2f,
-					shadow = HexH,
+					shadow = 0.8f,
 					flip = 180f,
-					stroll = HexH,
+					stroll = 0.8f,
 					say = Snd("spider_say", 4),
 					hurt = Snd("spider_say", 4),
 					death = new string[] { "spider_death" },
@@ -301,7 +299,7 @@ namespace HerobrineNotRemoved
 					width = 0.6f,
 					height = 1.95f,
 					eye = 1.79f,
-					hp = PullRange,
+					hp = 16f,
 					speed = 0.35f,
 					attack = 5f,
 					stroll = 0.6f,
@@ -320,7 +318,7 @@ namespace HerobrineNotRemoved
 					width = 0.6f,
 					height = 1.95f,
 					eye = 1.79f,
-					hp = DeathTicks,
+					hp = 20f,
 					speed = 0.23f,
 					attack = 5f,
 					armor = 2f,
@@ -338,10 +336,10 @@ namespace HerobrineNotRemoved
 					id = "wither_skeleton",
 					name = "Wither Skeleton",
 					tex = "wither_skeleton",
-					width = DiscBounce,
+					width = 0.7f,
 					height = 2.4f,
 					eye = 2.1f,
-					hp = DeathTicks,
+					hp = 20f,
 					speed = 0.25f,
 					attack = 4f,
 					scale = 1.2f,
@@ -358,14 +356,14 @@ namespace HerobrineNotRemoved
 					id = "end_pillar",
 					name = "End Pillar",
 					tex = "end_pillar",
-					width = StormWide,
+					width = 0.9f,
 					height = 2.6f,
 					eye = 2.25f,
 					hp = 150f,
-					speed = HexW,
+					speed = 0.4f,
 					attack = 7f,
 					armor = 4f,
-					follow = RingShore,
+					follow = 200f,
 					scale = 1.2f,
 					shadow = 0.75f,
 					fireImmune = true,
@@ -384,7 +382,7 @@ namespace HerobrineNotRemoved
 					id = "endermite",
 					name = "Endermite",
 					tex = "endermite",
-					width = HexW,
+					width = 0.4f,
 					height = 0.3f,
 					eye = 0.13f,
 					hp = 8f,
@@ -404,13 +402,13 @@ namespace HerobrineNotRemoved
 					id = "creaking",
 					name = "Creaking",
 					tex = "creaking",
-					width = StormWide,
-					height = WinCrumble,
+					width = 0.9f,
+					height = 2.7f,
 					eye = 2.3f,
 					hp = 1f,
-					speed = HexW,
+					speed = 0.4f,
 					attack = 3f,
-					follow = Fov,
+					follow = 32f,
 					stroll = 0.3f,
 					stepUp = 17f / 16f,
 					shadow = 0.6f,
@@ -424,8 +422,8 @@ namespace HerobrineNotRemoved
 			// count. Keep min no larger than max.
 			BarterTable = new (string id, int weight, int min, int max)[]
 			{
-				("iron_nugget",     MostGlows, MostGlows, 36),
-				("ender_pearl",     MostGlows, 2,   4),
+				("iron_nugget",     10, 10, 36),
+				("ender_pearl",     10, 2,   4),
 				("string",           20, 3,   9),
 				("quartz",           20, 5,  12),
 				("obsidian",         40, 1,   1),
@@ -454,7 +452,7 @@ namespace HerobrineNotRemoved
 				new Vector4(0f, 0f, 1f, 0f),
 				new Vector4(0f, -1f, 0f, 0f),
 				new Vector4(0f, 23f / 2f, 0f, 1f));
-			TomePulses = new float[] { DiscBounce, MiteHaste, 2.4f };
+			TomePulses = new float[] { 0.7f, 1.55f, 2.4f };
 			tomeMeshes = new Dictionary<string, Mesh>();
 			GhostSize = new float[] { 0.82f, 0.64f, 0.46f };
 			Woods = new string[] { "oak", "birch", "spruce", "jungle", "acacia", "cherry", "mangrove", "pale_oak" };
