@@ -128,9 +128,9 @@ public partial class DungeonWorld
     // found by the heuristic instead of nothing.
     private List<Vector3Int> FindPath(Mob m, Vector3 to, int maxNodes = 0)
     {
-        // The node budget is the follow range times PullRange, kept between 160 and 560.
-        if (maxNodes <= 0) maxNodes = Mathf.Clamp(Mathf.RoundToInt(m.type.follow * PullRange), 160, 560);
-        float pull = Mathf.Max(PullRange, m.type.follow);
+        // The node budget is the follow range times 16, kept between 160 and 560.
+        if (maxNodes <= 0) maxNodes = Mathf.Clamp(Mathf.RoundToInt(m.type.follow * 16f), 160, 560);
+        float pull = Mathf.Max(16f, m.type.follow);
         var rowC = pathRow; var standC = pathStand; var openC = pathOpen;
         rowC.Clear(); standC.Clear(); openC.Clear();
         // These memoize per search only, and are cleared at the start of each call.
@@ -288,7 +288,7 @@ public partial class DungeonWorld
         float dx = w.x - m.p.x, dz = w.z - m.p.z, dy = w.y - m.p.y;
         if (dx * dx + dz * dz + dy * dy < 2.5e-7f) { m.zza = 0f; return; }
         float desired = Mathf.Atan2(dx, dz) * 57.29578f;
-        m.yaw += Mathf.Clamp(Mathf.DeltaAngle(m.yaw, desired), -90f, LayerOneAt);
+        m.yaw += Mathf.Clamp(Mathf.DeltaAngle(m.yaw, desired), -90f, 90f);
         m.speed = SpeedOf(m) * m.wantedSpeed; m.zza = m.speed;
         // Jump when the point is higher than a step and within about a block horizontally (squared
         // distance under max(1, width)), or when a wall was hit and the point isn't below.
@@ -321,7 +321,7 @@ public partial class DungeonWorld
         {
             // After standing still a while, the body turns a tenth of the way to the head each
             // tick.
-            if (++m.stillTicks > MostGlows) m.bodyYaw += Mathf.DeltaAngle(m.bodyYaw, m.headYaw) * 0.1f;
+            if (++m.stillTicks > 10) m.bodyYaw += Mathf.DeltaAngle(m.bodyYaw, m.headYaw) * 0.1f;
         }
         float diff = Mathf.DeltaAngle(m.bodyYaw, m.headYaw);
         // The body never lags the head by more than 75°.
@@ -351,7 +351,7 @@ public partial class DungeonWorld
     {
         if (dying) return false;
         if (Undead() && !m.provoked && m.anger <= 0) return false;
-        float r = m.type.follow * (sneaking ? HexH : 1f);
+        float r = m.type.follow * (sneaking ? 0.8f : 1f);
         return (pos - m.p).sqrMagnitude <= r * r && SeesPlayer(m);
     }
 
@@ -384,14 +384,14 @@ public partial class DungeonWorld
             case MobKind.Creeper:
             case MobKind.Spider:
             case MobKind.WitherSkeleton:
-                if (!HasTarget(m) && MR(MostGlows) == 0)
+                if (!HasTarget(m) && MR(10) == 0)
                 {
                     if (Notices(m)) m.huntsPlayer = true;
-                    else if (m.type.kind == MobKind.WitherSkeleton) m.foe = NearestSeen(m, MobKind.Piglin, PullRange);
+                    else if (m.type.kind == MobKind.WitherSkeleton) m.foe = NearestSeen(m, MobKind.Piglin, 16f);
                 }
                 break;
             case MobKind.Skeleton:
-                if (!HasTarget(m) && MR(MostGlows) == 0 && Notices(m)) m.huntsPlayer = true;
+                if (!HasTarget(m) && MR(10) == 0 && Notices(m)) m.huntsPlayer = true;
                 break;
             case MobKind.ZombifiedPiglin:
                 // Only hunts while angry, and calls the others in now and then.
@@ -403,7 +403,7 @@ public partial class DungeonWorld
                     else
                     {
                         if (SeesPlayer(m)) AlertZombifiedPiglins(m);
-                        m.alertIn = DiscNoClip + MR(41);
+                        m.alertIn = 80 + MR(41);
                     }
                 }
                 break;
@@ -416,8 +416,8 @@ public partial class DungeonWorld
                 break;
             case MobKind.Endermite:
                 if (m.ringBorn && !dying) { m.huntsPlayer = true; m.unseen = 0; }
-                else if (!HasTarget(m) && MR(MostGlows) == 0 && Notices(m)) m.huntsPlayer = true;
-                if (MR(MostGlows) == 0) PortalFleck(m.p + new Vector3((MR() - 0.5f) * m.type.width, MR() * m.type.height, (MR() - 0.5f) * m.type.width), new Vector3((MR() - 0.5f) * 0.03f, MR() * FollowRun, (MR() - 0.5f) * 0.03f), 0.05f);
+                else if (!HasTarget(m) && MR(10) == 0 && Notices(m)) m.huntsPlayer = true;
+                if (MR(10) == 0) PortalFleck(m.p + new Vector3((MR() - 0.5f) * m.type.width, MR() * m.type.height, (MR() - 0.5f) * m.type.width), new Vector3((MR() - 0.5f) * 0.03f, MR() * 0.02f, (MR() - 0.5f) * 0.03f), 0.05f);
                 break;
         }
         if (HasTarget(m)) KeepTarget(m);
@@ -438,13 +438,13 @@ public partial class DungeonWorld
     {
         if (m.clicks > 0)
         {
-            if (--m.clickGap <= 0) { PlayAt(steps, m.Eye, StormWide, MiteHaste + MR() * 0.45f); m.clicks--; m.clickGap = 1 + MR(3); }
+            if (--m.clickGap <= 0) { PlayAt(steps, m.Eye, 0.9f, 1.55f + MR() * 0.45f); m.clicks--; m.clickGap = 1 + MR(3); }
             return;
         }
         if (--m.clickIn <= 0)
         {
             m.clicks = 3 + MR(5); m.clickGap = 0;
-            m.clickIn = (m.walkSpeed > 0.3f ? 18 : SoulBurnEvery) + MR(40);
+            m.clickIn = (m.walkSpeed > 0.3f ? 18 : 30) + MR(40);
         }
     }
 
@@ -466,9 +466,9 @@ public partial class DungeonWorld
     private void Idle(Mob m)
     {
         if (m.admiring != null || m.wantsItem != null) return;
-        if (m.path == null && MR(PillarLife) == 0)
+        if (m.path == null && MR(120) == 0)
         {
-            for (int i = 0; i < MostGlows; i++)
+            for (int i = 0; i < 10; i++)
             {
                 var cand = Vector3Int.FloorToInt(new Vector3(m.p.x + MR(21) - 10f, m.p.y + MR(15) - 7f, m.p.z + MR(21) - 10f));
                 // Drop at most 8 blocks to find a floor.
@@ -485,8 +485,8 @@ public partial class DungeonWorld
         // While a glance at the player lasts, it follows the player's current eye.
         if (m.lookAt != null) { if (m.lookTicks > 0 && (m.lookAt.Value - Eye).sqrMagnitude < 0.01f) m.lookAt = Eye; return; }
         // 64 is 8², so this applies within 8 blocks.
-        if (!dying && (pos - m.p).sqrMagnitude < 64f && MR() < FollowRun) { Look(m, Eye, 40 + MR(40)); return; }
-        if (MR() < FollowRun)
+        if (!dying && (pos - m.p).sqrMagnitude < 64f && MR() < 0.02f) { Look(m, Eye, 40 + MR(40)); return; }
+        if (MR() < 0.02f)
         {
             float a = MR() * 3.1415927f * 2f;
             Look(m, m.Eye + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * 4f, 20 + MR(20));
@@ -497,19 +497,19 @@ public partial class DungeonWorld
     // arms once they have been on the target a few ticks.
     private void MeleeAttack(Mob m, float speedMod)
     {
-        // Arms go up after 5 ticks on a target, while attackCool is under MostGlows.
-        if (m.type.kind == MobKind.Zombie || m.type.kind == MobKind.ZombifiedPiglin) m.aggressive = ++m.raiseArm >= 5 && m.attackCool < MostGlows;
+        // Arms go up after 5 ticks on a target, while attackCool is under 10.
+        if (m.type.kind == MobKind.Zombie || m.type.kind == MobKind.ZombifiedPiglin) m.aggressive = ++m.raiseArm >= 5 && m.attackCool < 10;
         else m.aggressive = true;
         var tp = TargetPos(m);
         Look(m, TargetEye(m));
         float dd = (tp - m.p).sqrMagnitude;
-        // Repath less often with distance: beyond 32 blocks (1024) add MostGlows ticks, and beyond
+        // Repath less often with distance: beyond 32 blocks (1024) add 10 ticks, and beyond
         // 16 (256) add 5.
-        int every = 4 + MR(7) + (dd > 1024f ? MostGlows : dd > 256f ? 5 : 0);
+        int every = 4 + MR(7) + (dd > 1024f ? 10 : dd > 256f ? 5 : 0);
         MoveTo(m, tp, speedMod, every);
         // A spider on the ground leaps at the target now and then from mid range.
-        if (m.type.kind == MobKind.Spider && m.ground && dd >= 4f && dd <= PullRange && MR(3) == 0)
-        { var v = tp - m.p; v.y = 0; if (v.sqrMagnitude > 1e-7f) v = v.normalized * HexW + new Vector3(m.v.x, 0, m.v.z) * DiscPull; m.v = new Vector3(v.x, HexW, v.z); }
+        if (m.type.kind == MobKind.Spider && m.ground && dd >= 4f && dd <= 16f && MR(3) == 0)
+        { var v = tp - m.p; v.y = 0; if (v.sqrMagnitude > 1e-7f) v = v.normalized * 0.4f + new Vector3(m.v.x, 0, m.v.z) * 0.2f; m.v = new Vector3(v.x, 0.4f, v.z); }
         if (m.attackCool > 0) m.attackCool--;
         if (m.attackCool <= 0 && InReach(m) && Sees(m, TargetEye(m)))
         { m.attackCool = 20; m.swingTime = 0; m.attackAnim = 0f; DoHurtTarget(m); }
@@ -542,7 +542,7 @@ public partial class DungeonWorld
         m.seeTime += see ? 1 : -1;
         // 225 is 15².
         if (dd <= 225f && m.seeTime >= 20) { StopPath(m); m.strafeTime++; }
-        else { MoveTo(m, tp, 1f, MostGlows); m.strafeTime = -1; }
+        else { MoveTo(m, tp, 1f, 10); m.strafeTime = -1; }
         if (m.strafeTime >= 20) { if (MR() < 0.3f) m.strafeClockwise = !m.strafeClockwise; if (MR() < 0.3f) m.strafeBack = !m.strafeBack; m.strafeTime = 0; }
         if (m.strafeTime > -1)
         {
@@ -570,7 +570,7 @@ public partial class DungeonWorld
     private static float BowPower(int ticks)
     {
         // (t² + 2t)/3 over the draw time, capped at full draw.
-        float p = ticks / DeathTicks;
+        float p = ticks / 20f;
         // At full draw p = 1 gives 1; at half draw it gives (0.25 + 1)/3 ≈ 0.42.
         p = (p * p + p * 2f) / 3f;
         return Mathf.Min(p, 1f);
