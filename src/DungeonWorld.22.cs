@@ -228,7 +228,7 @@ public partial class DungeonWorld : MonoBehaviour
                     if (tops.TryGetValue(pc, out int ly)) Fill(new Vector3Int(pc.x, ly + 1, pc.y), ly + 1, -1, lava: false, 60);
                 }
                 break;
-            case 6:   // water pools, more of them where it is swampy
+            case ForestDig:   // water pools, more of them where it is swampy
                 int emberPools = th.swampy ? 2 + rng.Next(2) : F() < 0.45f ? 1 : 0;
                 for (int i = 0; i < emberPools; i++)
                     Basin(rng, tops, entry, lava: false, anyHollow: true, th.swampy ? 16 : 9);

@@ -313,7 +313,7 @@ namespace HerobrineNotRemoved
         private void PeopleMine(Theme th)
         {
             // A dig of 6 gets no monsters, and a dig of 5 draws from the Nether pool.
-            if (th.dig == 6) return;
+            if (th.dig == ForestDig) return;
             // The upper bound is exclusive, so the count is 0 to 5.
             int count = UnityEngine.Random.Range(0, 6);
             if (count == 0) return;

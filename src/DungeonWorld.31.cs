@@ -171,7 +171,7 @@ namespace HerobrineNotRemoved
 				new Theme()
 				{
 					name = "forest",
-					dig = 6,
+					dig = ForestDig,
 					bridge = new string[] { "oak_planks", "oak_planks", "oak_log" },
 					coal = 2f,
 					iron = 1.2f,
