@@ -10,8 +10,8 @@ namespace HerobrineNotRemoved
 	public partial class DungeonWorld : MonoBehaviour
 	{
 		// every cell is one full block: 0 while it is air
-		byte At(int x, int y, int z) { return (byte)(cells.ContainsKey(new Vector3Int(x, y, z)) ? 1 : 0); }
-		static bool Opaque(byte b) { return b != 0; }
+		byte At(int x, int y, int z) { return cells.ContainsKey(new Vector3Int(x, y, z)) ? Filled : Air; }
+		static bool Opaque(byte b) { return b != Air; }
 		static float HeightOf(byte b) { return 1f; }
 		Vector3 Eye { get { return pos + Vector3.up * EyeHeight; } }
 
@@ -72,7 +72,7 @@ namespace HerobrineNotRemoved
 				// in an order that does not depend on how the dictionary happens to be built
 				var pond = new List<Vector3Int>();
 				foreach (var kv in fluids)
-					if (kv.Value.kind != 2 && !OnIsland(kv.Key) && !fluids.ContainsKey(kv.Key + Vector3Int.up) && !cells.ContainsKey(kv.Key + Vector3Int.up))
+					if (kv.Value.kind != LavaKind && !OnIsland(kv.Key) && !fluids.ContainsKey(kv.Key + Vector3Int.up) && !cells.ContainsKey(kv.Key + Vector3Int.up))
 						pond.Add(kv.Key);
 				pond.Sort((a, b) => a.x == b.x ? (a.z == b.z ? a.y.CompareTo(b.y) : a.z.CompareTo(b.z)) : a.x.CompareTo(b.x));
 				foreach (var spot in pond)
@@ -325,7 +325,7 @@ namespace HerobrineNotRemoved
 			{
 				var g = new GameObject("Glow") { layer = layer };
 				g.transform.SetParent(c.go.transform, false);
-				g.transform.localPosition = new Vector3(0.5f, 0.6f, 0.5f) + FrontOf(f.facing) * DiscBounce;
+				g.transform.localPosition = new Vector3(0.5f, 0.6f, 0.5f) + FrontOf(f.facing) * 0.7f;
 				glow = g.AddComponent<Light>();
 				glow.type = LightType.Point;
 				glow.color = new Color(1f, 0.62f, 0.3f);
@@ -565,7 +565,7 @@ namespace HerobrineNotRemoved
 			UpdateAround(c);
 			Changed(c);
 			WakeGravel(c);
-			if (DungeonAnvil.Is(fb.id)) AnvilLandSound(c); else BlockSound(fb.id, 3);
+			if (DungeonAnvil.Is(fb.id)) AnvilLandSound(c); else BlockSound(fb.id, SoundPlace);
 		}
 
 		void EndFall(FallingBlock fb)
@@ -599,10 +599,10 @@ namespace HerobrineNotRemoved
 
 		// the camera: a distance that follows the zoom, and a pitch between the near and far
 		// pitch plus the tilt, never past the highest pitch.
-		float ViewDistance { get { return Mathf.Lerp(9f, 25f, zoomShown); } }
+		float ViewDistance { get { return Mathf.Lerp(NearDistance, FarDistance, zoomShown); } }
 		/// <summary>
 		/// The pitch is kept between 10 and HighestPitch.
 		/// </summary>
-		float ViewPitch { get { return Mathf.Clamp(Mathf.Lerp(NearPitch, FarPitch, zoomShown) + tiltShown, 10f, HighestPitch); } }
+		float ViewPitch { get { return Mathf.Clamp(Mathf.Lerp(NearPitch, FarPitch, zoomShown) + tiltShown, LowestPitch, HighestPitch); } }
 	}
 }

@@ -26,12 +26,12 @@ public partial class DungeonWorld : MonoBehaviour
 		safetyTex = Tex("bedrock_safety");
 		emeraldTex = MinerPickaxe.Load(Path.Combine(Emeralds.Dir, "emerald_block.png"));
 		Func<float, float> wear = Worn(20261103, 16);
-		float[] radii = new float[6] { 7.8f, 6.9f, 5.7f, 4.3f, StormCrouch, DiscMax };
+		float[] radii = new float[6] { 7.8f, 6.9f, 5.7f, 4.3f, 2.9f, 1.5f };
 		for (int depth = 0; depth < Mathf.Max(radii.Length, SafeTaper.Length); depth++)
 		{
-			for (int x = -9; x <= 9; x++)
+			for (int x = -HubR; x <= HubR; x++)
 			{
-				for (int z = -9; z <= 9; z++)
+				for (int z = -HubR; z <= HubR; z++)
 				{
 					// Each deeper layer's centre shifts 0.75 in x and 0.5 in z, so the island
 					// leans. At depth 4 the disc centre sits at (3, 2).
@@ -72,13 +72,13 @@ public partial class DungeonWorld : MonoBehaviour
 				islandCols.Add(new Vector2Int(entry.Key.x, entry.Key.z));
 			}
 		}
-		crack = SpaceFracture.Floor(stage, new Vector3(0.5f, CrackY, 0.5f), HexH, 0.6f, layer, 20261103);
+		crack = SpaceFracture.Floor(stage, new Vector3(0.5f, CrackY, 0.5f), 0.8f, 0.6f, layer, 20261103);
 		Light sun = new GameObject("Sun").AddComponent<Light>();
 		sun.transform.SetParent(stage, worldPositionStays: false);
 		sun.transform.localRotation = Quaternion.Euler(55f, -35f, 0f);
 		sun.type = LightType.Directional;
-		sun.color = new Color(0.92f, StormWide, 1f);
-		sun.intensity = HexH;
+		sun.color = new Color(0.92f, 0.9f, 1f);
+		sun.intensity = 0.8f;
 		sun.shadows = LightShadows.None;
 		// The sun lights only the hub's layer.
 		sun.cullingMask = 1 << layer;
@@ -158,7 +158,7 @@ public partial class DungeonWorld : MonoBehaviour
 		renderer.sharedMaterial = new Material(Shader.Find("Sprites/Default"))
 		{
 			name = "hnr_dungeon_outline",
-			color = new Color(0f, 0f, 0f, HexW),
+			color = new Color(0f, 0f, 0f, 0.4f),
 			renderQueue = 3001
 		};
 		renderer.shadowCastingMode = ShadowCastingMode.Off;
@@ -216,7 +216,7 @@ public partial class DungeonWorld : MonoBehaviour
 		}
 		GameObject crumbleObject = new GameObject("Crumble");
 		crumbleObject.transform.SetParent(stage, worldPositionStays: false);
-		crumbleObject.transform.localScale = Vector3.one * CrackY;
+		crumbleObject.transform.localScale = Vector3.one * 1.004f;
 		crumbleObject.AddComponent<MeshFilter>().sharedMesh = Cube();
 		MeshRenderer crumbleRenderer = crumbleObject.AddComponent<MeshRenderer>();
 		// Queue 2999 draws the crumble before the outline at 3001 and the through square at 3002.
@@ -400,13 +400,13 @@ public partial class DungeonWorld : MonoBehaviour
 		float dist = Mathf.Sqrt(x * x + z * z);
 		// In the top layer a 2.1-radius core is always safe, whatever the edge noise. Elsewhere
 		// the uneven safe radius is scaled by SafeTaper[k], and layers past the taper hold none.
-		if (k == 0 && dist < 2.1f)
+		if (k == 0 && dist < SafeLeast)
 		{
 			return true;
 		}
 		if (k < SafeTaper.Length)
 		{
-			return dist <= (SafeRadius - 1.1f * SafeEdge(Mathf.Atan2(z, x))) * SafeTaper[k];
+			return dist <= (SafeRadius - SafeWorn * SafeEdge(Mathf.Atan2(z, x))) * SafeTaper[k];
 		}
 		return false;
 	}
@@ -583,31 +583,31 @@ public partial class DungeonWorld : MonoBehaviour
 			Plugin.Log.LogInfo($"[dungeon] no Minecraft sound for {id} ({blockSoundType.Count} blocks known): the generic one");
 		}
 		// Code 4 has no fallback sound, and code 3 falls back to the dig sounds.
-		if (what == 4)
+		if (what == SoundFall)
 		{
 			return;
 		}
-		if (what == 3)
+		if (what == SoundPlace)
 		{
-			what = 0;
+			what = SoundBreak;
 		}
 		string kind = SoundKind(id);
 		// Metal has no clip lists of its own and uses the stone ones; only its pitch sets it
 		// apart.
-		List<AudioClip> clips = ((what == 0) ? ((kind == "wood") ? digWood : ((kind == Gravel) ? digGravel : ((kind == "grass") ? digGrass : digStone))) : ((kind == "wood") ? stepWood : ((kind == Gravel) ? stepGravel : ((!(kind == "grass")) ? steps : stepGrass))));
+		List<AudioClip> clips = ((what == SoundBreak) ? ((kind == "wood") ? digWood : ((kind == Gravel) ? digGravel : ((kind == "grass") ? digGrass : digStone))) : ((kind == "wood") ? stepWood : ((kind == Gravel) ? stepGravel : ((!(kind == "grass")) ? steps : stepGrass))));
 		if (clips.Count != 0)
 		{
-			float kindFactor = ((kind == "metal") ? DiscMax : 1f);
-			float pitch = kindFactor * ((what == 0) ? HexH : ((what == 1) ? 0.5f : 1f));
-			float volume = ((what == 0) ? 1f : ((what == 1) ? 0.25f : 0.15f));
+			float kindFactor = ((kind == "metal") ? 1.5f : 1f);
+			float pitch = kindFactor * ((what == SoundBreak) ? 0.8f : ((what == SoundHit) ? 0.5f : 1f));
+			float volume = ((what == SoundBreak) ? 1f : ((what == SoundHit) ? 0.25f : 0.15f));
 			PlayLoose(clips[UnityEngine.Random.Range(0, clips.Count)], volume, pitch);
 		}
 	}
 
 	private string Under()
 	{
-		// Reads the cell DiscPull below the feet.
-		Vector3Int below = new Vector3Int(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y - DiscPull), Mathf.FloorToInt(pos.z));
+		// Reads the cell 0.2 below the feet.
+		Vector3Int below = new Vector3Int(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y - 0.2f), Mathf.FloorToInt(pos.z));
 		if (!cells.TryGetValue(below, out var cell))
 		{
 			return null;
@@ -628,7 +628,7 @@ public partial class DungeonWorld : MonoBehaviour
 			{
 				float turn = -(x - dragX) / Mathf.Max(Screen.width, 1) * 180f;
 				viewYaw += turn;
-				tilt = Mathf.Clamp(tilt - (y - dragY) / Mathf.Max(Screen.height, 1) * 110f, TiltDown, 40f);
+				tilt = Mathf.Clamp(tilt - (y - dragY) / Mathf.Max(Screen.height, 1) * 110f, TiltDown, TiltUp);
 				// viewSpin is a smoothed yaw rate in degrees per second, taken from this frame's
 				// turn. dt is floored so a zero-length frame can't divide by zero.
 				viewSpin = Mathf.Lerp(viewSpin, turn / Mathf.Max(dt, 0.0001f), 0.5f);
@@ -651,15 +651,15 @@ public partial class DungeonWorld : MonoBehaviour
 		dragY = y;
 		if (input && Ctrl && Input.mouseScrollDelta.y != 0f)
 		{
-			// Each wheel step moves zoom by DiscDrift whatever its size, and only while Ctrl is
+			// Each wheel step moves zoom by 0.125 whatever its size, and only while Ctrl is
 			// held.
-			zoom = Mathf.Clamp01(zoom - Mathf.Sign(Input.mouseScrollDelta.y) * DiscDrift);
+			zoom = Mathf.Clamp01(zoom - Mathf.Sign(Input.mouseScrollDelta.y) * 0.125f);
 		}
 		// This easing is frame-rate independent: the shown value closes 99% of the gap each
 		// second, whatever dt is.
 		viewShown += (viewYaw - viewShown) * (1f - Mathf.Pow(0.01f, dt));
 		tiltShown += (tilt - tiltShown) * (1f - Mathf.Pow(0.01f, dt));
-		zoomShown += (zoom - zoomShown) * (1f - Mathf.Pow(FollowWalk, dt));
+		zoomShown += (zoom - zoomShown) * (1f - Mathf.Pow(0.002f, dt));
 	}
 
 	internal static bool Ctrl
@@ -699,9 +699,9 @@ public partial class DungeonWorld : MonoBehaviour
 			next[i] = ((d[i] > 0f) ? (cell[i] + 1 - o[i]) : (o[i] - cell[i])) * delta[i];
 		}
 		float travelled = 0f;
-		// The walk stops after 512 cells or once LayerOneAt is travelled, whichever comes first.
+		// The walk stops after 512 cells or once 90 is travelled, whichever comes first.
 		// Cut cells are passed through.
-		for (int j = 0; j < 512 && travelled < LayerOneAt; j++)
+		for (int j = 0; j < 512 && travelled < 90f; j++)
 		{
 			if (cells.TryGetValue(cell, out var found) && !cut.Contains(cell))
 			{
@@ -777,14 +777,14 @@ public partial class DungeonWorld : MonoBehaviour
 		{
 			hit,
 			center,
-			center + (up + side) * HexW,
-			center + (up - side) * HexW,
-			center - (up + side) * HexW,
-			center - (up - side) * HexW
+			center + (up + side) * 0.4f,
+			center + (up - side) * 0.4f,
+			center - (up + side) * 0.4f,
+			center - (up - side) * 0.4f
 		};
 		foreach (Vector3 point in points)
 		{
-			// Any of six points (the hit, the face centre, four diagonal offsets of HexW) within
+			// Any of six points (the hit, the face centre, four diagonal offsets of 0.4) within
 			// Reach and with a clear line makes the face reachable. The 0.01 push keeps the target
 			// just outside block c.
 			if ((point - eye).magnitude <= Reach && Clear(eye, point + facing * 0.01f, c))
