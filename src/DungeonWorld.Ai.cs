@@ -215,9 +215,9 @@ public partial class DungeonWorld
                     if (index.TryGetValue(t, out int k))
                     { if (closed.Contains(k) || gn >= g[k]) continue; g[k] = gn; from[k] = j; walked[k] = walks; }
                     else k = Store(t, gn, j, walks);
-                    // Here the heuristic is weighted by DiscMax, while best is picked by the raw
+                    // Here the heuristic is weighted by 1.5, while best is picked by the raw
                     // heuristic.
-                    open.Add((gn + Guess(t) * DiscMax, k));
+                    open.Add((gn + Guess(t) * 1.5f, k));
                 }
             }
         }
