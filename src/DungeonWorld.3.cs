@@ -81,8 +81,8 @@ namespace HerobrineNotRemoved
             RestMark(2, ref r);
             // Target swing is speed per tick times 4, capped at 1, so a quarter block per tick
             // gives full swing. Each tick keeps 60% of the gap to the target.
-            limbAmount = Mathf.Lerp(limbAmount, Mathf.Min(moved / Mathf.Max(dt, 0.0001f) / DeathTicks * 4f, 1f), 1f - Mathf.Pow(0.6f, dt * DeathTicks));
-            limbSwing += limbAmount * dt * DeathTicks;
+            limbAmount = Mathf.Lerp(limbAmount, Mathf.Min(moved / Mathf.Max(dt, 0.0001f) / 20f * 4f, 1f), 1f - Mathf.Pow(0.6f, dt * 20f));
+            limbSwing += limbAmount * dt * 20f;
             if (InWater)
             {
                 // In water, full 3D travel counts, so rising and sinking make sounds too.
@@ -92,7 +92,7 @@ namespace HerobrineNotRemoved
                     // Subtracting instead of resetting keeps the remainder, giving one sound per
                     // 1/0.6 ≈ 1.7 blocks at any frame rate.
                     stepDist -= 1f;
-                    var v = vel / DeathTicks;
+                    var v = vel / 20f;
                     // Volume from velocity per tick, with vertical speed weighted fully and
                     // horizontal by 0.2. Pitch lies in 0.6–1.4 and clusters around 1.
                     PlayLoose(swimClips[UnityEngine.Random.Range(0, swimClips.Count)],
@@ -253,7 +253,7 @@ namespace HerobrineNotRemoved
             LeaveFurnished();
             // Any failure of the vignette is ignored, so the sound and log still follow.
             try { CL_UIManager.instance?.FlashVignette("fade"); } catch { }
-            Play(through, 0.3f, TomeRing);
+            Play(through, 0.3f, 1.25f);
             Plugin.Log.LogInfo("[dungeon] out");
         }
 
@@ -368,7 +368,7 @@ namespace HerobrineNotRemoved
         void SprintDust(float dt, float moved)
         {
             if (!sprinting || !grounded || moved <= 0f) { sprintClock = 0f; return; }
-            sprintClock += dt * DeathTicks;
+            sprintClock += dt * 20f;
             while (sprintClock >= 1f)
             {
                 sprintClock -= 1f;
@@ -376,9 +376,9 @@ namespace HerobrineNotRemoved
                 var tex = block != null ? FaceTex(block) : null;
                 if (tex == null) continue; // nothing underfoot to show
                 var at = new Vector3(pos.x + (UnityEngine.Random.value - 0.5f) * Half * 2f, pos.y + 0.1f, pos.z + (UnityEngine.Random.value - 0.5f) * Half * 2f);
-                var push = new Vector3(-vel.x / DeathTicks * 4f + Rnd(HexW), DiscMax + Rnd(HexW), -vel.z / DeathTicks * 4f + Rnd(HexW));
+                var push = new Vector3(-vel.x / 20f * 4f + Rnd(0.4f), 1.5f + Rnd(0.4f), -vel.z / 20f * 4f + Rnd(0.4f));
                 float mag = (UnityEngine.Random.value + UnityEngine.Random.value + 1f) * 0.15f;
-                push = push.normalized * mag * HexW + Vector3.up * 0.1f;
+                push = push.normalized * mag * 0.4f + Vector3.up * 0.1f;
                 Fling(tex, at, push, 0.1f * (UnityEngine.Random.value * 0.5f + 0.5f), 0.6f);
             }
         }
@@ -387,9 +387,9 @@ namespace HerobrineNotRemoved
         /// <summary>Sweeps at most 0.4 blocks per pass, so a fast move can't tunnel through a tile.</summary>
         void Slide(int axis, float d)
         {
-            // Splits the move into equal passes no longer than HexW, so a move of three times HexW
+            // Splits the move into equal passes no longer than 0.4, so a move of three times 0.4
             // takes three passes.
-            int passes = Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(d) / HexW));
+            int passes = Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(d) / 0.4f));
             // The first pass that meets a box ends the move, and the rest of the distance is
             // dropped.
             for (int i = 0; i < passes; i++) if (!SlideOnce(axis, d / passes)) return;
@@ -474,9 +474,9 @@ namespace HerobrineNotRemoved
             var aimRay = cam.ScreenPointToRay(Input.mousePosition);
             if (input)
             {
-                // A level plane StormWide above the feet, in world space; the hit point is taken
+                // A level plane 0.9 above the feet, in world space; the hit point is taken
                 // back into local space.
-                var facing = new Plane(Vector3.up, transform.TransformPoint(pos + Vector3.up * StormWide));
+                var facing = new Plane(Vector3.up, transform.TransformPoint(pos + Vector3.up * 0.9f));
                 if (facing.Raycast(aimRay, out float at))
                 {
                     Vector3 ap = transform.InverseTransformPoint(aimRay.GetPoint(at));
