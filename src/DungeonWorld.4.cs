@@ -7,7 +7,7 @@ namespace HerobrineNotRemoved
     {
         private void Animate()
         {
-            float t = Time.unscaledTime * DeathTicks;
+            float t = Time.unscaledTime * 20f;
             float phase = limbSwing * 0.6662f;
             float g = limbAmount;
             // Arms and legs swing in opposite phase. With limbSwing 1 and limbAmount 1, gArm is
@@ -41,7 +41,7 @@ namespace HerobrineNotRemoved
                              : PillarPlayed(t, limbSwing, limbAmount, attackTime, crouchK);
                 if (storm && stormBody != null && stormBody.HasProperty("_EmissionColor"))
                 {
-                    stormBeat += dtU * DeathTicks * (EyeBlink + 0.1f * Mathf.Clamp01(limbAmount * 1.3f));
+                    stormBeat += dtU * 20f * (0.16f + 0.1f * Mathf.Clamp01(limbAmount * 1.3f));
                     stormBody.SetColor("_EmissionColor", Color.white * StormWounds(stormBeat));
                 }
                 gArm = pose.rArmX;
@@ -100,7 +100,7 @@ namespace HerobrineNotRemoved
                 bool mirror = HNRSettings.LeftHanded;
                 // Because of the square root, the swing crosses zero at attackTime 0, 0.25 and 1.
                 // It is positive before 0.25 and negative after. Left-handed play flips the sign.
-                discSpin = Mathf.Sin(Mathf.Sqrt(attackTime) * 3.1415927f * 2f) * DiscPull * (mirror ? -1f : 1f);
+                discSpin = Mathf.Sin(Mathf.Sqrt(attackTime) * 3.1415927f * 2f) * 0.2f * (mirror ? -1f : 1f);
                 discOut = 5f - Mathf.Cos(discSpin) * 5f;
                 discSide = Mathf.Sin(discSpin) * 5f;
                 discUp = -Mathf.Sin(discSpin) * 5f;
@@ -108,11 +108,11 @@ namespace HerobrineNotRemoved
                 if (mainSpear != null)
                 {
                     float twist = MCSpears.InOutSine(MCSpears.P(attackTime, 0f, 0.05f));
-                    float swing = MCSpears.InQuad(MCSpears.P(attackTime, 0.05f, DiscPull));
-                    float back = MCSpears.InOutExpo(MCSpears.P(attackTime, HexW, 1f));
-                    // The three phases run over 0..0.05, 0.05..DiscPull and HexW..1 of the attack.
+                    float swing = MCSpears.InQuad(MCSpears.P(attackTime, 0.05f, 0.2f));
+                    float back = MCSpears.InOutExpo(MCSpears.P(attackTime, 0.4f, 1f));
+                    // The three phases run over 0..0.05, 0.05..0.2 and 0.4..1 of the attack.
                     // They turn the arm of the main hand, which is the left arm when mirrored.
-                    float twistTurn = (LayerOneAt * twist - 120f * swing + 30f * back) * Mathf.Deg2Rad;
+                    float twistTurn = (90f * twist - 120f * swing + 30f * back) * Mathf.Deg2Rad;
                     if (mirror) gArm2 += twistTurn; else gArm += twistTurn;
                 }
                 else
@@ -127,10 +127,10 @@ namespace HerobrineNotRemoved
                     prog *= prog;
                     prog = 1f - prog;
                     float reach = Mathf.Sin(prog * 3.1415927f);
-                    // The thrust grows with how far pitch is from DiscBounce and is zero at the
+                    // The thrust grows with how far pitch is from 0.7 and is zero at the
                     // start and end of the attack.
                     float thrust2 = Mathf.Sin(attackTime * 3.1415927f) *
-                                   -(pitch - DiscBounce) * 0.75f;
+                                   -(pitch - 0.7f) * 0.75f;
                     float wind = Mathf.Sin(attackTime * 3.1415927f) * -0.4f;
                     if (mirror)
                     {
@@ -158,12 +158,12 @@ namespace HerobrineNotRemoved
             if (sneaking && !played)
             {
                 lean = 0.5f;
-                gArm += HexW;
-                gArm2 += HexW;
+                gArm += 0.4f;
+                gArm2 += 0.4f;
                 hipDip = 4.2f * bodySize;
                 crabDrop = 3.2f * bodySize;
                 hipZ = 3.2f * bodySize;
-                hipBack = DiscPull * bodySize;
+                hipBack = 0.2f * bodySize;
                 simDip = 4f * bodySize;
             }
             if (model != null)
@@ -195,8 +195,8 @@ namespace HerobrineNotRemoved
                             o3 = pivot3 + bodyRot * (basis - pivot3) + drop3;
                             if (faceLook)
                             {
-                                Pose(part, o3.x, o3.y, o3.z, pitch * HexH + pose.headX + pose.sideX,
-                                    dYaw * DiscBounce + pose.headY + pose.sideY, pose.headZ + pose.sideZ);
+                                Pose(part, o3.x, o3.y, o3.z, pitch * 0.8f + pose.headX + pose.sideX,
+                                    dYaw * 0.7f + pose.headY + pose.sideY, pose.headZ + pose.sideZ);
                             }
                             else
                                 Pose(part, o3.x, o3.y, o3.z, pitch + pose.headX, dYaw + pose.headY, pose.headZ);
@@ -252,7 +252,7 @@ namespace HerobrineNotRemoved
                         Writhe(t, limbSwing, limbAmount, amp, i, out float ax, out float az);
                         acc = acc * Quaternion.AngleAxis(ax * Mathf.Rad2Deg, axA) *
                               Quaternion.AngleAxis(az * Mathf.Rad2Deg, axB);
-                        seg.localPosition = new Vector3(-at3.x, PillarRange - at3.y, -at3.z) * Px;
+                        seg.localPosition = new Vector3(-at3.x, 24f - at3.y, -at3.z) * Px;
                         seg.localRotation = acc;
                     }
                 }
@@ -367,11 +367,11 @@ namespace HerobrineNotRemoved
 
         private static void Pose(Transform part, float x, float y, float z, float xRot, float yRot, float zRot)
         {
-            // Maps model units to Unity space: x and z flip sign, y counts down from PillarRange,
+            // Maps model units to Unity space: x and z flip sign, y counts down from 24,
             // and everything scales by Px. The rotation composes Z * Y * X, so pitch is applied to
             // the part first, then yaw, then roll. Reordering the factors changes how combined
             // swings look.
-            part.localPosition = new Vector3(-x, PillarRange - y, -z) * Px;
+            part.localPosition = new Vector3(-x, 24f - y, -z) * Px;
             part.localRotation = Quaternion.AngleAxis(zRot * Mathf.Rad2Deg, Vector3.forward) *
                                  Quaternion.AngleAxis(yRot * Mathf.Rad2Deg, Vector3.up) *
                                  Quaternion.AngleAxis(xRot * Mathf.Rad2Deg, Vector3.right);
@@ -688,7 +688,7 @@ namespace HerobrineNotRemoved
                     return;
                 }
 
-                eatClock += dt * DeathTicks;
+                eatClock += dt * 20f;
                 // Several ticks can pass in one slow frame, so this loop catches up. It rechecks
                 // eating because Finish may end the meal.
                 while (eating != null && eatTick < (int)eatClock)
@@ -758,7 +758,7 @@ namespace HerobrineNotRemoved
             {
                 AudioClip say = EndRot.Clip("say", 4);
                 if (say != null)
-                    PlayLoose(say, HexW, UnityEngine.Random.Range(0.62f, PlayedWide));
+                    PlayLoose(say, 0.4f, UnityEngine.Random.Range(0.62f, 0.72f));
 
                 return;
             }
