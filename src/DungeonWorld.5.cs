@@ -12,7 +12,7 @@ namespace HerobrineNotRemoved
         {
             if (eatingCopper)
             {
-                CopperSound("crunch", 6, 0.55f, HexH, 1f);
+                CopperSound("crunch", 6, 0.55f, 0.8f, 1f);
                 for (int i = 0; i < n; i++) AddCrumb();
                 return;
             }
@@ -43,7 +43,7 @@ namespace HerobrineNotRemoved
                 bool copper = MCItems.IdOf(it) == "copper_ingot";
                 // This runs while eatingCopper is still true, so it plays the copper crunch.
                 Bite(16);
-                CopperSound("break", 4, HexH, 0.9f, 1.1f);
+                CopperSound("break", 4, 0.8f, 0.9f, 1.1f);
                 CopperSound("settle", 1, 0.5f, 0.9f, 1f);
                 StopEating();
                 eatingCopper = false;
@@ -158,7 +158,7 @@ namespace HerobrineNotRemoved
             var v = aim * new Vector3((UnityEngine.Random.value - 0.5f) * 0.1f, UnityEngine.Random.value * 0.1f + 0.1f, 0f)
                 + Vector3.up * 0.05f;
             v += new Vector3(UnityEngine.Random.Range(-0.04f, 0.04f), 0.01f, UnityEngine.Random.Range(-0.04f, 0.04f));
-            Fling(eatTex, at, v, 0.1f * (UnityEngine.Random.value * 0.5f + 0.5f), HexH);
+            Fling(eatTex, at, v, 0.1f * (UnityEngine.Random.value * 0.5f + 0.5f), 0.8f);
         }
 
         private void Fling(Texture2D tex, Vector3 at, Vector3 v, float size, float shade, int whole = 0)
@@ -199,10 +199,10 @@ namespace HerobrineNotRemoved
         {
             // The clock resets when empty, so new crumbs do not start partway through a tick.
             if (crumbs.Count == 0) { crumbClock = 0f; return; }
-            // The clock advances DeathTicks ticks per second and each whole tick runs one step.
-            // With dt * DeathTicks = 2.5, two steps run and 0.5 is left as the blend fraction used
+            // The clock advances 20 ticks per second and each whole tick runs one step.
+            // With dt * 20 = 2.5, two steps run and 0.5 is left as the blend fraction used
             // when drawing.
-            crumbClock += dt * DeathTicks;
+            crumbClock += dt * 20f;
             while (crumbClock >= 1f)
             {
                 crumbClock -= 1f;
@@ -352,7 +352,7 @@ namespace HerobrineNotRemoved
         private void Floor(float dt)
         {
             if (loose.Count == 0) { looseClock = 0f; return; }
-            looseClock += dt * DeathTicks;
+            looseClock += dt * 20f;
             while (looseClock >= 1f)
             {
                 looseClock -= 1f;
@@ -431,9 +431,9 @@ namespace HerobrineNotRemoved
                     // The hover goes from 0 to 0.2, with a period of 20π ticks.
                     float tick = l.age + looseClock, hover = Mathf.Sin(tick / 10f + l.bob) * 0.1f + 0.1f;
                     l.t.localPosition = Vector3.Lerp(l.last, l.p, looseClock) + Vector3.up * (hover + 0.25f);
-                    // tick / DeathTicks is in seconds, and 57.29578 turns radians into degrees, so
+                    // tick / 20 is in seconds, and 57.29578 turns radians into degrees, so
                     // it spins one radian per second. bob gives each item its own starting angle.
-                    l.t.localRotation = Quaternion.Euler(0f, tick / DeathTicks * 57.29578f + l.bob * 57.29578f, 0f);
+                    l.t.localRotation = Quaternion.Euler(0f, tick / 20f * 57.29578f + l.bob * 57.29578f, 0f);
                 }
             }
         }
