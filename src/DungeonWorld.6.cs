@@ -137,8 +137,8 @@ namespace HerobrineNotRemoved
                 // The readable copy is only needed for its pixels, and the original texture is
                 // kept.
                 if (read != tex) Destroy(read);
-                // Never below 1, so a texture narrower than EatTicks still gives a usable scale.
-                staffK = Mathf.Max(1, w / EatTicks);
+                // Never below 1, so a texture narrower than 32 still gives a usable scale.
+                staffK = Mathf.Max(1, w / 32);
 
                 var grey = new Color32[px.Length];
                 for (int i = 0; i < px.Length; i++)
@@ -316,7 +316,7 @@ namespace HerobrineNotRemoved
             return mode == 0 ? (end - ikAim).magnitude - ikG : end.y - ikDirY * ikG - ikFloor;
         }
         /// <summary>
-        /// Scans th from −3 to 0.5 rad in MaxY steps. At each sign change of the error it bisects
+        /// Scans th from −3 to 0.5 rad in 48 steps. At each sign change of the error it bisects
         /// 14 times, narrowing the bracket by 2^14, and keeps the root closest to near. With no
         /// sign change, ok stays false and near is returned.
         /// </summary>
@@ -324,9 +324,9 @@ namespace HerobrineNotRemoved
         {
             ok = false;
             float theta = near, prevX = -3f, prevE = ReachErr(mode, prevX);
-            for (int i = 1; i <= MaxY; i++)
+            for (int i = 1; i <= 48; i++)
             {
-                float z = -3f + 3.5f * i / MaxY, e = ReachErr(mode, z);
+                float z = -3f + 3.5f * i / 48, e = ReachErr(mode, z);
                 if ((prevE <= 0) != (e <= 0))
                 {
                     float lo = prevX, hi = z, lE = prevE; float rad;
@@ -373,7 +373,7 @@ namespace HerobrineNotRemoved
                 // of a snap.
                 if (dip > 0.05f || run > 0.3f)
                 {
-                    StepButt(there, Mathf.Clamp(0.14f + Mathf.Max(dip, 0f) * 0.05f + run * FollowRun, 0.14f, HexW), 0f, 0.5f);
+                    StepButt(there, Mathf.Clamp(0.14f + Mathf.Max(dip, 0f) * 0.05f + run * 0.02f, 0.14f, 0.4f), 0f, 0.5f);
                     return;
                 }
                 buttAt.y = floor;
@@ -398,20 +398,20 @@ namespace HerobrineNotRemoved
             {
                 if (gesture == StaffGesture.None && buttDown && !arcOn)
                 {
-                    if ((buttAt - at).magnitude > 1.4f * pxS) { StepButt(at, DiscCatchTime, Tall, 0.25f); arcRest = true; }
+                    if ((buttAt - at).magnitude > 1.4f * pxS) { StepButt(at, 0.26f, 1.8f, 0.25f); arcRest = true; }
                 }
                 else if (gesture == StaffGesture.None && arcOn && !arcRest && arcTap < 1f)
                 {
                     // While a soft step is still in flight, its landing follows the moving hold
                     // point.
                     var yaw = Quaternion.Inverse(yawQ) * (at - pos);
-                    arcTo.x = Damp(arcTo.x, yaw.x, HexHp, dt);
-                    arcTo.z = Damp(arcTo.z, yaw.z, HexHp, dt);
+                    arcTo.x = Damp(arcTo.x, yaw.x, 14f, dt);
+                    arcTo.z = Damp(arcTo.z, yaw.z, 14f, dt);
                 }
             }
             else
             {
-                float per = 9.43138f / (DeathTicks * Mathf.Max(limbAmount, 0.1f));
+                float per = 9.43138f / (20f * Mathf.Max(limbAmount, 0.1f));
                 // True on the frame the walk phase crosses 0.22, including when it wraps past 1.
                 bool firstStep = walkPhase < 0.22f && ph >= 0.22f || walkPhase > ph && ph >= 0.22f;
                 if (firstStep || buttDown && !arcOn && Vector3.Dot(buttAt - tip, vdir) < -(Mathf.Max(spd * 0.22f * per / 2f, 2f * pxS) + 2f * pxS))
@@ -426,7 +426,7 @@ namespace HerobrineNotRemoved
             float side = Mathf.Abs(Vector3.Dot(buttAt - at, yawQ * Vector3.right)) / pxS;
             bool offset = (buttAt - tip).magnitude > G * 1.3f || Mathf.Abs(buttAt.y - floor) > 0.3f || side > 1.6f;
             if (buttDown && !arcOn && offset)
-                StepButt(at, side > 1.6f && !stand ? EyeBlink : DiscPull, Tall, 0.25f);
+                StepButt(at, side > 1.6f && !stand ? 0.16f : 0.2f, 1.8f, 0.25f);
 
             if (!arcOn) return;
             arcT += dt;
