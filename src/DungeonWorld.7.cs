@@ -28,9 +28,9 @@ namespace HerobrineNotRemoved {
 			Vector3 hand = new Vector3(left ? -1f : 1f, -10f, 0f) + pal.shift + new Vector3(0f, -0.4f * StaffSize, 0f) * pal.scale;
 			float sc = StaffSize * pal.scale * pxS;
 			Quaternion handRot = Quaternion.AngleAxis(0.1f * side * Mathf.Rad2Deg, Vector3.forward) * Quaternion.AngleAxis(0.55f * side * Mathf.Rad2Deg, Vector3.up) * Quaternion.AngleAxis(-80.21409f, Vector3.right);
-			// Grip span, clamped between 3·sc and 17.4·sc whatever the pillar height or hand
+			// Grip span, clamped between 3·sc and 17.4·sc whatever the pivot height or hand
 			// offset gives.
-			float grip = Mathf.Clamp((PillarRange - staffPivot.y + (handRot * hand).y) * pxS, 3f * sc, 17.4f * sc);
+			float grip = Mathf.Clamp((24f - staffPivot.y + (handRot * hand).y) * pxS, 3f * sc, 17.4f * sc);
 			ikTo = stage.worldToLocalMatrix * arm.parent.localToWorldMatrix;
 			ikRot = arm.localRotation;
 			ikAt = arm.localPosition;
@@ -54,7 +54,7 @@ namespace HerobrineNotRemoved {
 			// butt is then re-planted in front of the hand instead of dragged.
 			bool fresh = staffFresh || dt <= 0f || (pos - staffWas).magnitude > 2f;
 			staffWas = pos;
-			bool lifted = castPh != 0 || !grounded || InWater || attackTime >= 0f || (sprinting && limbAmount > DiscPull);
+			bool lifted = castPh != 0 || !grounded || InWater || attackTime >= 0f || (sprinting && limbAmount > 0.2f);
 			if (fresh) {
 				staffFresh = false;
 				staffPlanted = true;
@@ -167,8 +167,8 @@ namespace HerobrineNotRemoved {
 			ArchieMana.Power pwr = ArchieMana.Level;
 			float target = ArchieMana.Strength(pwr);
 			// A negative orbPower means not yet set: the first frame snaps to the target, later
-			// frames move at most DiscMax per second.
-			orbPower = orbPower < 0f ? target : Mathf.MoveTowards(orbPower, target, dt * DiscMax);
+			// frames move at most 1.5 per second.
+			orbPower = orbPower < 0f ? target : Mathf.MoveTowards(orbPower, target, dt * 1.5f);
 			bool dark = pwr == ArchieMana.Power.None;
 			Material want = dark ? orbGreyMat : orbLitMat;
 			if (orbR.sharedMaterial != want) {
@@ -180,7 +180,7 @@ namespace HerobrineNotRemoved {
 				orbR.SetPropertyBlock(null);
 			} else {
 				orbBlock ??= new MaterialPropertyBlock();
-				orbBlock.SetColor("_EmissionColor", Color.white * (0.3f + StormWide * orbPower + 1.2f * flare));
+				orbBlock.SetColor("_EmissionColor", Color.white * (0.3f + 0.9f * orbPower + 1.2f * flare));
 				orbR.SetPropertyBlock(orbBlock);
 			}
 			if (glowR != null) {
@@ -199,29 +199,29 @@ namespace HerobrineNotRemoved {
 
 		/// <summary>
 		/// Point 9.5 staff units below the staff origin, in stage space. When grounded its height
-		/// is pinned to the feet plus FollowRun.
+		/// is pinned to the feet plus 0.02.
 		/// </summary>
 		Vector3 StaffButt() {
-			Vector3 at = staffT != null ? stage.InverseTransformPoint(staffT.TransformPoint(new Vector3(0f, -9.5f * staffK, 0f))) : pos + Forward() * HexW;
+			Vector3 at = staffT != null ? stage.InverseTransformPoint(staffT.TransformPoint(new Vector3(0f, -9.5f * staffK, 0f))) : pos + Forward() * 0.4f;
 			if (grounded) {
-				at.y = pos.y + FollowRun;
+				at.y = pos.y + 0.02f;
 			}
 			return at;
 		}
 
-		Vector3 OrbAt() => orbT != null ? stage.InverseTransformPoint(orbT.position) : pos + Vector3.up * ArcHigh;
+		Vector3 OrbAt() => orbT != null ? stage.InverseTransformPoint(orbT.position) : pos + Vector3.up * 2.2f;
 
 		Vector3 Forward() => new Vector3(Mathf.Sin(bodyYaw * Mathf.Deg2Rad), 0f, Mathf.Cos(bodyYaw * Mathf.Deg2Rad));
 
-		float ArchieSlow => casting == StaffCast.Write && !castReleased ? 1f - HexH * WriteCharge : 1f;
+		float ArchieSlow => casting == StaffCast.Write && !castReleased ? 1f - 0.8f * WriteCharge : 1f;
 		// a gathered burst grows until he lets go
 		float WriteCharge => casting != StaffCast.Write ? 0f : castReleased ? 1f : Mathf.Clamp01(castClock / 10f);
 		/// <summary>
 		/// Pull runs on the raw clock. Before release, Hex is capped at 0.31 so it parks in the
-		/// held beat. After release it jumps to HexW plus the time since release, so the snap and
+		/// held beat. After release it jumps to 0.4 plus the time since release, so the snap and
 		/// catch beats time from the release. Anything else gives −1.
 		/// </summary>
-		float CastT => casting == StaffCast.Pull ? castClock : casting == StaffCast.Hex ? castReleased && castClock >= castReleaseAt ? HexW + (castClock - castReleaseAt) : Mathf.Min(castClock, 0.31f) : -1f;
+		float CastT => casting == StaffCast.Pull ? castClock : casting == StaffCast.Hex ? castReleased && castClock >= castReleaseAt ? 0.4f + (castClock - castReleaseAt) : Mathf.Min(castClock, 0.31f) : -1f;
 		void StaffPress() {
 			if (casting != StaffCast.None || dying) {
 				return;
@@ -245,7 +245,7 @@ namespace HerobrineNotRemoved {
 				StaffSay(ArchieWrite.SndStart, 0.55f, 0.95f, 1.05f);
 				Hum(true);
 			} else {
-				StaffSay(ArchieSpells.SndRaise, 0.5f, StormWide, 1f);
+				StaffSay(ArchieSpells.SndRaise, 0.5f, 0.9f, 1f);
 			}
 		}
 		void CastEnd(bool settle) {
@@ -300,7 +300,7 @@ namespace HerobrineNotRemoved {
 			float step = Mathf.Min(dt, 0.05f);
 			dipV += (190f * -dipY - 15f * dipV) * step;
 			dipY += dipV * step;
-			writePumpV += (-260f * writePump - HexHp * writePumpV) * step;
+			writePumpV += (-260f * writePump - 14f * writePumpV) * step;
 			writePump += writePumpV * step;
 			if (staffT == null) {
 				gesture = StaffGesture.None;
@@ -321,7 +321,7 @@ namespace HerobrineNotRemoved {
 			float curlPush = 0f;
 			tiltToX = tiltToZ = 0f;
 			// a run: the arm swings against the legs, the staff tips
-			if (sprinting && amt > DiscPull) {
+			if (sprinting && amt > 0.2f) {
 				float drive = Mathf.Cos(swing + Mathf.PI) * amt;
 				want = Mathf.Lerp(want, CarryArm + drive * CarrySwing, moving) - 0.08f * Mathf.Sin(swing * 2f + 1f) * moving;
 				tiltToX = (CarryTilt + 0.07f * Mathf.Sin(swing * 2f)) * moving;
@@ -343,7 +343,7 @@ namespace HerobrineNotRemoved {
 				gestureIn = Mathf.Max(gestureIn, 5f);
 			} else if (gesture == StaffGesture.None) {
 				if ((gestureIn -= dt) <= 0f) {
-					gestureIn = 6f * UnityEngine.Random.Range(HexH, 1.4f); // idle after a gap
+					gestureIn = 6f * UnityEngine.Random.Range(0.8f, 1.4f); // idle after a gap
 					// Integer Random.Range excludes the upper bound, so this picks gesture values
 					// 1 to 4.
 					gesture = (StaffGesture)UnityEngine.Random.Range(1, 5);
@@ -353,7 +353,7 @@ namespace HerobrineNotRemoved {
 			}
 			if (gesture != StaffGesture.None) {
 				gestureT += dt;
-				float len = gesture == StaffGesture.Tap ? 0.55f : gesture == StaffGesture.TapTap ? HexH : gesture == StaffGesture.Twirl ? StormWide : ArcHigh;
+				float len = gesture == StaffGesture.Tap ? 0.55f : gesture == StaffGesture.TapTap ? 0.8f : gesture == StaffGesture.Twirl ? 0.9f : 2.2f;
 				float u = Mathf.Clamp01(gestureT / len);
 				if (gesture == StaffGesture.Tap || gesture == StaffGesture.TapTap) {
 					// the grip swings with the wrist, the butt strike lands at each bend's settle
@@ -363,7 +363,7 @@ namespace HerobrineNotRemoved {
 					// A while loop, so a long frame still lands every tap it passed.
 					while (gestureFired < taps && gestureT >= (gestureFired == 0 ? first : second)) {
 						if (buttDown && !arcOn) {
-							StepButt(buttAt, DiscPull, taps == 1 ? 3.4f : ArcHigh, 1f);
+							StepButt(buttAt, 0.2f, taps == 1 ? 3.4f : ArcHigh, 1f);
 						}
 						gestureFired++;
 					}
@@ -372,11 +372,11 @@ namespace HerobrineNotRemoved {
 						// Each bend is a 0.24 s half-sine pulse starting 0.04 s before its tap.
 						bendLift += Mathf.Max(0f, Mathf.Sin(Mathf.Clamp01((gestureT - (i == 0 ? first : second) + 0.04f) / 0.24f) * Mathf.PI));
 					}
-					want -= EyeBlink * bendLift;
+					want -= 0.16f * bendLift;
 				} else if (gesture == StaffGesture.Twirl) {
 					// the turn builds off the body and bleeds back
-					float push = Sm(0f, DiscPull, u) * (1f - Sm(HexH, 1f, u));
-					staffSpin = 360f * EInOut(Sm(0.1f, StormWide, u));
+					float push = Sm(0f, 0.2f, u) * (1f - Sm(0.8f, 1f, u));
+					staffSpin = 360f * EInOut(Sm(0.1f, 0.9f, u));
 					overrideSpin = true;
 					want -= 0.12f * push;
 					curlPush = 0.35f * push;
@@ -384,13 +384,13 @@ namespace HerobrineNotRemoved {
 					// the tip turns in and out, the body answers with a shallow bob
 					float pump = Sm(0f, 0.28f, u) * (1f - Sm(0.78f, 1f, u));
 					want += 0.5f * pump;
-					yawWant -= WriteWindUp * pump;
+					yawWant -= 0.32f * pump;
 					rollWant -= 0.12f * pump;
 					off = true;
 					aimX = offBaseX - 1.15f * pump;
 					aimY = offBaseY + 0.55f * pump;
 					aimZ = offBaseZ + 0.15f * pump;
-					curlPush = DiscBounce * Sm(0.3f, 0.5f, u) * (1f - Sm(0.6f, 0.85f, u));
+					curlPush = 0.7f * Sm(0.3f, 0.5f, u) * (1f - Sm(0.6f, 0.85f, u));
 				}
 				if (u >= 1f) {
 					if (gesture == StaffGesture.Twirl) {
@@ -473,7 +473,7 @@ namespace HerobrineNotRemoved {
 				tiltToX = fTiltX;
 				tiltToZ = fTiltZ;
 				off = true;
-				aimX = fOffX + (wrist ? Wobble(ti, 5f) * FollowRun : 0f);
+				aimX = fOffX + (wrist ? Wobble(ti, 5f) * 0.02f : 0f);
 				aimY = fOffY;
 				aimZ = fOffZ;
 				offOn = true;
@@ -495,7 +495,7 @@ namespace HerobrineNotRemoved {
 				staffSpin += dt * (40f + 900f * tm * tm);
 				overrideSpin = true;
 				overrideArc = true;
-				flareAim = (0.25f + 1.1f * tm) * Sm(castClock / HexW) + (writeFull ? 0.12f * Mathf.Sin(ti * 15f) : 0f);
+				flareAim = (0.25f + 1.1f * tm) * Sm(castClock / 0.4f) + (writeFull ? 0.12f * Mathf.Sin(ti * 15f) : 0f);
 				break;
 			}
 			case 5:
@@ -531,9 +531,9 @@ namespace HerobrineNotRemoved {
 			}
 			case 8: { // back to the hold, with an overshoot
 				float up = Sm(sp);
-				// Overshoot ease. At up = 0, k = 1 − 1.7 + DiscBounce. At up = 1, k is exactly 1,
-				// so the arm ends on HoldArm whatever DiscBounce is.
-				float k = 1f + 1.7f * (up - 1f) * (up - 1f) * (up - 1f) + DiscBounce * (up - 1f) * (up - 1f);
+				// Overshoot ease. At up = 0, k = 1 − 1.7 + 0.7 = 0. At up = 1, k is exactly 1,
+				// so the arm ends on HoldArm however far it overshoots.
+				float k = 1f + 1.7f * (up - 1f) * (up - 1f) * (up - 1f) + 0.7f * (up - 1f) * (up - 1f);
 				holdArm = Mathf.LerpUnclamped(fArm, HoldArm, k);
 				tiltToX = fTiltX;
 				tiltToZ = fTiltZ;
@@ -546,7 +546,7 @@ namespace HerobrineNotRemoved {
 				staffSpin = Mathf.Lerp(slamSpinFrom, slamSpinTo, 1f - (1f - t2) * (1f - t2));
 				overrideSpin = true;
 			}
-			float angleBlock = !grounded ? PullRange : 9f + 6f * amt;
+			float angleBlock = !grounded ? 16f : 9f + 6f * amt;
 			tiltOver = over;
 			if (over) {
 				chArm = holdArm;
@@ -570,10 +570,10 @@ namespace HerobrineNotRemoved {
 			orbFlare = overrideArc ? flareAim : Damp(orbFlare, curlPush, orbFlare > curlPush ? 3f : 8f, dt);
 			// a trick left its spin off-beat: settle it onto the whole turn it missed
 			if (!overrideSpin) {
-				// Only whole multiples of LayerOneAt count as settled. Within 0.5 of one, that
+				// Only whole multiples of 90 count as settled. Within 0.5 of one, that
 				// multiple moves onto orbTurn and staffSpin drops to zero. This keeps the spin
 				// from growing without bound.
-				float settleSpin = Mathf.Round(staffSpin / LayerOneAt) * LayerOneAt;
+				float settleSpin = Mathf.Round(staffSpin / 90f) * 90f;
 				staffSpin = Damp(staffSpin, settleSpin, 8f, dt);
 				if (Mathf.Abs(staffSpin - settleSpin) < 0.5f) {
 					orbTurn += settleSpin;
@@ -590,7 +590,7 @@ namespace HerobrineNotRemoved {
 				float head = CastT;
 				float raiseEnd = 0.1f;
 				float poseEnd = 0.3f;
-				float strike = HexW;
+				float strike = 0.4f;
 				float slamEnd = 0.48f;
 				// Pull and Hex use beats 1, 2, 3, 7 and 8 only. The wind-up beats 4 to 6 belong to
 				// Write.
@@ -610,8 +610,8 @@ namespace HerobrineNotRemoved {
 					k = (head - strike) / (slamEnd - strike);
 					return 7;
 				}
-				if (head < slamEnd + DiscCatchTime) {
-					k = (head - slamEnd) / DiscCatchTime;
+				if (head < slamEnd + 0.26f) {
+					k = (head - slamEnd) / 0.26f;
 					return 8;
 				}
 				return 0;
@@ -627,7 +627,7 @@ namespace HerobrineNotRemoved {
 					return 1;
 				}
 				if (head < 0.42f) {
-					k = (head - 0.1f) / WriteWindUp;
+					k = (head - 0.1f) / 0.32f;
 					return 2;
 				}
 				return 4;
@@ -638,7 +638,7 @@ namespace HerobrineNotRemoved {
 				return 5;
 			}
 			if (after < 0.5f) {
-				k = (after - WriteWindUp) / CarrySwing;
+				k = (after - WriteWindUp) / 0.18f;
 				return 6;
 			}
 			if (after < 0.6f) {
@@ -646,7 +646,7 @@ namespace HerobrineNotRemoved {
 				return 7;
 			}
 			if (after < 0.94000006f) {
-				k = (after - 0.6f) / DiscSwingTime;
+				k = (after - 0.6f) / 0.34f;
 				return 8;
 			}
 			return 0;
@@ -658,25 +658,25 @@ namespace HerobrineNotRemoved {
 		/// </summary>
 		void StaffImpact(bool spent) {
 			orbFlare = spent ? 2f : 1.6f;
-			dipV += 38f * (spent ? DiscMax : 1f);
+			dipV += 38f * (spent ? 1.5f : 1f);
 			quake = Mathf.Max(quake, spent ? 0.06f : 0.03f);
 		}
 
 		void Ground(bool write) {
 			Vector3 at = StaffButt();
 			if (!write) {
-				StaffSay(ArchieSpells.SndCast, 0.55f, StormWide, 1f);
-				GroundSay(ArchieSpells.SndBone, DiscBounce, 0.85f, 1f);
+				StaffSay(ArchieSpells.SndCast, 0.55f, 0.9f, 1f);
+				GroundSay(ArchieSpells.SndBone, 0.7f, 0.85f, 1f);
 			}
-			int hands = write ? EatTicks : 16;
+			int hands = write ? 32 : 16;
 			for (int i = 0; i < hands; i++) {
-				// Even spacing around the circle, each with up to DiscPull of random extra angle.
-				float a = i * Mathf.PI * 2f / hands + UnityEngine.Random.value * DiscPull;
+				// Even spacing around the circle, each with up to 0.2 of random extra angle.
+				float a = i * Mathf.PI * 2f / hands + UnityEngine.Random.value * 0.2f;
 				Vector3 d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
-				AddWisp(ArchieSpells.Spell, at + Vector3.up * 0.06f, d * (write ? Reach : 2.4f) + Vector3.up * 0.25f, UnityEngine.Random.Range(0.35f, 0.55f), 0.11f, ArchieSpells.Curse(HexW + 0.6f * UnityEngine.Random.value), 0.88f, true);
+				AddWisp(ArchieSpells.Spell, at + Vector3.up * 0.06f, d * (write ? 4.5f : 2.4f) + Vector3.up * 0.25f, UnityEngine.Random.Range(0.35f, 0.55f), 0.11f, ArchieSpells.Curse(0.4f + 0.6f * UnityEngine.Random.value), 0.88f, true);
 			}
 			for (int i = 0; i < (write ? 8 : 4); i++) {
-				Puff(at + new Vector3(Rnd(0.3f), 0.05f, Rnd(0.3f)), new Vector3(Rnd(0.04f), FollowRun, Rnd(0.04f)), true);
+				Puff(at + new Vector3(Rnd(0.3f), 0.05f, Rnd(0.3f)), new Vector3(Rnd(0.04f), 0.02f, Rnd(0.04f)), true);
 			}
 		}
 		// the one mite worth catching
