@@ -8,7 +8,7 @@ namespace HerobrineNotRemoved
         // a point ahead of you at chest height
         internal Vector3 HexFront()
         {
-            return pos + Forward() * DiscMax + Vector3.up * 1.2f;
+            return pos + Forward() * 1.5f + Vector3.up * 1.2f;
         }
 
         // screen point over the pull target, and how far the pull is charged
@@ -248,7 +248,7 @@ namespace HerobrineNotRemoved
                 {
                     writeStage = st;
                     writePumpV += 22f + 6f * st;
-                    dipV += HexHp;
+                    dipV += 14f;
                     if (st < 4)
                     {
                         StaffSay(ArchieWrite.SndStage, 0.5f, 0.85f + 0.15f * st, 0.9f + 0.15f * st);
