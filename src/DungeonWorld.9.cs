@@ -38,9 +38,9 @@ namespace HerobrineNotRemoved
             {
                 return;
             }
-            // At c = 1 the pitch is 1.35 and the volume 0.1 + HexW; at c = 0 both are back at
+            // At c = 1 the pitch is 1.35 and the volume 0.1 + 0.4; at c = 0 both are back at
             // their base.
-            aHum.volume = 0.1f + HexW * c;
+            aHum.volume = 0.1f + 0.4f * c;
             aHum.pitch = 0.6f + 0.75f * c;
         }
 
@@ -153,16 +153,16 @@ namespace HerobrineNotRemoved
             {
                 return;
             }
-            // The volume falls off linearly: halfway to PullRange plays at half volume, and at
-            // PullRange or beyond nothing plays.
-            float near = Mathf.Clamp01(1f - (at - pos).magnitude / PullRange);
+            // The volume falls off linearly: halfway to 16 plays at half volume, and at
+            // 16 or beyond nothing plays.
+            float near = Mathf.Clamp01(1f - (at - pos).magnitude / 16f);
             if (near > 0f)
             {
                 PlayLoose(set[UnityEngine.Random.Range(0, set.Count)], vol * near, pitch);
             }
         }
 
-        private static float Pitch() { return UnityEngine.Random.value * 0.1f + StormWide; }
+        private static float Pitch() { return UnityEngine.Random.value * 0.1f + 0.9f; }
 
         private static bool IsSign(string id) { return id != null && id.EndsWith("_sign", StringComparison.Ordinal); }
 
@@ -209,7 +209,7 @@ namespace HerobrineNotRemoved
 
         private static float YRotOf(string f)
         {
-            return f == "west" ? LayerOneAt : f == "north" ? 180f : f == "east" ? 270f : 0f;
+            return f == "west" ? 90f : f == "north" ? 180f : f == "east" ? 270f : 0f;
         }
 
         // ============================================================ the cells
@@ -238,8 +238,8 @@ namespace HerobrineNotRemoved
         {
             Vector3 feetP = pos - new Vector3(Half, 0f, Half);
             // The player's box spans Half either side of pos on x and z. While sneaking its height
-            // is crouchTall when positive, else DiscMax * stature.
-            Vector3 headP = pos + new Vector3(Half, sneaking ? (crouchTall > 0f ? crouchTall : DiscMax * stature) : Tall * stature, Half);
+            // is crouchTall when positive, else 1.5 * stature.
+            Vector3 headP = pos + new Vector3(Half, sneaking ? (crouchTall > 0f ? crouchTall : 1.5f * stature) : Tall * stature, Half);
             // only this cell's own pieces count
             Cell dummy = new Cell { id = id, state = state };
             foreach (Aabb r in CollisionOf(dummy))
