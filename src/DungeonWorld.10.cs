@@ -602,9 +602,9 @@ namespace HerobrineNotRemoved
             MPart Under(MPart p, string parent) { p.parent = parent; return p; }
             List<MPart> parts = new List<MPart>();
             parts.Add(P("upper_body", -1f, 5f, 0f));
-            parts.Add(Under(P("head", -3f, -11f, 0, B(0, 0, -3, -10, -3, 6, 10, 6, 0, false), B(Gravity, 31, -3, -13, -3, 6, 3, 6, 0, false), B(12, 40, 3, -13, 0, 9, HexHp, 0, 0, false), B(34, 12, -12, -14, 0, 9, HexHp, 0, 0, false)), "upper_body"));
-            parts.Add(Under(P("body", 0, -7, 1, B(0, PullRange, 0, -3, -3, 6, 13, 5, 0, false), B(PillarRange, 0, -6, -4, -3, 6, 7, 5, 0, false)), "upper_body"));
-            parts.Add(Under(P("right_arm", -7, -9.5f, 1.5f, B(22, 13, -2, -1.5f, -1.5f, 3, 21, 3, 0, false), B(46, 0, -2, StaffPlateTop + 0.5f, -1.5f, 3, 4, 3, 0, false)), "upper_body"));
+            parts.Add(Under(P("head", -3f, -11f, 0, B(0, 0, -3, -10, -3, 6, 10, 6, 0, false), B(28, 31, -3, -13, -3, 6, 3, 6, 0, false), B(12, 40, 3, -13, 0, 9, 14, 0, 0, false), B(34, 12, -12, -14, 0, 9, 14, 0, 0, false)), "upper_body"));
+            parts.Add(Under(P("body", 0, -7, 1, B(0, 16, 0, -3, -3, 6, 13, 5, 0, false), B(24, 0, -6, -4, -3, 6, 7, 5, 0, false)), "upper_body"));
+            parts.Add(Under(P("right_arm", -7, -9.5f, 1.5f, B(22, 13, -2, -1.5f, -1.5f, 3, 21, 3, 0, false), B(46, 0, -2, 19.5f, -1.5f, 3, 4, 3, 0, false)), "upper_body"));
             parts.Add(Under(P("left_arm", 6, -9.0f, 0.5f, B(30, 40, 0, -1f, -1.5f, 3, 16, 3, 0, false), B(52, 12, 0, -5.0f, -1.5f, 3, 4, 3, 0, false), B(52, 19, 0, 15, -1.5f, 3, 4, 3, 0, false)), "upper_body"));
             parts.Add(P("left_leg", 1.5f, 8f, 0.5f, B(42, 40, -1.5f, 0, -1.5f, 3, 16, 3, 0, false), B(45, 55, -1.5f, 15.7f, -4.5f, 5, 0, 9, 0, false)));
             parts.Add(P("right_leg", -1, 6.5f, 0.5f, B(0, 34, -3, -1.5f, -1.5f, 3, 19, 3, 0, false), B(45, 46, -5, 17.2f, -4.5f, 5, 0, 9, 0, false), B(12, 34, -3, -4.5f, -1.5f, 3, 3, 3, 0, false)));
