@@ -389,14 +389,14 @@ public partial class DungeonWorld : MonoBehaviour
                     HeartTrail(c, h, 1, true);
                     HeartTrail(c, h, 1, false);
                 }
-                if (h.emitter % MostGlows == 0)
+                if (h.emitter % 10 == 0)
                 {
                     if (h.creaking != null) h.target = h.creaking.p + Vector3.up * (h.creaking.type.height * 0.5f);
                     // The sound point slides toward the heart as emitting runs down. At emitter
-                    // 100 the factor is DiscPull; at 60 it is DiscPull plus 0.4 of HexH. Pitch
+                    // 100 the factor is 0.2; at 60 it is 0.2 plus 0.4 of 0.8. Pitch
                     // runs from 1.0 at 100 to 0.5 near 0.
                     var hm = Vector3.Lerp(h.target, HeartMid(c),
-                        DiscPull + HexH * (100 - h.emitter) / 100f);
+                        0.2f + 0.8f * (100 - h.emitter) / 100f);
                     SoundOf("heart_trail", 7, hm, h.emitter / 2f / 100f + 0.5f);
                 }
                 h.emitter--;
@@ -437,8 +437,8 @@ public partial class DungeonWorld : MonoBehaviour
         for (int n = 0; n < 5; n++)
         {
             // Range's upper bound is exclusive, so the offset reaches at most 16.
-            int x = c.x + Random.Range(MinY, 17);
-            int z = c.z + Random.Range(MinY, 17);
+            int x = c.x + Random.Range(-16, 17);
+            int z = c.z + Random.Range(-16, 17);
             // Scans the column top-down and takes the first floor that passes, so the highest
             // fitting spot in a column wins.
             for (int y = c.y + 8; y >= c.y - 8; y--)
@@ -485,7 +485,7 @@ public partial class DungeonWorld : MonoBehaviour
         if (cr == null) return;
         // Despite its name, this holds the orange colour when the trail runs toward the creaking.
         Color gray = toCreaking
-            ? new Color32(252, (byte)PillarLife, 18, 0xFF)
+            ? new Color32(252, 120, 18, 0xFF)
             : new Color32(95, 95, 95, 255);
         for (int i = 0; i < n; i++)
         {
@@ -497,7 +497,7 @@ public partial class DungeonWorld : MonoBehaviour
             // Only a fleck AddFleck actually appended gets its home; the element is read, changed
             // and stored back.
             int before = flecks.Count;
-            AddFleck(FleckKind.Trail, src, Vector3.zero, MostGlows + MR(40),
+            AddFleck(FleckKind.Trail, src, Vector3.zero, 10 + MR(40),
                 0.06f, gray);
             if (flecks.Count > before)
             {
@@ -528,7 +528,7 @@ public partial class DungeonWorld : MonoBehaviour
             var warren = new System.Collections.Generic.List<Vector3Int>();
             for (int x = t.x - 2; x <= t.x + 2; x++)
                 for (int z = t.z - 2; z <= t.z + 2; z++)
-                    for (int y = t.y + 1; y <= t.y + MostGlows; y++)
+                    for (int y = t.y + 1; y <= t.y + 10; y++)
                     {
                         var f = new Vector3Int(x, y, z);
                         if (!cells.TryGetValue(f, out Cell lo) || !lo.natural || lo.id != "pale_oak_log") continue;
