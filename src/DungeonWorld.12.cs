@@ -102,27 +102,27 @@ public partial class DungeonWorld : MonoBehaviour
         float storm = 0f;
         // A 48-long window; the storm starts after a random offset into it and lasts 6.
         int sb = Mathf.FloorToInt(age / 48f);
-        if (Rand01(18, sb, 0, 0) < DiscPull)
+        if (Rand01(18, sb, 0, 0) < 0.2f)
         {
-            float t = age - sb * 48f - Rand01(19, sb, 0, 0) * Gravity;
+            float t = age - sb * 48f - Rand01(19, sb, 0, 0) * 28f;
             if (t > 0f && t < 6f) storm = Mathf.Sin(t / 6f * Mathf.PI);
         }
-        float pull = storm * 0.35f * (Mathf.Sin(age * StormCrouch) * 0.6f + Mathf.Sin(age * 4.3f + 1f) * HexW);
+        float pull = storm * 0.35f * (Mathf.Sin(age * 2.9f) * 0.6f + Mathf.Sin(age * 4.3f + 1f) * 0.4f);
         // The square root brings the peak early: attack 0.25 gives sqrt 0.5 and sin(π/2) = 1, the
         // full hit, falling back to 0 at attack 1.
         float hit = attack > 0f ? Mathf.Sin(Mathf.Sqrt(attack) * Mathf.PI) : 0f;
         PlayedPose o = new PlayedPose();
-        o.lean = Mathf.Lerp(0.22f, HexW, go) + Mathf.Abs(Mathf.Sin(ph)) * 0.06f * go + hit * CarrySwing + crouched * 0.62f;
+        o.lean = Mathf.Lerp(0.22f, 0.4f, go) + Mathf.Abs(Mathf.Sin(ph)) * 0.06f * go + hit * 0.18f + crouched * 0.62f;
         o.twist = Mathf.Sin(ph) * 0.1f * go + pull * 0.1f;
-        o.roll = Mathf.Sin(ph * 0.5f + DiscBounce) * 0.04f * go + pull * 0.12f + Mathf.Sin(age * 0.07f) * 0.04f * (1f - go);
-        o.headX = Jerk(13, age, PullRange) * 0.12f + o.lean * DiscPull - hit * 0.3f;
-        o.headY = Jerk(11, age, 9f) * DiscPull + Mathf.Sin(age * 5.1f) * 0.015f + pull * 0.3f;
-        o.headZ = Jerk(12, age, 12f) * CarrySwing + Mathf.Sin(age * 6.7f + 1f) * FollowRun + pull * 0.35f;
+        o.roll = Mathf.Sin(ph * 0.5f + 0.7f) * 0.04f * go + pull * 0.12f + Mathf.Sin(age * 0.07f) * 0.04f * (1f - go);
+        o.headX = Jerk(13, age, 16f) * 0.12f + o.lean * 0.2f - hit * 0.3f;
+        o.headY = Jerk(11, age, 9f) * 0.2f + Mathf.Sin(age * 5.1f) * 0.015f + pull * 0.3f;
+        o.headZ = Jerk(12, age, 12f) * 0.18f + Mathf.Sin(age * 6.7f + 1f) * 0.02f + pull * 0.35f;
         o.rArmX = -Mathf.Cos(ph) * 0.85f * go - 0.1f * go + Jerk(14, age, 7f) * 0.08f + pull * 0.35f + o.lean;
-        o.lArmX = -Mathf.Cos(ph + Mathf.PI - 0.35f) * HexH * go - 0.08f * go + Jerk(15, age, 9f) * 0.08f - pull * 0.3f + o.lean;
+        o.lArmX = -Mathf.Cos(ph + Mathf.PI - 0.35f) * 0.8f * go - 0.08f * go + Jerk(15, age, 9f) * 0.08f - pull * 0.3f + o.lean;
         o.rArmZ = 0.08f + Mathf.Abs(Mathf.Sin(ph)) * 0.1f * go + pull * 0.15f;
-        o.lArmZ = -(0.08f + Mathf.Abs(Mathf.Sin(ph + HexW)) * 0.1f * go) - pull * 0.15f;
-        o.rLegX = Mathf.Cos(ph) * TomeRing * go;
+        o.lArmZ = -(0.08f + Mathf.Abs(Mathf.Sin(ph + 0.4f)) * 0.1f * go) - pull * 0.15f;
+        o.rLegX = Mathf.Cos(ph) * 1.25f * go;
         o.rLegZ = 0.03f;
         o.lLegX = Mathf.Cos(ph + Mathf.PI + 0.25f) * 1f * go;
         o.lLegZ = -0.04f - 0.04f * go;
@@ -136,18 +136,18 @@ public partial class DungeonWorld : MonoBehaviour
         {
             float sit = m.relicSit;
             float shiver = Mathf.Sin(Time.unscaledTime * 9f) * 0.03f * sit;
-            // The tip rises and falls back to 0 as the lean goes from none to LayerOneAt, acts
+            // The tip rises and falls back to 0 as the lean goes from none to 90, acts
             // only on a negative relicLean, and vanishes while fully seated (sit = 1).
-            float tip = Mathf.Sin(Mathf.Clamp01(-m.relicLean / LayerOneAt) * Mathf.PI) * (1f - sit);
-            PosePart(b, "torso", Vector3.zero, WriteWindUp * sit + shiver, 0f, 0f);
+            float tip = Mathf.Sin(Mathf.Clamp01(-m.relicLean / 90f) * Mathf.PI) * (1f - sit);
+            PosePart(b, "torso", Vector3.zero, 0.32f * sit + shiver, 0f, 0f);
             PosePart(b, "head", Vector3.zero, -0.25f * sit + 0.35f * tip, m.relicHead, Mathf.Sin(Time.unscaledTime * 2.5f) * 0.05f * sit);
             PosePart(b, "chorus", Vector3.zero, 0f, 0f, 0f);
             PosePart(b, "shulker", Vector3.zero, 0f, 0f, 0f);
-            PosePart(b, "right_arm", Vector3.zero, 0.55f * sit - shiver - 1.1f * tip, 0f, 0.05f + DiscPull * sit + 0.25f * tip);
-            PosePart(b, "left_arm", Vector3.zero, 0.5f * sit + shiver - 1f * tip, 0f, -0.05f - DiscPull * sit - 0.25f * tip);
+            PosePart(b, "right_arm", Vector3.zero, 0.55f * sit - shiver - 1.1f * tip, 0f, 0.05f + 0.2f * sit + 0.25f * tip);
+            PosePart(b, "left_arm", Vector3.zero, 0.5f * sit + shiver - 1f * tip, 0f, -0.05f - 0.2f * sit - 0.25f * tip);
             // The leg angles are in degrees and converted here.
             float legs = (m.relicLegs - m.relicLean) * Mathf.Deg2Rad;
-            PosePart(b, "right_leg", Vector3.zero, legs, 0.12f * sit, FollowRun);
+            PosePart(b, "right_leg", Vector3.zero, legs, 0.12f * sit, 0.02f);
             PosePart(b, "left_leg", Vector3.zero, legs, -0.12f * sit, -0.02f);
             return;
         }
@@ -163,35 +163,35 @@ public partial class DungeonWorld : MonoBehaviour
         int sb2 = Mathf.FloorToInt(age / 36f);
         if (Rand01(sd + 7, sb2, 0, 0) < 0.35f)
         {
-            float t = age - sb2 * 36f - Rand01(sd + 8, sb2, 0, 0) * DeathTicks;
+            float t = age - sb2 * 36f - Rand01(sd + 8, sb2, 0, 0) * 20f;
             if (t > 0f && t < 7f) storm = Mathf.Sin(t / 7f * Mathf.PI);
         }
         if (m.deathTime > 0) storm = 1f;  // the whole collapse runs at its worst
         // the storm's shake
-        float sustained = storm * (Mathf.Sin(age * StormCrouch) * 0.6f + Mathf.Sin(age * 4.3f + 1f) * HexW);
+        float sustained = storm * (Mathf.Sin(age * 2.9f) * 0.6f + Mathf.Sin(age * 4.3f + 1f) * 0.4f);
         float hit = attack > 0f ? Mathf.Sin(Mathf.Sqrt(attack) * Mathf.PI) : 0f;  // the hit, 0..1..0 over the strike
         // small weave on top of the lean and the bob, so running isn't dead-straight.
-        float lean = Mathf.Lerp(taking ? WriteWindUp : DiscPull, 0.58f, go) + Mathf.Abs(Mathf.Sin(ph)) * 0.12f * go + hit * 0.45f;
+        float lean = Mathf.Lerp(taking ? 0.32f : 0.2f, 0.58f, go) + Mathf.Abs(Mathf.Sin(ph)) * 0.12f * go + hit * 0.45f;
         float side  = Mathf.Sin(ph) * 0.22f * go + sustained * 0.15f;
-        float roll  = Mathf.Sin(ph * 0.5f + DiscBounce) * 0.09f * go + sustained * 0.22f + Mathf.Sin(age * 0.07f) * 0.07f * (1f - go);
+        float roll  = Mathf.Sin(ph * 0.5f + 0.7f) * 0.09f * go + sustained * 0.22f + Mathf.Sin(age * 0.07f) * 0.07f * (1f - go);
         // The torso bobs down up to 1.2 at full speed and pushes out 2.5 at the hit's peak.
         PosePart(b, "torso", new Vector3(0f, -Mathf.Abs(Mathf.Cos(ph)) * 1.2f * go, hit * 2.5f), lean, side, roll);
         // Looking around, taking the player in, jutting forward as it strikes.
         float hy  = Jerk(sd, age, 6f) * 0.6f + headY * 0.5f + Mathf.Sin(age * 5.1f) * 0.04f + sustained * 0.5f;
         float hz2 = Jerk(sd + 1, age, 9f) * 0.55f + Mathf.Sin(age * 6.7f + 1f) * 0.05f + sustained * 0.6f;
         // The head pitch partly undoes the torso lean so it keeps looking ahead.
-        float hx2 = Jerk(sd + 2, age, 13f) * 0.3f - lean * HexH + headX * HexW - hit * HexH;
+        float hx2 = Jerk(sd + 2, age, 13f) * 0.3f - lean * 0.8f + headX * 0.4f - hit * 0.8f;
         PosePart(b, "head", Vector3.zero, hx2, hy, hz2);
         PosePart(b, "chorus", Vector3.zero,
             Mathf.Sin(age * 0.21f) * 0.12f - hx2 * 0.25f, 0f,
             Mathf.Sin(age * 0.17f + 2f) * 0.15f - hz2 * 0.45f + Mathf.Sin(age * 7f) * 0.03f);
-        PosePart(b, "shulker", new Vector3(Mathf.Sin(age * 9f) * 0.12f, 0f, 0f), 0f, Jerk(sd + 5, age, 4f) * DiscBounce, 0f);
+        PosePart(b, "shulker", new Vector3(Mathf.Sin(age * 9f) * 0.12f, 0f, 0f), 0f, Jerk(sd + 5, age, 4f) * 0.7f, 0f);
         // Arms: a running counter-swing, forward while hunting, and a storm flail.
         // Held out as it strikes.
-        float rx = -Mathf.Cos(ph) * TomeRing * go - (taking ? 0.3f : 0f) * go + Jerk(sd + 3, age, 5f) * 0.22f + sustained * 0.6f;
+        float rx = -Mathf.Cos(ph) * 1.25f * go - (taking ? 0.3f : 0f) * go + Jerk(sd + 3, age, 5f) * 0.22f + sustained * 0.6f;
         float lx = -Mathf.Cos(ph + Mathf.PI - 0.35f) * 1.2f * go - (taking ? 0.25f : 0f) * go + Jerk(sd + 4, age, 7f) * 0.22f - sustained * 0.5f;
         float rz =  0.12f + Mathf.Abs(Mathf.Sin(ph)) * 0.22f * go + sustained * 0.3f;
-        float lz = -(0.12f + Mathf.Abs(Mathf.Sin(ph + HexW)) * 0.22f * go) - sustained * 0.3f;
+        float lz = -(0.12f + Mathf.Abs(Mathf.Sin(ph + 0.4f)) * 0.22f * go) - sustained * 0.3f;
         // At hit = 1 the arms are fully raised to -2.3 and -2.0 rad, whatever the run was doing.
         rx = Mathf.Lerp(rx, -2.3f, hit); lx = Mathf.Lerp(lx, -2.0f, hit);
         PosePart(b, "right_arm", Vector3.zero, rx, 0f, rz);
@@ -232,7 +232,7 @@ public partial class DungeonWorld : MonoBehaviour
         // itself at angle ±π with no seam; the wider circle gives smaller, more frequent hills.
         float ca = Mathf.Cos(angle), sa = Mathf.Sin(angle);
         // Two sets of hills round the ring, so the shore isn't a perfect circle.
-        return RingShore + (Noise(ringSeed, 10f + ca * 5f, 0f, 10f + sa * 5f) - 0.5f) * StaffStick
+        return RingShore + (Noise(ringSeed, 10f + ca * 5f, 0f, 10f + sa * 5f) - 0.5f) * 18f
              + (Noise(ringSeed + 1, 10f + ca * 22f, 0f, 10f + sa * 22f) - 0.5f) * 5f;
     }
 
@@ -264,7 +264,7 @@ public partial class DungeonWorld : MonoBehaviour
             // Thinning can push top below 1; the clamp keeps every column 1..4 high.
             top = Mathf.Clamp(top, 1, 4);
             // The distance term is capped at 4, so depth stops growing a way out from the shore.
-            int depth = 2 + Mathf.RoundToInt(Mathf.Min(4f, past * DiscBounce) + Noise(ringSeed + 5, x * DiscPull, 0f, z * DiscPull));
+            int depth = 2 + Mathf.RoundToInt(Mathf.Min(4f, past * 0.7f) + Noise(ringSeed + 5, x * 0.2f, 0f, z * 0.2f));
             int low = top - depth;
             for (int y = low; y <= top; y++)
             {
@@ -308,10 +308,10 @@ public partial class DungeonWorld : MonoBehaviour
         // far from it as its farthest one.
         float lx = col.x * 16f, lz = col.y * 16f;
         // Clamping the middle into the square gives the square's nearest point to it.
-        float x = Mathf.Clamp(Spawn.x, lx, lx + PullRange) - Spawn.x, z = Mathf.Clamp(Spawn.z, lz, lz + PullRange) - Spawn.z;
+        float x = Mathf.Clamp(Spawn.x, lx, lx + 16f) - Spawn.x, z = Mathf.Clamp(Spawn.z, lz, lz + 16f) - Spawn.z;
         float near = Mathf.Sqrt(x * x + z * z);
-        float dx = Mathf.Max(Mathf.Abs(lx - Spawn.x), Mathf.Abs(lx + PullRange - Spawn.x));
-        float dz = Mathf.Max(Mathf.Abs(lz - Spawn.z), Mathf.Abs(lz + PullRange - Spawn.z));
+        float dx = Mathf.Max(Mathf.Abs(lx - Spawn.x), Mathf.Abs(lx + 16f - Spawn.x));
+        float dz = Mathf.Max(Mathf.Abs(lz - Spawn.z), Mathf.Abs(lz + 16f - Spawn.z));
         float far = Mathf.Sqrt(dx * dx + dz * dz);
         return far >= 188f && near <= 632f;
     }
@@ -331,12 +331,12 @@ public partial class DungeonWorld : MonoBehaviour
         Vector2Int best = default; float bestD = float.MaxValue;
         foreach (var a in ringAnchors)
         {
-            int cx = Mathf.FloorToInt(a.x / PullRange), cz = Mathf.FloorToInt(a.z / PullRange);
+            int cx = Mathf.FloorToInt(a.x / 16f), cz = Mathf.FloorToInt(a.z / 16f);
             for (int dx = -r; dx <= r; dx++) for (int dz = -r; dz <= r; dz++)
             {
                 var col = new Vector2Int(cx + dx, cz + dz);
                 if (ringCols.Contains(col)) continue;
-                float d = new Vector2((col.x + 0.5f) * PullRange - a.x, (col.y + 0.5f) * PullRange - a.z).magnitude;
+                float d = new Vector2((col.x + 0.5f) * 16f - a.x, (col.y + 0.5f) * 16f - a.z).magnitude;
                 // Only the nearest missing column within reach is built, one per call, which
                 // spreads the cost over frames.
                 if (d > 67.36f || d >= bestD || !RingTouches(col)) continue;
@@ -355,7 +355,7 @@ public partial class DungeonWorld : MonoBehaviour
         {
             bool near2 = false;
             foreach (var a in ringAnchors)
-                near2 |= new Vector2((col.x + 0.5f) * PullRange - a.x, (col.y + 0.5f) * PullRange - a.z).magnitude <= keep;
+                near2 |= new Vector2((col.x + 0.5f) * 16f - a.x, (col.y + 0.5f) * 16f - a.z).magnitude <= keep;
             // Gathered first, because DropRingCol removes from ringCols and it can't change while
             // it is being walked.
             if (!near2) (gone ?? (gone = new List<Vector2Int>())).Add(col);
@@ -434,8 +434,8 @@ public partial class DungeonWorld : MonoBehaviour
         float a = AngleOf(pos.x, pos.z);
         for (int tries = 0; tries < 12; tries++)
         {
-            // Within about ±40° of straight out from the middle, Fov to Fov + 6 away.
-            float o = a + (UnityEngine.Random.value - 0.5f) * 1.4f, d = Fov + UnityEngine.Random.value * 6f;
+            // Within about ±40° of straight out from the middle, 32 to 38 away.
+            float o = a + (UnityEngine.Random.value - 0.5f) * 1.4f, d = 32f + UnityEngine.Random.value * 6f;
             float x = pos.x + Mathf.Cos(o) * d, z = pos.z + Mathf.Sin(o) * d;
             float fy = FloorBelow(x, z, 12f);
             // Skips spots with no floor, below -2, or within 4 of the shore.
@@ -445,8 +445,8 @@ public partial class DungeonWorld : MonoBehaviour
             // Yaw in degrees, facing the player.
             var m = SpawnMob(ty, p, Mathf.Atan2(pos.x - x, pos.z - z) * Mathf.Rad2Deg);
             m.ringBorn = m.huntsPlayer = true; ringPillar = m;
-            for (int i = 0; i < SoulBurnEvery; i++) PortalFleck(p + new Vector3(Rnd(0.6f), UnityEngine.Random.value * 2.6f, Rnd(0.6f)), new Vector3(Rnd(0.08f), UnityEngine.Random.value * 0.08f, Rnd(0.08f)), 0.08f);
-            if (mobClips.TryGetValue("endermen_stare", out var st)) PlayLoose(st, StormWide, 0.55f);
+            for (int i = 0; i < 30; i++) PortalFleck(p + new Vector3(Rnd(0.6f), UnityEngine.Random.value * 2.6f, Rnd(0.6f)), new Vector3(Rnd(0.08f), UnityEngine.Random.value * 0.08f, Rnd(0.08f)), 0.08f);
+            if (mobClips.TryGetValue("endermen_stare", out var st)) PlayLoose(st, 0.9f, 0.55f);
             // Raises the shake to at least 0.25 and never lowers it.
             if (quake < 0.25f) quake = 0.25f;
             Plugin.Log.LogInfo(string.Format("[dungeon] the End Pillar comes, the climber {0:0} blocks past the shore", past));
@@ -456,20 +456,20 @@ public partial class DungeonWorld : MonoBehaviour
 
     // A random violet for portal smoke.
     static UnityEngine.Color PortalTint()
-    { float h = UnityEngine.Random.value * 0.6f + HexW; return new UnityEngine.Color(h * StormWide, h * 0.3f, h, 1f); }
+    { float h = UnityEngine.Random.value * 0.6f + 0.4f; return new UnityEngine.Color(h * 0.9f, h * 0.3f, h, 1f); }
 
     void PortalFleck(Vector3 at, Vector3 v, float size = 0.05f)
     {
-        AddFleck(FleckKind.Smoke, at, v, MostGlows + UnityEngine.Random.Range(0, 12), size * (DiscBounce + UnityEngine.Random.value * 0.6f), PortalTint(), StormWide);
+        AddFleck(FleckKind.Smoke, at, v, 10 + UnityEngine.Random.Range(0, 12), size * (0.7f + UnityEngine.Random.value * 0.6f), PortalTint(), 0.9f);
     }
 
     // Now and then a hunting pillar calls an endermite up near it, while fewer than
     // five are around it.
     void Mites(Mob pillar, float dt)
     {
-        // Counts down; on expiry it resets to 2.5 to 2.5 + DiscMax.
+        // Counts down; on expiry it resets to 2.5 to 4.
         if (pillar.miteClock - dt > 0f) { pillar.miteClock = pillar.miteClock - dt; return; }
-        pillar.miteClock = 2.5f + UnityEngine.Random.value * DiscMax;
+        pillar.miteClock = 2.5f + UnityEngine.Random.value * 1.5f;
         int near = 0;
         // Mites still on their way count too.
         foreach (var m in mobs) if (m.type.kind == MobKind.Endermite && m.Alive && (m.p - pillar.p).sqrMagnitude < 900f) near++;
