@@ -49,8 +49,8 @@ public partial class DungeonWorld : MonoBehaviour
 			if (winPortal != null) winPortal.transform.localPosition = new Vector3(0f, winFeetY + 0.003f, 0f);
 			winPortalR = 0f;
 			PortalSquares(true);
-			if (mobClips.TryGetValue("endportal", out AudioClip clip)) PlayLoose(clip, StormWide, 0.6f);
-			quake = DiscPull;
+			if (mobClips.TryGetValue("endportal", out AudioClip clip)) PlayLoose(clip, 0.9f, 0.6f);
+			quake = 0.2f;
 		}
 		if (winPortal == null || winClosing) return;
 		// The radius never shrinks if k drops; k of 0.5 gives 2.1.
@@ -62,7 +62,7 @@ public partial class DungeonWorld : MonoBehaviour
 			float dist = new Vector2(cell.x + 0.5f - mid.x, cell.z + 0.5f - mid.z).magnitude;
 			// This uses the same threshold as the squares, so blocks vanish as their squares open,
 			// but never more than five blocks from the middle.
-			if (dist < winPortalR - DiscPull && dist <= 5f) Gone(cell, false);
+			if (dist < winPortalR - 0.2f && dist <= 5f) Gone(cell, false);
 		}
 		foreach (Vector3Int cell in winDirty) Remesh(cell);
 	}
@@ -72,8 +72,8 @@ public partial class DungeonWorld : MonoBehaviour
 		if (winPortal == null || winSquareOn == null) return;
 		bool changed = force;
 		for (int i = 0; i < winSquares.Count; i++) {
-			// The square opens only once the radius passes its centre by DiscPull.
-			bool on = winSquares[i].Item1 < winPortalR - DiscPull;
+			// The square opens only once the radius passes its centre by 0.2.
+			bool on = winSquares[i].Item1 < winPortalR - 0.2f;
 			if (on != winSquareOn[i] || force) {
 				winSquareOn[i] = on;
 				changed = true;
@@ -95,7 +95,7 @@ public partial class DungeonWorld : MonoBehaviour
 			Vector3Int nearest = default(Vector3Int);
 			float best = float.MaxValue;
 			foreach (Vector3Int chunk in winPending) {
-				float d = new Vector2((chunk.x + 0.5f) * PullRange - pos.x, (chunk.z + 0.5f) * PullRange - pos.z).sqrMagnitude;
+				float d = new Vector2((chunk.x + 0.5f) * Chunk - pos.x, (chunk.z + 0.5f) * Chunk - pos.z).sqrMagnitude;
 				if (d < best) {
 					best = d;
 					nearest = chunk;
@@ -140,7 +140,7 @@ public partial class DungeonWorld : MonoBehaviour
 			// Flecks fly only upward, flattened to at most 0.6 of their speed; speeds run from
 			// 0.08 to 0.18.
 			dir.y = Mathf.Abs(dir.y) * 0.6f;
-			PortalFleck(Spawn + Vector3.up * HexW + dir * DiscPull, dir * (0.08f + Random.value * 0.1f), 0.07f);
+			PortalFleck(Spawn + Vector3.up * 0.4f + dir * 0.2f, dir * (0.08f + Random.value * 0.1f), 0.07f);
 		}
 		if (mobClips.TryGetValue("endermen_portal", out AudioClip clip)) PlayLoose(clip, 1f, 0.5f);
 		BlockSound(Bedrock, 0);
@@ -215,9 +215,9 @@ public partial class DungeonWorld : MonoBehaviour
 		for (int i = rubble.Count - 1; i >= 0; i--) {
 			Rubble r = rubble[i];
 			r.age += dt;
-			r.v.y -= PullRange * dt;
-			// Drag of 0.98 per tick at DeathTicks ticks per second, independent of frame rate.
-			r.v *= Mathf.Pow(0.98f, dt * DeathTicks);
+			r.v.y -= 16f * dt;
+			// Drag of 0.98 per tick at 20 ticks per second, independent of frame rate.
+			r.v *= Mathf.Pow(0.98f, dt * 20f);
 			r.p += r.v * dt;
 			if (r.t == null || r.age > 3f || r.p.y < VoidY) {
 				if (r.t != null) Destroy(r.t.gameObject);
@@ -243,7 +243,7 @@ public partial class DungeonWorld : MonoBehaviour
 		for (int i = 0; i < count; i++) {
 			PortalFleck(m.p + new Vector3(Rnd(m.Half), Random.value * m.type.height, Rnd(m.Half)), new Vector3(Rnd(0.06f), Random.value * 0.06f, Rnd(0.06f)), pillar ? 0.08f : 0.06f);
 		}
-		SoundAt(Random.value < 0.5f ? "endermen_portal" : "endermen_portal2", mid, 1f, StormWide + Random.value * DiscPull);
+		SoundAt(Random.value < 0.5f ? "endermen_portal" : "endermen_portal2", mid, 1f, 0.9f + Random.value * 0.2f);
 		RemoveMob(m);
 	}
 
@@ -251,7 +251,7 @@ public partial class DungeonWorld : MonoBehaviour
 	private static int IgniteOdds(string id) {
 		// Zero means the block never catches; the empty space returns zero.
 		if (IsLog(id) || Planky(id) || id == "mangrove_roots" || id == "moss_carpet" || id == "pale_moss_carpet") return 5;
-		if (IsLeaves(id)) return SoulBurnEvery;
+		if (IsLeaves(id)) return 30;
 		if (id == "vine") return 15;
 		if (id != null && GroundPlants.Contains(id)) return 60;
 		return 0;
@@ -317,7 +317,7 @@ public partial class DungeonWorld : MonoBehaviour
 		}
 		// An existing pending tick is kept, so relighting never delays it.
 		if (!fireDue.ContainsKey(c)) {
-			long due = worldTick + 30L + fireRng.Next(MostGlows);
+			long due = worldTick + 30L + fireRng.Next(10);
 			fireDue[c] = (due, tickSeq++);
 		}
 		if (fresh) Wake(c);
@@ -355,7 +355,7 @@ public partial class DungeonWorld : MonoBehaviour
 	private void FireTick(Vector3Int c, int age) {
 		// Rescheduling comes first, so a fire removed below still leaves a pending entry, which
 		// RunFireTicks later drops.
-		long due = worldTick + 30L + fireRng.Next(MostGlows);
+		long due = worldTick + 30L + fireRng.Next(10);
 		fireDue[c] = (due, tickSeq++);
 		bool survives = FireCanSurvive(c);
 		if (!survives) RemoveFire(c);
@@ -375,12 +375,12 @@ public partial class DungeonWorld : MonoBehaviour
 				return;
 			}
 		}
-		BurnOut(c + East, MaxAir, age);
-		BurnOut(c + West, MaxAir, age);
+		BurnOut(c + East, 300, age);
+		BurnOut(c + West, 300, age);
 		BurnOut(c + Vector3Int.down, 250, age);
 		BurnOut(c + Vector3Int.up, 250, age);
-		BurnOut(c + North, MaxAir, age);
-		BurnOut(c + South, MaxAir, age);
+		BurnOut(c + North, 300, age);
+		BurnOut(c + South, 300, age);
 		for (int dx = -1; dx <= 1; dx++) {
 			for (int dz = -1; dz <= 1; dz++) {
 				for (int dy = -1; dy <= 4; dy++) {
@@ -393,7 +393,7 @@ public partial class DungeonWorld : MonoBehaviour
 					int odds = IgniteOddsAt(at);
 					if (odds <= 0) continue;
 					// The chance falls as the fire ages; a zero chance is never rolled.
-					int chance = (odds + 40 + 14) / (age + SoulBurnEvery);
+					int chance = (odds + 40 + 14) / (age + 30);
 					// Next(5) / 4 adds one to the new fire's age one time in five.
 					if (chance > 0 && fireRng.Next(range) <= chance) SetFire(at, Mathf.Min(15, age + fireRng.Next(5) / 4));
 				}
@@ -415,7 +415,7 @@ public partial class DungeonWorld : MonoBehaviour
 		if (fireRng.Next(chance) >= odds) return;
 		// Both rolls are drawn before the cell is checked, so fireRng advances the same way
 		// whether or not a block is removed.
-		bool relight = fireRng.Next(age + MostGlows) < 5;
+		bool relight = fireRng.Next(age + 10) < 5;
 		int newAge = Mathf.Min(age + fireRng.Next(5) / 4, 15);
 		// Hard cells and bedrock never burn away.
 		if (!cells.TryGetValue(p, out Cell cell) || cell.hard || IsBedrock(cell.id)) return;
@@ -470,7 +470,7 @@ public partial class DungeonWorld : MonoBehaviour
 		// When no normal fire is there, a soul fire at that spot is tried instead.
 		if (!fires.ContainsKey(at)) return PutOutSoul(at);
 		RemoveFire(at);
-		PlayAt(fizz, (Vector3)at + Vector3.one * 0.5f, 0.5f, 2.6f + (Random.value - Random.value) * HexH);
+		PlayAt(fizz, (Vector3)at + Vector3.one * 0.5f, 0.5f, 2.6f + (Random.value - Random.value) * 0.8f);
 		return true;
 	}
 
@@ -574,7 +574,7 @@ public partial class DungeonWorld : MonoBehaviour
 				sheets[n % 2].Quad(new Vector3(halfW, y, z) * scale, new Vector3(-halfW, y, z) * scale, new Vector3(-halfW, 1.4f + y, z) * scale, new Vector3(halfW, 1.4f + y, z) * scale, new Vector2(uB, 1f), new Vector2(uA, 1f), new Vector2(uA, 0f), new Vector2(uB, 0f), Color.white);
 				left -= 0.45f;
 				y += 0.45f;
-				halfW *= StormWide;
+				halfW *= 0.9f;
 				z -= 0.03f;
 				n++;
 			}
@@ -603,7 +603,7 @@ public partial class DungeonWorld : MonoBehaviour
 		// the flames keep the identity rotation.
 		Quaternion face = toCam.sqrMagnitude > 1e-06f ? Quaternion.LookRotation(-toCam.normalized, Vector3.up) : Quaternion.identity;
 		burnGo.transform.localRotation = face;
-		burnGo.transform.localPosition = pos + face * new Vector3(0f, 0f, -(0.3f - (int)(Height / (Half * WinShrink)) * FollowRun) * Half * WinShrink);
+		burnGo.transform.localPosition = pos + face * new Vector3(0f, 0f, -(0.3f - (int)(Height / (Half * 2.8f)) * 0.02f) * Half * 2.8f);
 	}
 }
 }
