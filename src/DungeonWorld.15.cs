@@ -37,8 +37,8 @@ public partial class DungeonWorld : MonoBehaviour {
 			Vector3 f = FlowOf(c);
 			// Kind 1 adds to full and every other kind adds to half. The weighting uses the
 			// running maximum depth, not this cell's depth.
-			if (fl.kind == 1) { full = Mathf.Max(full, surf - l.p.y); fv += full < HexW ? f * full : f; }
-			else { half = Mathf.Max(half, surf - l.p.y); hv += half < HexW ? f * half : f; }
+			if (fl.kind == 1) { full = Mathf.Max(full, surf - l.p.y); fv += full < 0.4f ? f * full : f; }
+			else { half = Mathf.Max(half, surf - l.p.y); hv += half < 0.4f ? f * half : f; }
 		}
 		if (full > 0) Push(fv, 0.014f);
 		// This push is one sixth of the kind-1 push (0.014 / 0.00233).
@@ -56,7 +56,7 @@ public partial class DungeonWorld : MonoBehaviour {
 		float dps = (half > 0 ? 4f : 0) + (burns ? 1f : 0);
 		if (dps <= 0) return true;
 		l.hp -= dps;
-		if (half > 0) PlayAt(fizz, l.p, HexW, 2f + UnityEngine.Random.value * HexW);
+		if (half > 0) PlayAt(fizz, l.p, 0.4f, 2f + UnityEngine.Random.value * 0.4f);
 		return l.hp > 0;
 	}
 
@@ -76,13 +76,13 @@ public partial class DungeonWorld : MonoBehaviour {
 			clickTaken = true; attackTime = 0;
 			SetFire(to, 0);
 			if (FlintSteel.Ignite.Length > 0)
-				PlayAt(FlintSteel.Ignite[0], (Vector3)to + Vector3.one * 0.5f, 1f, UnityEngine.Random.value * HexW + HexH);
+				PlayAt(FlintSteel.Ignite[0], (Vector3)to + Vector3.one * 0.5f, 1f, UnityEngine.Random.value * 0.4f + 0.8f);
 			for (int j = 0; j < 4; j++) AddFleck(FleckKind.Spark,
 				(Vector3)to + new Vector3(0.5f, 0.1f, 0.5f) + Rnd3(0.3f),
 				new Vector3(Rnd(0.06f), 0.04f + UnityEngine.Random.value * 0.05f, Rnd(0.06f)),
 				6 + UnityEngine.Random.Range(0, 5), 0.06f, null, 0.96f);
 			if (MCItems.Wear(it, 1, true)) {
-				PlayLoose(toolBreak, HexH, HexH + UnityEngine.Random.value * HexW);
+				PlayLoose(toolBreak, 0.8f, 0.8f + UnityEngine.Random.value * 0.4f);
 				// The reference check removes the stack's first entry only if it is this very
 				// item.
 				if (MinerInv.Slots[slot].Count > 0 && ReferenceEquals(MinerInv.Slots[slot][0], it)) MinerInv.Slots[slot].RemoveAt(0);
@@ -103,21 +103,21 @@ public partial class DungeonWorld : MonoBehaviour {
 			// too soon: a sad little puff instead of a whole pillar
 			if (FlintSteel.Ignite.Length > 0) PlayLoose(FlintSteel.Ignite[0], 0.5f, UnityEngine.Random.value * 0.3f + 1.1f);
 			PlayLoose(fizz, 0.3f, 2.4f + UnityEngine.Random.value * 0.5f);
-			for (int j = 0; j < 3; j++) AddFleck(FleckKind.Spark, hand + Rnd3(0.05f), new Vector3(Rnd(0.06f), FollowRun + UnityEngine.Random.value * 0.04f, Rnd(0.06f)),
+			for (int j = 0; j < 3; j++) AddFleck(FleckKind.Spark, hand + Rnd3(0.05f), new Vector3(Rnd(0.06f), 0.02f + UnityEngine.Random.value * 0.04f, Rnd(0.06f)),
 				4 + UnityEngine.Random.Range(0, 4), 0.04f, null, 0.96f);
 			for (int j = 0; j < 2; j++) AddFleck(FleckKind.Smoke, hand + Rnd3(0.05f), new Vector3(Rnd(0.01f), 0.025f, Rnd(0.01f)),
-				MostGlows + UnityEngine.Random.Range(0, 6), 0.08f, null, 0.96f);
+				10 + UnityEngine.Random.Range(0, 6), 0.08f, null, 0.96f);
 			return true;
 		}
-		if (FlintSteel.Ignite.Length > 0) PlayLoose(FlintSteel.Ignite[0], StormWide, UnityEngine.Random.value * HexW + HexH);
+		if (FlintSteel.Ignite.Length > 0) PlayLoose(FlintSteel.Ignite[0], 0.9f, UnityEngine.Random.value * 0.4f + 0.8f);
 		for (int j = 0; j < 6; j++) AddFleck(FleckKind.Spark, hand + Rnd3(0.05f), new Vector3(Rnd(0.08f), 0.03f + UnityEngine.Random.value * 0.06f, Rnd(0.08f)),
 			5 + UnityEngine.Random.Range(0, 5), 0.05f, null, 0.96f);
-		for (int j = 0; j < 3; j++) AddFleck(FleckKind.Soul, hand + Rnd3(0.05f), new Vector3(Rnd(0.01f), FollowRun, Rnd(0.01f)),
+		for (int j = 0; j < 3; j++) AddFleck(FleckKind.Soul, hand + Rnd3(0.05f), new Vector3(Rnd(0.01f), 0.02f, Rnd(0.01f)),
 			8 + UnityEngine.Random.Range(0, 6), 0.08f, null, 0.96f);
 		// The sound and sparks above have already played. When no base is found, no cooldown is
 		// set.
 		if (!PillarBase(out Vector3Int hit)) {
-			PlayLoose(fizz, HexW, ArcHigh + UnityEngine.Random.value * 0.5f);
+			PlayLoose(fizz, 0.4f, 2.2f + UnityEngine.Random.value * 0.5f);
 			for (int j = 0; j < 4; j++) AddFleck(FleckKind.Smoke, hand + Rnd3(0.08f), new Vector3(Rnd(0.01f), 0.03f, Rnd(0.01f)),
 				12 + UnityEngine.Random.Range(0, 8), 0.12f, null, 0.96f);
 			return true;
@@ -164,9 +164,9 @@ public partial class DungeonWorld : MonoBehaviour {
 		if (!FluidLooks()) return;
 		if (fluids.TryGetValue(c, out Fluid fl)) {
 			// fluid in the spot puts it out at once
-			PlayAt(fizz, (Vector3)c + Vector3.one * 0.5f, 0.6f, 2f + UnityEngine.Random.value * HexW);
-			for (int j = 0; j < 8; j++) AddFleck(FleckKind.Smoke, (Vector3)c + new Vector3(0.5f, 0.6f, 0.5f) + Rnd3(HexW),
-				new Vector3(Rnd(FollowRun), 0.05f, Rnd(FollowRun)), 14 + UnityEngine.Random.Range(0, 8), DiscPull, null, 0.96f);
+			PlayAt(fizz, (Vector3)c + Vector3.one * 0.5f, 0.6f, 2f + UnityEngine.Random.value * 0.4f);
+			for (int j = 0; j < 8; j++) AddFleck(FleckKind.Smoke, (Vector3)c + new Vector3(0.5f, 0.6f, 0.5f) + Rnd3(0.4f),
+				new Vector3(Rnd(0.02f), 0.05f, Rnd(0.02f)), 14 + UnityEngine.Random.Range(0, 8), 0.2f, null, 0.96f);
 			return;
 		}
 		// With eternal set, the pillar never takes the burn-out branch at age 128. It has no cells
@@ -209,15 +209,15 @@ public partial class DungeonWorld : MonoBehaviour {
 
 	void SmokeAt (Vector3Int c, int n) {
 		for (int i = 0; i < n; i++) AddFleck(FleckKind.Smoke,
-			(Vector3)c + new Vector3(0.5f + Rnd(0.35f), UnityEngine.Random.value * StormWide + 0.1f, 0.5f + Rnd(0.35f)),
-			new Vector3(Rnd(FollowRun), 0.05f + UnityEngine.Random.value * 0.03f, Rnd(FollowRun)),
-			16 + UnityEngine.Random.Range(0, 12), EyeBlink + UnityEngine.Random.value * 0.1f, new Color(0.3f, DiscSwingTime, HexW, 0.85f), 0.96f);
+			(Vector3)c + new Vector3(0.5f + Rnd(0.35f), UnityEngine.Random.value * 0.9f + 0.1f, 0.5f + Rnd(0.35f)),
+			new Vector3(Rnd(0.02f), 0.05f + UnityEngine.Random.value * 0.03f, Rnd(0.02f)),
+			16 + UnityEngine.Random.Range(0, 12), 0.16f + UnityEngine.Random.value * 0.1f, new Color(0.3f, 0.34f, 0.4f, 0.85f), 0.96f);
 	}
 
 	// Puts out one cell; putting out the base cell ends the whole pillar.
 	bool PutOutSoul (Vector3Int c) {
 		if (!soulFires.TryGetValue(c, out SoulCell sc)) return false;
-		PlayAt(fizz, (Vector3)c + Vector3.one * 0.5f, 0.6f, ArcHigh + (UnityEngine.Random.value - UnityEngine.Random.value) * 0.6f);
+		PlayAt(fizz, (Vector3)c + Vector3.one * 0.5f, 0.6f, 2.2f + (UnityEngine.Random.value - UnityEngine.Random.value) * 0.6f);
 		if (c == sc.p.c) {
 			foreach (Vector3Int k in sc.p.made.ToArray()) SmokeAt(k, 4);
 			EndPillar(sc.p);
@@ -264,7 +264,7 @@ public partial class DungeonWorld : MonoBehaviour {
 				for (int j = 0; j < 2; j++) {
 					float a = UnityEngine.Random.value * Mathf.PI * 2f, rr = 0.15f + UnityEngine.Random.value * 0.35f;
 					AddFleck(FleckKind.Soul, mid + new Vector3(Mathf.Cos(a) * rr, 0.05f, Mathf.Sin(a) * rr),
-						new Vector3(0, FollowRun + UnityEngine.Random.value * 0.03f, 0), 6 + UnityEngine.Random.Range(0, 6), 0.05f + UnityEngine.Random.value * 0.03f, null, 0.96f);
+						new Vector3(0, 0.02f + UnityEngine.Random.value * 0.03f, 0), 6 + UnityEngine.Random.Range(0, 6), 0.05f + UnityEngine.Random.value * 0.03f, null, 0.96f);
 				}
 				continue;
 			}
@@ -302,7 +302,7 @@ public partial class DungeonWorld : MonoBehaviour {
 			}
 			if (!p.eternal && !p.falling && p.age >= 128) {   // a mortal pillar burns out
 				p.falling = true;
-				PlayAt(fizz, mid + Vector3.up, DiscBounce, 1.6f + (UnityEngine.Random.value - UnityEngine.Random.value) * HexW);
+				PlayAt(fizz, mid + Vector3.up, 0.7f, 1.6f + (UnityEngine.Random.value - UnityEngine.Random.value) * 0.4f);
 			}
 			if (p.falling) {
 				if (p.light != null) p.light.intensity *= 0.85f;
@@ -313,7 +313,7 @@ public partial class DungeonWorld : MonoBehaviour {
 			p.flash *= 0.75f;
 			if (p.light != null) {
 				int grown = p.age - 8;   // the light fades once the column stands
-				p.light.intensity = (ArcHigh + p.flash * 4f) * Mathf.Clamp01(1f - (grown - MostGlows) / HexHp);
+				p.light.intensity = (2.2f + p.flash * 4f) * Mathf.Clamp01(1f - (grown - 10) / 14f);
 				// After this, p.light is null, so every later use checks it. The jet branch at age
 				// < 8 can skip the check because the light is only destroyed after age 32.
 				if (grown > 24) { Destroy(p.light.gameObject); p.light = null; }   // saved fires are bare cells
@@ -330,10 +330,10 @@ public partial class DungeonWorld : MonoBehaviour {
 			// topY is 3.3.
 			float topY = top0.y + 1f - p.c.y + 0.3f;
 			if (UnityEngine.Random.value < 0.85f) AddFleck(FleckKind.Soul,
-				mid + new Vector3(Rnd(0.35f), topY - HexW + UnityEngine.Random.value * 0.5f, Rnd(0.35f)),
-				new Vector3(Rnd(FollowRun), 0.07f + UnityEngine.Random.value * 0.08f, Rnd(FollowRun)),
-				8 + UnityEngine.Random.Range(0, MostGlows), 0.08f + UnityEngine.Random.value * 0.06f, null, 0.96f);
-			if (UnityEngine.Random.value < HexW) {
+				mid + new Vector3(Rnd(0.35f), topY - 0.4f + UnityEngine.Random.value * 0.5f, Rnd(0.35f)),
+				new Vector3(Rnd(0.02f), 0.07f + UnityEngine.Random.value * 0.08f, Rnd(0.02f)),
+				8 + UnityEngine.Random.Range(0, 10), 0.08f + UnityEngine.Random.value * 0.06f, null, 0.96f);
+			if (UnityEngine.Random.value < 0.4f) {
 				Vector3Int cell = p.made[UnityEngine.Random.Range(0, p.made.Count)];
 				AddFleck(FleckKind.Soul, (Vector3)cell + new Vector3(0.5f + Rnd(0.5f), UnityEngine.Random.value, 0.5f + Rnd(0.5f)),
 					new Vector3(Rnd(0.015f), 0.04f + UnityEngine.Random.value * 0.04f, Rnd(0.015f)),
@@ -341,13 +341,13 @@ public partial class DungeonWorld : MonoBehaviour {
 			}
 			if (UnityEngine.Random.value < 0.12f) AddFleck(FleckKind.Smoke,
 				mid + new Vector3(Rnd(0.3f), topY + 0.1f, Rnd(0.3f)),
-				new Vector3(Rnd(0.01f), 0.04f, Rnd(0.01f)), 14 + UnityEngine.Random.Range(0, MostGlows),
-				0.14f, new Color(0.25f, 0.3f, 0.36f, DiscBounce), 0.96f);
+				new Vector3(Rnd(0.01f), 0.04f, Rnd(0.01f)), 14 + UnityEngine.Random.Range(0, 10),
+				0.14f, new Color(0.25f, 0.3f, 0.36f, 0.7f), 0.96f);
 		}
 		if (wNear < float.MaxValue && soulClock >= nextCrackle) {
 			nextCrackle = soulClock + 40 + UnityEngine.Random.Range(0, 40);
 			if (FlintSteel.Crackle.Length > 0)
-				PlayAt(FlintSteel.Crackle[0], wAt + Vector3.up, 0.45f, HexH + UnityEngine.Random.value * 0.3f);
+				PlayAt(FlintSteel.Crackle[0], wAt + Vector3.up, 0.45f, 0.8f + UnityEngine.Random.value * 0.3f);
 		}
 		SoulContact(pl);
 	}
@@ -359,35 +359,35 @@ public partial class DungeonWorld : MonoBehaviour {
 			new Vector3(Rnd(0.03f), 0.12f + UnityEngine.Random.value * 0.08f, Rnd(0.03f)),
 			8 + UnityEngine.Random.Range(0, 6), 0.09f, null, 0.96f);
 		if (FlintSteel.Ignite.Length > 0)
-			PlayAt(FlintSteel.Ignite[0], (Vector3)at + Vector3.one * 0.5f, 0.5f, 0.6f + UnityEngine.Random.value * DiscPull);
+			PlayAt(FlintSteel.Ignite[0], (Vector3)at + Vector3.one * 0.5f, 0.5f, 0.6f + UnityEngine.Random.value * 0.2f);
 	}
 
 	// The first cell's burst: a flash, the ignition roar, a ring of orbs and smoke,
 	// and a shake when close by.
 	void Erupt (Pillar p, Vector3 foot) {
 		p.flash = 1;
-		PlayAt(soulIgnite, foot + Vector3.up, 1.6f, StormWide + UnityEngine.Random.value * DiscPull);
-		if (blazeBreathe.Count > 0 && soulClock - lastRoar >= SoulBurnEvery) {   // one roar per stretch of quiet
+		PlayAt(soulIgnite, foot + Vector3.up, 1.6f, 0.9f + UnityEngine.Random.value * 0.2f);
+		if (blazeBreathe.Count > 0 && soulClock - lastRoar >= 30) {   // one roar per stretch of quiet
 			lastRoar = soulClock;
-			PlayAt(blazeBreathe[UnityEngine.Random.Range(0, blazeBreathe.Count)], foot + Vector3.up, 1f, HexH + UnityEngine.Random.value * DiscPull);
+			PlayAt(blazeBreathe[UnityEngine.Random.Range(0, blazeBreathe.Count)], foot + Vector3.up, 1f, 0.8f + UnityEngine.Random.value * 0.2f);
 		}
 		// the breath lands with the fire: near the pillar it shakes the ground and the frame
 		float d = (foot - pos).magnitude;
-		// Quake is EyeBlink right at the pillar and falls to 0 at HexHp away. Max never lowers a
+		// Quake is 0.16 right at the pillar and falls to 0 at 14 away. Max never lowers a
 		// stronger shake already running.
-		quake = Mathf.Max(quake, Mathf.Lerp(EyeBlink, 0, Mathf.Clamp01(d / HexHp)));
+		quake = Mathf.Max(quake, Mathf.Lerp(0.16f, 0, Mathf.Clamp01(d / 14f)));
 		for (int j = 0; j < 18; j++) {
-			float a = (j / StaffStick) * Mathf.PI * 2 + UnityEngine.Random.value * DiscPull, sp = 0.12f + UnityEngine.Random.value * 0.08f;
+			float a = (j / 18f) * Mathf.PI * 2 + UnityEngine.Random.value * 0.2f, sp = 0.12f + UnityEngine.Random.value * 0.08f;
 			AddFleck(FleckKind.Soul, foot + new Vector3(Mathf.Cos(a) * 0.3f, 0.1f, Mathf.Sin(a) * 0.3f),
 				new Vector3(Mathf.Cos(a) * sp, 0.03f + UnityEngine.Random.value * 0.04f, Mathf.Sin(a) * sp),
 				8 + UnityEngine.Random.Range(0, 6), 0.1f, null, 0.86f);
 		}
-		for (int j = 0; j < MostGlows; j++) AddFleck(FleckKind.Soul, foot + new Vector3(Rnd(0.3f), DiscPull, Rnd(0.3f)),
-			new Vector3(Rnd(0.05f), 0.25f + UnityEngine.Random.value * DiscPull, Rnd(0.05f)),
-			MostGlows + UnityEngine.Random.Range(0, 8), 0.12f, null, 0.88f);
+		for (int j = 0; j < 10; j++) AddFleck(FleckKind.Soul, foot + new Vector3(Rnd(0.3f), 0.2f, Rnd(0.3f)),
+			new Vector3(Rnd(0.05f), 0.25f + UnityEngine.Random.value * 0.2f, Rnd(0.05f)),
+			10 + UnityEngine.Random.Range(0, 8), 0.12f, null, 0.88f);
 		for (int j = 0; j < 8; j++) AddFleck(FleckKind.Smoke, foot + new Vector3(Rnd(0.5f), 0.1f, Rnd(0.5f)),
 			new Vector3(Rnd(0.06f), 0.03f, Rnd(0.06f)), 14 + UnityEngine.Random.Range(0, 8),
-			DiscPull, new Color(0.3f, DiscSwingTime, HexW, HexH), StormWide);
+			0.2f, new Color(0.3f, 0.34f, 0.4f, 0.8f), 0.9f);
 	}
 
 	// ---------- damage and drawing ----------
@@ -451,9 +451,9 @@ public partial class DungeonWorld : MonoBehaviour {
 					new Vector2(ul, 0), new Vector2(ur, 0), new Vector2(ur, 1), new Vector2(ul, 1), Color.white);
 			}
 			for (int j = 0; j < 2; j++) {   // the cross cap, low walls kept above the ground
-				float a = SpQ + j * Mathf.PI / 2;
+				float a = Mathf.PI / 4 + j * Mathf.PI / 2;
 				Vector3 dir = new Vector3(Mathf.Cos(a), 0, -Mathf.Sin(a)) * (0.36f * widen);
-				float y = h * (top ? HexH : 0.95f);
+				float y = h * (top ? 0.8f : 0.95f);
 				fluidSheets[8].Quad(bc - dir + Vector3.up * y, bc + dir + Vector3.up * y, bc + dir, bc - dir,
 					new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1), Color.white);
 			}
