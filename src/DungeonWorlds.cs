@@ -89,9 +89,9 @@ namespace HerobrineNotRemoved
             h.light.shadows = LightShadows.None;
             // Lights only its own layer.
             h.light.cullingMask = 1 << layer;
-            h.light.color = new Color(0.35f, StormWide, 1f);
+            h.light.color = new Color(0.35f, 0.9f, 1f);
             h.light.range = 3.2f;
-            h.light.intensity = HexH;
+            h.light.intensity = 0.8f;
 
             // Faces the room centre at spawn. This is skipped when the centre is within 0.1
             // horizontally, where the direction would be unreliable.
@@ -106,13 +106,13 @@ namespace HerobrineNotRemoved
             HexSay(h, ArchieHex.SndSummon, 0.75f, 0.95f, 1.05f, true);
             for (int i = 0; i < 18; i++)
             {
-                AddWisp(ArchieSpells.Spell, at, Random.onUnitSphere * Random.Range(HexH, 2f), Random.Range(0.3f, 0.6f), 0.09f, ArchieSpells.Curse(Random.value), 0.88f, animate: true);
+                AddWisp(ArchieSpells.Spell, at, Random.onUnitSphere * Random.Range(0.8f, 2f), Random.Range(0.3f, 0.6f), 0.09f, ArchieSpells.Curse(Random.value), 0.88f, animate: true);
             }
             return "Hex.";
         }
 
         /// <summary>
-        /// Fixed-step loop. hexClock gains dt * DeathTicks, and each whole unit runs one HexTick.
+        /// Fixed-step loop. hexClock gains dt * 20, and each whole unit runs one HexTick.
         /// At most four ticks run per frame and any backlog beyond one tick is dropped, so a long
         /// frame cannot pile up work. The remainder becomes the blend factor between last and p.
         /// </summary>
@@ -124,7 +124,7 @@ namespace HerobrineNotRemoved
                 return;
             }
 
-            hexClock += dt * DeathTicks;
+            hexClock += dt * 20f;
             int guard = 0;
             while (hexClock >= 1f && guard++ < 4)
             {
@@ -189,11 +189,11 @@ namespace HerobrineNotRemoved
                     h.wanted = null;
                 }
             }
-            // The countdown only runs while there is no target, so searches come every MostGlows
+            // The countdown only runs while there is no target, so searches come every 10
             // ticks.
             if (h.target == null && --h.retarget <= 0)
             {
-                h.retarget = MostGlows;
+                h.retarget = 10;
                 h.target = HexTarget(h);
             }
             // Only the mob currently targeted may strike back.
@@ -243,13 +243,13 @@ namespace HerobrineNotRemoved
             // the room. This happens every tick and overrides any wander goal.
             if (!h.charging && (h.p - pos).sqrMagnitude > 256f)
             {
-                h.wanted = pos + Vector3.up * DiscMax;
+                h.wanted = pos + Vector3.up * 1.5f;
                 h.wantedSpeed = 0.6f;
             }
             else if (!h.wanted.HasValue && MR(7) == 0)
             {
-                Vector3 near = pos + Vector3.up * DiscMax;
-                Vector3 low = new Vector3(DiscPull, HexW, DiscPull);
+                Vector3 near = pos + Vector3.up * 1.5f;
+                Vector3 low = new Vector3(0.2f, 0.4f, 0.2f);
                 // Up to three random points near the room are tried, and a box the spirit's size
                 // must be clear around the chosen one. If all three are blocked, there is no goal
                 // this tick.
@@ -297,12 +297,12 @@ namespace HerobrineNotRemoved
         }
 
         /// <summary>
-        /// Strict box overlap. DiscPull widens the spirit sideways and HexW up and down, while the
+        /// Strict box overlap. The spirit reaches 0.2 to each side and 0.4 up and down, while the
         /// mob's box runs from its feet up by type.height.
         /// </summary>
         static bool HexTouches(Hexling h, Mob m)
         {
-            float plume = DiscPull, half = HexW;
+            float plume = 0.2f, half = 0.4f;
             return h.p.x + plume > m.p.x - m.Half && h.p.x - plume < m.p.x + m.Half
                 && h.p.z + plume > m.p.z - m.Half && h.p.z - plume < m.p.z + m.Half
                 && h.p.y + half > m.p.y && h.p.y - half < m.p.y + m.type.height;
@@ -311,7 +311,7 @@ namespace HerobrineNotRemoved
         /// <summary>
         /// The lowest score wins: distance from the room, plus 0.3 times distance from the spirit,
         /// minus 6 for mobs hunting the player. A hunter 10 from the room and 5 from the spirit
-        /// scores 10 - 6 + 1.5 = 5.5. Returns null when nothing qualifies within PullRange.
+        /// scores 10 - 6 + 1.5 = 5.5. Returns null when nothing qualifies within 16.
         /// </summary>
         Mob HexTarget(Hexling h)
         {
@@ -324,7 +324,7 @@ namespace HerobrineNotRemoved
                     continue;
                 }
                 float from = (m.p - pos).magnitude;
-                if (from > PullRange)
+                if (from > 16f)
                 {
                     continue;
                 }
@@ -364,7 +364,7 @@ namespace HerobrineNotRemoved
             // Bounds are inclusive and reach is widened by 0.8283 on each side, so a melee blow
             // lands a little before HexTouches would report contact.
             float reach = a.Half + 0.8283f;
-            float plume = DiscPull, half = HexW;
+            float plume = 0.2f, half = 0.4f;
             bool touches = h.p.x + plume >= a.p.x - reach && h.p.x - plume <= a.p.x + reach
                 && h.p.z + plume >= a.p.z - reach && h.p.z - plume <= a.p.z + reach
                 && h.p.y + half >= a.p.y && h.p.y - half <= a.p.y + a.type.height;
@@ -386,8 +386,8 @@ namespace HerobrineNotRemoved
             {
                 return;
             }
-            // Invulnerable for MostGlows ticks after a hit. Damage equal to HexHp takes 30 life.
-            h.invul = MostGlows;
+            // Invulnerable for 10 ticks after a hit. Damage equal to HexHp takes 30 life.
+            h.invul = 10;
             h.life -= dmg / HexHp * 30f;
             h.flash = 1f;
             HexSay(h, ArchieHex.SndStrain, 0.6f, 1.1f, 1.3f, true);
@@ -427,12 +427,12 @@ namespace HerobrineNotRemoved
                 return;
             }
             h.dieAt = Time.unscaledTime;
-            HexSay(h, ArchieHex.SndVanish, DiscBounce, 0.95f, 1.05f, true);
+            HexSay(h, ArchieHex.SndVanish, 0.7f, 0.95f, 1.05f, true);
             for (int i = 0; i < 24; i++)
             {
                 AddWisp(ArchieSpells.Spell, h.p + Random.insideUnitSphere * 0.25f, Random.onUnitSphere *
-                    Random.Range(0.5f, Tall) + Vector3.up * HexW, Random.Range(HexW, HexH), 0.08f,
-                    ArchieSpells.Curse(Random.value), StormWide, animate: true);
+                    Random.Range(0.5f, 1.8f) + Vector3.up * 0.4f, Random.Range(0.4f, 0.8f), 0.08f,
+                    ArchieSpells.Curse(Random.value), 0.9f, animate: true);
             }
         }
 
@@ -471,7 +471,7 @@ namespace HerobrineNotRemoved
                 h.mat.color = new Color(1f, 1f, 1f, 1f - k);
                 if (h.light != null)
                 {
-                    h.light.intensity = HexH * (1f - k);
+                    h.light.intensity = 0.8f * (1f - k);
                 }
                 return;
             }
@@ -480,12 +480,12 @@ namespace HerobrineNotRemoved
             float age = h.age + a * 0.05f;
             float grow = age < 0.35f ? MinerPickaxe.EaseOutBack(Mathf.Clamp01(age / 0.35f)) : 1f;
             // Ease-out-back overshoots past 1 before settling, and the scale is then divided by
-            // PullRange.
-            h.model.localScale = Vector3.one * (grow / PullRange);
+            // 16.
+            h.model.localScale = Vector3.one * (grow / 16f);
 
             // Face the target, travel, or the room while he hovers.
-            Vector3 drift = new Vector3(h.v.x, 0f, h.v.z) * DeathTicks;
-            // drift is per-tick velocity scaled by DeathTicks. Above 1.6, the spirit faces its
+            Vector3 drift = new Vector3(h.v.x, 0f, h.v.z) * 20f;
+            // drift is per-tick velocity scaled by 20. Above 1.6, the spirit faces its
             // travel instead of the room.
             Vector3 face = h.target != null ? h.target.p - h.p
                 : drift.magnitude > 1.6f ? drift : pos - h.p;
@@ -499,8 +499,8 @@ namespace HerobrineNotRemoved
             float lean = Mathf.Clamp(drift.magnitude * 5f, 0f, 22f);
             h.model.localRotation = h.facing * Quaternion.AngleAxis(lean, Vector3.right);
 
-            float swing = Mathf.Cos(age * DeathTicks * 5.5f * Mathf.Deg2Rad) * 0.1f * Mathf.Rad2Deg;
-            h.flap += dt * DeathTicks * (0.8f * Mathf.Rad2Deg);
+            float swing = Mathf.Cos(age * 20f * 5.5f * Mathf.Deg2Rad) * 0.1f * Mathf.Rad2Deg;
+            h.flap += dt * 20f * (0.8f * Mathf.Rad2Deg);
             float wingA = Mathf.Cos(h.flap * Mathf.Deg2Rad) * 16.2f;
             if (h.lWing >= 0)
             {
@@ -512,7 +512,7 @@ namespace HerobrineNotRemoved
             }
 
             h.raise = Mathf.MoveTowards(h.raise, h.charging ? 1f : 0f, dt * 6f);
-            Vector3 upFront = h.model.forward * 0.6f + h.model.up * HexH;
+            Vector3 upFront = h.model.forward * 0.6f + h.model.up * 0.8f;
             HexArm(h, h.rArm, swing, upFront);
             HexArm(h, h.lArm, -swing, upFront);
 
@@ -525,7 +525,7 @@ namespace HerobrineNotRemoved
                     toP.Normalize();
                     // Yaw and pitch are clamped so the head cannot twist past the body, then eased
                     // with the same frame-rate-independent factor.
-                    float yaw = Mathf.Clamp(Mathf.Atan2(toP.x, toP.z) * Mathf.Rad2Deg, -70f, LayerOff);
+                    float yaw = Mathf.Clamp(Mathf.Atan2(toP.x, toP.z) * Mathf.Rad2Deg, -70f, 70f);
                     float pitch = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(toP.y, -1f, 1f)) * Mathf.Rad2Deg, -40f, 50f);
                     h.lookYaw = Mathf.LerpAngle(h.lookYaw, yaw, 1f - Mathf.Exp(-8f * dt));
                     h.lookPitch = Mathf.LerpAngle(h.lookPitch, pitch, 1f - Mathf.Exp(-8f * dt));
@@ -535,12 +535,12 @@ namespace HerobrineNotRemoved
 
             // Paling, faster and faster, as he wears down in his last seconds.
             float tell = 0f;
-            // Below 3 life, the pulse speeds up from 9 toward DeathTicks as life nears 0. Its
+            // Below 3 life, the pulse speeds up from 9 toward 20 as life nears 0. Its
             // strength ramps in over the first 0.2 life lost, since spend * 5 reaches 1 at 0.2.
             if (h.life < 3f)
             {
                 float spend = 3f - h.life;
-                h.paleClock += dt * Mathf.Lerp(9f, DeathTicks, spend / 3f);
+                h.paleClock += dt * Mathf.Lerp(9f, 20f, spend / 3f);
                 tell = (0.5f - 0.5f * Mathf.Cos(h.paleClock)) * Mathf.Min(1f, spend * 5f);
             }
             Texture2D tex = ArchieHexBody.DungeonSkin(tell);
@@ -552,7 +552,7 @@ namespace HerobrineNotRemoved
             // A hit flash fades in a quarter second and cuts green and blue by up to 60%, tinting
             // the spirit red.
             h.flash = Mathf.MoveTowards(h.flash, 0f, dt * 4f);
-            float bright = Mathf.Min(1f, 0.88f + 0.12f * Mathf.Sin(now * SafeRadius + h.seed));
+            float bright = Mathf.Min(1f, 0.88f + 0.12f * Mathf.Sin(now * 3.1f + h.seed));
             // Alpha follows the same 0.35 grow-in as the scale.
             h.mat.color = new Color(bright, bright * (1f - 0.6f * h.flash), bright * (1f - 0.6f * h.flash), Mathf.Clamp01(age / 0.35f));
             if (h.light != null)
@@ -564,7 +564,7 @@ namespace HerobrineNotRemoved
             if (Random.value < dt * 6f)
             {
                 // The chance dt * 6 gives about six wisps a second whatever the frame rate.
-                AddWisp(ArchieSpells.Spell, h.p + Random.insideUnitSphere * 0.25f, Vector3.up * 0.3f + Random.insideUnitSphere * DiscPull,
+                AddWisp(ArchieSpells.Spell, h.p + Random.insideUnitSphere * 0.25f, Vector3.up * 0.3f + Random.insideUnitSphere * 0.2f,
                     0.5f, 0.06f, ArchieSpells.Curse(Random.value), 0.95f, animate: true);
             }
 
@@ -645,12 +645,12 @@ namespace HerobrineNotRemoved
                     r = t.AddComponent<SpriteRenderer>(),
                     origin = mouth,
                     delay = i * 0.07f,
-                    riseFor = DiscBounce,
+                    riseFor = 0.7f,
                     flyFor = 0.55f,
                     angle = i * Mathf.PI * 2f / 5f,
                     radius = 0.35f,
                     height = 1.1f,
-                    size = HexW,
+                    size = 0.4f,
                 };
                 s.r.sprite = ArchieWrite.Souls[0];
                 // Hidden until its delay runs out.
@@ -660,7 +660,7 @@ namespace HerobrineNotRemoved
             }
             if (ArchieWrite.Sculk.Length != 0)
             {
-                AddWisp(ArchieWrite.Sculk, mouth, Vector3.up * 0.3f, 0.55f, StormWide, Color.white, 0.95f, animate: true);
+                AddWisp(ArchieWrite.Sculk, mouth, Vector3.up * 0.3f, 0.55f, 0.9f, Color.white, 0.95f, animate: true);
             }
         }
 
@@ -711,7 +711,7 @@ namespace HerobrineNotRemoved
                     float rise = 1f - (1f - k) * (1f - k); // ease out
                     float th = s.angle + k * 7f;
                     // The radius opens from 0 to full early in the rise while the soul spirals.
-                    float rad = s.radius * Mathf.Sin(Mathf.Min(1f, k * DiscMax) * Mathf.PI * 0.5f);
+                    float rad = s.radius * Mathf.Sin(Mathf.Min(1f, k * 1.5f) * Mathf.PI * 0.5f);
                     s.t.localPosition = s.origin + new Vector3(Mathf.Cos(th) * rad, rise * s.height, Mathf.Sin(th) * rad);
                     // The rise uses frames 0 to 5.
                     s.r.sprite = frames[Mathf.Min(frames.Length - 1, (int)(k * 6f))];
@@ -732,7 +732,7 @@ namespace HerobrineNotRemoved
                     soulRun++;
                     ArchieMana.Set(ArchieMana.Value + 1f);
                     // Pitch goes from 1.1 up to 1.6 by the fifth arrival in a burst.
-                    SoulSay(ArchieWrite.SndSoul, CarrySwing, 1.1f + 0.5f * Mathf.Min(1f, soulRun / 5f));
+                    SoulSay(ArchieWrite.SndSoul, 0.18f, 1.1f + 0.5f * Mathf.Min(1f, soulRun / 5f));
                     continue;
                 }
                 float smoothed = f * f * (3f - 2f * f);
@@ -769,7 +769,7 @@ namespace HerobrineNotRemoved
             {
                 go.transform.localRotation = Quaternion.Inverse(stage.rotation) * cam.transform.rotation;
             }
-            // Life is never shorter than FollowRun.
+            // Life is never shorter than 0.02.
             var w = new Wisp
             {
                 t = go.transform,
@@ -777,7 +777,7 @@ namespace HerobrineNotRemoved
                 p = at,
                 from = at,
                 v = v,
-                life = Mathf.Max(FollowRun, life),
+                life = Mathf.Max(0.02f, life),
                 size = size,
                 frames = frames,
                 col = col,
@@ -823,18 +823,18 @@ namespace HerobrineNotRemoved
                 else
                 {
                     w.p += w.v * dt;
-                    // Drag applies per DeathTicks step and is raised to dt * DeathTicks, so the
+                    // Drag applies once per tick and is raised to dt * 20, so the
                     // slowdown does not depend on frame rate.
-                    w.v *= Mathf.Pow(w.drag, dt * DeathTicks);
+                    w.v *= Mathf.Pow(w.drag, dt * 20f);
                 }
                 if (w.animate)
                 {
                     w.r.sprite = w.frames[Mathf.Min(w.frames.Length - 1, (int)(f * w.frames.Length))];
                 }
                 Color c = w.col;
-                // Past DiscBounce, alpha scales by (1 - f) / 0.3, which is 1 at f = 0.7 and 0 at
+                // Past 0.7, alpha scales by (1 - f) / 0.3, which is 1 at f = 0.7 and 0 at
                 // end of life.
-                c.a *= f > DiscBounce ? (1f - f) / 0.3f : 1f;
+                c.a *= f > 0.7f ? (1f - f) / 0.3f : 1f;
                 w.r.color = c;
                 w.t.localPosition = w.p;
                 w.t.localRotation = face;
