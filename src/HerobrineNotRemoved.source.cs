@@ -69,8 +69,8 @@ public partial class DungeonWorld : MonoBehaviour {
           if (edge && run<0) run = i;
           else if (!edge && run>=0) {
             var p0 = Vector3.zero; var p1 = Vector3.zero;
-            // Each bar is lengthened by FollowWalk past both of its lattice ends.
-            p0[a] = lines[a][run]-FollowWalk; p1[a] = lines[a][i]+FollowWalk;
+            // Each bar is lengthened by 0.002 past both of its lattice ends.
+            p0[a] = lines[a][run]-0.002f; p1[a] = lines[a][i]+0.002f;
             p0[b] = p1[b] = lines[b][u]; p0[c] = p1[c] = lines[c][v];
             // Padding by 0.015 on every side gives each bar a 0.03 cross-section.
             AddBox(verts, idx, Vector3.Min(p0,p1) - Vector3.one*0.015f, Vector3.Max(p0,p1) + Vector3.one*0.015f);
@@ -89,7 +89,7 @@ public partial class DungeonWorld : MonoBehaviour {
   }
   static bool IsShield(Item it) { return it != null && MCItems.IdOf(it) == "shield"; }
   /// <summary>
-  /// Blocking starts only once the raise has lasted 5 ticks. shieldTicks grows by dt*DeathTicks.
+  /// Blocking starts only once the raise has lasted 5 ticks. shieldTicks grows by dt*20.
   /// </summary>
   bool ShieldBlocking { get { return shieldItem != null && shieldTicks >= 5; } }
   /// <summary>
@@ -101,7 +101,7 @@ public partial class DungeonWorld : MonoBehaviour {
   void RaiseShield(Item it, bool main) { shieldItem = it; shieldMain = main; shieldTicks = 0; sprinting = false; digging = false; }
   void ShieldTick(float dt, bool input) {
     if (shieldItem == null) return;
-    shieldTicks += dt*DeathTicks;
+    shieldTicks += dt*20f;
     // The raise ends when input stops, the right button is released, the shield leaves its slot,
     // eating starts or a charge begins.
     if (!input || !Input.GetMouseButton(1) || Top(shieldMain ? MinerInv.Selected : 40) != shieldItem || eating != null || Charging) shieldItem = null;
@@ -115,7 +115,7 @@ public partial class DungeonWorld : MonoBehaviour {
     return d.sqrMagnitude < 1e-6f || Vector3.Dot(d.normalized, LookFlat()) >= 0;
   }
   void ShieldTakes(float dmg, Mob src, bool melee) {
-    if (MCShield.Block.Length>0) PlayLoose(MCShield.Block[UnityEngine.Random.Range(0, MCShield.Block.Length)], 1, HexH+UnityEngine.Random.value*HexW);
+    if (MCShield.Block.Length>0) PlayLoose(MCShield.Block[UnityEngine.Random.Range(0, MCShield.Block.Length)], 1, 0.8f+UnityEngine.Random.value*0.4f);
     if (melee && src!=null && src.Alive) Knock(src, 0.5f, pos-src.p);
     var s = shieldItem;
     // The block sound and knockback have already played. Hits under 3 damage cost the shield no
@@ -124,7 +124,7 @@ public partial class DungeonWorld : MonoBehaviour {
     // The wear is 1 plus the whole damage, so a 4.7 hit costs 5.
     if (MCItems.Wear(s, 1 + (int)Mathf.Floor(dmg), true)) {
       shieldItem = null;
-      if (toolBreak != null) PlayLoose(toolBreak, HexH, HexH+UnityEngine.Random.value*HexW);
+      if (toolBreak != null) PlayLoose(toolBreak, 0.8f, 0.8f+UnityEngine.Random.value*0.4f);
       // The broken shield is looked for in the selected slot, otherwise in slot 40. It is only
       // removed if it is still first in that slot.
       int sl = Top(MinerInv.Selected)==s ? MinerInv.Selected : 40;
@@ -143,7 +143,7 @@ public partial class DungeonWorld : MonoBehaviour {
     var px = t.GetPixels32();
     var sh = new Sheet();
     MobBoxFaces(sh, B(0,0,-6, -0.5f-10.5f,-2,2*6, 22,1,0), px, t.width, t.height);
-    MobBoxFaces(sh, B(WinFar,0,-1, -3,-1,2, 6,6,0), px, t.width, t.height);
+    MobBoxFaces(sh, B(26,0,-1, -3,-1,2, 6,6,0), px, t.width, t.height);
     dungeonShield = new Mesh { name = "hnr_dungeon_shield" };
     dungeonShield.SetVertices(sh.v); dungeonShield.SetNormals(sh.n); dungeonShield.SetUVs(0, sh.uv); dungeonShield.SetTriangles(sh.t, 0);
     dungeonShield.RecalculateBounds();
@@ -156,7 +156,7 @@ public partial class DungeonWorld : MonoBehaviour {
     var at = up
       ? (left ? new Vector3(2.5f+9.01f,7,2.5f) : new Vector3(-3.49f,10+1,-2))
       : (left ? new Vector3(10,6,12) : new Vector3(10,6,-4));
-    float pitch = up ? CreakTear : 0, continent = up ? 155 : LayerOneAt;
+    float pitch = up ? 45f : 0, continent = up ? 155 : 90f;
     if (left) { at.x = -at.x; continent = -continent; }
     return T(at.x, at.y, at.z) * R(Xyz(pitch, continent, 0)) * T(-8,-8,-8) * Matrix4x4.Scale(new Vector3(-1,1,1));
   }
@@ -199,7 +199,7 @@ public partial class DungeonWorld : MonoBehaviour {
   void ChargeTick(float dt, bool input) {
     if (chargeItem == null) return;
     var st = MCSpears.Of(chargeItem);
-    chargeTicks += dt*DeathTicks;
+    chargeTicks += dt*20f;
     // The charge also ends once chargeTicks reaches the spear's UseTicks, or when the item has no
     // spear stats.
     if (!input || !Input.GetMouseButton(1) || st==null || Top(chargeMain ? MinerInv.Selected : 40)!=chargeItem || chargeTicks>=st.UseTicks) chargeItem = null;
@@ -208,15 +208,15 @@ public partial class DungeonWorld : MonoBehaviour {
   bool ChargesWith(bool leftArm) { return chargeItem != null && chargeMain == (leftArm == HNRSettings.LeftHanded); }
   // SpearArm: the spear's rest pose, and its charge curve for the hand that's holding one
   void SpearArm(bool leftArm, float headX, float headY, ref float x, ref float y, ref float z) {
-    float sgn = leftArm ? -1 : 1, he = HexH;
-    // Angles are clamped in degrees: yaw to ±60, and pitch (after the HexH lift) to -120..30.
+    float sgn = leftArm ? -1 : 1, he = 0.8f;
+    // Angles are clamped in degrees: yaw to ±60, and pitch (after the 0.8 lift) to -120..30.
     y = Mathf.Clamp((-0.1f*sgn + headY)/Mathf.Deg2Rad, -60, 60)*Mathf.Deg2Rad;
     x = Mathf.Clamp((-Mathf.PI/2 + headX + he)/Mathf.Deg2Rad, -120, 30)*Mathf.Deg2Rad;
     if (!ChargesWith(leftArm)) return;
     var ch = MCSpears.ChargeAt(MCSpears.Of(chargeItem), chargeTicks);
     y += -sgn*ch.fast*Mathf.Deg2Rad*ch.intensity;
     z += -sgn*ch.slow*Mathf.Deg2Rad*ch.intensity*0.5f;
-    x += Mathf.Deg2Rad*(-40*ch.raiseStart + 30*ch.raiseMiddle - DeathTicks*ch.raiseEnd + DeathTicks*ch.lower + 10*ch.raiseBack + 0.6f*ch.slow*ch.intensity);
+    x += Mathf.Deg2Rad*(-40*ch.raiseStart + 30*ch.raiseMiddle - 20*ch.raiseEnd + 20*ch.lower + 10*ch.raiseBack + 0.6f*ch.slow*ch.intensity);
   }
   // the held spear's mesh and texture: the trident's model, or one tier's own picture
   static bool SpearBody(Item it, out Mesh mesh, out Texture2D tex, out int kind) {
@@ -240,7 +240,7 @@ public partial class DungeonWorld : MonoBehaviour {
     float sgn = left?-1:1;
     float atk = (attackTime>0 && !h.upper) ? attackTime : 0;
     // the swing's wind-up and its extend, eased
-    float f = MCSpears.InQuad(MCSpears.P(atk, 0.05f, DiscPull)), s = MCSpears.InOutExpo(MCSpears.P(atk, HexW, 1));
+    float f = MCSpears.InQuad(MCSpears.P(atk, 0.05f, 0.2f)), s = MCSpears.InOutExpo(MCSpears.P(atk, 0.4f, 1));
     var m = R(Ax(-90)) * R(Ay(180)) * T(sgn, 2, -10);
     if (h.kind == 1) {
       if (!h.upper && left==HNRSettings.LeftHanded && attackTime>0 && mainSpear!=null)
@@ -250,14 +250,14 @@ public partial class DungeonWorld : MonoBehaviour {
         var ch = MCSpears.ChargeAt(MCSpears.Of(chargeItem), chargeTicks);
         // Mirroring OutBack turns its overshoot from the end of the rise to the start.
         float r = 1 - MCSpears.OutBack(1 - ch.raise);
-        m = m*T(0,0,-6.08f*(r - ch.raiseBack)) * Around(Ax(-(LayerOff*(ch.raise - ch.raiseBack) - 40*(f - s))), new Vector3(0,-0.5f,2)) * Around(Ay(sgn*LayerOneAt*(ch.raise - ch.sway + 3*s + f)), new Vector3(0,0,2));
+        m = m*T(0,0,-6.08f*(r - ch.raiseBack)) * Around(Ax(-(70*(ch.raise - ch.raiseBack) - 40*(f - s))), new Vector3(0,-0.5f,2)) * Around(Ay(sgn*90*(ch.raise - ch.sway + 3*s + f)), new Vector3(0,0,2));
       }
-      m = m*T(0,2,2) * R(Xyz(5,270,-40)) * Matrix4x4.Scale(new Vector3(1.7f,1.7f,0.85f)*h.size) * Matrix4x4.Scale(new Vector3(PullRange,PullRange,-16*h.zfix)) * T(h.grip.x,h.grip.y,0);
+      m = m*T(0,2,2) * R(Xyz(5,270,-40)) * Matrix4x4.Scale(new Vector3(1.7f,1.7f,0.85f)*h.size) * Matrix4x4.Scale(new Vector3(16,16,-16*h.zfix)) * T(h.grip.x,h.grip.y,0);
     } else if (h.kind == 3) {
       m *= ShieldDisplay(left, h.upper);
     } else if (!h.upper && AimsWith(left)) {
       // the trident aimed
-      m = m * T(left?-8:8,-17,left?-7:9) * R(Xyz(0,left?-90:LayerOneAt,left?-180:180)) * T(-8,-8,-8) * Matrix4x4.Scale(new Vector3(1,-1,-1)) * TridentModel;
+      m = m * T(left?-8:8,-17,left?-7:9) * R(Xyz(0,left?-90:90f,left?-180:180)) * T(-8,-8,-8) * Matrix4x4.Scale(new Vector3(1,-1,-1)) * TridentModel;
     } else {
       // the slung trident
       m = m * T(left?-3:11,17,left?12:-2) * R(Ay(left?-60:60)) * T(-8,-8,-8) * Matrix4x4.Scale(new Vector3(1,-1,-1)) * TridentModel;
@@ -300,12 +300,12 @@ public partial class DungeonWorld : MonoBehaviour {
     BookTurn(tm);
     switch (tm.stage) {
       case TomeStage.Rising: {
-        float k = Mathf.Clamp01(tm.t / HexH);
+        float k = Mathf.Clamp01(tm.t / 0.8f);
         // Smoothstep: k = 0.25 gives 0.15625 and k = 0.5 gives 0.5.
         k = k*k*(3 - 2*k);
         tm.book.p = Vector3.Lerp(tm.ground, tm.hover, k);
         tm.open = Mathf.Clamp01(tm.open + 0.1f);
-        if (tm.t >= HexH) {
+        if (tm.t >= 0.8f) {
           tm.stage = TomeStage.Open; tm.t = 0;
           Plugin.Log.LogInfo("[archie] a book rises as his altar, in the dungeon");
         }
@@ -332,13 +332,13 @@ public partial class DungeonWorld : MonoBehaviour {
       case TomeStage.Sealed:
         tm.open = Mathf.Clamp01(tm.open - 0.15f);
         if (tm.vessel != null) {
-          float e = Mathf.Clamp01(tm.t / DiscBounce);
+          float e = Mathf.Clamp01(tm.t / 0.7f);
           tm.vesselSpin = Mathf.Lerp(540, 30, e*e*(3 - 2*e));
           tm.vessel.p = tm.above + Vector3.up*(Mathf.Sin(e*Mathf.PI)*0.06f);
-          if (tm.t >= DiscBounce) {
+          if (tm.t >= 0.7f) {
             var v = tm.vessel;
             tm.vessel = null;
-            v.held = false; v.delay = MostGlows; v.v = Vector3.down*0.05f; v.last = v.p;
+            v.held = false; v.delay = 10; v.v = Vector3.down*0.05f; v.last = v.p;
             Show(v);
           }
         }
@@ -346,7 +346,7 @@ public partial class DungeonWorld : MonoBehaviour {
         // discarded and the save marked dirty.
         if (tm.t >= 0.85f) {
           for (int i=0; i<12; i++)
-            Puff(tm.hover + new Vector3(UnityEngine.Random.Range(-0.2f, DiscPull), UnityEngine.Random.Range(-0.15f, 0.15f), UnityEngine.Random.Range(-0.2f, DiscPull)), new Vector3(Gauss()*FollowRun, Gauss()*FollowRun + 0.01f, Gauss()*FollowRun), false, null);
+            Puff(tm.hover + new Vector3(UnityEngine.Random.Range(-0.2f, 0.2f), UnityEngine.Random.Range(-0.15f, 0.15f), UnityEngine.Random.Range(-0.2f, 0.2f)), new Vector3(Gauss()*0.02f, Gauss()*0.02f + 0.01f, Gauss()*0.02f), false, null);
           TomeSound(Enchants.Put, tm.hover, 0.5f, 1);
           var book = tm.book;
           tome = null;
@@ -362,7 +362,7 @@ public partial class DungeonWorld : MonoBehaviour {
         if (tm.open <= 0) TomeLetGo(true);
         break;
     }
-    tm.jolt = Mathf.MoveTowards(tm.jolt, 0, DiscPull);
+    tm.jolt = Mathf.MoveTowards(tm.jolt, 0, 0.2f);
     tm.flash = Mathf.MoveTowards(tm.flash, 0, 0.11000001f);
   }
   void TomeLookForBook() {
@@ -392,7 +392,7 @@ public partial class DungeonWorld : MonoBehaviour {
       return;
     }
     tome = tm;
-    TomeSound(Enchants.Cast, l.p, DiscBounce, 1);
+    TomeSound(Enchants.Cast, l.p, 0.7f, 1);
     TomeSound(Enchants.Flip, l.p, 0.6f, 1);
   }
   void TomeLetGo(bool spend) {
@@ -402,7 +402,7 @@ public partial class DungeonWorld : MonoBehaviour {
     if (tm == null) return;
     if (tm.vessel != null && loose.Contains(tm.vessel)) {
       tm.vessel.held = false;
-      tm.vessel.delay = MostGlows;
+      tm.vessel.delay = 10;
       tm.vessel.v = Vector3.zero;
       tm.vessel.last = tm.vessel.p;
       Show(tm.vessel);
@@ -430,7 +430,7 @@ public partial class DungeonWorld : MonoBehaviour {
     // Repeat wraps the difference into [-π, π) so the book turns the short way. For example, a
     // target of 3.0 against a rot of -3.0 gives 6.0, which wraps to about -0.283.
     float turn = Mathf.Repeat(Mathf.Atan2(-d.z, d.x) - tm.rot + Mathf.PI, 2*Mathf.PI) - Mathf.PI;
-    tm.rot += turn*HexW;
+    tm.rot += turn*0.4f;
     bool binding = tm.stage == TomeStage.Binding;
     if (UnityEngine.Random.Range(0, binding ? 4 : 40) == 0) {
       float was = tm.flipTo;
@@ -440,31 +440,31 @@ public partial class DungeonWorld : MonoBehaviour {
       while (Mathf.Approximately(was, tm.flipTo));
     }
     // Flip speed is capped, more widely while binding.
-    float pull = Mathf.Clamp((tm.flipTo - tm.flip)*HexW, binding ? -0.45f : -0.2f, binding ? 0.45f : DiscPull);
-    tm.flipA += (pull - tm.flipA)*StormWide;
+    float pull = Mathf.Clamp((tm.flipTo - tm.flip)*0.4f, binding ? -0.45f : -0.2f, binding ? 0.45f : 0.2f);
+    tm.flipA += (pull - tm.flipA)*0.9f;
     tm.flip += tm.flipA;
   }
   void TomeRingGlyphs(Tome tm, float life) {
     tm.ringTurn += 0.08f;
     // Glyph chance falls with the square of life.
-    float chance = life*life*(DiscBounce + 0.3f*Mathf.PerlinNoise(tm.time*0.3f, 0.5f));
+    float chance = life*life*(0.7f + 0.3f*Mathf.PerlinNoise(tm.time*0.3f, 0.5f));
     for (int i=0; i<3; i++) {
       if (UnityEngine.Random.value > chance) continue;
-      float ang = tm.ringTurn + UnityEngine.Random.Range(0, 4)*(Mathf.PI/2) + UnityEngine.Random.value*HexW;
+      float ang = tm.ringTurn + UnityEngine.Random.Range(0, 4)*(Mathf.PI/2) + UnityEngine.Random.value*0.4f;
       var dir = new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang));
       var at = tm.ground + dir*TomeRing + Vector3.up*(0.06f + UnityEngine.Random.value*0.1f);
       float shade = Mathf.Lerp(0.45f, 1, life);
-      AddGlyph(at, Vector3.Cross(Vector3.up, dir)*0.05f + Vector3.up*0.004f, UnityEngine.Random.Range(MostGlows, 16), 0.06f, new Color(0.78f*shade, 0.78f*shade, shade), null, 0.98f);
+      AddGlyph(at, Vector3.Cross(Vector3.up, dir)*0.05f + Vector3.up*0.004f, UnityEngine.Random.Range(10, 16), 0.06f, new Color(0.78f*shade, 0.78f*shade, shade), null, 0.98f);
     }
     if (UnityEngine.Random.value < 0.6f*life) {
       float spin = UnityEngine.Random.value*Mathf.PI*2;
-      var from = tm.ground + new Vector3(Mathf.Cos(spin), 0, Mathf.Sin(spin))*(TomeRing + UnityEngine.Random.value*HexW) + Vector3.up*UnityEngine.Random.value*0.5f;
-      AddGlyph(from, Vector3.zero, SoulBurnEvery + UnityEngine.Random.Range(0, MostGlows), 0.1f*(UnityEngine.Random.value*0.5f + DiscPull)*1.6f, GlyphTint(), tm.hover, 0.96f);
+      var from = tm.ground + new Vector3(Mathf.Cos(spin), 0, Mathf.Sin(spin))*(TomeRing + UnityEngine.Random.value*0.4f) + Vector3.up*UnityEngine.Random.value*0.5f;
+      AddGlyph(from, Vector3.zero, 30 + UnityEngine.Random.Range(0, 10), 0.1f*(UnityEngine.Random.value*0.5f + 0.2f)*1.6f, GlyphTint(), tm.hover, 0.96f);
     }
   }
   static Color GlyphTint() {
-    float v = UnityEngine.Random.value*0.6f + HexW;
-    return new Color(v*StormWide, v*StormWide, v);
+    float v = UnityEngine.Random.value*0.6f + 0.4f;
+    return new Color(v*0.9f, v*0.9f, v);
   }
   void TomeLookInRing(Tome tm) {
     foreach (var l in loose) {
