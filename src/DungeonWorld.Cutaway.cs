@@ -236,7 +236,7 @@ namespace HerobrineNotRemoved
                                 var rel = new Vector3(x + 0.5f - eye.x, y + 0.5f - eye.y, z + 0.5f - eye.z);
                                 var along = Vector3.Dot(rel, toEye);
                                 if (along < In || along > toStop) continue;
-                                var r = Mathf.Min(2.6f, StormWide + DiscPull * along);  // the tube widens along the line
+                                var r = Mathf.Min(2.6f, 0.9f + 0.2f * along);  // the tube widens along the line
                                 if ((rel - toEye * along).sqrMagnitude > r * r) continue;   // outside the tube
                                 var cp = new Vector3Int(x, y, z);
                                 if (!cells.TryGetValue(cp, out var cc) || IsBedrock(cc.id) || Used(cc.id)) continue;
@@ -366,10 +366,10 @@ namespace HerobrineNotRemoved
         }
 
         /// <summary>
-        /// Shade values: top 0.85, bottom 0.425, faces along z 0.85 × HexH, faces along x 0.51.
+        /// Shade values: top 0.85, bottom 0.425, faces along z 0.85 × 0.8, faces along x 0.51.
         /// </summary>
         static float CutShade(Vector3 n)
-            => 0.85f * (n.y > 0.5f ? 1 : n.y < -0.5f ? 0.5f : Mathf.Abs(n.z) > 0.5f ? HexH : 0.6f);
+            => 0.85f * (n.y > 0.5f ? 1 : n.y < -0.5f ? 0.5f : Mathf.Abs(n.z) > 0.5f ? 0.8f : 0.6f);
 
         void Recolour()
         {
@@ -396,7 +396,7 @@ namespace HerobrineNotRemoved
         /// eye sits on whole units.
         /// </summary>
         static Rect EyeRect()
-            => new Rect(Mathf.Floor(Screen.width / EyeScale) - 4 - PillarRange, 4, PillarRange, PillarRange);
+            => new Rect(Mathf.Floor(Screen.width / EyeScale) - 4 - EyeOuter, 4, EyeOuter, EyeOuter);
 
         // Where the mouse is in the GUI's own coordinates: the screen is in pixels, the GUI space is screen / scale.
         static Vector2 GuiMouse
@@ -430,7 +430,7 @@ namespace HerobrineNotRemoved
             GUI.matrix = Matrix4x4.TRS(r.center * EyeScale, Quaternion.identity, Vector3.one)
                 * Matrix4x4.Scale(new Vector3(EyeScale * (1 + squeeze), EyeScale * (1 + squeeze), 1))
                 * Matrix4x4.TRS(-r.center, Quaternion.identity, Vector3.one);
-            TipBox(r.x + 4, r.y + 4, PullRange, PullRange);
+            TipBox(r.x + 4, r.y + 4, EyeArt, EyeArt);
 
             var on = HNRSettings.DungeonCut;
             if (eyeNextIdle <= 0) eyeNextIdle = now + Random.Range(EyePauseMin, EyePauseMax);
@@ -448,15 +448,15 @@ namespace HerobrineNotRemoved
             if (since >= 0 && since < EyeBlink)
             {
                 var phase = since / EyeBlink;                 // closes, shuts for a breath, opens again
-                closedness = Mathf.Max(DiscDrift, Mathf.Abs(1 - 2 * phase));
+                closedness = Mathf.Max(0.125f, Mathf.Abs(1 - 2 * phase));
                 // In the first half of a click's blink, the eye shows the state it is leaving.
                 if (phase < 0.5f) open = on ? ShutEye() : OpenEye(0, 0);
             }
             else if (on && now - eyeIdle < EyeBlink)
-                closedness = Mathf.Max(DiscDrift, Mathf.Abs(1 - 2 * (now - eyeIdle) / EyeBlink));
-            var eyeball = Mathf.Max(2, Mathf.Round(PullRange * closedness / 2) * 2);   // texels: whole ones only, or the pixels blur
+                closedness = Mathf.Max(0.125f, Mathf.Abs(1 - 2 * (now - eyeIdle) / EyeBlink));
+            var eyeball = Mathf.Max(2, Mathf.Round(EyeArt * closedness / 2) * 2);   // texels: whole ones only, or the pixels blur
             GUI.color = Color.white;
-            GUI.DrawTexture(new Rect(r.x + 4, r.y + 4 + (PullRange - eyeball) / 2, PullRange, eyeball), open);
+            GUI.DrawTexture(new Rect(r.x + 4, r.y + 4 + (EyeArt - eyeball) / 2, EyeArt, eyeball), open);
             GUI.matrix = Matrix4x4.Scale(new Vector3(EyeScale, EyeScale, 1));   // the words a size like the rest of the GUI's
             if (hover)
             {
@@ -465,7 +465,7 @@ namespace HerobrineNotRemoved
                 var tx = Mathf.Floor(m.x) + 12;
                 var ty = Mathf.Floor(m.y) - 12;
                 // A tooltip that would run past the right edge moves to the left of the cursor.
-                if (tx + w + 4 > Mathf.Floor(Screen.width / EyeScale)) tx = Mathf.Floor(m.x) - PullRange - w;
+                if (tx + w + 4 > Mathf.Floor(Screen.width / EyeScale)) tx = Mathf.Floor(m.x) - 16 - w;
                 ty = Mathf.Max(ty, 4);
                 TipBox(tx, ty, w, 8);
                 MCFont.Draw(name, tx, ty, Color.white, true);
@@ -611,9 +611,9 @@ namespace HerobrineNotRemoved
         bool PlayDeath(float dt, ENT_Player pl)
         {
             if (!DeathPlaying) return false;
-            // deathTime counts DeathTicks per second of play. The puff comes after one second, and
-            // the end comes at 25 ticks, which is 25 / DeathTicks seconds.
-            deathTime += dt * DeathTicks;
+            // deathTime counts 20 per second of play. The puff comes after one second, and
+            // the end comes at 25 ticks, which is 25 / 20 seconds.
+            deathTime += dt * 20f;
             try { TickMobs(dt, pl); Follow(dt); }             // the world goes on meanwhile
             catch (System.Exception e) { Plugin.Log.LogWarning("[dungeon] dying, the world: " + e.Message); }
             if (model != null)
@@ -621,7 +621,7 @@ namespace HerobrineNotRemoved
                 // The tip starts after one tick and is complete at 1 + DeathTicks / 1.6 ticks. The
                 // square root makes it fast at first and slow at the end.
                 var f = Mathf.Min(1f, Mathf.Sqrt(Mathf.Max(0f, deathTime - 1f) / DeathTicks * 1.6f));
-                model.localRotation = Quaternion.AngleAxis(-f * LayerOneAt, Vector3.forward);
+                model.localRotation = Quaternion.AngleAxis(-f * 90f, Vector3.forward);
             }
             if (!deathPuffed && deathTime >= DeathTicks)
             {
@@ -630,7 +630,7 @@ namespace HerobrineNotRemoved
                 var h = Height;
                 for (int i = 0; i < 20; i++)
                     Puff(pos + new Vector3(Random.Range(-half, half), Random.Range(0f, h), Random.Range(-half, half)),
-                        new Vector3(Gauss() * FollowRun, Gauss() * FollowRun, Gauss() * FollowRun));
+                        new Vector3(Gauss() * 0.02f, Gauss() * 0.02f, Gauss() * 0.02f));
                 if (model != null) model.gameObject.SetActive(false);
                 HideHeldForDeath();
             }
