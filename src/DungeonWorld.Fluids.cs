@@ -277,7 +277,7 @@ namespace HerobrineNotRemoved
         // Runs the world's game ticks for the frame, at most four at a time
         void WorldTick(float dt, ENT_Player pl)
         {
-            worldClock += dt * DeathTicks;
+            worldClock += dt * 20f;
             int n = 0;
             // At most four ticks run per frame, and a death stops the rest.
             while (worldClock >= 1f && n++ < 4)
@@ -363,13 +363,13 @@ namespace HerobrineNotRemoved
                     if (cells.ContainsKey(above) || fluids.ContainsKey(above)) continue;
                     if (fluidRng.Next(100) == 0)
                     {
-                        PlayAt(lavaPop, mid, DiscPull + (float)fluidRng.NextDouble() * DiscPull, StormWide + (float)fluidRng.NextDouble() * 0.15f);
+                        PlayAt(lavaPop, mid, 0.2f + (float)fluidRng.NextDouble() * 0.2f, 0.9f + (float)fluidRng.NextDouble() * 0.15f);
                         Texture2D tex = lavaFrames.Count > 0 && lavaFrames[0].Length != 0 ? lavaFrames[0][0] : null;
                         Fling(tex, new Vector3(c.x + (float)fluidRng.NextDouble(), c.y + 1f, c.z + (float)fluidRng.NextDouble()),
                             new Vector3(Rnd(0.06f), 0.25f + (float)fluidRng.NextDouble() * 0.15f, Rnd(0.06f)), 0.07f, 1f);
                     }
                     if (fluidRng.Next(200) == 0)
-                        PlayAt(lavaAmbient, mid, DiscPull + (float)fluidRng.NextDouble() * DiscPull, StormWide + (float)fluidRng.NextDouble() * 0.15f);
+                        PlayAt(lavaAmbient, mid, 0.2f + (float)fluidRng.NextDouble() * 0.2f, 0.9f + (float)fluidRng.NextDouble() * 0.15f);
                 }
                 else if (!fs.source && !fs.falling && fluidRng.Next(64) == 0)
                     PlayAt(waterAmbient, mid, 0.75f + (float)fluidRng.NextDouble() * 0.25f, 0.5f + (float)fluidRng.NextDouble());
@@ -379,7 +379,7 @@ namespace HerobrineNotRemoved
                 if (!Comes(ref fireNoiseMiss, 0.0008500000000000001)) continue;
                 Vector3 mid = (Vector3)c + Vector3.one * 0.5f;
                 if ((mid - eye).sqrMagnitude <= 256f)
-                    PlayAt(fireAmbient, mid, 1f + (float)fluidRng.NextDouble(), (float)fluidRng.NextDouble() * DiscBounce + 0.3f);
+                    PlayAt(fireAmbient, mid, 1f + (float)fluidRng.NextDouble(), (float)fluidRng.NextDouble() * 0.7f + 0.3f);
             }
         }
 
@@ -390,8 +390,8 @@ namespace HerobrineNotRemoved
             if (c == null || settling || !inside) return;
             float dist = (at - (pos + Vector3.up * EyeHeight)).magnitude;
             // A vol above 1 widens the range but is capped at 1 for loudness. With vol 1.5 at
-            // three-quarters of 1.5 * PullRange, the sound plays at 0.25.
-            float fade = 1f - dist / (PullRange * Mathf.Max(1f, vol));
+            // three-quarters of 1.5 * 16, the sound plays at 0.25.
+            float fade = 1f - dist / (16f * Mathf.Max(1f, vol));
             if (fade <= 0f) return;
             PlayLoose(c, Mathf.Min(1f, vol) * fade, pitch);
         }
@@ -489,7 +489,7 @@ namespace HerobrineNotRemoved
                             }
                             Vector3 f = FlowOf(c);
                             // Shallow fluid pushes less, in proportion to its depth.
-                            if (depth < HexW) f *= depth;
+                            if (depth < 0.4f) f *= depth;
                             if (water) { waterDepth = depth; wFlow += f; wN++; }
                             else { lavaDepth = depth; lFlow += f; lN++; }
                         }
@@ -504,7 +504,7 @@ namespace HerobrineNotRemoved
             if (count == 0 || sum.sqrMagnitude < 1e-5f) return Vector3.zero;
             Vector3 push = sum / count * scale;
             // A body that's standing still gets at least a small push, so it doesn't stay stuck
-            if (Mathf.Abs(vel.x / DeathTicks) < 0.003f && Mathf.Abs(vel.z / DeathTicks) < 0.003f &&
+            if (Mathf.Abs(vel.x / 20f) < 0.003f && Mathf.Abs(vel.z / 20f) < 0.003f &&
                 push.magnitude < 0.0045f)
                 push = push.normalized * 0.0045f;
             return push;
@@ -527,11 +527,11 @@ namespace HerobrineNotRemoved
         bool FluidMove(float dt, Vector3 wish, bool jump, bool input, bool moving)
         {
             if (!InWater && !InLava) return false;
-            float ticks = dt * DeathTicks;
+            float ticks = dt * 20f;
             // The body's own horizontal push: the walk/run input (slower while sneaking, eating or
             // using an item) and the current it's being carried by
             Vector3 push = (moving
-                ? wish.normalized * FollowRun * (sneaking ? 0.3f : 1f) * ((eating != null || Using) ? DiscPull : 1f)
+                ? wish.normalized * 0.02f * (sneaking ? 0.3f : 1f) * ((eating != null || Using) ? 0.2f : 1f)
                 : Vector3.zero)
                 + (InWater ? waterPush : lavaPush);
             // Which way vertically: swim up when jumping, or sink when sneaking in water
@@ -539,29 +539,29 @@ namespace HerobrineNotRemoved
             if (jump)
             {
                 float depthUnder = InLava ? lavaDepth : waterDepth;
-                // Off the ground or deeper than HexW the body swims up. Only standing in shallow
+                // Off the ground or deeper than 0.4 the body swims up. Only standing in shallow
                 // fluid gives a real jump.
-                if (!grounded || depthUnder > HexW) up = 0.04f;
+                if (!grounded || depthUnder > 0.4f) up = 0.04f;
                 else if (grounded) { vel.y = JumpSpeed; Tire(0.05f); }
             }
             else if (input && sneaking && InWater) up = -0.04f;
             float ah, av, drag;
             if (InWater)
             {
-                ah = sprinting ? StormWide : HexH;
-                av = HexH;
+                ah = sprinting ? 0.9f : 0.8f;
+                av = 0.8f;
                 drag = sprinting ? 0f : 0.005f;
             }
-            else if (lavaDepth <= HexW)
+            else if (lavaDepth <= 0.4f)
             {
                 ah = 0.5f;
-                av = HexH;
+                av = 0.8f;
                 drag = 0.024999999f;
             }
             else
             {
                 ah = av = 0.5f;
-                drag = FollowRun;
+                drag = 0.02f;
             }
             // The per-tick factors are raised to the number of ticks in this frame, so the slowing
             // is the same at any frame rate.
@@ -569,12 +569,12 @@ namespace HerobrineNotRemoved
             // Target speed the horizontal drag settles at: per tick v = (v + push) * ah has the
             // fixed point push * ah / (1 - ah), scaled from per tick to per second. With ah 0.5
             // the body ends up moving one push per tick.
-            Vector3 target = push * (ah / (1f - ah)) * DeathTicks;
+            Vector3 target = push * (ah / (1f - ah)) * 20f;
             vel.x = target.x + (vel.x - target.x) * dh;
             vel.z = target.z + (vel.z - target.z) * dh;
             // Same fixed point for the vertical: v = (v + up) * av - drag settles at (up * av -
             // drag) / (1 - av), so drag acts like a steady sink.
-            float vt = (up * av - drag) / (1f - av) * DeathTicks;
+            float vt = (up * av - drag) / (1f - av) * 20f;
             vel.y = vt + (vel.y - vt) * dv;
             bool was = grounded;
             grounded = false;
@@ -590,7 +590,7 @@ namespace HerobrineNotRemoved
             if (stepping)
             {
                 // Looks one tick ahead and 0.6 above the feet for room to hop out.
-                Vector3 up2 = pos + new Vector3(vel.x / DeathTicks, vel.y / DeathTicks + 0.6f - pos.y + feet, vel.z / DeathTicks);
+                Vector3 up2 = pos + new Vector3(vel.x / 20f, vel.y / 20f + 0.6f - pos.y + feet, vel.z / 20f);
                 if (!Blocked(up2 - new Vector3(Half, 0f, Half), up2 + new Vector3(Half, Height, Half)) && !LiquidIn(up2)) vel.y = 6f;
             }
             if (sprinting && grounded) Tire(0.1f * new Vector2(pos.x - before.x, pos.z - before.z).magnitude);
@@ -600,10 +600,10 @@ namespace HerobrineNotRemoved
 
         bool SlideAll(int axis, float d)
         {
-            // The move is split into steps no longer than HexW, so it can't pass through a thin
-            // block. A move of 2.5 * HexW takes 3 steps, and the first blocked step stops the
+            // The move is split into steps no longer than 0.4, so it can't pass through a thin
+            // block. A move of 2.5 * 0.4 takes 3 steps, and the first blocked step stops the
             // rest.
-            int n = Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(d) / HexW));
+            int n = Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(d) / 0.4f));
             for (int i = 0; i < n; i++) if (!SlideOnce(axis, d / n)) return false;
             return true;
         }
@@ -713,8 +713,8 @@ namespace HerobrineNotRemoved
                 }
             }
             float t = 0f;
-            // Stops after 512 cells or past LayerOneAt along the ray.
-            for (int i = 0; i < 512 && t < LayerOneAt; i++)
+            // Stops after 512 cells or past 90 along the ray.
+            for (int i = 0; i < 512 && t < 90f; i++)
             {
                 if (cells.ContainsKey(cell) && !cut.Contains(cell)) return false;  // The block's in the way
                 if (fluids.TryGetValue(cell, out Fluid fs) && fs.source) { hit = cell; return true; }
