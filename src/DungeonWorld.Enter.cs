@@ -121,7 +121,7 @@ namespace HerobrineNotRemoved
             Vector3 o = transform.InverseTransformPoint(ray.origin);
             Vector3 d = transform.InverseTransformDirection(ray.direction).normalized;
             Vector3 eye = Eye;
-            float best = LayerOneAt;
+            float best = 90f;
             Vector3Int cell = default, face = default;
             float t = 0f;
             // Looking up takes the ceiling over the climber's head first.
@@ -141,7 +141,7 @@ namespace HerobrineNotRemoved
             {
                 float tc = (CrackY - o.y) / d.y;
                 Vector3 p = o + d * tc;
-                if (tc > 0f && tc < best && Mathf.Abs(p.x - 0.5f) <= HexH && Mathf.Abs(p.z - 0.5f) <= 0.6f)
+                if (tc > 0f && tc < best && Mathf.Abs(p.x - 0.5f) <= 0.8f && Mathf.Abs(p.z - 0.5f) <= 0.6f)
                 {
                     aimCrack = true;
                     aimPoint = p;
