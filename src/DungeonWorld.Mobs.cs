@@ -79,7 +79,7 @@ namespace HerobrineNotRemoved
                 float side = Mathf.Sin(phase) * 0.3f * far;
                 float yaw = Mathf.Cos(phase) * 0.03f * (1f + far);
                 // Placed as Pose places a part: x and z negated, y up from the ground line.
-                segs[i].localPosition = new Vector3(-(pivot.x + side), PillarRange - pivot.y, -pivot.z) * Px;
+                segs[i].localPosition = new Vector3(-(pivot.x + side), 24f - pivot.y, -pivot.z) * Px;
                 segs[i].localRotation = Quaternion.AngleAxis(yaw * Mathf.Rad2Deg, Vector3.up);
             }
         }
