@@ -182,8 +182,8 @@ namespace HerobrineNotRemoved
             bodyTop = mdl != null && hi > lo ? lo : 0;
             // For example, a torso 12 px tall gives 1. The result is clamped to 0.25–1.5.
             bodySize = mdl != null && hi > lo ? Mathf.Clamp((hi - lo) / 12f, 0.25f, 1.5f) : 1;
-            stature = mdl != null && floor < PillarRange ? Mathf.Clamp((PillarRange - floor) / Fov, 0.4f, 1.5f) : 1;
-            half = MouseShare;
+            stature = mdl != null && floor < 24f ? Mathf.Clamp((24f - floor) / 32f, 0.4f, 1.5f) : 1;
+            half = 0.3f;
             crouchTall = 0;
             hipY = 12f;
             // The tentacles, grouped by the name before '#' and ordered by the
@@ -211,7 +211,7 @@ namespace HerobrineNotRemoved
                     if (i + 1 < list.Count && (list[i + 1].Item2 - list[i].Item2).sqrMagnitude > 1e-6f) dir = (list[i + 1].Item2 - list[i].Item2).normalized;
                     // The reference axis is switched when dir is close to vertical, so the cross
                     // product doesn't collapse toward zero.
-                    var side = Vector3.Cross(dir, Mathf.Abs(dir.y) > StormWide ? Vector3.right : Vector3.up).normalized;
+                    var side = Vector3.Cross(dir, Mathf.Abs(dir.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
                     path.Add((list[i].Item1, list[i].Item2, side, Vector3.Cross(dir, side).normalized));
                 }
                 int salt = 7; foreach (char c in w.Key) salt = salt * 31 + c;
@@ -222,8 +222,8 @@ namespace HerobrineNotRemoved
             if (thing)
             {
                 stature = 1.875f;
-                half = Outline;
-                crouchTall = StormCrouch;
+                half = 0.45f;
+                crouchTall = 2.9f;
                 // Hand scales are divided by the model scale, because the hands already inherit
                 // it.
                 handR.scale /= grow; handL.scale /= grow; handUR.scale /= grow; handUL.scale /= grow;
