@@ -463,7 +463,7 @@ namespace HerobrineNotRemoved
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 h.go = itemGo;
                 h.kind = kind;
-                h.zfix = skinTex.width / (float)PullRange;
+                h.zfix = skinTex.width / 16f;
                 h.size = MinerSpear.ScaleOf(MinerPickaxe.TierOf(it));
                 h.grip = MinerPickaxe.TierOf(it)?.dungeonGrip ?? Vector2.zero;
                 PoseHeld(ref h, left);
@@ -621,13 +621,13 @@ namespace HerobrineNotRemoved
                     if (read != tex) UnityEngine.Object.Destroy(read);
                 }
 
-                // Icons wider than 16 get their depth stretched by the same width / PullRange
+                // Icons wider than 16 get their depth stretched by the same width / 16
                 // ratio used for zfix.
                 if (m != null && tex.width > 16)
                 {
                     Vector3[] v = m.vertices;
                     for (int i = 0; i < v.Length; i++)
-                        v[i].z *= tex.width / (float)PullRange;
+                        v[i].z *= tex.width / 16f;
                     m.vertices = v;
                     m.RecalculateBounds();
                 }
