@@ -35,13 +35,13 @@ public partial class DungeonWorld : MonoBehaviour {
 			float surf = y + FluidHeight(c);
 			if (surf < lo.y) continue;
 			Vector3 f = FlowOf(c);
-			// Kind 1 adds to full and every other kind adds to half. The weighting uses the
+			// Water adds to full and every other kind adds to half. The weighting uses the
 			// running maximum depth, not this cell's depth.
-			if (fl.kind == 1) { full = Mathf.Max(full, surf - l.p.y); fv += full < 0.4f ? f * full : f; }
+			if (fl.kind == WaterKind) { full = Mathf.Max(full, surf - l.p.y); fv += full < 0.4f ? f * full : f; }
 			else { half = Mathf.Max(half, surf - l.p.y); hv += half < 0.4f ? f * half : f; }
 		}
 		if (full > 0) Push(fv, 0.014f);
-		// This push is one sixth of the kind-1 push (0.014 / 0.00233).
+		// This push is one sixth of the water push (0.014 / 0.00233).
 		if (half > 0) Push(hv, 0.0023333333f);
 		// Past depth 0.1, horizontal drag is 0.99 or 0.95 per tick, and buoyancy adds 0.0005 until
 		// upward speed reaches 0.06.
@@ -51,7 +51,7 @@ public partial class DungeonWorld : MonoBehaviour {
 		// netherite gear never burns
 		string id = l.item != null ? MCItems.IdOf(l.item) : null;
 		if (id != null && id.Contains("netherite")) return true;
-		// The non-kind-1 fluid does 4 per tick and fire does 1, so an item in both loses 5 per
+		// The non-water fluid does 4 per tick and fire does 1, so an item in both loses 5 per
 		// tick.
 		float dps = (half > 0 ? 4f : 0) + (burns ? 1f : 0);
 		if (dps <= 0) return true;

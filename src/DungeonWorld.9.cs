@@ -338,9 +338,9 @@ namespace HerobrineNotRemoved
             Vector3Int p = clicked + face;
             if (id == "lily_pad") // the pad rises to the face of the water
             {
-                // The pad climbs while the cell has no block and holds a fluid other than kind 2.
+                // The pad climbs while the cell has no block and holds a fluid other than lava.
                 // Rising past MaxY is refused by the bounds check below.
-                while (p.y <= MaxY && !cells.ContainsKey(p) && fluids.TryGetValue(p, out Fluid f) && f.kind != 2)
+                while (p.y <= MaxY && !cells.ContainsKey(p) && fluids.TryGetValue(p, out Fluid f) && f.kind != LavaKind)
                 {
                     p += Vector3Int.up;
                 }

@@ -23,7 +23,7 @@ namespace HerobrineNotRemoved
         private int SpreadDelay(Vector3Int c, Fluid cur, Fluid next)
         {
             int dur = TickDelay(cur.kind);
-            if (cur.kind == 2 && !cur.Empty && !next.Empty && !cur.falling && !next.falling)
+            if (cur.kind == LavaKind && !cur.Empty && !next.Empty && !cur.falling && !next.falling)
             {
                 Fluid up;
                 // 1 when the cell above holds the same kind as next, so it counts as a full
@@ -51,7 +51,7 @@ namespace HerobrineNotRemoved
                 }
             }
             // Only water makes new sources, and only over a block or over another water source.
-            if (sources >= 2 && kind == 1)
+            if (sources >= 2 && kind == WaterKind)
             {
                 Vector3Int below = c + Vector3Int.down;
                 if (cells.ContainsKey(below) || IsSourceOf(below, kind)) return SourceOf(kind);
@@ -113,14 +113,14 @@ namespace HerobrineNotRemoved
         void SpreadTo(Vector3Int at, Vector3Int dir, Fluid f, byte from)
         {
             // Lava falling into water turns it to stone
-            if (from == 2 && dir == Vector3Int.down && fluids.TryGetValue(at, out Fluid there) && there.kind == 1)
+            if (from == LavaKind && dir == Vector3Int.down && fluids.TryGetValue(at, out Fluid there) && there.kind == WaterKind)
             {
                 FluidBlock(at, "stone");
                 Fizz(at);
                 return;
             }
             // Lava reaching a fire or any fluid cell plays the fizz and then still takes the cell.
-            if (from == 2 && (fires.ContainsKey(at) || fluids.ContainsKey(at))) Fizz(at);
+            if (from == LavaKind && (fires.ContainsKey(at) || fluids.ContainsKey(at))) Fizz(at);
             SetFluid(at, f);
         }
 
@@ -137,10 +137,10 @@ namespace HerobrineNotRemoved
         {
             if (there.Empty) return true;
             // Water only yields to a different fluid coming down onto it.
-            if (there.kind == 1) return dir == Vector3Int.down && incoming != 1;
+            if (there.kind == WaterKind) return dir == Vector3Int.down && incoming != WaterKind;
             // Another fluid is only replaced by water, and only where its height is at least
             // 0.44444445.
-            return FluidHeight(at) >= 0.44444445f && incoming == 1;
+            return FluidHeight(at) >= 0.44444445f && incoming == WaterKind;
         }
 
 
@@ -336,9 +336,9 @@ namespace HerobrineNotRemoved
             // The lava cells are collected first, because a random tick can change fluids during
             // the loop. Each one is checked again before it ticks.
             foreach (KeyValuePair<Vector3Int, Fluid> kv in fluids)
-                if (kv.Value.kind == 2 && Comes(ref lavaMiss, 0.000732421875)) lavaNow.Add(kv.Key);
+                if (kv.Value.kind == LavaKind && Comes(ref lavaMiss, 0.000732421875)) lavaNow.Add(kv.Key);
             foreach (Vector3Int c in lavaNow)
-                if (fluids.TryGetValue(c, out Fluid fs) && fs.kind == 2) LavaRandomTick(c);
+                if (fluids.TryGetValue(c, out Fluid fs) && fs.kind == LavaKind) LavaRandomTick(c);
         }
 
 
@@ -357,7 +357,7 @@ namespace HerobrineNotRemoved
                 // 256 is 16 squared, so this is sixteen blocks.
                 if ((mid - eye).sqrMagnitude > 256f) continue;
                 Fluid fs = kv.Value;
-                if (fs.kind == 2)
+                if (fs.kind == LavaKind)
                 {
                     Vector3Int above = c + Vector3Int.up;
                     if (cells.ContainsKey(above) || fluids.ContainsKey(above)) continue;
@@ -479,7 +479,7 @@ namespace HerobrineNotRemoved
                             if (!fluids.TryGetValue(c, out Fluid fs)) continue;
                             float top = y + FluidHeight(c);
                             if (top < lo.y) continue;
-                            bool water = fs.kind == 1;
+                            bool water = fs.kind == WaterKind;
                             // Depth keeps the deepest value found so far across the cells.
                             float depth = Mathf.Max(top - pos.y, water ? waterDepth : lavaDepth);
                             // The eye only counts in the column under the body's centre.
@@ -639,9 +639,9 @@ namespace HerobrineNotRemoved
                 Fluid fs = fluids[hit];
                 SetFluid(hit, new Fluid());
                 Record(hit);
-                var clips = fs.kind == 2 ? fillLavaClips : fillClips;
+                var clips = fs.kind == LavaKind ? fillLavaClips : fillClips;
                 if (clips.Count > 0) PlayLoose(clips[Random.Range(0, clips.Count)]);
-                Swap(slot, it, fs.kind == 2 ? "lava_bucket" : "water_bucket");
+                Swap(slot, it, fs.kind == LavaKind ? "lava_bucket" : "water_bucket");
                 attackTime = 0f;
                 clickTaken = true;
                 return true;
@@ -654,7 +654,7 @@ namespace HerobrineNotRemoved
             bool lava = id == "lava_bucket";
             // The fluid puts out a fire where it's emptied
             if (fires.ContainsKey(at)) RemoveFire(at);
-            SetFluid(at, SourceOf(lava ? (byte)2 : (byte)1));
+            SetFluid(at, SourceOf(lava ? LavaKind : WaterKind));
             Record(at);
             var snds = lava ? emptyLavaClips : emptyClips;
             if (snds.Count > 0) PlayLoose(snds[Random.Range(0, snds.Count)]);
