@@ -565,9 +565,9 @@ namespace HerobrineNotRemoved
         {
             switch (what)
             {
-                case 1: vol = (st.volume + 1f) / 8f; pitch = st.pitch * 0.5f; break;
-                case 2: vol = st.volume * 0.15f; pitch = st.pitch; break;
-                case 4: vol = st.volume * 0.5f; pitch = st.pitch * 0.75f; break;
+                case SoundHit: vol = (st.volume + 1f) / 8f; pitch = st.pitch * 0.5f; break;
+                case SoundStep: vol = st.volume * 0.15f; pitch = st.pitch; break;
+                case SoundFall: vol = st.volume * 0.5f; pitch = st.pitch * 0.75f; break;
                 default: vol = (st.volume + 1f) / 2f; pitch = st.pitch * 0.8f; break;
             }
         }

@@ -143,7 +143,7 @@ public partial class DungeonWorld : MonoBehaviour
 			PortalFleck(Spawn + Vector3.up * 0.4f + dir * 0.2f, dir * (0.08f + Random.value * 0.1f), 0.07f);
 		}
 		if (mobClips.TryGetValue("endermen_portal", out AudioClip clip)) PlayLoose(clip, 1f, 0.5f);
-		BlockSound(Bedrock, 0);
+		BlockSound(Bedrock, SoundBreak);
 		quake = 0.35f;
 		ringOn = false;
 		ringDrops.Clear();

@@ -107,7 +107,7 @@ namespace HerobrineNotRemoved
                 {
                     stepDist -= 1f;
                     // With nothing underfoot, the step sounds like bedrock.
-                    BlockSound(Under() ?? Bedrock, 2);
+                    BlockSound(Under() ?? Bedrock, SoundStep);
                 }
             }
             // -1 means no swing. Otherwise the value runs from 0 to 1 over SwingSeconds and then

@@ -447,7 +447,7 @@ namespace HerobrineNotRemoved
             {
                 orbFlare = Mathf.Max(orbFlare, 0.55f);
                 dipV += 4f;
-                BlockSound(Under() ?? Bedrock, 2);
+                BlockSound(Under() ?? Bedrock, SoundStep);
             }
             arcTap = 0f;
         }

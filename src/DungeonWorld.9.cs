@@ -544,7 +544,7 @@ namespace HerobrineNotRemoved
             placedAt = c + Vector3.one * 0.5f;
             placedClock = 1.2f;
             attackTime = 0f;
-            BlockSound(id, 3); // the set's own place beat
+            BlockSound(id, SoundPlace); // the set's own place beat
             // one is taken from the stack; the last one leaves its slot
             int left = MinerInv.Count(it);
             if (left > 1)
@@ -816,7 +816,7 @@ namespace HerobrineNotRemoved
                 RemeshAround(c);
             }
             BreakDust(c, cl.id);
-            BlockSound(cl.id, 0);
+            BlockSound(cl.id, SoundBreak);
             // drop is false for vines and for any half that doesn't give the item.
             if (drop)
             {
