@@ -497,8 +497,8 @@ public partial class DungeonWorld : MonoBehaviour
 			Vector3Int c = kv.Key;
 			// The hash is fixed per cell, so a fire keeps one of the two sheets from frame to
 			// frame. C# % keeps the sign of a negative hash, which gives -1 and still picks sheet
-			// 5.
-			FluidSheet sheet = fluidSheets[(c.x * 73856093 ^ c.y * 19349663 ^ c.z * 83492791) % 2 == 0 ? 4 : 5];
+			// Fire1.
+			FluidSheet sheet = fluidSheets[(c.x * 73856093 ^ c.y * 19349663 ^ c.z * 83492791) % 2 == 0 ? Fire0 : Fire1];
 			Vector3Int below = c + Vector3Int.down;
 			if (cells.ContainsKey(below) || CanBurn(below)) {
 				FirePlane(sheet, c, 0.55f, false, -Tilt);
@@ -594,7 +594,7 @@ public partial class DungeonWorld : MonoBehaviour
 		bool soul = soulTicks > 0;
 		for (int i = 0; i < 2; i++) {
 			MeshRenderer mr = burnParts[i].GetComponent<MeshRenderer>();
-			Material mat = anims[soul ? (i == 0 ? 6 : 7) : (i == 0 ? 4 : 5)].mat;
+			Material mat = anims[soul ? (i == 0 ? SoulFire0 : SoulFire1) : (i == 0 ? Fire0 : Fire1)].mat;
 			if (mr.sharedMaterial != mat) mr.sharedMaterial = mat;
 		}
 		Vector3 toCam = stage.InverseTransformPoint(cam.transform.position) - pos;

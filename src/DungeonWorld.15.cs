@@ -441,7 +441,7 @@ public partial class DungeonWorld : MonoBehaviour {
 			// Lower cells stand 5% taller so they overlap the cell above.
 			float h = 1.4f * tall * (top ? 1f : 1.05f);
 			for (int k = 0; k < 4; k++) {   // the same two crossed, staggered planes as a saved fire
-				FluidSheet fs = fluidSheets[((up + k) % 2 == 0) ? 6 : 7];
+				FluidSheet fs = fluidSheets[((up + k) % 2 == 0) ? SoulFire0 : SoulFire1];
 				float a = k * Mathf.PI / 2;
 				Vector3 ro = new Vector3(Mathf.Sin(a), 0, Mathf.Cos(a)) * (0.44f * widen);
 				Vector3 dir = new Vector3(Mathf.Cos(a), 0, -Mathf.Sin(a)) * (0.5f * widen);
@@ -454,7 +454,7 @@ public partial class DungeonWorld : MonoBehaviour {
 				float a = Mathf.PI / 4 + j * Mathf.PI / 2;
 				Vector3 dir = new Vector3(Mathf.Cos(a), 0, -Mathf.Sin(a)) * (0.36f * widen);
 				float y = h * (top ? 0.8f : 0.95f);
-				fluidSheets[8].Quad(bc - dir + Vector3.up * y, bc + dir + Vector3.up * y, bc + dir, bc - dir,
+				fluidSheets[SoulCore].Quad(bc - dir + Vector3.up * y, bc + dir + Vector3.up * y, bc + dir, bc - dir,
 					new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1), Color.white);
 			}
 		}
