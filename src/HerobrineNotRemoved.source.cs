@@ -224,7 +224,7 @@ public partial class DungeonWorld : MonoBehaviour {
     var te = MinerPickaxe.TierOf(it);
     if (te == null || te.kind != MinerPickaxe.Kind.Spear) return false;
     if (Trident.IsKey(te.key)) { mesh = Trident.ModelMesh; tex = Trident.Model; kind = 2; }
-    else { tex = MinerSpear.InHand(te); mesh = tex != null ? ItemMesh(tex) : null; kind = 1; }
+    else { tex = MinerSpear.InHand(te); mesh = tex != null ? ItemMesh(tex) : null; kind = HeldEffigy.Spear; }
     return mesh != null && tex != null;
   }
   // one-axis rotations, and the matrices the held poses are built from
@@ -242,7 +242,7 @@ public partial class DungeonWorld : MonoBehaviour {
     // the swing's wind-up and its extend, eased
     float f = MCSpears.InQuad(MCSpears.P(atk, 0.05f, 0.2f)), s = MCSpears.InOutExpo(MCSpears.P(atk, 0.4f, 1));
     var m = R(Ax(-90)) * R(Ay(180)) * T(sgn, 2, -10);
-    if (h.kind == 1) {
+    if (h.kind == HeldEffigy.Spear) {
       if (!h.upper && left==HNRSettings.LeftHanded && attackTime>0 && mainSpear!=null)
         m = m * Around(Ax(-70*(f - s)), new Vector3(0,-2,2)) * T(0, 6.08f*(f - s), 0);
       if (!h.upper && ChargesWith(left)) {
@@ -253,7 +253,7 @@ public partial class DungeonWorld : MonoBehaviour {
         m = m*T(0,0,-6.08f*(r - ch.raiseBack)) * Around(Ax(-(70*(ch.raise - ch.raiseBack) - 40*(f - s))), new Vector3(0,-0.5f,2)) * Around(Ay(sgn*90*(ch.raise - ch.sway + 3*s + f)), new Vector3(0,0,2));
       }
       m = m*T(0,2,2) * R(Xyz(5,270,-40)) * Matrix4x4.Scale(new Vector3(1.7f,1.7f,0.85f)*h.size) * Matrix4x4.Scale(new Vector3(16,16,-16*h.zfix)) * T(h.grip.x,h.grip.y,0);
-    } else if (h.kind == 3) {
+    } else if (h.kind == HeldEffigy.Shield) {
       m *= ShieldDisplay(left, h.upper);
     } else if (!h.upper && AimsWith(left)) {
       // the trident aimed
