@@ -407,7 +407,7 @@ public partial class DungeonWorld : MonoBehaviour {
 		if (pl != null && !dying && InSoulCells(pos, Half, Height)) {
 			Hurt(pl, 3f, InFireDeath, fireHurtClips);
 			// sets the player burning unless in water
-			if (!InWater) soulTicks = Mathf.Max(soulTicks, 240);
+			if (!InWater) soulTicks = Mathf.Max(soulTicks, SoulBurnTicks);
 		}
 		for (int i = mobs.Count - 1; i >= 0; i--) {
 			if (i >= mobs.Count) continue;
@@ -415,7 +415,7 @@ public partial class DungeonWorld : MonoBehaviour {
 			if (!m.Alive) continue;
 			if (!InSoulCells(m.p, m.Half, m.type.height)) continue;
 			HurtMob(m, 3f, null, true, m.p + Vector3.up, false, null, true);
-			if (!m.type.fireImmune && !m.inWater) m.soulTicks = Mathf.Max(m.soulTicks, 240);
+			if (!m.type.fireImmune && !m.inWater) m.soulTicks = Mathf.Max(m.soulTicks, SoulBurnTicks);
 		}
 	}
 

@@ -634,7 +634,7 @@ namespace HerobrineNotRemoved
                 if (model != null) model.gameObject.SetActive(false);
                 HideHeldForDeath();
             }
-            if (deathTime >= 25f) EndDeath(pl);
+            if (deathTime >= DeathScreenAt) EndDeath(pl);
             return true;
         }
 

@@ -215,7 +215,7 @@ namespace HerobrineNotRemoved
                 {
                     // The target is marked angered only if the hurt landed, and that is what lets
                     // HexStruckBack answer.
-                    if (HurtMob(h.target, 4f, null, false, h.p, false, null, false))
+                    if (HurtMob(h.target, HexDamage, null, false, h.p, false, null, false))
                     {
                         h.angered = h.target;
                     }
@@ -388,7 +388,7 @@ namespace HerobrineNotRemoved
             }
             // Invulnerable for 10 ticks after a hit. Damage equal to HexHp takes 30 life.
             h.invul = 10;
-            h.life -= dmg / HexHp * 30f;
+            h.life -= dmg / HexHp * HexLife;
             h.flash = 1f;
             HexSay(h, ArchieHex.SndStrain, 0.6f, 1.1f, 1.3f, true);
             if (h.life <= 0f)

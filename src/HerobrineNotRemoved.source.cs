@@ -91,7 +91,7 @@ public partial class DungeonWorld : MonoBehaviour {
   /// <summary>
   /// Blocking starts only once the raise has lasted 5 ticks. shieldTicks grows by dt*20.
   /// </summary>
-  bool ShieldBlocking { get { return shieldItem != null && shieldTicks >= 5; } }
+  bool ShieldBlocking { get { return shieldItem != null && shieldTicks >= ShieldDelay; } }
   /// <summary>
   /// The shield is in this arm when its main-hand flag matches whether this arm is the handedness
   /// setting's arm.
