@@ -283,10 +283,10 @@ namespace HerobrineNotRemoved
             // The heights keep 0.1 clear of the feet and the top.
             float half = Half * 0.85f, h = Height;
             int hit = 0;
-            for (int a = 0; a < 5; a++)
+            for (int a = 0; a < ShareCols; a++)
             {
                 float s = Mathf.Lerp(-half, half, a / 4f);
-                for (int b = 0; b < 7; b++)
+                for (int b = 0; b < ShareRows; b++)
                 {
                     Vector3 o = pos + side * s + Vector3.up * Mathf.Lerp(0.1f, h - 0.1f, b / 6f);
                     Vector3 v = eye - o;
@@ -378,7 +378,7 @@ namespace HerobrineNotRemoved
         {
             float share = HiddenShare();
             // Once shown, a smaller hidden share keeps it, so it does not flicker on and off.
-            bool want = outlineFade > 0f ? share >= 0.15f : share >= 0.25f;
+            bool want = outlineFade > 0f ? share >= OutlineOffAt : share >= OutlineOnAt;
             // The outline fades in over 1/8 s and out over 1/5 s.
             outlineFade = Mathf.MoveTowards(outlineFade, want ? 1f : 0f, dt * (want ? 8f : 5f));
             if (outlineMat != null) outlineMat.color = new Color(1f, 1f, 1f, outlineFade);
