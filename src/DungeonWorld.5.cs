@@ -585,10 +585,10 @@ namespace HerobrineNotRemoved
                 // With no worse anvil left, it is removed and plays the break sound instead of the
                 // use sound.
                 if (worse == null) { w.Unraise(c); w.UpdateAround(c); w.Changed(c);
-                    w.PlayAt(w.anvilBreak, at, 0.5f, UnityEngine.Random.value * 0.1f + 0.9f); return; }
+                    w.PlayAt(w.anvilBreak, at, AnvilVol, UnityEngine.Random.value * 0.1f + 0.9f); return; }
                 w.Degrade(c, cl, worse);
             }
-            w.PlayAt(w.anvilUse, at, 0.5f, UnityEngine.Random.value * 0.1f + 0.9f);
+            w.PlayAt(w.anvilUse, at, AnvilVol, UnityEngine.Random.value * 0.1f + 0.9f);
         }
 
         /// <summary>The anvil becomes its worse self, keeping its state.</summary>

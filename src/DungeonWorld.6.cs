@@ -50,12 +50,12 @@ namespace HerobrineNotRemoved
             {
                 var worse = DungeonAnvil.Worse(id);
                 // A null result means the anvil is gone, and only then does the break sound play.
-                if (worse == null) { PlayAt(anvilBreak, mid, 0.5f, Random.value * 0.1f + 0.9f); return null; }
+                if (worse == null) { PlayAt(anvilBreak, mid, AnvilVol, Random.value * 0.1f + 0.9f); return null; }
                 return worse;
             }
             return id;
         }
-        private void AnvilLandSound(Vector3Int c) => PlayAt(anvilLand, c + Vector3.one * 0.5f, 0.15f, Random.value * 0.1f + 0.9f);
+        private void AnvilLandSound(Vector3Int c) => PlayAt(anvilLand, c + Vector3.one * 0.5f, LandVol, Random.value * 0.1f + 0.9f);
         /// <summary>
         /// Strict comparisons, so boxes that only touch faces do not overlap.
         /// </summary>
