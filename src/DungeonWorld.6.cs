@@ -365,7 +365,7 @@ namespace HerobrineNotRemoved
                 // where it is.
                 if (spd < 0.3f)
                 {
-                    var o = HandAt(HoldArm) + fwd * (0.6f * pxS);
+                    var o = HandAt(HoldArm) + fwd * (RestLead * pxS);
                     there = new Vector3(o.x, floor, o.z);
                 }
                 float dip = (buttAt.y - floor) / pxS, run = (there - buttAt).magnitude / pxS;
@@ -390,7 +390,7 @@ namespace HerobrineNotRemoved
         private void Lead(float dt, Quaternion yawQ, Vector3 fwd, Vector3 vdir, float spd, float floor, float G)
         {
             Vector3 tip = HandAt(armShown);
-            Vector3 at = HandAt(HoldArm) + fwd * (0.6f * pxS);
+            Vector3 at = HandAt(HoldArm) + fwd * (RestLead * pxS);
             at.y = floor;
             float ph = Mathf.Repeat(limbSwing * 0.6662f / (2f * Mathf.PI), 1f);
             bool stand = spd < 0.3f || limbAmount < 0.05f;

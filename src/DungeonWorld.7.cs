@@ -27,7 +27,7 @@ namespace HerobrineNotRemoved {
 			pxS = stage.InverseTransformVector(model.TransformVector(Vector3.up)).magnitude * Px;
 			Vector3 hand = new Vector3(left ? -1f : 1f, -10f, 0f) + pal.shift + new Vector3(0f, -0.4f * StaffSize, 0f) * pal.scale;
 			float sc = StaffSize * pal.scale * pxS;
-			Quaternion handRot = Quaternion.AngleAxis(0.1f * side * Mathf.Rad2Deg, Vector3.forward) * Quaternion.AngleAxis(0.55f * side * Mathf.Rad2Deg, Vector3.up) * Quaternion.AngleAxis(-80.21409f, Vector3.right);
+			Quaternion handRot = Quaternion.AngleAxis(HoldOut * side * Mathf.Rad2Deg, Vector3.forward) * Quaternion.AngleAxis(HoldYaw * side * Mathf.Rad2Deg, Vector3.up) * Quaternion.AngleAxis(-80.21409f, Vector3.right);
 			// Grip span, clamped between 3·sc and 17.4·sc whatever the pivot height or hand
 			// offset gives.
 			float grip = Mathf.Clamp((24f - staffPivot.y + (handRot * hand).y) * pxS, 3f * sc, 17.4f * sc);
@@ -58,7 +58,7 @@ namespace HerobrineNotRemoved {
 			if (fresh) {
 				staffFresh = false;
 				staffPlanted = true;
-				Vector3 b = HandAt(HoldArm) + move * (0.6f * pxS);
+				Vector3 b = HandAt(HoldArm) + move * (RestLead * pxS);
 				buttAt = new Vector3(b.x, floor, b.z);
 				buttDown = true;
 				arcOn = false;
@@ -315,8 +315,8 @@ namespace HerobrineNotRemoved {
 			float breath = Mathf.Sin(ti * 2.07f);
 			// carried in hand, not hanging at the side
 			float want = Mathf.Lerp(HoldArm + breath * 0.03f, -1.55f, moving);
-			float yawWant = 0.55f;
-			float rollWant = 0.1f;
+			float yawWant = HoldYaw;
+			float rollWant = HoldOut;
 			float dipWant = (breath * 0.5f + 0.5f) * 0.22f * still;
 			float curlPush = 0f;
 			tiltToX = tiltToZ = 0f;
@@ -452,7 +452,7 @@ namespace HerobrineNotRemoved {
 				float fore = Sm(sp);
 				float k = EOut(fore);
 				float back = EOutBack(fore);
-				holdArm = Mathf.LerpUnclamped(fArm, -2.55f, back);
+				holdArm = Mathf.LerpUnclamped(fArm, CastRaise, back);
 				tiltToX = Mathf.LerpUnclamped(fTiltX, 0f, k);
 				tiltToZ = Mathf.LerpUnclamped(fTiltZ, 0f, k);
 				off = true;
@@ -483,7 +483,7 @@ namespace HerobrineNotRemoved {
 				break;
 			case 4: { // writing: the charge builds, the wand spins up
 				float tm = WriteCharge;
-				holdArm = Mathf.Max(Mathf.LerpUnclamped(fArm, -2.55f, EInOut(tm)) + Wobble(ti, 1f) * (0.006f + 0.045f * tm * tm) + 0.07f * Mathf.Abs(writePump), -2.55f);
+				holdArm = Mathf.Max(Mathf.LerpUnclamped(fArm, WriteHigh, EInOut(tm)) + Wobble(ti, 1f) * (0.006f + 0.045f * tm * tm) + 0.07f * Mathf.Abs(writePump), WriteHigh);
 				tiltToX = fTiltX;
 				tiltToZ = fTiltZ;
 				off = true;

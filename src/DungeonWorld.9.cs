@@ -54,8 +54,8 @@ namespace HerobrineNotRemoved
             Hum(false);
             staffSpin = orbFlare = chLift = dipY = dipV = writePump = writePumpV = offW = 0f;
             chArm = armShown = HoldArm;
-            chYaw = 0.55f;
-            chRoll = 0.1f;
+            chYaw = HoldYaw;
+            chRoll = HoldOut;
             gesture = DungeonWorld.StaffGesture.None;
             castPh = 0;
             staffFresh = true;
