@@ -637,16 +637,16 @@ namespace HerobrineNotRemoved {
 				k = after / WriteWindUp;
 				return 5;
 			}
-			if (after < 0.5f) {
+			if (after < WriteHang) {
 				k = (after - WriteWindUp) / 0.18f;
 				return 6;
 			}
-			if (after < 0.6f) {
-				k = (after - 0.5f) / (0.6f - 0.5f);
+			if (after < WriteHit) {
+				k = (after - WriteHang) / (WriteHit - WriteHang);
 				return 7;
 			}
 			if (after < 0.94000006f) {
-				k = (after - 0.6f) / 0.34f;
+				k = (after - WriteHit) / 0.34f;
 				return 8;
 			}
 			return 0;

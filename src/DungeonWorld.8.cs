@@ -288,12 +288,12 @@ namespace HerobrineNotRemoved
             }
             // Timed from the release: the strike comes at 0.6 s and the cast ends at 1.3 s.
             float t = castClock - castReleaseAt;
-            if (!castStruck && t >= 0.6f)
+            if (!castStruck && t >= WriteHit)
             {
                 castStruck = true;
                 WriteStrike();
             }
-            if (t >= 1.3f) CastEnd(false);
+            if (t >= WriteDone) CastEnd(false);
         }
 
         // The charge visual: glyphs drawn in to the orb from around you, motes rising off the ground,
