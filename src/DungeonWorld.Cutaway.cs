@@ -106,7 +106,7 @@ namespace HerobrineNotRemoved
             var recut = false;
             // Cut state is saved only on a recut, so slow camera drift adds up until it passes 8
             // degrees from the last recut direction, and only then triggers one.
-            if (cutDirty || at != cutAt || slice != cutSlice || on != cutOn || Vector3.Angle(camDir, cutToCam) > 8f)
+            if (cutDirty || at != cutAt || slice != cutSlice || on != cutOn || Vector3.Angle(camDir, cutToCam) > CutTurn)
             {
                 cutDirty = false;
                 cutAt = at; cutToCam = camDir; cutSlice = slice; cutOn = on;
@@ -127,7 +127,7 @@ namespace HerobrineNotRemoved
             foreach (var c in cutKeys)
             {
                 var f = cutShown[c];
-                var want = cut.Contains(c) ? 0.22f : 1f;
+                var want = cut.Contains(c) ? CutAlpha : 1f;
                 if (f != want)
                 {
                     f = Mathf.MoveTowards(f, want, k);
@@ -186,7 +186,7 @@ namespace HerobrineNotRemoved
             var n = dirXZ.sqrMagnitude > 0.0001f ? dirXZ.normalized : (Vector2)Vector3.down;
             var feet = at.y;
             var head = Mathf.CeilToInt(pos.y + Height - 0.25f);
-            var ring = Mathf.CeilToInt(4f);
+            var ring = Mathf.CeilToInt(CutRadius);
             var hasAir = false;
             if (!on) ring = -1;                                    // the loop then never runs
             for (int x = at.x - ring; x <= at.x + ring; x++)
@@ -194,7 +194,7 @@ namespace HerobrineNotRemoved
                 for (int z = at.z - ring; z <= at.z + ring; z++)
                 {
                     var d = new Vector2(x + 0.5f - pos.x, z + 0.5f - pos.z);
-                    if (d.magnitude > 4f) continue;
+                    if (d.magnitude > CutRadius) continue;
                     // A cell counts as in front only when its centre lies at least half a block
                     // towards the camera.
                     var inFront = Vector2.Dot(d, n) >= 0.5f;
@@ -227,8 +227,8 @@ namespace HerobrineNotRemoved
                     var end = eye + toEye * toStop;
                     // The box is padded by 2.6, the tube's widest radius, so no cell inside the
                     // tube falls outside it.
-                    var lo = Vector3Int.FloorToInt(Vector3.Min(eye, end) - Vector3.one * 2.6f);
-                    var hi = Vector3Int.FloorToInt(Vector3.Max(eye, end) + Vector3.one * 2.6f);
+                    var lo = Vector3Int.FloorToInt(Vector3.Min(eye, end) - Vector3.one * CutTube);
+                    var hi = Vector3Int.FloorToInt(Vector3.Max(eye, end) + Vector3.one * CutTube);
                     for (int x = lo.x; x <= hi.x; x++)
                         for (int y = Mathf.Max(lo.y, feet); y <= Mathf.Min(hi.y, topY); y++)
                             for (int z = lo.z; z <= hi.z; z++)
@@ -236,7 +236,7 @@ namespace HerobrineNotRemoved
                                 var rel = new Vector3(x + 0.5f - eye.x, y + 0.5f - eye.y, z + 0.5f - eye.z);
                                 var along = Vector3.Dot(rel, toEye);
                                 if (along < In || along > toStop) continue;
-                                var r = Mathf.Min(2.6f, 0.9f + 0.2f * along);  // the tube widens along the line
+                                var r = Mathf.Min(CutTube, 0.9f + 0.2f * along);  // the tube widens along the line
                                 if ((rel - toEye * along).sqrMagnitude > r * r) continue;   // outside the tube
                                 var cp = new Vector3Int(x, y, z);
                                 if (!cells.TryGetValue(cp, out var cc) || IsBedrock(cc.id) || Used(cc.id)) continue;
@@ -425,12 +425,12 @@ namespace HerobrineNotRemoved
             var m = GuiMouse;
             var hover = r.Contains(m);
             // A click: a short squeeze about its own middle.
-            var squeeze = since >= 0 && since < 0.35f ? -Mathf.Sin(since / 0.35f * Mathf.PI * 2) * (1 - since / 0.35f) * 0.14f : 0f;
+            var squeeze = since >= 0 && since < EyePop ? -Mathf.Sin(since / EyePop * Mathf.PI * 2) * (1 - since / EyePop) * 0.14f : 0f;
             // The scale is applied about the rect's centre, so the squeeze keeps the eye in place.
             GUI.matrix = Matrix4x4.TRS(r.center * EyeScale, Quaternion.identity, Vector3.one)
                 * Matrix4x4.Scale(new Vector3(EyeScale * (1 + squeeze), EyeScale * (1 + squeeze), 1))
                 * Matrix4x4.TRS(-r.center, Quaternion.identity, Vector3.one);
-            TipBox(r.x + 4, r.y + 4, EyeArt, EyeArt);
+            TipBox(r.x + EyeMargin, r.y + EyeMargin, EyeArt, EyeArt);
 
             var on = HNRSettings.DungeonCut;
             if (eyeNextIdle <= 0) eyeNextIdle = now + Random.Range(EyePauseMin, EyePauseMax);
@@ -456,7 +456,7 @@ namespace HerobrineNotRemoved
                 closedness = Mathf.Max(0.125f, Mathf.Abs(1 - 2 * (now - eyeIdle) / EyeBlink));
             var eyeball = Mathf.Max(2, Mathf.Round(EyeArt * closedness / 2) * 2);   // texels: whole ones only, or the pixels blur
             GUI.color = Color.white;
-            GUI.DrawTexture(new Rect(r.x + 4, r.y + 4 + (EyeArt - eyeball) / 2, EyeArt, eyeball), open);
+            GUI.DrawTexture(new Rect(r.x + EyeMargin, r.y + EyeMargin + (EyeArt - eyeball) / 2, EyeArt, eyeball), open);
             GUI.matrix = Matrix4x4.Scale(new Vector3(EyeScale, EyeScale, 1));   // the words a size like the rest of the GUI's
             if (hover)
             {
