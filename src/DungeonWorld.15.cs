@@ -257,9 +257,9 @@ public partial class DungeonWorld : MonoBehaviour {
 			Pillar p = pillars[k];
 			p.age++;
 			Vector3 mid = (Vector3)p.c + new Vector3(0.5f, 0, 0.5f);
-			if (p.age < 8) {   // the jet before the fire
+			if (p.age < PillarWarn) {   // the jet before the fire
 				if (fluids.ContainsKey(p.c) || !cells.ContainsKey(p.c + Vector3Int.down)) { EndPillar(p); continue; }
-				p.light.intensity = 0.6f * p.age / 8f;
+				p.light.intensity = 0.6f * p.age / PillarWarn;
 				// soul wisps circle the spot while the light fades in
 				for (int j = 0; j < 2; j++) {
 					float a = UnityEngine.Random.value * Mathf.PI * 2f, rr = 0.15f + UnityEngine.Random.value * 0.35f;
@@ -273,11 +273,11 @@ public partial class DungeonWorld : MonoBehaviour {
 			if (p.grown == 0) {   // one cell greets the world at once
 				if (!SoulAt(p.c, p)) { EndPillar(p); continue; }   // everything in the way held its blocks
 				Erupt(p, mid);
-				p.grown = 1; p.growAt = p.age + 2;
+				p.grown = 1; p.growAt = p.age + PillarStep;
 			}
 			if (!p.falling) {   // the next cell up when the one below holds it
 				// i only reaches 2, so a column is at most three cells: the base and two above.
-				for (int i = 1; i < 3; i++) {
+				for (int i = 1; i < PillarCells; i++) {
 					Vector3Int up = p.c + Vector3Int.up * i;
 					bool below = soulFires.TryGetValue(up + Vector3Int.down, out SoulCell low) && low.p == p;
 					bool made = soulFires.TryGetValue(up, out SoulCell made2) && made2.p == p;
@@ -289,7 +289,7 @@ public partial class DungeonWorld : MonoBehaviour {
 						// Regrowth after more than 20 ticks with no new cell, on a pillar older
 						// than 18, gets the burst of orbs.
 						bool wake = soulClock - p.lastBorn > 20 && p.age > 18;
-						if (SoulAt(up, p)) { p.growAt = p.age + 2; if (wake) RegrowPuff(up); }
+						if (SoulAt(up, p)) { p.growAt = p.age + PillarStep; if (wake) RegrowPuff(up); }
 					}
 				}
 			}
@@ -306,13 +306,13 @@ public partial class DungeonWorld : MonoBehaviour {
 			}
 			if (p.falling) {
 				if (p.light != null) p.light.intensity *= 0.85f;
-				if (++p.fallClock % 3 == 0) { Vector3Int top = p.made[p.made.Count - 1]; SmokeAt(top, 5); RemoveSoulCell(top); }
+				if (++p.fallClock % PillarFallStep == 0) { Vector3Int top = p.made[p.made.Count - 1]; SmokeAt(top, 5); RemoveSoulCell(top); }
 				if (p.made.Count == 0) EndPillar(p);
 				continue;
 			}
 			p.flash *= 0.75f;
 			if (p.light != null) {
-				int grown = p.age - 8;   // the light fades once the column stands
+				int grown = p.age - PillarWarn;   // the light fades once the column stands
 				p.light.intensity = (2.2f + p.flash * 4f) * Mathf.Clamp01(1f - (grown - 10) / 14f);
 				// After this, p.light is null, so every later use checks it. The jet branch at age
 				// < 8 can skip the check because the light is only destroyed after age 32.
@@ -405,7 +405,7 @@ public partial class DungeonWorld : MonoBehaviour {
 	void SoulContact (ENT_Player pl) {
 		if (soulFires.Count == 0) return;
 		if (pl != null && !dying && InSoulCells(pos, Half, Height)) {
-			Hurt(pl, 3f, InFireDeath, fireHurtClips);
+			Hurt(pl, PillarHurt, InFireDeath, fireHurtClips);
 			// sets the player burning unless in water
 			if (!InWater) soulTicks = Mathf.Max(soulTicks, SoulBurnTicks);
 		}
@@ -414,7 +414,7 @@ public partial class DungeonWorld : MonoBehaviour {
 			Mob m = mobs[i];
 			if (!m.Alive) continue;
 			if (!InSoulCells(m.p, m.Half, m.type.height)) continue;
-			HurtMob(m, 3f, null, true, m.p + Vector3.up, false, null, true);
+			HurtMob(m, PillarHurt, null, true, m.p + Vector3.up, false, null, true);
 			if (!m.type.fireImmune && !m.inWater) m.soulTicks = Mathf.Max(m.soulTicks, SoulBurnTicks);
 		}
 	}
