@@ -317,7 +317,7 @@ public partial class DungeonWorld : MonoBehaviour {
         tm.book.p = tm.hover;
         // The book closes after life passes 30 (600 ticks), when the character stops being archie,
         // or when the player is more than 8 away.
-        if (tm.life > 30 || !PlaysArchie() || (pos - tm.hover).magnitude > 8) {
+        if (tm.life > TomeOpenFor || !PlaysArchie() || (pos - tm.hover).magnitude > TomeWalkAway) {
           tm.stage = TomeStage.Closing; tm.t = 0;
           TomeSound(Enchants.Put, tm.hover, 0.6f, 1);
           break;
@@ -370,7 +370,7 @@ public partial class DungeonWorld : MonoBehaviour {
     foreach (var l in loose) {
       // Only a book lying on the ground, unheld, mite-free, still for 7 or more ticks, within 6 of
       // the player and not already spent may begin.
-      if (l.fly < 0 && !l.held && l.mite == null && l.still >= 7 && (l.p - pos).magnitude <= 6 && IsTomeBook(l.item) && !spentBooks.Contains(l.item)) {
+      if (l.fly < 0 && !l.held && l.mite == null && l.still >= TomeSettle && (l.p - pos).magnitude <= TomeNear && IsTomeBook(l.item) && !spentBooks.Contains(l.item)) {
         TomeBegin(l);
         return;
       }
