@@ -389,14 +389,14 @@ public partial class DungeonWorld : MonoBehaviour
         float most = FromMiddle(pos.x, pos.z);
         float past = most - ShoreAt(AngleOf(pos.x, pos.z));
         if (ringAgain > 0f) ringAgain -= dt;
-        if (ringOn && !ringWon && !have && ringAgain <= 0f && grounded && past >= 80f && !dying)
+        if (ringOn && !ringWon && !have && ringAgain <= 0f && grounded && past >= PillarPast && !dying)
         {
             SummonPillar(past);
         }
         // Rechecked, since SummonPillar may have just set ringPillar.
         have = ringPillar != null && ringPillar.Alive;
         // Back well inside the shore: everything the ring brought warps out.
-        if (past < -5f)
+        if (past < -CancelPast)
         {
             bool any = false;
             foreach (var m in mobs) any |= m.ringBorn && m.Alive;
@@ -422,7 +422,7 @@ public partial class DungeonWorld : MonoBehaviour
         int tr = 0; bool chased2 = false;
         foreach (var m in mobs) chased2 |= m.type.kind == MobKind.EndPillar && m.Alive && m.huntsPlayer;
         if (chased2) tr = 3;
-        else if (ringOn && !ringWon) { if (most >= LayerOneAt || (ringTrack != 0 && most >= LayerOff)) tr = past >= -40f || (ringTrack >= 2 && past >= -55f) ? 2 : 1; }
+        else if (ringOn && !ringWon) { if (most >= LayerOneAt || (ringTrack != 0 && most >= LayerOff)) tr = past >= -LayerTwoBefore || (ringTrack >= 2 && past >= -55f) ? 2 : 1; }
         RingMusic(dt, tr);
         RingMark(3, ref t);
     }
@@ -474,7 +474,7 @@ public partial class DungeonWorld : MonoBehaviour
         // Mites still on their way count too.
         foreach (var m in mobs) if (m.type.kind == MobKind.Endermite && m.Alive && (m.p - pillar.p).sqrMagnitude < 900f) near++;
         foreach (var c in comingMites) if (c.pillar == pillar) near++;
-        if (near >= 5) return;
+        if (near >= MostMites) return;
         var ty = TypeOf("endermite");
         for (int tries = 0; tries < 8; tries++)
         {
@@ -487,7 +487,7 @@ public partial class DungeonWorld : MonoBehaviour
             var p = new Vector3(x, fy, z);
             if (!FitsAt(ty, p)) continue;
             // The mite appears 1.1 after the portal sound.
-            comingMites.Add(new MiteComing { at = p, pillar = pillar, left = 1.1f });
+            comingMites.Add(new MiteComing { at = p, pillar = pillar, left = MiteWarp });
             SoundAt(UnityEngine.Random.value < 0.5f ? "endermen_portal" : "endermen_portal2", p + Vector3.up * 0.3f, 1f, 0.55f + UnityEngine.Random.value * 0.1f);
             return;
         }
