@@ -139,10 +139,10 @@ namespace HerobrineNotRemoved
                     bool face = part == "side_head" || part.EndsWith("_side");
                     bool indexed = part.IndexOf('#') >= 0;
                     partLooks.Add((face, indexed, part));
-                    if (g == 2 && (armR == null || part == "right_arm")) armR = go.transform;
-                    if (g == 3 && (armL == null || part == "left_arm")) armL = go.transform;
-                    if (g == 7 && armUR == null) armUR = go.transform;
-                    if (g == 8 && armUL == null) armUL = go.transform;
+                    if (g == SlotHoldR && (armR == null || part == "right_arm")) armR = go.transform;
+                    if (g == SlotHoldL && (armL == null || part == "left_arm")) armL = go.transform;
+                    if (g == SlotHoldUR && armUR == null) armUR = go.transform;
+                    if (g == SlotHoldUL && armUL == null) armUL = go.transform;
                     // A pupil's plane, from its corners.
                     if (part.StartsWith("pupil_") && q.Length >= 3) pupils[go.transform] = ((q[2] - q[0]).normalized, (q[1] - q[2]).normalized, part.EndsWith("_side") ? 1 : 0);
                 }
@@ -172,7 +172,7 @@ namespace HerobrineNotRemoved
                 int gh = GroupOf(tr.name);
                 // The outline thickness is divided by the model scale so the rim stays the same
                 // size however large the body is. Pupils get no hull.
-                if (!tr.name.StartsWith("pupil_")) Hull(tr, me, Outline / grow, gh == 4 || gh == 5);
+                if (!tr.name.StartsWith("pupil_")) Hull(tr, me, Outline / grow, gh == SlotLegR || gh == SlotLegL);
             }
             handR = HandOf(mdl != null && span.TryGetValue("right_arm", out var sr) ? sr : (Bounds?)null, -1);
             handL = HandOf(mdl != null && span.TryGetValue("left_arm", out var sl) ? sl : (Bounds?)null, 1);
@@ -192,7 +192,7 @@ namespace HerobrineNotRemoved
             foreach (var (tr, g, pos) in parts)
             {
                 int b = tr.name.IndexOf('#');
-                if (g == 6 && b >= 0 && int.TryParse(tr.name.Substring(b + 1), out int l))
+                if (g == SlotTentacle && b >= 0 && int.TryParse(tr.name.Substring(b + 1), out int l))
                 {
                     string w = tr.name.Substring(0, b);
                     if (!welds.TryGetValue(w, out var m)) welds[w] = m = new SortedDictionary<int, (Transform, Vector3)>();
@@ -227,7 +227,7 @@ namespace HerobrineNotRemoved
                 // Hand scales are divided by the model scale, because the hands already inherit
                 // it.
                 handR.scale /= grow; handL.scale /= grow; handUR.scale /= grow; handUL.scale /= grow;
-                foreach (var (tr, g, pos) in parts) if (g == 4) hipY = pos.y;
+                foreach (var (tr, g, pos) in parts) if (g == SlotLegR) hipY = pos.y;
             }
             if (played)
             {
@@ -235,7 +235,7 @@ namespace HerobrineNotRemoved
                 half = (storm ? StormWide : PlayedWide) / 2f;
                 crouchTall = storm ? StormCrouch : 1.95f;
                 handR.scale /= grow; handL.scale /= grow;
-                foreach (var (tr, g, pos) in parts) if (g == 4) hipY = pos.y;
+                foreach (var (tr, g, pos) in parts) if (g == SlotLegR) hipY = pos.y;
             }
         }
 
