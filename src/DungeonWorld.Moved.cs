@@ -231,7 +231,7 @@ namespace HerobrineNotRemoved
             }
             if (played)
             {
-                stature = (storm ? 3.5f : 2.6f) / Tall;
+                stature = (storm ? StormTall : PlayedTall) / Tall;
                 half = (storm ? StormWide : PlayedWide) / 2f;
                 crouchTall = storm ? StormCrouch : 1.95f;
                 handR.scale /= grow; handL.scale /= grow;
