@@ -628,13 +628,13 @@ namespace HerobrineNotRemoved
             }
             if (stage == null || ArchieWrite.Souls.Length == 0)
             {
-                ArchieMana.Set(ArchieMana.Value + 5f);
+                ArchieMana.Set(ArchieMana.Value + DungeonSouls);
                 return;
             }
             Vector3 mouth = m.p + Vector3.up * (m.type.height * 0.5f);
             // Each soul starts 0.07 s after the last and 72 degrees around from it. Each arrival
             // adds 1 mana, matching the 5 paid at once.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < DungeonSouls; i++)
             {
                 var t = new GameObject("Soul") { layer = layer };
                 t.transform.SetParent(stage, false);
@@ -647,7 +647,7 @@ namespace HerobrineNotRemoved
                     delay = i * 0.07f,
                     riseFor = 0.7f,
                     flyFor = 0.55f,
-                    angle = i * Mathf.PI * 2f / 5f,
+                    angle = i * Mathf.PI * 2f / DungeonSouls,
                     radius = 0.35f,
                     height = 1.1f,
                     size = 0.4f,
