@@ -17,7 +17,7 @@ public partial class DungeonWorld : MonoBehaviour
         var sh = new Sheet();
         foreach (var bx in head.boxes)
         {
-            var run = bx; run.g = bx.g + FollowRun;
+            var run = bx; run.g = bx.g + 0.02f;
             MobBoxFaces(sh, run, px, t.width, t.height);
         }
         // With no eye pixels, b.eyes stays null and CreakingPose leaves the eyes alone.
@@ -457,7 +457,7 @@ public partial class DungeonWorld : MonoBehaviour
                     h.creaking = m;
                     for (int i = 0; i < 20; i++)
                         Puff(m.p + new Vector3((MR() * 2f - 1f) * m.Half, MR() * m.type.height, (MR() * 2f - 1f) * m.Half),
-                            new Vector3(Gauss() * FollowRun, Gauss() * FollowRun, Gauss() * FollowRun));
+                            new Vector3(Gauss() * 0.02f, Gauss() * 0.02f, Gauss() * 0.02f));
                     MobSound(m, new[] { "creaking_creaking_spawn" }, 1f);
                     SoundAt("heart_spawnmob", HeartMid(c), 1f);
                     return;

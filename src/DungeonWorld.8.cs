@@ -86,7 +86,7 @@ namespace HerobrineNotRemoved
                 {
                     if (p.t >= p.streamAt)
                     {
-                        p.streamAt = p.t + FollowRun;
+                        p.streamAt = p.t + 0.02f;
                         Wisp f = AddWisp(ArchieSpells.Spell, p.from + Random.insideUnitSphere * 0.2f, Vector3.zero,
                             0.35f, 0.09f, ArchieSpells.Curse(Random.value), 1f, true);
                         if (f != null) { f.seek = true; f.home = p.to + Random.insideUnitSphere * 0.1f; }
