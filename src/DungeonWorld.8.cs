@@ -8,7 +8,7 @@ namespace HerobrineNotRemoved
         // a point ahead of you at chest height
         internal Vector3 HexFront()
         {
-            return pos + Forward() * DiscMax + Vector3.up * 1.2f;
+            return pos + Forward() * 1.5f + Vector3.up * 1.2f;
         }
 
         // screen point over the pull target, and how far the pull is charged
@@ -86,7 +86,7 @@ namespace HerobrineNotRemoved
                 {
                     if (p.t >= p.streamAt)
                     {
-                        p.streamAt = p.t + FollowRun;
+                        p.streamAt = p.t + 0.02f;
                         Wisp f = AddWisp(ArchieSpells.Spell, p.from + Random.insideUnitSphere * 0.2f, Vector3.zero,
                             0.35f, 0.09f, ArchieSpells.Curse(Random.value), 1f, true);
                         if (f != null) { f.seek = true; f.home = p.to + Random.insideUnitSphere * 0.1f; }
@@ -248,7 +248,7 @@ namespace HerobrineNotRemoved
                 {
                     writeStage = st;
                     writePumpV += 22f + 6f * st;
-                    dipV += HexHp;
+                    dipV += 14f;
                     if (st < 4)
                     {
                         StaffSay(ArchieWrite.SndStage, 0.5f, 0.85f + 0.15f * st, 0.9f + 0.15f * st);
@@ -288,12 +288,12 @@ namespace HerobrineNotRemoved
             }
             // Timed from the release: the strike comes at 0.6 s and the cast ends at 1.3 s.
             float t = castClock - castReleaseAt;
-            if (!castStruck && t >= 0.6f)
+            if (!castStruck && t >= WriteHit)
             {
                 castStruck = true;
                 WriteStrike();
             }
-            if (t >= 1.3f) CastEnd(false);
+            if (t >= WriteDone) CastEnd(false);
         }
 
         // The charge visual: glyphs drawn in to the orb from around you, motes rising off the ground,

@@ -38,9 +38,9 @@ namespace HerobrineNotRemoved
             {
                 return;
             }
-            // At c = 1 the pitch is 1.35 and the volume 0.1 + HexW; at c = 0 both are back at
+            // At c = 1 the pitch is 1.35 and the volume 0.1 + 0.4; at c = 0 both are back at
             // their base.
-            aHum.volume = 0.1f + HexW * c;
+            aHum.volume = 0.1f + 0.4f * c;
             aHum.pitch = 0.6f + 0.75f * c;
         }
 
@@ -54,8 +54,8 @@ namespace HerobrineNotRemoved
             Hum(false);
             staffSpin = orbFlare = chLift = dipY = dipV = writePump = writePumpV = offW = 0f;
             chArm = armShown = HoldArm;
-            chYaw = 0.55f;
-            chRoll = 0.1f;
+            chYaw = HoldYaw;
+            chRoll = HoldOut;
             gesture = DungeonWorld.StaffGesture.None;
             castPh = 0;
             staffFresh = true;
@@ -153,16 +153,16 @@ namespace HerobrineNotRemoved
             {
                 return;
             }
-            // The volume falls off linearly: halfway to PullRange plays at half volume, and at
-            // PullRange or beyond nothing plays.
-            float near = Mathf.Clamp01(1f - (at - pos).magnitude / PullRange);
+            // The volume falls off linearly: halfway to 16 plays at half volume, and at
+            // 16 or beyond nothing plays.
+            float near = Mathf.Clamp01(1f - (at - pos).magnitude / 16f);
             if (near > 0f)
             {
                 PlayLoose(set[UnityEngine.Random.Range(0, set.Count)], vol * near, pitch);
             }
         }
 
-        private static float Pitch() { return UnityEngine.Random.value * 0.1f + StormWide; }
+        private static float Pitch() { return UnityEngine.Random.value * 0.1f + 0.9f; }
 
         private static bool IsSign(string id) { return id != null && id.EndsWith("_sign", StringComparison.Ordinal); }
 
@@ -209,7 +209,7 @@ namespace HerobrineNotRemoved
 
         private static float YRotOf(string f)
         {
-            return f == "west" ? LayerOneAt : f == "north" ? 180f : f == "east" ? 270f : 0f;
+            return f == "west" ? 90f : f == "north" ? 180f : f == "east" ? 270f : 0f;
         }
 
         // ============================================================ the cells
@@ -238,8 +238,8 @@ namespace HerobrineNotRemoved
         {
             Vector3 feetP = pos - new Vector3(Half, 0f, Half);
             // The player's box spans Half either side of pos on x and z. While sneaking its height
-            // is crouchTall when positive, else DiscMax * stature.
-            Vector3 headP = pos + new Vector3(Half, sneaking ? (crouchTall > 0f ? crouchTall : DiscMax * stature) : Tall * stature, Half);
+            // is crouchTall when positive, else 1.5 * stature.
+            Vector3 headP = pos + new Vector3(Half, sneaking ? (crouchTall > 0f ? crouchTall : 1.5f * stature) : Tall * stature, Half);
             // only this cell's own pieces count
             Cell dummy = new Cell { id = id, state = state };
             foreach (Aabb r in CollisionOf(dummy))
@@ -338,9 +338,9 @@ namespace HerobrineNotRemoved
             Vector3Int p = clicked + face;
             if (id == "lily_pad") // the pad rises to the face of the water
             {
-                // The pad climbs while the cell has no block and holds a fluid other than kind 2.
+                // The pad climbs while the cell has no block and holds a fluid other than lava.
                 // Rising past MaxY is refused by the bounds check below.
-                while (p.y <= MaxY && !cells.ContainsKey(p) && fluids.TryGetValue(p, out Fluid f) && f.kind != 2)
+                while (p.y <= MaxY && !cells.ContainsKey(p) && fluids.TryGetValue(p, out Fluid f) && f.kind != LavaKind)
                 {
                     p += Vector3Int.up;
                 }
@@ -544,7 +544,7 @@ namespace HerobrineNotRemoved
             placedAt = c + Vector3.one * 0.5f;
             placedClock = 1.2f;
             attackTime = 0f;
-            BlockSound(id, 3); // the set's own place beat
+            BlockSound(id, SoundPlace); // the set's own place beat
             // one is taken from the stack; the last one leaves its slot
             int left = MinerInv.Count(it);
             if (left > 1)
@@ -816,7 +816,7 @@ namespace HerobrineNotRemoved
                 RemeshAround(c);
             }
             BreakDust(c, cl.id);
-            BlockSound(cl.id, 0);
+            BlockSound(cl.id, SoundBreak);
             // drop is false for vines and for any half that doesn't give the item.
             if (drop)
             {
