@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace HerobrineNotRemoved
 {
-    // The climber's body parts as BuildBody (DungeonWorld.Moved.cs) and Animate (4.cs) use them:
+    // The climber's body parts as BuildBody (MiteAndClimberBody.cs) and Animate (Animate.cs) use them:
     // which group a steve part belongs to, where its hand sits, and its faces as mesh quads.
     public partial class DungeonWorld : MonoBehaviour
     {

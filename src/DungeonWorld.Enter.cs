@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace HerobrineNotRemoved
 {
-    // Stepping in (the way back is Out, in 3.cs), what the pointer aims at and what the buttons do
+    // Stepping in (the way back is Out, in UpdateAndMove.cs), what the pointer aims at and what the buttons do
     // with it each frame, and the sound loader every piece uses.
     public partial class DungeonWorld : MonoBehaviour
     {

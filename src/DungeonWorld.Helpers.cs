@@ -4,8 +4,8 @@ using UnityEngine;
 namespace HerobrineNotRemoved
 {
     // Small helpers the dungeon's pieces call: the path search's distance guess (Ai.cs), the
-    // arrow's quad blend (23.cs), the edge outline's lattice (HerobrineNotRemoved.source.cs) and
-    // the forest's open ground (17.cs).
+    // arrow's quad blend (Combat.cs), the edge outline's lattice (ShieldSpearTome.cs) and
+    // the forest's open ground (FluidLooks.cs).
     public partial class DungeonWorld : MonoBehaviour
     {
         /// <summary>

@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace HerobrineNotRemoved
 {
-    // The mobs' bodies: built from their part lists (24.cs PartsOf) and textures (MobTex), the End
-    // Pillar from its baked model (12.cs) and the endermite from its segments; posed every frame
+    // The mobs' bodies: built from their part lists (BlastsAndPuffs.cs PartsOf) and textures (MobTex), the End
+    // Pillar from its baked model (Ring.cs) and the endermite from its segments; posed every frame
     // between two ticks, with what they hold in hand and the shadow under them.
     public partial class DungeonWorld : MonoBehaviour
     {

@@ -345,8 +345,8 @@ namespace HerobrineNotRemoved
 		private const float DeathTicks = 20f, DeathScreenAt = 25f;
 
 		private AudioClip toolBreak;
-		private static readonly MCItemDef BedrockDef; // set in the static constructor (31.cs); an older form: new MCItemDef("bedrock", "bedrock", "HnR.DungeonExit", -1);
-		private static readonly MCItemDef EmeraldDef; // set in the static constructor (31.cs); an older form: new MCItemDef(EmeraldBlock, EmeraldBlock, "HnR.DungeonEmeraldPickup", -1);
+		private static readonly MCItemDef BedrockDef; // set in the static constructor (StaticInit.cs); an older form: new MCItemDef("bedrock", "bedrock", "HnR.DungeonExit", -1);
+		private static readonly MCItemDef EmeraldDef; // set in the static constructor (StaticInit.cs); an older form: new MCItemDef(EmeraldBlock, EmeraldBlock, "HnR.DungeonEmeraldPickup", -1);
 
 		private const float SafeRadius = 3.1f, SafeWorn = 1.1f, SafeLeast = 2.1f;
 		
@@ -396,7 +396,7 @@ namespace HerobrineNotRemoved
 
 		internal static string AskedTheme = "";
 
-		private static readonly Theme[] Themes; // set in the static constructor (31.cs); an older table, never read:
+		private static readonly Theme[] Themes; // set in the static constructor (StaticInit.cs); an older table, never read:
 		/*{
 			new Theme("limestone_flows", "cave/limestone",                  "limestone",      null,                 1.5f,  -143, -34),
 			new Theme("basalt_deltas",   "cave/cave_deltas_blackstone",     "cobbled_basalt", "amethyst_cluster",  -0.6f, -104, -20),
@@ -472,7 +472,7 @@ namespace HerobrineNotRemoved
 		/// opposite phase.
 		/// </summary>
 		private static readonly float[] SpiderPhase = { 0, Mathf.PI, Mathf.PI, 0, 0, Mathf.PI, Mathf.PI, 0 };
-		private static readonly MobType[] MobTypes; // set in the static constructor (31.cs); an older table, never read:
+		private static readonly MobType[] MobTypes; // set in the static constructor (StaticInit.cs); an older table, never read:
 		/*{
 			new MobType("zombie",     20, 35,    2,   "hurt", new[] { "hostile" }, 1.15f),
 			new MobType("skeleton",   20, 80,    2.5f, "hurt", new[] { "hostile" }, 1.15f),
