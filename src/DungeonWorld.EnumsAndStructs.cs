@@ -67,7 +67,7 @@ namespace HerobrineNotRemoved
             EndPillar,
             Endermite,
             Creaking,
-            // Kinds the Hex spares unless provoked (DungeonWorlds.HexFoe); no dungeon type is one yet.
+            // Kinds the Hex spares unless provoked (DungeonWorld.HexFoe); no dungeon type is one yet.
             Cow,
             Enderman,
         }
