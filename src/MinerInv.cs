@@ -1,5 +1,5 @@
 // ============================================================
-// MinerInventory.cs - the bag, holding up to 99 of anything.
+// MinerInv.cs - the bag, holding up to 99 of anything.
 // Every item is an item; only how many there are changes.
 // ============================================================
 using System;
