@@ -4,8 +4,8 @@ using UnityEngine;
 namespace HerobrineNotRemoved
 {
     // Members that only the left-out edition held and that the built pieces call, copied here
-    // as they were (see /work/census/copies-dungeon.md): the endermite's body from
-    // DungeonWorld.Gfx.cs, and the climber's body and hand lookup from DungeonWorld.2.2.cs.
+    // as they were: the endermite's body from DungeonWorld.BlastsAndPuffs.2.cs, and the
+    // climber's body and hand lookup from DungeonWorld.Stage.2.cs.
     public partial class DungeonWorld : MonoBehaviour
     {
         internal static Material MiteEyeMat()
