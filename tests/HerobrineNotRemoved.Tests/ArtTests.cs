@@ -10,7 +10,7 @@ public class ArtTests
     [Fact]
     public void AHeldBlockAndTheWithersCommandBlockAreStagedFromTheirArt()
     {
-        Part1DungeonTests.OwnRun("admin");
+        DungeonEntryTests.OwnRun("admin");
         int from = Game.Log.Length;
         ItemsTests.Hold(MCItems.Create("crafting_table", 1));
         Assert.DoesNotContain("Exception", Since(from));
@@ -24,7 +24,7 @@ public class ArtTests
     public void AWitherSkullIsLaidAtItsSpotWhenTheLevelIsFirstSeen()
     {
         int from = Game.Log.Length;
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Run(120);
         Assert.Contains("[witherskull] safe area: laid at", Since(from));
     }
@@ -32,7 +32,7 @@ public class ArtTests
     [Fact]
     public void TheRedPearlAndTheEyeBuildTheirOverlayInTheHand()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         foreach (Item it in new[] { EnderPearl.Obj.itemData.GetClone(null, false), EnderEye.Make() })
         {
             ItemsTests.Hold(it);
@@ -43,7 +43,7 @@ public class ArtTests
     [Fact]
     public void OxidesPaperGivenAtTheBazaarForgesCuprumsGolemFromItsFile()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("Into a bazaar's void.", Game.Type("hnr-bazaar"));
         Item_Object paper = UnityEngine.Object.Instantiate(CuprumUnlock.Obj);
         UnityEngine.Object.FindObjectOfType<TestificateShop>().forge.Given(paper);
@@ -74,7 +74,7 @@ public class ArtTests
     [Fact]
     public void HerobrinesBossBarIsDrawnWhileHeHunts()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         var face = new UnityEngine.GameObject("Denizen_Face").AddComponent<DEN_Face>();
         face.transform.position = ENT_Player.playerObject.transform.position + UnityEngine.Vector3.forward * 20f;
         Assert.Contains("[herobrine] herobrine spawned at", Game.Run(10));
@@ -85,7 +85,7 @@ public class ArtTests
     [Fact]
     public void JohnsBossBarIsDrawnWhileHeHasTheClimber()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         try
         {
             Game.Type("hnr-john");
@@ -100,7 +100,7 @@ public class ArtTests
     [Fact]
     public void TheCommandDisksTrolledAnimationIsMadeForTheComputersScreen()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         GameStandInTests.WalkToTheStorageComputer();
         UnityEngine.Transform pc = UnityEngine.Object.FindObjectOfType<OS_Computer_Interface>().transform;
         try

@@ -10,14 +10,14 @@ public class AssetsTests
     [Fact]
     public void ARunsStartSpeaksItsVoiceLine()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("[voicelines] miner: run_start", Game.Run(200));
     }
 
     [Fact]
     public void AHexIsMadeFromHisModel()
     {
-        Part1DungeonTests.PlainRun();
+        DungeonEntryTests.PlainRun();
         Assert.Contains("Hex.", Game.Type("hnr-hex"));
         Assert.Contains("[hex] model: 4 bones", Game.Log);
     }
@@ -25,14 +25,14 @@ public class AssetsTests
     [Fact]
     public void UnitSitsInHisRoom()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("[unitroom] he sits on the far island", Game.Type("hnr-unitroom") + Game.Run(30));
     }
 
     [Fact]
     public void TheEndPillarHasABodyAndTheCreakingWalks()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-dungeon");
         try
         {

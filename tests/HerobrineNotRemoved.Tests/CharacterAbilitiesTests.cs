@@ -5,7 +5,7 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part1MoreTests
+public class CharacterAbilitiesTests
 {
     /// <summary>A target that writes down each blow it takes.</summary>
     class Dummy : MonoBehaviour, Damageable
@@ -27,7 +27,7 @@ public class Part1MoreTests
     public void ASwingRightAfterAnotherIsWeakerAndTheToolKeepsItsDamage()
     {
         // Alex's iron sword: a tool (MCToolMelee) whose swing asks CombatFatigue how rested the arm is.
-        ENT_Player pl = Part1DungeonTests.OwnRun("alex");
+        ENT_Player pl = DungeonEntryTests.OwnRun("alex");
         string sword = MinerPickaxe.TierByMcId("iron_sword").obj.itemData.prefabName;
         int slot = Enumerable.Range(0, 9).First(i => MinerInv.Slots[i].Count > 0 && MinerInv.Slots[i][0].prefabName == sword);
         Game.Type("key Alpha" + (slot + 1));     // picked on the hotbar
@@ -90,7 +90,7 @@ public class Part1MoreTests
     /// <summary>Archie with his staff out, the spell chosen and the mana given, by console.</summary>
     static void StaffOut(ArchieSpell spell, int mana)
     {
-        Part1DungeonTests.OwnRun("archie");
+        DungeonEntryTests.OwnRun("archie");
         for (int i = 0; i < 60 && Abilities.Of(ENT_Player.playerObject)?.Cooling > 0f; i++) Game.Run(10);   // the ability key cools
         if (!ArchieStaff.Out) Game.Type("key " + HNRSettings.AbilityKey);
         Assert.True(ArchieStaff.Out);
@@ -157,7 +157,7 @@ public class Part1MoreTests
     [Fact]
     public void DereksSightShowsANearItemOnlyThroughAWall()
     {
-        Part1DungeonTests.OwnRun("derek");
+        DungeonEntryTests.OwnRun("derek");
         Game.Run(60);
         int others = DerekSight.Shown;                                    // the levels' own far off (the bazaar's door)
         Transform cam = Camera.main.transform;
@@ -181,7 +181,7 @@ public class Part1MoreTests
     [Fact]
     public void CuprumTurnsGreenStepByStepAfterABlow()
     {
-        Part1DungeonTests.OwnRun("cuprum");
+        DungeonEntryTests.OwnRun("cuprum");
         ENT_Player pl = ENT_Player.playerObject;
         pl.maxHealth = 100f; pl.health = 100f;
         Game.Run(300);                            // any turn still going ends
@@ -225,7 +225,7 @@ public class Part1MoreTests
     [Fact]
     public void AnAidingRunesTridentLetsDownARopeWhereItSticksAndDrawsItInWhenCalledHome()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("drowned");
+        ENT_Player pl = DungeonEntryTests.OwnRun("drowned");
         Item trident = Inventory.instance.GetAllItems().First(i => i.prefabName == "Item_MinerSpear_Trident");
         Enchants.Add(trident, "aiding_runes");
         Game.Run(2);
@@ -233,7 +233,7 @@ public class Part1MoreTests
         Game.Type("key Alpha" + (slot + 1));     // in the main (right) hand
         Game.Run(2);
         Transform cam = pl.cam.transform;
-        var wall = new GameObject("Part1MoreTests_Wall");
+        var wall = new GameObject("CharacterAbilitiesTests_Wall");
         wall.transform.position = cam.position + cam.forward * 5f;
         wall.transform.rotation = cam.rotation;
         wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 0.2f);

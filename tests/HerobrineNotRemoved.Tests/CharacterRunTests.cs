@@ -5,7 +5,7 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part3Tests
+public class CharacterRunTests
 {
     static HNRCharacters.Character Who(string id) => HNRCharacters.All.Find(c => c.id == id);
 

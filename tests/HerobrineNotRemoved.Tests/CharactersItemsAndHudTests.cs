@@ -5,18 +5,18 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part1CharactersTests
+public class CharactersItemsAndHudTests
 {
     [Fact]
     public void AnAchievementIsMadeOnlyInTheCampaignAndTheConsoleUnmakesIt()
     {
-        Part1DungeonTests.PlainRun();
+        DungeonEntryTests.PlainRun();
         HNRCharacters.ForgetAchievement("spellbound");
         Achievements.Grant("spellbound");
         Assert.Contains("[achievements] Spellbound: not in the campaign, not made", Game.Log);
         Assert.False(Achievements.Has("spellbound"));
 
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         int from = Game.Log.Length;
         Achievements.Grant("spellbound");
         string said = Game.Log.Substring(from);
@@ -31,7 +31,7 @@ public class Part1CharactersTests
     [Fact]
     public void HnrManaSetsArchiesManaInTheRunsFlag()
     {
-        Part1DungeonTests.OwnRun("archie");
+        DungeonEntryTests.OwnRun("archie");
         Assert.Contains("Archie's mana: 50 of 100 (Medium).", Game.Type("hnr-mana 50"));
         Assert.Equal("50", CL_GameManager.GetGameFlag("hnr-archie-mana")?.data);
         Assert.Contains("Archie's mana: 100 of 100", Game.Type("hnr-mana +90"));
@@ -42,7 +42,7 @@ public class Part1CharactersTests
     [Fact]
     public void CursesBeginSwitchesTheChosenOnesOnAndSavesThem()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Curses.ForRun = new List<string> { "fog", "snow" };
         try
         {
@@ -61,7 +61,7 @@ public class Part1CharactersTests
     [Fact]
     public void HnrFogTunesTheFog()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         float was = FogCurse.Density;
         try
         {
@@ -79,7 +79,7 @@ public class Part1CharactersTests
         bool had = Achievements.Has("funny_way_back");
         HNRCharacters.AddAchievement("funny_way_back", null);
         Relics.ForRun = "cheaters_blessing";
-        try { Part1DungeonTests.OwnRun("alex"); }
+        try { DungeonEntryTests.OwnRun("alex"); }
         finally { Relics.ForRun = null; if (!had) HNRCharacters.ForgetAchievement("funny_way_back"); }
         Assert.Contains("[blessing] the run is blessed: one trollface more", Game.Log);
         ENT_Player pl = ENT_Player.playerObject;
@@ -94,12 +94,12 @@ public class Part1CharactersTests
     [Fact]
     public void BuddysPostersStayDownInAnOwnRunOnly()
     {
-        Part1DungeonTests.PlainRun();
+        DungeonEntryTests.PlainRun();
         var plain = new GameObject("Buddy Posters").AddComponent<UT_SaveDataCounter>();
         plain.LogData();
         Assert.True(plain.gameObject.activeSelf);
 
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         var own = new GameObject("Buddy Posters").AddComponent<UT_SaveDataCounter>();
         own.LogData();
         Assert.False(own.gameObject.activeSelf);
@@ -109,7 +109,7 @@ public class Part1CharactersTests
     [Fact]
     public void ADatamoshLastsItsSecondsOnTheSceneClock()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Datamosh.Trigger(1.2f, "FORGIVE ME");
         Assert.True(Datamosh.Active);
         Assert.Contains(Object.FindObjectsOfType<Datamosh>(), d => d.gameObject.name == "Datamosh");
@@ -135,7 +135,7 @@ public class Part1CharactersTests
     [Fact]
     public void TheKingsKillSilencesTheRunAndGoesBackToTheTitle()
     {
-        Part1DungeonTests.OwnRun("derek");
+        DungeonEntryTests.OwnRun("derek");
         KingDeath.Begin();
         Game.Run(3);
         Assert.Contains("[king] he has Derek", Game.Log);
@@ -150,7 +150,7 @@ public class Part1CharactersTests
     [Fact]
     public void CuprumTakesBlowsInWholeHeartsAndIsNotHealed()
     {
-        Part1DungeonTests.OwnRun("cuprum");
+        DungeonEntryTests.OwnRun("cuprum");
         ENT_Player pl = ENT_Player.playerObject;
         pl.maxHealth = 100f; pl.health = 100f;
         pl.Heal(20f);
@@ -166,7 +166,7 @@ public class Part1CharactersTests
     [Fact]
     public void TheDrownedSpendsWholeRiptideChargesOnly()
     {
-        Part1DungeonTests.OwnRun("drowned");
+        DungeonEntryTests.OwnRun("drowned");
         Drowned.Charges = 2f;
         Assert.True(Drowned.Spend());
         Assert.True(Drowned.Spend());
@@ -192,7 +192,7 @@ public class Part1CharactersTests
     [Fact]
     public void TheAbilityKeySwitchesTheEndPillarsFistsButNotWhileCooling()
     {
-        Part1DungeonTests.OwnRun("endpillar");
+        DungeonEntryTests.OwnRun("endpillar");
         Game.Run(120);
         bool was = EndPillarFists.Fighting;
         Assert.IsType<EndPillarFight>(Abilities.Of(ENT_Player.playerObject));
@@ -208,7 +208,7 @@ public class Part1CharactersTests
     [Fact]
     public void TheCommandBlocksFillLaysNineBlocksUnderTheFeetOnlyOnce()
     {
-        Part1DungeonTests.OwnRun("admin");
+        DungeonEntryTests.OwnRun("admin");
         // Over a drop: the level's ground is well below the feet.
         ENT_Player.playerObject.transform.position += Vector3.up * 6f;
         Item block = CL_AssetManager.GetAssetGameObject("Item_CommandBlock", "").GetComponent<Item_Object>().itemData.GetClone();

@@ -6,7 +6,7 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part1DungeonTests
+public class DungeonEntryTests
 {
     /// <summary>A plain run of the game's own: back to the title (which ends the plug-in's session), then play.</summary>
     internal static void PlainRun()

@@ -9,12 +9,12 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part2DungeonTests
+public class DungeonInsideTests
 {
     /// <summary>A fresh run as Steve, then into the dungeon through its console command.</summary>
     static DungeonWorld Inside(string theme)
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-dungeon " + theme);
         Game.Run(2);
         Assert.True(Dungeon.Active, "not inside");

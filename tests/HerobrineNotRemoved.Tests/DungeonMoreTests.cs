@@ -12,7 +12,7 @@ public class DungeonMoreTests
 {
     static DungeonWorld Inside()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-dungeon quarry");
         Game.Run(2);
         Assert.True(Dungeon.Active, "not inside");
@@ -287,7 +287,7 @@ public class DungeonMoreTests
     [Fact]
     public void APaleGardenHeartSpawnsItsCreakingWhichTearsDownWhenTheHeartIsGone()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Matches(@"\[dungeon\] pale garden: [1-9]\d* creaking heart\(s\)", Game.Type("hnr-dungeon forest pale_garden"));
         DungeonWorld w = Dungeon.World;
         try

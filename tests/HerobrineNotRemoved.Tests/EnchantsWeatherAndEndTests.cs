@@ -6,7 +6,7 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part2Tests
+public class EnchantsWeatherAndEndTests
 {
     /// <summary>A fresh run of the campaign as the character, started the way the mod's menu does.</summary>
     static ENT_Player StartAs(string id)

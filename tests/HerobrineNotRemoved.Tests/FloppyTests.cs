@@ -14,7 +14,7 @@ public class FloppyTests
     [Fact]
     public void TheMazeFloppyPutIntoTheStorageComputerShowsItsFolderAndItsProgramGivesMazeRead()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("in the left hand", Play("spawnitem " + FloppyMaze.Prefab, "wait 3"));
         GameStandInTests.WalkToTheStorageComputer();
         Assert.Contains("[floppymaze] in a computer: help.txt", Play("key Mouse0", "wait 2", "key Mouse0", "wait 2"));
@@ -35,7 +35,7 @@ public class FloppyTests
     [Fact]
     public void TheMazeFloppyLaidInTheInterludesSafeAreaIsWalkedToAndTaken()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("[floppymaze] laid at", Play("hnr-loadlevels Campaign_Interlude_Abyss_To_Nest_01_SafeArea", "wait 120"));
         ENT_Player pl = ENT_Player.playerObject;
         Item_Object disk = UnityEngine.Object.FindObjectsOfType<Item_Object>().Single(o => FloppyMaze.Is(o.itemData));

@@ -25,7 +25,7 @@ public class GameStandInTests
     [Fact]
     public void UnitsBladeBitesTheWallBesideTheFirstStandingPlace()
     {
-        Part1DungeonTests.OwnRun("unit");
+        DungeonEntryTests.OwnRun("unit");
         Face(-90f);
         // his blade is the left arm
         string said = Hold(KeyCode.Mouse0, 90) + Game.Run(30);
@@ -35,7 +35,7 @@ public class GameStandInTests
     [Fact]
     public void TheStorageLevelsBazaarEntranceGetsTheDoor()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("[bazaar] a door (ENV_Bazaar_Entrance, level seed ", Game.Type("hnr-loadlevels M1_Silos_Storage_01") + Game.Run(5));
     }
 
@@ -51,7 +51,7 @@ public class GameStandInTests
     [Fact]
     public void AnAnchorSetAtTheStorageComputerLetsTheRunBeLeftFromThePauseScreen()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         // along the way into the storage level, which is not a safe area, to stand before its computer (the walk's
         // speed is the run's: what earlier tests left on Steve slows it)
         WalkToTheStorageComputer();
@@ -70,7 +70,7 @@ public class GameStandInTests
     [Fact]
     public void TheStorageComputersPerkPageIsMadeWhenUsedAndHidesTheCharactersBinding()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         // a perk of the game's beside Steve's binding, given after the level was built
         pl.AddPerk(CL_AssetManager.GetPerkAsset("Perk_Lucky"));
         WalkToTheStorageComputer();
@@ -95,7 +95,7 @@ public class GameStandInTests
         Assert.Contains("[witheromeo] the hook eats: [Flesh], less [Scrap], never [Player]", Game.Log);
         Assert.Contains("[emerald] emeralds registered", Game.Log);
         Assert.DoesNotContain("no roach deposit found to copy", Game.Log);
-        Part1DungeonTests.PlainRun();
+        DungeonEntryTests.PlainRun();
         Assert.Contains("[king] a barnacle's tongue borrowed", Game.Log);
     }
 
@@ -103,7 +103,7 @@ public class GameStandInTests
     public void TheHandCosmeticsSwapIsPutBackThroughTheGuard()
     {
         CL_CosmeticManager.SetCosmeticInHand(1, CL_CosmeticManager.DefaultHands);
-        Part1DungeonTests.PlainRun();
+        DungeonEntryTests.PlainRun();
         ENT_Player pl = ENT_Player.playerObject;
         Item hammer = CL_AssetManager.GetAssetGameObject("Item_Hammer", "").GetComponent<Item_Object>().itemData.GetClone();
         Inventory.instance.AddItemToHand(hammer, pl.hands[1]);

@@ -5,7 +5,7 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part34MoreTests
+public class ItemsEffectsAndCharactersTests
 {
     static HandItem_Food Food(string prefab) =>
         (HandItem_Food)CL_AssetManager.GetAssetGameObject(prefab, "").GetComponent<Item_Object>().itemData.handItemAsset;
@@ -22,7 +22,7 @@ public class Part34MoreTests
     [Fact]
     public void TheRhoAltarTakesAPileAtItsWorthInAModRun()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         var altar = new GameObject("RhoAltar").AddComponent<ENV_RhoAltar>();
         altar.sacrifices.Add(new ENV_RhoAltar.SacrificeTag { name = "tool", itemTag = "tool", value = 1 });
         Item_Object pile = MCItems.Spawn("iron_ingot", 9, Vector3.zero);
@@ -46,7 +46,7 @@ public class Part34MoreTests
     [Fact]
     public void AScarFadesAfterItsLifeWhileAHoleStaysUntilClosed()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
         floor.transform.position = new Vector3(0, -0.5f, 500);
         floor.transform.localScale = new Vector3(20, 1, 20);
@@ -82,7 +82,7 @@ public class Part34MoreTests
     [Fact]
     public void TheGiftLampFadesOutAndLeavesTheEndsLamps()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         var lamp = new GameObject("gift").AddComponent<CL_Lamp>();
         lamp.intensity = 4f;
         EndDimension.Lamps.Add(lamp);
@@ -100,7 +100,7 @@ public class Part34MoreTests
     [Fact]
     public void WoodenPropsKilledInAModRunDropOakPlanksAboutHalfTheTime()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         var pile = new GameObject("woodpile");
         for (int i = 0; i < 24; i++)
         {
@@ -122,7 +122,7 @@ public class Part34MoreTests
     [Fact]
     public void AZombieSpawnsAndDiesOfItsHurt()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         MCMob zombie = MCMob.Spawn(MCMob.Kind.Zombie, new Vector3(0, 0, 30), 1);
         Assert.NotNull(zombie);
         Assert.Matches(@"\[mobs\] a Zombie at .* \(\d+ alive\)", Game.Log);
@@ -135,7 +135,7 @@ public class Part34MoreTests
     [Fact]
     public void WalkingAwayFromTheRoachTraderWithAnUnpaidThingIsTheft()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Run(120);                                      // the levels' first look (a skull's place rebuilds the carried list)
         var saved = typeof(HNRCharacters).GetProperty("Data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
         ((System.Collections.Generic.List<string>)saved.GetType().GetField("achievements").GetValue(saved)).Remove("bazaar_thief");
@@ -159,7 +159,7 @@ public class Part34MoreTests
         Game.Boot();
         bool twisted = HNRCharacters.Twisted;
         HNRCharacters.Twisted = true;
-        try { Part1DungeonTests.OwnRun("thing"); }
+        try { DungeonEntryTests.OwnRun("thing"); }
         finally { HNRCharacters.Twisted = twisted; }
         Game.Run(5);
         Assert.True(ThingArms.Built);
@@ -178,7 +178,7 @@ public class Part34MoreTests
         bool twisted = HNRCharacters.Twisted, bob = HNRCharacters.UnlockedIds.Contains("popbob");
         HNRCharacters.Twisted = true;
         HNRCharacters.Unlock("popbob");
-        try { Part1DungeonTests.OwnRun(HNRCharacters.TwistedBobId); }
+        try { DungeonEntryTests.OwnRun(HNRCharacters.TwistedBobId); }
         finally { HNRCharacters.Twisted = twisted; if (!bob) HNRCharacters.UnlockedIds.Remove("popbob"); }
         Assert.True(MinerInv.Active);
         Assert.Contains("[pickaxe] 1 hammer(s) taken, chaos given", Game.Log);
@@ -188,7 +188,7 @@ public class Part34MoreTests
     [Fact]
     public void TheKingsMusicFadesInItsCalmLayerWhileHeIsHereUnseen()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         var body = new GameObject("King");
         body.SetActive(false);
         var king = body.AddComponent<YellowKing>();
@@ -209,7 +209,7 @@ public class Part34MoreTests
     [Fact]
     public void AShotFromTheBrianKillerEndsHerobrineOutright()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         CL_GameManager.SetGameFlag("hnr-herobrine-gone", false, "", false, false);
         Game.Type("spawnentity Denizen_Herobrine");
         Herobrine h = HerobrineManager.All.Single();
@@ -232,7 +232,7 @@ public class Part34MoreTests
     [Fact]
     public void BobRollsForHisSongEveryThirtySeconds()
     {
-        Part1DungeonTests.OwnRun("popbob");
+        DungeonEntryTests.OwnRun("popbob");
         Assert.Equal("popbob", HNRCharacters.IdOf(ENT_Player.playerObject));
         string said = Game.Run(60 * 62);
         Assert.Matches(@"\[popbob\] the thirty seconds' chance: (he sings|not this time)", said);

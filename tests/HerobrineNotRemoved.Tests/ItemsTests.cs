@@ -39,7 +39,7 @@ public class ItemsTests
     {
         Game.Boot();
         Assert.Contains("[cuprum] Oxide's paper registered", Game.Log);
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("Oxide's paper given", Game.Type("hnr-paper"));
         Assert.Contains(Inventory.instance.GetItems(), CuprumUnlock.Is);
     }
@@ -47,7 +47,7 @@ public class ItemsTests
     [Fact]
     public void RedPearlCountsItsUsesDownAndIsNeverCrushed()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Item pearl = Hold(Make(EnderPearl.Obj));
         var hand = (HandItem_BlinkEye)pearl.GetHandItem();
         Vector3 from = pl.transform.position;
@@ -65,7 +65,7 @@ public class ItemsTests
     [Fact]
     public void EyeOfEnderLeapsKeepsItsUsesThenRestsAMinute()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Item eye = Hold(EnderEye.Make());
         var hand = (HandItem_BlinkEye)eye.GetHandItem();
         Vector3 from = pl.transform.position;
@@ -83,7 +83,7 @@ public class ItemsTests
     [Fact]
     public void FireworkRocketBoostsForAboutASecondAndSpendsOneOfTheStack()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("firework rockets given", Game.Type("hnr-firework"));
         Item rockets = Hold(Make(Firework.Obj));
         MCItems.SetCount(rockets, 6);
@@ -97,7 +97,7 @@ public class ItemsTests
     [Fact]
     public void ArchiesAbilityKeyTakesOutAndPutsAwayHisStaff()
     {
-        Part1DungeonTests.OwnRun("archie");
+        DungeonEntryTests.OwnRun("archie");
         Assert.False(ArchieStaff.Out);
         Game.Type("key " + HNRSettings.AbilityKey);
         Assert.True(ArchieStaff.Out);
@@ -111,7 +111,7 @@ public class ItemsTests
     [Fact]
     public void LehBagOpensItsScreenAndEitherDoublesOrBlowsUp()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Item bag = Hold(Make(LehBag.Obj));
         bag.Use();
         Assert.True(MinerInvUI.Open);
@@ -137,7 +137,7 @@ public class ItemsTests
     [Fact]
     public void NetheriteUpgradeOpensTheSmithingScreenAndKeepsWearAndEnchants()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Item template = Hold(Make(SmithingTemplate.Obj));
         template.Use();
         Game.Run(2);                                  // no smithing table held: the screen stays open all the same
@@ -160,7 +160,7 @@ public class ItemsTests
     [Fact]
     public void ARaisedShieldBlocksAHitFromTheFrontOnly()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Item shield = Hold(MCItems.Create("shield"));
         Transform cam = pl.cam.transform;
         var foe = new GameObject("items-foe").AddComponent<GameEntity>();
@@ -184,7 +184,7 @@ public class ItemsTests
     [Fact]
     public void AnAdaptedHookGoesIntoTheWallAheadOneFromTheStack()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Item hooks = Hold(Make(AdaptedHook.Obj));
         MCItems.SetCount(hooks, 2);
         Transform cam = pl.cam.transform;
@@ -208,7 +208,7 @@ public class ItemsTests
     [Fact]
     public void AnAdaptedHookLaidAtTheWallIsHammeredAndGrabbed()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         // the first level's wall on the left; Steve's pickaxe (the hotbar's first slot) in the right hand
         pl.transform.rotation = Quaternion.Euler(0f, -90f, 0f);
         Game.Type("key Alpha1");
@@ -250,7 +250,7 @@ public class ItemsTests
     [Fact]
     public void EnchantedFlintLetsAFireballGoThenOnlyFizzlesWhileItCools()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Item kit = Hold(Make(FlintSteel.Obj));
         Assert.IsType<FlintSteelHand>(kit.GetHandItem());
         EngineHost.PressKey(KeyCode.Mouse1);
@@ -268,7 +268,7 @@ public class ItemsTests
     [Fact]
     public void TheGuideBookOpensFromTheHandAndClosesWhenPutAway()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Item book = Hold(Make(GuideBook.Obj));
         book.Use();
         Game.Run(1);
@@ -281,7 +281,7 @@ public class ItemsTests
     [Fact]
     public void ChaosWithEveryTrollfaceLostAlwaysMissesAndRests()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-trolord lost 99");
         try
         {
@@ -315,7 +315,7 @@ public class ItemsTests
     [Fact]
     public void TheMazeFloppyInAComputerHoldsHelpAndAMazeBasThatErrsThenShowsHisFace()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         OS_File bas = InsertDisk(Make(FloppyMaze.Obj), "maze.bas", out OS_Manager os, out string said);
         Assert.Contains("[floppymaze] in a computer: help.txt (Document), maze.bas", said);
         int before = os.messageManager.messages.Count;
@@ -330,7 +330,7 @@ public class ItemsTests
     [Fact]
     public void TheCommandDiskTakesTheComputerDownForTheRun()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         OS_File trl = InsertDisk(Make(TrollyDisk.Obj), TrollyDisk.FileName, out OS_Manager os, out string said);
         Assert.Contains("[trolly] in a computer: EzyCheatClient.trl (Text File)", said);
         try
@@ -346,7 +346,7 @@ public class ItemsTests
     [Fact]
     public void TheSwordPinningWBonesComesOutAsAStoneSwordAfterThreeSecondsHeld()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         int slot = MinerInv.SlotOfHand(MinerInv.MainId);
         MinerInv.Rebuild();
         foreach (Item was in MinerInv.Slots[slot].ToList()) MinerInv.Discard(was);
@@ -373,7 +373,7 @@ public class ItemsTests
     [Fact]
     public void GrippingWBonesSwordFromStandingLeavesThePlayerOnTheFloor()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-loadlevels M1_Silos_Storage_01");
         Game.Run(30);
         Assert.Contains("W. Bones pinned at his place", Game.Type("hnr-wbones"));
@@ -399,7 +399,7 @@ public class ItemsTests
     {
         foreach (string who in new[] { "steve", "archie" })
         {
-            ENT_Player pl = Part1DungeonTests.OwnRun(who);
+            ENT_Player pl = DungeonEntryTests.OwnRun(who);
             Item book = Enchants.CreateBook("sharpness");
             Vector3 at = pl.transform.position + pl.transform.forward * 2f;
             book.PlaceInWorld(at, true);

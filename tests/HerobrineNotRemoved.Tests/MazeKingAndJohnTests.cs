@@ -8,7 +8,7 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part4Tests
+public class MazeKingAndJohnTests
 {
     static HNRCharacters.Character Who(string id) => HNRCharacters.All.Find(c => c.id == id);
 
@@ -344,7 +344,7 @@ public class Part4Tests
     [Fact]
     public void TheMotherTurnsTheEyesOfAClimberWhoComesLookingUpToHerAsSheSpeaks()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("[mother] armed", Game.Type("hnr-mother") + Game.Run(90));
         ENT_Player pl = ENT_Player.playerObject;
         pl.transform.rotation = Quaternion.identity;

@@ -10,7 +10,7 @@ public class PlayCharactersTests
     public void WitheromeosOwnVoiceIsPutOverThePlayersSoundsInHisRun()
     {
         int from = Game.Log.Length;
-        ENT_Player pl = Part1DungeonTests.OwnRun("witheromeo");
+        ENT_Player pl = DungeonEntryTests.OwnRun("witheromeo");
         Game.Run(30);
         Assert.Contains("[voice] witheromeo's own voice on (over Steve's)", Game.Log.Substring(from));
         Assert.Equal(2, pl.clipHandler.overrides.Count);
@@ -19,7 +19,7 @@ public class PlayCharactersTests
     [Fact]
     public void UnitsBladeBitesIntoAWallAndHangsThereAfterTheButtonIsLetGo()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("unit");
+        ENT_Player pl = DungeonEntryTests.OwnRun("unit");
         GameObject wall = ToolsTests.WallAhead();
         wall.transform.position += pl.cam.transform.forward * 0.5f;
         try
@@ -43,7 +43,7 @@ public class PlayCharactersTests
     [Fact]
     public void ABloodbugArchieKillsSendsFiveSoulsFlyingIntoHisVial()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("archie");
+        ENT_Player pl = DungeonEntryTests.OwnRun("archie");
         Game.Type("hnr-mana 10");
         Game.Type("spawnentity Denizen_Bloodbug");
         DEN_Bloodbug bug = Object.FindObjectOfType<DEN_Bloodbug>();
@@ -57,7 +57,7 @@ public class PlayCharactersTests
     [Fact]
     public void StepsInTheKingsCourtEchoFromBehind()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-audience");
         try
         {
@@ -81,7 +81,7 @@ public class PlayCharactersTests
     [Fact]
     public void JohnComesOutOfTheFloorNearTheClimberOutsideTheSafeRoomAndLeavesAHole()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-john");
         try
         {
@@ -101,7 +101,7 @@ public class PlayCharactersTests
     [Fact]
     public void APortalPlaneStepsThroughItsFramesOnlyWhileItIsInView()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Assert.True(HnrBazaar.PortalFrames.Count > 1);
         Transform cam = pl.cam.transform;
         GameObject plane = GameObject.CreatePrimitive(PrimitiveType.Quad);
@@ -123,7 +123,7 @@ public class PlayCharactersTests
     [Fact]
     public void WalkingAndJumpingIntoTheRedPortalTakesTheClimberHomeThroughTheInterlude()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-farewell");
         RedPortal portal = null;
         for (int i = 0; i < 100 && portal == null; i++) { Game.Run(10); portal = Object.FindObjectOfType<RedPortal>(); }

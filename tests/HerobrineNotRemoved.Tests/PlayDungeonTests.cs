@@ -17,7 +17,7 @@ public class PlayDungeonTests
     /// stone floor up to 21 blocks wide in the mine (off the island and the safe core).</summary>
     static DungeonWorld OnAFloor(string who, string theme)
     {
-        Part1DungeonTests.OwnRun(who);
+        DungeonEntryTests.OwnRun(who);
         Game.Type("hnr-dungeon " + theme);
         DungeonWorld w = Dungeon.World;
         ((IList)F(w, "mobs")).Clear();
@@ -224,7 +224,7 @@ public class PlayDungeonTests
     [Fact]
     public void AStepOffTheBazaarsDoorIslandFallsIntoTheVoid()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("Into a bazaar's void.", Game.Type("hnr-bazaar"));
         Game.Run(120);
         // About 2.3 blocks on towards the shop island, then left: the door island's rim rises behind and beside
@@ -273,7 +273,7 @@ public class PlayDungeonTests
     [Fact]
     public void OxidesPaperDroppedOnTheCounterBecomesAGolemThatASwingWakes()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         bool had = HNRCharacters.UnlockedIds.Remove("cuprum");
         try
         {
@@ -297,7 +297,7 @@ public class PlayDungeonTests
     [Fact]
     public void OxidesPaperSpawnedAndDroppedOnTheCounterIsGivenToTestificate()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         bool had = HNRCharacters.UnlockedIds.Remove("cuprum");
         try
         {
@@ -313,7 +313,7 @@ public class PlayDungeonTests
     [Fact]
     public void AClickAndASpearOverTheCounterReachTestificate()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         AtTheShop(() => Live<CounterZone>().GetComponent<Collider>().bounds.center, 1.2f);
         Game.Type("key Mouse0");
         Assert.True(Live<Testificate>().Nodding);
@@ -324,7 +324,7 @@ public class PlayDungeonTests
     [Fact]
     public void ASwingAtTestificateStrikesHimDown()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         ENT_Player pl = AtTheShop(() => Live<Testificate>().transform.position, 1.5f);
         int from = Game.Log.Length;
         Swing(pl, Live<Testificate>().transform.position + Vector3.up);
@@ -335,7 +335,7 @@ public class PlayDungeonTests
     [Fact]
     public void AGlitchedLogCraftedInTheInventoryGivesGlitchedPlanksDrawnTorn()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Run(30);
         // As the Chaos bag's copy comes out: glitched. Hotbar slot 2, then the inventory screen (E).
         MinerInv.Insert(Glitched.Mark(MCItems.Create("oak_log", 1)), 1, false);

@@ -23,7 +23,7 @@ public class PlayItemsTests
     [Fact]
     public void APickaxeBittenIntoAWallIsPulledOutByTheJumpKeyAndTheGripComesBackToTheHand()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Select("Item_MinerPickaxe");
         GameObject wall = ToolsTests.WallAhead();
         try
@@ -45,7 +45,7 @@ public class PlayItemsTests
     [Fact]
     public void AnEndermiteHeldShowsItsAimMarksAndLetGoIsCrushedToTakeThePlayerThere()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         // facing the open ahead
         pl.transform.rotation = Quaternion.identity;
         Play("spawnitem Item_HNR_Endermite", "wait 3", "hold Mouse0", "wait 40");
@@ -60,7 +60,7 @@ public class PlayItemsTests
     public void ARhoStoneUsedFromTheHandHoldsTheLiveHerobrineFiveSeconds()
     {
         Game.Type("scene Main-Menu");
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Play("hnr-quick-fight", "wait 200");
         Herobrine h = HerobrineManager.All.Single(x => x != null && x.rage);
         Assert.Contains("[rho] a stone: Herobrine held", Play("spawnitem Item_RhoStone", "wait 3", "key Mouse0"));
@@ -75,7 +75,7 @@ public class PlayItemsTests
     [Fact]
     public void RhosAltarTakesADroppedBookThenEnchantsTheItemDroppedAfterIt()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Play("hnr-loadlevels M4_Abyss_Transit_03", "wait 60", "hnr-book sharpness", "wait 3");
         Item pick = Inventory.instance.GetAllItems().First(i => i.prefabName == "Item_MinerPickaxe");
         // walked up to the altar, the book dropped into it, then the pickaxe
@@ -88,7 +88,7 @@ public class PlayItemsTests
     [Fact]
     public void ASpearThrownIntoTheTestificateSticksInHisHeadAndComesLooseWhenHeGoes()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Contains("Iron Spear (4.75) in the left hand", Play("hnr-bazaar", "wait 120", "spawnitem Item_MinerSpear_Iron", "wait 3"));
         // faced to his middle
         ENT_Player pl = ENT_Player.playerObject;
@@ -108,7 +108,7 @@ public class PlayItemsTests
     [Fact]
     public void ADiscThrownIntoACreatureSticksThereAndComesLooseIntoTheHandThatHoldsIt()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Assert.Contains("Iron Disc (19) in the left hand", Play("spawnitem Item_MinerDisc_Iron", "wait 3", "spawnentity Denizen_Roach", "wait 1"));
         // looked down at it
         Vector3 to = Object.FindObjectsOfType<DEN_Roach>().Last().transform.position - pl.cam.transform.position;
@@ -123,7 +123,7 @@ public class PlayItemsTests
     [Fact]
     public void ATridentThrownIntoTheWallIsCalledHomeByAFreeHandCrouchedAndLookingAtIt()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         // three steps to the right, then turned to the first level's wall, on the left
         pl.transform.rotation = Quaternion.identity;
         Play("hold D", "wait 43", "release D");
@@ -143,7 +143,7 @@ public class PlayItemsTests
     [Fact]
     public void ATridentHeldAimedFourSecondsChargesARiptideThatCarriesThePlayerWhenLetGo()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Vector3 from = pl.transform.position;
         Assert.Contains("[trident] charged: a Riptide", Play("spawnitem Item_MinerSpear_Trident", "wait 3", "hold Mouse0", "wait 240"));
         Assert.Contains("[drowned] Riptide: ", Play("release Mouse0", "wait 60"));
@@ -153,7 +153,7 @@ public class PlayItemsTests
     [Fact]
     public void AWoodenCrateBrokenWithThePickaxeIsTakenForWoodAndGoes()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Select("Item_MinerPickaxe");
         // turned to the crates stacked ahead on the right of the first level's standing place
         pl.transform.rotation = Quaternion.LookRotation(new Vector3(1f, 0f, 1.5f));
@@ -167,7 +167,7 @@ public class PlayItemsTests
     [Fact]
     public void TheChaosUsedFromTheHandOpensItsScreenWhoseButtonRollsOnTheItemPutIn()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         // the Chaos in the left hand, a diamond in the right one (the hotbar's second slot); every trollface lost, as
         // a Trolord played earlier leaves his faces
         Play("hnr-trolord lost 99", "spawnitem Item_HNR_Chaos", "wait 3", "key Alpha2", "spawnitem Item_MC_diamond", "wait 3", "key Mouse0", "wait 3");
@@ -182,7 +182,7 @@ public class PlayItemsTests
     [Fact]
     public void ABundlePickedUpOnTheInventoryScreenTakesInAStackAndLetsItOutWhenUsed()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Play("spawnitem Item_HNR_Bundle", "wait 3", "key Alpha2", "spawnitem Item_MC_diamond", "wait 3");
         // the inventory: the bundle off the offhand slot, clicked on the diamond's slot, put back
         Play("key E", "wait 3", "click 951 501", "wait 2", "click 798 741", "wait 2", "click 951 501", "wait 2", "key Escape", "wait 3");
@@ -193,7 +193,7 @@ public class PlayItemsTests
     [Fact]
     public void APitonInTheInventorysCraftingGridIsSalvagedIntoAnIronNugget()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Play("spawnitem Item_Piton", "wait 3");
         // the piton off the offhand slot into the grid, the result taken and put in the offhand slot
         Play("key E", "wait 3", "click 951 501", "wait 2", "click 1014 369", "wait 2", "click 1182 399", "wait 2", "click 951 501", "wait 2", "key Escape", "wait 3");

@@ -10,7 +10,7 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part5Tests
+public class RunRulesAndCommandsTests
 {
     /// <summary>Starts a fresh run of the campaign as the character, the way the mod's menu does.</summary>
     static ENT_Player StartAs(string id)
@@ -354,7 +354,7 @@ public class Part5Tests
     [Fact]
     public void TheSkullAndTheMazeFloppyKeptByASaveAreNotLaidAgainOnContinue()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Run(120);                                      // the levels' first look lays both
         Game.Type("save");
         try

@@ -51,7 +51,7 @@ public class StartTests
     [Fact]
     public void ThePauseScreensVoicesSliderFollowsTheMouseDraggedWithTheButtonHeld()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         // Escape, Options, Music & Sounds, then the button held down on the slider's left end and dragged right.
         foreach (string line in new[] { "key Escape", "wait 20", "click 748 436", "wait 20", "click 640 296", "wait 20", "mouse 400 196", "hold Mouse0" })
             Game.Type(line);
@@ -65,7 +65,7 @@ public class StartTests
     [Fact]
     public void EscapeClosesTheInventoryWithoutPausingAndGoesBackAPageOfThePauseScreenBeforeResuming()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("key E");
         Game.Run(5);
         Assert.True(MinerInvUI.Open);
@@ -84,7 +84,7 @@ public class StartTests
     [Fact]
     public void AClickOnThePauseScreenDoesNotUseWhatTheHandHolds()
     {
-        ENT_Player pl = Part1DungeonTests.OwnRun("steve");
+        ENT_Player pl = DungeonEntryTests.OwnRun("steve");
         Assert.Contains("Beans in the left hand", Game.Type("spawnitem Item_Beans") + Game.Run(2));
         // Escape, End Run (the left button), Cancel, Escape
         foreach (string line in new[] { "key Escape", "wait 20", "click 1172 692", "wait 20", "click 1280 604", "wait 20", "key Escape", "wait 5" })

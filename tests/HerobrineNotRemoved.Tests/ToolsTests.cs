@@ -48,7 +48,7 @@ public class ToolsTests
     [Fact]
     public void APickaxeWearsOnAWallAndBitesIntoItOnAChargedSwing()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Item pick = Hold("Item_MinerPickaxe");
         GameObject wall = WallAhead();
         try
@@ -86,7 +86,7 @@ public class ToolsTests
     static string Run(string who)
     {
         int from = Game.Log.Length;
-        Part1DungeonTests.OwnRun(who);
+        DungeonEntryTests.OwnRun(who);
         return Game.Log.Substring(from);
     }
 
@@ -108,7 +108,7 @@ public class ToolsTests
     [Fact]
     public void TheDrownedsTridentSticksInAWallAndFliesHomeWhenLeftFarBehind()
     {
-        Part1DungeonTests.OwnRun("drowned");
+        DungeonEntryTests.OwnRun("drowned");
         Item trident = Hold("Item_MinerSpear_Trident");
         GameObject wall = WallAhead();
         ENT_Player pl = ENT_Player.GetPlayer();
@@ -135,7 +135,7 @@ public class ToolsTests
     [Fact]
     public void TheDrownedIsGivenANewTridentWhenHisIsNowhere()
     {
-        Part1DungeonTests.OwnRun("drowned");
+        DungeonEntryTests.OwnRun("drowned");
         Item trident = Inventory.instance.GetAllItems().First(i => i.prefabName == "Item_MinerSpear_Trident");
         trident.Destroy(true);
         Assert.DoesNotContain("Item_MinerSpear_Trident", Carried());
@@ -146,7 +146,7 @@ public class ToolsTests
     [Fact]
     public void ADiscComesBackToTheHandFromTheOpenAndOffAWallWornByHalfAUse()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Inventory.instance.AddItemToInventoryCenter(MCItems.Create("iron_disc"));
         Hold("Item_MinerDisc_Iron");
         // Out of the hand and in flight...
@@ -185,7 +185,7 @@ public class ToolsTests
     [Fact]
     public void AThrownSpearSticksAsAHandholdAndComesLooseIntoTheHandWhenHeldThreeSeconds()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Inventory.instance.AddItemToInventoryCenter(MCItems.Create("iron_spear"));
         Hold("Item_MinerSpear_Iron");
         GameObject wall = WallAhead();
