@@ -1,4 +1,4 @@
-// Part 1, more jobs: combat fatigue on a tool's swing, Archie's spell wheel, the Pull and Write spells, Derek's sight,
+// The characters' abilities: combat fatigue on a tool's swing, Archie's spell wheel, the Pull and Write spells, Derek's sight,
 // Cuprum's oxidation turn, and the Aiding Runes rope.
 using System.Linq;
 using HerobrineNotRemoved;

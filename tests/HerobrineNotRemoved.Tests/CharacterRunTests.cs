@@ -1,4 +1,4 @@
-// Part 3 of the map (EnderEye.cs .. Hole.cs): starting a character's run, the dev console's End, quick
+// Starting a character's run, the dev console's End, quick
 // fight and storm commands, and the rules and error paths they rest on.
 using System.Linq;
 using HerobrineNotRemoved;

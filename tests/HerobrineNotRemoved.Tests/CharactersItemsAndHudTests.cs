@@ -1,4 +1,4 @@
-// Part 1, characters, items and the HUD: achievements and their console, Archie's mana, curses and the fog,
+// Characters, items and the HUD: achievements and their console, Archie's mana, curses and the fog,
 // the Cheater's Blessing relic, Buddy's posters, the datamosh and the Bazaar's light.
 using System.Collections.Generic;
 using HerobrineNotRemoved;

@@ -1,4 +1,4 @@
-// Part 1, the dungeon (the Hex's voxel world): stepping in from a run of the plug-in's own, its console commands,
+// The dungeon (the Hex's voxel world): stepping in from a run of the plug-in's own, its console commands,
 // and the pieces the world rests on (chests, the anvil's names).
 using System.Linq;
 using HarmonyLib;

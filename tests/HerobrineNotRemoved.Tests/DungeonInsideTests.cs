@@ -1,4 +1,4 @@
-// Part 2 of the jobs, inside the dungeon (DungeonWorld.21.cs .. DungeonWorld.cs): the jobs that are reached once the
+// Inside the dungeon: the jobs that are reached once the
 // climber is in (monsters, the ring, mines and their seeds, loose items, explosions, death), driven through the
 // console commands and the plug-in's own entry points.
 using System.Collections;

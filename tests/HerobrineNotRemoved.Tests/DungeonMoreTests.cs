@@ -1,4 +1,4 @@
-// More of the dungeon's inner jobs (maps 1 and 2): mining and placing with the mouse, furnaces (live and caught up
+// More of the dungeon's inner jobs: mining and placing with the mouse, furnaces (live and caught up
 // on the island), falling gravel, fire, a block's generic sound, creakings and the End ring's boss, driven through
 // `hnr-dungeon` in a run of the plug-in's own, frames and EngineHost input; reflection only to set up or observe.
 using System.Collections;

@@ -1,4 +1,4 @@
-// Part 2 of the jobs (src files DungeonWorld.21.2.cs .. EnderChest.cs, less the dungeon's own entry): enchants and the
+// Enchants and the
 // enchanted book, the ender chest, the emerald currency, Eleanor's weather, rain and radio, the End Pillar's chamber, body and fists,
 // the end-portal look and the End's top breaking, driven through the plug-in's own entry points.
 using System.Collections.Generic;

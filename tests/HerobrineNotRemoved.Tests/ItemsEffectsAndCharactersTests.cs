@@ -1,5 +1,6 @@
-// Parts 3 and 4 of the map, more jobs: golden beans, the Rho altar's offer, holes and scars, the grip's return,
-// the freeze frame, the gift lamp's fade, wood salvage and the block-game mobs.
+// Items, effects and characters: golden beans, the Rho altar's offer, holes and scars,
+// the freeze frame, the gift lamp's fade, wood salvage, the block-game mobs, theft from the roach trader, the Thing's
+// arms, the Trolord's perk, the King's music, the Brian Killer's shot and Bob's song.
 using System.Linq;
 using HerobrineNotRemoved;
 using UnityEngine;

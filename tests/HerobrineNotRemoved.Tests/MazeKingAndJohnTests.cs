@@ -1,4 +1,4 @@
-// Part 4 of the plug-in (ImpaledDrowned.cs .. Plugin.2.cs in `ls src` order): the maze mode, its soul ritual and
+// The maze mode, its soul ritual and
 // Thing, the King, John's life, chat, the memory report, achievements held back in a run, and the rules they rest on.
 using System;
 using System.IO;

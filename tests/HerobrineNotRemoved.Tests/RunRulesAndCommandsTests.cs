@@ -1,4 +1,4 @@
-// Part 5 of the jobs (src files Plugin.3.cs .. write-in-the-sky.cs): the run's rules, console commands and tools
+// The run's rules, console commands and tools
 // they rest on, driven through the plug-in's own entry points.
 using System;
 using System.Collections;
