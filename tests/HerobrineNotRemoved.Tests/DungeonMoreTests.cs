@@ -1,4 +1,4 @@
-// More of the dungeon's inner jobs (maps 1 and 2): mining and placing with the mouse, furnaces (live and caught up
+// More of the dungeon's inner jobs: mining and placing with the mouse, furnaces (live and caught up
 // on the island), falling gravel, fire, a block's generic sound, creakings and the End ring's boss, driven through
 // `hnr-dungeon` in a run of the plug-in's own, frames and EngineHost input; reflection only to set up or observe.
 using System.Collections;
@@ -12,7 +12,7 @@ public class DungeonMoreTests
 {
     static DungeonWorld Inside()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-dungeon quarry");
         Game.Run(2);
         Assert.True(Dungeon.Active, "not inside");
@@ -287,7 +287,7 @@ public class DungeonMoreTests
     [Fact]
     public void APaleGardenHeartSpawnsItsCreakingWhichTearsDownWhenTheHeartIsGone()
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Assert.Matches(@"\[dungeon\] pale garden: [1-9]\d* creaking heart\(s\)", Game.Type("hnr-dungeon forest pale_garden"));
         DungeonWorld w = Dungeon.World;
         try

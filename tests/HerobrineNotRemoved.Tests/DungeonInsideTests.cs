@@ -1,4 +1,4 @@
-// Part 2 of the jobs, inside the dungeon (DungeonWorld.21.cs .. DungeonWorld.cs): the jobs that are reached once the
+// Inside the dungeon: the jobs that are reached once the
 // climber is in (monsters, the ring, mines and their seeds, loose items, explosions, death), driven through the
 // console commands and the plug-in's own entry points.
 using System.Collections;
@@ -9,12 +9,12 @@ using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part2DungeonTests
+public class DungeonInsideTests
 {
     /// <summary>A fresh run as Steve, then into the dungeon through its console command.</summary>
     static DungeonWorld Inside(string theme)
     {
-        Part1DungeonTests.OwnRun("steve");
+        DungeonEntryTests.OwnRun("steve");
         Game.Type("hnr-dungeon " + theme);
         Game.Run(2);
         Assert.True(Dungeon.Active, "not inside");

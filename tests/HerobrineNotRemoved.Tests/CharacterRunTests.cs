@@ -1,11 +1,11 @@
-// Part 3 of the map (EnderEye.cs .. Hole.cs): starting a character's run, the dev console's End, quick
+// Starting a character's run, the dev console's End, quick
 // fight and storm commands, and the rules and error paths they rest on.
 using System.Linq;
 using HerobrineNotRemoved;
 using UnityEngine;
 using Xunit;
 
-public class Part3Tests
+public class CharacterRunTests
 {
     static HNRCharacters.Character Who(string id) => HNRCharacters.All.Find(c => c.id == id);
 
