@@ -93,7 +93,7 @@ namespace HerobrineNotRemoved
             private static void Postfix()
             {
                 // Registered after the game builds its own command list.
-                try { CommandConsole.AddCommand("hnr-location", (Action<string[]>)Take, true); }
+                try { CommandConsole.AddCommand("hnr-location", Take, true); }
                 catch (Exception e) { Plugin.Log.LogWarning("[location] command: " + e.Message); }
             }
         }
