@@ -264,7 +264,7 @@ namespace HerobrineNotRemoved
             Vector3 throat = new Vector3(0f, bodyTop, 0f);
             // The offset that keeps the throat fixed while the torso leans and spins. With lean
             // and discSpin both 0 it is zero.
-            Vector3 born = throat - Quaternion.AngleAxis(discSpin * Mathf.Rad2Deg, Vector3.up) *
+            Vector3 keepThroat = throat - Quaternion.AngleAxis(discSpin * Mathf.Rad2Deg, Vector3.up) *
                                (Quaternion.AngleAxis(lean * Mathf.Rad2Deg, Vector3.right) * throat);
             if (thing)
             {
@@ -327,7 +327,7 @@ namespace HerobrineNotRemoved
                             break;
                         default:
                         {
-                            Pose(part, basis.x + born.x, basis.y + crabDrop + born.y, basis.z + born.z,
+                            Pose(part, basis.x + keepThroat.x, basis.y + crabDrop + keepThroat.y, basis.z + keepThroat.z,
                                 lean, discSpin, 0f);
                             break;
                         }
@@ -357,7 +357,7 @@ namespace HerobrineNotRemoved
                         Pose(part, basis.x, basis.y + hipBack, basis.z + simDip, gLeg2, 0f, 0f);
                         break;
                     default:
-                        Pose(part, basis.x + born.x, basis.y + crabDrop + born.y, basis.z + born.z, lean, discSpin,
+                        Pose(part, basis.x + keepThroat.x, basis.y + crabDrop + keepThroat.y, basis.z + keepThroat.z, lean, discSpin,
                             0f);
                         break;
                 }
