@@ -278,7 +278,7 @@ namespace HerobrineNotRemoved
                 var (backS, frontS) = HandOf(n.hand);
                 SetHand(palm, backS);
                 SetHand(fingers, frontS);
-                ((Renderer)palm).enabled = ((Renderer)fingers).enabled = P.showHand;
+                palm.enabled = fingers.enabled = P.showHand;
                 root.localPosition = new Vector3(n.rx, n.ry, root.localPosition.z);
                 root.localRotation = Quaternion.Euler(0, 0, n.rootRot);
                 root.localScale = Vector3.one * n.rootScale;
