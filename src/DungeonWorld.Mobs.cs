@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace HerobrineNotRemoved
 {
-    // The mobs' bodies: built from their part lists (24.cs PartsOf) and textures (MobTex), the End
-    // Pillar from its baked model (12.cs) and the endermite from its segments; posed every frame
+    // The mobs' bodies: built from their part lists (BlastsAndPuffs.cs PartsOf) and textures (MobTex), the End
+    // Pillar from its baked model (Ring.cs) and the endermite from its segments; posed every frame
     // between two ticks, with what they hold in hand and the shadow under them.
     public partial class DungeonWorld : MonoBehaviour
     {
@@ -79,7 +79,7 @@ namespace HerobrineNotRemoved
                 float side = Mathf.Sin(phase) * 0.3f * far;
                 float yaw = Mathf.Cos(phase) * 0.03f * (1f + far);
                 // Placed as Pose places a part: x and z negated, y up from the ground line.
-                segs[i].localPosition = new Vector3(-(pivot.x + side), PillarRange - pivot.y, -pivot.z) * Px;
+                segs[i].localPosition = new Vector3(-(pivot.x + side), 24f - pivot.y, -pivot.z) * Px;
                 segs[i].localRotation = Quaternion.AngleAxis(yaw * Mathf.Rad2Deg, Vector3.up);
             }
         }

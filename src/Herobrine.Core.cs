@@ -16,12 +16,11 @@ namespace HerobrineNotRemoved
         // --- Fixed numbers. One block is 1.25 world units; a tick is a twentieth of a second. ---
 
         const float Tick = 0.05f;                 // one game tick
-        const float SneakScale = 0.3f;            // crouched speed, and a swing's length in seconds
+        const float SneakScale = 0.3f;            // crouched speed
         const float Faint = 0.25f;                // life fraction where the fading starts
         const float Last = 0.1f;                  // life fraction of the last stage; a tenth
-        const float ThrowAfter = 0.9f;            // eye height as a share of his height
+        const float ThrowAfter = 0.9f;            // seconds from the storm's grab to his seized throw
         const float HitCooldown = 0.8f;           // least time between his damaging blows
-        const float ShieldUp = 0.7f;              // how much of each colour the hurt tint keeps
         const float GroundSame = 0.6f;            // most height difference on one floor
         const float FarAway = 45f;                // beyond this he comes back near the climber
         const float FbStrike1 = 1.15f;            // the fireball's dry strike
@@ -30,12 +29,11 @@ namespace HerobrineNotRemoved
         const float TCatch = 0.44f;               // the seized throw: the flame catches
         const float TBack = 0.56f;                // the seized throw: the flint goes away
         const float TLoose = 0.76f;               // the seized throw: the ball leaves his hand
-        const float RageSpeed = 1.35f;            // rage speed factor, and the seized throw's length
         const float WaryDraw = 3.7f;              // seconds after the turned storm's zap: his weapon out
         const float SkinWidth = 0.04f;            // gap kept from walls by his sweeps
         const float BlowPush = 0.45f;             // push of his plain blow
-        const float MinionGapMax = 12f;           // longest gap between minions; also a leg's pivot height
-        const int MinionMax = 10;                 // most mobs alive at once; also the ticks of jump delay
+        const float MinionGapMax = 12f;           // longest gap between minions
+        const int MinionMax = 10;                 // most mobs alive at once
         const float DashGapMin = 15f, DashGapMax = 25f;
         const float EatTicks = 32f;               // a golden apple takes 32 ticks
         const float Reach = 3.2f;                 // his pickaxe reaches this far
@@ -619,7 +617,7 @@ namespace HerobrineNotRemoved
             Vector3 away = Centre - shieldAt;
             away.y = 0f;
             away = away.sqrMagnitude > 1e-4f ? away.normalized : -transform.forward;
-            vel += away * SneakScale;
+            vel += away * 0.3f;
             nextSwing = Mathf.Max(nextSwing, Time.time + AttackCooldown);
             sprintBlockedUntil = Time.time + 0.5f;
         }
@@ -637,7 +635,7 @@ namespace HerobrineNotRemoved
             if (Banished || amount <= 0f || fallen) return false;
             if (orbiting)
             {
-                if (seized == Seized.None && teleportAt < 0f) teleportAt = Time.time + Last;
+                if (seized == Seized.None && teleportAt < 0f) teleportAt = Time.time + 0.1f;
                 return false;
             }
             Vector3 toHit = from - Centre;
@@ -659,10 +657,10 @@ namespace HerobrineNotRemoved
                 FireballBreak();
                 Vector3 away = -toHit;
                 away = away.sqrMagnitude > 1e-4f ? away.normalized : -transform.forward;
-                if (knock) vel = new Vector3(vel.x * 0.5f + away.x * SneakScale, vel.y, vel.z * 0.5f + away.z * SneakScale);
+                if (knock) vel = new Vector3(vel.x * 0.5f + away.x * 0.3f, vel.y, vel.z * 0.5f + away.z * 0.3f);
                 if (knock && walking && grounded)
                 {
-                    vel.y = Mathf.Min(SneakScale, vel.y * 0.5f + SneakScale);
+                    vel.y = Mathf.Min(0.3f, vel.y * 0.5f + 0.3f);
                     grounded = false;
                 }
                 HerobrineFX.PlayNear(HerobrineFX.Hurt, Centre, 1f, 4f, 1f + (UnityEngine.Random.value - UnityEngine.Random.value) * 0.2f);
@@ -699,7 +697,7 @@ namespace HerobrineNotRemoved
             if (eating)
             {
                 teleportNear = true;
-                if (teleportAt < 0f) teleportAt = Time.time + Last;
+                if (teleportAt < 0f) teleportAt = Time.time + 0.1f;
             }
             return false;
         }

@@ -188,7 +188,7 @@ namespace HerobrineNotRemoved
             var g = new GameObject(name) { layer = palm.gameObject.layer };
             g.transform.SetParent(palm.transform, false);
             g.AddComponent<MeshFilter>().sharedMesh = QuadMesh();
-            var mr = (Renderer)g.AddComponent<MeshRenderer>();
+            var mr = g.AddComponent<MeshRenderer>();
             m = new Material(Shader.Find("Sprites/Default")) { mainTexture = rt, name = name };
             mr.sharedMaterial = m; mr.sortingLayerID = palm.sortingLayerID; mr.sortingOrder = order;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; mr.receiveShadows = false;
@@ -278,7 +278,7 @@ namespace HerobrineNotRemoved
                 var (backS, frontS) = HandOf(n.hand);
                 SetHand(palm, backS);
                 SetHand(fingers, frontS);
-                ((Renderer)palm).enabled = ((Renderer)fingers).enabled = P.showHand;
+                palm.enabled = fingers.enabled = P.showHand;
                 root.localPosition = new Vector3(n.rx, n.ry, root.localPosition.z);
                 root.localRotation = Quaternion.Euler(0, 0, n.rootRot);
                 root.localScale = Vector3.one * n.rootScale;

@@ -26,12 +26,10 @@ namespace HerobrineNotRemoved
         static readonly Vector3 Pivot = new Vector3(0f, 28f, 0f);
         internal const float MaxLife = 220f;
         const float HoverY = 2.2f;          // its hovering height over the arena, in blocks
-        const float HeightBlocks = 3.4f;    // how tall it stands
         const float HoverDist = 5.5f;       // how far from the climber its attacks end
-        const float SkullSize = 1f;         // near enough to a goal to stop there; a skull's size
-        const float SkullSpeed = 12f;       // a skull's speed in blocks a second; beyond it, only skulls
+        const float SkullSize = 1f;         // a skull's size
+        const float SkullSpeed = 12f;       // a skull's speed in blocks a second
         const float SkullHitReach = 0.5f;   // a skull bursts this near the climber
-        const float ZapHit = 0.3f;
         const float BiteReach = 1.6f, BiteSideReach = 1.3f, NipReach = 0.9f;
         const float SlamHarm = 8f, SlamReach = 2.2f;
         static readonly float[] SlamHarm3 = { 4f, 5f, 7f };
@@ -654,7 +652,7 @@ namespace HerobrineNotRemoved
             s.volume = vol * 0.5f;
             s.spatialBlend = 1f;
             s.minDistance = 8f;
-            s.maxDistance = HoldMax;
+            s.maxDistance = 48f;
             s.pitch = pitch;
             if (AudioManager.instance != null) s.outputAudioMixerGroup = AudioManager.instance.gameMixer;
             s.Play();
